@@ -1,0 +1,834 @@
+using RENSAREN.Core;
+using RENSAREN.Data;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace RENSAREN.World
+{
+    public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
+    {
+        private struct hl
+        {
+            public string prefix;
+
+            public RectTransform box;
+        }
+
+        private struct io
+        {
+            public Transform gList;
+        }
+
+        private struct jx
+        {
+            public Sprite optTabSp;
+        }
+
+        private struct li
+        {
+            public (string, string)[] euSellers;
+
+            public (string, string)[] chSellers;
+
+            public System.Random rng;
+
+            public RensarenMenuFeatureWindowsUI bvx;
+
+            public int nextId;
+
+            public RensarenWorldDatabase wdb;
+        }
+
+        private struct nb
+        {
+            public RectTransform ddPanel;
+
+            public float rowH;
+        }
+
+        private struct nh
+        {
+            public RectTransform tableBox;
+
+            public Sprite hdrBarSp;
+        }
+
+        private struct nk
+        {
+            public RectTransform gBox;
+
+            public Sprite hdrBarSp;
+        }
+
+        private struct nv
+        {
+            public RectTransform rightCol;
+        }
+
+        private sealed partial class ns
+        {
+            internal void cek(string hName, float x, float w, string lbl, ref nv a)
+            {
+                RectTransform rect = cee._hud.MakeBox(a.rightCol, hName, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -5f), new Vector2(w, 23f), Color.white, 1f, showPanel: false);
+                Image component = rect.GetComponent<Image>();
+                // Uses the sliced sprite when it is set, otherwise a flat dark fill, so the header
+                // still shows without the sprite.
+                if (bar02Mid != null)
+                {
+                    component.sprite = bar02Mid;
+                    component.type = Image.Type.Sliced;
+                }
+                else
+                {
+                    component.color = new Color(0.14f, 0.16f, 0.2f, 0.96f);
+                }
+
+                cee._hud.MakeText(rect, "T", new Vector2(3f, -2f), new Vector2(w - 6f, 19f), 9, TextAnchor.MiddleCenter, new Color(1f, 0.93f, 0.64f, 1f), bold: true).text = lbl;
+            }
+
+            internal void cel()
+            {
+                RensarenAudioManager.Instance?.PlayUiClick();
+                cee.SetOpen("job", v: false);
+                cee._owner?.OpenCurrentCitySpecialtyShop();
+            }
+
+            internal void cem()
+            {
+                cee._jobLastMsg = "<color=#88e8ff>Đã cập nhật bảng giá đặc sản liên thành mới nhất!</color>";
+                cee.RefreshJobTrade();
+            }
+
+            internal void cen()
+            {
+                cee.SetOpen("job", v: false);
+                cee._owner?.OpenCurrentCitySpecialtyShop();
+            }
+
+            internal void ceo()
+            {
+                cee.SetOpen("pet_transport", v: true);
+            }
+
+            /// <summary>
+            /// Sells all cargo without the rune bonus; ceu below is the same call with the bonus.
+            /// Both refresh the other open windows, since gold and xp may change.
+            /// </summary>
+            internal void cep()
+            {
+                string msg;
+                if (jt.TrySellAllCargo(runeBonus: false, out long gold, out long xp, out msg))
+                {
+                    cee._jobLastMsg = "<color=#7cff98><b>" + msg + "</b></color>";
+                }
+                else
+                {
+                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                }
+
+                cee.RefreshJobTrade();
+                cee._owner.RefreshOpenWindows();
+            }
+
+            /// <summary>
+            /// A successful patrol start closes the job window. A failure leaves it open so the
+            /// error message can be seen.
+            /// </summary>
+            internal void ceq()
+            {
+                string msg;
+                if (jt.TryStartHunterPatrol(out msg))
+                {
+                    cee._jobLastMsg = "<color=#78e8ff>" + msg + "</color>";
+                    cee.SetOpen("job", v: false);
+                }
+                else
+                {
+                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                }
+
+                cee.RefreshJobTrade();
+            }
+
+            internal void cer()
+            {
+                string msg;
+                if (jt.TryHireAlliedHunterEscort(out msg))
+                {
+                    cee._jobLastMsg = "<color=#68ffc2>" + msg + "</color>";
+                    cee.SetOpen("job", v: false);
+                }
+                else
+                {
+                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                }
+
+                cee.RefreshJobTrade();
+            }
+
+            internal void ces()
+            {
+                string msg;
+                if (jt.TryClaimHunterWeeklyReward(out msg))
+                {
+                    cee._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
+                }
+                else
+                {
+                    // A failed weekly claim is shown in yellow rather than the red used for other
+                    // failures.
+                    cee._jobLastMsg = "<color=#ffd870>" + msg + "</color>";
+                }
+
+                cee.RefreshJobTrade();
+            }
+
+            internal void cet()
+            {
+                string msg;
+                if (jt.TryStartThiefAmbush(out msg))
+                {
+                    cee._jobLastMsg = "<color=#ff9878>" + msg + "</color>";
+                    cee.SetOpen("job", v: false);
+                }
+                else
+                {
+                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                }
+
+                cee.RefreshJobTrade();
+            }
+
+            internal void ceu()
+            {
+                string msg;
+                if (jt.TrySellAllCargo(runeBonus: true, out long gold, out long xp, out msg))
+                {
+                    cee._jobLastMsg = "<color=#7cff98><b>" + msg + "</b></color>";
+                }
+                else
+                {
+                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                }
+
+                cee.RefreshJobTrade();
+                cee._owner.RefreshOpenWindows();
+            }
+        }
+
+        private sealed class nt
+        {
+            public int capTi;
+
+            public ns cev;
+
+            public nt()
+            {
+            }
+
+            internal void cew()
+            {
+                cev.cee._jobTab = capTi;
+                cev.cee.RefreshJobTrade();
+            }
+        }
+
+        private sealed class nu
+        {
+            public bool isCur;
+
+            public int capJob;
+
+            public ns cex;
+
+            public nu()
+            {
+            }
+
+            internal void cey()
+            {
+                if (isCur)
+                {
+                    // When this is already the character's job, clicking just switches to that
+                    // job's tab: job 1 maps to tab 1 and every other job maps to tab 2. Only a job
+                    // that isn't the current one goes through TryJoinJob.
+                    cex.cee._jobTab = ((capJob == 1) ? 1 : 2);
+                    cex.cee.RefreshJobTrade();
+                }
+                else
+                {
+                    // When the alias input is absent, the character name is used as the job alias.
+                    string alias = ((cex.cee._jobAliasInput != null) ? cex.cee._jobAliasInput.text : cex.ch.characterName);
+                    if (cex.jt.TryJoinJob(capJob, alias, out var msg))
+                    {
+                        cex.cee._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
+                    }
+                    else
+                    {
+                        cex.cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                    }
+
+                    cex.cee.RefreshJobTrade();
+                    cex.cee._owner.RefreshOpenWindows();
+                }
+            }
+        }
+
+        private sealed class nw
+        {
+            public int capCid;
+
+            public ns cez;
+
+            public nw()
+            {
+            }
+
+            internal void cfa()
+            {
+                RensarenAudioManager.Instance?.PlayUiClick();
+                cez.cee._jobTradeSelectedCityId = capCid;
+                cez.cee.RefreshJobTrade();
+            }
+        }
+
+        private sealed class od
+        {
+            public RensarenMenuFeatureWindowsUI cfq;
+
+            public RensarenSavedCharacter ch;
+
+            public RectTransform inboxBox;
+
+            public Sprite colSp;
+
+            public Predicate<RensarenLetterEntry> cfr;
+
+            public Predicate<RensarenLetterEntry> cfs;
+
+            public od()
+            {
+            }
+
+            internal bool cft(RensarenLetterEntry x)
+            {
+                return x != null && x.id == cfq._mailSelectedId;
+            }
+
+            internal void cfu()
+            {
+                cfq._mailMode = 0;
+                cfq.RefreshMailbox();
+            }
+
+            internal void cfv()
+            {
+                // When an input field is present its text is used, otherwise the saved draft. A
+                // null value becomes an empty string after trimming, so the empty checks below
+                // cover both cases.
+                string recipientName = ((cfq._mailToInput != null) ? cfq._mailToInput.text : cfq._mailDraftTo)?.Trim() ?? "";
+                string titleText = ((cfq._mailTitleInput != null) ? cfq._mailTitleInput.text : cfq._mailDraftTitle)?.Trim() ?? "";
+                string bodyText = ((cfq._mailBodyInput != null) ? cfq._mailBodyInput.text : cfq._mailDraftBody)?.Trim() ?? "";
+                if (string.IsNullOrEmpty(recipientName))
+                {
+                    cfq._hud.ShowToast("Hãy nhập tên nhân vật nhận thư!", warning: true);
+                    return;
+                }
+
+                if (string.IsNullOrEmpty(bodyText))
+                {
+                    cfq._hud.ShowToast("Hãy nhập nội dung thư!", warning: true);
+                    return;
+                }
+
+                // An empty title is allowed and gets a default title. An empty recipient or body
+                // stops the send.
+                if (string.IsNullOrEmpty(titleText))
+                {
+                    titleText = "Thư cá nhân";
+                }
+
+                // The capacity check comes after input validation and before the insert. A full
+                // mailbox rejects the send without clearing the draft fields.
+                if (ch.letters.Count >= MaxMailboxCapacity)
+                {
+                    cfq._hud.ShowToast("Hộp thư đã đầy (tối đa 50 thư), hãy xóa bớt thư cũ!", warning: true);
+                    return;
+                }
+
+                // Recipient names are compared ignoring case. Mail to oneself appears as an unread
+                // letter from oneself. Mail to anyone else is stored only in this character's
+                // list, as a read entry whose sender text marks it as sent to that recipient.
+                bool isSelfMail = string.Equals(recipientName, ch.characterName, StringComparison.OrdinalIgnoreCase);
+                // New letters go in at index 0, so the list stays newest-first. That is also why
+                // deleting a letter selects letters[0] next.
+                ch.letters.Insert(0, new RensarenLetterEntry
+                {
+                    id = cfq.NextLetterId(ch),
+                    sender = (isSelfMail ? ch.characterName : ("[Đã gửi → " + recipientName + "]")),
+                    senderRace = ch.race,
+                    title = titleText,
+                    body = bodyText,
+                    receivedTime = FormatAuthenticLetterTime(DateTime.Now),
+                    isRead = !isSelfMail,
+                    attachmentClaimed = true
+                });
+                RensarenSaveProfileStore.Save();
+                cfq._hud.RefreshMailboxHudBadge();
+                cfq._mailDraftTo = "";
+                cfq._mailDraftTitle = "";
+                cfq._mailDraftBody = "";
+                cfq._mailMode = 0;
+                cfq._hud.ShowToast("Đã gửi thư thành công đến [" + recipientName + "]!", warning: true);
+                cfq.RefreshMailbox();
+            }
+
+            internal void cfw()
+            {
+                cfq._mailMode = 0;
+                cfq.RefreshMailbox();
+            }
+
+            internal void cfx()
+            {
+                if (cfq._mailMultiSelected.Count == 0)
+                {
+                    cfq._hud.ShowToast("Hãy chọn ít nhất 1 người nhận!", warning: true);
+                    return;
+                }
+
+                // Selected names are joined with ", " into a single recipient string. The send
+                // handler treats that whole string as one name when comparing it with the
+                // character's own name.
+                cfq._mailDraftTo = string.Join(", ", cfq._mailMultiSelected);
+                cfq._mailDraftTitle = (cfq._mailMultiIsUnion ? "[Thư Liên minh]" : "[Thư Bang hội]");
+                cfq._mailDraftBody = "";
+                cfq._mailMode = 2;
+                cfq.RefreshMailbox();
+            }
+
+            internal void cfy()
+            {
+                cfq._mailMode = 0;
+                cfq.RefreshMailbox();
+            }
+
+            internal void cfz(string n, float x, float w, string lbl, Action onClick)
+            {
+                RectTransform rect = cfq._hud.MakeBox(inboxBox, n, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -4f), new Vector2(w, 22f), Color.white, 1f, showPanel: false);
+                Image component = rect.GetComponent<Image>();
+                component.sprite = colSp;
+                // The sprite is assigned first, even when it is null. The fallback colour is only
+                // applied when there is no sprite, so a sprite keeps its white tint.
+                if (colSp == null)
+                {
+                    component.color = new Color(0.14f, 0.14f, 0.16f, 0.96f);
+                }
+
+                Text text = cfq._hud.MakeText(rect, "T", Vector2.zero, new Vector2(w, 22f), 10, TextAnchor.MiddleCenter, new Color(1f, 0.94f, 0.72f, 1f), bold: true);
+                text.fontStyle = FontStyle.Bold;
+                text.text = lbl;
+                Button button = rect.gameObject.AddComponent<Button>();
+                // Every column button plays the click sound before running its action. A null
+                // action only plays the sound.
+                button.onClick.AddListener(delegate
+                {
+                    RensarenAudioManager.Instance?.PlayUiClick();
+                    onClick?.Invoke();
+                });
+            }
+
+            internal void cga()
+            {
+                // Toggles between ascending and descending only when the sender sort is already
+                // active. Switching over from the id sort always starts ascending, because (!false
+                // || …) is true.
+                cfq._mailSortAsc = ((!cfq._mailSortBySender || !cfq._mailSortAsc));
+                cfq._mailSortBySender = true;
+                cfq.RefreshMailbox();
+            }
+
+            internal void cgb()
+            {
+                // Toggles only when the id sort is already active. Coming from the sender sort it
+                // always starts descending, because (!true && …) is false, so the newest ids come
+                // first.
+                cfq._mailSortAsc = ((!cfq._mailSortBySender && !cfq._mailSortAsc));
+                cfq._mailSortBySender = false;
+                cfq.RefreshMailbox();
+            }
+
+            internal int cgc(RensarenLetterEntry a, RensarenLetterEntry b)
+            {
+                if (!cfq._mailSortAsc)
+                {
+                    return string.Compare(b.sender, a.sender, StringComparison.OrdinalIgnoreCase);
+                }
+
+                return string.Compare(a.sender, b.sender, StringComparison.OrdinalIgnoreCase);
+            }
+
+            internal int cgd(RensarenLetterEntry a, RensarenLetterEntry b)
+            {
+                if (!cfq._mailSortAsc)
+                {
+                    return b.id.CompareTo(a.id);
+                }
+
+                return a.id.CompareTo(b.id);
+            }
+
+            internal bool cge(RensarenLetterEntry x)
+            {
+                return x.id == cfq._mailSelectedId;
+            }
+
+            internal void cgf()
+            {
+                cfq._mailDraftTo = "";
+                cfq._mailDraftTitle = "";
+                cfq._mailDraftBody = "";
+                cfq._mailMode = 2;
+                cfq.RefreshMailbox();
+            }
+
+            internal void cgg()
+            {
+                // A selected id of 0 or less means nothing is selected. Deleting the last letter
+                // sets it to -1. The Exists check also catches an id whose letter has since been
+                // removed.
+                if (cfq._mailSelectedId <= 0 || !ch.letters.Exists(cfr ?? (cfr = new Predicate<RensarenLetterEntry>(cgh))))
+                {
+                    cfq._hud.ShowToast("Hãy chọn 1 thư cần đọc!", warning: true);
+                }
+                else
+                {
+                    cfq._mailMode = 1;
+                    cfq.RefreshMailbox();
+                }
+            }
+
+            internal bool cgh(RensarenLetterEntry x)
+            {
+                return x.id == cfq._mailSelectedId;
+            }
+
+            internal void cgi()
+            {
+                RensarenLetterEntry item = ch.letters.Find(cfs ?? (cfs = new Predicate<RensarenLetterEntry>(cgj)));
+                if (item == null)
+                {
+                    cfq._hud.ShowToast("Hãy chọn thư cần xóa!", warning: true);
+                    return;
+                }
+
+                ch.letters.Remove(item);
+                // After a delete, the selection moves to the newest remaining letter, or to -1
+                // when the mailbox is empty.
+                cfq._mailSelectedId = ((ch.letters.Count > 0) ? ch.letters[0].id : (-1));
+                RensarenSaveProfileStore.Save();
+                cfq._hud.RefreshMailboxHudBadge();
+                cfq._hud.ShowToast("Đã xóa thư khỏi Hộp thư.", warning: true);
+                cfq.RefreshMailbox();
+            }
+
+            internal bool cgj(RensarenLetterEntry x)
+            {
+                return x.id == cfq._mailSelectedId;
+            }
+
+            internal void cgk()
+            {
+                cfq._mailMultiIsUnion = false;
+                cfq._mailMultiSelected.Clear();
+                cfq._mailMode = 3;
+                cfq.RefreshMailbox();
+            }
+
+            internal void cgl()
+            {
+                cfq._mailMultiIsUnion = true;
+                cfq._mailMultiSelected.Clear();
+                cfq._mailMode = 3;
+                cfq.RefreshMailbox();
+            }
+        }
+
+        private sealed class oe
+        {
+            public RensarenLetterEntry letter;
+
+            public od cgm;
+
+            public oe()
+            {
+            }
+
+            /// <summary>
+            /// The attachmentClaimed flag makes claiming one-shot. It is set after gold, silk and
+            /// item are granted and before the save, so a repeat click after that returns at once
+            /// and grants nothing.
+            /// </summary>
+            internal void cgn()
+            {
+                if (letter.attachmentClaimed)
+                {
+                    return;
+                }
+
+                if (letter.attachGold > 0)
+                {
+                    cgm.ch.gold += letter.attachGold;
+                }
+
+                if (letter.attachSilk > 0)
+                {
+                    cgm.ch.silkBalance += letter.attachSilk;
+                }
+
+                // The item count is clamped to at least 1, so a letter with an item id and a count
+                // of 0 or less still gives one item. If World is null, the item grant is skipped,
+                // but the letter is still marked claimed.
+                if (letter.attachItemId > 0)
+                {
+                    cgm.cfq._hud.World?.AddInventoryItem(letter.attachItemId, Mathf.Max(1, letter.attachItemCount));
+                }
+
+                letter.attachmentClaimed = true;
+                RensarenSaveProfileStore.Save();
+                RensarenAudioManager.Instance?.PlayLevelUp();
+                cgm.cfq._hud.ShowToast("Đã nhận toàn bộ quà đính kèm trong thư!", warning: true);
+                cgm.cfq._owner.RefreshOpenWindows();
+                cgm.cfq.RefreshMailbox();
+            }
+
+            internal void cgo()
+            {
+                // A reply to a sent-mail entry uses the stored sender text, which includes the
+                // "sent to" marker, as the recipient.
+                cgm.cfq._mailDraftTo = letter.sender ?? "";
+                // Titles that already start with "Re:" are kept as they are, so repeated replies
+                // don't stack prefixes. This check is case-sensitive.
+                cgm.cfq._mailDraftTitle = (letter.title.StartsWith("Re:") ? letter.title : ("Re: " + letter.title));
+                cgm.cfq._mailDraftBody = "";
+                cgm.cfq._mailMode = 2;
+                cgm.cfq.RefreshMailbox();
+            }
+
+            internal void cgp()
+            {
+                cgm.ch.letters.Remove(letter);
+                // Also goes back to list mode (0), because the letter being read no longer exists.
+                cgm.cfq._mailSelectedId = ((cgm.ch.letters.Count > 0) ? cgm.ch.letters[0].id : (-1));
+                cgm.cfq._mailMode = 0;
+                RensarenSaveProfileStore.Save();
+                cgm.cfq._hud.RefreshMailboxHudBadge();
+                cgm.cfq._hud.ShowToast("Đã xóa thư.", warning: true);
+                cgm.cfq.RefreshMailbox();
+            }
+        }
+
+        private sealed class of
+        {
+            public List<(string, int, string)> targets;
+
+            public od cgq;
+
+            public of()
+            {
+            }
+
+            internal void cgr()
+            {
+                // Acts as a select-all or clear-all toggle. If the selection already has at least
+                // as many names as the target list, it is cleared. Otherwise every target name is
+                // added to it.
+                if (cgq.cfq._mailMultiSelected.Count >= targets.Count)
+                {
+                    cgq.cfq._mailMultiSelected.Clear();
+                }
+                else
+                {
+                    // Add is called for every target name, including ones already selected. The
+                    // Count check above assumes that adding a name twice does not grow the
+                    // collection.
+                    foreach (var target in targets)
+                    {
+                        cgq.cfq._mailMultiSelected.Add(target.Item1);
+                    }
+                }
+
+                cgq.cfq.RefreshMailbox();
+            }
+        }
+
+        private sealed class og
+        {
+            public string cap;
+
+            public of cgs;
+
+            public og()
+            {
+            }
+
+            internal void cgt()
+            {
+                if (cgs.cgq.cfq._mailMultiSelected.Contains(cap))
+                {
+                    cgs.cgq.cfq._mailMultiSelected.Remove(cap);
+                }
+                else
+                {
+                    cgs.cgq.cfq._mailMultiSelected.Add(cap);
+                }
+
+                cgs.cgq.cfq.RefreshMailbox();
+            }
+        }
+
+        private sealed class oj
+        {
+            public int capId;
+
+            public od cgv;
+
+            public oj()
+            {
+            }
+
+            /// <summary>
+            /// The first click on a row only selects that letter. A second click on the row that is
+            /// already selected opens it in read mode (mode 1).
+            /// </summary>
+            internal void cgw()
+            {
+                RensarenAudioManager.Instance?.PlayUiClick();
+                if (cgv.cfq._mailSelectedId == capId)
+                {
+                    cgv.cfq._mailMode = 1;
+                }
+                else
+                {
+                    cgv.cfq._mailSelectedId = capId;
+                }
+
+                cgv.cfq.RefreshMailbox();
+            }
+        }
+
+        private struct RankRowData
+        {
+            public int rank;
+            public string name;
+            public int race;
+            public int level;
+            public string col3;
+            public string col4;
+            public string col5;
+            public long sortKey;
+            public string badgeSprite;
+            public bool isPlayer;
+        }
+    }
+}
+
+namespace RENSAREN.World
+{
+    /// <summary>
+    /// Ô luyện dược — thả vật phẩm từ rương đồ vào ô tương ứng.
+    /// </summary>
+    public class RensarenAlchemySlotDropTarget : MonoBehaviour, IDropHandler, IEventSystemHandler, IPointerEnterHandler, IPointerExitHandler
+    {
+        private RensarenMenuFeatureWindowsUI _owner;
+        private int _targetRole;
+        private Image _bg;
+
+        public void Configure(RensarenMenuFeatureWindowsUI owner, int targetRole, Image bg)
+        {
+            _owner = owner;
+            _targetRole = targetRole;
+            _bg = bg;
+        }
+
+        public void OnPointerEnter(PointerEventData eventData)
+        {
+            if (!RensarenUiDragManager.IsDragging || RensarenUiDragManager.DragKind != "item" || RensarenUiDragManager.DragInvIdx < 0 || _bg == null)
+            {
+                return;
+            }
+
+            // Colour values above 1 brighten the slot's tint to show a valid drop target. Only
+            // item drags from a real inventory index (0 or more) trigger it.
+            _bg.color = new Color(1.26f, 1.18f, 0.84f, 1f);
+        }
+
+        public void OnPointerExit(PointerEventData eventData)
+        {
+            if (_bg != null)
+            {
+                _bg.color = Color.white;
+            }
+        }
+
+        public void OnDrop(PointerEventData eventData)
+        {
+            // The highlight is reset before validation, so a rejected drop doesn't leave the slot
+            // lit.
+            if (_bg != null)
+            {
+                _bg.color = Color.white;
+            }
+
+            if (!RensarenUiDragManager.IsDragging || RensarenUiDragManager.DragKind != "item" || RensarenUiDragManager.DragInvIdx < 0)
+            {
+                return;
+            }
+
+            // The index is read before EndDrag, which may reset the drag state. DropHandled is set
+            // first so the drag source can tell that the drop was taken.
+            int idx = RensarenUiDragManager.DragInvIdx;
+            RensarenUiDragManager.DropHandled = true;
+            RensarenUiDragManager.EndDrag();
+            _owner?.HandleInventoryDropOnAlchemySlot(idx, _targetRole);
+        }
+    }
+
+    /// <summary>
+    /// Ô gian hàng — thả từ rương đồ để đặt vào vị trí đó.
+    /// </summary>
+    public class RensarenStallSlotDropTarget : MonoBehaviour, IDropHandler, IEventSystemHandler, IPointerEnterHandler, IPointerExitHandler
+    {
+        private RensarenMenuFeatureWindowsUI _owner;
+        private int _slotIdx;
+        private Image _bg;
+        public void Configure(RensarenMenuFeatureWindowsUI owner, int slotIdx, Image bg)
+        {
+            _owner = owner; _slotIdx = slotIdx; _bg = bg;
+        }
+        public void OnPointerEnter(PointerEventData eventData)
+        {
+            if (!RensarenUiDragManager.IsDragging || RensarenUiDragManager.DragKind != "item" || RensarenUiDragManager.DragInvIdx < 0 || _bg == null) return;
+            _bg.color = new Color(1.26f, 1.18f, 0.84f, 1f);
+        }
+        public void OnPointerExit(PointerEventData eventData)
+        {
+            if (_bg != null) _bg.color = Color.white;
+        }
+        public void OnDrop(PointerEventData eventData)
+        {
+            if (_bg != null) _bg.color = Color.white;
+            if (!RensarenUiDragManager.IsDragging || RensarenUiDragManager.DragKind != "item" || RensarenUiDragManager.DragInvIdx < 0) return;
+            // Same order as the alchemy slot: read the index, mark the drop handled, end the drag,
+            // then pass it to the owner.
+            int iSlot = RensarenUiDragManager.DragInvIdx;
+            RensarenUiDragManager.DropHandled = true;
+            RensarenUiDragManager.EndDrag();
+            _owner?.HandleInventoryDropOnStallSlot(iSlot, _slotIdx);
+        }
+    }
+}
