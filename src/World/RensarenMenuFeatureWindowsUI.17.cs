@@ -11,10 +11,8 @@ namespace RENSAREN.World
     /// Full-screen style window assemblies: Map title card, auto-pot/skills, Help (PK2 tabs),
     /// and PK2 charinfo.img-style champion window. Interface packages supply border/texture chrome.
     /// </summary>
-    public class RensarenMenuFeatureWindowsUI : MonoBehaviour
+    public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
     {
-        private RensarenWorldHudUI _hud;
-
         private void DrawThresholdBarRow(Transform parent, float y, string title, Color barColor, int pctVal, int minP, int maxP, Sprite potIcon, string potInfo, Action<int> onDelta)
         {
             // The name is derived from the title's hash, so two rows that share a title get the

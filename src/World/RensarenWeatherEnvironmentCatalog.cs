@@ -22,6 +22,8 @@ namespace RENSAREN.World
     {
         public int id;
         public string name;
+        public string slotName;
+        public string[] monthCodes;
         public RensarenEnvTimeSlot[] slots;
     }
 

@@ -5,55 +5,6 @@ using RENSAREN.Outer;
 
 namespace RENSAREN.World
 {
-    [Serializable]
-    public class RensarenEnvTimeSlot
-    {
-        public float t;
-        public float[] sun; // This is Color but parsed from an array
-        public float[] amb;
-        public float[] fog;
-        public float[] skyTop;
-        public float[] skyHor;
-    }
-
-    [Serializable]
-    public class RensarenEnvProfileDef
-    {
-        public int id;
-        public string slotName;
-        public string[] monthCodes;
-        public RensarenEnvTimeSlot[] slots;
-    }
-
-    [Serializable]
-    public class RensarenCityClimateDef
-    {
-        public int cityId;
-        public int townEnvId;
-        public int fieldEnvId;
-        public float snowChance;
-        public float sandChance;
-        public float cloudChance;
-        public float rainChance;
-    }
-
-    [Serializable]
-    public class RensarenWeatherEnvironmentCatalog
-    {
-        public RensarenEnvProfileDef[] profiles;
-        public RensarenCityClimateDef[] cities;
-    }
-
-    public enum RensarenWeatherKind
-    {
-        Clear,
-        Cloudy,
-        Rain,
-        Storm,
-        Snow,
-        Sandstorm
-    }
-
     public class RensarenWeatherSystem : MonoBehaviour
     {
         public static RensarenWeatherSystem Instance { get; private set; }

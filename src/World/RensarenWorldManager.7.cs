@@ -12,9 +12,6 @@ namespace RENSAREN.World
     /// </summary>
     public partial class RensarenWorldManager : MonoBehaviour
     {
-        private bool _wasReviveUntouchable = false;
-        private GameObject _untouchableVfxGo;
-
         // ------------------------------------------------------------------
         // Runtime job-NPC spawner: assembles a geared humanoid mob with an
         // archetype-colored spawn effect near the player in the current field zone.

@@ -395,7 +395,7 @@ namespace RENSAREN.World
                         // Thêm hướng dẫn thao tác cho chỉ tiêu Hành trang
                         if (this._npcWin != null && this._npcWin.activeSelf)
                         {
-                            if (this._npcWinMode == NpcWinMode.Shop)
+                            if (this._npcWinMode == NpcWinMode.Store)
                             {
                                 // Sell value is sellPrice when positive, otherwise a quarter of
                                 // price with a floor of 5, times the stack count (at least 1).

@@ -8,10 +8,6 @@ namespace RENSAREN.World
 {
     public partial class RensarenWorldWindowsUI : MonoBehaviour
     {
-        private RensarenWorldHudUI _hud;
-        private Transform _windowsParent;
-
-        private GameObject _invDiscardModal;
         /// <summary>
         /// Opens the discard confirmation. invIdx inside the inventory range asks about that one
         /// slot; any other value (e.g. -1) asks to clear the whole bag. Nothing opens when the

@@ -10,6 +10,8 @@ namespace RENSAREN.World
     public partial class RensarenWorldWindowsUI : MonoBehaviour
     {
         private enum NpcWinMode {
+            None,
+            Talk,
             Store, 
             Storage, 
             Teleport, 

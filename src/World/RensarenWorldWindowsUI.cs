@@ -193,7 +193,6 @@ namespace RENSAREN.World
         private RensarenNpcSpawnDef _activeNpc;
         private RensarenShopDef _activeShop;
         // V66.9: real EMenu2_ResTH3_Npcwin NPC/store/job windows.
-        private enum NpcWinMode { None, Talk, Store }
         private NpcWinMode _npcWinMode = NpcWinMode.None;
         private int _npcTalkQuestId = 0;               // MENU QID for news/quest continuation sub-selection
         private RectTransform _learnRecipeBody;
