@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
 using RENSAREN.Data;
-using RENSAREN.UI;
 
 namespace RENSAREN.Core
 {

@@ -1,5 +1,4 @@
 using RENSAREN.Core;
-using RENSAREN.Simulation;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -18,7 +18,7 @@ namespace RENSAREN.World
         {
             // The character can be null while world or stats are not loaded; later steps fall back
             // to default names and block tax collection when it is missing.
-            CharacterData ch = _hud.World?.Stats?.CharData;
+            RensarenSavedCharacter ch = _hud.World?.Stats?.CharData;
             var db = RensarenWorldDatabase.Instance;
             // Without a content root or a database there is nothing to draw, so the old content is
             // left as it is.

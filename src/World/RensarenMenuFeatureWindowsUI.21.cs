@@ -19,7 +19,7 @@ namespace RENSAREN.World
         private void RefreshJobTrade()
         {
             RensarenWorldManager wm = _hud.World;
-            RensarenCharacterData ch = wm?.Stats?.CharData;
+            RensarenSavedCharacter ch = wm?.Stats?.CharData;
             if (ch == null || _jobContent == null) return;
 
             // Clearing first matters, because every control below is created fresh, and without it

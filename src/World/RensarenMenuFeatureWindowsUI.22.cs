@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.Gameplay;
 using UnityEngine.InputSystem;
 
 namespace RENSAREN.World

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.UI;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -17,7 +16,7 @@ namespace RENSAREN.World
         /// </summary>
         private void RefreshMailbox()
         {
-            RensarenCharacterData ch = _hud?.World?.Stats?.CharData;
+            RensarenSavedCharacter ch = _hud?.World?.Stats?.CharData;
             // Without a loaded character or a content root there is nothing to draw, so the window
             // is left as it was rather than cleared.
             if (ch == null || _mailboxContent == null) return;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.Gameplay;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;

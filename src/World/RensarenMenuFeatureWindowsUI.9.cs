@@ -15,7 +15,7 @@ namespace RENSAREN.World
         {
             // Every refresh rebuilds the panel from scratch. With no character data or no content
             // root, nothing is cleared and the old contents stay on screen.
-            HudPlayerRosterRow ch = _hud.World?.Stats?.CharData;
+            RensarenSavedCharacter ch = _hud.World?.Stats?.CharData;
             if (ch == null || _petMountContent == null) return;
             // The cos slots are migrated before the owned list is collected, so
             // CollectOwnedCosBySubType reads the migrated layout.
@@ -105,7 +105,7 @@ namespace RENSAREN.World
 
         private void RefreshTransportWindow()
         {
-            HudPlayerRosterRow ch = _hud.World?.Stats?.CharData;
+            RensarenSavedCharacter ch = _hud.World?.Stats?.CharData;
             if (ch == null || _petTransportContent == null) return;
             RensarenCompanionController.EnsureCosSlotsMigrated(ch);
             Clear(_petTransportContent);

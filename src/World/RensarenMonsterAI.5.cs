@@ -1,12 +1,9 @@
 using UnityEngine;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
-using RENSAREN.Paths;
 using RENSAREN.Core;
-using RENSAREN.Networking;
 using RENSAREN.World;
 using RENSAREN.Data;
-using RENSAREN.UI;
 
 namespace RENSAREN.World
 {

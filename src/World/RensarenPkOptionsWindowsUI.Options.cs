@@ -179,7 +179,7 @@ namespace RENSAREN.World
                 _hud.MakeText(aux, "LV", new Vector2(40, -16), new Vector2(360, 20), 10, TextAnchor.MiddleLeft, new Color(0.95f,0.94f,0.9f,1f), false).text = "Bật giọng nói nhân vật & hiệu ứng võ công (PK2)";
                 // Plays a click sound only when the audio singleton exists; when it does not, the
                 // button does nothing.
-                MakeOptionMidBtn(aux, "BtnTestSfx", new Vector2(520, -14), new Vector2(114, 24), "Nghe thử SFX", () => { if (RensarenGameAudio.Instance != null) RensarenGameAudio.Instance.PlaySfx("sounds/inter/button_click"); }, 10);
+                MakeOptionMidBtn(aux, "BtnTestSfx", new Vector2(520, -14), new Vector2(114, 24), "Nghe thử SFX", () => { if (RensarenAudioManager.Instance != null) RensarenAudioManager.Instance.PlayUiClick(); }, 10);
             }
             else if (_optMainTab == 2)
             {

@@ -6,7 +6,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using RENSAREN.Core;
 using RENSAREN.Outer;
-using RENSAREN.Inner;
 using Object = UnityEngine.Object;
 
 namespace RENSAREN.World

@@ -480,7 +480,7 @@ namespace RENSAREN.World
             if (_playerPlateRt != null) Destroy(_playerPlateRt.gameObject);
         }
 
-        private int NavCellX(float wx, ref LocalNavGrid grid)
+        private int NavCellX(float wx, ref PathGrid grid)
         {
             // Rounds to the nearest cell centre and then clamps, so world points outside the grid
             // map to the edge cell instead of an out-of-range index. With minX 100 and cell 2, x =
@@ -488,7 +488,7 @@ namespace RENSAREN.World
             return Mathf.Clamp(Mathf.RoundToInt((wx - grid.minX) / grid.cell), 0, grid.gw - 1);
         }
 
-        private int NavCellZ(float wz, ref LocalNavGrid grid)
+        private int NavCellZ(float wz, ref PathGrid grid)
         {
             return Mathf.Clamp(Mathf.RoundToInt((wz - grid.minZ) / grid.cell), 0, grid.gh - 1);
         }
@@ -497,7 +497,7 @@ namespace RENSAREN.World
         /// Inverse of NavCellX and NavCellZ: returns the cell centre, not a corner, because the
         /// forward mapping rounds to the nearest cell.
         /// </summary>
-        private Vector3 NavCellToWorld(int cx, int cz, float y, ref LocalNavGrid grid)
+        private Vector3 NavCellToWorld(int cx, int cz, float y, ref PathGrid grid)
         {
             return new Vector3(grid.minX + cx * grid.cell, y, grid.minZ + cz * grid.cell);
         }
@@ -508,7 +508,7 @@ namespace RENSAREN.World
         /// cell is sampled at most once per grid, because every branch writes a non-zero state
         /// before returning.
         /// </summary>
-        private byte ClassifyNavCell(int cx, int cz, float refY, ref LocalNavGrid grid)
+        private byte ClassifyNavCell(int cx, int cz, float refY, ref PathGrid grid)
         {
             // Row-major index. cx must lie in [0, gw) and cz in [0, gh); NavCellX and NavCellZ
             // clamp to exactly that range.

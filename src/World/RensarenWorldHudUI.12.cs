@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.PK;
-using RENSAREN.UI.Window;
 using RENSAREN.World;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -594,7 +594,7 @@ namespace RENSAREN.World
             {
                 bool combatHudBusy =
                     (World.PlayerCtrl != null &&
-                     (World.PlayerCtrl.IsCombatAssistActive || World.PlayerCtrl.PkCombatMode != PlayerController.PkMode.Peace)) ||
+                     (World.PlayerCtrl.IsCombatAssistActive || World.PlayerCtrl.PkCombatMode != RensarenPkCombatMode.Peace)) ||
                     (World.Stats != null && World.Stats.IsNasrunAwakened);
                 // During combat assist, PK mode or awakening, the combat HUD polls faster (0.16 s
                 // instead of 0.3 s).

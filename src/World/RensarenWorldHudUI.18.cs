@@ -1,8 +1,6 @@
 using System;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.Network;
-using RENSAREN.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

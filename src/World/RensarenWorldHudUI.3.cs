@@ -2,7 +2,6 @@ using System;
 using RENSAREN.Data;
 using UnityEngine;
 using UnityEngine.UI;
-using RENSAREN.UI;
 using Image = UnityEngine.UI.Image;
 using Button = UnityEngine.UI.Button;
 

@@ -3,8 +3,6 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.Events;
 using RENSAREN.Core;
-using RENSAREN.Auth;
-using RENSAREN.Social;
 
 namespace RENSAREN.World
 {

@@ -5,21 +5,7 @@ using UnityEngine.UI;
 using UnityEngine.Networking;
 using UnityEngine.InputSystem;
 using RENSAREN.Core;
-using RENSAREN.Audio;
 using RENSAREN.Data;
-using RENSAREN.Network;
-using RENSAREN.WorldConnect;
-using RENSAREN.Gameplay.Companion;
-using RENSAREN.Gameplay.Skill;
-using RENSAREN.Gameplay;
-using RENSAREN.Gameplay.BCS;
-using RENSAREN.Gameplay.BCSPet;
-using RENSAREN.Security;
-using RENSAREN.Character;
-using RENSAREN.Gameplay.Ground;
-using RENSAREN.Gameplay.Marketplace;
-using RENSAREN.Gameplay.AutoPotion;
-using RENSAREN.Return;
 using UnityEngine.SceneManagement;
 
 namespace RENSAREN.World

@@ -1,7 +1,6 @@
 using System;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.Network;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Rendering;

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using RENSAREN.Character;
 using RENSAREN.Core;
-using RENSAREN.UI;
 using RENSAREN.Data;
 using UnityEngine.Serialization;
 

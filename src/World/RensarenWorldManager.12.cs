@@ -6,12 +6,6 @@ using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.Vfx;
-using RensarenCharacterCamera = RENSAREN.PK2DotNET.RensarenCharacterCamera;
-using RensarenRmdLoader = RENSAREN.PK2DotNET.RensarenRmdLoader;
-using RensarenRmdShader = RENSAREN.PK2DotNET.RensarenRmdShader;
-using RensarenCharacterAssembler = RENSAREN.PK2DotNET.RensarenCharacterAssembler;
-using RensarenRealCharacterAsset = RENSAREN.PK2DotNET.RensarenCharacterAssembler.RealCharacterAsset;
 
 namespace RENSAREN.World
 {

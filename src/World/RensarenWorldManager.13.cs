@@ -8,7 +8,6 @@ using Random = UnityEngine.Random;
 using Object = UnityEngine.Object;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.UI;
 
 namespace RENSAREN.World
 {

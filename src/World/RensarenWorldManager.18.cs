@@ -5,7 +5,6 @@ using UnityEngine;
 using RENSAREN.Data;
 using RENSAREN.Core;
 using RENSAREN.Outer;
-using RENSAREN.UI;
 
 namespace RENSAREN.World
 {
@@ -72,7 +71,7 @@ namespace RENSAREN.World
             Vector3 preSpawn = customPos ?? RensarenWorldDatabase.GetCityStarterSpawn(city);
 
             Coroutine preloadCo = null;
-            RensarenCatalogData precatWarp = RensarenDatabase.Instance?.Catalog;
+            RensarenAssetCatalog precatWarp = RensarenDatabase.Instance?.Catalog;
             if (precatWarp != null)
             {
                 var preBsrSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

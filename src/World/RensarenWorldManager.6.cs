@@ -1,14 +1,10 @@
 using System.Collections;
 using System.Collections.Generic;
 using RENSAREN.Core;
-using RENSAREN.Party;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using RensarenQuest = RENSAREN.Core.RensarenQuest;
-using RensarenQuestKillRequirement = RENSAREN.Core.RensarenQuestKillRequirement;
-using RensarenQuestSubStage = RENSAREN.Core.RensarenQuestSubStage;
 
 namespace RENSAREN.World
 {

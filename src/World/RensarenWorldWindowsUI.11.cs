@@ -29,7 +29,7 @@ namespace RENSAREN.World
 
             bool isSpecific = invIdx >= 0 && invIdx < ch.inventory.Count;
             RensarenInvItemEntry e = isSpecific ? ch.inventory[invIdx] : null;
-            RensarenCsvItem d = e != null ? RensarenWorldDatabase.Instance.GetItem(e.itemId) : null;
+            RensarenGameItemDef d = e != null ? RensarenWorldDatabase.Instance.GetItem(e.itemId) : null;
             // A valid slot whose item has no database row opens no dialog, because the icon and
             // name below need d.
             if (isSpecific && d == null) return;

@@ -160,8 +160,8 @@ namespace RENSAREN.World
         }
         private void RefreshActionWindow()
         {
-            RensarenWorldWorldManager wm = _hud.World;
-            RensarenCharacterStats st = wm?.Stats;
+            RensarenWorldManager wm = _hud.World;
+            RensarenPlayerStats st = wm?.Stats;
             // Without a world or stats nothing is rebuilt and the grids keep their previous cells.
             if (wm == null || st == null) return;
 

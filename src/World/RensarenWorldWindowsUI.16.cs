@@ -16,7 +16,7 @@ namespace RENSAREN.World
         /// </summary>
         private void RefreshQuests()
         {
-            RensarenCharacterData ch = _hud.World?.Stats?.CharData;
+            RensarenSavedCharacter ch = _hud.World?.Stats?.CharData;
             RensarenWorldDatabase db = RensarenWorldDatabase.Instance;
             if (ch == null || _questBody == null) return;
             // Clearing first stops repeated refreshes from stacking duplicate rows and buttons

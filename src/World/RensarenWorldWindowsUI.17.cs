@@ -18,7 +18,7 @@ namespace RENSAREN.World
         /// </summary>
         private void RefreshMap(bool recenterOnPlayer = true, Vector2? focusContinentUv = null, float? overrideZoom = null)
         {
-            RensarenWorldHudUI wm = _hud.World;
+            RensarenWorldManager wm = _hud.World;
             // Nothing can be drawn without a current city and the big map image, so the method
             // quietly does nothing until both exist.
             if (wm?.CurrentCity == null || _worldMapBigImg == null) return;
@@ -186,7 +186,7 @@ namespace RENSAREN.World
 
                         if (is_capital)
                         {
-                            RensarenCityData capDef = RensarenWorldDatabase.Instance.GetCity(icon.cityId);
+                            RensarenCityDef capDef = RensarenWorldDatabase.Instance.GetCity(icon.cityId);
                             string capNm = RensarenLocalization.TranslateUiText(capDef != null ? capDef.name : icon.name);
                             int capCid = icon.cityId;
 
@@ -602,7 +602,7 @@ namespace RENSAREN.World
             {
                 // An inspected city id that doesn't resolve falls back to the player's current
                 // city.
-                RensarenCityData city = RensarenWorldDatabase.Instance.GetCity(_mapInspectCityId) ?? wm.CurrentCity;
+                RensarenCityDef city = RensarenWorldDatabase.Instance.GetCity(_mapInspectCityId) ?? wm.CurrentCity;
                 bool isHere = city.id == wm.CurrentCity.id;
                 // A city with a blueprint uses its detailed city map and draw size; otherwise the
                 // regional map is used.

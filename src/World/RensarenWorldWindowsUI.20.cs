@@ -24,7 +24,7 @@ namespace RENSAREN.World
             // Nothing to draw without an active NPC or a body container; ch may still be null, and
             // every branch below that needs it checks it.
             if (_activeNpc == null || _npcTalkBody == null) return;
-            RensarenCharacterData ch = _hud.World?.Stats?.CharData;
+            RensarenSavedCharacter ch = _hud.World?.Stats?.CharData;
             RensarenWorldDatabase db = RensarenWorldDatabase.Instance;
 
             // Children are cleared first because this method is re-entered from its own button

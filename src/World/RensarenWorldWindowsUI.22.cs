@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RENSAREN.Combat;
 using RENSAREN.Core;
 using UnityEngine;
 using UnityEngine.EventSystems;

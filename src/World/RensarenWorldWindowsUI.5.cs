@@ -1,13 +1,5 @@
 using RENSAREN.Core;
-using RENSAREN.Core.AssetPack;
-using RENSAREN.Core.Model;
-using RENSAREN.Core.Time;
-using RENSAREN.Core.UI;
-using RENSAREN.Core.World;
 using RENSAREN.Outer;
-using RENSAREN.World.Hud;
-using RENSAREN.World.States;
-using RENSAREN.World.Vfx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

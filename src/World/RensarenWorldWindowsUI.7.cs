@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.Network;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -24,8 +23,8 @@ namespace RENSAREN.World
             // rather than stale rows.
             ClearChildren(_revBody);
 
-            RensarenWorldMapRuntime wm = _hud?.World;
-            RensarenCharacterData ch = wm?.Stats?.CharData;
+            RensarenWorldManager wm = _hud?.World;
+            RensarenSavedCharacter ch = wm?.Stats?.CharData;
             RensarenWorldDatabase db = RensarenWorldDatabase.Instance;
             if (wm == null || ch == null || db == null) return;
 

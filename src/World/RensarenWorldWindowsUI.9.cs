@@ -5,8 +5,6 @@ using UnityEngine.UI;
 using UnityEngine.InputSystem;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.Gameplay;
-using RENSAREN.UI;
 
 namespace RENSAREN.World
 {

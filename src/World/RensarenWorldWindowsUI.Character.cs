@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using RENSAREN.Core;
-using RENSAREN.Gameplay;
 
 namespace RENSAREN.World
 {

@@ -378,8 +378,8 @@ namespace RENSAREN.World
                             () => $"{BuildItemTooltipBody(ch, capIt)}\n\n{buyHint}");
                         // Left click here only plays a sound. Quick purchase of one unit at the
                         // captured price happens on right click.
-                        s.gameObject.AddComponent<Button>().onClick.AddListener(() => RensarenSfx.PlayClick());
-                        s.gameObject.AddComponent<RensarenPointerRightClick>().OnRightClick = () => { BuyNpcShopGood(capIt.code, 1, capPr, capDev); RensarenSfx.PlayClick(); };
+                        s.gameObject.AddComponent<Button>().onClick.AddListener(() => RensarenAudioManager.Instance?.PlayUiClick());
+                        s.gameObject.AddComponent<RensarenPointerRightClick>().OnRightClick = () => { BuyNpcShopGood(capIt.code, 1, capPr, capDev); RensarenAudioManager.Instance?.PlayUiClick(); };
                     }
                 }
             }
@@ -510,7 +510,7 @@ namespace RENSAREN.World
                             // This tooltip reads the captured entry object at hover time, unlike
                             // the storage tooltip, which caches its strings once.
                             btSlot.gameObject.AddComponent<RensarenHudSimpleTooltip>().Configure(_hud, () => BuildItemTooltipTitle(bDef, be.optLevel, be.count, hasBbOpt), () => BuildItemTooltipBody(ch, bDef, false, be.optLevel, be.whitePct, be.whiteStats, be.magicOpts));
-                            btSlot.gameObject.AddComponent<Button>().onClick.AddListener(() => { _hud.World.BuybackShopItem(capBi); RensarenSfx.PlayClick(); BuildUi(); });
+                            btSlot.gameObject.AddComponent<Button>().onClick.AddListener(() => { _hud.World.BuybackShopItem(capBi); RensarenAudioManager.Instance?.PlayUiClick(); BuildUi(); });
                         }
                     }
                 }
