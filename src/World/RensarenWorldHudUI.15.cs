@@ -54,6 +54,7 @@ namespace RENSAREN.World
             if (_hudAutoBg != null && _hudAutoRing != null && _hudAutoLabel != null)
             {
                 bool on = p != null && p.IsCombatAssistActive;
+                _hudAutoAttack = on;
                 bool buffOnly = ch != null && ch.autoHuntBuffOnly;
                 // The ring alpha pulses between 0.62 and 1.0 at about 0.95 Hz while auto-combat is
                 // on, and is 0 when it is off.
@@ -89,6 +90,7 @@ namespace RENSAREN.World
             {
                 // With no player controller, the mode falls back to the enum's zero value.
                 var mode = (RensarenPkCombatMode)(World?.PlayerCtrl != null ? (int)World.PlayerCtrl.PkCombatMode : 0);
+                _combatModeUiIndex = (int)mode;
                 EnsurePkMinimalistIcons();
                 var modeSprite = mode == RensarenPkCombatMode.FreePvp ? _pkIconFreePvp : (mode == RensarenPkCombatMode.Murder ? _pkIconMurder : _pkIconPeace);
                 if (_hudBerserkIcon != null)

@@ -353,7 +353,7 @@ namespace RENSAREN.World
             return t;
         }
 
-        public Text MakeText(Transform parent, string name, Vector2 pos, Vector2 size, int fontSize, TextAnchor align, Color col, bool shadow)
+        public Text MakeText(Transform parent, string name, Vector2 pos, Vector2 size, int fontSize, TextAnchor align, Color col, bool shadow = false)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);

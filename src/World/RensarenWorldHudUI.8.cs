@@ -201,9 +201,8 @@ namespace RENSAREN.World
             kMarkImg.raycastTarget = false;
 
             MobileJoystick = joyContainer.gameObject.AddComponent<RensarenVirtualJoystick>();
-            // The message callback is an empty lambda, so the joystick's messages are discarded
-            // here.
-            MobileJoystick.Initialize(joyContainer, innerKnobRt, msg => {});
+            // The stick's vector becomes the player controller's mobile move input.
+            MobileJoystick.Initialize(joyContainer, innerKnobRt, HudScope().SetMobileMoveInput);
 
             // Chat window
             BuildAuthenticCenterChatWindow(canvasRt);

@@ -278,6 +278,10 @@ namespace RENSAREN.World
                 bgIm.color = Color.white;
             }
 
+            // The frame pieces and the three choices are the death dialog's scope (HUD.18).
+            var deathScope = new DeathModalScope { cat = cat, dBox = dBox, owner = this };
+            void SegIm(string n, string suffix, Vector2 aMin, Vector2 aMax, Vector2 oMin, Vector2 oMax, bool tiled) => deathScope.AddFramePiece(n, suffix, aMin, aMax, oMin, oMax, tiled);
+
             SegIm("Fr_T", "mid_up.png", new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(12f, -12f), new Vector2(-12f, 0f), true);
             SegIm("Fr_B", "mid_down.png", new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(12f, 0f), new Vector2(-12f, 12f), true);
             SegIm("Fr_L", "left_side.png", new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(0f, 12f), new Vector2(12f, -12f), true);
@@ -373,9 +377,7 @@ namespace RENSAREN.World
             var tgT = MakeSharpText(tugRes, "Label", new Vector2(4f, 0f), new Vector2(200f, 30f), 11, TextAnchor.MiddleCenter, new Color(1f, 0.92f, 0.58f, 1f), true);
             tgT.raycastTarget = false;
             tgT.text = "Hồi sinh tại vị trí hiện tại";
-            // The response sends fixed arguments; any per-choice difference must come from the
-            // values passed here.
-            btT.onClick.AddListener(() => World.SendRebirthResponse(1, 0, 0));
+            btT.onClick.AddListener(deathScope.ReviveHere);
 
             var tugRb = new GameObject("BtnRebirthPoint").AddComponent<RectTransform>();
             tugRb.SetParent(dBox, false);
@@ -403,7 +405,7 @@ namespace RENSAREN.World
             var tgB = MakeSharpText(tugRb, "Label", new Vector2(4f, 0f), new Vector2(200f, 30f), 11, TextAnchor.MiddleCenter, new Color(1f, 0.92f, 0.58f, 1f), true);
             tgB.raycastTarget = false;
             tgB.text = "Hồi sinh tại điểm chỉ định";
-            btB.onClick.AddListener(() => World.SendRebirthResponse(1, 0, 0));
+            btB.onClick.AddListener(deathScope.ReviveInCity);
 
             var tugWt = new GameObject("BtnRebirthWait").AddComponent<RectTransform>();
             tugWt.SetParent(dBox, false);
@@ -432,6 +434,7 @@ namespace RENSAREN.World
             tgW.raycastTarget = false;
             tgW.text = "Đợi người khác giúp đỡ";
             btX.onClick.AddListener(() => RensarenAudioManager.Instance.PlayUiClick());
+            btX.onClick.AddListener(deathScope.WaitForRevive);
 
             // The dialog is built fully before being deactivated so that all children exist when
             // it is first shown.
