@@ -1,0 +1,62 @@
+// Stand-in for the Unity engine: Application, Screen, GUIUtility and their enums.
+using System;
+using System.IO;
+
+namespace UnityEngine
+{
+    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+
+    public static partial class Application
+    {
+        static string s_PersistentDataPath;
+
+        /// <summary>The data folder (default ./PlayerData); the stand-in player and the tests set it.</summary>
+        public static string persistentDataPath
+        {
+            get
+            {
+                s_PersistentDataPath ??= Path.GetFullPath("PlayerData");
+                Directory.CreateDirectory(s_PersistentDataPath);
+                return s_PersistentDataPath;
+            }
+            set => s_PersistentDataPath = Path.GetFullPath(value);
+        }
+
+        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+        public static bool isMobilePlatform => false;
+        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
+        public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
+
+        /// <summary>No browser here: the address is logged.</summary>
+        public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
+
+        public static void Quit() => PlayerLoop.Quit();
+    }
+
+    public static partial class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+        public static float dpi { get; set; } = 96f;
+        public static Rect safeArea => new Rect(0f, 0f, width, height);
+        public static bool fullScreen { get; set; }
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
+        {
+            Screen.width = width;
+            Screen.height = height;
+            fullScreenMode = fullscreenMode;
+            fullScreen = fullscreenMode != FullScreenMode.Windowed;
+        }
+    }
+
+    public class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
+    }
+}
