@@ -1011,6 +1011,18 @@ namespace RENSAREN.Core
         public float magAbsorbMax;
         public float absorbInc;          // Abs1/2/3_Inc (+2.5%)
         public int maxMagicOpt;          // MaxOption (sealed)
+        public bool expendable;
+        public string[] @params;
+        public int petHgpKind;
+        public string quality;
+        public RensarenItemEffectDef effect;
+    }
+
+    /// <summary>What using a consumable does (e.g. action "teleport_to_town").</summary>
+    [Serializable]
+    public class RensarenItemEffectDef
+    {
+        public string action;
     }
 
     [Serializable]
@@ -1115,6 +1127,8 @@ namespace RENSAREN.Core
         public int goldReward;
         public RensarenQuestRewardItem[] itemRewards;
         public int invSlotExpansion;
+        public string          deliverNpcName;
+        public string          targetMapKey;
     }
 
     [Serializable]
@@ -1160,6 +1174,9 @@ namespace RENSAREN.Core
         public string          schedule;
         public int maxLevel;
         public int fee;
+        public float worldX;
+        public float worldY;
+        public float worldZ;
     }
 
     [Serializable]

@@ -1231,6 +1231,19 @@ namespace RENSAREN.Core
             return null;
         }
 
+        /// <summary>Sprite made from an image file on disk, cached by its path; null when it does not decode.</summary>
+        public Sprite EnsureRuntimeSprite(string filePath)
+        {
+            EnsureBuilt();
+            string key = "file:" + filePath;
+            if (_spriteMap.TryGetValue(key, out Sprite s)) return s;
+            var tex = new Texture2D(2, 2);
+            if (tex.LoadImage(System.IO.File.ReadAllBytes(filePath)))
+                s = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
+            _spriteMap[key] = s;
+            return s;
+        }
+
         /// <summary>Lookup a menu / HUD sprite by its original RENSAREN path (case-insensitive), including fallbacks stripped by catalog builds.</summary>
         public Sprite GetUiSprite(string ddjOrPngPath)
         {

@@ -1854,6 +1854,34 @@ namespace RENSAREN.Core
         }
 
         /// <summary>
+        /// Records a turned-in quest as completed, which opens the quests that need it, and
+        /// applies the bag slots that completed quests give.
+        /// </summary>
+        public void ApplyQuestCompletionChain(RensarenSavedCharacter ch, int questId)
+        {
+            if (ch == null) return;
+            ch.quests.RemoveAll(p => p.questId == questId);
+            ch.quests.Add(new RensarenQuestProgressEntry { questId = questId, state = (int)RensarenQuestState.Completed });
+            SyncExpandedInventorySlots(ch);
+        }
+
+        /// <summary>First quest in catalog order that the character can take now; 0 when none.</summary>
+        public int GetRecommendedAvailableQuestId(RensarenSavedCharacter ch)
+        {
+            if (ch == null) return 0;
+            foreach (var q in Quests)
+            {
+                if (IsQuestEligibleForRace(q, ch) && q.minLevel <= ch.level && IsQuestPrereqMet(q, ch)
+                    && !ch.quests.Exists(p => p.questId == q.id))
+                    return q.id;
+            }
+            return 0;
+        }
+
+        /// <summary>System message text by id, from the localization table ("" when it has none).</summary>
+        public string GetTooltipSys(int id) => RensarenLocalization.T("sys_" + id, "");
+
+        /// <summary>
         /// Levels are clamped into 1..140 before the lookup.
         /// </summary>
         public RensarenLevelEntry GetLevelEntry(int level) =>

@@ -40,5 +40,7 @@ namespace RENSAREN.Data
         /// Marks the attachments as taken, separately from isRead.
         /// </summary>
         public bool attachmentClaimed = false;
+        /// <summary>Receive time as ticks for sorting; 0 when receivedTime does not parse.</summary>
+        public long SortTimeTicks => DateTime.TryParse(receivedTime, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var t) ? t.Ticks : 0L;
     }
 }

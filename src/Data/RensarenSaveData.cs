@@ -150,7 +150,20 @@ namespace RENSAREN.Data
         public List<RensarenQuickSlotEntry> quickSlots = new();
         public List<RensarenQuestProgressEntry> quests = new();
         public List<RensarenSavedActiveBuff> activeBuffs = new();
+        public int activeCosItemId;
+        public string bodyModelCode = "", bodyModelCodeKr = "";
+        /// <summary>Job association record kept by the job NPC's join and leave pages.</summary>
+        public string jobName = "";
+        public int jobGrade, jobActivity, jobContributionPts, weeklyJobActivity;
+        public bool jobAliasChanged, moveTrackingActive;
+        public long lastJobLeaveMs;
+        /// <summary>Equipment by slot number, as the older job pages address it (not saved).</summary>
+        [NonSerialized] public Dictionary<int, int> slots = new Dictionary<int, int>(), equippedItems = new Dictionary<int, int>();
+        /// <summary>The job book's view of the profession: active while a job is held.</summary>
+        public RensarenProfessionState profession => new RensarenProfessionState { active = jobType != 0 };
     }
+
+    public class RensarenProfessionState { public bool active; public List<int> history = new List<int>(); }
 
     [Serializable] public class RensarenLearnedMastery { public int masteryId; public int level = 1; }
     [Serializable] public class RensarenItemMagicOpt { public string statKey; public string nameVi; public string fmtVi; public int value; }
@@ -274,5 +287,6 @@ namespace RENSAREN.Data
         public int count;
         public bool isStolen;
         public int unitBuyPrice = 383;
+        public int quality;
     }
 }

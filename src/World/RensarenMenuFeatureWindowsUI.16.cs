@@ -536,7 +536,8 @@ namespace RENSAREN.World
                 if (!lockedDef.expendable || (invItemDef != null && invItemDef.@params.Length > 5 && int.Parse(invItemDef.@params[5]) == 1))
                 {
                     // Only slots 13 to 44 count as bag space. Lower indexes are not searched.
-                    for (int i = 13; i < 45; i++) if (!ch.inventoryItems.ContainsKey((byte)i)) { hasSlot = true; break; }
+                    // Bag slot 13 + k is the saved inventory's entry k, so slots from 13 + Count on are free.
+                    for (int i = 13; i < 45; i++) if (i - 13 >= ch.inventory.Count) { hasSlot = true; break; }
                 }
                 else
                 {
@@ -544,9 +545,10 @@ namespace RENSAREN.World
                     // below 99. This does not check that the whole count fits.
                     for (int i = 13; i < 45; i++)
                     {
-                        if (!ch.inventoryItems.TryGetValue((byte)i, out var e)) { hasSlot = true; break; }
-                        var ed = wdb.GetItem(e.refItemId);
-                        if (ed != null && ed.id == lockedDef.id && e.quantity < 99) { hasSlot = true; break; }
+                        if (i - 13 >= ch.inventory.Count) { hasSlot = true; break; }
+                        var e = ch.inventory[i - 13];
+                        var ed = wdb.GetItem(e.itemId);
+                        if (ed != null && ed.id == lockedDef.id && e.count < 99) { hasSlot = true; break; }
                     }
                 }
 
@@ -565,14 +567,14 @@ namespace RENSAREN.World
                     // count. The offer's +level is kept only on this path.
                     for (int i = 13; i < 45; i++)
                     {
-                        if (!ch.inventoryItems.ContainsKey((byte)i))
+                        if (i - 13 >= ch.inventory.Count)
                         {
-                            ch.inventoryItems[(byte)i] = new RensarenLiveInventoryItem
+                            ch.inventory.Add(new RensarenInvItemEntry
                             {
-                                refItemId = lockedDef.id,
-                                plus = (byte)selectedOffer.optLevel,
-                                quantity = 1
-                            };
+                                itemId = lockedDef.id,
+                                optLevel = (byte)selectedOffer.optLevel,
+                                count = 1
+                            });
                             added = true; break;
                         }
                     }
@@ -584,27 +586,26 @@ namespace RENSAREN.World
                     int remaining = selectedOffer.count;
                     for (int i = 13; i < 45 && remaining > 0; i++)
                     {
-                        if (!ch.inventoryItems.TryGetValue((byte)i, out var existing))
+                        if (i - 13 >= ch.inventory.Count)
                         {
                             int add = Mathf.Min(99, remaining);
-                            ch.inventoryItems[(byte)i] = new RensarenLiveInventoryItem
+                            ch.inventory.Add(new RensarenInvItemEntry
                             {
-                                refItemId = lockedDef.id,
-                                quantity = add
-                            };
+                                itemId = lockedDef.id,
+                                count = add
+                            });
                             remaining -= add;
                         }
                         else
                         {
-                            var ed = wdb.GetItem(existing.refItemId);
-                            if (ed != null && ed.id == lockedDef.id && existing.quantity < 99)
+                            var existing = ch.inventory[i - 13];
+                            var ed = wdb.GetItem(existing.itemId);
+                            if (ed != null && ed.id == lockedDef.id && existing.count < 99)
                             {
-                                int space = 99 - existing.quantity;
+                                int space = 99 - existing.count;
                                 int add = Mathf.Min(space, remaining);
-                                // Writes back through the entry fetched from the dictionary. This
-                                // only updates the bag if RensarenLiveInventoryItem is a reference
-                                // type.
-                                existing.quantity = (byte)(existing.quantity + add);
+                                // Writes back through the entry taken from the inventory list.
+                                existing.count = (byte)(existing.count + add);
                                 remaining -= add;
                             }
                         }

@@ -436,7 +436,7 @@ namespace RENSAREN.World
                 MakePk2Btn(bodyCard, "GDR_TRADEINFO_UPDATE_BTN", new Vector2(14f, -294f), new Vector2(114f, 26f), "Làm mới", () => RefreshJobTrade(), Color.white);
                 MakePk2Btn(bodyCard, "BtnOpenSpecNpcShop", new Vector2(138f, -294f), new Vector2(184f, 26f), $"Mở Cửa hàng Đặc sản ({cityName})", () => {
                     if (!atSafeCity) _jobLastMsg = "Thương nhân phải đánh xe hàng tới Thành phố.";
-                    else { var ns = RensarenNpcShopSystem.GetCityShopNpc(cityId); _npcShopWindow?.OpenShop(ns.gender, ns.faceIndex, cityName + " - " + ns.name); RefreshJobTrade(); }
+                    else { OnOpenSpecialtyShopClicked(); RefreshJobTrade(); }
                 }, new Color(1f, .92f, .50f, 1f));
 
                 MakePk2Btn(bodyCard, "BtnOpenTrCargo", new Vector2(332f, -294f), new Vector2(124f, 26f), "Khoang Thú Thồ", () => {
@@ -444,9 +444,7 @@ namespace RENSAREN.World
                     // This calls a non-public inventory method by name through reflection. If that
                     // method is renamed, the lookup returns null and the sync is silently skipped.
                     if (invHand != null) { var mi = invHand.GetType().GetMethod("SyncReturnTransportCargoItemsToBackpack", BindingFlags.NonPublic | BindingFlags.Instance); mi?.Invoke(invHand, null); }
-                    // The close permission is granted before the transport window is shown, and
-                    // the HUD's own transport window is shown as well.
-                    RensarenHudWindow.AllowClose(_typeTransport); _typeTransport.SetActive(true); _hud._typeTransport.SetActive(true); RefreshJobTrade();
+                    SetOpen("pet_transport", true); RefreshJobTrade();
                 }, new Color(.82f, .94f, 1f, 1f));
                 // cargoUnits is captured when the window is built, so the button state and the
                 // early return both reflect the cargo at the last refresh.

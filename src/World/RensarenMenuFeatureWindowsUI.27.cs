@@ -10,6 +10,21 @@ using UnityEngine.UI;
 namespace RENSAREN.World
 {
 public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour{
+// State of one Auto Bot (recover) window build that its click handlers share.
+private sealed class lw
+{
+internal RensarenMenuFeatureWindowsUI bxe;
+internal RensarenSavedCharacter ch;
+internal RensarenPlayerController pc;
+internal RensarenWorldDatabase wdb;
+internal RectTransform inner;
+internal System.Action bxl;
+internal System.Action bxm;
+}
+private sealed class lx
+{
+internal lw bzg;
+}
 private sealed partial class lz
 {
 internal void AssignWeapon()

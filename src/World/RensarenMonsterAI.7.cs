@@ -92,7 +92,7 @@ namespace RENSAREN.World
             }
             else
             {
-                RensarenVfxPlayer.SpawnPk2HitCount(hp, applied, isCrit ? RensarenVfxPlayer.RensarenHitCountKind.CritPlayer : RensarenVfxPlayer.RensarenHitCountKind.HitPlayer);
+                RensarenVfxPlayer.SpawnPk2HitCount(hp, applied, isCrit ? RensarenVfxPlayer.RensarenHitCountKind.MobToPlayerCrit : RensarenVfxPlayer.RensarenHitCountKind.MobToPlayerNormal);
                 RensarenEfpRuntime.SpawnPhaseEfp(
                     hitEfp,
                     hp + Vector3.up * 10f, Quaternion.identity, Color.white, 0.72f,
@@ -436,7 +436,7 @@ namespace RENSAREN.World
             float dmgNumLift = IsUniqueBoss
                 ? Mathf.Clamp(_headLift * 0.52f, 12f, 64f)
                 : 0f;
-            RensarenVfxPlayer.SpawnPk2HitCount(transform.position + Vector3.up * dmgNumLift, amount, isCrit ? RensarenVfxPlayer.RensarenHitCountKind.Crit : RensarenVfxPlayer.RensarenHitCountKind.PhysHit);
+            RensarenVfxPlayer.SpawnPk2HitCount(transform.position + Vector3.up * dmgNumLift, amount, isCrit ? RensarenVfxPlayer.RensarenHitCountKind.PlayerToMobCrit : RensarenVfxPlayer.RensarenHitCountKind.PlayerToMobNormal);
 
             if (IsUniqueBoss && CurrentHp > 0 && EffectiveMaxHp > 0)
             {

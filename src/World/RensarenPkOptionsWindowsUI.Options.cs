@@ -348,21 +348,19 @@ namespace RENSAREN.World
                     // to the same index.
                     SetupAbsoluteDropdownTraps("g_lang", new Vector2(24f + 336f, -158f), 278f, langLabels, curLangIdx, (pick) => { _optDraft.langId = pick; _optDraft.language = pick; RefreshOptionWindow(); });
 
-                    MakeOptionMidBtn(gSubFrame, "BtnOptResetHud", new Vector2(12, -152), new Vector2(202, 26), "Đặt lại vị trí Giao diện (HUD)", () => { RensarenUserPrefs.Instance?.ResetHudLayoutToDefault(); }, 10);
+                    MakeOptionMidBtn(gSubFrame, "BtnOptResetHud", new Vector2(12, -152), new Vector2(202, 26), "Đặt lại vị trí Giao diện (HUD)", () => { _hud.ResetAllHudWidgetPositions(); }, 10);
                     MakeOptionMidBtn(gSubFrame, "BtnOptAutoPot", new Vector2(226, -152), new Vector2(216, 26), "Mở Cấu hình Tự dùng thuốc (Auto)", () => { _showAutoPotWindow = true; _autoPotWin?.SetActive(true); }, 10);
-                    // Despite the label, this only stops the current weather; any exception from
-                    // the stop is swallowed.
-                    MakeOptionMidBtn(gSubFrame, "BtnOptCycleWeather", new Vector2(454, -152), new Vector2(186, 26), "Đổi thử Thời tiết PK2", () => { if (RensarenWeatherFx.Instance != null) { try { RensarenWeatherFx.Instance.StopWeather(); } catch { } } }, 10);
+                    // Steps the weather to the next kind; any exception from the switch is swallowed.
+                    MakeOptionMidBtn(gSubFrame, "BtnOptCycleWeather", new Vector2(454, -152), new Vector2(186, 26), "Đổi thử Thời tiết PK2", () => { if (RensarenWeatherSystem.Instance != null) { try { RensarenWeatherSystem.Instance.CycleWeatherForTest(); } catch { } } }, 10);
                 }
             }
 
             // Default loads the defaults into the draft and closes the window without applying
             // them to the game.
-            MakeOptionMidBtn(_optBody, "BtnOptDefault", new Vector2(82, -422), new Vector2(112, 24), RensarenLocalization.T("btn_default", "Mặc định"), () => { _optDraft = RensarenUserPrefs.DefaultOptions(); _showOptionWin = false; _optWin?.SetActive(false); }, 10);
+            MakeOptionMidBtn(_optBody, "BtnOptDefault", new Vector2(82, -422), new Vector2(112, 24), RensarenLocalization.T("btn_default", "Mặc định"), () => { _optDraft = new SilkroadOptionState(); _showOptionWin = false; _optWin?.SetActive(false); }, 10);
             MakeOptionMidBtn(_optBody, "BtnOptConfirm", new Vector2(214, -422), new Vector2(112, 24), RensarenLocalization.T("btn_confirm", "Xác nhận"), () => { ApplyOptionToGame(); _showOptionWin = false; _optWin?.SetActive(false); }, 10);
-            // Cancel rebuilds the draft from the live game state when the prefs instance exists,
-            // and otherwise from the saved combo. Any edits that were not applied are dropped.
-            MakeOptionMidBtn(_optBody, "BtnOptCancel", new Vector2(345, -422), new Vector2(112, 24), RensarenLocalization.T("btn_cancel", "Hủy bỏ"), () => { _optDraft = (RensarenUserPrefs.Instance != null) ? RensarenUserPrefs.Instance.SyncFromGameToDraft(RensarenUserPrefs.DefaultOptions()) : RensarenUserPrefs.LoadCombo(); _showOptionWin = false; _optWin?.SetActive(false); }, 10);
+            // Cancel rebuilds the draft from the applied state. Any edits that were not applied are dropped.
+            MakeOptionMidBtn(_optBody, "BtnOptCancel", new Vector2(345, -422), new Vector2(112, 24), RensarenLocalization.T("btn_cancel", "Hủy bỏ"), () => { _optDraft = _optApplied.Clone(); _showOptionWin = false; _optWin?.SetActive(false); }, 10);
             // Apply keeps the window open and redraws it from the draft after applying.
             MakeOptionMidBtn(_optBody, "BtnOptApply", new Vector2(476, -422), new Vector2(112, 24), RensarenLocalization.T("btn_apply", "Áp dụng"), () => { ApplyOptionToGame(); RefreshOptionWindow(); }, 10);
 

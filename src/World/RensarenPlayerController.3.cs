@@ -90,7 +90,7 @@ namespace RENSAREN.World
         {
             // A player wearing a job suit can never leave Peaceful mode. The HUD is still
             // refreshed so its mode control shows the mode that stayed in force.
-            if (mode != RensarenPkCombatMode.Peaceful && Stats?.CharData != null)
+            if (mode != RensarenPkCombatMode.Peace && Stats?.CharData != null)
             {
                 if (RensarenJobTradeSystem.IsWearingJobSuit(Stats.CharData, 0))
                 {
@@ -149,7 +149,7 @@ namespace RENSAREN.World
         /// <summary>Bật/tắt chế độ PK Đối kháng Tự do (FreePvp mode=1).</summary>
         public void ToggleFreePvp()
         {
-            SetPkCombatMode(PkCombatMode == RensarenPkCombatMode.FreePvp ? RensarenPkCombatMode.Peaceful : RensarenPkCombatMode.FreePvp, true);
+            SetPkCombatMode(PkCombatMode == RensarenPkCombatMode.FreePvp ? RensarenPkCombatMode.Peace : RensarenPkCombatMode.FreePvp, true);
         }
 
         /// <summary>Biểu cảm nhân vật: ngồi, tấn công, kỹ năng... kèm âm thanh giọng nói.</summary>

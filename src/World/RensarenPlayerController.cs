@@ -113,7 +113,7 @@ namespace RENSAREN.World
         public bool IsCombatAssistActive { get; private set; }
         public bool IsAutoPotionActive { get; private set; }
         public bool IsFreePvpActive { get; private set; }
-        public RensarenPkCombatMode PkCombatMode { get; private set; } = RensarenPkCombatMode.Safe;
+        public RensarenPkCombatMode PkCombatMode { get; private set; } = RensarenPkCombatMode.Peace;
         public bool IsMurderModeActive => PkCombatMode == RensarenPkCombatMode.Murder;
 
         public void SetAutoHuntPartyAnchorHere()

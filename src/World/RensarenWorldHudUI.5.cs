@@ -228,7 +228,7 @@ namespace RENSAREN.World
                 {
                     if (capIsAtk)
                         return RensarenCompanionController.GetCosAttackPetInfoLine(ch, mountWindowOpen: _windows?.IsMountWindowOpen == true);
-                    return RensarenCompanionController.FormatDescriptionWrapped(captured.description, 32, "Vật phẩm sưu tầm Co-Op trao đổi.");
+                    return RensarenCompanionController.FormatDescriptionWrapped(captured.desc, 32, "Vật phẩm sưu tầm Co-Op trao đổi.");
                 }, null);
 
                 // The toggle state comes from the companion type: combat for the attack pet,
@@ -289,7 +289,7 @@ namespace RENSAREN.World
                         {
                             // This branch is reached only by the transport, since mounts returned
                             // earlier.
-                            wcm.SetEquippedCosCategory(captured.cosSlot);
+                            wcm.SetEquippedCosCategory(captured.subType);
                             wcm.PerformQuickCosEquipToggle();
                         }
                         RefreshCosHud();

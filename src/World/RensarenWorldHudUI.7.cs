@@ -190,7 +190,7 @@ namespace RENSAREN.World
             var mapButton = mapBtn.gameObject.AddComponent<Button>();
             mapButton.targetGraphic = mapImg;
             RensarenUiFactory.ApplyButtonSpriteState(mapButton, "interface/minimap/mm_map_button.ddj");
-            mapButton.onClick.AddListener(() => WorldMapUI.Instance?.Toggle());
+            mapButton.onClick.AddListener(() => ToggleWindow("map"));
 
             var zoomInBtn = CreateChildRect(frame, "BtnZoomIn", 119.28f, 151.76f, 23.52f, 23.52f);
             var zoomInImg = AddRensarenSprite(zoomInBtn, UiSp("interface/minimap/mm_zoomin.png"), Color.white, true);

@@ -348,7 +348,7 @@ namespace RENSAREN.World
         /// The total is checked before anything is changed, so a shortfall never partly consumes
         /// stacks. The loop runs backwards so RemoveAt does not skip entries.
         /// </summary>
-        private static bool ConsumeInventoryByCode(RensarenSavedCharacter ch, string code, int qty)
+        internal static bool ConsumeInventoryByCode(RensarenSavedCharacter ch, string code, int qty)
         {
             // Zero or a negative quantity succeeds without touching the inventory.
             if (qty <= 0) return true;

@@ -251,23 +251,17 @@ namespace RENSAREN.World
                                     ch.jobActivity = 0;
                                     ch.jobContributionPts = 0;
                                     ch.weeklyJobActivity = 0;
-                                    ch.weeklyJobContribution = 0;
+                                    ch.jobWeeklyContributionPts = 0;
 
                                     // Issue Professional Equipment & Mineral Collection Quiver
                                     int paySceneId = (assocJobType == 1) ? 24669 : (assocJobType == 2 ? 24709 : 24669);
                                     string payKr = (assocJobType == 1) ? "몬스터혼의 집 꾸러미" : (assocJobType == 2 ? "오리하르콘 주머니" : "비트 주머니");
                                     // Adds up to 15 single items but stops once the inventory
                                     // holds 45 entries; e.g. with 40 entries only 5 are added.
-                                    // Each slotIndex is the list count before the add, so indices
-                                    // follow on from the last entry.
                                     for (int i = 0; i < 15; i++)
                                     {
-                                        if (ch.inventoryItems.Count >= 45) break;
-                                        ch.inventoryItems.Add(new RensarenInventoryItem {
-                                            slotIndex = ch.inventoryItems.Count, sceneId = paySceneId,
-                                            code = payKr, displayName = payKr + " (Hàng tiêu thụ)", materialGrade = -1,
-                                            plusRank = 0, currentDurability = 100, maxDurability = 100, quantity = 1, category = "Professional"
-                                        });
+                                        if (ch.inventory.Count >= 45) break;
+                                        ch.inventory.Add(new RensarenInvItemEntry { itemId = paySceneId, count = 1 });
                                     }
                                     ch.moveTrackingActive = false;
                                     bool isRealTrader = (assocJobType == 1);
@@ -331,7 +325,7 @@ namespace RENSAREN.World
                             ch.jobActivity = 0;
                             ch.jobContributionPts = 0;
                             ch.weeklyJobActivity = 0;
-                            ch.weeklyJobContribution = 0;
+                            ch.jobWeeklyContributionPts = 0;
                             // Stored as Unix milliseconds in UTC; the join cooldown check reads
                             // this value.
                             ch.lastJobLeaveMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -18,6 +18,17 @@ namespace RENSAREN.World
             Ferry
         }
 
+        // The ferry page's captured window, shared by its travel buttons.
+        private sealed class wc
+        {
+            public FerryPageScope dgk;
+        }
+
+        private sealed class FerryPageScope
+        {
+            public RensarenWorldWindowsUI des;
+        }
+
         private sealed class FerryTravelAction
         {
             public RENSAREN.Core.RensarenFerryDockDef capSrc;

@@ -446,7 +446,7 @@ namespace RENSAREN.World
 
             // After rebuilding, text is re-localized over the whole canvas whenever the language
             // is not English, since the rebuilt windows are created with Vietnamese strings.
-            if (RensarenLocalization.CurrentLanguageId != RensarenLanguage.English)
+            if (RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangEN)
             {
                 if (_hud?.CanvasComp != null) RensarenLocalization.ApplyToHierarchy(_hud.CanvasComp.transform, true);
             }
@@ -467,7 +467,7 @@ namespace RENSAREN.World
             else if (key == "option") RefreshOptionWindow();
             else if (key == "help") RefreshHelpWindow();
 
-            if (RensarenLocalization.CurrentLanguageId != RensarenLanguage.English)
+            if (RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangEN)
             {
                 if (_hud?.CanvasComp != null) RensarenLocalization.ApplyToHierarchy(_hud.CanvasComp.transform, true);
             }
