@@ -1793,7 +1793,7 @@ namespace RENSAREN.World
 
             if (actor.ownerLabel != null)
             {
-                bool showAuthenticJob = RensarenJobTradeSystem.GetEquippedJobSuitType(ch) != RensarenJobTradeSystem.RensarenJobSuitType.None &&
+                bool showAuthenticJob = RensarenJobTradeSystem.GetEquippedJobSuitType(ch) != RensarenJobTradeSystem.JobNone &&
                                         !string.IsNullOrWhiteSpace(ch.jobAlias);
                 string ownerNm = showAuthenticJob ? ch.jobAlias : ch.characterName;
                 // The owner line shows "*name". It uses the job alias when a job suit is worn and

@@ -168,8 +168,8 @@ namespace RENSAREN.World
                     // The visual follows the state from before the toggle. If no suit was worn and
                     // the character has a job, the suit model is put on. Otherwise the model is
                     // removed only when the suit taken off matches the item in equipment slot 5.
-                    if (equippedSuit == 0 && RensarenJobTradeSystem.HasActiveJob(ch.jobType)) wm.PlayerStats?.EquipJobSuitVisual(ch.jobType);
-                    else if (cur > 0 && ch.equippedItems.ContainsKey(5) && cur == ch.equippedItems[5]) wm.PlayerStats?.UnequipJobSuitVisual();
+                    if (equippedSuit == 0 && RensarenJobTradeSystem.HasActiveJob(ch.jobType)) wm.Stats?.EquipJobSuitVisual(ch.jobType);
+                    else if (cur > 0 && ch.equippedItems.ContainsKey(5) && cur == ch.equippedItems[5]) wm.Stats?.UnequipJobSuitVisual();
                     wm.RequestManualSave(); _jobLastMsg = m; RefreshJobTrade();
                 }, equippedSuit > 0 ? new Color(1f, .80f, .72f, 1f) : new Color(.75f, 1f, .82f, 1f));
 
@@ -215,7 +215,7 @@ namespace RENSAREN.World
                         // words meaning "remaining" or "ready", leaving is taken to have failed
                         // and the suit model is kept. Changing the wording of these messages would
                         // change this behaviour.
-                        if (!msg.Contains("còn") && !msg.Contains("sẵn sàng")) wm.PlayerStats?.UnequipJobSuitVisual();
+                        if (!msg.Contains("còn") && !msg.Contains("sẵn sàng")) wm.Stats?.UnequipJobSuitVisual();
                         wm.RequestManualSave(); _jobLastMsg = msg; RefreshJobTrade();
                     }, new Color(1f, .72f, .68f, 1f));
                 }
@@ -291,11 +291,11 @@ namespace RENSAREN.World
                     int capJob = j.Item1;
                     MakePk2Btn(row, "BtnJoin", new Vector2(428f, -19f), new Vector2(104f, 26f), isCur ? "Đang gia nhập" : "Gia nhập", () => {
                         string m = RensarenJobTradeSystem.JoinJobGuild(ch, capJob);
-                        if (ch.jobType == capJob) wm.PlayerStats?.EquipJobSuitVisual(capJob);
+                        if (ch.jobType == capJob) wm.Stats?.EquipJobSuitVisual(capJob);
                         // Gold is taken off the player only when the result message contains the
                         // word meaning "deducted". The amount is worked out again from the level
                         // at the moment of the click.
-                        if (m.Contains("trừ")) wm.PlayerStats?.AddMoney(-RensarenJobTradeSystem.GetJobJoinFeeGold(ch.level));
+                        if (m.Contains("trừ")) wm.Stats?.AddMoney(-RensarenJobTradeSystem.GetJobJoinFeeGold(ch.level));
                         wm.RequestManualSave(); _jobLastMsg = m; RefreshJobTrade();
                     }, isCur ? new Color(.75f, 1f, .82f, 1f) : new Color(1f, .92f, .62f, 1f));
                 }
@@ -454,7 +454,7 @@ namespace RENSAREN.World
                     // selling the whole transport cargo.
                     int snd = RensarenJobTradeSystem.GetTotalCargoUnits(ch, true);
                     RensarenJobTradeSystem.SellTransportCargo(ch, out long goldGain, out int exp);
-                    wm.PlayerStats?.AddMoney(goldGain); wm.PlayerStats?.AddExp(exp); wm.RequestManualSave();
+                    wm.Stats?.AddMoney(goldGain); wm.Stats?.AddExp(exp); wm.RequestManualSave();
                     _jobLastMsg = $"Bán {snd:N0} hàng ở {cityName} thu {goldGain:N0} Vàng (EXP {exp:N0})!"; RefreshJobTrade();
                 }, cargoUnits > 0 ? new Color(.76f, 1f, .82f, 1f) : new Color(.72f, .74f, .78f, 1f));
             }
@@ -482,7 +482,7 @@ namespace RENSAREN.World
                     if (ch.jobType != 3) { _jobLastMsg = "Bạn phải gia nhập Hiệp hội Bảo Tiêu để tuần tra!"; RefreshJobTrade(); return; }
                     if (RensarenJobTradeSystem.IsJobHomeActivityForbidden(ch)) { _jobLastMsg = "Tuần tra cứu Đạo tặc bị cấm trong Thành (Ái Hương Lâu / Phòng Giao Dịch Nghề)."; RefreshJobTrade(); return; }
                     string m = RensarenJobTradeSystem.ResolveHunterPatrolAttempt(ch, out int kills, out long exp, out long gold);
-                    wm.PlayerStats?.AddExp(exp); wm.PlayerStats?.AddMoney(gold); wm.RequestManualSave();
+                    wm.Stats?.AddExp(exp); wm.Stats?.AddMoney(gold); wm.RequestManualSave();
                     _jobLastMsg = m; RefreshJobTrade();
                 }, new Color(.48f, .88f, 1f, 1f));
                 MakePk2Btn(hunterCard, "BtnHireHunterEscort", new Vector2(22f, -240f), new Vector2(228f, 28f), "Thuê 2 NPC Bảo Tiêu Hộ Tống", () => {
@@ -495,7 +495,7 @@ namespace RENSAREN.World
                     // the other buttons.
                     if (ch.jobType != 3) return;
                     _jobLastMsg = RensarenJobTradeSystem.CompleteHunterWeeklyOutcome(ch, out long exp, out long gold);
-                    wm.PlayerStats?.AddExp(exp); wm.PlayerStats?.AddMoney(gold); wm.RequestManualSave(); RefreshJobTrade();
+                    wm.Stats?.AddExp(exp); wm.Stats?.AddMoney(gold); wm.RequestManualSave(); RefreshJobTrade();
                 }, new Color(1f, .92f, .56f, 1f));
 
                 RectTransform thiefCard = _hud.MakeBox(bodyCard, "ThiefCard", new Vector2(0, 1), new Vector2(0, 1), new Vector2(296, -12), new Vector2(272, 314), new Color(.095f, .052f, .062f, .96f), 1f, false);
@@ -515,13 +515,13 @@ namespace RENSAREN.World
                     if (ch.jobType != 2) { _jobLastMsg = "Bạn phải gia nhập Đạo Tặc mới có thể san phẳng thương đoàn!"; RefreshJobTrade(); return; }
                     if (RensarenJobTradeSystem.IsJobHomeActivityForbidden(ch)) { _jobLastMsg = "Cướp thương đoàn bị cấm trong Thành (Ái Hương Lâu / Phòng Giao Dịch Nghề)."; RefreshJobTrade(); return; }
                     string m = RensarenJobTradeSystem.ResolveThiefAmbushAttempt(ch, out long exp, out long gold);
-                    wm.PlayerStats?.AddExp(exp); wm.PlayerStats?.AddMoney(gold); wm.RequestManualSave(); _jobLastMsg = m; RefreshJobTrade();
+                    wm.Stats?.AddExp(exp); wm.Stats?.AddMoney(gold); wm.RequestManualSave(); _jobLastMsg = m; RefreshJobTrade();
                 }, new Color(1f, .56f, .52f, 1f));
                 MakePk2Btn(thiefCard, "BtnFenceLoot", new Vector2(22f, -272f), new Vector2(228f, 28f), specUnits > 0 ? $"Tiêu thụ {specUnits:N0} Hàng Cướp" : "Chưa có Hàng Cướp", () => {
                     // specUnits is taken from the snapshot at build time, and the character must
                     // be a thief. If either check fails, the fence is not called.
                     if (specUnits <= 0 || ch.jobType != 2) { _jobLastMsg = "Chợ Đen tiêu thụ: Cần mang Hàng Cướp trong Khoang Thú Thồ!"; RefreshJobTrade(); return; }
-                    string m = RensarenJobTradeSystem.FenceStolenLoot(ch, out long gold, out long exp); wm.PlayerStats?.AddMoney(gold); wm.PlayerStats?.AddExp(exp); wm.RequestManualSave(); _jobLastMsg = m; RefreshJobTrade();
+                    string m = RensarenJobTradeSystem.FenceStolenLoot(ch, out long gold, out long exp); wm.Stats?.AddMoney(gold); wm.Stats?.AddExp(exp); wm.RequestManualSave(); _jobLastMsg = m; RefreshJobTrade();
                 }, specUnits > 0 ? new Color(1f, .88f, .42f, 1f) : new Color(.66f, .66f, .7f, 1f));
             }
 
