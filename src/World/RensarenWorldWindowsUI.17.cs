@@ -216,8 +216,8 @@ namespace RENSAREN.World
 
                             ip.AddComponent<RensarenHudSimpleTooltip>().Configure(
                                 _hud,
-                                () => RensarenLocalization.UiText("map_capital_with_name").Replace("{capital}", capNm).Replace("{area}", capDef != null ? RensarenLocalization.TranslateUiText(capDef.name) : capNm),
-                                () => RensarenLocalization.UiText("map_capital_tt")
+                                () => RensarenLocalization.T("map_capital_with_name").Replace("{capital}", capNm).Replace("{area}", capDef != null ? RensarenLocalization.TranslateUiText(capDef.name) : capNm),
+                                () => RensarenLocalization.T("map_capital_tt")
                             );
                         }
                         else if (!string.IsNullOrEmpty(icon.name))
