@@ -1,8 +1,6 @@
 using System;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.Network;
-using RENSAREN.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -665,108 +663,6 @@ namespace RENSAREN.World
             {
                 onClick?.Invoke();
             }
-        }
-
-        private sealed class TopBarScope
-        {
-            public RensarenWorldHudUI owner;
-            public RectTransform topBar;
-            public Sprite pillOffSp;
-            public RectTransform mPop;
-        }
-    }
-
-    internal sealed class RensarenQuickSlotHandler :
-        IPointerEnterHandler,
-        IPointerExitHandler,
-        IPointerClickHandler,
-        IPointerDownHandler,
-        IPointerUpHandler,
-        IPointerMoveHandler,
-        IBeginDragHandler,
-        IDragHandler,
-        IEndDragHandler
-    {
-        public Action OnLeftClick;
-        public Action OnRightClick;
-        public Action<PointerEventData> OnPointerEnterAction;
-        public Action<PointerEventData> OnPointerExitAction;
-        public Action<PointerEventData> OnPointerDownAction;
-        public Action<PointerEventData> OnPointerUpAction;
-        public Action<PointerEventData> OnPointerMoveAction;
-        public Action<PointerEventData> OnBeginDragAction;
-        public Action<PointerEventData> OnDragAction;
-        public Action<PointerEventData> OnEndDragAction;
-        private bool _recentlyDragged;
-        public bool WasRecentlyDragged() { return _recentlyDragged; }
-
-        public void OnPointerEnter(PointerEventData eventData) { OnPointerEnterAction?.Invoke(eventData); }
-        public void OnPointerExit(PointerEventData eventData) { OnPointerExitAction?.Invoke(eventData); }
-        public void OnPointerDown(PointerEventData eventData) { OnPointerDownAction?.Invoke(eventData); }
-        public void OnPointerUp(PointerEventData eventData) { OnPointerUpAction?.Invoke(eventData); }
-        public void OnPointerMove(PointerEventData eventData) { OnPointerMoveAction?.Invoke(eventData); }
-        public void OnBeginDrag(PointerEventData eventData)
-        {
-            _recentlyDragged = true;
-            OnBeginDragAction?.Invoke(eventData);
-        }
-
-        public void OnDrag(PointerEventData eventData)
-        {
-            OnDragAction?.Invoke(eventData);
-        }
-
-        public void OnEndDrag(PointerEventData eventData)
-        {
-            OnEndDragAction?.Invoke(eventData);
-            _recentlyDragged = false;
-        }
-
-        /// <summary>
-        /// Any button that is not the right one, including middle, counts as a left click.
-        /// </summary>
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Right)
-            {
-                OnRightClick?.Invoke();
-            }
-            else
-            {
-                OnLeftClick?.Invoke();
-            }
-        }
-    }
-
-    /// <summary>Right-click anywhere on the GameObject (weapon slots, map items, etc.).</summary>
-    internal sealed class RensarenPointerRightClick :
-        MonoBehaviour,
-        IPointerClickHandler,
-        IPointerEnterHandler,
-        IPointerExitHandler,
-        IPointerMoveHandler
-    {
-        public Action OnRightClick;
-        public Action<PointerEventData> OnPointerEnterAction;
-        public Action<PointerEventData> OnPointerExitAction;
-        public Action<PointerEventData> OnPointerMoveAction;
-
-        public void OnPointerEnter(PointerEventData eventData) { OnPointerEnterAction?.Invoke(eventData); }
-        public void OnPointerExit(PointerEventData eventData) { OnPointerExitAction?.Invoke(eventData); }
-        public void OnPointerMove(PointerEventData eventData) { OnPointerMoveAction?.Invoke(eventData); }
-
-        /// <summary>
-        /// Left and middle clicks are ignored, so this can sit next to a Button without firing
-        /// twice.
-        /// </summary>
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Right)
-            {
-                return;
-            }
-
-            OnRightClick?.Invoke();
         }
     }
 }

@@ -8,10 +8,6 @@ namespace RENSAREN.World
 {
     public partial class RensarenWorldWindowsUI : MonoBehaviour
     {
-        private RensarenWorldHudUI _hud;
-        private Transform _windowsParent;
-
-        private GameObject _invDiscardModal;
         /// <summary>
         /// Opens the discard confirmation. invIdx inside the inventory range asks about that one
         /// slot; any other value (e.g. -1) asks to clear the whole bag. Nothing opens when the
@@ -33,7 +29,7 @@ namespace RENSAREN.World
 
             bool isSpecific = invIdx >= 0 && invIdx < ch.inventory.Count;
             RensarenInvItemEntry e = isSpecific ? ch.inventory[invIdx] : null;
-            RensarenCsvItem d = e != null ? RensarenWorldDatabase.Instance.GetItem(e.itemId) : null;
+            RensarenGameItemDef d = e != null ? RensarenWorldDatabase.Instance.GetItem(e.itemId) : null;
             // A valid slot whose item has no database row opens no dialog, because the icon and
             // name below need d.
             if (isSpecific && d == null) return;
