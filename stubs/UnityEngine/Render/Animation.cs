@@ -186,13 +186,16 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<string, int> _ints = new Dictionary<string, int>();
-        readonly HashSet<string> _triggers = new HashSet<string>();
+        readonly Dictionary<int, int> _ints = new Dictionary<int, int>();
+        readonly HashSet<int> _triggers = new HashSet<int>();
 
         public float speed { get; set; } = 1f;
 
-        public void SetInteger(string name, int value) => _ints[name] = value;
-        public void SetTrigger(string name) => _triggers.Add(name);
+        /// <summary>The id of a parameter name: the same name always gives the same id.</summary>
+        public static int StringToHash(string name) => Shader.PropertyToID(name);
+
+        public void SetInteger(int id, int value) => _ints[id] = value;
+        public void SetTrigger(string name) => _triggers.Add(StringToHash(name));
 
         /// <summary>Evaluates the controller; the stand-in has none, so triggers are just consumed.</summary>
         public void Update(float deltaTime) => _triggers.Clear();

@@ -1,5 +1,8 @@
-// Stand-in for the Unity engine: Texture, Texture2D (pixels kept in memory), RenderTexture and
-// Sprite. Nothing is uploaded to a GPU or drawn.
+// Stand-in for the Unity engine: Texture, Texture2D (pixels kept in memory; LoadImage decodes
+// PNG and JPG data through StbImageSharp), RenderTexture and Sprite. Nothing is uploaded to a GPU
+// or drawn.
+using StbImageSharp;
+
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -31,7 +34,9 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         static Texture2D s_White;
-        readonly Color[] _pixels;
+        Color[] _pixels;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -67,6 +72,29 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < colors.Length && i < _pixels.Length; i++) _pixels[i] = colors[i];
+        }
+
+        /// <summary>
+        /// Replaces the texture by the decoded PNG or JPG image and returns true; data it cannot
+        /// decode leaves the texture as it was and returns false.
+        /// </summary>
+        public bool LoadImage(byte[] data)
+        {
+            ImageResult img;
+            try { img = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha); }
+            catch (System.Exception) { return false; }
+            if (img == null) return false;
+            m_Width = img.Width;
+            m_Height = img.Height;
+            _pixels = new Color[m_Width * m_Height];
+            // The image's rows run from the top, the texture's from the bottom.
+            for (int y = 0; y < m_Height; y++)
+                for (int x = 0; x < m_Width; x++)
+                {
+                    int i = ((m_Height - 1 - y) * m_Width + x) * 4;
+                    _pixels[y * m_Width + x] = new Color32(img.Data[i], img.Data[i + 1], img.Data[i + 2], img.Data[i + 3]);
+                }
+            return true;
         }
 
         public void Apply() { }
