@@ -2,6 +2,7 @@
 // left-handed, looking down its local +z, screen origin at the bottom-left, and the z of a screen
 // or viewport point is the distance along the view axis.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -9,7 +10,11 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
+        // Every camera made (AddComponent and Instantiate construct them); destroyed ones are dropped on use.
+        static readonly List<Camera> s_All = new List<Camera>();
         float? _aspect;
+
+        Camera() { s_All.Add(this); }
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -39,11 +44,8 @@ namespace UnityEngine
         /// <summary>The enabled cameras on active objects, by depth.</summary>
         static List<Camera> Enabled()
         {
-            var list = new List<Camera>();
-            foreach (var c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
-                if (c != null && c.isActiveAndEnabled) list.Add(c);
-            list.Sort((a, b) => a.depth.CompareTo(b.depth));
-            return list;
+            s_All.RemoveAll(c => c == null);
+            return s_All.Where(c => c.gameObject != null && c.isActiveAndEnabled).OrderBy(c => c.depth).ToList();
         }
 
         /// <summary>The first enabled camera tagged MainCamera, else the first enabled camera.</summary>

@@ -20,6 +20,20 @@ namespace UnityEngine
 
     public abstract class Collider : Component
     {
+        // Every collider made (AddComponent and Instantiate construct them); destroyed ones are dropped on use.
+        static readonly List<Collider> s_All = new List<Collider>();
+
+        protected Collider() { s_All.Add(this); }
+
+        internal static List<Collider> All
+        {
+            get
+            {
+                s_All.RemoveAll(c => c == null);
+                return s_All;
+            }
+        }
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
 
@@ -342,9 +356,9 @@ namespace UnityEngine
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             var list = new List<Collider>();
-            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            foreach (var c in Collider.All)
             {
-                if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) continue;
+                if (c.gameObject == null || !c.enabled || !c.gameObject.activeInHierarchy) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && !triggers) continue;
                 list.Add(c);

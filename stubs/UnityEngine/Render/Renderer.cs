@@ -164,7 +164,13 @@ namespace UnityEngine
             set => System.Array.Resize(ref _positions, Mathf.Max(0, value));
         }
 
-        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
+        // The array is replaced, not changed in place, so a copy made by Instantiate keeps its own points.
+        public void SetPosition(int index, Vector3 position)
+        {
+            var next = (Vector3[])_positions.Clone();
+            next[index] = position;
+            _positions = next;
+        }
     }
 
     public class TrailRenderer : Renderer
