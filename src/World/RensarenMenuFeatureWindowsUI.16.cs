@@ -1,4 +1,5 @@
 using RENSAREN.Core;
+using RENSAREN.Data;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

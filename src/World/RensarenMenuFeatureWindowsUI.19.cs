@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using RENSAREN.Core;
+using RENSAREN.Data;
 
 namespace RENSAREN.World
 {

@@ -158,7 +158,7 @@ namespace RENSAREN.World
 
                             // Left click and right click share one action so both buttons withdraw
                             // the same item.
-                            Action wdrAct = () => { ch.RetrieveItemFromStorage(capIdx); BuildUi(); };
+                            Action wdrAct = () => { _hud.World?.WithdrawItemFromWarehouse(capIdx); BuildUi(); };
                             slot.gameObject.AddComponent<Button>().onClick.AddListener(() => wdrAct());
                             slot.gameObject.AddComponent<RensarenPointerRightClick>().OnRightClick = wdrAct;
                         }
@@ -528,7 +528,7 @@ namespace RENSAREN.World
                 }
                 MakePk2ComButton(_npcBody, "GDR_STORE_BTN_REPAIR", new Vector2(116.10f, Ny(332f)), new Vector2(102.60f, 32.40f), "Sửa chữa", () => _shopRepairPickerOpen = true, 10);
                 // The UI is rebuilt only when the repair reports a positive result.
-                MakePk2ComButton(_npcBody, "GDR_STORE_BTN_REPAIRALL", new Vector2(224.10f, Ny(332f)), new Vector2(102.60f, 32.40f), "Sửa tất cả", () => { if (ch != null && ch.RepairAllEquippedNative() > 0) BuildUi(); }, 10);
+                MakePk2ComButton(_npcBody, "GDR_STORE_BTN_REPAIRALL", new Vector2(224.10f, Ny(332f)), new Vector2(102.60f, 32.40f), "Sửa tất cả", () => { if (ch != null && _hud.World != null && _hud.World.RepairAllEquipment()) BuildUi(); }, 10);
             }
 
             // 5. SHOP BUY POPUP MODAL
@@ -812,11 +812,11 @@ namespace RENSAREN.World
                         {
                             rr++;
                             // The displayed fee is level × 5 with a minimum of 10. Example: level
-                            // 30 shows 150. The actual charge is decided by RepairEquippedSlot.
+                            // 30 shows 150. The actual charge is decided by RepairSingleEquipment.
                             int co = Mathf.Max(10, ch.level * 5);
                             string capKey = rs.key;
                             string capNm = dd.name;
-                            CreateSharedRowAction(pc, UiSp($"{dd.icon}.ddj"), $"{dd.name}", $"{rs.n} • Phí: {co:N0} Vàng", "Sửa", () => { if (ch.RepairEquippedSlot(capKey) > 0) { _shopRepairPickerOpen = false; BuildUi(); } });
+                            CreateSharedRowAction(pc, UiSp($"{dd.icon}.ddj"), $"{dd.name}", $"{rs.n} • Phí: {co:N0} Vàng", "Sửa", () => { if (_hud.World != null && _hud.World.RepairSingleEquipment(capKey, capNm)) { _shopRepairPickerOpen = false; BuildUi(); } });
                         }
                     }
                 }
