@@ -54,11 +54,11 @@ namespace UnityEngine
         readonly Dictionary<int, object> _props = new Dictionary<int, object>();
         readonly HashSet<string> _keywords = new HashSet<string>();
         int _renderQueue = -1;
+        internal Renderer m_InstanceOf; // the renderer that made this copy through Renderer.material(s)
 
         public Material(Shader shader)
         {
             this.shader = shader;
-            name = shader != null ? shader.name : "";
         }
 
         public Material(Material source)

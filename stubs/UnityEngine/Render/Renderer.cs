@@ -57,7 +57,7 @@ namespace UnityEngine
             get
             {
                 var m = sharedMaterial;
-                if (m != null && !IsInstance(m)) sharedMaterial = m = Instance(m);
+                if (m != null && m.m_InstanceOf != this) sharedMaterial = m = Instance(m);
                 return m;
             }
             set => sharedMaterial = value;
@@ -69,16 +69,15 @@ namespace UnityEngine
             {
                 var copy = (Material[])_materials.Clone();
                 for (int i = 0; i < copy.Length; i++)
-                    if (copy[i] != null && !IsInstance(copy[i])) copy[i] = Instance(copy[i]);
+                    if (copy[i] != null && copy[i].m_InstanceOf != this) copy[i] = Instance(copy[i]);
                 _materials = copy;
                 return (Material[])copy.Clone();
             }
             set => sharedMaterials = value;
         }
 
-        // The copies this renderer made for itself are named "<name> (Instance)", as in Unity.
-        static bool IsInstance(Material m) => m.name.EndsWith(" (Instance)");
-        static Material Instance(Material m) => new Material(m) { name = m.name + " (Instance)" };
+        // A copy this renderer makes for itself is named "<name> (Instance)", as in Unity.
+        Material Instance(Material m) => new Material(m) { name = m.name + " (Instance)", m_InstanceOf = this };
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
