@@ -126,19 +126,17 @@ namespace UnityEngine
         public override bool keepWaiting => m_Predicate();
     }
 
-    /// <summary>An operation that finishes later; subclasses in the stand-in override isDone/progress or set m_IsDone.</summary>
+    /// <summary>An operation that finishes later; parts of the stand-in set m_IsDone or override isDone.</summary>
     public class AsyncOperation : YieldInstruction
     {
         internal bool m_IsDone;
-        internal float m_Progress;
 
         public virtual bool isDone => m_IsDone;
-        public virtual float progress => m_IsDone ? 1f : m_Progress;
+        public virtual float progress => m_IsDone ? 1f : 0f;
     }
 
     public class ResourceRequest : AsyncOperation
     {
-        internal Object m_Asset;
-        public Object asset => m_Asset;
+        public Object asset { get; internal set; }
     }
 }

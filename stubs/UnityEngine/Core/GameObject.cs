@@ -25,7 +25,6 @@ namespace UnityEngine
         public GameObject() : this("New Game Object") { }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => m_ActiveSelf;

@@ -26,17 +26,15 @@ namespace UnityEngine
             return sb.ToString();
         }
 
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
-            if (string.IsNullOrEmpty(json)) return null;
+            if (string.IsNullOrEmpty(json)) return default;
             try
             {
                 using (JsonDocument doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true }))
                 {
                     if (doc.RootElement.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
-                    return ReadObject(doc.RootElement, type);
+                    return (T)ReadObject(doc.RootElement, typeof(T));
                 }
             }
             catch (JsonException e)
@@ -52,7 +50,7 @@ namespace UnityEngine
             for (Type t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType) chain.Insert(0, t);
             fields = chain.SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                     .OrderBy(f => f.MetadataToken))
-                .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly && !f.IsNotSerialized && Supported(f.FieldType))
+                .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && Supported(f.FieldType))
                 .ToArray();
             s_Fields[type] = fields;
             return fields;
@@ -67,7 +65,7 @@ namespace UnityEngine
         }
 
         static bool IsSerializableClass(Type t) =>
-            (t.Attributes & TypeAttributes.Serializable) != 0 && !t.IsAbstract && !typeof(Object).IsAssignableFrom(t)
+            t.IsDefined(typeof(SerializableAttribute), false) && !t.IsAbstract && !typeof(Object).IsAssignableFrom(t)
             && !typeof(IEnumerable).IsAssignableFrom(t) && t.Namespace != "System" && t.Namespace?.StartsWith("System.") != true;
 
         /// <summary>The element type of T[] or List&lt;T&gt;; null for anything else.</summary>

@@ -22,8 +22,7 @@ namespace UnityEngine
 
         sealed class Messages
         {
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy,
-                OnApplicationQuit, OnApplicationPause, OnApplicationFocus;
+            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit;
             public int Order;
             public bool Any;
         }
@@ -38,32 +37,29 @@ namespace UnityEngine
                 Awake = Find(type, "Awake"), OnEnable = Find(type, "OnEnable"), Start = Find(type, "Start"),
                 Update = Find(type, "Update"), LateUpdate = Find(type, "LateUpdate"), OnDisable = Find(type, "OnDisable"),
                 OnDestroy = Find(type, "OnDestroy"), OnApplicationQuit = Find(type, "OnApplicationQuit"),
-                OnApplicationPause = Find(type, "OnApplicationPause", typeof(bool)),
-                OnApplicationFocus = Find(type, "OnApplicationFocus", typeof(bool)),
             };
             m.Any = m.Awake != null || m.OnEnable != null || m.Start != null || m.Update != null || m.LateUpdate != null
-                || m.OnDisable != null || m.OnDestroy != null || m.OnApplicationQuit != null
-                || m.OnApplicationPause != null || m.OnApplicationFocus != null;
+                || m.OnDisable != null || m.OnDestroy != null || m.OnApplicationQuit != null;
             var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true);
             m.Order = order?.order ?? 0;
             s_Messages[type] = m;
             return m;
         }
 
-        static MethodInfo Find(Type type, string name, params Type[] args)
+        static MethodInfo Find(Type type, string name)
         {
             for (Type t = type; t != null && t != typeof(Component); t = t.BaseType)
             {
-                MethodInfo mi = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
+                MethodInfo mi = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (mi != null && mi.ReturnType == typeof(void)) return mi;
             }
             return null;
         }
 
-        static void Send(Component c, MethodInfo mi, params object[] args)
+        static void Send(Component c, MethodInfo mi)
         {
             if (mi == null) return;
-            try { mi.Invoke(c, args.Length == 0 ? null : args); }
+            try { mi.Invoke(c, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 

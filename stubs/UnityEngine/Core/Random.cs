@@ -3,9 +3,7 @@ namespace UnityEngine
 {
     public static class Random
     {
-        static System.Random s_Rng = new System.Random();
-
-        public static void InitState(int seed) { s_Rng = new System.Random(seed); }
+        static readonly System.Random s_Rng = new System.Random();
 
         /// <summary>A float in [0, 1], both ends included.</summary>
         public static float value => (float)(s_Rng.Next(0, 16777217) / 16777216.0);

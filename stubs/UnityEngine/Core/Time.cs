@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: Time. It advances only by the step given to PlayerLoop.RunFrame,
-// so "real" time is the unscaled game time.
+// so "real" time is game time too.
 namespace UnityEngine
 {
     public static class Time
@@ -10,14 +10,13 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float dt)
         {
             frameCount++;
             unscaledDeltaTime = dt;
             unscaledTime += dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             time += deltaTime;
         }
 
@@ -25,7 +24,6 @@ namespace UnityEngine
         {
             time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
             frameCount = 0;
-            timeScale = 1f;
         }
     }
 }

@@ -56,7 +56,6 @@ namespace UnityEngine
 
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -83,10 +82,7 @@ namespace UnityEngine
         }
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public Transform root => m_Parent == null ? this : m_Parent.root;
         public int childCount => m_Children.Count;
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         /// <summary>Moves this under <paramref name="p"/> as its last child; sends OnEnable/OnDisable if that changes activeInHierarchy.</summary>
         public void SetParent(Transform p, bool worldPositionStays)
