@@ -94,19 +94,14 @@ namespace UnityEngine
             SetTriangles(triangles.ToArray(), submesh, calculateBounds);
 
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetTangents(List<Vector4> inTangents) => _tangents = inTangents.ToArray();
-        public void SetTangents(Vector4[] inTangents) => _tangents = Copy(inTangents);
 
         public void SetUVs(int channel, List<Vector2> uvs)
         {
             if (channel == 0) _uv = uvs.ToArray();
             else if (channel == 1) _uv2 = uvs.ToArray();
         }
-
-        public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, new List<Vector2>(uvs ?? new Vector2[0]));
 
         public void Clear()
         {
