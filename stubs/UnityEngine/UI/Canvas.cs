@@ -15,6 +15,12 @@ namespace UnityEngine
     {
         internal static readonly List<Canvas> all = new List<Canvas>();
 
+        // Layouts are brought up to date at the end of every frame.
+        static Canvas()
+        {
+            PlayerLoop.AfterFrame += LayoutRebuilder.RebuildAll;
+        }
+
         public Canvas()
         {
             all.Add(this);
