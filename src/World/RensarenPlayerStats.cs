@@ -845,6 +845,34 @@ namespace RENSAREN.World
             if (sit != IsSitting) RensarenWorldManager.Instance?.PlayerCtrl?.ToggleSit();
         }
 
+        // The action window's attack and target commands act through the controller.
+        public bool IsAutoAttack => RensarenWorldManager.Instance?.Combat != null && RensarenWorldManager.Instance.Combat.IsNormalAttacking;
+        public bool IsAutoTarget => RensarenWorldManager.Instance?.PlayerCtrl?.SelectedMonster != null;
+
+        public void SetAutoAttack(bool on)
+        {
+            var wm = RensarenWorldManager.Instance;
+            if (on) wm?.PlayerCtrl?.TargetNearestAndAttack();
+            else wm?.Combat?.CancelNormalAttack();
+        }
+
+        public void SetAutoTarget(bool on)
+        {
+            var pc = RensarenWorldManager.Instance?.PlayerCtrl;
+            if (on) pc?.SelectNearestMonster();
+            else pc?.ClearTarget();
+        }
+
+        // The job window pays fees and job rewards here and redraws the suit after it changes.
+        public void AddMoney(long gold)
+        {
+            if (CharData != null) CharData.gold = Math.Max(0L, CharData.gold + gold);
+        }
+
+        public void AddExp(long exp) => AddRewards(exp, 0, 0L, out _, out _);
+        public void EquipJobSuitVisual(int jobType) => RensarenWorldManager.Instance?.RefreshPlayerEquipmentVisuals(false);
+        public void UnequipJobSuitVisual() => RensarenWorldManager.Instance?.RefreshPlayerEquipmentVisuals(false);
+
         // ================================================================
         // TIMERS
         // ================================================================
