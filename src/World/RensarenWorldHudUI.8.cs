@@ -507,9 +507,9 @@ namespace RENSAREN.World
             var pageCycleRt = CreateMobileHudSlot(canvasRt, "BtnPageCycle", new Vector2(-128f, 38f), 38f, slotPlainSprite, 
                                                MobileHudSp("ic_cycle_ring"), 33f, out pageCycleFrameImg, out pageCycleInnerImg, TapPageCycle, null, false);
             _pageCycleText = MakeSharpText(pageCycleRt, "PageNum", Vector2.zero, new Vector2(22f, 22f), 13, TextAnchor.MiddleCenter, Color.white, true);
-            var pRt = _pageCycleText.rectTransform;
-            pRt.anchorMin = new Vector2(0.5f, 0.5f); pRt.anchorMax = new Vector2(0.5f, 0.5f);
-            pRt.pivot = new Vector2(0.5f, 0.5f); pRt.anchoredPosition = Vector2.zero;
+            var pageRt = _pageCycleText.rectTransform;
+            pageRt.anchorMin = new Vector2(0.5f, 0.5f); pageRt.anchorMax = new Vector2(0.5f, 0.5f);
+            pageRt.pivot = new Vector2(0.5f, 0.5f); pageRt.anchoredPosition = Vector2.zero;
             // The label starts at "1" and TapPageCycle is the handler expected to change it.
             _pageCycleText.text = "1";
 

@@ -362,7 +362,8 @@ namespace RENSAREN.World
             // sprite-less image.
             if (tugNs != null)
             {
-                RensarenUiFactory.ApplyButtonSpriteState(btT, tugNs, tugFs, tugPs);
+                btT.transition = Selectable.Transition.SpriteSwap;
+                btT.spriteState = new SpriteState { highlightedSprite = tugFs, pressedSprite = tugPs, selectedSprite = tugFs };
                 // The child "X" stretches to the button's full rect with zero offsets, so it
                 // always matches the button size whatever sizeDelta is set above.
                 var tgX = new GameObject("X").AddComponent<RectTransform>();
@@ -392,7 +393,8 @@ namespace RENSAREN.World
             btB.targetGraphic = imB;
             if (RebirthBtnNorm() != null)
             {
-                RensarenUiFactory.ApplyButtonSpriteState(btB, RebirthBtnNorm(), RebirthBtnFoc(), RebirthBtnPrs());
+                btB.transition = Selectable.Transition.SpriteSwap;
+                btB.spriteState = new SpriteState { highlightedSprite = RebirthBtnFoc(), pressedSprite = RebirthBtnPrs(), selectedSprite = RebirthBtnFoc() };
                 var bgX = new GameObject("X").AddComponent<RectTransform>();
                 bgX.SetParent(tugRb, false);
                 bgX.anchorMin = Vector2.zero;
@@ -420,7 +422,8 @@ namespace RENSAREN.World
             btX.targetGraphic = imX;
             if (RebirthBtnNorm() != null)
             {
-                RensarenUiFactory.ApplyButtonSpriteState(btX, RebirthBtnNorm(), RebirthBtnFoc(), RebirthBtnPrs());
+                btX.transition = Selectable.Transition.SpriteSwap;
+                btX.spriteState = new SpriteState { highlightedSprite = RebirthBtnFoc(), pressedSprite = RebirthBtnPrs(), selectedSprite = RebirthBtnFoc() };
                 var xgX = new GameObject("X").AddComponent<RectTransform>();
                 xgX.SetParent(tugWt, false);
                 xgX.anchorMin = Vector2.zero;
