@@ -662,7 +662,7 @@ namespace RENSAREN.Core
         }
 
         /// <summary>Preload AssetBundles in the background (main bundle + manifest dependencies) without UnityWebRequest.</summary>
-        public IEnumerator PreloadBundlesAsync(string[] bundleNames)
+        public IEnumerator PreloadBundlesAsync(params string[] bundleNames)
         {
             EnsureBuilt();
             if (!useAssetBundles || bundleNames == null || bundleNames.Length == 0) yield break;

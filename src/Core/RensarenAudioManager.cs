@@ -120,7 +120,7 @@ namespace RENSAREN.Core
         /// loop. The occasional-sound coroutine is always restarted, so its timer resets on every
         /// call.
         /// </summary>
-        public void PlayAmbientProfile(string loopWav, float volumeScale = 0.14f, string[] occasionalWavs = null)
+        public void PlayAmbientProfile(string loopWav, float volumeScale = 0.14f, params string[] occasionalWavs)
         {
             var cat = RensarenDatabase.Instance?.Catalog;
             // With no catalog loaded, the call does nothing, and the previous profile, including

@@ -22,6 +22,9 @@ namespace RENSAREN.Core
             public string pk2Key;
         }
 
+        /// <summary>Language ids; 6 and 7 have translation tables but no entry in Languages.</summary>
+        public const int LangKO = 0, LangCN = 1, LangTW = 2, LangJA = 3, LangEN = 4, LangVI = 5, LangDE = 6, LangTR = 7;
+
         public static readonly LanguageInfo[] Languages = new[]
         {
             new LanguageInfo { id = 0, code = "KR", nativeName = "한국어", pk2Key = "" },                 // 한국어

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
 using RENSAREN.Data;
-using RENSAREN.UI;
 
 namespace RENSAREN.Core
 {
@@ -774,7 +773,7 @@ namespace RENSAREN.Core
                 case "rates_update":
                     if (baseMsg.rates != null)
                     {
-                        RensarenServerRates.ApplyDto(baseMsg.rates, persist: true);
+                        RensarenServerRates.ApplyDto(baseMsg.rates, fromVps: true);
                         OnSystemMessageReceived?.Invoke($"[Máy chủ Thiên Bình] Tỉ lệ mới: EXP {RensarenServerRates.ExpRate:F1}x • SP {RensarenServerRates.SpRate:F1}x • Rớt đồ {RensarenServerRates.EquipDropRate:F1}x");
                     }
                     break;

@@ -371,7 +371,7 @@ namespace RENSAREN.Core
             if (_cam != null && kf.fovDeg > 5f) _cam.fieldOfView = kf.fovDeg;
         }
 
-        public static Quaternion RensarenAnglesToQuaternion(float pitchRad, float yawRad, float rollRad)
+        public static Quaternion RensarenAnglesToQuaternion(float pitchRad, float yawRad, float rollRad = 0f)
         {
             // Angles are given in radians and converted to Unity's degree Euler order (Z, then X,
             // then Y).

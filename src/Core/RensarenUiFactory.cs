@@ -332,13 +332,13 @@ namespace RENSAREN.Core
 
         public static Text CreateCrispRensarenText3x(Transform parent, string name, float x, float y, float w, float h,
             string txt, int fontSize = 12, TextAnchor align = TextAnchor.MiddleLeft, Color? col = null, bool bold = false,
-            bool useOutline = true, Color? effectColor = null, Vector2? effectDist = null)
+            bool shadow = true, Color? shadowColor = null, Vector2? shadowDist = null)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
             var rt = go.AddComponent<RectTransform>();
             RensarenScreenScaler.SetRensarenRect(rt, x, y, w, h);
-            return CreateCrispChildText3x(rt, txt, fontSize, align, col, bold, useOutline, effectColor, effectDist);
+            return CreateCrispChildText3x(rt, txt, fontSize, align, col, bold, shadow, shadowColor, shadowDist);
         }
         public static Button CreateSharpRensarenButton(Transform parent, string name, float x, float y, float w, float h,
             Sprite sprite, string label, UnityEngine.Events.UnityAction onClick, int fontSize = 19, bool bold = true)

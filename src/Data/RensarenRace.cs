@@ -7,6 +7,8 @@ namespace RENSAREN.Data
         /// China is 0 and Europe 1 by implicit ordinal; keep this order for stored values.
         /// </summary>
         China,
-        Europe
+        Europe,
+        Chinese = China,
+        European = Europe
     }
 }

@@ -153,10 +153,10 @@ namespace RENSAREN.Outer
             var goldHeader = new Color(0.95f, 0.90f, 0.75f, 1f);
 
             _lblIdText = RensarenUiFactory.CreateSharpRensarenText(loginWin, "LblID", 34f * loginFrameScale, 31f * loginFrameScale, 70f * loginFrameScale, 21f * loginFrameScale, RensarenLocalization.T("login_id", db.GetText("UIO_CTL_ID", "Tài khoản")), fontSmall, TextAnchor.MiddleLeft, goldHeader);
-            _idInput = RensarenUiFactory.CreateSharpRensarenInput(loginWin, "EditID", 107.5f * loginFrameScale, 32.5f * loginFrameScale, 138f * loginFrameScale, 18.5f * loginFrameScale, fontInput, false, maxCharacters: 24, placeholderText: "Tên tài khoản");
+            _idInput = RensarenUiFactory.CreateSharpRensarenInput(loginWin, "EditID", 107.5f * loginFrameScale, 32.5f * loginFrameScale, 138f * loginFrameScale, 18.5f * loginFrameScale, fontInput, false, charLimit: 24, placeholder: "Tên tài khoản");
 
             _lblPwText = RensarenUiFactory.CreateSharpRensarenText(loginWin, "LblPW", 34f * loginFrameScale, 59f * loginFrameScale, 70f * loginFrameScale, 21f * loginFrameScale, RensarenLocalization.T("login_pw", db.GetText("UIO_CTL_PASSWORD", "Mật khẩu")), fontSmall, TextAnchor.MiddleLeft, goldHeader);
-            _pwInput = RensarenUiFactory.CreateSharpRensarenInput(loginWin, "EditPW", 107.5f * loginFrameScale, 60.5f * loginFrameScale, 138f * loginFrameScale, 18.5f * loginFrameScale, fontInput, true, maxCharacters: 24, placeholderText: "Mật khẩu");
+            _pwInput = RensarenUiFactory.CreateSharpRensarenInput(loginWin, "EditPW", 107.5f * loginFrameScale, 60.5f * loginFrameScale, 138f * loginFrameScale, 18.5f * loginFrameScale, fontInput, true, charLimit: 24, placeholder: "Mật khẩu");
 
             _lblSrvText = RensarenUiFactory.CreateSharpRensarenText(loginWin, "LblSrv", 34f * loginFrameScale, 87f * loginFrameScale, 70f * loginFrameScale, 21f * loginFrameScale, RensarenLocalization.T("login_server", db.GetText("UIO_CTL_SELECT_SERVER", "Máy chủ")), fontSmall, TextAnchor.MiddleLeft, goldHeader);
             _serverValueText = RensarenUiFactory.CreateSharpRensarenText(loginWin, "ServerValue", 111f * loginFrameScale, 88f * loginFrameScale, 85f * loginFrameScale, 19f * loginFrameScale, "", Mathf.RoundToInt(13 * loginFrameScale), TextAnchor.MiddleLeft, new Color(1f, 0.93f, 0.64f, 1f));
@@ -495,7 +495,7 @@ namespace RENSAREN.Outer
 
             // Chơi camera cinematic trôi từ từ phòng Roc (kèm fade big logo)
             var frames = ParseRocCameraFrames();
-            _flow.CameraCtrl.PlaySpline(frames, loop: false, onFinish: OnRocSplineFinished);
+            _flow.CameraCtrl.PlaySpline(frames, false, onComplete: OnRocSplineFinished);
             _vfxRoutine = StartCoroutine(RunRocScriptEffects());
 
             float introElapsed = 0f;

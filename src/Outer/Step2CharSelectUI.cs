@@ -492,10 +492,10 @@ namespace RENSAREN.Outer
 
                 // Assemble character and sync weapon
                 var sp = go.AddComponent<RensarenCharacterAssembler>();
-                sp.ApplyCharacterFromSaved(sc, -1, -1, playIdleAnim: false, autoEquipBag: false, onlyVisualItems: false);
+                sp.ApplyCharacterFromSaved(sc, -1, -1, false, false, false);
                 if (sc.IsPendingDelete)
                 {
-                    sp.SetDeletePendingPose(true, playAnimation: false, weaponId: sc.weaponId);
+                    sp.SetDeletePendingPose(true, animateTransition: false, weaponId: sc.weaponId);
                 }
 
                 // Yellow selection circle.
@@ -1105,7 +1105,7 @@ namespace RENSAREN.Outer
             // Apply the delete-pending pose or restore the normal standing pose.
             if (pod.assembler != null)
             {
-                pod.assembler.SetDeletePendingPose(willBePendingDelete, playAnimation: true, weaponId: sc.weaponId);
+                pod.assembler.SetDeletePendingPose(willBePendingDelete, animateTransition: true, weaponId: sc.weaponId);
             }
             if (pod.prefab != null)
             {

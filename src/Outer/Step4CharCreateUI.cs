@@ -195,21 +195,21 @@ namespace RENSAREN.Outer
 
             // Label "Name"
             RensarenUiFactory.CreateCrispRensarenText3x(leftPanel, "LblName", 32, 35, 56, 16, db.GetText("UIO_NEWCHAR_STT_NAME", "Tên"),
-                12, TextAnchor.MiddleLeft, forceOutline: true);
+                12, TextAnchor.MiddleLeft, shadow: true);
 
             // Edit Name, capped at 12 chars.
-            _nameInput = RensarenUiFactory.CreateRensarenInput(leftPanel, "EditName", 92, 32, 135, 20, false, 12, defaultText: "Tên nhân vật");
+            _nameInput = RensarenUiFactory.CreateRensarenInput(leftPanel, "EditName", 92, 32, 135, 20, false, 12, placeholder: "Tên nhân vật");
             if (_nameInput != null && _nameInput.targetGraphic is Image nImg)
                 nImg.color = new Color(0.03f, 0.03f, 0.04f, 0.85f);
 
             // Overlap Check Button
             var overlapIcon = sb?.GetUiSprite("interface/outer/overlap.ddj");
             RensarenUiFactory.CreateCrispRensarenButton3x(leftPanel, "BtnOverlap", 156, 57, 75, 25, overlapIcon, db.GetText("UIO_NEWCHAR_CTL_CHECK_OVERLAP", "Kiểm tra"),
-                OnCheckOverlap, 10, forceOutline: true);
+                OnCheckOverlap, 10);
 
             // Sex
             RensarenUiFactory.CreateCrispRensarenText3x(leftPanel, "LblSex", 32, 100, 56, 16, db.GetText("UIO_NEWCHAR_STT_SEX", "Giới tính"),
-                11, TextAnchor.MiddleLeft, forceOutline: true);
+                11, TextAnchor.MiddleLeft, shadow: true);
 
             // Gender icon buttons: an exclusive two-way toggle, picking a gender lights its icon
             // and dims the other.
@@ -224,14 +224,14 @@ namespace RENSAREN.Outer
 
             // Figure stepper (y = 137)
             RensarenUiFactory.CreateCrispRensarenText3x(leftPanel, "LblFigure", 32, 137, 56, 16, db.GetText("UIO_NEWCHAR_STT_FIGURE", "Ngoại hình"),
-                10, TextAnchor.MiddleLeft, forceOutline: true);
+                10, TextAnchor.MiddleLeft, shadow: true);
             // The figure range is set per gender in SetGender, so 12 here is only the value until
             // the first entry.
             _figureSlider = CreateSlider(leftPanel, "SliFigure", 88, 131, 0, 12, 0, arrowL, arrowR, sliderThumb, (val) => { _figIdx = val; ShowCharacterExplanation(); RefreshCharacterModel(); });
 
             // Height stepper (y = 167)
             RensarenUiFactory.CreateCrispRensarenText3x(leftPanel, "LblHeight", 32, 167, 56, 16, db.GetText("UIO_NEWCHAR_STT_HEIGHT", "Chiều cao"),
-                10, TextAnchor.MiddleLeft, forceOutline: true);
+                10, TextAnchor.MiddleLeft, shadow: true);
             // Height changes rescale the body. Face zoom re-aims at once; the body view asks for a
             // snap reframe since the head moves.
             _heightSlider = CreateSlider(leftPanel, "SliHeight", 88, 162, 0, 4, 2, arrowL, arrowR, sliderThumb, (val) =>
@@ -245,7 +245,7 @@ namespace RENSAREN.Outer
 
             // Volume stepper (y = 198)
             RensarenUiFactory.CreateCrispRensarenText3x(leftPanel, "LblVolume", 32, 198, 56, 16, db.GetText("UIO_NEWCHAR_STT_VOLUME", "Thể hình"),
-                10, TextAnchor.MiddleLeft, forceOutline: true);
+                10, TextAnchor.MiddleLeft, shadow: true);
             // Volume only rescales the body, so no reframe is requested.
             _volumeSlider = CreateSlider(leftPanel, "SliVolume", 88, 193, 0, 4, 2, arrowL, arrowR, sliderThumb, (val) =>
             {
@@ -256,7 +256,7 @@ namespace RENSAREN.Outer
 
             // Protector + Weapon pair; their rows are swapped per race in EnterCreate.
             _protectorLabelRt = RensarenUiFactory.CreateCrispRensarenText3x(leftPanel, "LblProtector", 32, 229, 56, 16, db.GetText("UIO_NEWCHAR_STT_PROTECTOR", "Trang phục"),
-                10, TextAnchor.MiddleLeft, forceOutline: true).transform.parent as RectTransform;
+                10, TextAnchor.MiddleLeft, shadow: true).transform.parent as RectTransform;
             // The protector value is a slot in _allowedArmors, not a tier; GetSelectedArmorTier
             // maps it.
             _protectorSlider = CreateSlider(leftPanel, "SliProtector", 88, 224, 0, 3, 1, arrowL, arrowR, sliderThumb, (val) =>
@@ -270,7 +270,7 @@ namespace RENSAREN.Outer
             _protectorSliderRt = _protectorSlider.GetComponent<RectTransform>();
 
             _weaponLabelRt = RensarenUiFactory.CreateCrispRensarenText3x(leftPanel, "LblWeapon", 32, 260, 56, 16, db.GetText("UIO_NEWCHAR_STT_WEAPON", "Vũ khí"),
-                10, TextAnchor.MiddleLeft, forceOutline: true).transform.parent as RectTransform;
+                10, TextAnchor.MiddleLeft, shadow: true).transform.parent as RectTransform;
             // The weapon range is reset from the race's weapon list on every entry.
             _weaponSlider = CreateSlider(leftPanel, "SliWeapon", 88, 255, 0, 4, 0, arrowL, arrowR, sliderThumb, (val) =>
             {
@@ -330,9 +330,9 @@ namespace RENSAREN.Outer
             innerImg.raycastTarget = false;
 
             _explainTitle = RensarenUiFactory.CreateCrispRensarenText3x(_explainRt, "ExplainTitle", 15, 16, 182, 18, "", 13,
-                TextAnchor.MiddleLeft, textColor: new Color(1f, 0.88f, 0.48f, 1), forceOutline: true, shadowColor: new Color(0, 0, 0, 0.96f), shadowDistance: new Vector2(1.4f, -1.4f));
+                TextAnchor.MiddleLeft, col: new Color(1f, 0.88f, 0.48f, 1), shadow: true, shadowColor: new Color(0, 0, 0, 0.96f), shadowDist: new Vector2(1.4f, -1.4f));
             _explainBody = RensarenUiFactory.CreateCrispRensarenText3x(_explainRt, "ExplainBody", 15, 42, 182, 126, "", 11,
-                TextAnchor.UpperLeft, textColor: new Color(0.97f, 0.96f, 0.93f, 1), horizOverflow: false, forceOutline: true, shadowColor: new Color(0, 0, 0, 0.94f), shadowDistance: new Vector2(1.2f, -1.2f));
+                TextAnchor.UpperLeft, col: new Color(0.97f, 0.96f, 0.93f, 1), shadow: true, shadowColor: new Color(0, 0, 0, 0.94f), shadowDist: new Vector2(1.2f, -1.2f));
 
             // Bottom Action Bar (Right aligned) — Confirm & Back buttons
             var actionWidget = new GameObject("CreateActionBar");
@@ -345,9 +345,9 @@ namespace RENSAREN.Outer
             RensarenScreenScaler.ScaleHudWidget(actRt, 1.38f);
 
             var confirmBtn = RensarenUiFactory.CreateCrispRensarenButton3x(actRt, "BtnConfirm", 0, 0, 92, 41, _chBtn, db.GetText("UIO_NEWCHAR_CTL_CONFIRM", "Xác nhận"),
-                OnConfirmCreateClicked, fontSize: 13, forceOutline: true);
+                OnConfirmCreateClicked, fontSize: 13);
             var backBtn = RensarenUiFactory.CreateCrispRensarenButton3x(actRt, "BtnBack", 104, 0, 92, 41, _chBtn, db.GetText("UIO_COMMON_CTL_CANCEL", "Quay lại"),
-                OnCancelCreateClicked, fontSize: 13, forceOutline: true);
+                OnCancelCreateClicked, fontSize: 13);
             _confirmBtnImg = confirmBtn.GetComponent<Image>();
             _backBtnImg = backBtn.GetComponent<Image>();
 
@@ -365,17 +365,17 @@ namespace RENSAREN.Outer
                 _wCreateModal.AddComponent<Image>().color = new Color(0.12f, 0.08f, 0.07f, 0.95f);
 
             _wCreateNameText = RensarenUiFactory.CreateCrispRensarenText3x(wCreateRt, "WName", 4, 22, 240, 18, "", 13,
-                TextAnchor.MiddleCenter, textColor: new Color(1f, 0.88f, 0.45f, 1), forceOutline: true);
+                TextAnchor.MiddleCenter, col: new Color(1f, 0.88f, 0.45f, 1), shadow: true);
             RensarenUiFactory.CreateCrispRensarenText3x(wCreateRt, "WMsg", 8, 46, 232, 20, db.GetText("UIO_NEWCHAR_MSG_CREATE", "Tạo nhân vật này?"),
-                12, TextAnchor.MiddleCenter, textColor: Color.white, horizOverflow: false, forceOutline: true);
+                12, TextAnchor.MiddleCenter, col: Color.white, shadow: true);
 
             RensarenUiFactory.CreateCrispRensarenButton3x(wCreateRt, "BtnWCreate", 42, 76, 76, 32, warningBtnSprite, db.GetText("UIO_COMMON_CTL_CREATE", "Tạo mới"), OnExecuteCreateCharacter,
-                fontSize: 12, forceOutline: true);
+                fontSize: 12);
             // Cancel only hides the modal; every selection is kept.
             RensarenUiFactory.CreateCrispRensarenButton3x(wCreateRt, "BtnWCancel", 130, 76, 76, 32, warningBtnSprite, db.GetText("UIO_COMMON_CTL_CANCEL", "Hủy"), () => {
                 RensarenAudioManager.Instance?.PlayUiClose();
                 _wCreateModal.SetActive(false);
-            }, fontSize: 12, forceOutline: true);
+            }, fontSize: 12);
 
             _wCreateModal.SetActive(false);
         }
