@@ -2,7 +2,6 @@ using System;
 using RENSAREN.Data;
 using UnityEngine;
 using UnityEngine.UI;
-using RENSAREN.UI;
 using Image = UnityEngine.UI.Image;
 using Button = UnityEngine.UI.Button;
 
@@ -117,8 +116,8 @@ namespace RENSAREN.World
 
             // Both burn sheets are cut into 8 cells of 64×48. Either one may come back null or
             // empty, which is why the first frame is only assigned when the array has items.
-            _pmiBurnFrames1 = PmiOrigSheetExactCell("pmi_jahwan_burn", 8, 64, 48);
-            _pmiBurnFrames2 = PmiOrigSheetExactCell("pmi_jahwan_02_burn", 8, 64, 48);
+            _pmiBurnFrames1 = PmiOrigSheetExactCell("pmi_jahwan_burn", 8, 512, 48, 64, 48, 8);
+            _pmiBurnFrames2 = PmiOrigSheetExactCell("pmi_jahwan_02_burn", 8, 512, 48, 64, 48, 8);
             // Each flame offset is its orb's offset moved by (-5, -19) in unscaled units, so every
             // flame stays tied to its orb. Orbs and flames must keep the same order and count.
             Vector2[] orbFlameOffsets = new Vector2[]
@@ -176,9 +175,8 @@ namespace RENSAREN.World
             RectTransform plusRt = CreateChildRect(frameRt, "StatPlusBtn", 202.5f, 4.05f, 16.2f, 16.2f);
             AddRensarenSprite(plusRt, PmiOrigSp("com_plus_button") ?? UiSp("interface/ifcommon/com_plus_button.png"), Color.white, true);
             _pmiPlusBtn = plusRt.gameObject.AddComponent<Button>();
-            // The plus button opens the character stats window through the drag-click helper
-            // instead of calling TogglePanel directly.
-            _pmiPlusBtn.onClick.AddListener(() => BeginWindowDragClick(UiWindowType.CharacterStats));
+            // The plus button opens the character stats window.
+            _pmiPlusBtn.onClick.AddListener(() => ToggleWindow("char"));
 
             _pmiLvText = CreateHudText(frameRt, "Level", 220.05f, 6.75f, 38.7f, 15.3f, 10, TextAnchor.MiddleRight, new Color(1f, 0.85f, 0.33f, 1f), true);
 

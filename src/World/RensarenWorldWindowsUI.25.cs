@@ -10,10 +10,23 @@ namespace RENSAREN.World
     public partial class RensarenWorldWindowsUI : MonoBehaviour
     {
         private enum NpcWinMode {
+            None,
+            Talk,
             Store, 
             Storage, 
             Teleport, 
             Ferry
+        }
+
+        // The ferry page's captured window, shared by its travel buttons.
+        private sealed class wc
+        {
+            public FerryPageScope dgk;
+        }
+
+        private sealed class FerryPageScope
+        {
+            public RensarenWorldWindowsUI des;
         }
 
         private sealed class FerryTravelAction

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using RENSAREN.Core;
 using RENSAREN.Data;
-using RENSAREN.Network;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -24,8 +23,8 @@ namespace RENSAREN.World
             // rather than stale rows.
             ClearChildren(_revBody);
 
-            RensarenWorldMapRuntime wm = _hud?.World;
-            RensarenCharacterData ch = wm?.Stats?.CharData;
+            RensarenWorldManager wm = _hud?.World;
+            RensarenSavedCharacter ch = wm?.Stats?.CharData;
             RensarenWorldDatabase db = RensarenWorldDatabase.Instance;
             if (wm == null || ch == null || db == null) return;
 
@@ -447,7 +446,7 @@ namespace RENSAREN.World
 
             // After rebuilding, text is re-localized over the whole canvas whenever the language
             // is not English, since the rebuilt windows are created with Vietnamese strings.
-            if (RensarenLocalization.CurrentLanguageId != RensarenLanguage.English)
+            if (RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangEN)
             {
                 if (_hud?.CanvasComp != null) RensarenLocalization.ApplyToHierarchy(_hud.CanvasComp.transform, true);
             }
@@ -468,7 +467,7 @@ namespace RENSAREN.World
             else if (key == "option") RefreshOptionWindow();
             else if (key == "help") RefreshHelpWindow();
 
-            if (RensarenLocalization.CurrentLanguageId != RensarenLanguage.English)
+            if (RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangEN)
             {
                 if (_hud?.CanvasComp != null) RensarenLocalization.ApplyToHierarchy(_hud.CanvasComp.transform, true);
             }
