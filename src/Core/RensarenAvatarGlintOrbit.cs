@@ -37,7 +37,7 @@ namespace RENSAREN.Core
                 mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 mr.receiveShadows = false;
                 var texture = (i % 2 == 0) ? texStar : texPuff;
-                var m = RensarenEfpRuntime.MakeEfpMaterial(texture, col, inverted: true, emission: 1.65f, uvScroll: 1f);
+                var m = RensarenEfpRuntime.MakeEfpMaterial(texture, col, true, 1.65f, 1f);
                 matTracker?.Add(m);
                 mr.sharedMaterial = m;
                 // Phases are 60 degrees apart; i % 3 - 1 gives heights -2.1, 0, 2.1, so sparks

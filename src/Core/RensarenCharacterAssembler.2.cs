@@ -630,11 +630,11 @@ namespace RENSAREN.Core
                         : new Color(1.0f, 0.24f, 0.3f, 0.96f);
                 // The wings, the hidden combat gear, the body scale and the loop effects are only
                 // added when the spirit mesh actually bound.
-                if (BindAvatarBsr(_avatarSpiritSmr, awakenedBsr, hideOwnerSlot: false, tintOverride: nasrunRobeTint)) {
+                if (BindAvatarBsr(_avatarSpiritSmr, awakenedBsr, false, nasrunRobeTint)) {
                     // Nasrun wings: avatar_m/w_nasrun_hat.bsr in the hat slot
-                    BindAvatarBsr(_avatarHatSmr, $"res/item/avatar/avatar_{gChar}_nasrun_hat.bsr", hideOwnerSlot: false, tintOverride: null);
+                    BindAvatarBsr(_avatarHatSmr, $"res/item/avatar/avatar_{gChar}_nasrun_hat.bsr", false, null);
                     // Hide combat equip to prevent clipping
-                    HideCombatBodyForFullAvatar(headConflict: true, bodyConflict: true);
+                    HideCombatBodyForFullAvatar(true, true);
                     // The awakened body scale and flag are skipped in preview studio, although the
                     // loop effects still spawn there.
                     _isNasrunAwakenedVisual = !previewStudio;
@@ -650,7 +650,7 @@ namespace RENSAREN.Core
                     string flagBsr = female
                         ? "res/item/avatar/e060529_golddragonflag_f.bsr"
                         : "res/item/avatar/e060529_golddragonflag_m.bsr";
-                    BindAvatarBsr(_avatarFlagSmr, flagBsr, hideOwnerSlot: false, tintOverride: null);
+                    BindAvatarBsr(_avatarFlagSmr, flagBsr, false, null);
                 }
                 _statusMpbDirty = true;
                 // The Nasrun branch returns before the berserk restore at the end of this method.
@@ -661,7 +661,7 @@ namespace RENSAREN.Core
             bool dressHidesHead = false;
             if (dressDef != null) {
                 string bsr = ResolveAvatarBsr(dressDef, female);
-                if (BindAvatarBsr(_avatarDressSmr, bsr, hideOwnerSlot: false, tintOverride: null)) {
+                if (BindAvatarBsr(_avatarDressSmr, bsr, false, null)) {
                     int dressHideMask = GetAvatarDressHidePartMask(bsr);
                     // Bit value 2 of the dress hide mask marks that the dress covers the head. The
                     // hat code below uses this to hide hair.
@@ -679,7 +679,7 @@ namespace RENSAREN.Core
             }
             if (hatDef != null) {
                 string bsr = ResolveAvatarBsr(hatDef, female);
-                if (BindAvatarBsr(_avatarHatSmr, bsr, hideOwnerSlot: false, tintOverride: null)) {
+                if (BindAvatarBsr(_avatarHatSmr, bsr, false, null)) {
                     // Hide head slot and set hair parts by the dress head mask
                     if (_headSlotSmr != null) _headSlotSmr.gameObject.SetActive(false);
                     // A hat hides the head slot. Hair-like parts (hair, ponytail, bang) stay
@@ -695,13 +695,13 @@ namespace RENSAREN.Core
             }
             if (attachDef != null) {
                 string bsr = ResolveAvatarBsr(attachDef, female);
-                BindAvatarBsr(_avatarAttachSmr, bsr, hideOwnerSlot: false, tintOverride: null);
+                BindAvatarBsr(_avatarAttachSmr, bsr, false, null);
             }
             if (flagDef != null) {
                 string bsr = female
                     ? "res/item/avatar/e060529_golddragonflag_f.bsr"
                     : "res/item/avatar/e060529_golddragonflag_m.bsr";
-                BindAvatarBsr(_avatarFlagSmr, bsr, hideOwnerSlot: false, tintOverride: null);
+                BindAvatarBsr(_avatarFlagSmr, bsr, false, null);
             }
 
             _statusMpbDirty = true;

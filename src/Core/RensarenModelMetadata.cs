@@ -17,6 +17,8 @@ namespace RENSAREN.Core
         /// <summary>Bone an attachment (weapon, wing) is fastened to, with its local rotation.</summary>
         public string attachBone;
         public Quaternion attachLocalRotation = Quaternion.identity;
+        /// <summary>Set on chest armour whose mesh covers the upper arms.</summary>
+        public bool coversUpperArms;
         public List<AnimationClip> clips = new List<AnimationClip>();
         public List<RensarenActionGroupEntry> actionGroups = new List<RensarenActionGroupEntry>();
 
@@ -40,7 +42,7 @@ namespace RENSAREN.Core
         }
 
         /// <summary>The first clip of the group whose action id matches and whose clip exists.</summary>
-        public AnimationClip GetActionClip(string group, int actionId)
+        public AnimationClip GetActionClip(string group, int actionId = 0)
         {
             if (actionGroups == null) return null;
             foreach (var g in actionGroups)

@@ -50,7 +50,6 @@ namespace RENSAREN.Outer
             var cam = camGo.AddComponent<Camera>();
             cam.nearClipPlane = 0.5f;
             cam.farClipPlane = 6000f;
-            camGo.AddComponent<AudioListener>();
             CameraCtrl = camGo.AddComponent<RensarenSplineCamera>();
             _cachedMainCamera = cam;
 

@@ -29,6 +29,7 @@ namespace UnityEngine
         public static bool isMobilePlatform => false;
         public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
+        public static int targetFrameRate { get; set; } = -1;
 
         /// <summary>No browser here: the address is logged.</summary>
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);

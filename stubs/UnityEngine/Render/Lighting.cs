@@ -46,6 +46,7 @@ namespace UnityEngine
 
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         public static int antiAliasing { get; set; }
+        public static int vSyncCount { get; set; } = 1;
         public static float lodBias { get; set; } = 2f;
         public static float shadowDistance { get; set; } = 150f;
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;

@@ -10,6 +10,13 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum CursorMode { Auto, ForceSoftware }
+
+    /// <summary>No pointer is drawn, so a cursor image has nowhere to go.</summary>
+    public static class Cursor
+    {
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
+    }
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
