@@ -106,6 +106,7 @@ namespace RENSAREN.World
             public bool otherAutoPickup = false;
             public bool otherLockHud = false;
             public int langId = 5;
+            public int language;
             public int effectMode = 0; // all
             public bool wheelQuickSlot = false;
 

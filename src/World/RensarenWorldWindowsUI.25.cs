@@ -781,7 +781,7 @@ namespace RENSAREN.World
                 // The star grade is taken from the cargo after this purchase (current cargo plus
                 // quantity), so the preview reflects the load being bought into.
                 int tradeStarRating = RensarenJobTradeSystem.GetTradeStarRating(curCargo + context.owner._shopBuyModalQty);
-                float routeProfitMultiplier = RensarenJobTradeSystem.GetRouteProfitMultiplier(curCid, nextCid, tradeStarRating, jLv);
+                float routeProfitMultiplier = RensarenJobTradeSystem.GetRouteProfitMultiplier(curCid, nextCid, tradeStarRating, jLv, false);
                 // Projected sale value is the buy total times the route multiplier, rounded. For
                 // example, 6000 × 1.25 gives 7500.
                 long num2 = (long)System.Math.Round((double)((float)num * routeProfitMultiplier));

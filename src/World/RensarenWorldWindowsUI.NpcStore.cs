@@ -526,7 +526,7 @@ namespace RENSAREN.World
                     if (bfTxt != null)
                         bfTxt.color = questBadge == 2 ? new Color(0.55f, 1f, 0.68f, 1f) : new Color(1f, 0.88f, 0.34f, 1f);
                 }
-                MakePk2ComButton(_npcBody, "GDR_STORE_BTN_REPAIR", new Vector2(116.10f, Ny(332f)), new Vector2(102.60f, 32.40f), "Sửa chữa", () => _shopRepairPickerOpen = true, 10);
+                MakePk2ComButton(_npcBody, "GDR_STORE_BTN_REPAIR", new Vector2(116.10f, Ny(332f)), new Vector2(102.60f, 32.40f), "Sửa chữa", () => { _shopRepairPickerOpen = true; BuildUi(); }, 10);
                 // The UI is rebuilt only when the repair reports a positive result.
                 MakePk2ComButton(_npcBody, "GDR_STORE_BTN_REPAIRALL", new Vector2(224.10f, Ny(332f)), new Vector2(102.60f, 32.40f), "Sửa tất cả", () => { if (ch != null && ch.RepairAllEquippedNative() > 0) BuildUi(); }, 10);
             }
@@ -792,7 +792,7 @@ namespace RENSAREN.World
                 var t = _hud.MakeText(picker, "T", new Vector2(14, -12), new Vector2(226f, 20f), 11, TextAnchor.MiddleLeft, new Color(1f, 0.93f, 0.6f, 1f), bold: true);
                 t.fontStyle = FontStyle.Bold;
                 t.text = "Chọn Trang bị cần Sửa";
-                MakePk2ComButton(picker, "CloseRep", new Vector2(246f, -10f), new Vector2(62f, 22f), "Đóng", () => _shopRepairPickerOpen = false, 9);
+                MakePk2ComButton(picker, "CloseRep", new Vector2(246f, -10f), new Vector2(62f, 22f), "Đóng", () => { _shopRepairPickerOpen = false; BuildUi(); }, 9);
 
                 MakeScrollList(picker.transform, new Vector2(12f, -38f), new Vector2(298f, 238f), out var pc);
                 var slots = new (string key, string n, int id)[]
