@@ -356,10 +356,10 @@ namespace RENSAREN.World
                     // The craft buttons are greyed out when the recipe is not learned, but they
                     // still send the request; only the colour changes.
                     MakePk2Btn(craftPanel, "BtnCraftOne", new Vector2(34f, -80f), new Vector2(128f, 26f), "Chế tạo (x1)",
-                        () => _owner.IssueCraftRecipeInit(selRec.id, 1),
+                        () => IssueCraftRecipeInit(selRec.id, 1),
                         learned ? new Color(1f, 0.94f, 0.68f, 1f) : new Color(0.62f, 0.62f, 0.62f, 1f), 10, "interface/ifcommon/com_button.png");
                     MakePk2Btn(craftPanel, "BtnCraftFive", new Vector2(182f, -80f), new Vector2(128f, 26f), "Chế tạo (x5)",
-                        () => _owner.IssueCraftRecipeInit(selRec.id, 5),
+                        () => IssueCraftRecipeInit(selRec.id, 5),
                         learned ? new Color(0.76f, 1f, 0.84f, 1f) : new Color(0.62f, 0.62f, 0.62f, 1f), 10, "interface/ifcommon/com_button.png");
                 }
 
@@ -1115,7 +1115,7 @@ namespace RENSAREN.World
             {
                 // Kind 8 is the refine action; the label becomes Cancel only while that kind is
                 // pending.
-                var rfgBtn = MakePk2Btn(mainPanel, "BtnRatingUpg", new Vector2(46f, -294f), new Vector2(124f, 26f), (_alchFusing && _alchPendingActionKind == 8) ? "Hủy bỏ" : "Thức tỉnh / Tăng hạng", () => { _owner.ToggleAlchemyRefine(8); }, Color.white, 9, "interface/ifcommon/com_button.png");
+                var rfgBtn = MakePk2Btn(mainPanel, "BtnRatingUpg", new Vector2(46f, -294f), new Vector2(124f, 26f), (_alchFusing && _alchPendingActionKind == 8) ? "Hủy bỏ" : "Thức tỉnh / Tăng hạng", () => { ToggleAlchemyRefine(8); }, Color.white, 9, "interface/ifcommon/com_button.png");
                 RensarenUiFactory.ApplyButtonSpriteState(rfgBtn, "interface/ifcommon/com_button.ddj");
                 _alchFuseBtnLabel = rfgBtn.GetComponentInChildren<Text>();
 
@@ -1128,21 +1128,21 @@ namespace RENSAREN.World
             {
                 // Kinds 5, 6 and 7 are make-hole, insert stone and remove stone. Each button shows
                 // Cancel only while its own kind is in progress.
-                var mkBtn = MakePk2Btn(mainPanel, "BtnSockMake", new Vector2(20f, buttonY), new Vector2(102f, 26f), (_alchFusing && _alchPendingActionKind == 5) ? "Hủy bỏ" : "Tạo lỗ", () => { _owner.ToggleSocketing(5); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
+                var mkBtn = MakePk2Btn(mainPanel, "BtnSockMake", new Vector2(20f, buttonY), new Vector2(102f, 26f), (_alchFusing && _alchPendingActionKind == 5) ? "Hủy bỏ" : "Tạo lỗ", () => { ToggleSocketing(5); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
                 RensarenUiFactory.ApplyButtonSpriteState(mkBtn, "interface/ifcommon/com_mid_button02.ddj");
 
-                var inBtn = MakePk2Btn(mainPanel, "BtnSockInsert", new Vector2(130f, buttonY), new Vector2(102f, 26f), (_alchFusing && _alchPendingActionKind == 6) ? "Hủy bỏ" : "Khảm đá", () => { _owner.ToggleSocketing(6); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
+                var inBtn = MakePk2Btn(mainPanel, "BtnSockInsert", new Vector2(130f, buttonY), new Vector2(102f, 26f), (_alchFusing && _alchPendingActionKind == 6) ? "Hủy bỏ" : "Khảm đá", () => { ToggleSocketing(6); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
                 RensarenUiFactory.ApplyButtonSpriteState(inBtn, "interface/ifcommon/com_mid_button02.ddj");
 
-                var rmBtn = MakePk2Btn(mainPanel, "BtnSockRemove", new Vector2(240f, buttonY), new Vector2(102f, 26f), (_alchFusing && _alchPendingActionKind == 7) ? "Hủy bỏ" : "Xóa bỏ lỗ", () => { _owner.ToggleSocketing(7); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
+                var rmBtn = MakePk2Btn(mainPanel, "BtnSockRemove", new Vector2(240f, buttonY), new Vector2(102f, 26f), (_alchFusing && _alchPendingActionKind == 7) ? "Hủy bỏ" : "Xóa bỏ lỗ", () => { ToggleSocketing(7); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
                 RensarenUiFactory.ApplyButtonSpriteState(rmBtn, "interface/ifcommon/com_mid_button02.ddj");
             }
             else if (_alchTab == ALCHEMY_TAB_MATERIAL)
             {
-                var dOBtn = MakePk2Btn(mainPanel, "BtnDisjointOne", new Vector2(44f, -294f), new Vector2(130f, 26f), (_alchFusing && !_alchDisjointAllMode) ? "Hủy bỏ" : "Dỡ bỏ ô chọn", () => { _owner.ToggleDisjoint(false); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
+                var dOBtn = MakePk2Btn(mainPanel, "BtnDisjointOne", new Vector2(44f, -294f), new Vector2(130f, 26f), (_alchFusing && !_alchDisjointAllMode) ? "Hủy bỏ" : "Dỡ bỏ ô chọn", () => { ToggleDisjoint(false); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
                 RensarenUiFactory.ApplyButtonSpriteState(dOBtn, "interface/ifcommon/com_mid_button02.ddj");
 
-                var dABtn = MakePk2Btn(mainPanel, "BtnDisjointAll", new Vector2(188f, -294f), new Vector2(130f, 26f), (_alchFusing && _alchDisjointAllMode) ? "Hủy bỏ" : "Dỡ bỏ tất cả", () => { _owner.ToggleDisjoint(true); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
+                var dABtn = MakePk2Btn(mainPanel, "BtnDisjointAll", new Vector2(188f, -294f), new Vector2(130f, 26f), (_alchFusing && _alchDisjointAllMode) ? "Hủy bỏ" : "Dỡ bỏ tất cả", () => { ToggleDisjoint(true); }, Color.white, 10, "interface/ifcommon/com_mid_button02.png");
                 RensarenUiFactory.ApplyButtonSpriteState(dABtn, "interface/ifcommon/com_mid_button02.ddj");
 
                 // Keeps the label of whichever disjoint button matches the current mode, so other
@@ -1158,7 +1158,7 @@ namespace RENSAREN.World
                 // Kind 1 is strengthen, 4 manufacture and 3 dismantle.
                 int targetActKind = (_alchTab == ALCHEMY_TAB_UPGRADE) ? 1 : (_alchTab == ALCHEMY_TAB_TABLET ? 4 : 3);
                 string firBtnLabel = _alchFusing ? "Hủy bỏ" : idleBtnLabel;
-                var fuseBtn = MakePk2Btn(mainPanel, "BtnAlchFuse", new Vector2(124f, -294f), new Vector2(114f, 26f), firBtnLabel, () => { _owner.ToggleFuseInit(targetActKind); }, Color.white, 11, fuseStyle);
+                var fuseBtn = MakePk2Btn(mainPanel, "BtnAlchFuse", new Vector2(124f, -294f), new Vector2(114f, 26f), firBtnLabel, () => { ToggleFuseInit(targetActKind); }, Color.white, 11, fuseStyle);
                 if (fuseActive)
                 {
                     RensarenUiFactory.ApplyButtonSpriteState(fuseBtn, "interface/ifcommon/com_mid_button02.ddj");
@@ -1404,7 +1404,7 @@ namespace RENSAREN.World
                 // The action kind is copied now so the OK button commits the action that was being
                 // confirmed, even if the field changes later.
                 int capConfKind = _alchConfirmActionKind;
-                var okActBtn = MakePk2Btn(dlg, "BtnConfOk", new Vector2(50f, -138f), new Vector2(110f, 26f), "Xác nhận", () => { _owner.CommitAlchAction(capConfKind); }, new Color(1f, 0.94f, 0.64f, 1f), 10, "interface/ifcommon/com_button.png");
+                var okActBtn = MakePk2Btn(dlg, "BtnConfOk", new Vector2(50f, -138f), new Vector2(110f, 26f), "Xác nhận", () => { CommitAlchAction(capConfKind); }, new Color(1f, 0.94f, 0.64f, 1f), 10, "interface/ifcommon/com_button.png");
                 RensarenUiFactory.ApplyButtonSpriteState(okActBtn, "interface/ifcommon/com_button.ddj");
                 // Cancelling also clears the disjoint-all flag, so the next disjoint starts in
                 // single mode.
