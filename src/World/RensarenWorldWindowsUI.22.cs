@@ -422,7 +422,7 @@ namespace RENSAREN.World
         private readonly Text[] _charJobNameTexts = new Text[3];
         private readonly Image[] _charJobBarFills = new Image[3];
         private readonly Text[] _charJobExpTexts = new Text[3];
-        private readonly List<(RensarenGameItemDef def, Image cdImg, RectTransform cdRt, Text cdText)> _invCdSlots = new();
+        private readonly List<(RensarenGameItemDef def, Image cdOverlay, RectTransform cdHand, Text cdText)> _invCdSlots = new();
         /// <summary>
         /// An index of -1 means nothing is selected or revealed.
         /// </summary>

@@ -127,7 +127,7 @@ namespace RENSAREN.World
         private readonly static int[] ZeroWhiteStats = new int[7];
 
         // UI sub-tab side menu labels & icons
-        private static readonly (string id, string iconPath, string titleName, string tooltipDesc)[] MainPopupSideTabs = new[]
+        private static readonly (string key, string icon, string label, string tip)[] MainPopupSideTabs = new[]
         {
             ("char", "interface/mainpopup/main_sysbutton_character", "Thông tin Nhân vật (C)", "Xem chỉ số nhân vật, cộng điểm Tiềm năng và trạng thái Nghề nghiệp."),
             ("inv", "interface/mainpopup/main_sysbutton_inventory", "Hành trang & Trang bị (I)", "Quản lý 3 trang Hành trang, Trang bị chiến đấu và Thời trang Avatar."),
