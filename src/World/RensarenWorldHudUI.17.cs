@@ -353,7 +353,7 @@ namespace RENSAREN.World
             return t;
         }
 
-        public Text MakeText(Transform parent, string name, Vector2 pos, Vector2 size, int fontSize, TextAnchor align, Color col, bool shadow = false)
+        public Text MakeText(Transform parent, string name, Vector2 pos, Vector2 size, int fontSize, TextAnchor align, Color col, bool bold = false)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
@@ -369,7 +369,7 @@ namespace RENSAREN.World
             t.alignment = align;
             t.color = col;
             t.raycastTarget = false;
-            if (shadow)
+            if (bold)
             {
                 var o = go.AddComponent<Outline>();
                 o.effectColor = new Color(0, 0, 0, 0.9f);

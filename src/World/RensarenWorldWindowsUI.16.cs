@@ -141,7 +141,7 @@ namespace RENSAREN.World
             lhLab.fontStyle = FontStyle.Bold;
             lhLab.text = string.Format("Nhật ký Nhiệm vụ ({0})", filtered.Count);
 
-            RectTransform leftViewport;
+            Transform leftViewport;
             // Rows below are parented to the viewport this returns, and each row's height comes
             // from its LayoutElement.
             MakeScrollList(leftCol, new Vector2(4f, -34f), new Vector2(306f, 416f), out leftViewport);
@@ -248,7 +248,7 @@ namespace RENSAREN.World
             RectTransform dBox = _hud.MakeBox(rightCol, "LoreBox", new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0f, -66f), new Vector2(-12f, 158f), new Color(0.075f, 0.075f, 0.082f, 0.95f), 1f, true);
             _hud.AddGoldBorder(dBox, new Color(0.42f, 0.36f, 0.22f, 0.72f));
 
-            RectTransform loreVp; MakeScrollList(dBox, new Vector2(4f, -4f), new Vector2(448f, 150f), out loreVp);
+            Transform loreVp; MakeScrollList(dBox, new Vector2(4f, -4f), new Vector2(448f, 150f), out loreVp);
             GameObject dtxtGo = new GameObject("LoreTxt"); dtxtGo.transform.SetParent(loreVp, false);
             UnityEngine.UI.Text dtxt = dtxtGo.AddComponent<UnityEngine.UI.Text>();
             dtxt.font = _font; dtxt.fontSize = 11; dtxt.lineSpacing = 1.22f; dtxt.alignment = TextAnchor.UpperLeft; dtxt.color = new Color(0.94f, 0.92f, 0.86f, 1f);

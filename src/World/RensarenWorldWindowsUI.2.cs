@@ -50,7 +50,7 @@ namespace RENSAREN.World
 
             // Title text centered
             var titleTxt = _hud.MakeSharpText(header, "Title", new Vector2(8, -2), new Vector2(size.x - 52, 22),
-                fs: 13, align: TextAnchor.MiddleCenter, col: new Color(1f, 0.93f, 0.64f, 1f));
+                fontSize: 13, align: TextAnchor.MiddleCenter, col: new Color(1f, 0.93f, 0.64f, 1f));
             
             // Auto-scale the title text
             titleTxt.resizeTextForBestFit = true;

@@ -103,7 +103,7 @@ namespace RENSAREN.World
 
             // Everything below goes into a scrolling vertical list; the viewport image is made
             // fully transparent so the tiled frame background shows through.
-            RectTransform talkContent; MakeScrollList(npcFrame, new Vector2(18f, -18f), new Vector2(326f, 366f), out talkContent, false, new Vector2(), true);
+            Transform talkContent; MakeScrollList(npcFrame, new Vector2(18f, -18f), new Vector2(326f, 366f), out talkContent, false, new Vector2(), true);
             _npcTalk = new NpcTalkState { owner = this, talkContent = talkContent, ch = ch };
             Image c = talkContent.parent.GetComponent<Image>(); // viewport
             if (c != null) c.color = new Color(0f, 0f, 0f, 0f);

@@ -132,7 +132,7 @@ namespace RENSAREN.World
             var treePanel = MakeLearnPanel("LearnCatTreePanel", new Vector2(contentX, paneTop), new Vector2(treeW, paneH), spGreen);
             MakeLearnTitleBar(treePanel, "Chủng loại", treeW, spTitleBlue);
             
-            var scrollHost = MakeScrollList(treePanel, new Vector2(4, -29), new Vector2(treeW - 8, paneH - 33), out RectTransform treeList, false, default, true, out _learnRecipeScrollRect);
+            var scrollHost = MakeScrollList(treePanel, new Vector2(4, -29), new Vector2(treeW - 8, paneH - 33), out Transform treeList, false, default, true, out _learnRecipeScrollRect);
             if (scrollHost.TryGetComponent<Image>(out var scrollBg))
             {
                 scrollBg.color = new Color(0.025f, 0.028f, 0.034f, 0.78f);

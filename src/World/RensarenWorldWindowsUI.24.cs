@@ -293,7 +293,7 @@ namespace RENSAREN.World
                 else
                 {
                     if (owner._mapWin != null) owner._mapWin.SetActive(false);
-                    wm.TeleportToCity(city.id);
+                    wm.TeleportToCity(city.id, 0);
                 }
             }
         }

@@ -186,7 +186,7 @@ public partial class RensarenWorldWindowsUI : MonoBehaviour
                     // The list is rebuilt before the map refresh so the selection highlight
                     // matches the new focus.
                     RefreshMapGuideList();
-                    RefreshMap(expandMapWhenOpening: true, focusUv: targetUv, focusZoom: 2.35f);
+                    RefreshMap(true, targetUv, 2.35f);
                 });
             }
             RefreshMapGuideDetail();
@@ -253,7 +253,7 @@ public partial class RensarenWorldWindowsUI : MonoBehaviour
                     _mapWorldMode = true;
                     _mapCityDetailMode = false;
                     RefreshMapGuideList();
-                    RefreshMap(expandMapWhenOpening: true, focusUv: new Vector2(capGm.u, capGm.v), focusZoom: 2.75f);
+                    RefreshMap(true, new Vector2(capGm.u, capGm.v), 2.75f);
                 });
             }
             RefreshMapGuideDetail();
@@ -321,7 +321,7 @@ public partial class RensarenWorldWindowsUI : MonoBehaviour
                     _mapWorldMode = true;
                     _mapCityDetailMode = false;
                     RefreshMapGuideList();
-                    RefreshMap(expandMapWhenOpening: true, focusUv: new Vector2(capGm.u, capGm.v), focusZoom: 2.75f);
+                    RefreshMap(true, new Vector2(capGm.u, capGm.v), 2.75f);
                 });
             }
             RefreshMapGuideDetail();
@@ -397,7 +397,7 @@ public partial class RensarenWorldWindowsUI : MonoBehaviour
                     _hud.ShowToast("Đang ở khu vực này!");
                     return;
                 }
-                mgr.TeleportToCity(_mapInspectCityId);
+                mgr.TeleportToCity(_mapInspectCityId, 0);
                 return;
             }
             _hud.ShowToast("Hãy chọn một quái vật hoặc Boss trong danh sách trước!");

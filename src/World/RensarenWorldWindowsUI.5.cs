@@ -271,8 +271,8 @@ namespace RENSAREN.World
                     s.nameSelf || s.nameMonster || s.nameNpc || s.nameOtherChar);
             // Ngôn ngữ — đồng bộ RensarenLocalization + layout/part taskbar, đổi chữ mọi panel không rebuild UI.
             int prevLang = RensarenLocalization.CurrentLanguageId;
-            // The HUD layout is included only when the display mode is being applied.
-            RensarenLocalization.SetLanguage(s.langId, includeHudLayout: applyDisplayMode);
+            // The language is saved only when options are applied, not when they are loaded at start.
+            RensarenLocalization.SetLanguage(s.langId, applyDisplayMode);
             // When the language id is unchanged, the window titles and all live text are refreshed
             // here explicitly.
             if (s.langId == prevLang)
@@ -414,7 +414,7 @@ namespace RENSAREN.World
 
         Button MakeSysMenuButton(Transform parent, string name, Vector2 pos, Vector2 size, string label, System.Action onClick)
         {
-            var r = _hud.MakeBox(parent, name, new Vector2(0f, 1f), new Vector2(0f, 1f), pos, size, Color.white, layoutAlpha: 1f, addPicker: false);
+            var r = _hud.MakeBox(parent, name, new Vector2(0f, 1f), new Vector2(0f, 1f), pos, size, Color.white, 1f, false);
             var img = r.GetComponent<UnityEngine.UI.Image>();
             // If the system button sprite is missing, the common mid button is used. If both are
             // missing, the flat color below is used instead.
@@ -439,7 +439,7 @@ namespace RENSAREN.World
 
         Button MakeSysPk2Btn(Transform parent, string name, Vector2 pos, Vector2 size, string label, System.Action onClick, Color? tint = null, int fontSize = 11)
         {
-            var r = _hud.MakeBox(parent, name, new Vector2(0f, 1f), new Vector2(0f, 1f), pos, size, tint ?? Color.white, layoutAlpha: 1f, addPicker: false);
+            var r = _hud.MakeBox(parent, name, new Vector2(0f, 1f), new Vector2(0f, 1f), pos, size, tint ?? Color.white, 1f, false);
             var img = r.GetComponent<UnityEngine.UI.Image>();
             var pk2 = UiSp("interface/ifcommon/com_button.png");
             img.sprite = pk2;

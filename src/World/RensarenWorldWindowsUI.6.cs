@@ -101,7 +101,7 @@ namespace RENSAREN.World
                     CloseAll();
                     if (_hud.World?.CurrentCity != null)
                     {
-                        _hud.World.TeleportToCity(_hud.World.CurrentCity.id);
+                        _hud.World.TeleportToCity(_hud.World.CurrentCity.id, 0);
                     }
                 }, 10); bY -= 40f;
 
@@ -140,7 +140,7 @@ namespace RENSAREN.World
             // Only windows that are currently visible are resynced or rebuilt. Closed windows
             // refresh when they are next opened.
             if (_equipPreviewStage != null && _invWin != null && _invWin.activeSelf)
-                _equipPreviewStage.SyncCharacter(sc, syncEquipment: true);
+                _equipPreviewStage.SyncCharacter(sc, true);
 
             if (_invWin != null && _invWin.activeSelf)
                 RefreshInventory();

@@ -368,7 +368,7 @@ namespace RENSAREN.World
                     {
                         CloseAll();
                         var menu = _hud.GetComponent<RensarenMenuFeatureWindowsUI>();
-                        if (menu != null) menu.ToggleWindow("party");
+                        if (menu != null) menu.Toggle("party");
                     }, 10);
                 }
             }

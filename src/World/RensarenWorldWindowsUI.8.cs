@@ -235,7 +235,7 @@ namespace RENSAREN.World
             return "interface/ifcommon/com_itemsign.png";
         }
 
-        internal static string BuildItemTooltipTitle(RensarenGameItemDef def, int optLevel, int count = 1, bool hasMagicOpts = false)
+        internal static string BuildItemTooltipTitle(RensarenGameItemDef def, int optLevel = 0, int count = 1, bool hasMagicOpts = false)
         {
             if (def == null) return "";
             string plusStr = optLevel > 0 ? string.Format(" (+{0})", optLevel) : "";
@@ -295,7 +295,7 @@ namespace RENSAREN.World
             return cleaned.Trim();
         }
 
-        internal static string BuildItemTooltipBody(RensarenSavedCharacter ch, RensarenGameItemDef def, bool isEquipped)
+        internal static string BuildItemTooltipBody(RensarenSavedCharacter ch, RensarenGameItemDef def, bool isEquipped = false)
         {
             // This overload passes fixed defaults: option level 0, the value 50, count 0, and null
             // for the remaining optional data.
