@@ -376,9 +376,11 @@ namespace RENSAREN.World
                         s.gameObject.AddComponent<RensarenHudSimpleTooltip>().Configure(
                             _hud, () => $"{capIt.name}\nGiá: {capPr:N0} {capCur}" + taxLine,
                             () => $"{BuildItemTooltipBody(ch, capIt)}\n\n{buyHint}");
-                        // Left click here only plays a sound. Quick purchase of one unit at the
-                        // captured price happens on right click.
-                        s.gameObject.AddComponent<Button>().onClick.AddListener(() => RensarenAudioManager.Instance?.PlayUiClick());
+                        // Left click opens the quantity dialog for trade goods and stackable
+                        // items and buys anything else at once, as the hint says. Quick purchase
+                        // of one unit at the captured price happens on right click.
+                        var slotClick = new ShopItemSlot { capIt = capIt, capPr = capPr, capCur = capCur, capDev = capDev, isTradeGood = isTradeGood, context = NewStoreContext() };
+                        s.gameObject.AddComponent<Button>().onClick.AddListener(slotClick.OnClick);
                         s.gameObject.AddComponent<RensarenPointerRightClick>().OnRightClick = () => { BuyNpcShopGood(capIt.code, 1, capPr, capDev); RensarenAudioManager.Instance?.PlayUiClick(); };
                     }
                 }
