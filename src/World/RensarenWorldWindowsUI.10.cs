@@ -381,8 +381,9 @@ namespace RENSAREN.World
                         var draggable = go.AddComponent<RensarenDraggableInvItemSlot>();
                         var button = go.AddComponent<Button>();
                         // Selecting a slot does a full rebuild, so the gold border moves to the
-                        // new slot.
-                        button.onClick.AddListener(() => { this._selectedInvIdx = globalIdx; this.RefreshInventory(); });
+                        // new slot. The rebuild replaces the slot, so the second click of a double
+                        // click lands on a new object; a click on the selected slot opens the menu.
+                        button.onClick.AddListener(() => { if (this._selectedInvIdx == globalIdx) { openAction(); return; } this._selectedInvIdx = globalIdx; this.RefreshInventory(); });
 
                         var rc = go.AddComponent<RensarenPointerRightClick>();
                         rc.OnRightClick = openAction;
