@@ -343,7 +343,7 @@ namespace RENSAREN.World
                 var inWin = _hud.MakeBox(ov, "ConfirmWin", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(328, 160), new Color(0.06f, 0.065f, 0.075f, 0.99f), 0.5f);
                 inWin.pivot = new Vector2(0.5f, 0.5f); if (bgB != null) { var iw = inWin.GetComponent<Image>(); iw.sprite = bgB; iw.type = Image.Type.Tiled; iw.color = Color.white; }
                 AddInnerFrame(inWin, "interface/inventory/int_window_");
-                var iHdr = _hud.MakeBox(inWin, "Hdr", new Vector2(0, 1), new Vector2(1, 1), new Vector2(8, -8), new Vector2(-16, 22), new Color(0.10f, 0.11f, 0.13f, 0.96f), anchorZeroMeansFull: true);
+                var iHdr = _hud.MakeBox(inWin, "Hdr", new Vector2(0, 1), new Vector2(1, 1), new Vector2(8, -8), new Vector2(-16, 22), new Color(0.10f, 0.11f, 0.13f, 0.96f));
                 var iT = _hud.MakeText(iHdr, "T", Vector2.zero, new Vector2(312, 22), 10, TextAnchor.MiddleCenter, new Color(1f, 0.94f, 0.65f, 1f), true); iT.fontStyle = FontStyle.Bold;
                 iT.text = showPendingReg ? "Cửa sổ xác nhận đăng bán" : "Chỉnh sửa giá bày bán";
 

@@ -304,28 +304,26 @@ namespace RENSAREN.World
                 // One rng draw is used per offer, and the whole offer list is cleared first, so
                 // calling this again rebuilds the market from scratch.
                 var sellerInfo = def.race == 1 ? euSellers[rng.Next(euSellers.Length)] : chSellers[rng.Next(chSellers.Length)];
+                ClassifyItemForStallNetwork(def, out var cKey, out var tKey);
                 _marketOffers.Add(new MarketOffer
                 {
-                    id = nextId++,
-                    code = def.code,
-                    name = def.name,
-                    iconPath = def.icon,
+                    offerId = nextId++,
+                    itemId = def.id,
+                    classKey = cKey,
+                    typeKey = tKey,
                     seller = sellerInfo.Item1,
                     city = sellerInfo.Item2,
                     count = count,
                     goldPrice = total,
-                    race = def.race,
-                    degree = def.degree,
-                    sealTier = def.sealTier,
-                    reqLevel = def.reqLevel,
-                    optLevel = opt,
-                    tipReq = tipReq
+                    degree = Mathf.Max(1, def.degree),
+                    reqLevel = Mathf.Max(1, def.reqLevel),
+                    optLevel = opt
                 });
             }
 
             void AddByCode(string itemCode, int count, long total, int opt = 0, bool tipReq = false)
             {
-                Add(wdb.GetItem(itemCode), count, total, opt, tipReq);
+                Add(wdb.GetItemByCode(itemCode), count, total, opt, tipReq);
             }
 
             // Công thức Rèn

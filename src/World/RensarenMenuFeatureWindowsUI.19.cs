@@ -42,7 +42,7 @@ namespace RENSAREN.World
             MakeTabBtn(_fortContent, "FTab2", new Vector2(288, -2), new Vector2(140, 24), "Quản lý Thuế", _fortTab == 2, () => { _fortTab = 2; RefreshFortress(); }, "interface/ifcommon/com_tab_on.png", "interface/ifcommon/com_tab_off.png", 10);
 
             // Main Panel Area
-            RectTransform panel = _hud.MakeBox(_fortContent, "FortPanel", new Vector2(0, 1), new Vector2(0, 1), new Vector2(6, -26), new Vector2(424, 414), new Color(0.055f, 0.060f, 0.072f, 0.98f), 1f, false);
+            RectTransform panel = _fortPanel = _hud.MakeBox(_fortContent, "FortPanel", new Vector2(0, 1), new Vector2(0, 1), new Vector2(6, -26), new Vector2(424, 414), new Color(0.055f, 0.060f, 0.072f, 0.98f), 1f, false);
             // The tiled background is only added when this sprite loads; otherwise the panel keeps
             // its plain box colour.
             Sprite bgB = UiSp("interface/ifcommon/bg_tile/com_bg_tile_b.png");
@@ -61,7 +61,7 @@ namespace RENSAREN.World
                 _hud.MakeText(polFrame, "FeeNote", new Vector2(14, -56), new Vector2(372, 16), 9, TextAnchor.MiddleLeft, new Color(0.80f, 0.84f, 0.88f, 1f)).text = "Phí đăng ký: Trường An / Hòa Điền 1,000,000 Vàng • Sơn Tặc 500,000 Vàng";
 
                 // --- [2] FORTRESS REGISTRY TABLE (FortressList_Bg style) ---
-                RectTransform tableBg = _hud.MakeBox(panel, "FortTable", new Vector2(0, 1), new Vector2(0, 1), new Vector2(12, -102), new Vector2(400, 186), new Color(0.04f, 0.044f, 0.055f, 0.96f), 1f, false);
+                RectTransform tableBg = _fortTableBox = _hud.MakeBox(panel, "FortTable", new Vector2(0, 1), new Vector2(0, 1), new Vector2(12, -102), new Vector2(400, 186), new Color(0.04f, 0.044f, 0.055f, 0.96f), 1f, false);
                 AddInnerFrame(tableBg, "interface/ifcommon/com_blacksquare_");
                 // The header helpers read this field instead of taking a sprite argument, so it
                 // has to be set before the FortHeader calls.
@@ -167,7 +167,7 @@ namespace RENSAREN.World
                 Text glHdr = _hud.MakeText(panel, "AppHdr", new Vector2(24, -148), new Vector2(376, 18), 10, TextAnchor.MiddleLeft, new Color(1f, 0.94f, 0.68f, 1f));
                 glHdr.text = "<b>Danh sách Bang hội tham chiến:</b>";
 
-                RectTransform glBox = _hud.MakeBox(panel, "GuildListBox", new Vector2(0, 1), new Vector2(0, 1), new Vector2(20, -170), new Vector2(384, 224), new Color(0.04f, 0.044f, 0.055f, 0.96f), 1f, false);
+                RectTransform glBox = _fortGuildBox = _hud.MakeBox(panel, "GuildListBox", new Vector2(0, 1), new Vector2(0, 1), new Vector2(20, -170), new Vector2(384, 224), new Color(0.04f, 0.044f, 0.055f, 0.96f), 1f, false);
                 AddInnerFrame(glBox, "interface/ifcommon/com_blacksquare_");
                 // Set again here because the guild header helpers read it and this tab does not
                 // run the tab 0 code.

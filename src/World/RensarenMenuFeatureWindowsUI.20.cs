@@ -348,7 +348,7 @@ namespace RENSAREN.World
                             _tradeOfferInvIndices.Add(idx);
                         }
                         RefreshTrade();
-                    }, enabled: true, highlight: offered);
+                    }, compactWidth: true, highlight: offered);
                 }
             }
             else if (_tradePanelMode == 2)

@@ -216,7 +216,7 @@ namespace RENSAREN.World
                 // When the selection count is at least the number of targets, the button clears
                 // everything; otherwise it selects all. Selected names no longer in the list still
                 // count toward this comparison.
-                selAllBtn.gameObject.AddComponent<Button>().onClick.AddListener(() => { if (_mailMultiSelected.Count >= targets.Count) _mailMultiSelected.Clear(); else _mailMultiSelected = targets.ConvertAll(t => t.Name); RefreshMailbox(); });
+                selAllBtn.gameObject.AddComponent<Button>().onClick.AddListener(() => { if (_mailMultiSelected.Count >= targets.Count) _mailMultiSelected.Clear(); else _mailMultiSelected.UnionWith(targets.ConvertAll(t => t.Name)); RefreshMailbox(); });
 
                 RectTransform mHdr = _hud.MakeBox(multiBox, "NameHdr", new Vector2(0, 1), new Vector2(0, 1), new Vector2(67, -4), new Vector2(265, 22), Color.white);
                 mHdr.GetComponent<Image>().sprite = subjSp;

@@ -30,6 +30,8 @@ namespace RENSAREN.World
             public int optLevel;
             public bool isPlayerStall;
             public bool sold;
+            /// <summary>A quest that buying this offer unlocks; none of the seeded offers has one.</summary>
+            public string buffedQuestName;
         }
 
         private void RefreshFanpage()
@@ -189,7 +191,7 @@ namespace RENSAREN.World
                     RefreshAlchemy();
                     return true;
                 }
-                _hud?.ShowToast("Chỉ có thể đặt Vũ khí / Giáp trụ hoặc Đá Khảm vào Khảm Kim Thuật!", isError: true);
+                _hud?.ShowToast("Chỉ có thể đặt Vũ khí / Giáp trụ hoặc Đá Khảm vào Khảm Kim Thuật!", true);
                 return false;
             }
 
@@ -210,7 +212,7 @@ namespace RENSAREN.World
                 }
                 else
                 {
-                    _hud?.ShowToast("Ô Dỡ bỏ chỉ nhận phụ phẩm Giả Kim có thể tách thành Nguyên Tố!", isError: true);
+                    _hud?.ShowToast("Ô Dỡ bỏ chỉ nhận phụ phẩm Giả Kim có thể tách thành Nguyên Tố!", true);
                     return false;
                 }
             }
@@ -230,7 +232,7 @@ namespace RENSAREN.World
                 }
                 else
                 {
-                    _hud?.ShowToast("Ô Tháo rời chỉ nhận trang bị (Vũ khí, Khiên, Giáp, Trang sức)!", isError: true);
+                    _hud?.ShowToast("Ô Tháo rời chỉ nhận trang bị (Vũ khí, Khiên, Giáp, Trang sức)!", true);
                     return false;
                 }
             }
@@ -252,7 +254,7 @@ namespace RENSAREN.World
                 }
                 else
                 {
-                    _hud?.ShowToast("Ô Sản xuất chỉ nhận Tấm Lót Bích Ngọc / Hồng Ngọc!", isError: true);
+                    _hud?.ShowToast("Ô Sản xuất chỉ nhận Tấm Lót Bích Ngọc / Hồng Ngọc!", true);
                     return false;
                 }
             }
@@ -312,7 +314,7 @@ namespace RENSAREN.World
                 }
                 else
                 {
-                    _hud?.ShowToast($"Không thể đặt [{d.name}] vào thẻ Giả Kim Thuật hiện tại!", isError: true);
+                    _hud?.ShowToast($"Không thể đặt [{d.name}] vào thẻ Giả Kim Thuật hiện tại!", true);
                     return false;
                 }
             }

@@ -406,7 +406,7 @@ namespace RENSAREN.World
             }
         }
 
-        private sealed class WeaponPickerScope
+        private sealed partial class WeaponPickerScope
         {
             public HashSet<int> seenW;
             public int shownW;

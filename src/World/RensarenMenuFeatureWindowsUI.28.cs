@@ -73,7 +73,7 @@ namespace RENSAREN.World
         {
             internal void cek(string hName, float x, float w, string lbl, ref nv a)
             {
-                RectTransform rect = cee._hud.MakeBox(a.rightCol, hName, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -5f), new Vector2(w, 23f), Color.white, 1f, showPanel: false);
+                RectTransform rect = cee._hud.MakeBox(a.rightCol, hName, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -5f), new Vector2(w, 23f), Color.white, 1f, false);
                 Image component = rect.GetComponent<Image>();
                 // Uses the sliced sprite when it is set, otherwise a flat dark fill, so the header
                 // still shows without the sprite.
@@ -87,7 +87,7 @@ namespace RENSAREN.World
                     component.color = new Color(0.14f, 0.16f, 0.2f, 0.96f);
                 }
 
-                cee._hud.MakeText(rect, "T", new Vector2(3f, -2f), new Vector2(w - 6f, 19f), 9, TextAnchor.MiddleCenter, new Color(1f, 0.93f, 0.64f, 1f), bold: true).text = lbl;
+                cee._hud.MakeText(rect, "T", new Vector2(3f, -2f), new Vector2(w - 6f, 19f), 9, TextAnchor.MiddleCenter, new Color(1f, 0.93f, 0.64f, 1f), true).text = lbl;
             }
 
             internal void cel()
@@ -121,7 +121,7 @@ namespace RENSAREN.World
             internal void cep()
             {
                 string msg;
-                if (jt.TrySellAllCargo(runeBonus: false, out long gold, out long xp, out msg))
+                if (jt.TrySellAllCargo(atThiefDen: false, out long gold, out long xp, out msg))
                 {
                     cee._jobLastMsg = "<color=#7cff98><b>" + msg + "</b></color>";
                 }
@@ -206,7 +206,7 @@ namespace RENSAREN.World
             internal void ceu()
             {
                 string msg;
-                if (jt.TrySellAllCargo(runeBonus: true, out long gold, out long xp, out msg))
+                if (jt.TrySellAllCargo(atThiefDen: true, out long gold, out long xp, out msg))
                 {
                     cee._jobLastMsg = "<color=#7cff98><b>" + msg + "</b></color>";
                 }
@@ -335,13 +335,13 @@ namespace RENSAREN.World
                 string bodyText = ((cfq._mailBodyInput != null) ? cfq._mailBodyInput.text : cfq._mailDraftBody)?.Trim() ?? "";
                 if (string.IsNullOrEmpty(recipientName))
                 {
-                    cfq._hud.ShowToast("Hãy nhập tên nhân vật nhận thư!", warning: true);
+                    cfq._hud.ShowToast("Hãy nhập tên nhân vật nhận thư!", true);
                     return;
                 }
 
                 if (string.IsNullOrEmpty(bodyText))
                 {
-                    cfq._hud.ShowToast("Hãy nhập nội dung thư!", warning: true);
+                    cfq._hud.ShowToast("Hãy nhập nội dung thư!", true);
                     return;
                 }
 
@@ -356,7 +356,7 @@ namespace RENSAREN.World
                 // mailbox rejects the send without clearing the draft fields.
                 if (ch.letters.Count >= MaxMailboxCapacity)
                 {
-                    cfq._hud.ShowToast("Hộp thư đã đầy (tối đa 50 thư), hãy xóa bớt thư cũ!", warning: true);
+                    cfq._hud.ShowToast("Hộp thư đã đầy (tối đa 50 thư), hãy xóa bớt thư cũ!", true);
                     return;
                 }
 
@@ -383,7 +383,7 @@ namespace RENSAREN.World
                 cfq._mailDraftTitle = "";
                 cfq._mailDraftBody = "";
                 cfq._mailMode = 0;
-                cfq._hud.ShowToast("Đã gửi thư thành công đến [" + recipientName + "]!", warning: true);
+                cfq._hud.ShowToast("Đã gửi thư thành công đến [" + recipientName + "]!", true);
                 cfq.RefreshMailbox();
             }
 
@@ -397,7 +397,7 @@ namespace RENSAREN.World
             {
                 if (cfq._mailMultiSelected.Count == 0)
                 {
-                    cfq._hud.ShowToast("Hãy chọn ít nhất 1 người nhận!", warning: true);
+                    cfq._hud.ShowToast("Hãy chọn ít nhất 1 người nhận!", true);
                     return;
                 }
 
@@ -419,7 +419,7 @@ namespace RENSAREN.World
 
             internal void cfz(string n, float x, float w, string lbl, Action onClick)
             {
-                RectTransform rect = cfq._hud.MakeBox(inboxBox, n, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -4f), new Vector2(w, 22f), Color.white, 1f, showPanel: false);
+                RectTransform rect = cfq._hud.MakeBox(inboxBox, n, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -4f), new Vector2(w, 22f), Color.white, 1f, false);
                 Image component = rect.GetComponent<Image>();
                 component.sprite = colSp;
                 // The sprite is assigned first, even when it is null. The fallback colour is only
@@ -429,7 +429,7 @@ namespace RENSAREN.World
                     component.color = new Color(0.14f, 0.14f, 0.16f, 0.96f);
                 }
 
-                Text text = cfq._hud.MakeText(rect, "T", Vector2.zero, new Vector2(w, 22f), 10, TextAnchor.MiddleCenter, new Color(1f, 0.94f, 0.72f, 1f), bold: true);
+                Text text = cfq._hud.MakeText(rect, "T", Vector2.zero, new Vector2(w, 22f), 10, TextAnchor.MiddleCenter, new Color(1f, 0.94f, 0.72f, 1f), true);
                 text.fontStyle = FontStyle.Bold;
                 text.text = lbl;
                 Button button = rect.gameObject.AddComponent<Button>();
@@ -503,7 +503,7 @@ namespace RENSAREN.World
                 // removed.
                 if (cfq._mailSelectedId <= 0 || !ch.letters.Exists(cfr ?? (cfr = new Predicate<RensarenLetterEntry>(cgh))))
                 {
-                    cfq._hud.ShowToast("Hãy chọn 1 thư cần đọc!", warning: true);
+                    cfq._hud.ShowToast("Hãy chọn 1 thư cần đọc!", true);
                 }
                 else
                 {
@@ -522,7 +522,7 @@ namespace RENSAREN.World
                 RensarenLetterEntry item = ch.letters.Find(cfs ?? (cfs = new Predicate<RensarenLetterEntry>(cgj)));
                 if (item == null)
                 {
-                    cfq._hud.ShowToast("Hãy chọn thư cần xóa!", warning: true);
+                    cfq._hud.ShowToast("Hãy chọn thư cần xóa!", true);
                     return;
                 }
 
@@ -532,7 +532,7 @@ namespace RENSAREN.World
                 cfq._mailSelectedId = ((ch.letters.Count > 0) ? ch.letters[0].id : (-1));
                 RensarenSaveProfileStore.Save();
                 cfq._hud.RefreshMailboxHudBadge();
-                cfq._hud.ShowToast("Đã xóa thư khỏi Hộp thư.", warning: true);
+                cfq._hud.ShowToast("Đã xóa thư khỏi Hộp thư.", true);
                 cfq.RefreshMailbox();
             }
 
@@ -601,7 +601,7 @@ namespace RENSAREN.World
                 letter.attachmentClaimed = true;
                 RensarenSaveProfileStore.Save();
                 RensarenAudioManager.Instance?.PlayLevelUp();
-                cgm.cfq._hud.ShowToast("Đã nhận toàn bộ quà đính kèm trong thư!", warning: true);
+                cgm.cfq._hud.ShowToast("Đã nhận toàn bộ quà đính kèm trong thư!", true);
                 cgm.cfq._owner.RefreshOpenWindows();
                 cgm.cfq.RefreshMailbox();
             }
@@ -627,7 +627,7 @@ namespace RENSAREN.World
                 cgm.cfq._mailMode = 0;
                 RensarenSaveProfileStore.Save();
                 cgm.cfq._hud.RefreshMailboxHudBadge();
-                cgm.cfq._hud.ShowToast("Đã xóa thư.", warning: true);
+                cgm.cfq._hud.ShowToast("Đã xóa thư.", true);
                 cgm.cfq.RefreshMailbox();
             }
         }

@@ -114,7 +114,7 @@ namespace RENSAREN.World
                 if (selDef == null) {
                     var msg = _hud.MakeText(cosPanel, "NoGrabPet", new Vector2(26, -108), new Vector2(282, 88), 11, TextAnchor.MiddleCenter, new Color(0.86f, 0.88f, 0.9f, 1f));
                     msg.text = "<color=#88ff99>Chưa sở hữu Thú nhặt đồ</color>\n\nSở hữu Khỉ Nhặt Đồ hoặc Thỏ Nhặt Đồ tại Item Mall (F10) để tự động chạy nhặt Vàng & Vật phẩm vào túi 28 ô!";
-                    MakePk2Btn(cosPanel, "BtnMallGrabEmpty", new Vector2(90, -220), new Vector2(154, 26), "Mở Item Mall (F10)", () => { _hud.World?.ToggleMallWindow(); }, null, 10, "interface/ifcommon/com_button.png");
+                    MakePk2Btn(cosPanel, "BtnMallGrabEmpty", new Vector2(90, -220), new Vector2(154, 26), "Mở Item Mall (F10)", () => { _hud.ToggleItemMallWindow(this); }, null, 10, "interface/ifcommon/com_button.png");
                     return;
                 }
 
@@ -159,7 +159,7 @@ namespace RENSAREN.World
                 if (ext > 0) MakePk2Btn(cosPanel, "BtnExtClock", new Vector2(26, -292), new Vector2(138, 26), $"Gia hạn +28 ngày (x{ext})", () => { int left = 28 - ch.grabPetRentalDays; if (left > 0) { int use = Math.Min(left, CountItemByCode(ch, "ITEM_COS_P_EXTENSION")); ch.grabPetRentalDays += use * 28; RensarenWorldManager.ConsumeInventoryByCode(ch, "ITEM_COS_P_EXTENSION", use); comp?.UnsummonCompanionPet(); } RefreshGrabPetWindow(); }, null, 9, "interface/ifcommon/com_button.png");
                 else MakePk2Btn(cosPanel, "BtnQuickGrabSet", new Vector2(26, -292), new Vector2(138, 26), "Cài đặt tự nhặt", () => { _petGrabTab = 2; RefreshGrabPetWindow(); ApplyWindowsMenuSkins(); }, null, 10, "interface/ifcommon/com_button.png");
                 // Opens the same mall toggle as the empty-state button.
-                MakePk2Btn(cosPanel, "BtnGrabMall", new Vector2(170, -292), new Vector2(138, 26), "Cửa hàng Thú (F10)", () => { _hud.World?.ToggleMallWindow(); }, null, 10, "interface/ifcommon/com_button.png");
+                MakePk2Btn(cosPanel, "BtnGrabMall", new Vector2(170, -292), new Vector2(138, 26), "Cửa hàng Thú (F10)", () => { _hud.ToggleItemMallWindow(this); }, null, 10, "interface/ifcommon/com_button.png");
             } else if (_petGrabTab == 1) {
                 // Tab Hành trang
                 var invBg = _hud.MakeBox(cosPanel, "InvBg", new Vector2(0, 1), new Vector2(0, 1), new Vector2(20, -18), new Vector2(294, 322), Color.white);
