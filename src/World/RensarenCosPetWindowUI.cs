@@ -1,3 +1,4 @@
+using RENSAREN.Core;
 using RENSAREN.Data;
 
 namespace RENSAREN.World

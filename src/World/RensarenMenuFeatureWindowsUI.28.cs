@@ -93,7 +93,7 @@ namespace RENSAREN.World
             internal void cel()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
-                cee.SetOpen("job", v: false);
+                cee.SetOpen("job", false);
                 cee._owner?.OpenCurrentCitySpecialtyShop();
             }
 
@@ -105,13 +105,13 @@ namespace RENSAREN.World
 
             internal void cen()
             {
-                cee.SetOpen("job", v: false);
+                cee.SetOpen("job", false);
                 cee._owner?.OpenCurrentCitySpecialtyShop();
             }
 
             internal void ceo()
             {
-                cee.SetOpen("pet_transport", v: true);
+                cee.SetOpen("pet_transport", true);
             }
 
             /// <summary>
@@ -144,7 +144,7 @@ namespace RENSAREN.World
                 if (jt.TryStartHunterPatrol(out msg))
                 {
                     cee._jobLastMsg = "<color=#78e8ff>" + msg + "</color>";
-                    cee.SetOpen("job", v: false);
+                    cee.SetOpen("job", false);
                 }
                 else
                 {
@@ -160,7 +160,7 @@ namespace RENSAREN.World
                 if (jt.TryHireAlliedHunterEscort(out msg))
                 {
                     cee._jobLastMsg = "<color=#68ffc2>" + msg + "</color>";
-                    cee.SetOpen("job", v: false);
+                    cee.SetOpen("job", false);
                 }
                 else
                 {
@@ -193,7 +193,7 @@ namespace RENSAREN.World
                 if (jt.TryStartThiefAmbush(out msg))
                 {
                     cee._jobLastMsg = "<color=#ff9878>" + msg + "</color>";
-                    cee.SetOpen("job", v: false);
+                    cee.SetOpen("job", false);
                 }
                 else
                 {
@@ -748,7 +748,7 @@ namespace RENSAREN.World
         private int _targetRole;
         private Image _bg;
 
-        public void Configure(RensarenMenuFeatureWindowsUI owner, int targetRole, Image bg)
+        public void Configure(RensarenMenuFeatureWindowsUI owner, int targetRole, Image bg = null)
         {
             _owner = owner;
             _targetRole = targetRole;

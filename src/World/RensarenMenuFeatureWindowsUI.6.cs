@@ -421,13 +421,14 @@ namespace RENSAREN.World
             // charm; each lookup below is short-circuited for them.
             bool isNasrunEquip = selDef != null && selDef.slot == "avatar_spirit";
             int pTier = 0;
-            bool hasPow = !isNasrunEquip && RensarenWorldManager.FindLuckyPowderForDegree(ch, eqD, out _, out pTier, out var selPow);
+            RensarenGameItemDef selPow = null, selC100 = null, selCharm = null;
+            bool hasPow = !isNasrunEquip && RensarenWorldManager.FindLuckyPowderForDegree(ch, eqD, out _, out pTier, out selPow);
             int lPow = hasPow && selPow != null ? CountItemByCode(ch, selPow.code) : 0;
-            bool hasC100 = !isNasrunEquip && RensarenWorldManager.FindRatio100Catalyst(ch, out _, out var selC100);
+            bool hasC100 = !isNasrunEquip && RensarenWorldManager.FindRatio100Catalyst(ch, out _, out selC100);
             int c100 = hasC100 && selC100 != null ? CountItemByCode(ch, selC100.code) : 0;
             // A protection charm is only looked for at degree 12 and above, and is matched on the
             // item's seal tier as well as its degree.
-            bool hasCharm = !isNasrunEquip && eqD >= 12 && RensarenWorldManager.FindD12ProtectionCharm(ch, eqD, selDef != null ? selDef.sealTier : 0, out _, out var selCharm);
+            bool hasCharm = !isNasrunEquip && eqD >= 12 && RensarenWorldManager.FindD12ProtectionCharm(ch, eqD, selDef != null ? selDef.sealTier : 0, out _, out selCharm);
             int charmCnt = hasCharm && selCharm != null ? CountItemByCode(ch, selCharm.code) : 0;
 
             // Update new module-based elements
@@ -956,7 +957,7 @@ namespace RENSAREN.World
                     bool isOpenHole = (i < emptyHoles);
                     // A stone is matched by its own slot field, not by list position, so a gap in
                     // socketStones is handled.
-                    var sEntry = isOpenHole ? (_alchEquipInvIdx >= 0 ? (selEnt?.socketStones?.Find(s => s != null && s.slot == capSi)) : null) : null;
+                    var sEntry = isOpenHole ? (_alchEquipInvIdx >= 0 ? (selEnt?.socketStones?.Find(s => s != null && s.slotIndex == capSi)) : null) : null;
                     var sDef = sEntry != null ? db.GetItem(sEntry.stoneItemId) : null;
                     bool isSel = (_alchSelectedSocketSlot == capSi);
 

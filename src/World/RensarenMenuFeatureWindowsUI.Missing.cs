@@ -218,6 +218,12 @@ namespace RENSAREN.World
             else _alchScope.OnDisjointClick();
         }
 
+        /// <summary>OK of the confirm dialog: starts the fuse of the confirmed action kind.</summary>
+        private void CommitAlchAction(int actKind)
+        {
+            new AlchConfirmScope { pendingAct = actKind, scope = _alchScope }.OnConfirm();
+        }
+
         private void IssueCraftRecipeInit(int recipeId, int qty)
         {
             RensarenCraftRecipeDef rec = RensarenWorldDatabase.Instance?.CraftRecipes.Find(r => r != null && r.id == recipeId);
