@@ -355,7 +355,7 @@ namespace RENSAREN.World
                 // is not stolen. With no such cargo, the current city is used for both ends of the
                 // route.
                 int pickupCityForTable = ch.tradeCargo != null && ch.tradeCargo.Exists(x => !x.isStolen) ? ch.tradeCargo.Find(x => !x.isStolen).originCityId : cityId;
-                float camSpot = RensarenJobTradeSystem.GetRouteProfitMultiplier(pickupCityForTable, cityId, starTier, traderLvlAct);
+                float camSpot = RensarenJobTradeSystem.GetRouteProfitMultiplier(pickupCityForTable, cityId, starTier, traderLvlAct, false);
                 // This estimate assumes 383 gold per unit for all cargo, the same fallback unit
                 // price the table uses. For example, 500 units at a 1.5 multiplier come to about
                 // 287,250 gold.
@@ -403,7 +403,7 @@ namespace RENSAREN.World
                     int targetCityIdx = targets[s % targets.Length];
                     string destName = RensarenJobTradeSystem.GetCityShortName(targetCityIdx);
                     string specialDesc = $"Đặc sản {destName}";
-                    float mul = RensarenJobTradeSystem.GetRouteProfitMultiplier(viewCityId, targetCityIdx, starTier, traderLvlAct);
+                    float mul = RensarenJobTradeSystem.GetRouteProfitMultiplier(viewCityId, targetCityIdx, starTier, traderLvlAct, false);
                     int pctVal = Mathf.RoundToInt(mul * 100f);
 
                     RectTransform rowBox = _hud.MakeBox(quotationContent, $"GDR_TRADEINFO_QUOTATION_SLOT_{s:00}", new Vector2(0, 1), new Vector2(1, 1), Vector2.zero, new Vector2(0, 26f), Color.white, 1f, true);
