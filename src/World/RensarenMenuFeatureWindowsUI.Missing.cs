@@ -385,6 +385,13 @@ namespace RENSAREN.World
         private void Cmd(string cmd)
         {
             RensarenSavedCharacter ch = _hud.World?.Stats?.CharData;
+            // The register dialog is rebuilt on every toggle, so what was typed is kept first.
+            if (_ptmModal == 1 && _ptmRegTitleInput != null)
+            {
+                _ptmRegTitle = _ptmRegTitleInput.text.Trim();
+                if (int.TryParse(_ptmRegMinInput.text, out int mn)) _ptmRegMinLv = Mathf.Clamp(mn, 1, 140);
+                if (int.TryParse(_ptmRegMaxInput.text, out int mx)) _ptmRegMaxLv = Mathf.Clamp(mx, 1, 140);
+            }
             if (cmd == "pty_modal_cancel")
             {
                 _ptmModal = 0;
@@ -400,10 +407,8 @@ namespace RENSAREN.World
 
         private void ConfirmPartyRegister(RensarenSavedCharacter ch)
         {
-            string title = _ptmRegTitleInput != null ? _ptmRegTitleInput.text.Trim() : _ptmRegTitle;
+            string title = _ptmRegTitle;
             if (string.IsNullOrEmpty(title)) { _hud.ShowToast("Hãy nhập tiêu đề phòng Tổ đội!", true); return; }
-            int minLv = _ptmRegMinInput != null && int.TryParse(_ptmRegMinInput.text, out int mn) ? Mathf.Clamp(mn, 1, 140) : _ptmRegMinLv;
-            int maxLv = _ptmRegMaxInput != null && int.TryParse(_ptmRegMaxInput.text, out int mx) ? Mathf.Clamp(mx, 1, 140) : _ptmRegMaxLv;
             PartyRoom room = _ptmModalModifyMode ? _partyRooms.Find(r => r.roomId == _ptmSelectedRoomId) : null;
             if (room == null)
             {
@@ -412,14 +417,11 @@ namespace RENSAREN.World
             }
             room.title = title;
             room.purpose = _ptmRegPurpose;
-            room.minLv = minLv;
-            room.maxLv = maxLv;
+            room.minLv = _ptmRegMinLv;
+            room.maxLv = _ptmRegMaxLv;
             room.expShare = _ptmCreateExpShare;
             room.itemShare = _ptmCreateItemShare;
             room.maxMembers = _ptmCreateExpShare ? 8 : 4;
-            _ptmRegTitle = title;
-            _ptmRegMinLv = minLv;
-            _ptmRegMaxLv = maxLv;
             _ptmModal = 0;
             if (_ptmModalModifyMode)
             {
