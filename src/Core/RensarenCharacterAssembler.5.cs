@@ -241,7 +241,7 @@ namespace RENSAREN.Core
             return weaponItem;
         }
 
-        public void PlayActionState(string stateName, int weaponId, bool loop = true, float crossFade = -1f)
+        public void PlayActionState(string stateName, int weaponId, bool loop = true, float crossFade = -1f, bool forceRestart = false)
         {
             if (_charRoot == null || _meta == null) return;
             string normalizedState = (stateName ?? "idle").ToLowerInvariant();
@@ -259,8 +259,8 @@ namespace RENSAREN.Core
             }
             string stateKey = stateName + "_" + weaponId + "_" + loop;
             // Asking again for the same looping state does nothing, so it does not restart.
-            // One-shot requests always replay.
-            if (loop && string.Equals(_curActionKey, stateKey)) return;
+            // One-shot requests always replay, and so does a forced restart.
+            if (loop && !forceRestart && string.Equals(_curActionKey, stateKey)) return;
 
             RensarenItemDef weaponItem = ResolveWeaponItem(weaponId);
             string effectiveActionGroup = ResolveEffectiveActionGroup(MapWeaponToActionGroup(weaponItem));

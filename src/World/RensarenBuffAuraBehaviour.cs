@@ -303,14 +303,14 @@ namespace RENSAREN.World
 
             // ---- outer curtain: levelup01.bms cylinder + classic gold oval plate -----------------
             _outerPillarMat = TrackMat(RensarenEfpRuntime.MakeEfpMaterial(ovalTex, new Color(1.0f, 0.94f, 0.52f, 0.96f),
-                                                                    additive: true, intensity: 3.15f, uvRate: 1f));
+                                                                    true, 3.15f, 1f));
             var pillarPrefab = catalog?.GetModelPrefab("res/fx_bms/levelup01.bms");
             if (pillarPrefab != null)
             {
                 var sweep = Instantiate(pillarPrefab, transform);
                 sweep.name = "LvlUp_OuterCurtain";
                 RensarenEfpRuntime.StripColliders(sweep);
-                RensarenEfpRuntime.ApplyEfpMaterialRecursive(sweep, _outerPillarMat, alphaTest: false);
+                RensarenEfpRuntime.ApplyEfpMaterialRecursive(sweep, _outerPillarMat, false);
                 sweep.transform.localPosition = new Vector3(0f, 0.6f, 0f);
                 sweep.transform.localScale = new Vector3(1.85f, 2.35f, 1.85f);
                 _outerPillar = sweep.transform;
@@ -331,7 +331,7 @@ namespace RENSAREN.World
 
             // ---- inner vortex: cho-won-001/levelup02.bms rising spindle -------------------------
             _innerVortexMat = TrackMat(RensarenEfpRuntime.MakeEfpMaterial(wonTex, new Color(0.75f, 0.92f, 1.0f, 0.92f),
-                                                                    additive: true, intensity: 2.95f, uvRate: 1f));
+                                                                    true, 2.95f, 1f));
             var vortexPrefab = catalog?.GetModelPrefab("res/fx_bms/cho-won-001.bms")
                               ?? catalog?.GetModelPrefab("res/fx_bms/levelup02.bms");
             if (vortexPrefab != null)
@@ -339,7 +339,7 @@ namespace RENSAREN.World
                 var spindle = Instantiate(vortexPrefab, transform);
                 spindle.name = "LvlUp_InnerVortex";
                 RensarenEfpRuntime.StripColliders(spindle);
-                RensarenEfpRuntime.ApplyEfpMaterialRecursive(spindle, _innerVortexMat, alphaTest: false);
+                RensarenEfpRuntime.ApplyEfpMaterialRecursive(spindle, _innerVortexMat, false);
                 spindle.transform.localPosition = new Vector3(0f, 1.0f, 0f);
                 spindle.transform.localScale = new Vector3(1.45f, 5.2f, 1.45f);
                 _innerVortex = spindle.transform;
@@ -347,7 +347,7 @@ namespace RENSAREN.World
 
             // ---- ground rings: hoon-out-light-02 + ouras_hue (counter rotating) -----------------
             _ringAMat = TrackMat(RensarenEfpRuntime.MakeEfpMaterial(hoonTex, new Color(1.0f, 0.92f, 0.42f, 0.96f),
-                                                                additive: true, intensity: 3.1f, uvRate: 1f));
+                                                                true, 3.1f, 1f));
             var ringA = GameObject.CreatePrimitive(PrimitiveType.Quad);
             Destroy(ringA.GetComponent<Collider>());
             ringA.name = "LvlUp_GroundRingGold";
@@ -362,7 +362,7 @@ namespace RENSAREN.World
             _ringA = ringA.transform;
 
             _ringBMat = TrackMat(RensarenEfpRuntime.MakeEfpMaterial(hueTex, new Color(0.58f, 0.88f, 1.0f, 0.92f),
-                                                                additive: true, intensity: 2.95f, uvRate: 1f));
+                                                                true, 2.95f, 1f));
             var ringB = GameObject.CreatePrimitive(PrimitiveType.Quad);
             Destroy(ringB.GetComponent<Collider>());
             ringB.name = "LvlUp_GroundRingAura";
@@ -378,7 +378,7 @@ namespace RENSAREN.World
 
             // ---- launch core burst: demage05-01-b plate that pops then fades --------------------
             _coreFlareMat = TrackMat(RensarenEfpRuntime.MakeEfpMaterial(coreTex, new Color(1.0f, 0.95f, 0.65f, 1f),
-                                                                    additive: true, intensity: 3.3f, uvRate: 1f));
+                                                                    true, 3.3f, 1f));
             var core = GameObject.CreatePrimitive(PrimitiveType.Quad);
             Destroy(core.GetComponent<Collider>());
             core.name = "LvlUp_CoreBurst";
@@ -408,7 +408,7 @@ namespace RENSAREN.World
                 head.transform.SetParent(step.transform, false);
                 head.transform.localScale = Vector3.one * 5.2f;
                 var headColorStart = h == 0 ? new Color(1f, 0.92f, 0.45f, 1f) : new Color(0.62f, 0.9f, 1f, 1f);
-                var headMat = TrackMat(RensarenEfpRuntime.MakeEfpMaterial(sparkTex, headColorStart, additive: true, intensity: 3.2f, uvRate: 1f));
+                var headMat = TrackMat(RensarenEfpRuntime.MakeEfpMaterial(sparkTex, headColorStart, true, 3.2f, 1f));
                 var headRenderer = head.GetComponent<MeshRenderer>();
                 headRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 headRenderer.receiveShadows = false;
@@ -423,7 +423,7 @@ namespace RENSAREN.World
                 trail.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 trail.receiveShadows = false;
                 var trailMat = TrackMat(RensarenEfpRuntime.MakeEfpMaterial(RensarenVfxPlayer.GetSoftGlowTexture(), headColorStart,
-                                                                      additive: true, intensity: 2.85f, uvRate: 1f));
+                                                                      true, 2.85f, 1f));
                 trail.sharedMaterial = trailMat;
                 var gradient = new Gradient();
                 gradient.SetKeys(
@@ -455,7 +455,7 @@ namespace RENSAREN.World
                 sparkGo.transform.SetParent(transform, false);
                 var sparkColor = i % 3 == 0 ? new Color(0.7f, 0.94f, 1f, 1f) : new Color(1f, 0.92f, 0.48f, 1f);
                 var sparkMat = TrackMat(RensarenEfpRuntime.MakeEfpMaterial(sparkTex, sparkColor,
-                                                                      additive: true, intensity: 3f, uvRate: 1f));
+                                                                      true, 3f, 1f));
                 var sparkRenderer = sparkGo.GetComponent<MeshRenderer>();
                 sparkRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 sparkRenderer.receiveShadows = false;

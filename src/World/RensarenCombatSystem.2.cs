@@ -35,7 +35,7 @@ namespace RENSAREN.World
 
             string aniGroup = baseSk != null && !string.IsNullOrEmpty(baseSk.aniGroup) ? baseSk.aniGroup : null;
             float effClipDur = asm != null
-                ? asm.PlaySkillAction(aniGroup, aid, saved.weaponId, waitAttackTags: false, blendSec: 0.05f, targetDurSec: cycleSec * 0.94f)
+                ? asm.PlaySkillAction(aniGroup, aid, saved.weaponId, false, 0.05f, cycleSec * 0.94f)
                 : cycleSec;
             // A clip length of 0.1 s or less, or a missing assembler, falls back to the full cycle
             // so the hit timings below still have a usable base.
@@ -327,9 +327,9 @@ namespace RENSAREN.World
                 if (!isSuperlativeIce)
                 {
                     if (!string.IsNullOrEmpty(activeImbueSk.damageEfp))
-                        RensarenEfpRuntime.SpawnPhaseEfp(activeImbueSk.damageEfp, hitPoint, rot, RensarenVfxPlayer.ParseHexColor(activeImbueSk.hitColorHex), 0.72f, null, 0.85f);
+                        RensarenEfpRuntime.SpawnPhaseEfp(activeImbueSk.damageEfp, hitPoint, rot, RensarenVfxPlayer.ParseHexColor(activeImbueSk.hitColorHex, Color.white), 0.72f, null, 0.85f);
                     else if (!isRanged)
-                        RensarenVfxPlayer.SpawnSkillImpactVfx(activeImbueSk, target.transform.position, isRanged: false);
+                        RensarenVfxPlayer.SpawnSkillImpactVfx(activeImbueSk, target.transform.position, false);
                 }
             }
 

@@ -511,19 +511,19 @@ namespace RENSAREN.World
             
             if (wm.IsReviveUntouchable)
             {
-                wm.Hud?.ShowToast($"Bất khả xâm phạm - Không thể tấn công hoặc bị tấn công trong 5 giây! (Còn {Mathf.CeilToInt(wm.ReviveUntouchableRemaining)} giây)", isError: true);
+                wm.Hud?.ShowToast($"Bất khả xâm phạm - Không thể tấn công hoặc bị tấn công trong 5 giây! (Còn {Mathf.CeilToInt(wm.ReviveUntouchableRemaining)} giây)", true);
                 return false;
             }
 
             if (wm.IsJobSuitActivationLocked)
             {
-                wm.Hud?.ShowToast($"Không thể tấn công trong 10 giây kể từ lúc mang trang bị nghề nghiệp vào! (Còn {Mathf.CeilToInt(wm.JobSuitActivationLockRemaining)} giây)", isError: true);
+                wm.Hud?.ShowToast($"Không thể tấn công trong 10 giây kể từ lúc mang trang bị nghề nghiệp vào! (Còn {Mathf.CeilToInt(wm.JobSuitActivationLockRemaining)} giây)", true);
                 return false;
             }
 
             if (wm.IsInSafeZoneNow)
             {
-                wm.Hud?.ShowToast("Không thể tấn công trong khu vực an toàn!", isError: true);
+                wm.Hud?.ShowToast("Không thể tấn công trong khu vực an toàn!", true);
                 return false;
             }
 

@@ -245,7 +245,7 @@ namespace RENSAREN.World
         /// its duration or expiry.
         /// </summary>
         public void Init(RensarenEfpDef def, Color fallbackTint, float overrideDur, bool loop, float scaleMult,
-            float layerYOffset = 0f, float layerOrbitSpeedMult = 1f, bool attachToBone = false, float pelvisBaseY = 9.87f,
+            float layerHeightOffset = 0f, float layerOrbitSpeedMult = 1f, bool attachToBone = false, float pelvisLocalY = 9.87f,
             float radiusMult = 1f)
         {
             _fallbackTint = fallbackTint;
@@ -254,7 +254,7 @@ namespace RENSAREN.World
             // least 0.15 and radius at least 0.25.
             _scaleMult = Mathf.Max(0.15f, scaleMult);
             _radiusMult = Mathf.Max(0.25f, radiusMult);
-            _layerYOffset = layerYOffset;
+            _layerYOffset = layerHeightOffset;
             // A near-zero orbit speed multiplier (|x| ≤ 0.05) becomes 1 instead of freezing
             // orbits. Negative values are kept and reverse the direction.
             _orbitSpeedMult = Mathf.Abs(layerOrbitSpeedMult) > 0.05f ? layerOrbitSpeedMult : 1f;

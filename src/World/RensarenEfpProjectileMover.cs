@@ -473,7 +473,7 @@ namespace RENSAREN.World
             _traveled += _speed * dt;
             float d = Mathf.Min(_traveled, _flightDist);
             Vector3 pos = _startPos + _dir * d;
-            float sampled = RensarenWorldManager.SampleTerrainY(pos, _startPos.y - 9.5f, preferNearestTerrainSlab: false);
+            float sampled = RensarenWorldManager.SampleTerrainY(pos, _startPos.y - 9.5f);
             // Height blends from launch height to 9.5 above terrain over the first 35 units,
             // avoiding a snap at release.
             pos.y = Mathf.Lerp(_startPos.y, sampled + 9.5f, Mathf.Clamp01(d / 35f));

@@ -124,7 +124,7 @@ namespace RENSAREN.World
                 Vector3 pos = _origin + dir * d;
                 // Each ring sits 0.15 above sampled terrain so decals follow slopes instead of the
                 // caster's height.
-                pos.y = RensarenWorldManager.SampleTerrainY(pos, _origin.y, preferNearestTerrainSlab: false) + 0.15f;
+                pos.y = RensarenWorldManager.SampleTerrainY(pos, _origin.y) + 0.15f;
                 // Win64 EffCore ice_gigongsul_bar_a.eff: default EffMesh aim axis is Z (0.9 ↔ S/N); lab preview must match
                 // or the pink decal reads east-west. Slab stays in XZ; one glyph dominates the tile.
                 Quaternion step = Quaternion.LookRotation(-dir);

@@ -233,7 +233,7 @@ namespace RENSAREN.World
         public static void SpawnProjectileWithEfp(
             RensarenSkillDef sk, Vector3 startPos, Vector3 endPos, Color fallbackCol, float travelSec,
             Transform targetTf = null, float arcHeightOverride = -1f, float lateralArc = 0f, bool accelerate100To400 = false,
-            float wobbleDeg = 0f, float wobblePhase = 0f, Action onArrive = null, int fadeInMs = 0,
+            float wobbleDeg = 0f, float wobblePhase = 0f, Action onHit = null, int fadeInMs = 0,
             float accelStartSpeed = 0f, float accelEndSpeed = 0f)
         {
             if (sk == null) return;
@@ -249,7 +249,7 @@ namespace RENSAREN.World
                     : startPos;
                 SpawnMovingObj(sk, meteorOrigin, endPos, fallbackCol, Mathf.Max(0.28f, travelSec), true,
                     startPos.y > endPos.y + 30f ? null : targetTf, arcHeightOverride, lateralArc, accelerate100To400,
-                    wobbleDeg, wobblePhase, onArrive, fadeInMs, accelStartSpeed, accelEndSpeed);
+                    wobbleDeg, wobblePhase, onHit, fadeInMs, accelStartSpeed, accelEndSpeed);
                 return;
             }
             
@@ -264,7 +264,7 @@ namespace RENSAREN.World
             // arrows and 0.14 s otherwise.
             float minFlight = hasCritProjEfp || hasColdGigongSolUltimateProjEfp || hasFireGigongSolUltimateProjEfp ? 0.06f : (hasArrowMesh ? 0.08f : 0.14f);
             SpawnMovingObj(sk, startPos, endPos, fallbackCol, Mathf.Max(minFlight, travelSec), false, targetTf, arcHeightOverride, lateralArc, accelerate100To400,
-                wobbleDeg, wobblePhase, onArrive, fadeInMs, accelStartSpeed, accelEndSpeed);
+                wobbleDeg, wobblePhase, onHit, fadeInMs, accelStartSpeed, accelEndSpeed);
         }
 
         static float ResolveBowForceEfpScale(string forceEfpPath)

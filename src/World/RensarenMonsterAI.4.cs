@@ -294,7 +294,7 @@ namespace RENSAREN.World
                     // speed of 100 gives 56.
                     float spd = Mathf.Clamp(Def.runSpeed * 0.62f, 30f, 56f);
                     _humanoidMoveSpeed = spd;
-                    if (TryMoveMobWithWallSlide(wm, toT.normalized * (spd * dt), wallSlide: true, out var slid, out bool _))
+                    if (TryMoveMobWithWallSlide(wm, toT.normalized * (spd * dt), true, out var slid, out bool _))
                     {
                         var step = slid - transform.position;
                         transform.position = slid;
@@ -367,7 +367,7 @@ namespace RENSAREN.World
                             -1f,
                             0f,
                             false,
-                            onImpact: () =>
+                            onHit: () =>
                             {
                                 if (capMob != null && !capMob.IsDead)
                                 {
@@ -398,7 +398,7 @@ namespace RENSAREN.World
                 _humanoidMoveSpeed = spd2;
                 // The step is capped at the remaining distance so the NPC does not overshoot the
                 // slot.
-                if (TryMoveMobWithWallSlide(wm, toSp.normalized * Mathf.Min(dsp, spd2 * dt), wallSlide: true, out var postE, out bool _))
+                if (TryMoveMobWithWallSlide(wm, toSp.normalized * Mathf.Min(dsp, spd2 * dt), true, out var postE, out bool _))
                 {
                     var delta = postE - transform.position;
                     transform.position = postE;

@@ -511,7 +511,7 @@ namespace RENSAREN.World
                     // Boss Uruchi: cast a skill while still closing in
                     if (IsUruchiBoss && dist <= 120f && _atkCooldown <= 0f)
                     {
-                        ExecuteUniqueBossSkillAttack(wm, preferIndex: 2);
+                        ExecuteUniqueBossSkillAttack(wm, 2);
                         return;
                     }
                 }
@@ -543,7 +543,7 @@ namespace RENSAREN.World
                     {
                         if (IsClassicSevenBoss)
                         {
-                            ExecuteUniqueBossSkillAttack(wm, preferIndex: -1);
+                            ExecuteUniqueBossSkillAttack(wm, -1);
                             return;
                         }
                         // Data-driven skill attack
@@ -658,7 +658,8 @@ namespace RENSAREN.World
                                     Quaternion.identity,
                                     Color.white,
                                     0.65f,
-                                    scale: 0.85f);
+                                    null,
+                                    0.85f);
                                 RensarenAudioManager.Instance?.PlaySfxPitch("batpunchhit1a.wav", 0.65f, 0.92f, 1.08f);
                                 if (!wm.Stats.IsDead)
                                 {

@@ -88,7 +88,7 @@ namespace RENSAREN.World
                 RensarenEfpRuntime.SpawnPhaseEfp(
                     "system/ch_blocking.efp",
                     hp + Vector3.up * 9.5f, Quaternion.identity, new Color(0.62f, 0.9f, 1f), 0.55f,
-                    attachTo: null, scaleMult: 1f, idleBurstDelay: 0f, idleBurstCount: 1f, loop: false);
+                    null, 1f);
             }
             else
             {
@@ -96,17 +96,17 @@ namespace RENSAREN.World
                 RensarenEfpRuntime.SpawnPhaseEfp(
                     hitEfp,
                     hp + Vector3.up * 10f, Quaternion.identity, Color.white, 0.72f,
-                    attachTo: null, scaleMult: isCrit ? 1.25f : 0.95f, idleBurstDelay: 0f, idleBurstCount: 1f, loop: false);
+                    null, isCrit ? 1.25f : 0.95f);
                 if (isCrit)
                     RensarenEfpRuntime.SpawnPhaseEfp(
                         "hiteffect/hit_1_cut_critical.efp",
                         hp + Vector3.up * 10f, Quaternion.identity, new Color(1f, 0.85f, 0.45f), 0.72f,
-                        attachTo: null, scaleMult: 0.95f, idleBurstDelay: 0f, idleBurstCount: 1f, loop: false);
+                        null, 0.95f);
                 else if (!isMagic && !string.Equals(hitEfp, "hiteffect/hit_2_redblood.efp", StringComparison.OrdinalIgnoreCase))
                     RensarenEfpRuntime.SpawnPhaseEfp(
                         "hiteffect/hit_2_redblood.efp",
                         hp + Vector3.up * 9.5f, Quaternion.identity, Color.white, 0.45f,
-                        attachTo: null, scaleMult: 0.75f, idleBurstDelay: 0f, idleBurstCount: 1f, loop: false);
+                        null, 0.75f);
                 RensarenAudioManager.Instance?.PlaySfxPitch("batpunchhit1a.wav", 0.72f, 0.88f, 1.05f);
                 if (!wm.Stats.IsDead)
                 {
@@ -288,7 +288,7 @@ namespace RENSAREN.World
                 _activeVariantTexByRenderer,
                 clr ? Color.clear : tintCol,
                 clr ? Vector4.zero : p,
-                allowFursPulse: !IsDead);
+                !IsDead);
         }
 
         /// <summary>Nameplate follows the model's head every frame.</summary>
@@ -425,13 +425,12 @@ namespace RENSAREN.World
                 IsIsyutaruBoss ? "hiteffect/hit_2_ice.efp"
                     : (ActiveStatusEffect == "knockdown" ? "hiteffect/hit_2_redblood_down.efp" : redBloodHit),
                 vfxAt, Quaternion.identity, Color.white, 0.65f,
-                attachTo: null, scaleMult: isCrit ? 1.25f : 0.92f,
-                idleBurstDelay: 0f, idleBurstCount: 1f, loop: false);
+                null, isCrit ? 1.25f : 0.92f);
             if (isCrit)
                 RensarenEfpRuntime.SpawnPhaseEfp(
                     "hiteffect/hit_3_critical.efp",
                     vfxAt, Quaternion.identity, new Color(1f, 0.86f, 0.35f), 0.7f,
-                    attachTo: null, scaleMult: 1.05f, idleBurstDelay: 0f, idleBurstCount: 1f, loop: false);
+                    null, 1.05f);
             // Anchored above hit_2_ice / red-blood FX when a unique boss is struck.
             float dmgNumLift = IsUniqueBoss
                 ? Mathf.Clamp(_headLift * 0.52f, 12f, 64f)

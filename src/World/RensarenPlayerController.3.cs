@@ -406,7 +406,7 @@ namespace RENSAREN.World
                 _targetRingMr.receiveShadows = false;
 
                 var ringTex = RensarenEfpRuntime.ResolveVfxTexture("vfx/circle_double") ?? RensarenVfxPlayer.GetRingTexture();
-                _targetRingMat = RensarenEfpRuntime.MakeEfpMaterial(ringTex, new Color(1f, 0.30f, 0.24f, 0.85f), addBlend: true, uvScroll: 1.55f, uvScale: 1f);
+                _targetRingMat = RensarenEfpRuntime.MakeEfpMaterial(ringTex, new Color(1f, 0.30f, 0.24f, 0.85f), true, 1.55f, 1f);
                 _targetRingMr.sharedMaterial = _targetRingMat;
                 // With a clear colour the first colour check never matches, so the material is
                 // always tinted once.

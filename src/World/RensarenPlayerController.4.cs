@@ -516,7 +516,7 @@ namespace RENSAREN.World
                     cw.equipDurabilityPct <= 35 && Time.time >= _autoRepairPollAt)
                 {
                     _autoRepairPollAt = Time.time + 6f;
-                    if (wm != null && !wm.RepairAllEquipment(free: false, silent: true))
+                    if (wm != null && !wm.RepairAllEquipment(true, true))
                         _autoRepairPollAt = Time.time + 20f;
                 }
             }

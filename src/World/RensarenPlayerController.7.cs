@@ -280,7 +280,7 @@ namespace RENSAREN.World
                             if (HorizontalDist(transform.position, _navFinalDest) > 18f)
                             {
                                 _navReplanCooldownAt = Time.time + 0.8f;
-                                PlanMovePathTo(_navFinalDest, allowGlobalReroute: false);
+                                PlanMovePathTo(_navFinalDest, false);
                                 hasMoreWp = _navWaypoints.Count > 0 && _navWaypointIdx < _navWaypoints.Count - 1;
                                 // The replan can clear the destination. In that case the stale
                                 // toMid is used for this frame only.
@@ -537,7 +537,7 @@ namespace RENSAREN.World
                                     transform.position = wideEscape;
                                     _manualStuckAnchor = wideEscape;
                                     _navProgressAnchorPos = wideEscape;
-                                    PlanMovePathTo(_navFinalDest, allowGlobalReroute: false);
+                                    PlanMovePathTo(_navFinalDest, false);
                                     return;
                                 }
                             }
@@ -548,9 +548,9 @@ namespace RENSAREN.World
                                 return;
                             }
                             Vector3 retargetDest = _navFinalDest;
-                            PlanMovePathTo(retargetDest, allowGlobalReroute: false);
+                            PlanMovePathTo(retargetDest, false);
                             bool needEscapePoint = noProgress
-                                || (_moveDest.HasValue && !IsLocalEdgeClear(transform.position, _moveDest.Value, 1.35f, allowWideEscape: true));
+                                || (_moveDest.HasValue && !IsLocalEdgeClear(transform.position, _moveDest.Value, 1.35f, true));
                             if (needEscapePoint &&
                                 TryFindOpenEscapePoint(transform.position, retargetDest, wm, out Vector3 esc))
                             {

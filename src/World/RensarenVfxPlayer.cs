@@ -443,7 +443,7 @@ namespace RENSAREN.World
                             CreateHitCountLayer(grt, "Shadow", shadowSprite, new Vector2(1.4f, -1.4f), statusSize, new Color(0f, 0f, 0f, 0.72f));
                     }
                     CreateHitCountLayer(grt, "Banner", statusSprite, Vector2.zero, statusSize, statusTint);
-                    grt.gameObject.AddComponent<RensarenPk2HitCountBehaviour>().Init(worldPos + Vector3.up * 15f);
+                    grt.gameObject.AddComponent<RensarenPk2HitCountBehaviour>().Init(worldPos + Vector3.up * 15f, isCritical);
                 }
                 else
                 {
@@ -814,7 +814,7 @@ namespace RENSAREN.World
             fly.Init(sk, from, to, duration, pCol);
         }
 
-        public static void SpawnSkillImpactVfx(RensarenSkillDef sk, Vector3 targetPos, bool isAoe = false)
+        public static void SpawnSkillImpactVfx(RensarenSkillDef sk, Vector3 targetPos, bool isAoE = false)
         {
             if (sk == null)
             {
@@ -829,7 +829,7 @@ namespace RENSAREN.World
             Texture2D ringTex = ResolveVfxTex(sk.castTex) ?? ResolveVfxTex("vfx/circle_double") ?? GetRingTexture();
             // Only AoE hits scale with radius, clamped to 10–34; e.g. radius 30 gives 18, anything
             // else uses 11.
-            float blastScale = isAoe && sk.aoeRadius > 1f ? Mathf.Clamp(sk.aoeRadius * 0.6f, 10f, 34f) : 11f;
+            float blastScale = isAoE && sk.aoeRadius > 1f ? Mathf.Clamp(sk.aoeRadius * 0.6f, 10f, 34f) : 11f;
             // A null vfxKind is treated as "slash", which reaches the default case.
             switch (sk.vfxKind ?? "slash")
             {
@@ -873,8 +873,8 @@ namespace RENSAREN.World
                     SpawnBillboardBurst(targetPos + Vector3.up * 9.5f, cCol, 11f, 0.45f, hitTex, 0.7f, 1.5f);
                     break;
                 default:
-                    SpawnBillboardBurst(targetPos + Vector3.up * 8.5f, hCol, isAoe ? blastScale : 9f, 0.30f, hitTex, 0.6f, 1.75f);
-                    SpawnGroundRing(targetPos + Vector3.up * 0.45f, cCol, isAoe ? blastScale * 1.35f : 9.5f, 0.34f, ringTex, 120f);
+                    SpawnBillboardBurst(targetPos + Vector3.up * 8.5f, hCol, isAoE ? blastScale : 9f, 0.30f, hitTex, 0.6f, 1.75f);
+                    SpawnGroundRing(targetPos + Vector3.up * 0.45f, cCol, isAoE ? blastScale * 1.35f : 9.5f, 0.34f, ringTex, 120f);
                     break;
             }
         }

@@ -212,7 +212,7 @@ namespace RENSAREN.World
                 return;
             _suppressClickUntil = Time.unscaledTime + 0.35f;
             RensarenUiDragManager.BeginDrag(_hud, "item", _itemId, _sprite, -1, eventData,
-                invSlotIndex: _invIdx, canQuickBind: _canBindQuick);
+                invIdx: _invIdx, canBindQuick: _canBindQuick);
         }
 
         public void OnDrag(PointerEventData eventData)

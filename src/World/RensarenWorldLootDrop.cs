@@ -214,7 +214,7 @@ namespace RENSAREN.World
             bool isElixir = def.slot == "alchemy" || (!string.IsNullOrEmpty(def.code) && (def.code.Contains("ARCHEMY") || def.code.Contains("ELIXIR")));
             // Anything outside the non-equipment slots counts as equipment for the drop sound.
             bool isEquip = def.slot != "consumable" && def.slot != "alchemy" && def.slot != "talisman" && def.slot != "etc" && def.slot != "pet";
-            RensarenAudioManager.Instance?.PlayItemDrop(isGold: false, isSeal: isSeal, isElixir: isElixir, isEquip: isEquip);
+            RensarenAudioManager.Instance?.PlayItemDrop(false, isSeal, isElixir, isEquip);
 
             string nameStr = def.name;
             CreateTightNameplate(nameStr, tint);
@@ -235,7 +235,7 @@ namespace RENSAREN.World
 
             var tint = RensarenUiFactory.RensarenPlayerNameColor;
             BuildAuthentic3DVisual(bsrPath: bsrPath, efpPath: "system/item_drop_money.efp", tint: tint, isRareSeal: false, isGold: true);
-            RensarenAudioManager.Instance?.PlayItemDrop(isGold: true, isSeal: false, isElixir: false, isEquip: false);
+            RensarenAudioManager.Instance?.PlayItemDrop(true, false, false, false);
 
             // Language 5 uses the Vietnamese source text as it is. Other languages translate the
             // whole formatted string, number included.
@@ -259,7 +259,7 @@ namespace RENSAREN.World
                 : new Color(1.0f, 0.9f, 0.42f, 1f);
 
             BuildAuthentic3DVisual(bsrPath: "res/item/etc/drop_ch_bag.bsr", efpPath: "system/item_drop_trade.efp", tint: tint, isRareSeal: true, isGold: false);
-            RensarenAudioManager.Instance?.PlayItemDrop(isGold: false, isSeal: true, isElixir: false, isEquip: false);
+            RensarenAudioManager.Instance?.PlayItemDrop(false, true, false, false);
 
             string badge = isStolen ? "[Hàng Cướp]" : "[Hàng Đặc Sản]";
             CreateTightNameplate($"{badge} {def.name} x{entry.count}", tint);
@@ -324,7 +324,7 @@ namespace RENSAREN.World
                 // Rare drops keep their effect for 95 s so it covers most of the despawn time.
                 // Common drops get a 3.2 s burst.
                 RensarenEfpRuntime.SpawnPhaseEfpHandle(efpPath, transform.position + Vector3.up * 0.4f, Quaternion.identity, 
-                    tint: tint, lifetime: isRareSeal ? 95f : 3.2f, parent: transform, scale: isRareSeal ? 1.15f : 0.85f, loopCount: 0, speed: 1f, oneShot: false, babyMode: isRareSeal);
+                    tint, isRareSeal ? 95f : 3.2f, transform, isRareSeal ? 1.15f : 0.85f, 0f, 1f, false, isRareSeal);
             }
 
             // Rare drops also get a flat additive glow quad, 10.5 units wide, lying on the ground

@@ -39,7 +39,7 @@ namespace RENSAREN.World
             {
                 if (ch.honorPoints < totalCost)
                 {
-                    Hud?.ShowToast($"Không đủ {currencyNameVi} (cần {totalCost:N0}, hiện có {ch.honorPoints:N0})!", toast: true);
+                    Hud?.ShowToast($"Không đủ {currencyNameVi} (cần {totalCost:N0}, hiện có {ch.honorPoints:N0})!", true);
                     return false;
                 }
             }
@@ -47,7 +47,7 @@ namespace RENSAREN.World
             {
                 if (ch.guildPoints < totalCost)
                 {
-                    Hud?.ShowToast($"Không đủ {currencyNameVi} (cần {totalCost:N0}, hiện có {ch.guildPoints:N0})!", toast: true);
+                    Hud?.ShowToast($"Không đủ {currencyNameVi} (cần {totalCost:N0}, hiện có {ch.guildPoints:N0})!", true);
                     return false;
                 }
             }
@@ -55,7 +55,7 @@ namespace RENSAREN.World
             {
                 if (totalCost > ch.gold)
                 {
-                    Hud?.ShowToast($"Không đủ Vàng (cần {totalCost:N0} Vàng)!", toast: true);
+                    Hud?.ShowToast($"Không đủ Vàng (cần {totalCost:N0} Vàng)!", true);
                     return false;
                 }
             }
@@ -67,7 +67,7 @@ namespace RENSAREN.World
             // below may add more entries than there are free slots.
             if (stackIdx < 0 && ch.inventory.Count >= GetEffectiveMaxInventorySlots(ch))
             {
-                Hud?.ShowToast("Hành trang đã đầy!", toast: true);
+                Hud?.ShowToast("Hành trang đã đầy!", true);
                 return false;
             }
 
@@ -124,7 +124,7 @@ namespace RENSAREN.World
 
             Hud?.RefreshQuickBar();
             Hud?.Windows?.RefreshOpenWindows();
-            if (!silentToast) Hud?.ShowToast($"[Mua từ xa] Đã mua x{stackMax} {def.name} (-{totalCost:N0} Vàng)!", toast: true);
+            if (!silentToast) Hud?.ShowToast($"[Mua từ xa] Đã mua x{stackMax} {def.name} (-{totalCost:N0} Vàng)!", true);
             return true;
         }
 
@@ -162,7 +162,7 @@ namespace RENSAREN.World
             // because `entry` is read above.
             ch.inventory.RemoveAt(idx);
             RensarenAudioManager.Instance?.PlayUiClick();
-            Hud?.ShowToast($"Đã bán {def.name} x{entry.count} (+{sellPrice:N0} Vàng)", toast: true);
+            Hud?.ShowToast($"Đã bán {def.name} x{entry.count} (+{sellPrice:N0} Vàng)", true);
 
             Stats.Recalculate();
             RensarenSaveProfileStore.Save();
@@ -181,14 +181,14 @@ namespace RENSAREN.World
             // Buyback costs exactly what the item sold for, including every unit in the stack.
             if (ch.gold < entry.totalSellPrice)
             {
-                Hud?.ShowToast($"Cần {entry.totalSellPrice:N0} Vàng để mua lại!", toast: true);
+                Hud?.ShowToast($"Cần {entry.totalSellPrice:N0} Vàng để mua lại!", true);
                 return false;
             }
             // A buyback entry always needs a new slot. It is restored as a single entry and never
             // merged into an existing stack.
             if (ch.inventory.Count >= GetEffectiveMaxInventorySlots(ch))
             {
-                Hud?.ShowToast("Hành trang đã đầy!", toast: true);
+                Hud?.ShowToast("Hành trang đã đầy!", true);
                 return false;
             }
 
@@ -207,7 +207,7 @@ namespace RENSAREN.World
             // keeps it available.
             ShopBuybackHistory.RemoveAt(buybackIdx);
             RensarenAudioManager.Instance?.PlayUiClick();
-            Hud?.ShowToast($"Đã mua lại {def.name} x{entry.count} (-{entry.totalSellPrice:N0} Vàng)!", toast: true);
+            Hud?.ShowToast($"Đã mua lại {def.name} x{entry.count} (-{entry.totalSellPrice:N0} Vàng)!", true);
 
             Stats.Recalculate();
             RensarenSaveProfileStore.Save();
@@ -223,7 +223,7 @@ namespace RENSAREN.World
             var repairCost = Mathf.Max(10, ch.level * 5);
             if (ch.gold < repairCost)
             {
-                Hud?.ShowToast($"Cần {repairCost:N0} Vàng để sửa {labelVi}!", toast: true);
+                Hud?.ShowToast($"Cần {repairCost:N0} Vàng để sửa {labelVi}!", true);
                 return false;
             }
             ch.gold -= repairCost;
@@ -231,7 +231,7 @@ namespace RENSAREN.World
             // every item.
             ch.equipDurabilityPct = 100;
             RensarenAudioManager.Instance?.PlayUiOpen();
-            Hud?.ShowToast($"Đã sửa {labelVi} về 100% độ bền (-{repairCost:N0} Vàng)!", toast: true);
+            Hud?.ShowToast($"Đã sửa {labelVi} về 100% độ bền (-{repairCost:N0} Vàng)!", true);
             Stats.Recalculate();
             RensarenSaveProfileStore.Save();
             return true;
@@ -262,14 +262,14 @@ namespace RENSAREN.World
             // message.
             if (def == null || (def.slot != "weapon" && def.slot != "shield"))
             {
-                Hud?.ShowToast($"Ô F{slotIdx + 1} chỉ dùng để gán Vũ khí hoặc Khiên!", toast: true);
+                Hud?.ShowToast($"Ô F{slotIdx + 1} chỉ dùng để gán Vũ khí hoặc Khiên!", true);
                 return;
             }
             // Runs before indexing, because saved data may hold a null or wrongly sized array.
             EnsureWeaponQuickSlots(ch);
             ch.weaponQuickSlots[slotIdx] = itemId;
             RensarenAudioManager.Instance?.PlayUiClick();
-            Hud?.ShowToast($"Đã gán [{def.name}] vào ô vũ khí F{slotIdx+1}!", toast: true);
+            Hud?.ShowToast($"Đã gán [{def.name}] vào ô vũ khí F{slotIdx+1}!", true);
             RensarenSaveProfileStore.Save();
             Hud?.RefreshQuickBar();
         }
@@ -293,7 +293,7 @@ namespace RENSAREN.World
             // An id of 0 or less marks an empty slot.
             if (itemId <= 0)
             {
-                Hud?.ShowToast($"Ô vũ khí F{slotIdx+1} đang trống — kéo thả Vũ khí từ Hành trang (I) vào để đổi nhanh!", toast: true);
+                Hud?.ShowToast($"Ô vũ khí F{slotIdx+1} đang trống — kéo thả Vũ khí từ Hành trang (I) vào để đổi nhanh!", true);
                 return;
             }
             var def = RensarenWorldDatabase.Instance.GetItem(itemId);
@@ -302,7 +302,7 @@ namespace RENSAREN.World
             // Check if the item is already equipped
             if ((def.slot == "weapon" && ch.weaponId == itemId) || (def.slot == "shield" && ch.shieldId == itemId))
             {
-                Hud?.ShowToast($"Đang trang bị sẵn [{def.name}] (F{slotIdx+1}).", toast: true);
+                Hud?.ShowToast($"Đang trang bị sẵn [{def.name}] (F{slotIdx+1}).", true);
                 return;
             }
 
@@ -310,12 +310,12 @@ namespace RENSAREN.World
             var invIdx = ch.inventory.FindIndex(e => e.itemId == itemId);
             if (invIdx < 0)
             {
-                Hud?.ShowToast($"Không tìm thấy [{def.name}] trong Hành trang!", toast: true);
+                Hud?.ShowToast($"Không tìm thấy [{def.name}] trong Hành trang!", true);
                 return;
             }
 
             UseOrEquipInventoryIndex(invIdx);
-            Hud?.ShowToast($"[F{slotIdx+1}] Đã chuyển nhanh sang [{def.name}]!", toast: true);
+            Hud?.ShowToast($"[F{slotIdx+1}] Đã chuyển nhanh sang [{def.name}]!", true);
             Hud?.RefreshQuickBar();
         }
 
@@ -346,7 +346,7 @@ namespace RENSAREN.World
                     if (ch.inventory[hammerIdx].count <= 0) ch.inventory.RemoveAt(hammerIdx);
 
                     ch.equipDurabilityPct = 100;
-                    if (!silentToast) Hud?.ShowToast("[Auto Sửa Đồ] Đã dùng Búa sửa chữa — khôi phục 100% độ bền trang bị!", toast: true);
+                    if (!silentToast) Hud?.ShowToast("[Auto Sửa Đồ] Đã dùng Búa sửa chữa — khôi phục 100% độ bền trang bị!", true);
 
                     Stats.Recalculate();
                     RensarenSaveProfileStore.Save();
@@ -359,7 +359,7 @@ namespace RENSAREN.World
             var repairCost = Mathf.Max(25, ch.level * 15);
             if (ch.gold < repairCost)
             {
-                if (!silentToast) Hud?.ShowToast($"Cần {repairCost:N0} Vàng để sửa trang bị!", toast: true);
+                if (!silentToast) Hud?.ShowToast($"Cần {repairCost:N0} Vàng để sửa trang bị!", true);
                 return false;
             }
             ch.gold -= repairCost;
@@ -368,7 +368,7 @@ namespace RENSAREN.World
             if (!isRemoteAuto) RensarenAudioManager.Instance?.PlayUiOpen();
             if (!silentToast) Hud?.ShowToast(isRemoteAuto ? 
                 $"[Auto Sửa Đồ] Đã tự sửa toàn bộ trang bị về 100% (-{repairCost:N0} Vàng)!" : 
-                $"Đã sửa toàn bộ trang bị đang mặc (-{repairCost:N0} Vàng)!", toast: true);
+                $"Đã sửa toàn bộ trang bị đang mặc (-{repairCost:N0} Vàng)!", true);
             Stats.Recalculate();
             RensarenSaveProfileStore.Save();
 
@@ -399,7 +399,7 @@ namespace RENSAREN.World
             // The warehouse has a fixed capacity of 150 entries.
             if (ch.storageItems.Count >= 150)
             {
-                Hud?.ShowToast("Kho chứa đã đầy (150/150 ô)!", toast: true);
+                Hud?.ShowToast("Kho chứa đã đầy (150/150 ô)!", true);
                 return false;
             }
             ch.storageItems.Add(new RensarenInvItemEntry
@@ -431,7 +431,7 @@ namespace RENSAREN.World
             var existingInvStack = def != null && def.maxStack > 1 ? ch.inventory.Exists(i => i.itemId == entry.itemId) : false;
             if (!existingInvStack && ch.inventory.Count >= GetEffectiveMaxInventorySlots(ch))
             {
-                Hud?.ShowToast("Hành trang đã đầy!", toast: true);
+                Hud?.ShowToast("Hành trang đã đầy!", true);
                 return false;
             }
             if (def != null && def.maxStack <= 1)
@@ -465,7 +465,7 @@ namespace RENSAREN.World
             // withdrawal.
             if (ch == null || amount <= 0 || ch.gold < amount)
             {
-                Hud?.ShowToast("Không đủ Vàng!", toast: true);
+                Hud?.ShowToast("Không đủ Vàng!", true);
                 return false;
             }
             ch.gold -= amount;
@@ -481,7 +481,7 @@ namespace RENSAREN.World
             var ch = Stats?.CharData;
             if (ch == null || amount <= 0 || ch.storageGold < amount)
             {
-                Hud?.ShowToast("Không đủ Vàng trong Kho!", toast: true);
+                Hud?.ShowToast("Không đủ Vàng trong Kho!", true);
                 return false;
             }
             ch.storageGold -= amount;
@@ -492,12 +492,12 @@ namespace RENSAREN.World
             return true;
         }
 
-        private void SpawnConsumableCharacterVfx(string efpPath, Color fallbackTint, float lifeSec = 1.8f, bool attachPelvis = false)
+        private void SpawnConsumableCharacterVfx(string efpPath, Color fallbackTint, float lifeSec = 1.8f, bool attachToPlayer = false)
         {
             if (_playerGo == null) return;
             var anchor = _playerGo.transform;
             var pos = _playerGo.transform.position;
-            if (attachPelvis)
+            if (attachToPlayer)
             {
                 // Anchors to the pelvis bone when asked. If the bone is missing, the effect is
                 // raised 9.5 units above the player's root instead.
@@ -520,10 +520,10 @@ namespace RENSAREN.World
                 fallbackTint,
                 lifeSec,
                 anchor,
-                resourceScale: 1f,
-                yawDegrees: 0f,
-                lifetimeTailScale: 1f,
-                disableCameraAttachStrip: attachPelvis && anchor != _playerGo.transform);
+                1f,
+                0f,
+                1f,
+                attachToPlayer && anchor != _playerGo.transform);
 
             if (!ok)
                 RensarenVfxPlayer.SpawnHitBurst(pos, fallbackTint, 5.5f);
@@ -549,7 +549,7 @@ namespace RENSAREN.World
             _pendingCosUnsummon = false;
 
             if (!string.IsNullOrEmpty(reason))
-                Hud?.ShowToast(reason, toast: true);
+                Hud?.ShowToast(reason, true);
         }
 
         private void CompleteCosSummonCast()
@@ -586,7 +586,7 @@ namespace RENSAREN.World
             _returnIsReverse = false;
             _returnIsThiefDen = false;
             if (!string.IsNullOrEmpty(reason))
-                Hud?.ShowToast(reason, toast: true);
+                Hud?.ShowToast(reason, true);
         }
 
         private void CompleteReturnScrollCast()
@@ -696,7 +696,7 @@ namespace RENSAREN.World
                 var denCity = RensarenWorldDatabase.Instance.GetCity(75);
                 if (denCity != null)
                 {
-                    TeleportToCity(denCity.id, toast: $"Đã trở về Làng Đạo Tặc (Sào Huyệt Chợ Đen)!");
+                    TeleportToCity(denCity.id, 0, 0, null, $"Đã trở về Làng Đạo Tặc (Sào Huyệt Chợ Đen)!");
                     return;
                 }
             }
@@ -708,11 +708,11 @@ namespace RENSAREN.World
                 // saved point.
                 if (revCityId > 0)
                 {
-                    TeleportToCity(revCityId, targetPos: revPos, toast: $"Dịch Chuyển Ngược thành công tới {revLabel}!");
+                    TeleportToCity(revCityId, 0, 0, revPos, $"Dịch Chuyển Ngược thành công tới {revLabel}!");
                 }
                 else
                 {
-                    TeleportToNearestMobCluster(toSafeZone: true, persistLastReturn: true);
+                    TeleportToNearestMobCluster();
                 }
                 return;
             }
@@ -721,7 +721,7 @@ namespace RENSAREN.World
             var resCity = GetResurrectCity();
             if (resCity != null)
             {
-                TeleportToCity(resCity.id, toast: $"Đã hồi thành về {resCity.name}!");
+                TeleportToCity(resCity.id, 0, 0, null, $"Đã hồi thành về {resCity.name}!");
             }
         }
 
@@ -757,7 +757,7 @@ namespace RENSAREN.World
 
             if (resolvedIdx < 0)
             {
-                Hud?.ShowToast($"Không còn Cuộn Dịch Chuyển Ngược trong Hành trang! Mua thêm tại Cửa hàng vật phẩm (F10 → Hỗ trợ).", toast: true);
+                Hud?.ShowToast($"Không còn Cuộn Dịch Chuyển Ngược trong Hành trang! Mua thêm tại Cửa hàng vật phẩm (F10 → Hỗ trợ).", true);
                 return false;
             }
 
@@ -772,7 +772,7 @@ namespace RENSAREN.World
                 PlayerCtrl.SetCombatAssistActive(false);
 
             if (Stats != null) Stats.IsSitting = false;
-            PlayerCtrl?.Assembler?.PlayActionState("idle", ch.weaponId, forcePlay: true);
+            PlayerCtrl?.Assembler?.PlayActionState("idle", ch.weaponId, forceRestart: true);
 
             // When the nearest monster cluster is chosen, the city id is stored as 0, which
             // CompleteReturnScrollCast uses to pick that path.
@@ -803,14 +803,14 @@ namespace RENSAREN.World
                 new Color(0.92f, 0.45f, 1f),
                 ReturnCastDuration + 0.4f,
                 _playerGo.transform,
-                resourceScale: 1f,
-                yawDegrees: 0f,
-                lifetimeTailScale: 1f,
-                disableCameraAttachStrip: false,
-                spawnRemovalArms: true);
+                1f,
+                0f,
+                1f,
+                false,
+                true);
 
             RensarenAudioManager.Instance?.PlayUiOpen();
-            Hud?.ShowToast($"Đang Dịch Chuyển Ngược → {_reverseTargetLabel} (1.0 giây)...", toast: true);
+            Hud?.ShowToast($"Đang Dịch Chuyển Ngược → {_reverseTargetLabel} (1.0 giây)...", true);
             Hud?.RefreshQuickBar();
             return true;
         }
@@ -825,7 +825,7 @@ namespace RENSAREN.World
             // listed first.
             if (ch.reverseBookmarks.Count >= 6)
             {
-                Hud?.ShowToast("Đã đạt tối đa 6 điểm lưu tùy chỉnh! Hãy xóa bớt 1 điểm trước.", toast: true);
+                Hud?.ShowToast("Đã đạt tối đa 6 điểm lưu tùy chỉnh! Hãy xóa bớt 1 điểm trước.", true);
                 return false;
             }
 
@@ -852,7 +852,7 @@ namespace RENSAREN.World
 
             RensarenSaveProfileStore.Save();
             RensarenAudioManager.Instance?.PlayUiClick();
-            Hud?.ShowToast($"Đã lưu mốc Dịch Chuyển Ngược: {name}", toast: true);
+            Hud?.ShowToast($"Đã lưu mốc Dịch Chuyển Ngược: {name}", true);
             return true;
         }
     }

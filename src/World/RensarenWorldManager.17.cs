@@ -66,7 +66,7 @@ namespace RENSAREN.World
             _pendingSolidColliderRegions.Clear();
             _itemCooldowns.Clear();
             CancelReturnCast();
-            RensarenEfpRuntime.ClearHarmonySanctuaryField(playSfx: false);
+            RensarenEfpRuntime.ClearHarmonySanctuaryField(false);
             
             if (_worldEntitiesRoot != null) Destroy(_worldEntitiesRoot);
             if (_playerGo != null) Destroy(_playerGo);

@@ -253,7 +253,7 @@ namespace RENSAREN.World
             if (!trapped) return spawn;
             // Searches up to 240 for flat ground. allowIndoor lets a rescued player stay inside
             // buildings, and the tight search keeps the result near the original spot.
-            return FindSafeFlatGroundNear(spawn, 240f, allowIndoor: true, tightSearch: true);
+            return FindSafeFlatGroundNear(spawn, 240f, true, true);
         }
 
         /// <summary>Feet Y on an in-world dock/pier (not harbour water).</summary>
@@ -508,7 +508,7 @@ namespace RENSAREN.World
             // Any pending return cast and sanctuary field from the last location are cleared
             // before the map changes.
             CancelReturnCast();
-            RensarenEfpRuntime.ClearHarmonySanctuaryField(resetSafeSphere: false);
+            RensarenEfpRuntime.ClearHarmonySanctuaryField(false);
             RensarenGameFlowManager flow = RensarenGameFlowManager.Instance;
             RensarenWorldDatabase db = RensarenWorldDatabase.Instance;
             RensarenCityDef city = db.GetCity(cityId) ?? db.Cities[0];
@@ -544,7 +544,7 @@ namespace RENSAREN.World
             else
             {
                 // A plain city spawn with a mob focus excludes indoor ground.
-                spawn = FindSafeFlatGroundNear(spawn, 260f, allowIndoor: focusMobId <= 0);
+                spawn = FindSafeFlatGroundNear(spawn, 260f, focusMobId <= 0);
             }
 
             RensarenCharacterAssembler asm = existingAsm ?? _playerGo.GetComponent<RensarenCharacterAssembler>();
@@ -607,7 +607,7 @@ namespace RENSAREN.World
             {
                 // The warp replaces focus and saving here, so position is neither synced nor saved
                 // on this path.
-                TeleportToNearestMobCluster(showToast: true, playArrivalAmbient: true);
+                TeleportToNearestMobCluster(showToast: true);
                 return;
             }
 
@@ -624,7 +624,7 @@ namespace RENSAREN.World
             {
                 RensarenMobStreamPack p = _deferredUniqueBosses[i];
                 if (p == null || p.mobDef == null || p.mobDef.id != targetMobId) continue;
-                if (!p.instantiated) EnsurePackInstantiated(p, instant: true);
+                if (!p.instantiated) EnsurePackInstantiated(p);
                 SetPackActive(p, true);
                 _deferredUniqueBosses.RemoveAt(i);
             }
@@ -632,7 +632,7 @@ namespace RENSAREN.World
             {
                 RensarenMobStreamPack p = _mobStreamPacks[i];
                 if (p == null || p.mobDef == null || p.mobDef.id != targetMobId) continue;
-                if (!p.instantiated) EnsurePackInstantiated(p, instant: true);
+                if (!p.instantiated) EnsurePackInstantiated(p);
                 SetPackActive(p, true);
             }
         }
@@ -673,7 +673,7 @@ namespace RENSAREN.World
             bool autoWarpToField = false, int focusMobId = 0, System.Action<string, float> onStatus = null, string arrivalToast = null)
         {
             CancelReturnCast();
-            RensarenEfpRuntime.ClearHarmonySanctuaryField(resetSafeSphere: false);
+            RensarenEfpRuntime.ClearHarmonySanctuaryField(false);
             RensarenGameFlowManager flow = RensarenGameFlowManager.Instance;
             RensarenWorldDatabase db = RensarenWorldDatabase.Instance;
             RensarenCityDef city = db.GetCity(cityId) ?? db.Cities[0];
@@ -716,7 +716,7 @@ namespace RENSAREN.World
             }
             else
             {
-                spawn = FindSafeFlatGroundNear(spawn, 260f, allowIndoor: focusMobId <= 0);
+                spawn = FindSafeFlatGroundNear(spawn, 260f, focusMobId <= 0);
             }
 
             Status("Spawning character…", 0.3f);
@@ -727,7 +727,7 @@ namespace RENSAREN.World
             _playerGo.transform.rotation = UnityEngine.Quaternion.Euler(0f, yawDeg, 0f);
             // The model is not rebuilt here; this relies on the caller or an earlier step having
             // set it up.
-            asm.ApplyCharacterFromSaved(Stats.CharData, -1, -1, applyModel: false);
+            asm.ApplyCharacterFromSaved(Stats.CharData, -1, -1);
             PlayerCtrl.Initialize(asm, Stats, Combat);
             PlayerCtrl.ClearTarget();
 
@@ -780,7 +780,7 @@ namespace RENSAREN.World
             {
                 Status("Locating quest battlefield…", 0.95f);
                 yield return null;
-                TeleportToNearestMobCluster(showToast: true, playArrivalAmbient: true);
+                TeleportToNearestMobCluster(showToast: true);
                 yield break;
             }
 

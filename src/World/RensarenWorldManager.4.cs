@@ -145,8 +145,8 @@ namespace RENSAREN.World
                     // The region has to be streamed around the pack before the pack is
                     // instantiated and activated. Only then does instances[0] exist and sit on
                     // built terrain.
-                    UpdateRegionStreaming(CurrentCity, bestPack.centerPos, autoSwitchOnSelect: true);
-                    EnsurePackInstantiated(bestPack, eager: true);
+                    UpdateRegionStreaming(CurrentCity, bestPack.centerPos, true);
+                    EnsurePackInstantiated(bestPack);
                     SetPackActive(bestPack, true);
                     // Instantiating a pack can still leave it with no instances. In that case best
                     // stays null and the method returns false.
@@ -187,7 +187,7 @@ namespace RENSAREN.World
 
             // Ép xây terrain/entities NGAY theo pos đích trước khi đặt player — nếu không, NavMagnet
             // có thể snap player sang vùng terrain cũ (city spawn) nếu vùng field chưa được xây xong.
-            UpdateRegionStreaming(CurrentCity, dropPos, autoSwitchOnSelect: true);
+            UpdateRegionStreaming(CurrentCity, dropPos, true);
             // The ground search runs after streaming so it samples terrain that has just been
             // built. Movement is cancelled before the teleport so an old path cannot drag the
             // player back.
@@ -196,7 +196,7 @@ namespace RENSAREN.World
             _playerGo.transform.position = dropPos;
             // Monster packs are re-streamed around the new position right away, so the selected
             // mob and its neighbours are active when the player arrives.
-            UpdateMonsterPackStreaming(dropPos, immediate: true);
+            UpdateMonsterPackStreaming(dropPos, true);
             PlayerCtrl?.FaceTowards(mobPos);
             if (WorldCam != null)
             {
@@ -263,7 +263,7 @@ namespace RENSAREN.World
             // equipment tier unlocks.
             if (newLv == 20)
             {
-                Hud?.ShowNoticeBanner("Đạt Cấp 20! Mở khóa hệ thống Nghề Nghiệp (Thương Nhân • Bảo Tiêu • Đạo Tặc) tại các Thành lớn!", "job", sticky: true);
+                Hud?.ShowNoticeBanner("Đạt Cấp 20! Mở khóa hệ thống Nghề Nghiệp (Thương Nhân • Bảo Tiêu • Đạo Tặc) tại các Thành lớn!", "job");
             }
             else if (newLv == 95 || newLv == 100 || newLv == 105 || newLv == 110)
             {
@@ -274,7 +274,7 @@ namespace RENSAREN.World
                 var state = hwanOpenNewState
                     ? $" — Mở khóa Cuồng Nộ Xanh (+100% ST, +{berserkDefPct}% Thủ, Liên Nộ Tổ Đội +120% ST)!"
                     : $" (+{berserkDefPct}% Thủ khi Cuồng Nộ)!";
-                Hud?.ShowNoticeBanner($"Danh hiệu Cuồng Nộ mới: [{hwanTitle}] (Cấp {newLv}){state}", "milestone", sticky: true);
+                Hud?.ShowNoticeBanner($"Danh hiệu Cuồng Nộ mới: [{hwanTitle}] (Cấp {newLv}){state}", "milestone");
             }
             else if (newLv == 8 || newLv == 16 || newLv == 24 || newLv == 32 || newLv == 42 || newLv == 52 || newLv == 64 || newLv == 76 || newLv == 90 || newLv == 101)
             {
@@ -602,13 +602,13 @@ namespace RENSAREN.World
                 // earlier is neither respawned nor announced.
                 if (pack != null && !pack.instantiated)
                 {
-                    EnsurePackInstantiated(pack, eager: true);
+                    EnsurePackInstantiated(pack);
                     SetPackActive(pack, true);
                     // Chỉ 1 banner "đã nổi lên" mỗi lần vào thành, không spam.
                     if (!announcedRegionUnique && pack.mobDef != null)
                     {
                         announcedRegionUnique = true;
-                        Hud?.ShowNoticeBanner(FormatUniqueAppearNotice(pack.mobDef), "unique", sticky: true);
+                        Hud?.ShowNoticeBanner(FormatUniqueAppearNotice(pack.mobDef), "unique");
                     }
                 }
 

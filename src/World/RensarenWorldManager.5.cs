@@ -78,9 +78,9 @@ namespace RENSAREN.World
                 r.sharedMaterial = RensarenEfpRuntime.MakeEfpMaterial(
                     mistTex,
                     new Color(0.9f, 0.98f, 1f, alpha),
-                    useAdditive: true,
-                    emission: 1.15f,
-                    animSpeed: 1f
+                    true,
+                    1.15f,
+                    1f
                 );
                 r.renderMode = ParticleSystemRenderMode.Billboard;
                 r.shadowCastingMode = ShadowCastingMode.Off;
@@ -251,9 +251,9 @@ namespace RENSAREN.World
                 r.sharedMaterial = RensarenEfpRuntime.MakeEfpMaterial(
                     texDroplet ?? mistTex,
                     new Color(0.82f, 0.95f, 1f, 0.48f),
-                    useAdditive: true,
-                    emission: 1.15f,
-                    animSpeed: 1f
+                    true,
+                    1.15f,
+                    1f
                 );
                 r.renderMode = ParticleSystemRenderMode.HorizontalBillboard;
                 r.shadowCastingMode = ShadowCastingMode.Off;

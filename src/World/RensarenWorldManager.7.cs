@@ -17,7 +17,7 @@ namespace RENSAREN.World
         // archetype-colored spawn effect near the player in the current field zone.
         // ------------------------------------------------------------------
         public RensarenMonsterAI SpawnDynamicJobNpc(int templateMobId, string displayName, int targetLevel,
-            int grade, int jobRole, int starTier, bool aggroPlayer, int forcedArchetype = -1)
+            int grade, int jobRole, int starTier, bool isHostile, int poseIdx = -1)
         {
             if (_playerGo == null || _worldEntitiesRoot == null) return null;
 
@@ -45,7 +45,7 @@ namespace RENSAREN.World
             string codeRole = isEU ? (roleIdx == 2 ? "EU_THIEF" : "EU_HUNTER") : (roleIdx == 2 ? "CH_THIEF" : "CH_HUNTER");
             
             // Randomize or force archetype variant (0-9)
-            int archetype = forcedArchetype >= 0 ? forcedArchetype % 10 : UnityEngine.Random.Range(0, 10);
+            int archetype = poseIdx >= 0 ? poseIdx % 10 : UnityEngine.Random.Range(0, 10);
             RensarenJobNpcPk2Entry pk2Entry = world.GetJobNpcPk2Entry(codeRole, clampedLv, archetype);
 
             // Select mesh and body templates from the character creation list
@@ -179,7 +179,7 @@ namespace RENSAREN.World
                 scale = synthScale,
                 rarity = grade,
                 respawnSec = 99999f,
-                aggressive = aggroPlayer && jobRole != 5,
+                aggressive = isHostile && jobRole != 5,
                 socialLink = jobRole != 5,
                 canKnockdown = true,
                 canKnockback = true,
@@ -361,8 +361,8 @@ namespace RENSAREN.World
             cloneMonster.SetHumanoidAssembler(cloneAssembler, weaponId, hitVfxPrefab, jobRole == 5 ? 300f : 140f);
             cloneMonster.Init(def, spawnPos, 68f, dynNameplateParent, grade, 10f, "", null);
 
-            // Role 5 is never aggressive and never social-linked, even when aggroPlayer is set.
-            if (aggroPlayer && jobRole != 5)
+            // Role 5 is never aggressive and never social-linked, even when isHostile is set.
+            if (isHostile && jobRole != 5)
             {
                 cloneMonster.NotifyAggroOnly(_playerGo.transform);
             }

@@ -64,7 +64,7 @@ namespace RENSAREN.World
         /// city load later fails. The order of checks decides which error the player sees: busy or
         /// transitioning, then locked city, unknown city, level, and gold.
         /// </summary>
-        public bool TeleportToCity(int targetCityId, int fee, int minLevel = 0, Vector3? customLandingPos = null, string customToast = null, int focusMobId = 0)
+        public bool TeleportToCity(int targetCityId, int fee = 0, int minLevel = 0, Vector3? customLandingPos = null, string customToast = null, int focusMobId = 0)
         {
             // Returns false while a warp routine is running, so a second request during the fade
             // cannot start a second transition.

@@ -284,7 +284,7 @@ namespace RENSAREN.World
             Vector3 cargoPos = center + new Vector3(Mathf.Cos(angle) * dist, 0f, Mathf.Sin(angle) * dist);
             // The height is resampled at the new spot with unwalkable surfaces excluded, so a
             // random offset cannot leave the cargo floating or sunk on a slope.
-            cargoPos.y = SampleTerrainY(cargoPos, center.y, allowUnwalkables: false);
+            cargoPos.y = SampleTerrainY(cargoPos, center.y);
             var drop = RensarenWorldLootDrop.SpawnTradePackDrop(parent, cargoPos, def, qty, originCityId, unitPrice, isStolen, center);
             // Only successful spawns are tracked in ActiveLootDrops.
             if (drop != null) ActiveLootDrops.Add(drop);
