@@ -10,6 +10,7 @@ namespace RENSAREN.World
     {
         /// <summary>AoE spell trap mark (efp_log tg_kemona); trigger → area hit.</summary>
         private void ApplyTrapBurst(
+            RensarenWorldManager wm,
             RENSAREN.Core.RensarenSkillDef trapSk,
             Vector3 pos,
             RensarenMonsterAI triggerMob,
@@ -83,6 +84,8 @@ namespace RENSAREN.World
 
         /// <summary>Chained bolt hop: lands the bolt FX and damages the hop target.</summary>
         private void ApplyBoltHop(
+            RensarenWorldManager wm,
+            RENSAREN.Core.RensarenSkillDef sk,
             Color boltCol,
             string impactSfx,
             float secRet,
@@ -121,6 +124,10 @@ namespace RENSAREN.World
         /// then drain and damage-over-time follow-ups.
         /// </summary>
         private void ResolveStepHit(
+            RensarenWorldManager wm,
+            RENSAREN.Core.RensarenSkillDef sk,
+            RENSAREN.Data.RensarenSavedCharacter ch,
+            Color fxCol,
             RENSAREN.Core.RensarenSkillDef capStepSk,
             RensarenMonsterAI capTarget,
             Vector3 capFallbackPos,
@@ -444,6 +451,10 @@ namespace RENSAREN.World
         }
 
         private void ResolveStepHit(
+            RensarenWorldManager wm,
+            RENSAREN.Core.RensarenSkillDef sk,
+            RENSAREN.Data.RensarenSavedCharacter ch,
+            Color fxCol,
             RENSAREN.Core.RensarenSkillDef capStepSk,
             RensarenMonsterAI capTarget,
             Vector3 capFallbackPos,
@@ -455,10 +466,12 @@ namespace RENSAREN.World
         {
             // This overload treats every resolve as a projectile arrival and so always plays the
             // impact effects.
-            ResolveStepHit(capStepSk, capTarget, capFallbackPos, capShotFx, capHitIdx, stepStealthCrit, perHitScale, useExactStepMultipliers, true);
+            ResolveStepHit(wm, sk, ch, fxCol, capStepSk, capTarget, capFallbackPos, capShotFx, capHitIdx, stepStealthCrit, perHitScale, useExactStepMultipliers, true);
         }
 
         private void ApplySpreadHop(
+            RensarenWorldManager wm,
+            Color fxCol,
             RENSAREN.Core.RensarenSkillDef capSpSk,
             bool capStealth,
             RensarenMonsterAI mob,
@@ -500,10 +513,12 @@ namespace RENSAREN.World
                     scaleHop,
                     true,
                     false,
-                    stepStealthCrit: hopIdx == 0 && capStealth);
+                    forceStealthCrit: hopIdx == 0 && capStealth);
             }
         }
         private void ApplyTauntHit(
+            RensarenWorldManager wm,
+            RENSAREN.Core.RensarenSkillDef sk,
             RensarenMonsterAI capTarget,
             Vector3 capFallback,
             string hitEfpPath,
@@ -548,7 +563,7 @@ namespace RENSAREN.World
                         "division" => sk.debuffPhyDefPct,
                         _ => 0
                     };
-                    capTarget.ApplyStatusEffect(se, dur, wm.PlayerCtrl.transform, debuffFlat: eVal);
+                    capTarget.ApplyStatusEffect(se, dur, wm.PlayerCtrl.transform, magnitude: eVal);
                     RensarenEfpRuntime.AttachMonsterStatusVfx(capTarget, se, dur);
                 }
                 else
@@ -558,6 +573,8 @@ namespace RENSAREN.World
             }
         }
         private void ApplyDebuffHit(
+            RensarenWorldManager wm,
+            RENSAREN.Core.RensarenSkillDef sk,
             RensarenMonsterAI debuffTarget,
             Vector3 c0,
             Color fxCol,
@@ -575,9 +592,9 @@ namespace RENSAREN.World
             {
                 // The hit-phase events are tried first; the hit effect is spawned only when no
                 // event played, and the generic impact only when both fail.
-                if (SpawnPhaseEvents(wm, sk, "ACT_S", fxCol, 0.95f, isHit: false,
-                    allowThunder: false, hitAnchor: debuffTarget?.transform,
-                    hitWorldPos: hitAnchor, isTrap: false, sk.sfxHit, isCast: false) == 0
+                if (SpawnPhaseEvents(wm, sk, "ACT_S", fxCol, 0.95f, false,
+                    false, debuffTarget?.transform,
+                    hitAnchor, false, sk.sfxHit, false) == 0
                     && !RensarenEfpRuntime.SpawnPhaseEfp(sk.hitEfp, hitAnchor, Quaternion.identity, fxCol, 0.95f, null))
                 {
                     RensarenVfxPlayer.SpawnSkillImpactVfx(sk, hitAnchor, isAoE: sk.aoeRadius > 1f);
@@ -685,7 +702,7 @@ namespace RENSAREN.World
                         // magic resistance, so 40% against a ratio of 0.25 gives 30.
                         mob.BlockHealingRatePct = Mathf.Max(
                             mob.BlockHealingRatePct,
-                            (stEff == "invalid_recovery" ? sk.debuffAtkPct : sk.selfHpSpendPct)
+                            (stEff == "invalid_recovery" ? sk.debuffAtkPct : sk.hpCostPct)
                                 * (1f - mob.MagicResistRatio()));
                         mob.ApplyStatusEffect(stEff, stDur, wm.PlayerCtrl.transform);
                         break;
@@ -720,7 +737,7 @@ namespace RENSAREN.World
                         {
                             mob.ApplyStatusDamageOverTime(dmg, "ice");
                             // The slow strength is fixed at 300 whatever the skill data says.
-                            mob.ApplyStatusEffect(stEff, stDur, wm.PlayerCtrl.transform, dmg, debuffFlat: 300);
+                            mob.ApplyStatusEffect(stEff, stDur, wm.PlayerCtrl.transform, dmg, magnitude: 300);
                         }
                         break;
                     case "parry_down":
@@ -790,11 +807,13 @@ namespace RENSAREN.World
         }
 
         private void ApplyDebuffHit(
+            RensarenWorldManager wm,
+            RENSAREN.Core.RensarenSkillDef sk,
             RensarenMonsterAI debuffTarget,
             Vector3 c0,
             Color fxCol)
         {
-            ApplyDebuffHit(debuffTarget, c0, fxCol, true);
+            ApplyDebuffHit(wm, sk, debuffTarget, c0, fxCol, true);
         }
     }
 }

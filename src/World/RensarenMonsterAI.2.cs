@@ -190,7 +190,7 @@ namespace RENSAREN.World
                     || RensarenMobGraphicsEnhancer.ShouldHaveVolumetricFur(def != null ? def.bsr : null);
                 _gfxEnhancer.Initialize((def != null ? def.code : null) ?? gameObject.name, IsUniqueBoss, strayBearBsr, _mobBreathPhase, _baseModelHeight, false);
                 _mobStatusMpbDirty = true;
-                UpdateMonsterStatusVisualOverlay();
+                UpdateMonsterStatusVisualOverlay(0f);
             }
 
             // ---- CẤM SPAWN GIẾT: Kiểm tra trùng lặp tự động ----
@@ -472,7 +472,7 @@ namespace RENSAREN.World
                 RensarenVfxPlayer.SpawnFloatingDamage(transform.position + Vector3.up * 12f, "Giảm thù hận!", new Color(0.7f, 0.85f, 1f), false);
         }
 
-        public void ApplyStatusEffect(string effect, float durationSec, Transform attacker, int dotDmgPerSec = 0, int magnitude = 0)
+        public void ApplyStatusEffect(string effect, float durationSec, Transform attacker, int dotDmgPerSec = 0, int magnitude = 0, bool spreadPoison = false)
         {
             if (IsDead || string.IsNullOrEmpty(effect)) return;
             string e = effect.Trim().ToLowerInvariant();
@@ -526,6 +526,8 @@ namespace RENSAREN.World
             // DoT damage keeps the highest per-second value seen and is not reset by a weaker
             // effect.
             if (dotDmgPerSec > 0) _statusDotDmg = Mathf.Max(_statusDotDmg, dotDmgPerSec);
+            // A spreading curse carries its spread damage in magnitude.
+            if (spreadPoison && magnitude > 0) SpreadStatusDamage(magnitude, e);
             // RENSAREN EFFECT_CH_*.efp.
             if (e != "knockdown" && e != "knockback")
                 RensarenEfpRuntime.AttachMonsterStatusVfx(this, e, dur);

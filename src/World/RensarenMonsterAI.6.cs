@@ -96,6 +96,7 @@ namespace RENSAREN.World
                     // Heal is half of pct as a share of max HP: pct 20 heals 10% of
                     // EffectiveMaxHp, never less than 50. The next line caps the result at max HP.
                     int healAmt = Mathf.Max(50, Mathf.RoundToInt(EffectiveMaxHp * (pct * 0.005f)));
+                    healAmt = Mathf.RoundToInt(healAmt * (1f - Mathf.Clamp01(BlockHealingRatePct * 0.01f)));
                     CurrentHp = Mathf.Min(EffectiveMaxHp, CurrentHp + healAmt);
                     RensarenVfxPlayer.SpawnFloatingDamage(transform.position + Vector3.up * (_headLift * 0.85f),
                         $"+{healAmt} HP", new Color(0.45f, 1f, 0.55f));

@@ -71,6 +71,7 @@ namespace RENSAREN.World
         public int ColdMasteryBonusPct { get; private set; }
         public int FireMasteryBonusPct { get; private set; }
         public int LightMasteryBonusPct { get; private set; }
+        public int Pk2CourageSphereLv { get; private set; }
 
         // Rules that only TakeDamage, the rewards and the berserk timer read.
         int _blockPct, _phyAbsorbPct, _magAbsorbPct, _accPhyAbsorb, _accMagAbsorb, _mpShieldPct, _reflectPct, _retaliateStunPct, _statusResistPct;
