@@ -30,8 +30,8 @@ namespace RENSAREN.World
         /// </summary>
         private bool TryResolvePathSelectTarget(int ox, int oz, Vector3 exactGoal, out int fx, out int fz, ref PathGrid g)
         {
-            int originalArea = ComputePathAreaLabelStatic(ox, oz, exactGoal.y, ref g);
-            if (originalArea >= 2 && IsLocalEdgeClear(CellToWorld(ox, oz, g.cellY[oz * g.gw + ox], ref g), exactGoal, 1.25f, true))
+            int originalArea = ClassifyNavCell(ox, oz, exactGoal.y, ref g);
+            if (originalArea >= 2 && IsLocalEdgeClear(NavCellToWorld(ox, oz, g.cellY[oz * g.gw + ox], ref g), exactGoal, 1.25f, true))
             {
                 fx = ox;
                 fz = oz;
@@ -58,7 +58,7 @@ namespace RENSAREN.World
                         // search a clipped square.
                         if (nx < 0 || nz < 0 || nx >= g.gw || nz >= g.gh) continue;
                         
-                        int cArea = ComputePathAreaLabelStatic(nx, nz, exactGoal.y, ref g);
+                        int cArea = ClassifyNavCell(nx, nz, exactGoal.y, ref g);
                         if (cArea < 2) continue;
                         
                         // Only the first qualifying cell is kept, which makes the fallback depend
@@ -69,7 +69,7 @@ namespace RENSAREN.World
                             bestAnyZ = nz;
                         }
                         
-                        if (IsLocalEdgeClear(CellToWorld(nx, nz, g.cellY[nz * g.gw + nx], ref g), exactGoal, 1.25f, true))
+                        if (IsLocalEdgeClear(NavCellToWorld(nx, nz, g.cellY[nz * g.gw + nx], ref g), exactGoal, 1.25f, true))
                         {
                             fx = nx;
                             fz = nz;

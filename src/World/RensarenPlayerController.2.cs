@@ -313,6 +313,30 @@ namespace RENSAREN.World
             }
 
             return outWaypoints.Count > 0;
+
+            // The search's helpers work on one PathGrid view of its grid; the heap ones also carry
+            // the open set's count back into heapCount.
+            PathGrid Grid() => new PathGrid { minX = minX, cell = cell, gw = gw, minZ = minZ, gh = gh, state = state, cellY = cellY, wm = wm, wideBypass = wideBypass };
+            int ToLocalPhysicsCellX(float x) { PathGrid g = Grid(); return NavCellX(x, ref g); }
+            int ToLocalPhysicsCellZ(float z) { PathGrid g = Grid(); return NavCellZ(z, ref g); }
+            bool TryResolveLocalPhysicsGoal(int ox, int oz, Vector3 exact, out int fx, out int fz) { PathGrid g = Grid(); return TryResolvePathSelectTarget(ox, oz, exact, out fx, out fz, ref g); }
+            byte GetLocalPhysicsState(int x, int z, float refY) { PathGrid g = Grid(); return ClassifyNavCell(x, z, refY, ref g); }
+            Vector3 ResolveLocalPhysicsCellPosition(int x, int z, float y) { PathGrid g = Grid(); return NavCellToWorld(x, z, y, ref g); }
+            void PushLocalPhysicsHeap(int node, float f)
+            {
+                PathGrid g = Grid();
+                g.heapNode = heapNode; g.heapF = heapF; g.heapCount = heapCount;
+                MinHeapPush(node, f, ref g);
+                heapCount = g.heapCount;
+            }
+            int PopLocalPhysicsHeap()
+            {
+                PathGrid g = Grid();
+                g.heapNode = heapNode; g.heapF = heapF; g.heapCount = heapCount;
+                int top = MinHeapPop(ref g);
+                heapCount = g.heapCount;
+                return top;
+            }
         }
 
         /// <summary>Set a PC movement destination.</summary>
@@ -366,7 +390,7 @@ namespace RENSAREN.World
         /// the destination is set straight to the mob's current position. When the target
         /// is distant, use the normal long-route planner.</summary>
         /// <param name="stopDist">Arrival radius before _onArriveAction fires (usually weapon skill/attack range).</param>
-        public void ApproachTarget(RensarenMonsterAI mob, float stopDist, Action onArrive)
+        public void ApproachTarget(RensarenMonsterAI mob, float stopDist, Action onArrive = null)
         {
             if (Stats != null && Stats.IsDead) return;
             if (BlockIfInStall()) return;
