@@ -544,6 +544,18 @@ namespace RENSAREN.World
             // height, ignoring buildings and bridges.
             skyFallback.y = SampleTerrainY(targetPos, targetPos.y, true);
             return skyFallback;
+
+            // Tests one candidate column: ground under it, outside the safe zone unless allowed,
+            // near the reference height when asked, with headroom; the first pass also wants an
+            // open way out and no gate underfoot.
+            bool abs(float x, float z, float refY, bool strict, out Vector3 ground)
+            {
+                ground = new Vector3(x, SampleTerrainY(new Vector3(x, refY, z), refY), z);
+                if (!allowSafeZone && CurrentCity != null && RensarenWorldDatabase.IsInsideSafeZone(CurrentCity, ground)) return false;
+                if (preferNearRefY && Mathf.Abs(ground.y - refY) > 40f) return false;
+                if (!HasWalkableHeadroom(ground, 9.5f)) return false;
+                return !strict || (!IsNearTeleportGateCenter(x, z, 22f) && HasOpenWalkableEgress(ground, 14f, 4));
+            }
         }
 
         /// <summary>

@@ -415,12 +415,12 @@ namespace RENSAREN.World
             {
                 // ch is also captured from this rebuild and is checked again here.
                 if (capSel == null || ch == null) return;
-                // An already learned recipe only produces a message; TryLearnRecipe is not called.
+                // An already learned recipe only produces a message; TryLearnAlchemyRecipe is not called.
                 if (RensarenWorldManager.IsRecipeLearned(ch, capSel))
                 {
                     _learnRecipeMsg = $"Đã học {capSel.name}.";
                 }
-                else if (!RensarenWorldManager.TryLearnRecipe(ch, capSel, out string err))
+                else if (!RensarenWorldManager.Instance.TryLearnAlchemyRecipe(capSel, out string err))
                 {
                     // The error text is wrapped in a rich-text color tag, so the feedback label
                     // must keep supportRichText on.

@@ -158,7 +158,7 @@ namespace RENSAREN.World
                     int bmCount = ch.reverseBookmarks?.Count ?? 0;
                     MakeOptionMidBtn(listPanel, "BtnSaveHere", new Vector2(8f, -8f), new Vector2(198f, 24f), $"+ Lưu vị trí hiện tại ({bmCount}/6)", delegate
                     {
-                        if (wm.AddReverseBookmark())
+                        if (wm.SaveCurrentReverseBookmark())
                         {
                             RefreshReverseReturnWindow();
                         }
