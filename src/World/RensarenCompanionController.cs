@@ -11,7 +11,7 @@ namespace RENSAREN.World
     /// COS.txt companions: BLUE/WHITE Wolf, Bear (permanent normal output).
     /// </summary>
     [DefaultExecutionOrder(-10)]
-    public class RensarenCompanionController : MonoBehaviour
+    public partial class RensarenCompanionController : MonoBehaviour
     {
         private RensarenPlayerController _player;
         private RensarenPlayerStats _stats;
@@ -85,7 +85,7 @@ namespace RENSAREN.World
         public int SummonedMountId => _spawnedMountId;
         public bool PetHoldPosition => _atkPet.holdPosition;
         public bool AttackPetHoldPosition => _atkPet.holdPosition;
-        public bool GrabPetHoldPosition => _grabPet.holdPosition;
+        public bool GrabPetHoldPosition { get => _grabPet.holdPosition; set => _grabPet.holdPosition = value; }
         public bool TransportHoldPosition => _transportPet.holdPosition;
 
         // ==========================================

@@ -155,6 +155,25 @@ namespace RENSAREN.World
             _targetYawDeg = _isShowingPet ? 32f : 0f;
         }
 
+        /// <summary>The arrow buttons turn the model by a fixed step; holding one spins it.</summary>
+        public void RotateLeft() => NudgeYaw(30f);
+
+        public void RotateRight() => NudgeYaw(-30f);
+
+        public void ResetPreview() => ResetRotation();
+
+        public void StartHoldRotation(bool left)
+        {
+            _holdLeft = left;
+            _holdRight = !left;
+        }
+
+        public void StopHoldRotation()
+        {
+            _holdLeft = false;
+            _holdRight = false;
+        }
+
         public void PlayPetPreviewAction(string actionKey)
         {
             _petPreviewAction = string.IsNullOrEmpty(actionKey) ? "stand" : actionKey;
@@ -205,7 +224,7 @@ namespace RENSAREN.World
             {
                 _charGo.SetActive(true);
             }
-            _asm.ApplyCharacterFromSaved(ch, -1, -1, includeJobSuit:false, alwaysForceNasrunForm:nasrun, forceGoldNasrunDistribution:true);
+            _asm.ApplyCharacterFromSaved(ch, -1, -1, false, nasrun, true);
             if (nasrun)
             {
                 _asm.PlayActionState("nasrun_idle", 0, true);
@@ -265,12 +284,12 @@ namespace RENSAREN.World
                     tryShieldId >= 0 ? tryShieldId : ch.shieldId,
                     ch.heightIndex,
                     ch.volumeIndex,
-                    visualHeadId: 0,
-                    visualAccId: 0);
+                    0,
+                    0);
             }
             else
             {
-                _asm.ApplyCharacterFromSaved(ch, tryWeaponId, tryShieldId, includeJobSuit:false, alwaysForceNasrunForm:false, forceGoldNasrunDistribution:false);
+                _asm.ApplyCharacterFromSaved(ch, tryWeaponId, tryShieldId, false, false, false);
             }
             FrameCharacterCamera(false, mallFramed:false);
             RensarenEfpRuntime.SetLayerAndCamRecursive(_turntableRoot, PreviewLayer, _cam);
@@ -414,7 +433,7 @@ namespace RENSAREN.World
             // Trying on a spirit forces the Nasrun form, so the wing pack has a body to attach to.
             // It also switches to the Nasrun idle/run states instead of the avatar wing states.
             bool spiritWingPack = trySpiritId > 0;
-            _asm.ApplyCharacterFromSaved(mallPreview, 0, 0, includeJobSuit:true, alwaysForceNasrunForm:spiritWingPack, forceGoldNasrunDistribution:true);
+            _asm.ApplyCharacterFromSaved(mallPreview, 0, 0, true, spiritWingPack, true);
 
             if (spiritWingPack)
             {

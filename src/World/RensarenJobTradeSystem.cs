@@ -18,7 +18,7 @@ namespace RENSAREN.World
     ///
     /// Trang phục Nghề nghiệp (Job Suit) ẩn tên nhân vật khi mặc.
     /// </summary>
-    public class RensarenJobTradeSystem : MonoBehaviour
+    public partial class RensarenJobTradeSystem : MonoBehaviour
     {
         public const int JobNone = 0;
         public const int JobTrader = 1;
@@ -1100,7 +1100,7 @@ namespace RENSAREN.World
             int newTotal = GetTotalCargoUnits(ch);
             int newStars = GetTradeStarRating(newTotal);
 
-            RensarenAudioManager.Instance?.PlayItemDrop(true);
+            RensarenAudioManager.Instance?.PlayItemDrop(true, false, false, false);
             RensarenSaveProfileStore.Save();
 
             msg = $"Đã chất {buyQty} [{def.name}] lên xe buôn (-{totalCost:N0} Vàng). Quy mô: {FormatStars(newStars)} ({newTotal:N0}/{totalCap:N0})!";
@@ -1173,7 +1173,7 @@ namespace RENSAREN.World
                 AddJobExp(atThiefDen ? JobThief : JobTrader, jobExpEarned);
             }
 
-            RensarenAudioManager.Instance?.PlayItemDrop(true);
+            RensarenAudioManager.Instance?.PlayItemDrop(true, false, false, false);
             RensarenSaveProfileStore.Save();
 
             msg = grantsJobExp
@@ -1449,7 +1449,7 @@ namespace RENSAREN.World
             fwd.Normalize();
 
             Vector3 anchor = pPose.position + fwd * 48f;
-            anchor.y = RensarenWorldManager.SampleTerrainY(anchor, pPose.position.y, allowCaveRamp: false);
+            anchor.y = RensarenWorldManager.SampleTerrainY(anchor, pPose.position.y);
 
             // Clearing the pending wave here destroys any portal effect before the new spawn. The
             // wave spawns immediately, so the pending-wave fields stay empty on this path.
