@@ -248,7 +248,7 @@ namespace RENSAREN.World
         private int _ptmModal; // 0 = Normal List, 1 = Search Modal, 2 = Register Modal
         private bool _ptmModalModifyMode;
         private string _ptmSearchName = "";
-        private string _ptmPurposeFilter = "";
+        private string _ptmPurposeFilter = "Tất cả";
         private int _ptmSearchMinLv = 1;
         private int _ptmSearchMaxLv = 130;
         private string _ptmRegPurpose = "Luyện cấp";
