@@ -613,9 +613,9 @@ namespace RENSAREN.World
         private int _fortTab;
         private int _fortSelectedIdx;
         private readonly HashSet<int> _fortRegisteredIds = new HashSet<int>();
-        private readonly int[] _fortCustomTaxRate;
-        private readonly long[] _fortTaxVault;
-        private readonly bool[] _fortTaxTargets;
+        private readonly int[] _fortCustomTaxRate = new int[3];
+        private readonly long[] _fortTaxVault = new long[3];
+        private readonly bool[] _fortTaxTargets = new bool[7];
 
         // --- Trade & Job State ---
         private Transform _tradeContent;
@@ -630,7 +630,7 @@ namespace RENSAREN.World
         private int _rankJobSub;
         private int _rankTopSub;
         private int _rankPage;
-        private readonly long[] _rankPlayerDonations;
+        private readonly long[] _rankPlayerDonations = new long[3];
         private bool _rankWeeklyRewardClaimed;
         private int _rankSessionFortKills;
 
