@@ -260,18 +260,18 @@ namespace RENSAREN.World
                 var topGroup = MakePk2OptGroup(cosPanel, "GrpSwitch", 42, 66, 44, "Chức năng nhặt", optTabSp, out _);
                 // The radios and checks change only the draft fields. The character is unchanged
                 // until Confirm is pressed.
-                DrawPk2Radio(topGroup, "RadOn", new Vector2(16, -12), 110, "Bật", _petDraftAutoGrab, () => { _petDraftAutoGrab = true; RefreshGrabPetWindow(); });
-                DrawPk2Radio(topGroup, "RadOff", new Vector2(148, -12), 110, "Tắt", !_petDraftAutoGrab, () => { _petDraftAutoGrab = false; RefreshGrabPetWindow(); });
+                DrawPk2Radio(topGroup, "RadOn", new Vector2(16, -12), 110, "Bật", _petDraftAutoGrab, () => { _petSetupDraftDirty = true; _petDraftAutoGrab = true; RefreshGrabPetWindow(); });
+                DrawPk2Radio(topGroup, "RadOff", new Vector2(148, -12), 110, "Tắt", !_petDraftAutoGrab, () => { _petSetupDraftDirty = true; _petDraftAutoGrab = false; RefreshGrabPetWindow(); });
 
                 var scopeGroup = MakePk2OptGroup(cosPanel, "GrpScope", 118, 142, 44, "Phạm vi nhặt", optTabSp, out _);
-                DrawPk2Radio(scopeGroup, "RadSelf", new Vector2(16, -12), 124, "Của bản thân", !_petDraftGrabAll, () => { _petDraftGrabAll = false; RefreshGrabPetWindow(); });
-                DrawPk2Radio(scopeGroup, "RadAll", new Vector2(148, -12), 120, "Nhặt tất cả", _petDraftGrabAll, () => { _petDraftGrabAll = true; RefreshGrabPetWindow(); });
+                DrawPk2Radio(scopeGroup, "RadSelf", new Vector2(16, -12), 124, "Của bản thân", !_petDraftGrabAll, () => { _petSetupDraftDirty = true; _petDraftGrabAll = false; RefreshGrabPetWindow(); });
+                DrawPk2Radio(scopeGroup, "RadAll", new Vector2(148, -12), 120, "Nhặt tất cả", _petDraftGrabAll, () => { _petSetupDraftDirty = true; _petDraftGrabAll = true; RefreshGrabPetWindow(); });
 
                 var lootGroup = MakePk2OptGroup(cosPanel, "GrpItem", 194, 218, 58, "Loại vật phẩm", optTabSp, out _);
-                DrawPk2Check(lootGroup, "ChkGold", new Vector2(14, -10), 76, "Vàng", _petDraftLootGold, () => { _petDraftLootGold = !_petDraftLootGold; RefreshGrabPetWindow(); });
-                DrawPk2Check(lootGroup, "ChkEquip", new Vector2(96, -10), 86, "Trang bị", _petDraftLootEquip, () => { _petDraftLootEquip = !_petDraftLootEquip; RefreshGrabPetWindow(); });
-                DrawPk2Check(lootGroup, "ChkPot", new Vector2(188, -10), 90, "Dược phẩm", _petDraftLootPotion, () => { _petDraftLootPotion = !_petDraftLootPotion; RefreshGrabPetWindow(); });
-                DrawPk2Check(lootGroup, "ChkMisc", new Vector2(14, -32), 260, "Vật phẩm khác (Đá Phép, Giả kim, Bùa)", _petDraftLootMisc, () => { _petDraftLootMisc = !_petDraftLootMisc; RefreshGrabPetWindow(); });
+                DrawPk2Check(lootGroup, "ChkGold", new Vector2(14, -10), 76, "Vàng", _petDraftLootGold, () => { _petSetupDraftDirty = true; _petDraftLootGold = !_petDraftLootGold; RefreshGrabPetWindow(); });
+                DrawPk2Check(lootGroup, "ChkEquip", new Vector2(96, -10), 86, "Trang bị", _petDraftLootEquip, () => { _petSetupDraftDirty = true; _petDraftLootEquip = !_petDraftLootEquip; RefreshGrabPetWindow(); });
+                DrawPk2Check(lootGroup, "ChkPot", new Vector2(188, -10), 90, "Dược phẩm", _petDraftLootPotion, () => { _petSetupDraftDirty = true; _petDraftLootPotion = !_petDraftLootPotion; RefreshGrabPetWindow(); });
+                DrawPk2Check(lootGroup, "ChkMisc", new Vector2(14, -32), 260, "Vật phẩm khác (Đá Phép, Giả kim, Bùa)", _petDraftLootMisc, () => { _petSetupDraftDirty = true; _petDraftLootMisc = !_petDraftLootMisc; RefreshGrabPetWindow(); });
 
                 // Copies all six drafts to the character together and clears the dirty flag, so
                 // the next refresh reloads from the saved values.
