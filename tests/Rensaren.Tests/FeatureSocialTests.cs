@@ -1,0 +1,36 @@
+using Xunit;
+
+namespace Rensaren.Tests
+{
+    /// <summary>W15: the social windows, from the start with typed input.</summary>
+    public class FeatureSocialTests
+    {
+        [Fact]
+        public void W15_PartyGuildAcademyRankingCommunityMailboxFortressAndCollection()
+        {
+            string dataDir = FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 400000), FeatureWorld.Character("Alt", 10, 0));
+            using (var game = FeatureWorld.Enter(dataDir, "Hero"))
+            {
+                Assert.Contains("Đã gia nhập Tổ đội [Train Lăng Tần Thủy Hoàng", game.Run("key E", "click Row_0", "click BtnJoin", "screen"));
+                string full = game.Run("key Escape", "key P", "click BtnPtInvite", "click BtnPtInvite", "click BtnPtInvite", "click BtnPtInvite", "click BtnPtInvite", "screen");
+                Assert.Contains("[SeraCleric] đã gia nhập Tổ đội (8/8)!", full);
+                Assert.Contains("Tổ đội này đã đủ 8/8 thành viên!", full);
+                Assert.Contains("Bạn chưa tham gia Tổ đội nào.", game.Run("click BtnPtLeave", "screen"));
+
+                Assert.Contains("Cần 500,000 Vàng để lập Bang hội!", game.Run("key Escape", "key U", "click BtnCreateGuild", "screen"));
+                Assert.Contains("TânThủ_TrườngAn  (Cấp 32)", game.Run("key Escape", "key L", "screen"));
+                Assert.Contains("Hạng hiện tại của bạn:", game.Run("key Escape", "click TopBarV2_Menu", "click Row_fn_ranking", "screen"));
+                Assert.Contains("Đã thêm [BanHien] vào Bạn bè!", game.Run("key Escape", "click TopBarV2_Menu", "click Row_fn_commu", "click CommuInp", "type BanHien", "click BtnAddCommu", "screen"));
+                Assert.Contains("Hành Trang Tân Thủ (Bậc 1)", game.Run("click CTab2", "click ActBtn", "screen"));
+
+                Assert.Contains("Bức thư đã gửi đến Alt.", game.Run("key Escape", "key Escape", "click BtnHudMailbox", "click BtnMailSend",
+                    "click MailToInp", "type Alt", "click MailTitleInp", "type Hen gap", "click MailBodyInp", "type O Truong An", "click BtnDoSend", "screen"));
+                Assert.Contains("Không tìm thấy người chơi", game.Run("click BtnMailSend", "click MailToInp", "type Nobody", "click MailTitleInp", "type Hi", "click BtnDoSend", "screen"));
+
+                Assert.Contains("button FortRow_0 \"Pháo Đài Đông Môn Hủy đăng ký\"", game.Run("key Escape", "click TopBarV2_Menu", "click Row_fn_fortress", "click BtnApply", "screen"));
+            }
+            using (var alt = FeatureWorld.Enter(dataDir, "Alt"))
+                Assert.Contains("Hen gap", alt.Run("click BtnHudMailbox", "screen"));
+        }
+    }
+}
