@@ -1,0 +1,31 @@
+using Xunit;
+
+namespace Rensaren.Tests
+{
+    /// <summary>W17: the pet windows (attack, grab through the companion bar, mount, transport).</summary>
+    public class FeaturePetTests
+    {
+        private const string Pets = "{\"itemId\":401},{\"itemId\":402},{\"itemId\":403},{\"itemId\":404}";
+
+        [Fact]
+        public void W17_PetWindowsSummonAndDismissEachPet()
+        {
+            using (var none = FeatureWorld.Enter(FeatureWorld.NewProfile(FeatureWorld.Character("Alt", 10, 0)), "Alt"))
+                Assert.Contains("Chưa sở hữu Thú chiến đấu", none.Run("key T", "screen"));
+
+            using var game = FeatureWorld.Enter(FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 0, Pets)), "Hero");
+            Assert.Contains("0 / 4,634 (Chưa triệu hồi)", game.Run("key T", "screen"));
+            Assert.Contains("Đã triệu hồi Thú chiến đấu Sói Chiến", game.Run("click BtnAtkSummon", "wait 0.5", "screen"));
+            Assert.Contains("button BtnAtkSummon \"Triệu hồi\"", game.Run("click BtnAtkSummon", "wait 0.5", "key Escape", "key T", "screen"));
+
+            // The grab pet is used from the bag; its companion-bar portrait opens its window and the
+            // bar's toggle switches its pickup.
+            string grab = game.Run("key Escape", "key I", "click BagSlot_1", "click BagSlot_1", "click BtnItemUse", "key I", "click CosHudSlot_0", "screen");
+            Assert.Contains("Trạng thái: Đang triệu hồi  •  Tự nhặt: Đang Bật", grab);
+            Assert.Contains("Tự nhặt: Đang Tắt", game.Run("click CosHudTog_0", "screen"));
+            Assert.Contains("Trạng thái: Trong hành trang", game.Run("click GrabCmdSum", "screen"));
+
+            Assert.Contains("button BtnRideToggle \"Xuống thú cưỡi (Home)\"", game.Run("key Escape", "key I", "click BagSlot_2", "click BagSlot_2", "click BtnItemUse", "key I", "screen"));
+        }
+    }
+}
