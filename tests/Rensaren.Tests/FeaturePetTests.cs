@@ -25,7 +25,13 @@ namespace Rensaren.Tests
             Assert.Contains("Tự nhặt: Đang Tắt", game.Run("click CosHudTog_0", "screen"));
             Assert.Contains("Trạng thái: Trong hành trang", game.Run("click GrabCmdSum", "screen"));
 
-            Assert.Contains("button BtnRideToggle \"Xuống thú cưỡi (Home)\"", game.Run("key Escape", "key I", "click BagSlot_2", "click BagSlot_2", "click BtnItemUse", "key I", "screen"));
+            // Mount and transport are called with a cast, then shown in their windows.
+            string mount = game.Run("key Escape", "key I", "click BagSlot_2", "click BagSlot_2", "click BtnItemUse", "wait 3.5", "key I", "key T", "screen");
+            Assert.Contains("Đã triệu hồi & cưỡi Ngựa Ô", mount);
+            Assert.Contains("button BtnRideToggle \"Cưỡi thú ngay\"", game.Run("click BtnRideToggle", "screen"));
+            string transport = game.Run("key Escape", "key I", "click BagSlot_3", "click BagSlot_3", "click BtnItemUse", "wait 5.5", "key I", "key T", "screen");
+            Assert.Contains("button BtnTrSummon \"Thu hồi Thú thồ\"", transport);
+            Assert.Contains("button CosHudTog_0 \"Dừng\"", game.Run("click CosHudTog_0", "screen"));
         }
     }
 }
