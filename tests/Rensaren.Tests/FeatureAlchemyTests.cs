@@ -1,0 +1,38 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Rensaren.Tests
+{
+    /// <summary>W28: reinforcing with an elixir, socketing, crafting and the item mall's silk refusal.</summary>
+    public class FeatureAlchemyTests
+    {
+        [Fact]
+        public void W28_ReinforceSocketCraftAndMallRefusal()
+        {
+            string bag = "{\"itemId\":101,\"optLevel\":1},{\"itemId\":301,\"count\":30},{\"itemId\":302,\"count\":1},{\"itemId\":303,\"count\":1}";
+            using var game = FeatureWorld.Enter(FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 1000, bag)), "Hero");
+
+            // Each strengthening spends an elixir and rolls; it is repeated until both outcomes were seen.
+            game.Run("key Y", "click AlchIconTab_3");
+            bool success = false, failure = false;
+            for (int i = 0; i < 25 && !(success && failure); i++)
+            {
+                string result = game.Run("click BtnAlchFuse", "wait 1.5", "screen");
+                success |= result.Contains("CƯỜNG HÓA THÀNH CÔNG! Kiếm Sắt Tân Binh đã lên");
+                failure |= Regex.IsMatch(result, @"Cường hóa thất bại! Kiếm Sắt Tân Binh từ \(\+\d+\) trở về \(\+0\)");
+            }
+            Assert.True(success && failure, "strengthening gave success " + success + ", failure " + failure);
+
+            Assert.Contains("TẠO LỖ THÀNH CÔNG! Kiếm Sắt Tân Binh đã mở Lỗ Khảm số 1/3!", game.Run("click AlchLeftBtn_1", "click BtnSockMake", "wait 1.5", "screen"));
+            Assert.Contains("text \"Lỗ 1 (Lv.1)\"", game.Run("click BtnSockInsert", "click BtnConfOk", "wait 1.5", "screen"));
+
+            Assert.Contains("Chế tạo thành công: Bình Sinh Lực (Nhỏ) ×5 x5 (-80 Vàng)!",
+                game.Run("click AlchLeftBtn_0", "click AlchIconTab_2", "click BtnAlchToggleRecipe", "click AlchRCat_3", "click BtnCraftOne", "screen"));
+
+            string mall = game.Run("key Escape", "key F10", "click MCat_support", "click BtnBuy", "screen");
+            Assert.Contains("Không đủ Silk! (Hiện có: 0 Silk)", mall);
+            Assert.Contains("button BtnConfirmOk \"Xác nhận mua\"", mall);
+            Assert.Contains("Ô Hành trang:  4 / 96", game.Run("click BtnConfirmOk", "screen"));
+        }
+    }
+}
