@@ -31,8 +31,10 @@ namespace Rensaren.Tests
 
             string mall = game.Run("key Escape", "key F10", "click MCat_support", "click BtnBuy", "screen");
             Assert.Contains("Không đủ Silk! (Hiện có: 0 Silk)", mall);
-            Assert.Contains("button BtnConfirmOk \"Xác nhận mua\"", mall);
-            Assert.Contains("Ô Hành trang:  4 / 96", game.Run("click BtnConfirmOk", "screen"));
+            Assert.Matches(@"button BtnConfirmOk ""Xác nhận mua"" @\d+,\d+ \(disabled\)", mall);
+            string bagBefore = Regex.Match(mall, @"Ô Hành trang:  \d+ / \d+").Value;
+            Assert.NotEmpty(bagBefore);
+            Assert.Contains(bagBefore, game.Run("click BtnConfirmOk", "screen"));
         }
     }
 }
