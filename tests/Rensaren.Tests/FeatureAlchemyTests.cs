@@ -9,7 +9,8 @@ namespace Rensaren.Tests
         [Fact]
         public void W28_ReinforceSocketCraftAndMallRefusal()
         {
-            string bag = "{\"itemId\":101,\"optLevel\":1},{\"itemId\":301,\"count\":30},{\"itemId\":302,\"count\":1},{\"itemId\":303,\"count\":1}";
+            // A second sword stands in for the first should a failure at +4 or more destroy it.
+            string bag = "{\"itemId\":101},{\"itemId\":111},{\"itemId\":301,\"count\":30},{\"itemId\":302,\"count\":1},{\"itemId\":303,\"count\":1}";
             using var game = FeatureWorld.Enter(FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 1000, bag)), "Hero");
 
             // Each strengthening spends an elixir and rolls; it is repeated until both outcomes were seen.
@@ -17,13 +18,16 @@ namespace Rensaren.Tests
             bool success = false, failure = false;
             for (int i = 0; i < 25 && !(success && failure); i++)
             {
-                string result = game.Run("click BtnAlchFuse", "wait 1.5", "screen");
+                string result = game.Run("click BtnAlchFuse", "screen");
+                // From +4 on, a strengthening without protection is confirmed first.
+                if (result.Contains("Cảnh báo Cường hóa (+4 trở lên)")) game.Run("click BtnConfOk");
+                result = game.Run("wait 1.5", "screen");
                 success |= result.Contains("CƯỜNG HÓA THÀNH CÔNG! Kiếm Sắt Tân Binh đã lên");
-                failure |= Regex.IsMatch(result, @"Cường hóa thất bại! Kiếm Sắt Tân Binh từ \(\+\d+\) trở về \(\+0\)");
+                failure |= Regex.IsMatch(result, @"Cường hóa thất bại! Kiếm Sắt Tân Binh từ \(\+\d+\) trở về \(\+0\)|CƯỜNG HÓA THẤT BẠI! Kiếm Sắt Tân Binh .* PHÁ HỦY");
             }
             Assert.True(success && failure, "strengthening gave success " + success + ", failure " + failure);
 
-            Assert.Contains("TẠO LỖ THÀNH CÔNG! Kiếm Sắt Tân Binh đã mở Lỗ Khảm số 1/3!", game.Run("click AlchLeftBtn_1", "click BtnSockMake", "wait 1.5", "screen"));
+            Assert.Matches("TẠO LỖ THÀNH CÔNG! .+ đã mở Lỗ Khảm số 1/3!", game.Run("click AlchLeftBtn_1", "click BtnSockMake", "wait 1.5", "screen"));
             Assert.Contains("text \"Lỗ 1 (Lv.1)\"", game.Run("click BtnSockInsert", "click BtnConfOk", "wait 1.5", "screen"));
 
             Assert.Contains("Chế tạo thành công: Bình Sinh Lực (Nhỏ) ×5 x5 (-80 Vàng)!",
