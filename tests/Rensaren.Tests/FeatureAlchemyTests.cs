@@ -28,7 +28,7 @@ namespace Rensaren.Tests
             Assert.True(success && failure, "strengthening gave success " + success + ", failure " + failure);
 
             Assert.Matches("TẠO LỖ THÀNH CÔNG! .+ đã mở Lỗ Khảm số 1/3!", game.Run("click AlchLeftBtn_1", "click BtnSockMake", "wait 1.5", "screen"));
-            Assert.Contains("text \"Lỗ 1 (Lv.1)\"", game.Run("click BtnSockInsert", "click BtnConfOk", "wait 1.5", "screen"));
+            Assert.Matches(@"KHẢM ĐÁ THÀNH CÔNG! \[.+\] đạt Cấp \[\d\].* tại Lỗ 1!", game.Run("click BtnSockInsert", "click BtnConfOk", "wait 1.5", "screen"));
 
             Assert.Contains("Chế tạo thành công: Bình Sinh Lực (Nhỏ) ×5 x5 (-80 Vàng)!",
                 game.Run("click AlchLeftBtn_0", "click AlchIconTab_2", "click BtnAlchToggleRecipe", "click AlchRCat_3", "click BtnCraftOne", "screen"));
