@@ -1,0 +1,199 @@
+// Stand-in for the Unity player: what the player does with the game's one scene. It sets the data
+// folder, creates the scene's root object holding RensarenGameFlowManager, runs frames at 60 per
+// second of game time, and turns typed commands into mouse and keyboard input and a reading of the
+// screen. Program.cs feeds it standard input; the tests feed it their commands.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using RENSAREN.Outer;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace UnityPlayer
+{
+    public class PlayerSession
+    {
+        public const float FrameTime = 1f / 60f;
+
+        public bool HasQuit => PlayerLoop.QuitRequested;
+
+        public PlayerSession(string dataDir)
+        {
+            Application.persistentDataPath = Path.GetFullPath(dataDir);
+            Directory.CreateDirectory(Application.persistentDataPath);
+            new GameObject("RensarenGameFlowManager").AddComponent<RensarenGameFlowManager>();
+            RunFrames(1);
+        }
+
+        /// <summary>
+        /// Runs one command: wait S, click NAME, click X Y, key KEY, type TEXT, screen, quit.
+        /// Returns what the command prints.
+        /// </summary>
+        public string Run(string line)
+        {
+            line = line.Trim();
+            int sp = line.IndexOf(' ');
+            string cmd = sp < 0 ? line : line.Substring(0, sp);
+            string arg = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            string output = "";
+            switch (cmd)
+            {
+                case "":
+                    return "";
+                case "wait":
+                    if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds)) return "usage: wait SECONDS\n";
+                    RunFrames(Mathf.RoundToInt(seconds / FrameTime));
+                    break;
+                case "click":
+                    output = Click(arg);
+                    break;
+                case "key":
+                    if (!Enum.TryParse(arg, true, out Key key)) return $"unknown key: {arg}\n";
+                    Keyboard.current.SetKey(key, true);
+                    RunFrames(1);
+                    Keyboard.current.SetKey(key, false);
+                    RunFrames(1);
+                    break;
+                case "type":
+                    Keyboard.current.TypeText(arg);
+                    RunFrames(1);
+                    break;
+                case "screen":
+                    return ReadScreen();
+                case "quit":
+                    Application.Quit();
+                    break;
+                default:
+                    return $"unknown command: {cmd}\n";
+            }
+            return HasQuit ? output + "Application quit.\n" : output;
+        }
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count && !HasQuit; i++)
+                PlayerLoop.RunFrame(FrameTime);
+        }
+
+        /// <summary>
+        /// Presses and releases the left button at a screen point (x right, y up), or at the
+        /// centre of the topmost active UI object of that name ("Parent/Child" for a name that
+        /// repeats), so the EventSystem and the game's own pointer checks see a real click.
+        /// </summary>
+        private string Click(string arg)
+        {
+            Vector2 pos;
+            var xy = arg.Split(' ');
+            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+                pos = new Vector2(x, y);
+            else
+            {
+                RectTransform target = null;
+                foreach (var rt in ActiveUi())
+                    if (PathMatches(rt.transform, arg)) target = rt;
+                if (target == null) return $"no active UI object named {arg}\n";
+                pos = Centre(target);
+            }
+            Mouse.current.SetPosition(pos);
+            Mouse.current.SetButton(0, true);
+            RunFrames(1);
+            Mouse.current.SetButton(0, false);
+            RunFrames(1);
+            return "";
+        }
+
+        private static bool PathMatches(Transform t, string path)
+        {
+            var names = path.Split('/');
+            for (int i = names.Length - 1; i >= 0; i--, t = t.parent)
+                if (t == null || t.name != names[i]) return false;
+            return true;
+        }
+
+        /// <summary>
+        /// Lists what a player sees, canvas by canvas in drawing order: texts, buttons with their
+        /// labels (marked when disabled) and input fields, each with its centre on screen.
+        /// </summary>
+        private string ReadScreen()
+        {
+            var sb = new StringBuilder();
+            foreach (var canvas in RootCanvases())
+            {
+                var items = new StringBuilder();
+                ReadNode(canvas.transform, items);
+                if (items.Length > 0) sb.Append('[').Append(canvas.name).Append("]\n").Append(items);
+            }
+            return sb.ToString();
+        }
+
+        private static void ReadNode(Transform t, StringBuilder sb)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            var group = t.GetComponent<CanvasGroup>();
+            if (group != null && group.alpha <= 0f) return;
+            var rt = t as RectTransform;
+            string at = rt != null ? $" @{Centre(rt).x:0},{Centre(rt).y:0}" : "";
+
+            var input = t.GetComponent<InputField>();
+            if (input != null)
+            {
+                string shown = input.contentType == InputField.ContentType.Password ? new string('*', input.text.Length) : input.text;
+                sb.Append($"  input {t.name} \"{shown}\"{at}\n");
+                return;
+            }
+            var button = t.GetComponent<Button>();
+            if (button != null)
+            {
+                var label = new List<string>();
+                foreach (var text in t.GetComponentsInChildren<Text>())
+                    if (Visible(text)) label.Add(Shown(text));
+                sb.Append($"  button {t.name} \"{string.Join(" ", label)}\"{at}{(button.interactable ? "" : " (disabled)")}\n");
+                return;
+            }
+            var own = t.GetComponent<Text>();
+            if (own != null && Visible(own))
+                sb.Append($"  text \"{Shown(own)}\"{at}\n");
+            for (int i = 0; i < t.childCount; i++)
+                ReadNode(t.GetChild(i), sb);
+        }
+
+        private static bool Visible(Text text) => text.enabled && text.color.a > 0f && !string.IsNullOrWhiteSpace(text.text);
+
+        private static string Shown(Text text)
+        {
+            string s = text.supportRichText ? Regex.Replace(text.text, "<[^>]+>", "") : text.text;
+            return s.Replace("\n", "\\n");
+        }
+
+        private static Vector2 Centre(RectTransform rt)
+        {
+            var corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            return (corners[0] + corners[2]) * 0.5f;
+        }
+
+        private static List<Canvas> RootCanvases()
+        {
+            var list = new List<Canvas>();
+            foreach (var c in UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
+                if (c.isRootCanvas && c.isActiveAndEnabled) list.Add(c);
+            // A stable sort keeps creation order between canvases of the same order.
+            var sorted = new List<Canvas>(list);
+            sorted.Sort((a, b) => a.sortingOrder != b.sortingOrder ? a.sortingOrder.CompareTo(b.sortingOrder) : list.IndexOf(a).CompareTo(list.IndexOf(b)));
+            return sorted;
+        }
+
+        /// <summary>Every active UI object in drawing order, so the last match is the topmost.</summary>
+        private static IEnumerable<RectTransform> ActiveUi()
+        {
+            foreach (var canvas in RootCanvases())
+                foreach (var rt in canvas.GetComponentsInChildren<RectTransform>())
+                    yield return rt;
+        }
+    }
+}

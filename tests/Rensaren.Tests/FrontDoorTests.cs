@@ -1,0 +1,234 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace Rensaren.Tests
+{
+    /// <summary>The front-door jobs F1–F9 and F11, driven from the start with typed commands.</summary>
+    public class FrontDoorTests
+    {
+        private const string Login = "click BtnConnect";
+
+        /// <summary>Skips the intro and logs in (local mode) with the given ID, then waits out the fly-in.</summary>
+        private static string ToCharSelect(GameSession game, string id = "hero") =>
+            game.Run("key Space", "click EditID", "type " + id, "click EditPW", "type secret", Login, "wait 2.5", "screen");
+
+        /// <summary>Writes the profile the game keeps beside its data folder, holding these characters.</summary>
+        private static void SeedProfile(string dataDir, string selectedServer, params string[] characters)
+        {
+            string dir = Path.Combine(Path.GetDirectoryName(dataDir), "RENSAREN Mobile 3D Preview");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "rensaren_profiles.json"),
+                $"{{\"lastLoginId\":\"hero\",\"lastPassword\":\"secret\",\"selectedServer\":\"{selectedServer}\",\"characters\":[{string.Join(",", characters)}]}}");
+        }
+
+        private static string Character(string name, string server = "Thiên Bình", string more = "") =>
+            $"{{\"characterName\":\"{name}\",\"serverName\":\"{server}\",\"race\":0,\"gender\":0,\"cityId\":1,\"level\":7,"
+            + $"\"hp\":100,\"maxHp\":200,\"mp\":50,\"maxMp\":100,\"exp\":250,\"maxExp\":1000,\"sp\":42{more}}}";
+
+        /// <summary>Clicks the character standing under its name plate (a click in the 3D stage).</summary>
+        private static string ClickCharacter(GameSession game, string name)
+        {
+            var plate = Regex.Match(game.Run("screen"), $"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
+            Assert.True(plate.Success, "no name plate for " + name);
+            return game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 150}", "wait 1.2", "screen");
+        }
+
+        /// <summary>Runs body with the game's log (standard error) captured; body may read the log so far.</summary>
+        private static string CaptureLog(Action<Func<string>> body)
+        {
+            var previous = Console.Error;
+            var captured = new StringWriter();
+            var sync = TextWriter.Synchronized(captured);
+            Func<string> log = () => { lock (sync) return captured.ToString(); };
+            Console.SetError(sync);
+            try { body(log); return log(); }
+            finally { Console.SetError(previous); }
+        }
+
+        [Fact]
+        public void F1_IntroPlaysAndSpaceSkipsToLogin()
+        {
+            using var game = new GameSession();
+            string intro = game.Run("wait 2", "screen");
+            Assert.Contains("Nhấn chuột hoặc phím Space / Enter để bỏ qua đoạn mở đầu", intro);
+            Assert.DoesNotContain("BtnConnect", intro);
+
+            Assert.Contains("button BtnConnect \"Kết nối\"", game.Run("key Space", "screen"));
+        }
+
+        [Fact]
+        public void F2_LoginRefusesEmptyFieldsEntersLocallyAndRemembersTheId()
+        {
+            var dataDir = GameSession.NewDataDir();
+            using (var game = new GameSession(dataDir))
+            {
+                Assert.Contains("Vui lòng nhập Tên tài khoản.", game.Run("key Space", Login, "screen"));
+                Assert.Contains("Vui lòng nhập Mật khẩu.", game.Run("click BtnMsgOk", "click EditID", "type hero", Login, "screen"));
+                string charSelect = game.Run("click BtnMsgOk", "click EditPW", "type secret", Login, "wait 2.5", "screen");
+                Assert.Contains("button BtnCreate \"Tạo mới\"", charSelect);
+                Assert.DoesNotContain("BtnConnect", charSelect);
+            }
+            using (var again = new GameSession(dataDir))
+                Assert.Contains("input EditID \"hero\"", again.Run("key Space", "screen"));
+        }
+
+        [Fact]
+        public void F3_ChosenServerIsSavedAndFiltersCharacters()
+        {
+            var dataDir = GameSession.NewDataDir();
+            SeedProfile(dataDir, "Thiên Bình", Character("Tay", "Thiên Bình"), Character("Dong", "Bạch Hổ"));
+            using var game = new GameSession(dataDir);
+            string list = game.Run("key Space", "click BtnServer", "screen");
+            Assert.Contains("button Srv_Thiên Bình", list);
+            Assert.Contains("button Srv_Bạch Hổ", list);
+
+            Assert.Contains("text \"Bạch Hổ\"", game.Run("click Srv_Bạch Hổ", "click BtnSrvSelect", "screen"));
+            string charSelect = game.Run(Login, "wait 2.5", "screen");
+            Assert.Contains("text \"Dong\"", charSelect);
+            Assert.DoesNotContain("\"Tay\"", charSelect);
+        }
+
+        [Fact]
+        public void F4_LanguageChoiceIsAppliedAndKept()
+        {
+            var dataDir = GameSession.NewDataDir();
+            using (var game = new GameSession(dataDir))
+            {
+                string popup = game.Run("key Space", "click BtnPk2Language", "screen");
+                foreach (var code in new[] { "KR", "CN", "TW", "JP", "EN", "VI" })
+                    Assert.Contains("button LangRow_" + code, popup);
+                string after = game.Run("click LangRow_EN", "screen");
+                Assert.Contains("button BtnPk2Language \"EN • English ▾\"", after);
+                Assert.DoesNotContain("LangRow_", after);
+            }
+            using (var again = new GameSession(dataDir))
+                Assert.Contains("EN • English", again.Run("key Space", "screen"));
+        }
+
+        [Fact]
+        public void F5_WebsiteOpensAndExitQuitsAfterConfirming()
+        {
+            using var game = new GameSession();
+            game.Run("key Space");
+            string log = CaptureLog(_ => game.Run("click BtnOfficialWebsite"));
+            Assert.Contains("Application.OpenURL: https://www.game-portal.example/", log);
+
+            Assert.Contains("Bạn có muốn thoát Con Đường Tơ Lụa không?", game.Run("click BtnExit", "screen"));
+            Assert.DoesNotContain("Application quit.", game.Run("click BtnMsgNo"));
+            Assert.Contains("Application quit.", game.Run("click BtnExit", "click BtnMsgYes"));
+        }
+
+        [Fact]
+        public void F6_CharacterSelectShowsFourCharactersAndTheClickedOnesInfo()
+        {
+            var dataDir = GameSession.NewDataDir();
+            SeedProfile(dataDir, "Thiên Bình", Character("An"), Character("Binh"), Character("Chi"), Character("Dung"), Character("Em"));
+            using var game = new GameSession(dataDir);
+            string stage = game.Run("key Space", Login, "wait 2.5", "screen");
+            Assert.Equal(4, Regex.Matches(stage, "text \"(An|Binh|Chi|Dung|Em)\"").Count);
+
+            string info = ClickCharacter(game, "Binh");
+            Assert.Contains("text \"25.00%\"", info);
+            Assert.Contains("text \"42\"", info);
+            Assert.Contains("text \"7\"", info);
+            Assert.Contains("button BtnStart \"Vào game\"", info);
+        }
+
+        [Fact]
+        public void F7_DeleteIsRefusedForGuildMembersAndCanBeRestored()
+        {
+            var dataDir = GameSession.NewDataDir();
+            SeedProfile(dataDir, "Thiên Bình", Character("Hoi", more: ",\"guildName\":\"Long Môn\""), Character("Le"));
+            using var game = new GameSession(dataDir);
+            game.Run("key Space", Login, "wait 2.5");
+            ClickCharacter(game, "Hoi");
+            Assert.Contains("hãy giải tán hội trước khi xóa nhân vật", game.Run("click BtnDelete", "screen"));
+
+            game.Run("click BtnMsgOk", "click BtnBack", "wait 2.5");
+            ClickCharacter(game, "Le");
+            string pending = game.Run("click BtnDelete", "click BtnWAccept", "wait 1", "screen");
+            Assert.Contains("text \"Le [Đang xóa]\"", pending);
+            Assert.Contains("trong 6 ngày 23 giờ", pending);
+            Assert.Contains("button BtnRestore", pending);
+
+            string restored = game.Run("click BtnRestore", "click BtnWAccept", "wait 1", "screen");
+            Assert.Contains("text \"Le\"", restored);
+            Assert.Contains("button BtnDelete", restored);
+        }
+
+        [Fact]
+        public void F8_RaceSelectIsClosedAtFourCharactersAndLeadsToCreation()
+        {
+            var fullDir = GameSession.NewDataDir();
+            SeedProfile(fullDir, "Thiên Bình", Character("An"), Character("Binh"), Character("Chi"), Character("Dung"));
+            using (var full = new GameSession(fullDir))
+                Assert.Matches("button BtnCreate \"Tạo mới\" @\\d+,\\d+ \\(disabled\\)", full.Run("key Space", Login, "wait 2.5", "screen"));
+
+            using var game = new GameSession();
+            ToCharSelect(game);
+            string races = game.Run("click BtnCreate", "wait 5.5", "screen");
+            Assert.Contains("button EuropeCard", races);
+            Assert.Contains("button ChinaCard", races);
+            string create = game.Run("click EuropeCard", "wait 1.5", "screen");
+            Assert.Contains("button BtnConfirm \"Xác nhận\"", create);
+            Assert.Contains("text \"ITEM_EU_", create);
+        }
+
+        [Fact]
+        public void F9_CreatedCharacterFollowsTheNameRulesAndAppearsInCharacterSelect()
+        {
+            using var game = new GameSession();
+            ToCharSelect(game);
+            game.Run("click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5");
+            Assert.Contains("Tên nhân vật phải dài từ 2 đến 12 ký tự.", game.Run("click EditName", "type a", "click BtnConfirm", "screen"));
+
+            string asked = game.Run("click BtnMsgOk", "click EditName", "type n_7", "click BtnFemale", "click SliHeight/Next",
+                "click SliWeapon/Next", "click BtnConfirm", "screen");
+            Assert.Contains("text \"an_7\"", asked);
+            string charSelect = game.Run("click BtnWCreate", "wait 0.5", "screen");
+            Assert.Contains("text \"an_7\"", charSelect);
+            Assert.Contains("button BtnCreate", charSelect);
+        }
+
+        [Fact]
+        public void F11_ServerRatesAreFetchedFromThePatchBaseUrlAtStart()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var http = new HttpListener();
+            http.Prefixes.Add($"http://127.0.0.1:{port}/");
+            http.Start();
+            http.BeginGetContext(ar =>
+            {
+                var ctx = http.EndGetContext(ar);
+                byte[] body = Encoding.UTF8.GetBytes(ctx.Request.Url.AbsolutePath == "/patch/server_rates.json" ? "{\"expRate\":2.5,\"spRate\":3}" : "");
+                ctx.Response.StatusCode = body.Length > 0 ? 200 : 404;
+                ctx.Response.OutputStream.Write(body, 0, body.Length);
+                ctx.Response.Close();
+            }, null);
+
+            var dataDir = GameSession.NewDataDir();
+            Directory.CreateDirectory(dataDir);
+            File.WriteAllText(Path.Combine(dataDir, "patch_config.json"), $"{{\"patchBaseUrl\":\"http://127.0.0.1:{port}/patch/\"}}");
+            string log = CaptureLog(read =>
+            {
+                using var game = new GameSession(dataDir);
+                // The fetch runs on the network in real time, the frames do not wait for it.
+                for (int i = 0; i < 100 && !read().Contains("Synced from VPS"); i++)
+                {
+                    game.Run("wait 0.1");
+                    Thread.Sleep(20);
+                }
+            });
+            Assert.Contains("[RensarenServerRates] Synced from VPS: EXP=2.50x SP=3.00x", log);
+        }
+    }
+}
