@@ -197,6 +197,17 @@ namespace Rensaren.Tests
         }
 
         [Fact]
+        public void NameCheckRefusesATakenNameOnAnyServerAndOtherCharacters()
+        {
+            var dataDir = GameSession.NewDataDir();
+            SeedProfile(dataDir, "Thiên Bình", Character("Taken", "Bạch Hổ"));
+            using var game = new GameSession(dataDir);
+            game.Run("key Space", Login, "wait 2.5", "click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5");
+            Assert.Contains("Tên nhân vật này đã được sử dụng.", game.Run("click EditName", "type taken", "click BtnOverlap", "screen"));
+            Assert.Contains("Tên chỉ được chứa chữ cái, chữ số và dấu '_'.", game.Run("click BtnMsgOk", "click EditName", "type !", "click BtnOverlap", "screen"));
+        }
+
+        [Fact]
         public void F11_ServerRatesAreFetchedFromThePatchBaseUrlAtStart()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
