@@ -106,10 +106,12 @@ namespace RENSAREN.Outer
 
         /// <summary>
         /// The fly-in spline plays only when coming from login. enterWorld is accepted for the
-        /// creation screen's calls; no caller asks for it.
+        /// creation screen's calls; no caller asks for it. Coming from the world (which has saved and
+        /// torn itself down), its HUD is hidden as any screen that is left.
         /// </summary>
         public void GoToCharSelect(bool fromLogin = false, bool enterWorld = false)
         {
+            if (_hud != null) _hud.gameObject.SetActive(false);
             _step1.gameObject.SetActive(false);
             _step4.gameObject.SetActive(false);
             _step2.EnterCharSelect(fromLogin);
@@ -123,6 +125,7 @@ namespace RENSAREN.Outer
 
         public void GoBackToLogin()
         {
+            if (_hud != null) _hud.gameObject.SetActive(false);
             _step2.gameObject.SetActive(false);
             _step1.EnterLoginDirectly();
         }
