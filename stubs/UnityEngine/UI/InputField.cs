@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: the legacy uGUI InputField. Focus comes from a click, Select or
 // ActivateInputField (taking effect at the end of the frame, as in uGUI); while focused, the text
 // typed on the stand-in keyboard is inserted at the caret, Enter ends the edit of a single-line
-// field (onSubmit, then onEndEdit) and Escape cancels it.
+// field (onSubmit, then onEndEdit), Backspace deletes before the caret and Escape cancels it.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -164,6 +164,13 @@ namespace UnityEngine.UI
                 _wasCanceled = true;
                 DeactivateInputField();
                 return;
+            }
+            if (keyboard[Key.Backspace].wasPressedThisFrame && _caret > 0)
+            {
+                _text = _text.Remove(_caret - 1, 1);
+                _caret--;
+                onValueChanged.Invoke(_text);
+                UpdateLabel();
             }
             foreach (char c in keyboard.typedThisFrame)
             {
