@@ -1,0 +1,120 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Rensaren.Tests
+{
+    /// <summary>The HUD's jobs W10, W14, W16, W22, W25 and its main menu, played in the world from the start.</summary>
+    public class HudTests
+    {
+        /// <summary>Starts with one level 7 character of Trường An (plus the given JSON fields) and enters the world.</summary>
+        private static GameSession EnterWorld(string more = "")
+        {
+            string dataDir = GameSession.NewDataDir();
+            string dir = Path.Combine(Path.GetDirectoryName(dataDir), "RENSAREN Mobile 3D Preview");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "rensaren_profiles.json"),
+                "{\"lastLoginId\":\"hero\",\"lastPassword\":\"secret\",\"selectedServer\":\"Thiên Bình\",\"characters\":[{\"characterName\":\"Hero\","
+                + "\"serverName\":\"Thiên Bình\",\"race\":0,\"gender\":0,\"cityId\":1,\"level\":7,\"maxHp\":200,\"maxMp\":100,\"maxExp\":1000" + more + "}]}");
+            var game = new GameSession(dataDir);
+            var plate = Regex.Match(game.Run("key Space", "click BtnConnect", "wait 2.5", "screen"), "text \"Hero\" @(\\d+),(\\d+)");
+            Assert.True(plate.Success, "no name plate");
+            string world = game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 150}", "wait 1.2", "click BtnStart", "wait 10", "screen");
+            Assert.Contains("button TopBarV2_Menu", world);
+            return game;
+        }
+
+        [Fact]
+        public void W10_QuickSlotsAreUsedByClickAndKeyThePageCyclesAndF1SwapsTheWeapon()
+        {
+            using var game = EnterWorld(",\"inventory\":[{\"itemId\":201,\"count\":20},{\"itemId\":106}],\"quickSlotsLayoutVersion\":1204,"
+                + "\"quickSlots\":[{\"slot\":8,\"kind\":\"item\",\"refId\":201}],\"weaponQuickSlots\":[106,0,0,0]");
+            Assert.Contains("button MobSlot_8 \"20\"", game.Run("screen"));
+            Assert.Matches("button MobSlot_8 \"19[ \"]", game.Run("click MobSlot_8", "screen"));
+            Assert.Matches("button MobSlot_8 \"18[ \"]", game.Run("wait 2", "key Digit9", "screen"));
+
+            string page2 = game.Run("click BtnPageCycle", "screen");
+            Assert.Contains("button BtnPageCycle \"2\"", page2);
+            Assert.Contains("button MobSlot_8 \"+\"", page2);
+
+            Assert.Contains("[F1] Đã chuyển nhanh sang [Kiếm Lá Liễu]!", game.Run("click WeaponSlot_F1", "screen"));
+        }
+
+        [Fact]
+        public void W14_HelpCommandAnswersAndAPartyMessageWithoutAPartyIsRefused()
+        {
+            using var game = EnterWorld();
+            Assert.Contains("[Trợ giúp] Kênh: #Tổ đội", game.Run("key Enter", "type /help", "key Enter", "screen"));
+            string party = game.Run("key Enter", "type #xin chao", "key Enter", "screen");
+            Assert.Contains("Bạn chưa tham gia Tổ đội nào!", party);
+            Assert.DoesNotContain("xin chao", party);
+        }
+
+        [Fact]
+        public void W16_PkModePickerSetsFreePvpAndPeace()
+        {
+            using var game = EnterWorld();
+            string picker = game.Run("click BtnHudPkMode", "screen");
+            Assert.Contains("button BtnHudPkMode \"PK Tắt PK Đối kháng Đồ sát\"", picker);
+
+            string pvp = game.Run("click PkOpt_FreePvp", "screen");
+            Assert.Contains("Đã bật chế độ Đối kháng", pvp);
+            Assert.Contains("button BtnHudPkMode \"Đ.Kháng\"", pvp);
+
+            Assert.Contains("button BtnHudPkMode \"PK\"", game.Run("click BtnHudPkMode", "click PkOpt_Peace", "screen"));
+        }
+
+        [Fact]
+        public void W22_AMinimapClickEastOfThePlayerWalksThere()
+        {
+            using var game = EnterWorld();
+            var coords = Regex.Match(game.Run("screen"), "text \"X:(-?\\d+)  Y:(-?\\d+)\" @(\\d+),(\\d+)");
+            Assert.True(coords.Success);
+            // The minimap's round map sits under the coordinate line; its centre is the player.
+            int x = int.Parse(coords.Groups[3].Value), y = int.Parse(coords.Groups[4].Value) - 125;
+            string walking = game.Run($"click {x + 60} {y}", "wait 3", "screen");
+            Assert.Contains("Đang tự chạy tới", walking);
+            var moved = Regex.Match(walking, "text \"X:(-?\\d+)  Y:(-?\\d+)\"");
+            Assert.True(int.Parse(moved.Groups[1].Value) > int.Parse(coords.Groups[1].Value));
+        }
+
+        [Fact]
+        public void W25_TheDeathDialogRevivesHereOrInTown()
+        {
+            using (var game = EnterWorld(",\"hp\":0"))
+            {
+                string dead = game.Run("screen");
+                Assert.Contains("button BtnRebirthHere \"Hồi sinh tại vị trí hiện tại\"", dead);
+                string waiting = game.Run("click BtnRebirthWait", "screen");
+                Assert.DoesNotContain("BtnRebirthHere", waiting);
+                Assert.Contains("button DeathWaitReopenBtn \"Mở bảng Hồi sinh\"", waiting);
+                string here = game.Run("click DeathWaitReopenBtn", "click BtnRebirthHere", "screen");
+                Assert.Contains("Đã hồi sinh tại vị trí hiện tại", here);
+                Assert.DoesNotContain("BtnRebirthHere", here);
+            }
+            using (var game = EnterWorld(",\"hp\":0"))
+                Assert.Contains("Đã hồi sinh tại Trường An", game.Run("click BtnRebirthPoint", "wait 3", "screen"));
+        }
+
+        [Fact]
+        public void MainMenu_EachRowOpensItsWindowAndClosesTheMenu()
+        {
+            using var game = EnterWorld();
+            var rows = new (string row, string title, int windows)[]
+            {
+                ("ranking", "Bảng Xếp Hạng — Silkroad", 1), ("action", "Hành động & Biểu cảm (H)", 1), ("quest", "Nhiệm vụ (Q)", 1),
+                ("party", "Tổ đội\"", 1), ("ptm", "Ghép tổ đội\"", 1), ("commu", "Cộng đồng (Bạn bè & Danh sách chặn)", 1),
+                ("guild", "Bang hội (U)", 1), ("academy", "Học viện (L)", 1), ("job", "Nghề Nghiệp & Con Đường Tơ Lụa (J)", 1),
+                ("alchemy", "Giả Kim Thuật", 2),
+            };
+            foreach (var r in rows)
+            {
+                string opened = game.Run("click TopBarV2_Menu", "click Row_fn_" + r.row, "screen");
+                Assert.Contains("text \"" + r.title, opened);
+                Assert.DoesNotContain("button Row_fn_", opened);
+                for (int i = 0; i < r.windows; i++) game.Run("key Escape");
+                Assert.DoesNotContain("text \"" + r.title, game.Run("screen"));
+            }
+        }
+    }
+}
