@@ -19,7 +19,7 @@ namespace Rensaren.Tests
             game.Run("key Space", "click EditID", "type " + id, "click EditPW", "type secret", Login, "wait 2.5", "screen");
 
         /// <summary>Writes the profile the game keeps beside its data folder, holding these characters.</summary>
-        private static void SeedProfile(string dataDir, string selectedServer, params string[] characters)
+        internal static void SeedProfile(string dataDir, string selectedServer, params string[] characters)
         {
             string dir = Path.Combine(Path.GetDirectoryName(dataDir), "RENSAREN Mobile 3D Preview");
             Directory.CreateDirectory(dir);
@@ -27,12 +27,12 @@ namespace Rensaren.Tests
                 $"{{\"lastLoginId\":\"hero\",\"lastPassword\":\"secret\",\"selectedServer\":\"{selectedServer}\",\"characters\":[{string.Join(",", characters)}]}}");
         }
 
-        private static string Character(string name, string server = "Thiên Bình", string more = "") =>
+        internal static string Character(string name, string server = "Thiên Bình", string more = "") =>
             $"{{\"characterName\":\"{name}\",\"serverName\":\"{server}\",\"race\":0,\"gender\":0,\"cityId\":1,\"level\":7,"
             + $"\"hp\":100,\"maxHp\":200,\"mp\":50,\"maxMp\":100,\"exp\":250,\"maxExp\":1000,\"sp\":42{more}}}";
 
         /// <summary>Clicks the character standing under its name plate (a click in the 3D stage).</summary>
-        private static string ClickCharacter(GameSession game, string name)
+        internal static string ClickCharacter(GameSession game, string name)
         {
             var plate = Regex.Match(game.Run("screen"), $"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
             Assert.True(plate.Success, "no name plate for " + name);
