@@ -183,17 +183,28 @@ namespace Rensaren.Tests
         [Fact]
         public void F9_CreatedCharacterFollowsTheNameRulesAndAppearsInCharacterSelect()
         {
-            using var game = new GameSession();
-            ToCharSelect(game);
-            game.Run("click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5");
-            Assert.Contains("Tên nhân vật phải dài từ 2 đến 12 ký tự.", game.Run("click EditName", "type a", "click BtnConfirm", "screen"));
+            var dataDir = GameSession.NewDataDir();
+            using (var game = new GameSession(dataDir))
+            {
+                ToCharSelect(game);
+                game.Run("click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5");
+                Assert.Contains("Tên nhân vật phải dài từ 2 đến 12 ký tự.", game.Run("click EditName", "type a", "click BtnConfirm", "screen"));
 
-            string asked = game.Run("click BtnMsgOk", "click EditName", "type n_7", "click BtnFemale", "click SliHeight/Next",
-                "click SliWeapon/Next", "click BtnConfirm", "screen");
-            Assert.Contains("text \"an_7\"", asked);
-            string charSelect = game.Run("click BtnWCreate", "wait 0.5", "screen");
-            Assert.Contains("text \"an_7\"", charSelect);
-            Assert.Contains("button BtnCreate", charSelect);
+                string asked = game.Run("click BtnMsgOk", "click EditName", "type n_7", "click BtnFemale", "click SliHeight/Next",
+                    "click SliWeapon/Next", "click BtnConfirm", "screen");
+                Assert.Contains("text \"an_7\"", asked);
+                string charSelect = game.Run("click BtnWCreate", "wait 0.5", "screen");
+                Assert.Contains("text \"an_7\"", charSelect);
+                Assert.Contains("button BtnCreate", charSelect);
+            }
+            // The profile keeps the new character with its fields for the next start.
+            using (var again = new GameSession(dataDir))
+            {
+                ToCharSelect(again);
+                string info = ClickCharacter(again, "an_7");
+                Assert.Contains("button BtnStart \"Vào game\"", info);
+                Assert.Equal(2, Regex.Matches(info, "text \"an_7\"").Count);
+            }
         }
 
         [Fact]
