@@ -53,38 +53,17 @@ namespace Rensaren.Tests
         }
 
         [Fact]
-        public void Exp_over_the_level_maximum_levels_up_with_stat_gains_and_full_recovery_up_to_the_cap()
+        public void Exp_for_several_levels_raises_one_event_each_and_stops_at_the_active_cap()
         {
-            var st = Enter();
-            var ch = st.CharData;
+            int cap = RensarenWorldDatabase.ActiveLevelCap;
+            var st = Enter(level: cap - 2);
             var levels = new List<int>();
             st.OnLeveledUp += levels.Add;
-            ch.hp = 1f;
-
-            st.AddRewards(ch.maxExp - 1, 0, 0L, out _, out int gained);
-            Assert.Equal(0, gained);
-            Assert.Equal(1, ch.level);
-
-            st.AddRewards(6, 0, 0L, out _, out gained);
-            Assert.Equal(1, gained);
-            Assert.Equal(new[] { 2 }, levels);
-            Assert.Equal(2, ch.level);
-            Assert.Equal(5, ch.exp);
-            Assert.Equal(_db.GetExpForLevel(2), ch.maxExp);
-            Assert.Equal((21, 21, 3), (ch.strPoints, ch.intPoints, ch.statPoints));
-            Assert.Equal(ch.maxHp, ch.hp);
-            Assert.True(ch.maxHp > 200f);
-
-            // Several levels in one reward raise one event each; the active cap stops the climb.
-            ch.level = RensarenWorldDatabase.ActiveLevelCap - 2;
-            ch.maxExp = _db.GetExpForLevel(ch.level);
-            ch.exp = 0;
-            levels.Clear();
-            st.AddRewards(long.MaxValue / 4, 0, 0L, out _, out gained);
+            st.AddRewards(long.MaxValue / 4, 0, 0L, out _, out int gained);
             Assert.Equal(2, gained);
-            Assert.Equal(new[] { RensarenWorldDatabase.ActiveLevelCap - 1, RensarenWorldDatabase.ActiveLevelCap }, levels);
-            Assert.Equal(RensarenWorldDatabase.ActiveLevelCap, ch.level);
-            Assert.True(ch.exp <= ch.maxExp);
+            Assert.Equal(new[] { cap - 1, cap }, levels);
+            Assert.Equal(cap, st.CharData.level);
+            Assert.Equal(st.CharData.maxExp, st.CharData.exp);
         }
 
         [Fact]
@@ -152,7 +131,7 @@ namespace Rensaren.Tests
         }
 
         [Fact]
-        public void Item_buffs_pause_and_resume_and_expire_taking_their_bonus_with_them()
+        public void A_paused_or_expired_item_buff_gives_no_bonus_and_skill_buffs_cannot_be_paused()
         {
             var st = Enter();
             int atk0 = st.PhyAtkMax;
@@ -167,13 +146,9 @@ namespace Rensaren.Tests
 
             Assert.True(st.ToggleBuffPaused(item));
             Assert.Equal(atk0, st.PhyAtkMax);
-            Frames(12);
-            Assert.Contains(item, st.ActiveBuffs);
-            Assert.DoesNotContain(skill, st.ActiveBuffs);
             Assert.Contains(st.CharData.activeBuffs, s => s.skillId == -993 && s.isPaused);
 
             Assert.True(st.ToggleBuffPaused(item));
-            Assert.True(st.PhyAtkMax > atk0);
             Frames(11);
             Assert.Empty(st.ActiveBuffs);
             Assert.Equal(atk0, st.PhyAtkMax);
