@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine: JsonUtility with Unity's field rules. Serialized are the public and
 // [SerializeField] fields (not static, readonly or [NonSerialized]) of primitive, string, enum (as a
 // number), [Serializable] class/struct, array and List<T> types. Properties and dictionaries are not.
+// A UnityEngine.Object reference is written as its name; an asset that Resources reads from JSON
+// gets for such a name the placeholder asset of that type (Resources.Placeholder).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -34,13 +36,20 @@ namespace UnityEngine
                 using (JsonDocument doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true }))
                 {
                     if (doc.RootElement.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
-                    return (T)ReadObject(doc.RootElement, typeof(T));
+                    return (T)ReadObject(doc.RootElement, typeof(T), false);
                 }
             }
             catch (JsonException e)
             {
                 throw new ArgumentException("JSON parse error: " + e.Message, e);
             }
+        }
+
+        /// <summary>Sets an asset's fields from its JSON, where a name in an Object field names a placeholder asset.</summary>
+        internal static void FromJsonOverwriteAsset(string json, object asset)
+        {
+            using (JsonDocument doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true }))
+                Overwrite(doc.RootElement, asset, true);
         }
 
         static FieldInfo[] Fields(Type type)
@@ -58,7 +67,7 @@ namespace UnityEngine
 
         static bool Supported(Type t)
         {
-            if (t.IsPrimitive || t == typeof(string) || t.IsEnum) return true;
+            if (t.IsPrimitive || t == typeof(string) || t.IsEnum || typeof(Object).IsAssignableFrom(t)) return true;
             Type element = ElementType(t);
             if (element != null) return ElementType(element) == null && Supported(element);
             return IsSerializableClass(t);
@@ -101,6 +110,7 @@ namespace UnityEngine
         static void WriteValue(StringBuilder sb, object value, Type type, int indent, int depth)
         {
             if (type == typeof(string)) WriteString(sb, (string)value ?? "");
+            else if (typeof(Object).IsAssignableFrom(type)) WriteString(sb, value is Object o && o ? o.name : "");
             else if (type == typeof(bool)) sb.Append((bool)value ? "true" : "false");
             else if (type.IsEnum) sb.Append(Convert.ToInt64(value, CultureInfo.InvariantCulture));
             else if (type.IsPrimitive) sb.Append(Convert.ToString(value is char ch ? (int)ch : value, CultureInfo.InvariantCulture));
@@ -143,22 +153,28 @@ namespace UnityEngine
             sb.Append('"');
         }
 
-        static object ReadObject(JsonElement e, Type type)
+        static object ReadObject(JsonElement e, Type type, bool assets) => Overwrite(e, Activator.CreateInstance(type, true), assets);
+
+        static object Overwrite(JsonElement e, object obj, bool assets)
         {
-            object obj = Activator.CreateInstance(type, true);
-            foreach (FieldInfo f in Fields(type))
-                if (e.TryGetProperty(f.Name, out JsonElement v) && TryRead(v, f.FieldType, out object value))
+            foreach (FieldInfo f in Fields(obj.GetType()))
+                if (e.TryGetProperty(f.Name, out JsonElement v) && TryRead(v, f.FieldType, assets, out object value))
                     f.SetValue(obj, value);
             return obj;
         }
 
         /// <summary>Reads a value of the given type; a JSON value of another kind leaves the field as it was.</summary>
-        static bool TryRead(JsonElement e, Type type, out object value)
+        static bool TryRead(JsonElement e, Type type, bool assets, out object value)
         {
             value = null;
             switch (e.ValueKind)
             {
                 case JsonValueKind.String:
+                    if (assets && typeof(Object).IsAssignableFrom(type))
+                    {
+                        value = Resources.Placeholder(type, e.GetString());
+                        return true;
+                    }
                     if (type != typeof(string)) return false;
                     value = e.GetString();
                     return true;
@@ -181,7 +197,7 @@ namespace UnityEngine
                     if (element == null) return false;
                     var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(element));
                     foreach (JsonElement item in e.EnumerateArray())
-                        list.Add(TryRead(item, element, out object v) ? v : Default(element));
+                        list.Add(TryRead(item, element, assets, out object v) ? v : Default(element));
                     if (type.IsArray)
                     {
                         Array array = Array.CreateInstance(element, list.Count);
@@ -191,8 +207,8 @@ namespace UnityEngine
                     else value = list;
                     return true;
                 case JsonValueKind.Object:
-                    if (type.IsPrimitive || type == typeof(string) || ElementType(type) != null) return false;
-                    value = ReadObject(e, type);
+                    if (type.IsPrimitive || type == typeof(string) || ElementType(type) != null || typeof(Object).IsAssignableFrom(type)) return false;
+                    value = ReadObject(e, type, assets);
                     return true;
                 default:
                     return false;
