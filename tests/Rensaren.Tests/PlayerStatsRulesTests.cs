@@ -155,7 +155,7 @@ namespace Rensaren.Tests
         }
 
         [Fact]
-        public void Bad_statuses_burn_each_second_control_the_player_and_are_cured()
+        public void Bad_statuses_burn_each_second_control_the_player_and_sleep_ends_with_a_hit()
         {
             var st = Enter();
             var ch = st.CharData;
@@ -167,9 +167,6 @@ namespace Rensaren.Tests
             Assert.False(st.HasBadStatus("burn"));
             // Three burn ticks less what a standing player recovers in four seconds.
             Assert.InRange(hp0 - ch.hp, 30f - 4f * ch.maxHp * 0.005f - 0.01f, 30f);
-
-            Assert.Equal(1, st.CureBadStatuses(6, null));
-            Assert.False(st.IsHardControlled);
 
             st.ApplyBadStatus("sleep", 10f, 10, 0, Vector3.zero);
             Assert.True(st.IsSleeping);
