@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -7,22 +6,9 @@ namespace Rensaren.Tests
     /// <summary>The HUD's jobs W10, W14, W16, W22, W25 and its main menu, played in the world from the start.</summary>
     public class HudTests
     {
-        /// <summary>Starts with one level 7 character of Trường An (plus the given JSON fields) and enters the world.</summary>
-        private static GameSession EnterWorld(string more = "")
-        {
-            string dataDir = GameSession.NewDataDir();
-            string dir = Path.Combine(Path.GetDirectoryName(dataDir), "RENSAREN Mobile 3D Preview");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "rensaren_profiles.json"),
-                "{\"lastLoginId\":\"hero\",\"lastPassword\":\"secret\",\"selectedServer\":\"Thiên Bình\",\"characters\":[{\"characterName\":\"Hero\","
-                + "\"serverName\":\"Thiên Bình\",\"race\":0,\"gender\":0,\"cityId\":1,\"level\":7,\"maxHp\":200,\"maxMp\":100,\"maxExp\":1000" + more + "}]}");
-            var game = new GameSession(dataDir);
-            var plate = Regex.Match(game.Run("key Space", "click BtnConnect", "wait 2.5", "screen"), "text \"Hero\" @(\\d+),(\\d+)");
-            Assert.True(plate.Success, "no name plate");
-            string world = game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 150}", "wait 1.2", "click BtnStart", "wait 10", "screen");
-            Assert.Contains("button TopBarV2_Menu", world);
-            return game;
-        }
+        /// <summary>Enters the world as a level 7 character of Trường An with the given extra JSON fields.</summary>
+        private static GameSession EnterWorld(string more = "") =>
+            FeatureWorld.Enter(FeatureWorld.NewProfile(FrontDoorTests.Character("Hero", more: more)), "Hero");
 
         [Fact]
         public void W10_QuickSlotsAreUsedByClickAndKeyThePageCyclesAndF1SwapsTheWeapon()
@@ -105,7 +91,7 @@ namespace Rensaren.Tests
                 ("ranking", "Bảng Xếp Hạng — Silkroad", 1), ("action", "Hành động & Biểu cảm (H)", 1), ("quest", "Nhiệm vụ (Q)", 1),
                 ("party", "Tổ đội\"", 1), ("ptm", "Ghép tổ đội\"", 1), ("commu", "Cộng đồng (Bạn bè & Danh sách chặn)", 1),
                 ("guild", "Bang hội (U)", 1), ("academy", "Học viện (L)", 1), ("job", "Nghề Nghiệp & Con Đường Tơ Lụa (J)", 1),
-                ("alchemy", "Giả Kim Thuật", 2),
+                ("fortress", "Quản lý Pháo Đài & Công Thành Chiến", 1), ("alchemy", "Giả Kim Thuật", 2),
             };
             foreach (var r in rows)
             {
