@@ -85,8 +85,9 @@ namespace RENSAREN.World
                 _hud.World.PlayerCtrl.IsInPersonalStall &&
                 _wins.TryGetValue("stall", out var stO) &&
                 stO != null &&
-                stO.activeSelf)
+                !stO.activeSelf)
             {
+                // The stall window was hidden some other way while the booth was up.
                 DeactivatePersonalStallVisual();
             }
 

@@ -121,6 +121,8 @@ namespace RENSAREN.World
             RefreshWindow("pet_transport");
         }
 
+        public bool IsStallWindowOpen => _wins.TryGetValue("stall", out GameObject w) && w != null && w.activeSelf;
+
         public bool IsMountWindowOpen => _wins.TryGetValue("pet_mount", out GameObject w) && w != null && w.activeSelf;
 
         /// <summary>Opens a window from a button of another window; "rank" opens the ranking on the character's job.</summary>

@@ -8,7 +8,7 @@ namespace Rensaren.Tests
         [Fact]
         public void W15_PartyGuildAcademyRankingCommunityMailboxFortressAndCollection()
         {
-            string dataDir = FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 400000), FeatureWorld.Character("Alt", 10, 0));
+            string dataDir = FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 400000, "{\"itemId\":101}"), FeatureWorld.Character("Alt", 10, 0));
             using (var game = FeatureWorld.Enter(dataDir, "Hero"))
             {
                 Assert.Contains("Đã gia nhập Tổ đội [Train Lăng Tần Thủy Hoàng", game.Run("key E", "click Row_0", "click BtnJoin", "screen"));
@@ -28,6 +28,11 @@ namespace Rensaren.Tests
                 Assert.Contains("Không tìm thấy người chơi", game.Run("click BtnMailSend", "click MailToInp", "type Nobody", "click MailTitleInp", "type Hi", "click BtnDoSend", "screen"));
 
                 Assert.Contains("button FortRow_0 \"Pháo Đài Đông Môn Hủy đăng ký\"", game.Run("key Escape", "click TopBarV2_Menu", "click Row_fn_fortress", "click BtnApply", "screen"));
+
+                // The stall opens with the sword on its counter; then the character cannot walk.
+                Assert.Contains("Đã mở Gian hàng: [Gian hàng của Hero]!", game.Run("key Escape", "click Input", "type /stall", "click BtnSend",
+                    "click BagSlot_0", "click BagSlot_0", "click BtnItemToStall", "click BtnRegStall", "click BtnTradingState", "screen"));
+                Assert.Contains("Không thể di chuyển khi đang mở Gian hàng!", game.Run("key I", "click 1300 600", "key W", "screen"));
             }
             using (var alt = FeatureWorld.Enter(dataDir, "Alt"))
                 Assert.Contains("Hen gap", alt.Run("click BtnHudMailbox", "screen"));
