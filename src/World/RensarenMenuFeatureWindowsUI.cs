@@ -585,8 +585,8 @@ namespace RENSAREN.World
         private InputField _stallChatInput;
 
         // --- Stall Network State ---
-        private string _stallNetClass;
-        private string _stallNetType;
+        private string _stallNetClass = "all";
+        private string _stallNetType = "all";
         private int _stallNetDegree;
         private string _stallNetSearch;
         private int _stallNetSortCol;

@@ -29,6 +29,8 @@ namespace Rensaren.Tests
 
                 Assert.Contains("button FortRow_0 \"Pháo Đài Đông Môn Hủy đăng ký\"", game.Run("key Escape", "click TopBarV2_Menu", "click Row_fn_fortress", "click BtnApply", "screen"));
 
+                Assert.Contains("Successfully purchased Quyển Hồi Thành.", game.Run("key Escape", "key F", "click SNSlot_3", "click BtnBuy", "screen"));
+
                 // The stall opens with the sword on its counter; then the character cannot walk.
                 Assert.Contains("Đã mở Gian hàng: [Gian hàng của Hero]!", game.Run("key Escape", "click Input", "type /stall", "click BtnSend",
                     "click BagSlot_0", "click BagSlot_0", "click BtnItemToStall", "click BtnRegStall", "click BtnTradingState", "screen"));
