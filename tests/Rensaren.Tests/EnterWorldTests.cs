@@ -5,7 +5,7 @@ using static Rensaren.Tests.FrontDoorTests;
 
 namespace Rensaren.Tests
 {
-    /// <summary>Entering the world (F10), and the camera (W2) and autosave (W30) that run there at once.</summary>
+    /// <summary>Entering the world (F10), and the camera (W2), the city's NPCs (W11) and autosave (W30) that are there at once.</summary>
     public class EnterWorldTests
     {
         /// <summary>Logs in (local mode) to the seeded characters, starts the named one and waits out the loading screen.</summary>
@@ -52,6 +52,20 @@ namespace Rensaren.Tests
             string plate = Regex.Match(EnterWorld(game, "Tay"), "text \"Tay\" @\\d+,\\d+").Value;
             Assert.DoesNotContain(plate, game.Run("key PageDown", "key PageDown", "key PageDown", "wait 1", "screen"));
             Assert.Contains(plate, game.Run("key Home", "wait 1", "screen"));
+        }
+
+        [Fact]
+        public void W11_TheCityNpcStandsInTheWorldAndTalksWhenClicked()
+        {
+            var dataDir = GameSession.NewDataDir();
+            SeedProfile(dataDir, "Thiên Bình", Character("Tay"));
+            using var game = new GameSession(dataDir);
+            var plate = Regex.Match(EnterWorld(game, "Tay"), "text \"Thợ Rèn Lão Mạc\" @(\\d+),(\\d+)");
+            Assert.True(plate.Success, "no name plate for the smith");
+            // The body stands below its name plate.
+            string talk = game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}", "wait 6", "screen");
+            Assert.Contains("button TwFrame \"Thợ Rèn Lão Mạc\"", talk);
+            Assert.Contains("text \"Vũ khí tốt, giáp chắc, giá phải chăng!\"", talk);
         }
 
         [Fact]
