@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 
 namespace RENSAREN.GameServer
 {
@@ -25,6 +26,7 @@ namespace RENSAREN.GameServer
         {
             WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
             builder.WebHost.UseUrls("http://127.0.0.1:" + port);
+            builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             WebApplication app = builder.Build();
             var world = new WorldRelay(state);
             app.UseWebSockets();

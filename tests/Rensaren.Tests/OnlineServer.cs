@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using RENSAREN.GameServer;
+using Xunit;
+
+namespace Rensaren.Tests
+{
+    /// <summary>
+    /// The stand-in game server started in this process on a free 127.0.0.1 port, the data folders
+    /// whose patch_config.json points the game at it (server address and patch base URL), and the
+    /// player's steps from the login to the world.
+    /// </summary>
+    public sealed class OnlineServer : IDisposable
+    {
+        private readonly WebApplication _app;
+
+        public GameServerState State { get; } = new GameServerState();
+        public string Url { get; }
+
+        public OnlineServer()
+        {
+            _app = GameServerProgram.Create(0, State);
+            _app.StartAsync().Wait();
+            Url = _app.Urls.First();
+        }
+
+        public GameSession NewGame()
+        {
+            string dataDir = GameSession.NewDataDir();
+            Directory.CreateDirectory(dataDir);
+            File.WriteAllText(Path.Combine(dataDir, "patch_config.json"), $"{{\"gameServerApiUrl\":\"{Url}\",\"patchBaseUrl\":\"{Url}\"}}");
+            return new GameSession(dataDir);
+        }
+
+        /// <summary>A new client whose player logs in, creates a Chinese character and starts it.</summary>
+        public GameSession EnterWorld(string id, string name)
+        {
+            var game = NewGame();
+            Login(game, id, "pw");
+            Create(game, name);
+            Start(game, name);
+            return game;
+        }
+
+        public static void Login(GameSession game, string id, string password)
+        {
+            game.Run("key Space", "click EditID", "type " + id, "click EditPW", "type " + password, "click BtnConnect");
+            WaitFor(game, "button BtnCreate");
+        }
+
+        public static void Create(GameSession game, string name)
+        {
+            game.Run("click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5", "click EditName", "type " + name, "click BtnConfirm", "click BtnWCreate");
+            WaitFor(game, $"text \"{name}\"");
+        }
+
+        /// <summary>Clicks the character standing under its name plate, starts it and waits for the world.</summary>
+        public static string Start(GameSession game, string name)
+        {
+            var plate = Regex.Match(game.Run("wait 1", "screen"), $"text \"{name}\" @(\\d+),(\\d+)");
+            game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 150}", "wait 1.2", "click BtnStart");
+            return WaitFor(game, "[Hệ thống] Đã vào");
+        }
+
+        /// <summary>
+        /// Runs frames while real time passes (the network does not wait for frames) until the
+        /// screen shows text; returns that screen.
+        /// </summary>
+        public static string WaitFor(GameSession game, string text)
+        {
+            string screen = "";
+            for (int i = 0; i < 100 && !screen.Contains(text); i++)
+            {
+                Thread.Sleep(20);
+                screen = game.Run("wait 0.1", "screen");
+            }
+            Assert.Contains(text, screen);
+            return screen;
+        }
+
+        public void Dispose() => _app.StopAsync(new CancellationToken(true)).Wait();
+    }
+
+    /// <summary>A second player that speaks the client's /ws protocol from the test.</summary>
+    public sealed class WsPlayer : IDisposable
+    {
+        private readonly ClientWebSocket _ws = new ClientWebSocket();
+        private readonly BlockingCollection<JsonObject> _inbox = new BlockingCollection<JsonObject>();
+
+        public WsPlayer(OnlineServer server, string id)
+        {
+            using var http = new HttpClient();
+            var body = new StringContent($"{{\"username\":\"{id}\",\"password\":\"pw\"}}", Encoding.UTF8, "application/json");
+            var login = JsonNode.Parse(http.PostAsync(server.Url + "/api/auth/login", body).Result.Content.ReadAsStringAsync().Result);
+            _ws.ConnectAsync(new Uri("ws" + server.Url.Substring(4) + "/ws?token=" + login["token"]), default).Wait();
+            Task.Run(async () =>
+            {
+                var buffer = new byte[64 * 1024];
+                while (true)
+                {
+                    var r = await _ws.ReceiveAsync(buffer, default);
+                    _inbox.Add(JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, r.Count)).AsObject());
+                }
+            });
+        }
+
+        public void Send(string json) => _ws.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, default).Wait();
+
+        /// <summary>The next message that matches, skipping the others (the game's heartbeats among them).</summary>
+        public JsonObject Next(Func<JsonObject, bool> match)
+        {
+            while (_inbox.TryTake(out JsonObject msg, 5000))
+                if (match(msg)) return msg;
+            throw new TimeoutException("no matching /ws message");
+        }
+
+        public void Dispose() => _ws.Abort();
+    }
+}
