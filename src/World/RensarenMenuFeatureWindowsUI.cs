@@ -83,8 +83,8 @@ namespace RENSAREN.World
         // ═══════════════════════════════════════════════════════════════════
         // ITEM MALL
         // ═══════════════════════════════════════════════════════════════════
-        private string _mallTab = "quick_buy"; // quick_buy, weapon, shield, helm, earring...
-        private int _mallGenderFilter = 0; // 0 = Universal, 1 = Male, 2 = Female
+        private string _mallTab = "hot"; // hot, all, support, avatar, pet, alchemy
+        private int _mallGenderFilter = -1; // -1 = all, 0 = Male, 1 = Female
         private string _mallSearch = "";
         private int _mallTryOnItemId = -1; // Preview selection
         private int _mallTryDressId = -1; // Preview shirt dress

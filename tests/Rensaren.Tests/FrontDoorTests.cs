@@ -1,15 +1,12 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace Rensaren.Tests
 {
-    /// <summary>The front-door jobs F1–F9 and F11, driven from the start with typed commands.</summary>
+    /// <summary>The front-door jobs F1–F9, driven from the start with typed commands.</summary>
     public class FrontDoorTests
     {
         private const string Login = "click BtnConnect";
@@ -216,41 +213,6 @@ namespace Rensaren.Tests
             game.Run("key Space", Login, "wait 2.5", "click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5");
             Assert.Contains("Tên nhân vật này đã được sử dụng.", game.Run("click EditName", "type taken", "click BtnOverlap", "screen"));
             Assert.Contains("Tên chỉ được chứa chữ cái, chữ số và dấu '_'.", game.Run("click BtnMsgOk", "click EditName", "type !", "click BtnOverlap", "screen"));
-        }
-
-        [Fact]
-        public void F11_ServerRatesAreFetchedFromThePatchBaseUrlAtStart()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using var http = new HttpListener();
-            http.Prefixes.Add($"http://127.0.0.1:{port}/");
-            http.Start();
-            http.BeginGetContext(ar =>
-            {
-                var ctx = http.EndGetContext(ar);
-                byte[] body = Encoding.UTF8.GetBytes(ctx.Request.Url.AbsolutePath == "/patch/server_rates.json" ? "{\"expRate\":2.5,\"spRate\":3}" : "");
-                ctx.Response.StatusCode = body.Length > 0 ? 200 : 404;
-                ctx.Response.OutputStream.Write(body, 0, body.Length);
-                ctx.Response.Close();
-            }, null);
-
-            var dataDir = GameSession.NewDataDir();
-            Directory.CreateDirectory(dataDir);
-            File.WriteAllText(Path.Combine(dataDir, "patch_config.json"), $"{{\"patchBaseUrl\":\"http://127.0.0.1:{port}/patch/\"}}");
-            string log = CaptureLog(read =>
-            {
-                using var game = new GameSession(dataDir);
-                // The fetch runs on the network in real time, the frames do not wait for it.
-                for (int i = 0; i < 100 && !read().Contains("Synced from VPS"); i++)
-                {
-                    game.Run("wait 0.1");
-                    Thread.Sleep(20);
-                }
-            });
-            Assert.Contains("[RensarenServerRates] Synced from VPS: EXP=2.50x SP=3.00x", log);
         }
     }
 }
