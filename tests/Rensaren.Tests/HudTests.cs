@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Rensaren.Tests
 {
-    /// <summary>The HUD's jobs W10, W14, W16, W22, W25 and its main menu, played in the world from the start.</summary>
+    /// <summary>The HUD's jobs W10, W14, W16, W21, W22, W25 and its main menu, played in the world from the start.</summary>
     public class HudTests
     {
         /// <summary>Enters the world as a level 7 character of Trường An with the given extra JSON fields.</summary>
@@ -48,6 +48,18 @@ namespace Rensaren.Tests
             Assert.Contains("button BtnHudPkMode \"Đ.Kháng\"", pvp);
 
             Assert.Contains("button BtnHudPkMode \"PK\"", game.Run("click BtnHudPkMode", "click PkOpt_Peace", "screen"));
+        }
+
+        [Fact]
+        public void W21_AttackingAWolfShowsDamageNumbers()
+        {
+            // Saved among the wolves east of Trường An; the attack button targets the nearest.
+            using var game = EnterWorld(",\"hasWorldPos\":true,\"posX\":850,\"posY\":0,\"posZ\":300");
+            game.Run("click BtnMainAttack");
+            bool seen = false;
+            for (int i = 0; i < 40 && !seen; i++)
+                seen = Regex.IsMatch(game.Run("wait 0.25", "screen"), "text \"(CHÍ MẠNG )?-\\d+\" @");
+            Assert.True(seen, "no damage number");
         }
 
         [Fact]
