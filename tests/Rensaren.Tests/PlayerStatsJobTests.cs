@@ -58,7 +58,7 @@ namespace Rensaren.Tests
             for (int i = 0; i < 3; i++) game.Run($"click {x - 43} {y + 43}", "wait 18");
             game.Run("key Tab", "wait 0.3", "key Space");
             // The spit's poison shows as a second timed badge on the buff strip, after the combat lock's.
-            var badge = Until(game, "text \"\\d+s\" @\\d+,(\\d+)\n  text \"\\d+s\" @(\\d+),\\1\n", 60f);
+            var badge = Until(game, "text \"(?:CD|\\d+s)\" @\\d+,(\\d+)\n  text \"\\d+s\" @(\\d+),\\1\n", 60f);
             Assert.Contains("Trúng Độc", game.Run($"click {badge.Groups[2].Value} {badge.Groups[1].Value}", "screen"));
             Assert.Contains("Thuốc Giải Dị Trạng: Đã hóa giải 1 dị trạng bất lợi!", game.Run("click MobSlot_9", "screen"));
             Assert.Matches("Thuốc Giải Dị Trạng đang hồi \\(\\d+\\.\\ds\\)", game.Run("wait 1", "click MobSlot_9", "screen"));
