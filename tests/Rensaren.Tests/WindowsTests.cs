@@ -1,30 +1,43 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Rensaren.Tests.FrontDoorTests;
 
 namespace Rensaren.Tests
 {
     /// <summary>The in-world windows' jobs, each from the start with typed commands.</summary>
     public class WindowsTests
     {
-        /// <summary>
-        /// Starts the game with one level 7 Chinese character in Trường An (more JSON fields go into
-        /// the character), logs in, picks the character on its podium and enters the world.
-        /// </summary>
+        /// <summary>Enters the world as a level 7 Chinese character in Trường An; more JSON fields go into the character.</summary>
         private static GameSession EnterWorld(string more = "", string dataDir = null)
         {
             dataDir ??= GameSession.NewDataDir();
-            string dir = Path.Combine(Path.GetDirectoryName(dataDir), "RENSAREN Mobile 3D Preview");
-            Directory.CreateDirectory(dir);
-            if (!File.Exists(Path.Combine(dir, "rensaren_profiles.json")))
-                File.WriteAllText(Path.Combine(dir, "rensaren_profiles.json"),
-                    "{\"lastLoginId\":\"hero\",\"lastPassword\":\"secret\",\"selectedServer\":\"Thiên Bình\",\"characters\":[{\"characterName\":\"Hero\","
-                    + "\"serverName\":\"Thiên Bình\",\"race\":0,\"gender\":0,\"cityId\":1,\"level\":7,\"hp\":100,\"maxHp\":200,\"mp\":50,\"maxMp\":100,"
-                    + "\"exp\":250,\"maxExp\":1000,\"gold\":5000" + more + "}]}");
-            var game = new GameSession(dataDir);
-            game.Run("key Space", "click EditID", "type hero", "click EditPW", "type secret", "click BtnConnect", "wait 2.5",
-                "click 950 598", "wait 1.2", "click BtnStart", "wait 8");
-            return game;
+            SeedProfile(dataDir, "Thiên Bình", Character("Hero", more: ",\"gold\":5000" + more));
+            return FeatureWorld.Enter(dataDir, "Hero");
+        }
+
+        /// <summary>Clicks the NPC standing under its name plate and waits for the walk and the talk window.</summary>
+        private static string TalkTo(GameSession game, string name)
+        {
+            var plate = Regex.Match(game.Run("screen"), $"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
+            Assert.True(plate.Success, "no name plate for " + name);
+            return game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}", "wait 6", "screen");
+        }
+
+        /// <summary>Walks to a point of the city map just south of the gatekeeper's pin, then talks to him.</summary>
+        private static string TalkToGatekeeper(GameSession game, string name)
+        {
+            var pin = Regex.Match(game.Run("key M", "click BtnMapCityDetail", "screen"), "button Pin_NPC_\\w+_GATEKEEPER \"\" @(\\d+),(\\d+)");
+            game.Run($"click {pin.Groups[1].Value} {int.Parse(pin.Groups[2].Value) - 13}", "key M", "wait 8");
+            return TalkTo(game, name);
+        }
+
+        /// <summary>Clicks the talk window's menu entry holding the label.</summary>
+        private static string ClickLink(GameSession game, string screen, string label)
+        {
+            var link = Regex.Match(screen, $"button TalkLink \"[^\"]*{Regex.Escape(label)}[^\"]*\" @(\\d+),(\\d+)");
+            Assert.True(link.Success, "no talk menu entry " + label);
+            return game.Run($"click {link.Groups[1].Value} {link.Groups[2].Value}", "wait 0.5", "screen");
         }
 
         [Fact]
@@ -68,6 +81,24 @@ namespace Rensaren.Tests
         }
 
         [Fact]
+        public void W11_NpcTalkStoreAndWarehouse()
+        {
+            using var game = EnterWorld(",\"inventory\":[{\"itemId\":111,\"count\":1},{\"itemId\":201,\"count\":5}]");
+            string talk = TalkTo(game, "Thợ Rèn Lão Mạc");
+            Assert.Contains("button TalkLink \"▪ Kết thúc đối thoại.\"", talk);
+            ClickLink(game, talk, "vũ khí và giáp");
+            Assert.Contains("Đã mua Kiếm Sắt Tân Binh (-120 Vàng)!", game.Run("click GDR_STORE_SLOT_100", "screen"));
+            // With the store open, the bag's item menu sells, and the sold item can be bought back.
+            Assert.Contains("Đã bán Kiếm Thép Tập Sự x1 (+30 Vàng)", game.Run("click BagSlot_0", "click BagSlot_0", "click BtnItemToNpc", "screen"));
+            Assert.Contains("Đã mua lại Kiếm Thép Tập Sự x1", game.Run("click GDR_STORE_ICON_SLOT_01", "screen"));
+            Assert.Contains("Đã sửa toàn bộ trang bị đang mặc", game.Run("click GDR_STORE_BTN_REPAIRALL", "screen"));
+            game.Run("key Escape", "key Escape");
+            ClickLink(game, TalkTo(game, "Thủ Khố Bà Tư"), "Kho cá nhân");
+            Assert.Contains("Kho Chứa (1/150)", game.Run("click BagSlot_0", "click BagSlot_0", "click BtnItemToNpc", "screen"));
+            Assert.Contains("Kho Chứa (0/150)", game.Run("click WhSlot_0", "screen"));
+        }
+
+        [Fact]
         public void W22_WorldMapCityViewWalkAndGuide()
         {
             using var game = EnterWorld();
@@ -86,6 +117,37 @@ namespace Rensaren.Tests
         }
 
         private static string Coords(string screen) => Regex.Match(screen, "text \"(X:[^\"]*)\" @1782").Groups[1].Value;
+
+        [Fact]
+        public void W23_GatekeeperTeleportRefusalsAndReturnScroll()
+        {
+            string dataDir = GameSession.NewDataDir();
+            SeedProfile(dataDir, "Thiên Bình", Character("Hero", more: ",\"gold\":1500,\"inventory\":[{\"itemId\":203,\"count\":2}]"),
+                Character("Nho", more: ",\"level\":4,\"gold\":5000"));
+            using (var low = FeatureWorld.Enter(dataDir, "Nho"))
+                Assert.Contains("Bạn cần đạt Cấp 5 trở lên", ClickLink(low, TalkToGatekeeper(low, "Người Giữ Cổng Văn Lĩnh"), "Constantinople"));
+            using var game = FeatureWorld.Enter(dataDir, "Hero");
+            // The gatekeeper's city becomes the return point, then the gate takes the fee.
+            string bound = ClickLink(game, TalkToGatekeeper(game, "Người Giữ Cổng Văn Lĩnh"), "điểm hồi thành");
+            ClickLink(game, bound, "Constantinople");
+            Assert.Contains("Đã vào Constantinople", game.Run("wait 8", "screen"));
+            Assert.Contains("Đã hồi thành về Trường An!", game.Run("key I", "click BagSlot_0", "click BagSlot_0", "click BtnItemUse", "key I", "wait 35", "screen"));
+            Assert.Contains("Không đủ Vàng! Lệ phí: 1,000 Vàng.", ClickLink(game, TalkToGatekeeper(game, "Người Giữ Cổng Văn Lĩnh"), "Constantinople"));
+        }
+
+        [Fact]
+        public void W24_QuestAcceptKillProgressAndHandIn()
+        {
+            using var game = EnterWorld();
+            Assert.Contains("Trừ Hại Sói Hoang (0/5)", game.Run("key Q", "click BtnAcceptQ", "key Q", "screen"));
+            // The tracker leads to the wolves and targets one; the attack kills it.
+            for (int i = 0; i < 5; i++)
+                game.Run("click BtnQtAction", "wait 20", "click BtnMainAttack", "wait 15");
+            Assert.Contains("Trừ Hại Sói Hoang [Trả NV!]", game.Run("screen"));
+            string done = game.Run("key Q", "click QTab_0", "click BtnCompleteQ", "screen");
+            Assert.Contains("Chúc mừng! Đã hoàn thành Nhiệm vụ: Trừ Hại Sói Hoang", done);
+            Assert.Contains("button QTab_2 \"Hoàn thành (1)\"", done);
+        }
 
         [Fact]
         public void W26_OptionsSavedAndAppliedKeysRebound()
@@ -111,11 +173,14 @@ namespace Rensaren.Tests
             using var game = EnterWorld();
             Assert.Contains("Đăng xuất và trở về màn hình đăng nhập?", game.Run("key Escape", "click BtnSysLogout", "screen"));
             Assert.Contains("button BtnConnect", game.Run("click BtnSysConfirm", "wait 1", "screen"));
-            game.Run("click BtnConnect", "wait 2.5", "click 950 598", "wait 1.2", "click BtnStart", "wait 8");
+            game.Run("click BtnConnect", "wait 2.5");
+            ClickCharacter(game, "Hero");
+            game.Run("click BtnStart", "wait 8");
             string select = game.Run("key Escape", "click BtnSysCharSelect", "click BtnSysConfirm", "wait 1", "screen");
             Assert.Contains("[Step2_CharSelectCanvas]", select);
             Assert.Contains("text \"Hero\"", select);
-            game.Run("click 950 598", "wait 1.2", "click BtnStart", "wait 8");
+            ClickCharacter(game, "Hero");
+            game.Run("click BtnStart", "wait 8");
             Assert.Contains("Application quit.", game.Run("key Escape", "click BtnSysExit", "click BtnSysConfirm"));
         }
     }
