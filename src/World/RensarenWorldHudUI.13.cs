@@ -102,6 +102,8 @@ namespace RENSAREN.World
                 if (_hudTelClockIcon != null && _telClockIcons != null && _telClockIcons.Length >= 4)
                     _hudTelClockIcon.sprite = _telClockIcons[tIdx];
             }
+            if (_hudTelWeatherText != null && RensarenWeatherSystem.Instance != null)
+                _hudTelWeatherText.text = RensarenWeatherSystem.Instance.GetHudWeatherBadge();
         }
 
         // ═══════════════════════════════════════════════════════════════════

@@ -120,9 +120,9 @@ namespace RENSAREN.World
             telRowRt.anchorMax = Vector2.zero;
             telRowRt.pivot = Vector2.zero;
             telRowRt.anchoredPosition = new Vector2(8f, 8f);
-            // The row is a fixed 368 units wide. The four cells take 74 + 44 + 48 + 58 = 224, plus
-            // 3 × 10 spacing and 12 padding, which comes to 266, so there is room left over.
-            telRowRt.sizeDelta = new Vector2(368f, 20f);
+            // The row is a fixed 450 units wide: the five cells take 18 + txtW each (74 + 44 + 48 +
+            // 58 + 84 + 5 × 18 = 398), plus 4 × 10 spacing and 12 padding.
+            telRowRt.sizeDelta = new Vector2(450f, 20f);
             telRow.AddComponent<Image>().color = new Color(0.03f, 0.04f, 0.055f, 0.44f);
             telRow.GetComponent<Image>().raycastTarget = false;
             var telLay = telRow.AddComponent<HorizontalLayoutGroup>();
@@ -143,6 +143,9 @@ namespace RENSAREN.World
             CreateTelemetryCell(telRowRt, "TelPing", 44f, _telPingIcons[3], new Color(0.50f, 1f, 0.65f, 1f), out _hudTelPingIcon, out _hudTelPingText);
             CreateTelemetryCell(telRowRt, "TelFps", 48f, _telFpsIcons[2], new Color(0.62f, 0.92f, 1f, 1f), out _hudTelFpsIcon, out _hudTelFpsText);
             CreateTelemetryCell(telRowRt, "TelClock", 58f, _telClockIcons[0], new Color(1f, 0.93f, 0.68f, 1f), out _hudTelClockIcon, out _hudTelClockText);
+            // The weather badge carries its own glyph, so its cell shows no icon.
+            CreateTelemetryCell(telRowRt, "TelWeather", 84f, null, new Color(0.85f, 0.93f, 1f, 1f), out Image weatherIcon, out _hudTelWeatherText);
+            weatherIcon.enabled = false;
 
             // Not used
             _bottomNetStatusText = null;

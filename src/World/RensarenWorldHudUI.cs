@@ -165,7 +165,7 @@ namespace RENSAREN.World
         private Text _bottomNetStatusText;
         private Text _bottomRegionTimeText;
         private Image _hudTelExpIcon, _hudTelPingIcon, _hudTelFpsIcon, _hudTelClockIcon;
-        private Text _hudTelPingText, _hudTelFpsText, _hudTelClockText;
+        private Text _hudTelPingText, _hudTelFpsText, _hudTelClockText, _hudTelWeatherText;
         private Sprite[] _telExpIcons, _telPingIcons, _telFpsIcons, _telClockIcons;
         private float _bottomTelemetryAccum;
         private int _fpsFrameCount;

@@ -27,6 +27,19 @@ namespace Rensaren.Tests
         }
 
         [Fact]
+        public void W13_TheBottomBarShowsTheWeatherAndItsChange()
+        {
+            using var game = EnterWorld();
+            const string badge = "text \"(☀ Nắng đẹp|🌙 Đêm quang|⛅ Nhiều mây|🌧 Mưa rào|⛈ Mưa bão|❄ Tuyết rơi|🌪 Bão cát)\"";
+            var before = Regex.Match(game.Run("screen"), badge);
+            Assert.True(before.Success, "no weather on the bottom bar");
+            // The option window's weather button steps the weather to the next kind.
+            var after = Regex.Match(game.Run("key Escape", "click BtnSysOption", "click OptMainTab_3", "click GSub_3", "click BtnOptCycleWeather", "screen"), badge);
+            Assert.True(after.Success, "no weather after the change");
+            Assert.NotEqual(before.Value, after.Value);
+        }
+
+        [Fact]
         public void W14_HelpCommandAnswersAndAPartyMessageWithoutAPartyIsRefused()
         {
             using var game = EnterWorld();
