@@ -138,12 +138,15 @@ namespace UnityPlayer
             if (group != null && group.alpha <= 0f) return;
             var rt = t as RectTransform;
             string at = rt != null ? $" @{Centre(rt).x:0},{Centre(rt).y:0}" : "";
+            // A text, button or field wholly off the screen (a name plate projected beside the
+            // camera) is not seen; its children are still read.
+            bool seen = rt == null || OnScreen(rt);
 
             var input = t.GetComponent<InputField>();
             if (input != null)
             {
                 string shown = input.contentType == InputField.ContentType.Password ? new string('*', input.text.Length) : input.text;
-                sb.Append($"  input {t.name} \"{shown}\"{at}\n");
+                if (seen) sb.Append($"  input {t.name} \"{shown}\"{at}\n");
                 return;
             }
             var button = t.GetComponent<Button>();
@@ -152,11 +155,11 @@ namespace UnityPlayer
                 var label = new List<string>();
                 foreach (var text in t.GetComponentsInChildren<Text>())
                     if (Visible(text)) label.Add(Shown(text));
-                sb.Append($"  button {t.name} \"{string.Join(" ", label)}\"{at}{(button.interactable ? "" : " (disabled)")}\n");
+                if (seen) sb.Append($"  button {t.name} \"{string.Join(" ", label)}\"{at}{(button.interactable ? "" : " (disabled)")}\n");
                 return;
             }
             var own = t.GetComponent<Text>();
-            if (own != null && Visible(own))
+            if (own != null && Visible(own) && seen)
                 sb.Append($"  text \"{Shown(own)}\"{at}\n");
             for (int i = 0; i < t.childCount; i++)
                 ReadNode(t.GetChild(i), sb);
@@ -175,6 +178,13 @@ namespace UnityPlayer
             var corners = new Vector3[4];
             rt.GetWorldCorners(corners);
             return (corners[0] + corners[2]) * 0.5f;
+        }
+
+        private static bool OnScreen(RectTransform rt)
+        {
+            var corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            return corners[2].x >= 0f && corners[0].x <= Screen.width && corners[2].y >= 0f && corners[0].y <= Screen.height;
         }
 
         private static List<Canvas> RootCanvases()

@@ -150,10 +150,14 @@ namespace Rensaren.Tests
             game.Run("click BtnMsgOk", "click BtnBack", "wait 2.5");
             ClickCharacter(game, "Le");
             string pending = game.Run("click BtnDelete", "click BtnWAccept", "wait 1", "screen");
-            Assert.Contains("text \"Le [Đang xóa]\"", pending);
             Assert.Contains("trong 6 ngày 23 giờ", pending);
             Assert.Contains("button BtnRestore", pending);
 
+            // The close-up frames the kneeling pose, which a model-less character lacks, so its name
+            // plate is above the screen; the wide view shows it, with the kneeling body lower under it.
+            var plate = Regex.Match(game.Run("click BtnBack", "wait 2.5", "screen"), "text \"Le \\[Đang xóa]\" @(\\d+),(\\d+)");
+            Assert.True(plate.Success, "no pending name plate");
+            game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 200}", "wait 1.2");
             string restored = game.Run("click BtnRestore", "click BtnWAccept", "wait 1", "screen");
             Assert.Contains("text \"Le\"", restored);
             Assert.Contains("button BtnDelete", restored);

@@ -93,7 +93,8 @@ namespace Rensaren.Tests
             Assert.Contains("Đã mua lại Kiếm Thép Tập Sự x1", game.Run("click GDR_STORE_ICON_SLOT_01", "screen"));
             Assert.Contains("Đã sửa toàn bộ trang bị đang mặc", game.Run("click GDR_STORE_BTN_REPAIRALL", "screen"));
             game.Run("key Escape", "key Escape");
-            ClickLink(game, TalkTo(game, "Thủ Khố Bà Tư"), "Kho cá nhân");
+            // The storekeeper stands out of sight from the smith: her pin on the city map walks there and talks.
+            ClickLink(game, game.Run("key M", "click BtnMapCityDetail", "click Pin_NPC_CH_STORAGE", "key M", "wait 8", "screen"), "Kho cá nhân");
             Assert.Contains("Kho Chứa (1/150)", game.Run("click BagSlot_0", "click BagSlot_0", "click BtnItemToNpc", "screen"));
             Assert.Contains("Kho Chứa (0/150)", game.Run("click WhSlot_0", "screen"));
         }
