@@ -731,7 +731,10 @@ namespace RENSAREN.World
                     // RefreshBuyPricesUi and the label below read this field.
                     _shopBuyModalUnitPrice = _shopBuyModalPrice;
                     _shopBuyInputField.onValueChanged.AddListener(val => { int v = 1; if (int.TryParse(val, out int q)) v = Mathf.Clamp(q, 1, maxBuy); RefreshBuyPricesUi(v); });
-                    _shopBuyInputField.onEndEdit.AddListener(val => { int fv = 1; if (int.TryParse(val, out int q)) fv = Mathf.Clamp(q, 1, maxBuy); RefreshBuyPricesUi(fv); BuildUi(); });
+                    // The end of an edit comes with the click that takes the focus away, so it shows
+                    // the kept quantity without rebuilding the dialog: a rebuild would take the
+                    // clicked Xác nhận away before its click lands.
+                    _shopBuyInputField.onEndEdit.AddListener(val => { int fv = 1; if (int.TryParse(val, out int q)) fv = Mathf.Clamp(q, 1, maxBuy); RefreshBuyPricesUi(fv); _shopBuyInputField.SetTextWithoutNotify(_shopBuyModalQty.ToString()); });
 
                     // Up / down spin controls for quantity
                     MakePk2ComButton(_shopBuyModal, "SpinUp", new Vector2(76.16f, -116.48f), new Vector2(21.14f, 13.16f), "▲", () => { _shopBuyModalQty = Mathf.Clamp(_shopBuyModalQty + 1, 1, maxBuy); RefreshBuyPricesUi(); BuildUi(); }, 8);

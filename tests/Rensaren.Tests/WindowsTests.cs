@@ -92,6 +92,9 @@ namespace Rensaren.Tests
             Assert.Contains("Đã bán Kiếm Thép Tập Sự x1 (+30 Vàng)", game.Run("click BagSlot_0", "click BagSlot_0", "click BtnItemToNpc", "screen"));
             Assert.Contains("Đã mua lại Kiếm Thép Tập Sự x1", game.Run("click GDR_STORE_ICON_SLOT_01", "screen"));
             Assert.Contains("Đã sửa toàn bộ trang bị đang mặc", game.Run("click GDR_STORE_BTN_REPAIRALL", "screen"));
+            // An amount typed into the buy dialog is bought by the first click on Xác nhận.
+            ClickLink(game, game.Run("click BtnStoreTalk", "screen"), "thuốc và vật dụng");
+            Assert.Contains("Đã mua Bình Sinh Lực (Nhỏ) x3", game.Run("click GDR_STORE_SLOT_100", "click GDR_MBS_EDIT_AMOUNT", "key Backspace", "key Backspace", "type 3", "click GDR_MBS_BTN_OK", "screen"));
             game.Run("key Escape", "key Escape");
             // The storekeeper stands out of sight from the smith: her pin on the city map walks there and talks.
             ClickLink(game, game.Run("key M", "click BtnMapCityDetail", "click Pin_NPC_CH_STORAGE", "key M", "wait 8", "screen"), "Kho cá nhân");
