@@ -1,40 +1,30 @@
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
-using static Rensaren.Tests.FrontDoorTests;
+using static Rensaren.Tests.GameSession;
 
 namespace Rensaren.Tests
 {
     /// <summary>Entering the world (F10), and the camera (W2), the city's NPCs (W11) and autosave (W30) that are there at once.</summary>
     public class EnterWorldTests
     {
-        /// <summary>Logs in (local mode) to the seeded characters, starts the named one and waits out the loading screen.</summary>
-        private static string EnterWorld(GameSession game, string name)
-        {
-            game.Run("key Space", "click BtnConnect", "wait 2.5");
-            ClickCharacter(game, name);
-            return game.Run("click BtnStart", "wait 4", "screen");
-        }
-
         private static string MinimapCoordinates(string screen) => Regex.Match(screen, "text \"(X:-?\\d+  Y:-?\\d+)\"").Groups[1].Value;
 
         [Fact]
         public void F10_StartShowsTheLoadingScreenThenTheHudInTheCityOfTheRace()
         {
-            var dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Xoa"), Character("Lena", more: ",\"race\":1,\"gender\":1,\"cityId\":0,\"level\":3"));
-            using var game = new GameSession(dataDir);
+            using var game = new GameSession(NewProfile(Character("Xoa"), Character("Lena", ",\"race\":1,\"gender\":1,\"cityId\":0,\"level\":3")));
             game.Run("key Space", "click BtnConnect", "wait 2.5");
-            ClickCharacter(game, "Xoa");
+            game.ClickCharacter("Xoa");
             string pending = game.Run("click BtnDelete", "click BtnWAccept", "wait 1", "screen");
             Assert.Contains("button BtnRestore", pending);
             Assert.DoesNotContain("BtnStart", pending);
 
             game.Run("click BtnBack", "wait 2.5");
-            ClickCharacter(game, "Lena");
+            game.ClickCharacter("Lena");
             Assert.Contains("text \"Constantinople  •  Lena (Cấp 3)\"", game.Run("click BtnStart", "wait 0.1", "screen"));
 
-            string world = game.Run("wait 4", "screen");
+            game.Until("\\[Hệ thống\\] Đã vào");
+            string world = game.Run("screen");
             Assert.DoesNotContain("Step6_LoadingCanvas", world);
             Assert.Contains("text \"Lena\"", world);
             Assert.Contains("text \"Lv.3\"", world);
@@ -46,10 +36,8 @@ namespace Rensaren.Tests
         [Fact]
         public void W2_CameraZoomMovesTheViewAndHomeResetsIt()
         {
-            var dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Tay"));
-            using var game = new GameSession(dataDir);
-            string plate = Regex.Match(EnterWorld(game, "Tay"), "text \"Tay\" @\\d+,\\d+").Value;
+            using var game = EnterWorld();
+            string plate = Regex.Match(game.Run("screen"), "text \"Hero\" @\\d+,\\d+").Value;
             Assert.DoesNotContain(plate, game.Run("key PageDown", "key PageDown", "key PageDown", "wait 1", "screen"));
             Assert.Contains(plate, game.Run("key Home", "wait 1", "screen"));
         }
@@ -57,11 +45,8 @@ namespace Rensaren.Tests
         [Fact]
         public void W11_TheCityNpcStandsInTheWorldAndTalksWhenClicked()
         {
-            var dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Tay"));
-            using var game = new GameSession(dataDir);
-            var plate = Regex.Match(EnterWorld(game, "Tay"), "text \"Thợ Rèn Lão Mạc\" @(\\d+),(\\d+)");
-            Assert.True(plate.Success, "no name plate for the smith");
+            using var game = EnterWorld();
+            var plate = game.Until("text \"Thợ Rèn Lão Mạc\" @(\\d+),(\\d+)");
             // The body stands below its name plate.
             string talk = game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}", "wait 6", "screen");
             Assert.Contains("button TwFrame \"Thợ Rèn Lão Mạc\"", talk);
@@ -71,19 +56,16 @@ namespace Rensaren.Tests
         [Fact]
         public void W30_WalkingIsAutosavedAndTheNextStartEntersThere()
         {
-            var dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Tay"));
+            var dataDir = NewProfile(Character("Tay"));
             string walked;
-            using (var game = new GameSession(dataDir))
+            using (var game = Enter(dataDir, "Tay"))
             {
-                string arrived = MinimapCoordinates(EnterWorld(game, "Tay"));
+                string arrived = MinimapCoordinates(game.Run("screen"));
                 walked = MinimapCoordinates(game.Run("click 1300 500", "wait 10", "screen"));
                 Assert.NotEqual(arrived, walked);
             }
-            // The autosave is written to disk by a background task.
-            Thread.Sleep(1000);
-            using var again = new GameSession(dataDir);
-            Assert.Equal(walked, MinimapCoordinates(EnterWorld(again, "Tay")));
+            using var again = Enter(dataDir, "Tay");
+            Assert.Equal(walked, MinimapCoordinates(again.Run("screen")));
         }
     }
 }

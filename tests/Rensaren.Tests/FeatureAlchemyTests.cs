@@ -11,7 +11,7 @@ namespace Rensaren.Tests
         {
             // A second sword stands in for the first should a failure at +4 or more destroy it.
             string bag = "{\"itemId\":101},{\"itemId\":111},{\"itemId\":301,\"count\":30},{\"itemId\":302,\"count\":1},{\"itemId\":303,\"count\":1}";
-            using var game = FeatureWorld.Enter(FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 1000, bag)), "Hero");
+            using var game = GameSession.EnterWorld(",\"level\":30,\"gold\":1000,\"inventory\":[" + bag + "]");
 
             // Each strengthening spends an elixir and rolls; it is repeated until both outcomes were seen.
             game.Run("key Y", "click AlchIconTab_3");

@@ -8,8 +8,8 @@ namespace Rensaren.Tests
         [Fact]
         public void W27_AutoBotSettingsAreSavedAndCombatAssistTurnsOn()
         {
-            string dataDir = FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 0, "{\"itemId\":201,\"count\":20}"));
-            using (var game = FeatureWorld.Enter(dataDir, "Hero"))
+            string dataDir = GameSession.NewProfile(GameSession.Character("Hero", ",\"level\":30,\"hp\":200,\"inventory\":[{\"itemId\":201,\"count\":20}]"));
+            using (var game = GameSession.Enter(dataDir, "Hero"))
             {
                 Assert.Contains("Đã đặt phạm vi tự động tìm quái: 50m!", game.Run("click BtnHudAutoCfg", "click RcTab2", "click Rad_500", "screen"));
                 Assert.Contains("Dưới 65%", game.Run("click RcTab1", "click PotHp/P", "screen"));
@@ -17,7 +17,7 @@ namespace Rensaren.Tests
                 Assert.Contains("Đã BẬT Auto Bot", on);
                 Assert.Contains("button BtnHudAuto \"ON\"", on);
             }
-            using (var again = FeatureWorld.Enter(dataDir, "Hero"))
+            using (var again = GameSession.Enter(dataDir, "Hero"))
             {
                 Assert.Contains("Phạm vi tự động tìm quái: 50m", again.Run("click BtnHudAutoCfg", "click RcTab2", "screen"));
                 Assert.Contains("Dưới 65%", again.Run("click RcTab1", "screen"));

@@ -10,10 +10,10 @@ namespace Rensaren.Tests
         [Fact]
         public void W17_PetWindowsSummonAndDismissEachPet()
         {
-            using (var none = FeatureWorld.Enter(FeatureWorld.NewProfile(FeatureWorld.Character("Alt", 10, 0)), "Alt"))
+            using (var none = GameSession.EnterWorld(",\"level\":10"))
                 Assert.Contains("Chưa sở hữu Thú chiến đấu", none.Run("key T", "screen"));
 
-            using var game = FeatureWorld.Enter(FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 0, Pets)), "Hero");
+            using var game = GameSession.EnterWorld(",\"level\":30,\"inventory\":[" + Pets + "]");
             Assert.Contains("0 / 4,634 (Chưa triệu hồi)", game.Run("key T", "screen"));
             Assert.Contains("Đã triệu hồi Thú chiến đấu Sói Chiến", game.Run("click BtnAtkSummon", "wait 0.5", "screen"));
             Assert.Contains("button BtnAtkSummon \"Triệu hồi\"", game.Run("click BtnAtkSummon", "wait 0.5", "key Escape", "key T", "screen"));

@@ -8,8 +8,9 @@ namespace Rensaren.Tests
         [Fact]
         public void W15_PartyGuildAcademyRankingCommunityMailboxFortressAndCollection()
         {
-            string dataDir = FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 400000, "{\"itemId\":101}"), FeatureWorld.Character("Alt", 10, 0));
-            using (var game = FeatureWorld.Enter(dataDir, "Hero"))
+            string dataDir = GameSession.NewProfile(GameSession.Character("Hero", ",\"level\":30,\"gold\":400000,\"inventory\":[{\"itemId\":101}]"),
+                GameSession.Character("Alt", ",\"level\":10"));
+            using (var game = GameSession.Enter(dataDir, "Hero"))
             {
                 Assert.Contains("Đã gia nhập Tổ đội [Train Lăng Tần Thủy Hoàng", game.Run("key E", "click Row_0", "click BtnJoin", "screen"));
                 string full = game.Run("key Escape", "key P", "click BtnPtInvite", "click BtnPtInvite", "click BtnPtInvite", "click BtnPtInvite", "click BtnPtInvite", "screen");
@@ -36,7 +37,7 @@ namespace Rensaren.Tests
                     "click BagSlot_0", "click BagSlot_0", "click BtnItemToStall", "click BtnRegStall", "click BtnTradingState", "screen"));
                 Assert.Contains("Không thể di chuyển khi đang mở Gian hàng!", game.Run("key I", "click 1300 600", "key W", "screen"));
             }
-            using (var alt = FeatureWorld.Enter(dataDir, "Alt"))
+            using (var alt = GameSession.Enter(dataDir, "Alt"))
                 Assert.Contains("Hen gap", alt.Run("click BtnHudMailbox", "screen"));
         }
     }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Rensaren.Tests.GameSession;
 
 namespace Rensaren.Tests
 {
@@ -14,27 +15,6 @@ namespace Rensaren.Tests
         /// <summary>Skips the intro and logs in (local mode) with the given ID, then waits out the fly-in.</summary>
         private static string ToCharSelect(GameSession game, string id = "hero") =>
             game.Run("key Space", "click EditID", "type " + id, "click EditPW", "type secret", Login, "wait 2.5", "screen");
-
-        /// <summary>Writes the profile the game keeps beside its data folder, holding these characters.</summary>
-        internal static void SeedProfile(string dataDir, string selectedServer, params string[] characters)
-        {
-            string dir = Path.Combine(Path.GetDirectoryName(dataDir), "RENSAREN Mobile 3D Preview");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "rensaren_profiles.json"),
-                $"{{\"lastLoginId\":\"hero\",\"lastPassword\":\"secret\",\"selectedServer\":\"{selectedServer}\",\"characters\":[{string.Join(",", characters)}]}}");
-        }
-
-        internal static string Character(string name, string server = "Thiên Bình", string more = "") =>
-            $"{{\"characterName\":\"{name}\",\"serverName\":\"{server}\",\"race\":0,\"gender\":0,\"cityId\":1,\"level\":7,"
-            + $"\"hp\":100,\"maxHp\":200,\"mp\":50,\"maxMp\":100,\"exp\":250,\"maxExp\":1000,\"sp\":42{more}}}";
-
-        /// <summary>Clicks the character standing under its name plate (a click in the 3D stage).</summary>
-        internal static string ClickCharacter(GameSession game, string name)
-        {
-            var plate = Regex.Match(game.Run("screen"), $"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
-            Assert.True(plate.Success, "no name plate for " + name);
-            return game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 150}", "wait 1.2", "screen");
-        }
 
         /// <summary>Runs body with the game's log (standard error) captured; body may read the log so far.</summary>
         private static string CaptureLog(Action<Func<string>> body)
@@ -78,8 +58,7 @@ namespace Rensaren.Tests
         [Fact]
         public void F3_ChosenServerIsSavedAndFiltersCharacters()
         {
-            var dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Tay", "Thiên Bình"), Character("Dong", "Bạch Hổ"));
+            var dataDir = NewProfile(Character("Tay"), Character("Dong", server: "Bạch Hổ"));
             using var game = new GameSession(dataDir);
             string list = game.Run("key Space", "click BtnServer", "screen");
             Assert.Contains("button Srv_Thiên Bình", list);
@@ -124,13 +103,12 @@ namespace Rensaren.Tests
         [Fact]
         public void F6_CharacterSelectShowsFourCharactersAndTheClickedOnesInfo()
         {
-            var dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("An"), Character("Binh"), Character("Chi"), Character("Dung"), Character("Em"));
+            var dataDir = NewProfile(Character("An"), Character("Binh"), Character("Chi"), Character("Dung"), Character("Em"));
             using var game = new GameSession(dataDir);
             string stage = game.Run("key Space", Login, "wait 2.5", "screen");
             Assert.Equal(4, Regex.Matches(stage, "text \"(An|Binh|Chi|Dung|Em)\"").Count);
 
-            string info = ClickCharacter(game, "Binh");
+            string info = game.ClickCharacter("Binh");
             Assert.Contains("text \"25.00%\"", info);
             Assert.Contains("text \"42\"", info);
             Assert.Contains("text \"7\"", info);
@@ -140,15 +118,14 @@ namespace Rensaren.Tests
         [Fact]
         public void F7_DeleteIsRefusedForGuildMembersAndCanBeRestored()
         {
-            var dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Hoi", more: ",\"guildName\":\"Long Môn\""), Character("Le"));
+            var dataDir = NewProfile(Character("Hoi", more: ",\"guildName\":\"Long Môn\""), Character("Le"));
             using var game = new GameSession(dataDir);
             game.Run("key Space", Login, "wait 2.5");
-            ClickCharacter(game, "Hoi");
+            game.ClickCharacter("Hoi");
             Assert.Contains("hãy giải tán hội trước khi xóa nhân vật", game.Run("click BtnDelete", "screen"));
 
             game.Run("click BtnMsgOk", "click BtnBack", "wait 2.5");
-            ClickCharacter(game, "Le");
+            game.ClickCharacter("Le");
             string pending = game.Run("click BtnDelete", "click BtnWAccept", "wait 1", "screen");
             Assert.Contains("text \"Le [Đang xóa]\"", pending);
             Assert.Contains("trong 6 ngày 23 giờ", pending);
@@ -162,8 +139,7 @@ namespace Rensaren.Tests
         [Fact]
         public void F8_RaceSelectIsClosedAtFourCharactersAndLeadsToCreation()
         {
-            var fullDir = GameSession.NewDataDir();
-            SeedProfile(fullDir, "Thiên Bình", Character("An"), Character("Binh"), Character("Chi"), Character("Dung"));
+            var fullDir = NewProfile(Character("An"), Character("Binh"), Character("Chi"), Character("Dung"));
             using (var full = new GameSession(fullDir))
                 Assert.Matches("button BtnCreate \"Tạo mới\" @\\d+,\\d+ \\(disabled\\)", full.Run("key Space", Login, "wait 2.5", "screen"));
 
@@ -198,7 +174,7 @@ namespace Rensaren.Tests
             using (var again = new GameSession(dataDir))
             {
                 ToCharSelect(again);
-                string info = ClickCharacter(again, "an_7");
+                string info = again.ClickCharacter("an_7");
                 Assert.Contains("button BtnStart \"Vào game\"", info);
                 Assert.Equal(2, Regex.Matches(info, "text \"an_7\"").Count);
             }
@@ -207,8 +183,7 @@ namespace Rensaren.Tests
         [Fact]
         public void NameCheckRefusesATakenNameOnAnyServerAndOtherCharacters()
         {
-            var dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Taken", "Bạch Hổ"));
+            var dataDir = NewProfile(Character("Taken", server: "Bạch Hổ"));
             using var game = new GameSession(dataDir);
             game.Run("key Space", Login, "wait 2.5", "click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5");
             Assert.Contains("Tên nhân vật này đã được sử dụng.", game.Run("click EditName", "type taken", "click BtnOverlap", "screen"));

@@ -1,8 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
 
 namespace Rensaren.Tests
 {
@@ -11,6 +15,7 @@ namespace Rensaren.Tests
     /// (UnityPlayer.PlayerSession). Each session loads the player, the game and the stand-in engine
     /// into a load context of its own, so it begins from fresh static state like a new start of
     /// the program; two sessions on one data folder are two starts of the player.
+    /// Beside it, the player's usual steps: a seeded profile, the login and the start of a character.
     /// </summary>
     public sealed class GameSession : IDisposable
     {
@@ -20,6 +25,15 @@ namespace Rensaren.Tests
         private readonly Func<string, string> _run;
 
         public string DataDir { get; }
+
+        static GameSession()
+        {
+            // xunit plays each test on a thread of the pool and the test holds it; with no threads
+            // to spare, the game's own background work (profile writes, HTTP, sockets) would wait
+            // for the pool to grow, as it never does in a player's game.
+            ThreadPool.GetMinThreads(out _, out int io);
+            ThreadPool.SetMinThreads(64, io);
+        }
 
         public GameSession(string dataDir = null)
         {
@@ -33,6 +47,52 @@ namespace Rensaren.Tests
         public static string NewDataDir() =>
             Path.Combine(Path.GetTempPath(), "rensaren-tests", Guid.NewGuid().ToString("N"), "PlayerData");
 
+        private static string ProfileFile(string dataDir) =>
+            Path.Combine(Path.GetDirectoryName(dataDir), "RENSAREN Mobile 3D Preview", "rensaren_profiles.json");
+
+        /// <summary>A saved character of Trường An (level 7); more JSON fields override or add to its own.</summary>
+        public static string Character(string name, string more = "", string server = "Thiên Bình") =>
+            $"{{\"characterName\":\"{name}\",\"serverName\":\"{server}\",\"race\":0,\"gender\":0,\"cityId\":1,\"level\":7,"
+            + $"\"hp\":100,\"maxHp\":200,\"mp\":50,\"maxMp\":100,\"exp\":250,\"maxExp\":1000,\"sp\":42{more}}}";
+
+        /// <summary>A fresh data folder beside a saved profile (server Thiên Bình) holding these characters.</summary>
+        public static string NewProfile(params string[] characters)
+        {
+            string dataDir = NewDataDir(), file = ProfileFile(dataDir);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "{\"lastLoginId\":\"hero\",\"lastPassword\":\"secret\",\"selectedServer\":\"Thiên Bình\","
+                + $"\"characters\":[{string.Join(",", characters)}]}}");
+            return dataDir;
+        }
+
+        /// <summary>Enters the world as Hero, a character of <see cref="Character"/> with the given JSON fields.</summary>
+        public static GameSession EnterWorld(string more = "") => Enter(NewProfile(Character("Hero", more)), "Hero");
+
+        /// <summary>Starts the game on the data folder, logs in (local mode) and starts the named character.</summary>
+        public static GameSession Enter(string dataDir, string name)
+        {
+            var game = new GameSession(dataDir);
+            game.Run("key Space", "click BtnConnect", "wait 2.5");
+            game.Start(name);
+            return game;
+        }
+
+        /// <summary>Clicks the character standing under its name plate in character select (a click in the 3D stage).</summary>
+        public string ClickCharacter(string name)
+        {
+            var plate = Until($"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
+            return Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 150}", "wait 1.2", "screen");
+        }
+
+        /// <summary>Clicks the character, starts the game and waits for the world; returns the screen there.</summary>
+        public string Start(string name)
+        {
+            ClickCharacter(name);
+            Run("click BtnStart");
+            Until("\\[Hệ thống\\] Đã vào");
+            return Run("screen");
+        }
+
         /// <summary>Runs each line as a typed command and returns all that the commands printed.</summary>
         public string Run(params string[] commands)
         {
@@ -41,7 +101,39 @@ namespace Rensaren.Tests
             return sb.ToString();
         }
 
-        public void Dispose() => _context.Unload();
+        /// <summary>
+        /// Plays on in tenths of a second until the screen matches the pattern, at most the given
+        /// game seconds; returns the match. The game spreads its loading over frames by budgets of
+        /// real time, and the network and its background writes take real time, so each step also
+        /// lets a little real time pass.
+        /// </summary>
+        public Match Until(string pattern, float seconds = 60f)
+        {
+            string screen = Run("screen");
+            var m = Regex.Match(screen, pattern);
+            for (float t = 0f; t < seconds && !m.Success; t += 0.1f)
+            {
+                Thread.Sleep(5);
+                m = Regex.Match(screen = Run("wait 0.1", "screen"), pattern);
+            }
+            Assert.True(m.Success, $"never saw {pattern} on the screen:\n{screen}");
+            return m;
+        }
+
+        /// <summary>
+        /// Ends this start of the program once the game's background write of the profile is on disk,
+        /// as it is in the moment a player takes before starting again.
+        /// </summary>
+        public void Dispose()
+        {
+            _context.Unload();
+            string file = ProfileFile(DataDir);
+            var sw = Stopwatch.StartNew();
+            Thread.Sleep(20);
+            while (sw.ElapsedMilliseconds < 10000 && (File.Exists(file + ".tmp")
+                || (File.Exists(file) && DateTime.UtcNow - File.GetLastWriteTimeUtc(file) < TimeSpan.FromMilliseconds(200))))
+                Thread.Sleep(20);
+        }
 
         private sealed class Context : AssemblyLoadContext
         {

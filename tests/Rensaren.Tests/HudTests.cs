@@ -1,15 +1,12 @@
 using System.Text.RegularExpressions;
 using Xunit;
+using static Rensaren.Tests.GameSession;
 
 namespace Rensaren.Tests
 {
     /// <summary>The HUD's jobs W10, W14, W16, W21, W22, W25 and its main menu, played in the world from the start.</summary>
     public class HudTests
     {
-        /// <summary>Enters the world as a level 7 character of Trường An with the given extra JSON fields.</summary>
-        private static GameSession EnterWorld(string more = "") =>
-            FeatureWorld.Enter(FeatureWorld.NewProfile(FrontDoorTests.Character("Hero", more: more)), "Hero");
-
         [Fact]
         public void W10_QuickSlotsAreUsedByClickAndKeyThePageCyclesAndF1SwapsTheWeapon()
         {

@@ -6,12 +6,10 @@ using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using RENSAREN.GameServer;
-using Xunit;
 
 namespace Rensaren.Tests
 {
@@ -55,37 +53,20 @@ namespace Rensaren.Tests
         public static void Login(GameSession game, string id, string password)
         {
             game.Run("key Space", "click EditID", "type " + id, "click EditPW", "type " + password, "click BtnConnect");
-            WaitFor(game, "button BtnCreate");
+            game.Until("button BtnCreate");
         }
 
         public static void Create(GameSession game, string name)
         {
             game.Run("click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5", "click EditName", "type " + name, "click BtnConfirm", "click BtnWCreate");
-            WaitFor(game, $"text \"{name}\"");
+            game.Until($"text \"{name}\"");
         }
 
-        /// <summary>Clicks the character standing under its name plate, starts it and waits for the world.</summary>
+        /// <summary>Starts the character once the stage has settled and waits for the world.</summary>
         public static string Start(GameSession game, string name)
         {
-            var plate = Regex.Match(game.Run("wait 1", "screen"), $"text \"{name}\" @(\\d+),(\\d+)");
-            game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 150}", "wait 1.2", "click BtnStart");
-            return WaitFor(game, "[Hệ thống] Đã vào");
-        }
-
-        /// <summary>
-        /// Runs frames while real time passes (the network does not wait for frames) until the
-        /// screen shows text; returns that screen.
-        /// </summary>
-        public static string WaitFor(GameSession game, string text)
-        {
-            string screen = "";
-            for (int i = 0; i < 100 && !screen.Contains(text); i++)
-            {
-                Thread.Sleep(20);
-                screen = game.Run("wait 0.1", "screen");
-            }
-            Assert.Contains(text, screen);
-            return screen;
+            game.Run("wait 1");
+            return game.Start(name);
         }
 
         public void Dispose() => _app.StopAsync(new CancellationToken(true)).Wait();

@@ -7,8 +7,6 @@ namespace Rensaren.Tests
     /// <summary>The online jobs O1–O4 and F11 against the stand-in game server, driven from the start.</summary>
     public class OnlineTests
     {
-        private static string Plate(string screen, string label) => Regex.Match(screen, $"text \"{Regex.Escape(label)}\" @\\d+,\\d+").Value;
-
         [Fact]
         public void O1_FirstLoginCreatesTheAccountAnotherPasswordIsRefusedAndTheCreatedCharacterComesBack()
         {
@@ -22,9 +20,9 @@ namespace Rensaren.Tests
             // A restart on a fresh data folder: the character can only come from the server.
             using var again = server.NewGame();
             again.Run("key Space", "click EditID", "type an", "click EditPW", "type pw", "click BtnConnect");
-            Assert.Contains("Sai mật khẩu.", OnlineServer.WaitFor(again, "Đăng nhập thất bại"));
+            again.Until("Sai mật khẩu\\.");
             again.Run("click BtnMsgOk", "click EditPW", "type 1", "click BtnConnect");
-            OnlineServer.WaitFor(again, "text \"HeroA\"");
+            again.Until("text \"HeroA\"");
         }
 
         [Fact]
@@ -38,10 +36,10 @@ namespace Rensaren.Tests
             Assert.Equal("HeroA", (string)heroA["characterName"]);
             Assert.NotEqual(0, (int)heroA["weaponId"]);
 
-            string seen = OnlineServer.WaitFor(game, "[Lv.4] HeroB");
+            const string plate = "text \"\\[Lv\\.4\\] HeroB\" @";
+            string seen = game.Until(plate + "(\\d+,\\d+)").Groups[1].Value;
             other.Send("{\"type\":\"move\",\"cityId\":1,\"x\":60,\"y\":0,\"z\":10,\"yaw\":90,\"anim\":\"run\",\"level\":4,\"hp\":100,\"maxHp\":100}");
-            string moved = game.Run("wait 1", "screen");
-            Assert.NotEqual(Plate(seen, "[Lv.4] HeroB"), Plate(moved, "[Lv.4] HeroB"));
+            game.Until(plate + $"(?!{seen}\\b)");
 
             game.Run("click 1500 600", "wait 2");
             other.Next(m => (string)m["type"] == "move" && (float)m["x"] != (float)heroA["x"]);
@@ -56,10 +54,11 @@ namespace Rensaren.Tests
             using var an = server.EnterWorld("an", "HeroA");
             using var binh = server.EnterWorld("binh", "HeroB");
             an.Run("click Input", "type xin chao", "click BtnSend");
-            OnlineServer.WaitFor(binh, "HeroA: xin chao");
+            binh.Until("HeroA: xin chao");
 
             an.Run("click Input", "type $Nobody bi mat", "click BtnSend", "click Input", "type $HeroB chi rieng ban", "click BtnSend");
-            Assert.DoesNotContain("bi mat", OnlineServer.WaitFor(binh, "[Thì thầm ← HeroA]: chi rieng ban"));
+            binh.Until("\\[Thì thầm ← HeroA\\]: chi rieng ban");
+            Assert.DoesNotContain("bi mat", binh.Run("screen"));
         }
 
         [Fact]
@@ -69,15 +68,20 @@ namespace Rensaren.Tests
             using var game = server.NewGame();
             OnlineServer.Login(game, "an", "pw");
             // Only the test sets a balance: the client hears of 1000 Silk when it syncs and enters,
-            // then the server's balance is 0 again, so the purchase reaches the server.
+            // as the purchase dialog shows once heard; then the server's balance is 0 again, so
+            // the purchase reaches the server.
             server.State.SetSilkBalance("an", 1000);
             OnlineServer.Create(game, "HeroA");
             OnlineServer.Start(game, "HeroA");
+            string ask = game.Run("key F10", "wait 0.5", "click MCat_all", "click GAll", "click BtnBuy", "screen");
+            for (int i = 0; i < 300 && !ask.Contains("(Hiện có: 1,000)"); i++)
+                ask = game.Run("click BtnConfirmCancel", "wait 0.1", "click BtnBuy", "screen");
+            Assert.Contains("(Hiện có: 1,000)", ask);
             server.State.SetSilkBalance("an", 0);
 
-            game.Run("key F10", "wait 0.5", "click MCat_all", "click GAll", "click BtnBuy", "click BtnConfirmOk");
-            string refused = OnlineServer.WaitFor(game, "Số dư Silk không đủ (0 Silk).");
-            Assert.Contains("Ô Hành trang:  3 / 96", refused);
+            game.Run("click BtnConfirmOk");
+            game.Until("Số dư Silk không đủ \\(0 Silk\\)\\.");
+            Assert.Contains("Ô Hành trang:  3 / 96", game.Run("screen"));
         }
 
         [Fact]

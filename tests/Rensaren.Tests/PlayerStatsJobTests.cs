@@ -1,36 +1,14 @@
 using System.Text.RegularExpressions;
 using Xunit;
-using static Rensaren.Tests.FrontDoorTests;
+using static Rensaren.Tests.GameSession;
 
 namespace Rensaren.Tests
 {
     /// <summary>The player's stats jobs W20 and W29, played in the world from the start.</summary>
     public class PlayerStatsJobTests
     {
-        /// <summary>Logs in (local mode) to one seeded level 7 character of Trường An (plus the given JSON fields) and enters the world.</summary>
-        private static GameSession EnterWorld(string more)
-        {
-            var dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Hero", more: more));
-            var game = new GameSession(dataDir);
-            game.Run("key Space", "click BtnConnect", "wait 2.5");
-            ClickCharacter(game, "Hero");
-            game.Run("click BtnStart", "wait 10");
-            return game;
-        }
-
         /// <summary>The HUD's HP value (the first "n/max" gauge).</summary>
         private static int Hp(string screen) => int.Parse(Regex.Match(screen, "text \"(\\d+)/\\d+\" @").Groups[1].Value);
-
-        /// <summary>Plays on in half-second steps until the screen matches (at most seconds long); returns the match.</summary>
-        private static Match Until(GameSession game, string pattern, float seconds)
-        {
-            var m = Regex.Match(game.Run("screen"), pattern);
-            for (float t = 0f; t < seconds && !m.Success; t += 0.5f)
-                m = Regex.Match(game.Run("wait 0.5", "screen"), pattern);
-            Assert.True(m.Success, "never matched " + pattern);
-            return m;
-        }
 
         [Fact]
         public void W20_AnItemBuffIsPausedAndRunsOutAPotionHealsAndAPillCuresTheLizardsPoisonThenCoolsDown()
@@ -38,9 +16,9 @@ namespace Rensaren.Tests
             using var game = EnterWorld(",\"race\":1,\"cityId\":20,\"inventory\":[{\"itemId\":201,\"count\":5},{\"itemId\":206,\"count\":5},{\"itemId\":207,\"count\":5}],"
                 + "\"quickSlotsLayoutVersion\":1204,\"quickSlots\":[{\"slot\":8,\"kind\":\"item\",\"refId\":201},"
                 + "{\"slot\":9,\"kind\":\"item\",\"refId\":206},{\"slot\":10,\"kind\":\"item\",\"refId\":207}]");
-            string applied = game.Run("click MobSlot_10", "screen");
-            Assert.Contains("Bột Dò Tàng Hình: Kích hoạt dò tàng hình (15 giây)!", applied);
-            Assert.Contains("button Sq \"15s\"", applied);
+            Assert.Contains("Bột Dò Tàng Hình: Kích hoạt dò tàng hình (15 giây)!", game.Run("click MobSlot_10", "screen"));
+            // The buff strip looks for new buffs every fifth of a second.
+            Assert.Contains("button Sq \"15s\"", game.Run("wait 0.2", "screen"));
             Assert.Contains("Đã tạm dừng hiệu lực Bột Dò Tàng Hình.", game.Run("click BuffIcon/Sq", "screen"));
             Assert.Contains("button Sq \"15s\"", game.Run("wait 20", "screen"));
             Assert.Contains("Đã kích hoạt lại hiệu lực Bột Dò Tàng Hình.", game.Run("click BuffIcon/Sq", "screen"));
@@ -58,7 +36,7 @@ namespace Rensaren.Tests
             for (int i = 0; i < 3; i++) game.Run($"click {x - 43} {y + 43}", "wait 18");
             game.Run("key Tab", "wait 0.3", "key Space");
             // The spit's poison shows as a second timed badge on the buff strip, after the combat lock's.
-            var badge = Until(game, "text \"(?:CD|\\d+s)\" @\\d+,(\\d+)\n  text \"\\d+s\" @(\\d+),\\1\n", 60f);
+            var badge = game.Until("text \"(?:CD|\\d+s)\" @\\d+,(\\d+)\n  text \"\\d+s\" @(\\d+),\\1\n", 60f);
             Assert.Contains("Trúng Độc", game.Run($"click {badge.Groups[2].Value} {badge.Groups[1].Value}", "screen"));
             Assert.Contains("Thuốc Giải Dị Trạng: Đã hóa giải 1 dị trạng bất lợi!", game.Run("click MobSlot_9", "screen"));
             Assert.Matches("Thuốc Giải Dị Trạng đang hồi \\(\\d+\\.\\ds\\)", game.Run("wait 1", "click MobSlot_9", "screen"));
@@ -70,11 +48,11 @@ namespace Rensaren.Tests
             // A level 1 character saved among the wolves east of Trường An, 60 of 100 EXP on.
             using var game = EnterWorld(",\"level\":1,\"exp\":60,\"maxExp\":100,\"hasWorldPos\":true,\"posX\":850,\"posY\":0,\"posZ\":300");
             game.Run("key Tab", "wait 0.3", "key Space");
-            Until(game, "Bạn nhận được 20 điểm kinh nghiệm", 20f);
+            game.Until("Bạn nhận được 20 điểm kinh nghiệm", 20f);
             Assert.Contains("text \"80.00%\"", game.Run("screen"));
 
             game.Run("key Tab", "wait 0.3", "key Space");
-            Until(game, "★ CHÚC MỪNG! Bạn đã thăng lên Cấp 2! \\(\\+1 Sức mạnh, \\+1 Trí tuệ, \\+3 Điểm tiềm năng\\) ★", 20f);
+            game.Until("★ CHÚC MỪNG! Bạn đã thăng lên Cấp 2! \\(\\+1 Sức mạnh, \\+1 Trí tuệ, \\+3 Điểm tiềm năng\\) ★", 20f);
             string after = game.Run("screen");
             Assert.Contains("text \"Lv.2\"", after);
             Assert.Matches("text \"(\\d+)/\\1\" @", after);

@@ -1,20 +1,15 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
-using static Rensaren.Tests.FrontDoorTests;
+using static Rensaren.Tests.GameSession;
 
 namespace Rensaren.Tests
 {
     /// <summary>The in-world windows' jobs, each from the start with typed commands.</summary>
     public class WindowsTests
     {
-        /// <summary>Enters the world as a level 7 Chinese character in Trường An; more JSON fields go into the character.</summary>
-        private static GameSession EnterWorld(string more = "", string dataDir = null)
-        {
-            dataDir ??= GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Hero", more: ",\"gold\":5000" + more));
-            return FeatureWorld.Enter(dataDir, "Hero");
-        }
+        /// <summary>Enters the world as Hero with 5000 gold; more JSON fields go into the character.</summary>
+        private static GameSession EnterWorld(string more = "") => GameSession.EnterWorld(",\"gold\":5000" + more);
 
         /// <summary>Clicks the NPC standing under its name plate and waits for the walk and the talk window.</summary>
         private static string TalkTo(GameSession game, string name)
@@ -121,12 +116,11 @@ namespace Rensaren.Tests
         [Fact]
         public void W23_GatekeeperTeleportRefusalsAndReturnScroll()
         {
-            string dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Hero", more: ",\"gold\":1500,\"inventory\":[{\"itemId\":203,\"count\":2}]"),
-                Character("Nho", more: ",\"level\":4,\"gold\":5000"));
-            using (var low = FeatureWorld.Enter(dataDir, "Nho"))
+            string dataDir = NewProfile(Character("Hero", ",\"gold\":1500,\"inventory\":[{\"itemId\":203,\"count\":2}]"),
+                Character("Nho", ",\"level\":4,\"gold\":5000"));
+            using (var low = Enter(dataDir, "Nho"))
                 Assert.Contains("Bạn cần đạt Cấp 5 trở lên", ClickLink(low, TalkToGatekeeper(low, "Người Giữ Cổng Văn Lĩnh"), "Constantinople"));
-            using var game = FeatureWorld.Enter(dataDir, "Hero");
+            using var game = Enter(dataDir, "Hero");
             // The gatekeeper's city becomes the return point, then the gate takes the fee.
             string bound = ClickLink(game, TalkToGatekeeper(game, "Người Giữ Cổng Văn Lĩnh"), "điểm hồi thành");
             ClickLink(game, bound, "Constantinople");
@@ -152,8 +146,8 @@ namespace Rensaren.Tests
         [Fact]
         public void W26_OptionsSavedAndAppliedKeysRebound()
         {
-            string dataDir = GameSession.NewDataDir();
-            using (var game = EnterWorld("", dataDir))
+            string dataDir = NewProfile(Character("Hero"));
+            using (var game = Enter(dataDir, "Hero"))
             {
                 string audio = game.Run("key Escape", "click BtnSysOption", "click OptMainTab_1", "click Aud_16/BtnVolUp", "click Aud_16/BtnVolUp", "screen");
                 Assert.Contains("text \"70%\"", audio);
@@ -163,7 +157,7 @@ namespace Rensaren.Tests
                 Assert.Contains("Hành trang & Trang bị (I)", game.Run("key B", "screen"));
                 Assert.Contains("Đã lưu toàn bộ dữ liệu nhân vật", game.Run("key B", "key Escape", "click BtnSysHelp", "click HelpTab1", "click BtnSupSave", "screen"));
             }
-            using (var again = EnterWorld("", dataDir))
+            using (var again = Enter(dataDir, "Hero"))
                 Assert.Contains("text \"70%\"", again.Run("key Escape", "click BtnSysOption", "click OptMainTab_1", "screen"));
         }
 
@@ -174,13 +168,11 @@ namespace Rensaren.Tests
             Assert.Contains("Đăng xuất và trở về màn hình đăng nhập?", game.Run("key Escape", "click BtnSysLogout", "screen"));
             Assert.Contains("button BtnConnect", game.Run("click BtnSysConfirm", "wait 1", "screen"));
             game.Run("click BtnConnect", "wait 2.5");
-            ClickCharacter(game, "Hero");
-            game.Run("click BtnStart", "wait 8");
+            game.Start("Hero");
             string select = game.Run("key Escape", "click BtnSysCharSelect", "click BtnSysConfirm", "wait 1", "screen");
             Assert.Contains("[Step2_CharSelectCanvas]", select);
             Assert.Contains("text \"Hero\"", select);
-            ClickCharacter(game, "Hero");
-            game.Run("click BtnStart", "wait 8");
+            game.Start("Hero");
             Assert.Contains("Application quit.", game.Run("key Escape", "click BtnSysExit", "click BtnSysConfirm"));
         }
     }
