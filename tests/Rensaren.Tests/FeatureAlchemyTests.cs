@@ -27,7 +27,9 @@ namespace Rensaren.Tests
             }
             Assert.True(success && failure, "strengthening gave success " + success + ", failure " + failure);
 
-            Assert.Matches("TẠO LỖ THÀNH CÔNG! .+ đã mở Lỗ Khảm số 1/3!", game.Run("click AlchLeftBtn_1", "click BtnSockMake", "wait 1.5", "screen"));
+            // With the first sword destroyed, the socket window asks for the equipment: the second sword is put in.
+            if (game.Run("click AlchLeftBtn_1", "screen").Contains("button ActBtn \"Đặt vào\"")) game.Run("click ActBtn");
+            Assert.Matches("TẠO LỖ THÀNH CÔNG! .+ đã mở Lỗ Khảm số 1/3!", game.Run("click BtnSockMake", "wait 1.5", "screen"));
             Assert.Matches(@"KHẢM ĐÁ THÀNH CÔNG! \[.+\] đạt Cấp \[\d\].* tại Lỗ 1!", game.Run("click BtnSockInsert", "click BtnConfOk", "wait 1.5", "screen"));
 
             Assert.Contains("Chế tạo thành công: Bình Sinh Lực (Nhỏ) ×5 x5 (-80 Vàng)!",

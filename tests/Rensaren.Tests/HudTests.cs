@@ -52,11 +52,9 @@ namespace Rensaren.Tests
         {
             // Saved among the wolves east of Trường An; the attack button targets the nearest.
             using var game = EnterWorld(",\"hasWorldPos\":true,\"posX\":850,\"posY\":0,\"posZ\":300");
+            game.Until("text \"Sói Hoang");
             game.Run("click BtnMainAttack");
-            bool seen = false;
-            for (int i = 0; i < 40 && !seen; i++)
-                seen = Regex.IsMatch(game.Run("wait 0.25", "screen"), "text \"(CHÍ MẠNG )?-\\d+\" @");
-            Assert.True(seen, "no damage number");
+            game.Until("text \"(CHÍ MẠNG )?-\\d+\" @", 10f);
         }
 
         [Fact]

@@ -47,6 +47,7 @@ namespace Rensaren.Tests
         {
             // A level 1 character saved among the wolves east of Trường An, 60 of 100 EXP on.
             using var game = EnterWorld(",\"level\":1,\"exp\":60,\"maxExp\":100,\"hasWorldPos\":true,\"posX\":850,\"posY\":0,\"posZ\":300");
+            game.Until("text \"Sói Hoang");
             game.Run("key Tab", "wait 0.3", "key Space");
             game.Until("Bạn nhận được 20 điểm kinh nghiệm", 20f);
             Assert.Contains("text \"80.00%\"", game.Run("screen"));
