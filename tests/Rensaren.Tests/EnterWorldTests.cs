@@ -4,7 +4,7 @@ using static Rensaren.Tests.GameSession;
 
 namespace Rensaren.Tests
 {
-    /// <summary>Entering the world (F10), and the camera (W2), the city's NPCs (W11) and autosave (W30) that are there at once.</summary>
+    /// <summary>Entering the world (F10), and the camera (W2) and autosave (W30) that are there at once.</summary>
     public class EnterWorldTests
     {
         private static string MinimapCoordinates(string screen) => Regex.Match(screen, "text \"(X:-?\\d+  Y:-?\\d+)\"").Groups[1].Value;
@@ -12,14 +12,8 @@ namespace Rensaren.Tests
         [Fact]
         public void F10_StartShowsTheLoadingScreenThenTheHudInTheCityOfTheRace()
         {
-            using var game = new GameSession(NewProfile(Character("Xoa"), Character("Lena", ",\"race\":1,\"gender\":1,\"cityId\":0,\"level\":3")));
+            using var game = new GameSession(NewProfile(Character("Lena", ",\"race\":1,\"gender\":1,\"cityId\":0,\"level\":3")));
             game.Run("key Space", "click BtnConnect", "wait 2.5");
-            game.ClickCharacter("Xoa");
-            string pending = game.Run("click BtnDelete", "click BtnWAccept", "wait 1", "screen");
-            Assert.Contains("button BtnRestore", pending);
-            Assert.DoesNotContain("BtnStart", pending);
-
-            game.Run("click BtnBack", "wait 2.5");
             game.ClickCharacter("Lena");
             Assert.Contains("text \"Constantinople  •  Lena (Cấp 3)\"", game.Run("click BtnStart", "wait 0.1", "screen"));
 
@@ -40,17 +34,6 @@ namespace Rensaren.Tests
             string plate = Regex.Match(game.Run("screen"), "text \"Hero\" @\\d+,\\d+").Value;
             Assert.DoesNotContain(plate, game.Run("key PageDown", "key PageDown", "key PageDown", "wait 1", "screen"));
             Assert.Contains(plate, game.Run("key Home", "wait 1", "screen"));
-        }
-
-        [Fact]
-        public void W11_TheCityNpcStandsInTheWorldAndTalksWhenClicked()
-        {
-            using var game = EnterWorld();
-            var plate = game.Until("text \"Thợ Rèn Lão Mạc\" @(\\d+),(\\d+)");
-            // The body stands below its name plate.
-            string talk = game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}", "wait 6", "screen");
-            Assert.Contains("button TwFrame \"Thợ Rèn Lão Mạc\"", talk);
-            Assert.Contains("text \"Vũ khí tốt, giáp chắc, giá phải chăng!\"", talk);
         }
 
         [Fact]

@@ -130,6 +130,7 @@ namespace Rensaren.Tests
             Assert.Contains("text \"Le [Đang xóa]\"", pending);
             Assert.Contains("trong 6 ngày 23 giờ", pending);
             Assert.Contains("button BtnRestore", pending);
+            Assert.DoesNotContain("BtnStart", pending);
 
             string restored = game.Run("click BtnRestore", "click BtnWAccept", "wait 1", "screen");
             Assert.Contains("text \"Le\"", restored);

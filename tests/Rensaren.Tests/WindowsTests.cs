@@ -14,9 +14,10 @@ namespace Rensaren.Tests
         /// <summary>Clicks the NPC standing under its name plate and waits for the walk and the talk window.</summary>
         private static string TalkTo(GameSession game, string name)
         {
-            var plate = Regex.Match(game.Run("screen"), $"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
-            Assert.True(plate.Success, "no name plate for " + name);
-            return game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}", "wait 6", "screen");
+            var plate = game.Until($"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
+            game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}");
+            game.Until("button TalkLink");
+            return game.Run("screen");
         }
 
         /// <summary>Walks to a point of the city map just south of the gatekeeper's pin, then talks to him.</summary>
@@ -80,6 +81,7 @@ namespace Rensaren.Tests
         {
             using var game = EnterWorld(",\"inventory\":[{\"itemId\":111,\"count\":1},{\"itemId\":201,\"count\":5}]");
             string talk = TalkTo(game, "Thợ Rèn Lão Mạc");
+            Assert.Contains("text \"Vũ khí tốt, giáp chắc, giá phải chăng!\"", talk);
             Assert.Contains("button TalkLink \"▪ Kết thúc đối thoại.\"", talk);
             ClickLink(game, talk, "vũ khí và giáp");
             Assert.Contains("Đã mua Kiếm Sắt Tân Binh (-120 Vàng)!", game.Run("click GDR_STORE_SLOT_100", "screen"));
@@ -124,8 +126,9 @@ namespace Rensaren.Tests
             // The gatekeeper's city becomes the return point, then the gate takes the fee.
             string bound = ClickLink(game, TalkToGatekeeper(game, "Người Giữ Cổng Văn Lĩnh"), "điểm hồi thành");
             ClickLink(game, bound, "Constantinople");
-            Assert.Contains("Đã vào Constantinople", game.Run("wait 8", "screen"));
-            Assert.Contains("Đã hồi thành về Trường An!", game.Run("key I", "click BagSlot_0", "click BagSlot_0", "click BtnItemUse", "key I", "wait 35", "screen"));
+            game.Until("Đã vào Constantinople");
+            game.Run("key I", "click BagSlot_0", "click BagSlot_0", "click BtnItemUse", "key I");
+            game.Until("Đã hồi thành về Trường An!");
             Assert.Contains("Không đủ Vàng! Lệ phí: 1,000 Vàng.", ClickLink(game, TalkToGatekeeper(game, "Người Giữ Cổng Văn Lĩnh"), "Constantinople"));
         }
 
