@@ -141,11 +141,14 @@ namespace Rensaren.Tests
         {
             using var game = EnterWorld();
             Assert.Contains("Trừ Hại Sói Hoang (0/5)", game.Run("key Q", "click BtnAcceptQ", "key Q", "screen"));
-            // The tracker leads to the wolves and targets one; the attack kills it, unless the fight
-            // takes longer, and the player goes on until the tracker says the quest is done.
-            for (int i = 0; i < 15 && !game.Run("screen").Contains("Trừ Hại Sói Hoang [Trả NV!]"); i++)
-                game.Run("click BtnQtAction", "wait 20", "click BtnMainAttack", "wait 15");
-            Assert.Contains("Trừ Hại Sói Hoang [Trả NV!]", game.Run("screen"));
+            // The tracker leads to the wolves and targets one; the attack kills it.
+            for (int k = 1; k <= 5; k++)
+            {
+                game.Run("click BtnQtAction");
+                game.Until("button TwFrame \"Sói Hoang");
+                game.Run("click BtnMainAttack");
+                game.Until("Trừ Hại Sói Hoang " + (k < 5 ? $"\\({k}/5\\)" : "\\[Trả NV!\\]"));
+            }
             string done = game.Run("key Q", "click QTab_0", "click BtnCompleteQ", "screen");
             Assert.Contains("Chúc mừng! Đã hoàn thành Nhiệm vụ: Trừ Hại Sói Hoang", done);
             Assert.Contains("button QTab_2 \"Hoàn thành (1)\"", done);
