@@ -77,11 +77,19 @@ namespace Rensaren.Tests
             return game;
         }
 
-        /// <summary>Clicks the character standing under its name plate in character select (a click in the 3D stage).</summary>
+        /// <summary>
+        /// Clicks the character standing under its name plate in character select (a click in the
+        /// 3D stage), again while the click has not selected it; returns the screen.
+        /// </summary>
         public string ClickCharacter(string name)
         {
-            var plate = Until($"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
-            return Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 150}", "wait 1.2", "screen");
+            string info = "";
+            for (int i = 0; i < 20 && !Regex.IsMatch(info, "button Btn(Delete|Restore) "); i++)
+            {
+                var plate = Until($"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
+                info = Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 150}", "wait 1.2", "screen");
+            }
+            return info;
         }
 
         /// <summary>Clicks the character, starts the game and waits for the world; returns the screen there.</summary>
@@ -102,16 +110,17 @@ namespace Rensaren.Tests
         }
 
         /// <summary>
-        /// Plays on in tenths of a second until the screen matches the pattern, at most the given
-        /// game seconds; returns the match. The game spreads its loading over frames by budgets of
-        /// real time, and the network and its background writes take real time, so each step also
-        /// lets a little real time pass.
+        /// Plays on in tenths of a second until the screen matches the pattern, for at least the
+        /// given game seconds and 20 seconds of real time; returns the match. The game spreads its
+        /// loading over frames by budgets of real time, and the network and the background writes
+        /// take real time, so each step also lets a little real time pass.
         /// </summary>
         public Match Until(string pattern, float seconds = 60f)
         {
             string screen = Run("screen");
             var m = Regex.Match(screen, pattern);
-            for (float t = 0f; t < seconds && !m.Success; t += 0.1f)
+            var real = Stopwatch.StartNew();
+            for (float t = 0f; (t < seconds || real.ElapsedMilliseconds < 20000) && !m.Success; t += 0.1f)
             {
                 Thread.Sleep(5);
                 m = Regex.Match(screen = Run("wait 0.1", "screen"), pattern);
