@@ -11,7 +11,7 @@ namespace Rensaren.Tests
         {
             // A second sword stands in for the first should a failure at +4 or more destroy it.
             string bag = "{\"itemId\":101},{\"itemId\":111},{\"itemId\":301,\"count\":30},{\"itemId\":302,\"count\":1},{\"itemId\":303,\"count\":1}";
-            using var game = FeatureWorld.Enter(FeatureWorld.NewProfile(FeatureWorld.Character("Hero", 30, 1000, bag)), "Hero");
+            using var game = GameSession.EnterWorld(",\"level\":30,\"gold\":1000,\"inventory\":[" + bag + "]");
 
             // Each strengthening spends an elixir and rolls; it is repeated until both outcomes were seen.
             game.Run("key Y", "click AlchIconTab_3");
@@ -27,7 +27,9 @@ namespace Rensaren.Tests
             }
             Assert.True(success && failure, "strengthening gave success " + success + ", failure " + failure);
 
-            Assert.Matches("TẠO LỖ THÀNH CÔNG! .+ đã mở Lỗ Khảm số 1/3!", game.Run("click AlchLeftBtn_1", "click BtnSockMake", "wait 1.5", "screen"));
+            // With the first sword destroyed, the socket window asks for the equipment: the second sword is put in.
+            if (game.Run("click AlchLeftBtn_1", "screen").Contains("button ActBtn \"Đặt vào\"")) game.Run("click ActBtn");
+            Assert.Matches("TẠO LỖ THÀNH CÔNG! .+ đã mở Lỗ Khảm số 1/3!", game.Run("click BtnSockMake", "wait 1.5", "screen"));
             Assert.Matches(@"KHẢM ĐÁ THÀNH CÔNG! \[.+\] đạt Cấp \[\d\].* tại Lỗ 1!", game.Run("click BtnSockInsert", "click BtnConfOk", "wait 1.5", "screen"));
 
             Assert.Contains("Chế tạo thành công: Bình Sinh Lực (Nhỏ) ×5 x5 (-80 Vàng)!",

@@ -1,15 +1,12 @@
 using System.Text.RegularExpressions;
 using Xunit;
+using static Rensaren.Tests.GameSession;
 
 namespace Rensaren.Tests
 {
     /// <summary>The HUD's jobs W10, W14, W16, W21, W22, W25 and its main menu, played in the world from the start.</summary>
     public class HudTests
     {
-        /// <summary>Enters the world as a level 7 character of Trường An with the given extra JSON fields.</summary>
-        private static GameSession EnterWorld(string more = "") =>
-            FeatureWorld.Enter(FeatureWorld.NewProfile(FrontDoorTests.Character("Hero", more: more)), "Hero");
-
         [Fact]
         public void W10_QuickSlotsAreUsedByClickAndKeyThePageCyclesAndF1SwapsTheWeapon()
         {
@@ -68,11 +65,9 @@ namespace Rensaren.Tests
         {
             // Saved among the wolves east of Trường An; the attack button targets the nearest.
             using var game = EnterWorld(",\"hasWorldPos\":true,\"posX\":850,\"posY\":0,\"posZ\":300");
+            game.Until("text \"Sói Hoang");
             game.Run("click BtnMainAttack");
-            bool seen = false;
-            for (int i = 0; i < 40 && !seen; i++)
-                seen = Regex.IsMatch(game.Run("wait 0.25", "screen"), "text \"(CHÍ MẠNG )?-\\d+\" @");
-            Assert.True(seen, "no damage number");
+            game.Until("text \"(CHÍ MẠNG )?-\\d+\" @", 10f);
         }
 
         [Fact]

@@ -1,27 +1,23 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
-using static Rensaren.Tests.FrontDoorTests;
+using static Rensaren.Tests.GameSession;
 
 namespace Rensaren.Tests
 {
     /// <summary>The in-world windows' jobs, each from the start with typed commands.</summary>
     public class WindowsTests
     {
-        /// <summary>Enters the world as a level 7 Chinese character in Trường An; more JSON fields go into the character.</summary>
-        private static GameSession EnterWorld(string more = "", string dataDir = null)
-        {
-            dataDir ??= GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Hero", more: ",\"gold\":5000" + more));
-            return FeatureWorld.Enter(dataDir, "Hero");
-        }
+        /// <summary>Enters the world as Hero with 5000 gold; more JSON fields go into the character.</summary>
+        private static GameSession EnterWorld(string more = "") => GameSession.EnterWorld(",\"gold\":5000" + more);
 
         /// <summary>Clicks the NPC standing under its name plate and waits for the walk and the talk window.</summary>
         private static string TalkTo(GameSession game, string name)
         {
-            var plate = Regex.Match(game.Run("screen"), $"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
-            Assert.True(plate.Success, "no name plate for " + name);
-            return game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}", "wait 6", "screen");
+            var plate = game.Until($"text \"{Regex.Escape(name)}\" @(\\d+),(\\d+)");
+            game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}");
+            game.Until("button TalkLink");
+            return game.Run("screen");
         }
 
         /// <summary>Walks to a point of the city map just south of the gatekeeper's pin, then talks to him.</summary>
@@ -85,6 +81,7 @@ namespace Rensaren.Tests
         {
             using var game = EnterWorld(",\"inventory\":[{\"itemId\":111,\"count\":1},{\"itemId\":201,\"count\":5}]");
             string talk = TalkTo(game, "Thợ Rèn Lão Mạc");
+            Assert.Contains("text \"Vũ khí tốt, giáp chắc, giá phải chăng!\"", talk);
             Assert.Contains("button TalkLink \"▪ Kết thúc đối thoại.\"", talk);
             ClickLink(game, talk, "vũ khí và giáp");
             Assert.Contains("Đã mua Kiếm Sắt Tân Binh (-120 Vàng)!", game.Run("click GDR_STORE_SLOT_100", "screen"));
@@ -125,17 +122,17 @@ namespace Rensaren.Tests
         [Fact]
         public void W23_GatekeeperTeleportRefusalsAndReturnScroll()
         {
-            string dataDir = GameSession.NewDataDir();
-            SeedProfile(dataDir, "Thiên Bình", Character("Hero", more: ",\"gold\":1500,\"inventory\":[{\"itemId\":203,\"count\":2}]"),
-                Character("Nho", more: ",\"level\":4,\"gold\":5000"));
-            using (var low = FeatureWorld.Enter(dataDir, "Nho"))
+            string dataDir = NewProfile(Character("Hero", ",\"gold\":1500,\"inventory\":[{\"itemId\":203,\"count\":2}]"),
+                Character("Nho", ",\"level\":4,\"gold\":5000"));
+            using (var low = Enter(dataDir, "Nho"))
                 Assert.Contains("Bạn cần đạt Cấp 5 trở lên", ClickLink(low, TalkToGatekeeper(low, "Người Giữ Cổng Văn Lĩnh"), "Constantinople"));
-            using var game = FeatureWorld.Enter(dataDir, "Hero");
+            using var game = Enter(dataDir, "Hero");
             // The gatekeeper's city becomes the return point, then the gate takes the fee.
             string bound = ClickLink(game, TalkToGatekeeper(game, "Người Giữ Cổng Văn Lĩnh"), "điểm hồi thành");
             ClickLink(game, bound, "Constantinople");
-            Assert.Contains("Đã vào Constantinople", game.Run("wait 8", "screen"));
-            Assert.Contains("Đã hồi thành về Trường An!", game.Run("key I", "click BagSlot_0", "click BagSlot_0", "click BtnItemUse", "key I", "wait 35", "screen"));
+            game.Until("Đã vào Constantinople");
+            game.Run("key I", "click BagSlot_0", "click BagSlot_0", "click BtnItemUse", "key I");
+            game.Until("Đã hồi thành về Trường An!");
             Assert.Contains("Không đủ Vàng! Lệ phí: 1,000 Vàng.", ClickLink(game, TalkToGatekeeper(game, "Người Giữ Cổng Văn Lĩnh"), "Constantinople"));
         }
 
@@ -145,9 +142,13 @@ namespace Rensaren.Tests
             using var game = EnterWorld();
             Assert.Contains("Trừ Hại Sói Hoang (0/5)", game.Run("key Q", "click BtnAcceptQ", "key Q", "screen"));
             // The tracker leads to the wolves and targets one; the attack kills it.
-            for (int i = 0; i < 5; i++)
-                game.Run("click BtnQtAction", "wait 20", "click BtnMainAttack", "wait 15");
-            Assert.Contains("Trừ Hại Sói Hoang [Trả NV!]", game.Run("screen"));
+            for (int k = 1; k <= 5; k++)
+            {
+                game.Run("click BtnQtAction");
+                game.Until("button TwFrame \"Sói Hoang");
+                game.Run("click BtnMainAttack");
+                game.Until("Trừ Hại Sói Hoang " + (k < 5 ? $"\\({k}/5\\)" : "\\[Trả NV!\\]"));
+            }
             string done = game.Run("key Q", "click QTab_0", "click BtnCompleteQ", "screen");
             Assert.Contains("Chúc mừng! Đã hoàn thành Nhiệm vụ: Trừ Hại Sói Hoang", done);
             Assert.Contains("button QTab_2 \"Hoàn thành (1)\"", done);
@@ -156,8 +157,8 @@ namespace Rensaren.Tests
         [Fact]
         public void W26_OptionsSavedAndAppliedKeysRebound()
         {
-            string dataDir = GameSession.NewDataDir();
-            using (var game = EnterWorld("", dataDir))
+            string dataDir = NewProfile(Character("Hero"));
+            using (var game = Enter(dataDir, "Hero"))
             {
                 string audio = game.Run("key Escape", "click BtnSysOption", "click OptMainTab_1", "click Aud_16/BtnVolUp", "click Aud_16/BtnVolUp", "screen");
                 Assert.Contains("text \"70%\"", audio);
@@ -167,7 +168,7 @@ namespace Rensaren.Tests
                 Assert.Contains("Hành trang & Trang bị (I)", game.Run("key B", "screen"));
                 Assert.Contains("Đã lưu toàn bộ dữ liệu nhân vật", game.Run("key B", "key Escape", "click BtnSysHelp", "click HelpTab1", "click BtnSupSave", "screen"));
             }
-            using (var again = EnterWorld("", dataDir))
+            using (var again = Enter(dataDir, "Hero"))
                 Assert.Contains("text \"70%\"", again.Run("key Escape", "click BtnSysOption", "click OptMainTab_1", "screen"));
         }
 
@@ -178,13 +179,11 @@ namespace Rensaren.Tests
             Assert.Contains("Đăng xuất và trở về màn hình đăng nhập?", game.Run("key Escape", "click BtnSysLogout", "screen"));
             Assert.Contains("button BtnConnect", game.Run("click BtnSysConfirm", "wait 1", "screen"));
             game.Run("click BtnConnect", "wait 2.5");
-            ClickCharacter(game, "Hero");
-            game.Run("click BtnStart", "wait 8");
+            game.Start("Hero");
             string select = game.Run("key Escape", "click BtnSysCharSelect", "click BtnSysConfirm", "wait 1", "screen");
             Assert.Contains("[Step2_CharSelectCanvas]", select);
             Assert.Contains("text \"Hero\"", select);
-            ClickCharacter(game, "Hero");
-            game.Run("click BtnStart", "wait 8");
+            game.Start("Hero");
             Assert.Contains("Application quit.", game.Run("key Escape", "click BtnSysExit", "click BtnSysConfirm"));
         }
     }
