@@ -1,7 +1,7 @@
-using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Rensaren.Tests.GameSession;
 
 namespace Rensaren.Tests
 {
@@ -10,22 +10,11 @@ namespace Rensaren.Tests
     {
         private const string Wolf = "Sói Hoang Gò Cát";
 
-        /// <summary>Enters the world as a level 7 character of Trường An (FrontDoorTests.Character) with more JSON fields.</summary>
-        internal static GameSession Enter(string more = "") =>
-            FeatureWorld.Enter(FeatureWorld.NewProfile(FrontDoorTests.Character("Hero", more: ",\"hp\":320,\"maxHp\":320,\"mp\":320,\"maxMp\":320" + more)), "Hero");
+        /// <summary>Enters the world as a level 7 character of Trường An at full HP and MP (320 each), with more JSON fields.</summary>
+        internal static GameSession Enter(string more = "") => EnterWorld(",\"hp\":320,\"maxHp\":320,\"mp\":320,\"maxMp\":320" + more);
 
         /// <summary>A saved spot of the city (the town square is -400..400 × -400..440 around the origin).</summary>
-        internal static string At(float x, float z) => $",\"hasWorldPos\":true,\"posX\":{x},\"posY\":0,\"posZ\":{z}";
-
-        /// <summary>Plays on in half-second steps until the screen shows the pattern (at most seconds long); returns that screen.</summary>
-        internal static string Until(GameSession game, string pattern, float seconds = 20f)
-        {
-            string screen = game.Run("screen");
-            for (float t = 0f; t < seconds && !Regex.IsMatch(screen, pattern); t += 0.5f)
-                screen = game.Run("wait 0.5", "screen");
-            Assert.True(Regex.IsMatch(screen, pattern), $"never saw {pattern} in\n{screen}");
-            return screen;
-        }
+        private static string At(float x, float z) => $",\"hasWorldPos\":true,\"posX\":{x},\"posY\":0,\"posZ\":{z}";
 
         /// <summary>The HUD's map coordinates line, e.g. "X:-6540  Y:1656".</summary>
         private static string Coords(string screen) => Regex.Match(screen, "text \"(X:-?\\d+  Y:-?\\d+)\"").Groups[1].Value;
@@ -65,13 +54,13 @@ namespace Rensaren.Tests
             // Out of the square the same wolf can be fought until it dies.
             Assert.Contains($"button TwFrame \"{Wolf} Lv 1", game.Run("click 1300 800", "wait 3", "key Tab", "wait 0.2", "screen"));
             game.Run("key Space");
-            Until(game, "Bạn nhận được 20 điểm kinh nghiệm");
+            game.Until("Bạn nhận được 20 điểm kinh nghiệm");
         }
 
         [Fact]
         public void W4_SkillFromAQuickSlotHitsThenCooldownAndManaRefuse()
         {
-            using var game = Enter(",\"mp\":0,\"strPoints\":60,\"weaponId\":101,\"learnedSkillIds\":[101,104],"
+            using var game = Enter(",\"mp\":10,\"strPoints\":60,\"weaponId\":101,\"learnedSkillIds\":[101,104],"
                 + "\"masteries\":[{\"masteryId\":257,\"level\":5},{\"masteryId\":275,\"level\":5}],"
                 + "\"quickSlots\":[{\"slot\":0,\"kind\":\"skill\",\"refId\":101},{\"slot\":1,\"kind\":\"skill\",\"refId\":104}]"
                 + At(880, 300));
@@ -80,8 +69,8 @@ namespace Rensaren.Tests
             // The skill alone fells the wolf (the player walks up to it first) and spends its 8 MP;
             // right after, the slot is refused while it cools down.
             game.Run("key Tab", "click MobSlot_0");
-            string cast = Until(game, "Bạn nhận được \\d+ điểm kinh nghiệm", 6f);
-            Assert.True(Mp(cast) < Mp(refused) + 5, "the skill spends MP");
+            game.Until("Bạn nhận được \\d+ điểm kinh nghiệm", 6f);
+            Assert.True(Mp(game.Run("screen")) < Mp(refused) + 5, "the skill spends MP");
             Assert.Contains("Phong Vân Trảm đang hồi chiêu", game.Run("click MobSlot_0", "screen"));
         }
 
@@ -151,7 +140,7 @@ namespace Rensaren.Tests
             string screen = game.Run("screen");
             for (int i = 0; i < 120 && Hp(screen, 1) == Hp(screen, 2); i++) screen = game.Run("wait 0.5", "screen");
             game.Run("click MobSlot_1");
-            Until(game, "Bạn nhận được \\d+ điểm kinh nghiệm", 12f);
+            game.Until("Bạn nhận được \\d+ điểm kinh nghiệm", 12f);
         }
 
         [Fact]
@@ -162,25 +151,18 @@ namespace Rensaren.Tests
             Assert.Contains("button ChkBasicAtk \"Đánh thường\"", game.Run("click BtnHudAutoCfg", "screen"));
             game.Run("click ChkBasicAtk", "click BtnClose", "click BtnHudAuto");
             // No further input: the combat assist picks the wolves and fights them one by one.
-            Until(game, "(Bạn nhận được 20 điểm kinh nghiệm[^\"]*){2}", 40f);
+            game.Until("(Bạn nhận được 20 điểm kinh nghiệm[^\"]*){2}", 40f);
         }
 
         /// <summary>The HUD's HP gauge: 1 the current value, 2 the maximum.</summary>
         private static int Hp(string screen, int group) => int.Parse(Regex.Match(screen, "text \"(\\d+)/(\\d+)\" @").Groups[group].Value);
 
-        /// <summary>
-        /// Clicks a loot label matching the pattern, then lets the player walk there. Where labels
-        /// overlap the newest drop's wins, so the one clicked is the furthest from any other text.
-        /// </summary>
+        /// <summary>Clicks the first loot label matching the pattern, then lets the player walk there.</summary>
         private static string ClickLabel(GameSession game, string label)
         {
-            var texts = Regex.Matches(game.Run("screen"), "text \"(?<t>[^\"]*)\" @(?<x>\\d+),(?<y>\\d+)");
-            bool Is(Match m) => Regex.IsMatch(m.Groups["t"].Value, $"^{label}$");
-            float Gap(Match m) => texts.Where(o => !Is(o)).Min(o => Math.Abs(int.Parse(o.Groups["x"].Value) - int.Parse(m.Groups["x"].Value)) / 4f
-                + Math.Abs(int.Parse(o.Groups["y"].Value) - int.Parse(m.Groups["y"].Value)));
-            var pick = texts.Where(Is).OrderByDescending(Gap).FirstOrDefault();
-            Assert.True(pick != null, "no loot label " + label);
-            return game.Run($"click {pick.Groups["x"].Value} {pick.Groups["y"].Value}", "wait 3", "screen");
+            var m = Regex.Match(game.Run("screen"), $"text \"{label}\" @(?<x>\\d+),(?<y>\\d+)");
+            Assert.True(m.Success, "no loot label " + label);
+            return game.Run($"click {m.Groups["x"].Value} {m.Groups["y"].Value}", "wait 3", "screen");
         }
 
         [Fact]
@@ -192,10 +174,11 @@ namespace Rensaren.Tests
                 + "\"quickSlots\":[{\"slot\":8,\"kind\":\"item\",\"refId\":123}]" + At(1300, -1500));
             game.Run("key Space");
             // The unique tiger always drops gold and potions.
-            Until(game, "đã tiêu diệt \\[Hắc Hổ Vương\\]", 40f);
+            game.Until("đã tiêu diệt \\[Hắc Hổ Vương\\]", 40f);
+            // The drops fly out and land, their labels over them.
+            game.Run("wait 1");
             // A click on a drop's label walks over and picks it up.
-            string gold = ClickLabel(game, "\\d+ Vàng");
-            Assert.True(Regex.IsMatch(gold, "Đã nhặt \\d+ Vàng\\."), gold);
+            Assert.Matches("Đã nhặt \\d+ Vàng\\.", ClickLabel(game, "\\d+ Vàng"));
             Assert.Contains("Hành trang đã đầy (32/32)!", ClickLabel(game, "Bình (Sinh|Nội) Lực \\(Nhỏ\\)"));
             // With the chest piece worn from the quick slot there is room for the potion.
             game.Run("click MobSlot_8", "wait 0.5");

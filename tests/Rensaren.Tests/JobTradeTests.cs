@@ -25,10 +25,11 @@ namespace Rensaren.Tests
             game.Run("click BtnClose", "click BtnClose", "click BtnClose");
             var pin = Regex.Match(game.Run("key M", "click BtnMapCityDetail", "screen"), "button Pin_NPC_CH_GATEKEEPER \"\" @(\\d+),(\\d+)");
             game.Run($"click {pin.Groups[1].Value} {int.Parse(pin.Groups[2].Value) - 13}", "key M", "wait 8");
-            var plate = Regex.Match(game.Run("screen"), "text \"Người Giữ Cổng Văn Lĩnh\" @(\\d+),(\\d+)");
-            string talk = game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}", "wait 6", "screen");
-            var link = Regex.Match(talk, "button TalkLink \"[^\"]*Constantinople[^\"]*\" @(\\d+),(\\d+)");
-            Assert.Contains("text \"Constantinople\"", game.Run($"click {link.Groups[1].Value} {link.Groups[2].Value}", "wait 8", "screen"));
+            var plate = game.Until("text \"Người Giữ Cổng Văn Lĩnh\" @(\\d+),(\\d+)");
+            game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}");
+            var link = game.Until("button TalkLink \"[^\"]*Constantinople[^\"]*\" @(\\d+),(\\d+)");
+            game.Run($"click {link.Groups[1].Value} {link.Groups[2].Value}");
+            game.Until("Đã vào Constantinople");
 
             // There the silk sells for more than it cost.
             var sold = Regex.Match(game.Run("key J", "click JobTab_1", "click BtnSellAllSpec", "screen"), "Bán \\d+ hàng ở Constantinople thu ([\\d,]+) Vàng");
