@@ -117,15 +117,22 @@ namespace Rensaren.Tests
         /// </summary>
         public Match Until(string pattern, float seconds = 60f)
         {
-            string screen = Run("screen");
+            var m = Watch(pattern, seconds, 20000, out string screen);
+            Assert.True(m.Success, $"never saw {pattern} on the screen:\n{screen}");
+            return m;
+        }
+
+        /// <summary>Plays on as <see cref="Until"/> does and returns the match, whether or not it came.</summary>
+        public Match Watch(string pattern, float seconds, int realMs, out string screen)
+        {
+            screen = Run("screen");
             var m = Regex.Match(screen, pattern);
             var real = Stopwatch.StartNew();
-            for (float t = 0f; (t < seconds || real.ElapsedMilliseconds < 20000) && !m.Success; t += 0.1f)
+            for (float t = 0f; (t < seconds || real.ElapsedMilliseconds < realMs) && !m.Success; t += 0.1f)
             {
                 Thread.Sleep(5);
                 m = Regex.Match(screen = Run("wait 0.1", "screen"), pattern);
             }
-            Assert.True(m.Success, $"never saw {pattern} on the screen:\n{screen}");
             return m;
         }
 

@@ -141,13 +141,19 @@ namespace Rensaren.Tests
         {
             using var game = EnterWorld();
             Assert.Contains("Trừ Hại Sói Hoang (0/5)", game.Run("key Q", "click BtnAcceptQ", "key Q", "screen"));
-            // The tracker leads to the wolves and targets one; the attack kills it.
+            // The tracker leads to the wolves and targets one; the attack kills it. Where the pack
+            // has not come back yet, the player asks the tracker again.
             for (int k = 1; k <= 5; k++)
             {
-                game.Run("click BtnQtAction");
-                game.Until("button TwFrame \"Sói Hoang");
-                game.Run("click BtnMainAttack");
-                game.Until("Trừ Hại Sói Hoang " + (k < 5 ? $"\\({k}/5\\)" : "\\[Trả NV!\\]"));
+                string want = "Trừ Hại Sói Hoang " + (k < 5 ? $"\\({k}/5\\)" : "\\[Trả NV!\\]");
+                for (int round = 0; round < 8 && !game.Watch(want, 0f, 0, out _).Success; round++)
+                {
+                    game.Run("click BtnQtAction");
+                    game.Until("button TwFrame \"Sói Hoang");
+                    game.Run("wait 0.5", "click BtnMainAttack");
+                    game.Watch(want, 20f, 0, out _);
+                }
+                game.Until(want);
             }
             string done = game.Run("key Q", "click QTab_0", "click BtnCompleteQ", "screen");
             Assert.Contains("Chúc mừng! Đã hoàn thành Nhiệm vụ: Trừ Hại Sói Hoang", done);
