@@ -187,6 +187,7 @@ namespace RENSAREN.World
             AddMenuRow(contentRt, "fn_party", "icon/action/icon_cha_party.png", "Tổ đội (P)", () => HandleMainMenuAction("fn_party"), false);
             AddMenuRow(contentRt, "fn_ptm", "interface/underbar/ub_new_icon_ptm.png", "Ghép tổ đội (E)", () => HandleMainMenuAction("fn_ptm"), false);
             AddMenuRow(contentRt, "fn_commu", "interface/underbar/ub_new_icon_commu.png", "Cộng đồng", () => HandleMainMenuAction("fn_commu"), false);
+            AddMenuRow(contentRt, "fn_trade", "icon/action/icon_cha_exchange.png", "Giao dịch", () => HandleMainMenuAction("fn_trade"), false);
             AddMenuRow(contentRt, "fn_guild", "interface/underbar/ub_new_icon_guild.png", "Bang hội", () => HandleMainMenuAction("fn_guild"), false);
             AddMenuRow(contentRt, "fn_academy", "interface/underbar/ub_new_icon_apprenticeship.png", "Học viện", () => HandleMainMenuAction("fn_academy"), false);
             AddMenuRow(contentRt, "fn_job", "interface/equipment/equip_slot_job_button.png", "Nghề nghiệp (J)", () => HandleMainMenuAction("fn_job"), false);

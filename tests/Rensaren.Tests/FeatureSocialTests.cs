@@ -6,7 +6,7 @@ namespace Rensaren.Tests
     public class FeatureSocialTests
     {
         [Fact]
-        public void W15_PartyGuildAcademyRankingCommunityMailboxFortressAndCollection()
+        public void W15_PartyGuildAcademyRankingCommunityMailboxFortressTradeAndCollection()
         {
             string dataDir = GameSession.NewProfile(GameSession.Character("Hero", ",\"level\":30,\"gold\":400000,\"inventory\":[{\"itemId\":101}]"),
                 GameSession.Character("Alt", ",\"level\":10"));
@@ -29,6 +29,9 @@ namespace Rensaren.Tests
                 Assert.Contains("Không tìm thấy người chơi", game.Run("click BtnMailSend", "click MailToInp", "type Nobody", "click MailTitleInp", "type Hi", "click BtnDoSend", "screen"));
 
                 Assert.Contains("button FortRow_0 \"Pháo Đài Đông Môn Hủy đăng ký\"", game.Run("key Escape", "click TopBarV2_Menu", "click Row_fn_fortress", "click BtnApply", "screen"));
+                // The trade window locks the offer; with no partner, agreeing is refused.
+                Assert.Contains("Chưa có người chơi đối tác trực tuyến", game.Run("key Escape", "click TopBarV2_Menu", "click Row_fn_trade",
+                    "click BtnExConfirm", "click BtnExConfirm", "screen"));
 
                 Assert.Contains("Successfully purchased Quyển Hồi Thành.", game.Run("key Escape", "key F", "click SNSlot_3", "click BtnBuy", "screen"));
 
