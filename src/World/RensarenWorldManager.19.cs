@@ -51,12 +51,12 @@ namespace RENSAREN.World
             if (ch == null) return false;
             int cityId = CurrentCity != null ? CurrentCity.id : 0;
             string label = null;
-            if (SamePoint(pos, ch.lastReturnX, ch.lastReturnY, ch.lastReturnZ))
+            if (ch.lastReturnCityId > 0 && SamePoint(pos, ch.lastReturnX, ch.lastReturnY, ch.lastReturnZ))
             {
                 cityId = ch.lastReturnCityId;
                 label = "Điểm hồi thành gần nhất";
             }
-            else if (SamePoint(pos, ch.lastDeathX, ch.lastDeathY, ch.lastDeathZ))
+            else if (ch.lastDeathCityId > 0 && SamePoint(pos, ch.lastDeathX, ch.lastDeathY, ch.lastDeathZ))
             {
                 cityId = ch.lastDeathCityId;
                 label = "Vị trí vừa tử trận";
