@@ -115,6 +115,7 @@ namespace Rensaren.Tests
             string guide = game.Run("click BtnMapMobs", "click BtnMapMobs", "click TabGuideMob", "screen");
             Assert.Contains("button BtnGuideRegionFilter \"Vùng: Tất cả", guide);
             Assert.Contains("button BtnGuideWalk \"Tự đi tới bãi\"", guide);
+            Assert.Contains("button GuideMob_1001 \"Lv.1 Sói Hoang Gò Cát\"", guide);
         }
 
         private static string Coords(string screen) => Regex.Match(screen, "text \"(X:[^\"]*)\" @1782").Groups[1].Value;
@@ -122,7 +123,7 @@ namespace Rensaren.Tests
         [Fact]
         public void W23_GatekeeperTeleportRefusalsAndReturnScroll()
         {
-            string dataDir = NewProfile(Character("Hero", ",\"gold\":1500,\"inventory\":[{\"itemId\":203,\"count\":2}]"),
+            string dataDir = NewProfile(Character("Hero", ",\"gold\":1500,\"inventory\":[{\"itemId\":203,\"count\":2},{\"itemId\":208,\"count\":1}]"),
                 Character("Nho", ",\"level\":4,\"gold\":5000"));
             using (var low = Enter(dataDir, "Nho"))
                 Assert.Contains("Bạn cần đạt Cấp 5 trở lên", ClickLink(low, TalkToGatekeeper(low, "Người Giữ Cổng Văn Lĩnh"), "Constantinople"));
@@ -134,6 +135,9 @@ namespace Rensaren.Tests
             game.Run("key I", "click BagSlot_0", "click BagSlot_0", "click BtnItemUse", "key I");
             game.Until("Đã hồi thành về Trường An!");
             Assert.Contains("Không đủ Vàng! Lệ phí: 1,000 Vàng.", ClickLink(game, TalkToGatekeeper(game, "Người Giữ Cổng Văn Lĩnh"), "Constantinople"));
+            // The reverse-return scroll takes the player back to where the return scroll was read.
+            game.Run("key Escape", "key I", "click BagSlot_1", "click BagSlot_1", "click BtnItemUse", "click BtnLastReturn");
+            game.Until("text \"Constantinople\" @1782,1050");
         }
 
         [Fact]
