@@ -408,6 +408,8 @@ namespace RENSAREN.World
                         // not change the selection or rebuild the window.
                         if (dragSk.WasRecentlyDragged()) return;
                         RensarenAudioManager.Instance?.PlayUiClick();
+                        // A click on the selected slot keeps it, so a double click there can cast.
+                        if (_selectedSkillId == pickId) return;
                         _selectedSkillId = pickId;
                         RefreshSkillWindow();
                     });
