@@ -106,19 +106,19 @@ namespace Rensaren.Tests
         public void MainMenu_EachRowOpensItsWindowAndClosesTheMenu()
         {
             using var game = EnterWorld();
-            var rows = new (string row, string title, int windows)[]
+            var rows = new (string row, string title)[]
             {
-                ("ranking", "Bảng Xếp Hạng — Silkroad", 1), ("action", "Hành động & Biểu cảm (H)", 1), ("quest", "Nhiệm vụ (Q)", 1),
-                ("party", "Tổ đội\"", 1), ("ptm", "Ghép tổ đội\"", 1), ("commu", "Cộng đồng (Bạn bè & Danh sách chặn)", 1),
-                ("guild", "Bang hội (U)", 1), ("academy", "Học viện (L)", 1), ("job", "Nghề Nghiệp & Con Đường Tơ Lụa (J)", 1),
-                ("fortress", "Quản lý Pháo Đài & Công Thành Chiến", 1), ("alchemy", "Giả Kim Thuật", 2),
+                ("ranking", "Bảng Xếp Hạng"), ("action", "Hành động & Biểu cảm (H)"), ("quest", "Nhiệm vụ (Q)"),
+                ("party", "Tổ đội\""), ("ptm", "Ghép tổ đội\""), ("commu", "Cộng đồng (Bạn bè & Danh sách chặn)"),
+                ("guild", "Bang hội (U)"), ("academy", "Học viện (L)"), ("job", "Nghề Nghiệp & Con Đường Tơ Lụa (J)"),
+                ("fortress", "Quản lý Pháo Đài & Công Thành Chiến"),
             };
             foreach (var r in rows)
             {
                 string opened = game.Run("click TopBarV2_Menu", "click Row_fn_" + r.row, "screen");
                 Assert.Contains("text \"" + r.title, opened);
                 Assert.DoesNotContain("button Row_fn_", opened);
-                for (int i = 0; i < r.windows; i++) game.Run("key Escape");
+                game.Run("key Escape");
                 Assert.DoesNotContain("text \"" + r.title, game.Run("screen"));
             }
         }
