@@ -73,7 +73,7 @@ namespace Rensaren.Tests
         [Fact]
         public void F4_LanguageChoiceIsAppliedAndKept()
         {
-            var dataDir = GameSession.NewDataDir();
+            var dataDir = NewProfile(Character("Hero"));
             using (var game = new GameSession(dataDir))
             {
                 string popup = game.Run("key Space", "click BtnPk2Language", "screen");
@@ -83,8 +83,9 @@ namespace Rensaren.Tests
                 Assert.Contains("button BtnPk2Language \"EN • English ▾\"", after);
                 Assert.DoesNotContain("LangRow_", after);
             }
-            using (var again = new GameSession(dataDir))
-                Assert.Contains("EN • English", again.Run("key Space", "screen"));
+            // The next start is still in English: the world's names come from the English pack.
+            using (var again = Enter(dataDir, "Hero"))
+                Assert.Contains("text \"[Hệ thống] Đã vào Chang'an (Cấp 7).\"", again.Run("screen"));
         }
 
         [Fact]
