@@ -159,6 +159,17 @@ namespace UnityEngine.UI
             _handleRect.anchorMax = anchorMax;
         }
 
+        // A press on the track beside the handle moves the value one handle's size toward it.
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            base.OnPointerDown(eventData);
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable() || _handleRect == null
+                || RectTransformUtility.RectangleContainsScreenPoint(_handleRect, eventData.position, null)
+                || !RectTransformUtility.ScreenPointToLocalPointInRectangle(_handleRect, eventData.position, null, out Vector2 local))
+                return;
+            value += (local[Axis] < 0f) != Reversed ? -_size : _size;
+        }
+
         // The handle's centre follows the pointer along the sliding area.
         public void OnDrag(PointerEventData eventData)
         {
