@@ -8,13 +8,15 @@ namespace Rensaren.Tests
     public class HudTests
     {
         [Fact]
-        public void W10_QuickSlotsAreUsedByClickAndKeyThePageCyclesAndF1SwapsTheWeapon()
+        public void W10_QuickSlotsAreUsedByClickAndKeyClearedByRightClickThePageCyclesAndF1SwapsTheWeapon()
         {
             using var game = EnterWorld(",\"inventory\":[{\"itemId\":201,\"count\":20},{\"itemId\":106}],\"quickSlotsLayoutVersion\":1204,"
                 + "\"quickSlots\":[{\"slot\":8,\"kind\":\"item\",\"refId\":201}],\"weaponQuickSlots\":[106,0,0,0]");
             Assert.Contains("button MobSlot_8 \"20\"", game.Run("screen"));
             Assert.Matches("button MobSlot_8 \"19[ \"]", game.Run("click MobSlot_8", "screen"));
             Assert.Matches("button MobSlot_8 \"18[ \"]", game.Run("wait 2", "key Digit9", "screen"));
+            game.RightClick("MobSlot_8");
+            Assert.Contains("button MobSlot_8 \"+\"", game.Run("screen"));
 
             string page2 = game.Run("click BtnPageCycle", "screen");
             Assert.Contains("button BtnPageCycle \"2\"", page2);
@@ -106,19 +108,25 @@ namespace Rensaren.Tests
         public void MainMenu_EachRowOpensItsWindowAndClosesTheMenu()
         {
             using var game = EnterWorld();
-            var rows = new (string row, string title)[]
+            var rows = new (string row, string title, int windows)[]
             {
-                ("ranking", "Bảng Xếp Hạng"), ("action", "Hành động & Biểu cảm (H)"), ("quest", "Nhiệm vụ (Q)"),
-                ("party", "Tổ đội\""), ("ptm", "Ghép tổ đội\""), ("commu", "Cộng đồng (Bạn bè & Danh sách chặn)"),
-                ("guild", "Bang hội (U)"), ("academy", "Học viện (L)"), ("job", "Nghề Nghiệp & Con Đường Tơ Lụa (J)"),
-                ("fortress", "Quản lý Pháo Đài & Công Thành Chiến"),
+                ("ranking", "Bảng Xếp Hạng", 1), ("action", "Hành động & Biểu cảm (H)", 1), ("quest", "Nhiệm vụ (Q)", 1),
+                ("party", "Tổ đội\"", 1), ("ptm", "Ghép tổ đội\"", 1), ("commu", "Cộng đồng (Bạn bè & Danh sách chặn)", 1),
+                ("trade", "Giao dịch", 1), ("guild", "Bang hội (U)", 1), ("academy", "Học viện (L)", 1),
+                ("job", "Nghề Nghiệp & Con Đường Tơ Lụa (J)", 1), ("fortress", "Quản lý Pháo Đài & Công Thành Chiến", 1),
+                ("alchemy", "Giả Kim Thuật", 2), ("stall", "Gian hàng cá nhân", 2), ("stallnet", "Tìm gian hàng (F)", 1),
+                ("pet_atk", "Thú chiến đấu", 1), ("pet_grab", "Thú nhặt đồ", 1), ("recover", "Auto Bot", 1),
+                ("mall", "Cửa hàng vật phẩm (Item Mall", 1), ("settings", "Tùy chọn", 1),
             };
             foreach (var r in rows)
             {
-                string opened = game.Run("click TopBarV2_Menu", "click Row_fn_" + r.row, "screen");
+                game.Run("click TopBarV2_Menu");
+                // The rows below the menu's fold are reached with the wheel.
+                if (r.row == "alchemy") game.Scroll("Row_fn_ranking", -5);
+                string opened = game.Run("click Row_fn_" + r.row, "screen");
                 Assert.Contains("text \"" + r.title, opened);
                 Assert.DoesNotContain("button Row_fn_", opened);
-                game.Run("key Escape");
+                for (int i = 0; i < r.windows; i++) game.Run("key Escape");
                 Assert.DoesNotContain("text \"" + r.title, game.Run("screen"));
             }
         }
