@@ -120,6 +120,14 @@ namespace Rensaren.Tests
                 Mouse(name, "SetButton", 1, down);
         }
 
+        /// <summary>A drag with the left button from one UI object to another, a frame at each step.</summary>
+        public void Drag(string from, string to)
+        {
+            Mouse(from, "SetButton", 0, true);
+            Mouse(to, "SetButton", 0, true);
+            Mouse(to, "SetButton", 0, false);
+        }
+
         /// <summary>The mouse wheel turned over the UI object of that name (negative: down).</summary>
         public void Scroll(string name, float notches) => Mouse(name, "SetScroll", Vector2(0f, notches * 120f));
 

@@ -8,7 +8,7 @@ namespace Rensaren.Tests
     public class HudTests
     {
         [Fact]
-        public void W10_QuickSlotsAreUsedByClickAndKeyClearedByRightClickThePageCyclesAndF1SwapsTheWeapon()
+        public void W10_QuickSlotsAreUsedClearedAssignedAndSwappedThePageCyclesAndF1SwapsTheWeapon()
         {
             using var game = EnterWorld(",\"inventory\":[{\"itemId\":201,\"count\":20},{\"itemId\":106}],\"quickSlotsLayoutVersion\":1204,"
                 + "\"quickSlots\":[{\"slot\":8,\"kind\":\"item\",\"refId\":201}],\"weaponQuickSlots\":[106,0,0,0]");
@@ -17,6 +17,14 @@ namespace Rensaren.Tests
             Assert.Matches("button MobSlot_8 \"18[ \"]", game.Run("wait 2", "key Digit9", "screen"));
             game.RightClick("MobSlot_8");
             Assert.Contains("button MobSlot_8 \"+\"", game.Run("screen"));
+            // A potion dragged from the bag fills the slot again; a drag to the next slot swaps the two.
+            game.Run("key I");
+            game.Drag("BagSlot_0", "MobSlot_8");
+            Assert.Matches("button MobSlot_8 \"18[ \"]", game.Run("key Escape", "screen"));
+            game.Drag("MobSlot_8", "MobSlot_9");
+            string swapped = game.Run("screen");
+            Assert.Contains("button MobSlot_8 \"+\"", swapped);
+            Assert.Matches("button MobSlot_9 \"18[ \"]", swapped);
 
             string page2 = game.Run("click BtnPageCycle", "screen");
             Assert.Contains("button BtnPageCycle \"2\"", page2);
