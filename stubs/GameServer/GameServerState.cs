@@ -1,7 +1,7 @@
 // Stand-in for the game's server: what it keeps in memory. Accounts are made by their first login,
 // characters are kept per account as the JSON the client syncs, silk is billing and starts at 0
 // for every account (only a test's own call to SetSilkBalance changes it), and rates are served as
-// server_rates.json.
+// server_rates.json and pushed to the connected players when they change (SetRates, called in process).
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
@@ -36,6 +36,15 @@ namespace RENSAREN.GameServer
         public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<string, string> Tokens = new Dictionary<string, string>();
         public ServerRates Rates { get; set; } = new ServerRates();
+
+        /// <summary>Raised by SetRates; the world stream sends the new rates to every player as rates_update.</summary>
+        public event Action RatesChanged;
+
+        public void SetRates(ServerRates rates)
+        {
+            Rates = rates;
+            RatesChanged?.Invoke();
+        }
 
         /// <summary>The only way a silk balance changes other than by spending it (tests call it in process).</summary>
         public void SetSilkBalance(string username, int balance)

@@ -1,10 +1,12 @@
 // Stand-in for the game's server: the /ws world stream. Each socket is one player; "enter" places
 // it in a city (snapshot to it, join to the city), "move" and "equip" go to the others in that city,
-// "chat" to everyone (all, global), to the sender's guild, or to the whisper's target alone.
+// "chat" to everyone (all, global), to the sender's guild, or to the whisper's target alone; new rates
+// go to everyone as rates_update.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.WebSockets;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -27,6 +29,10 @@ namespace RENSAREN.GameServer
         public WorldRelay(GameServerState state)
         {
             _state = state;
+            state.RatesChanged += () => SendAsync(Others(null, s => true), new JsonObject
+            {
+                ["type"] = "rates_update", ["rates"] = JsonSerializer.SerializeToNode(state.Rates, new JsonSerializerOptions(JsonSerializerDefaults.Web))
+            }).Wait();
         }
 
         public int OnlineCount

@@ -85,7 +85,7 @@ namespace Rensaren.Tests
         }
 
         [Fact]
-        public void F11_RatesReadAtStartFromThePatchBaseUrlScaleTheExpOfAKill()
+        public void F11_RatesReadAtStartFromThePatchBaseUrlScaleTheExpOfAKillAndNewRatesArePushed()
         {
             using var server = new OnlineServer();
             server.State.Rates.ExpRate = 3f;
@@ -97,6 +97,9 @@ namespace Rensaren.Tests
             for (int i = 0; i < 8 && !screen.Contains("kinh nghiệm"); i++)
                 screen = game.Run("click BtnMainAttack", "wait 2", "screen");
             Assert.Contains("Bạn nhận được 60 điểm kinh nghiệm", screen);
+            // New rates on the server reach the playing client as rates_update.
+            server.State.SetRates(new RENSAREN.GameServer.ServerRates { ExpRate = 2f });
+            game.Until("Tỉ lệ mới: EXP 2\\.0x");
         }
     }
 }
