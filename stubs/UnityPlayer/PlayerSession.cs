@@ -30,7 +30,8 @@ namespace UnityPlayer
         }
 
         /// <summary>
-        /// Runs one command: wait S, click NAME, click X Y, key KEY, type TEXT, screen, quit.
+        /// Runs one command: wait S, click NAME, click X Y, rclick NAME, rclick X Y, drag FROM TO,
+        /// scroll NAME NOTCHES, scroll X Y NOTCHES, key KEY, type TEXT, screen, quit.
         /// Returns what the command prints.
         /// </summary>
         public string Run(string line)
@@ -49,7 +50,16 @@ namespace UnityPlayer
                     RunFrames(Mathf.RoundToInt(seconds / FrameTime));
                     break;
                 case "click":
-                    output = Click(arg);
+                    output = Click(arg, 0);
+                    break;
+                case "rclick":
+                    output = Click(arg, 1);
+                    break;
+                case "drag":
+                    output = Drag(arg);
+                    break;
+                case "scroll":
+                    output = Scroll(arg);
                     break;
                 case "key":
                     if (!Enum.TryParse(arg, true, out Key key)) return $"unknown key: {arg}\n";
@@ -80,31 +90,70 @@ namespace UnityPlayer
         }
 
         /// <summary>
-        /// Presses and releases the left button at a screen point (x right, y up), or at the
-        /// centre of the topmost active UI object of that name ("Parent/Child" for a name that
-        /// repeats), so the EventSystem and the game's own pointer checks see a real click.
+        /// Presses and releases a button (0 left, 1 right) at a place, so the EventSystem and the
+        /// game's own pointer checks see a real click.
         /// </summary>
-        private string Click(string arg)
+        private string Click(string arg, int button)
         {
-            Vector2 pos;
-            var xy = arg.Split(' ');
-            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
-                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
-                pos = new Vector2(x, y);
-            else
-            {
-                RectTransform target = null;
-                foreach (var rt in ActiveUi())
-                    if (PathMatches(rt.transform, arg)) target = rt;
-                if (target == null) return $"no active UI object named {arg}\n";
-                pos = Centre(target);
-            }
+            string missing = Locate(arg, out Vector2 pos);
+            if (missing != null) return missing;
             Mouse.current.SetPosition(pos);
+            Mouse.current.SetButton(button, true);
+            RunFrames(1);
+            Mouse.current.SetButton(button, false);
+            RunFrames(1);
+            return "";
+        }
+
+        /// <summary>Drags with the left button from one place to another (FROM a name or X Y), a frame at each step.</summary>
+        private string Drag(string arg)
+        {
+            var m = Regex.Match(arg, @"^([-\d.]+ [-\d.]+|\S+) (.+)$");
+            if (!m.Success) return "usage: drag FROM TO\n";
+            string missingFrom = Locate(m.Groups[1].Value, out Vector2 from), missingTo = Locate(m.Groups[2].Value, out Vector2 to);
+            if (missingFrom != null || missingTo != null) return missingFrom ?? missingTo;
+            Mouse.current.SetPosition(from);
             Mouse.current.SetButton(0, true);
+            RunFrames(1);
+            Mouse.current.SetPosition(to);
             RunFrames(1);
             Mouse.current.SetButton(0, false);
             RunFrames(1);
             return "";
+        }
+
+        /// <summary>Turns the wheel over a place by whole notches (negative: down), a notch being 120.</summary>
+        private string Scroll(string arg)
+        {
+            var m = Regex.Match(arg, @"^(.+) (-?\d+)$");
+            if (!m.Success) return "usage: scroll NAME NOTCHES\n";
+            string missing = Locate(m.Groups[1].Value, out Vector2 pos);
+            if (missing != null) return missing;
+            Mouse.current.SetPosition(pos);
+            Mouse.current.SetScroll(new Vector2(0f, int.Parse(m.Groups[2].Value) * 120f));
+            RunFrames(1);
+            return "";
+        }
+
+        /// <summary>
+        /// A place on the screen: a point "X Y" (screen pixels, x right, y up) or the centre of the
+        /// topmost active UI object of that name ("Parent/Child" for a name that repeats). Returns
+        /// what to print when there is no such object, else null.
+        /// </summary>
+        private static string Locate(string place, out Vector2 pos)
+        {
+            var xy = place.Split(' ');
+            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            {
+                pos = new Vector2(x, y);
+                return null;
+            }
+            RectTransform target = null;
+            foreach (var rt in ActiveUi())
+                if (PathMatches(rt.transform, place)) target = rt;
+            pos = target != null ? Centre(target) : Vector2.zero;
+            return target == null ? $"no active UI object named {place}\n" : null;
         }
 
         private static bool PathMatches(Transform t, string path)

@@ -110,42 +110,6 @@ namespace Rensaren.Tests
         }
 
         /// <summary>
-        /// A right-click at the centre of the UI object of that name, as `screen` shows it: the player
-        /// has no command for it, so the test sets the stand-in's mouse for a frame, as the player does
-        /// with the left button.
-        /// </summary>
-        public void RightClick(string name)
-        {
-            foreach (bool down in new[] { true, false })
-                Mouse(name, "SetButton", 1, down);
-        }
-
-        /// <summary>A drag with the left button from one UI object to another, a frame at each step.</summary>
-        public void Drag(string from, string to)
-        {
-            Mouse(from, "SetButton", 0, true);
-            Mouse(to, "SetButton", 0, true);
-            Mouse(to, "SetButton", 0, false);
-        }
-
-        /// <summary>The mouse wheel turned over the UI object of that name (negative: down).</summary>
-        public void Scroll(string name, float notches) => Mouse(name, "SetScroll", Vector2(0f, notches * 120f));
-
-        private object Vector2(float x, float y) =>
-            Activator.CreateInstance(_context.LoadFromAssemblyName(new AssemblyName("UnityEngine")).GetType("UnityEngine.Vector2"), x, y);
-
-        private void Mouse(string name, string method, params object[] args)
-        {
-            var at = Regex.Match(Run("screen"), $" {name} .*@(\\d+),(\\d+)");
-            Assert.True(at.Success, $"no {name} on the screen");
-            Type mouseType = _context.LoadFromAssemblyName(new AssemblyName("UnityEngine")).GetType("UnityEngine.InputSystem.Mouse");
-            object mouse = mouseType.GetProperty("current", BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly).GetValue(null);
-            mouseType.GetMethod("SetPosition").Invoke(mouse, new[] { Vector2(float.Parse(at.Groups[1].Value), float.Parse(at.Groups[2].Value)) });
-            mouseType.GetMethod(method).Invoke(mouse, args);
-            Run("wait 0.017");
-        }
-
-        /// <summary>
         /// Plays on in tenths of a second until the screen matches the pattern, for at least the
         /// given game seconds and 20 seconds of real time; returns the match. The game spreads its
         /// loading over frames by budgets of real time, and the network and the background writes

@@ -15,14 +15,10 @@ namespace Rensaren.Tests
             Assert.Contains("button MobSlot_8 \"20\"", game.Run("screen"));
             Assert.Matches("button MobSlot_8 \"19[ \"]", game.Run("click MobSlot_8", "screen"));
             Assert.Matches("button MobSlot_8 \"18[ \"]", game.Run("wait 2", "key Digit9", "screen"));
-            game.RightClick("MobSlot_8");
-            Assert.Contains("button MobSlot_8 \"+\"", game.Run("screen"));
+            Assert.Contains("button MobSlot_8 \"+\"", game.Run("rclick MobSlot_8", "screen"));
             // A potion dragged from the bag fills the slot again; a drag to the next slot swaps the two.
-            game.Run("key I");
-            game.Drag("BagSlot_0", "MobSlot_8");
-            Assert.Matches("button MobSlot_8 \"18[ \"]", game.Run("key Escape", "screen"));
-            game.Drag("MobSlot_8", "MobSlot_9");
-            string swapped = game.Run("screen");
+            Assert.Matches("button MobSlot_8 \"18[ \"]", game.Run("key I", "drag BagSlot_0 MobSlot_8", "key Escape", "screen"));
+            string swapped = game.Run("drag MobSlot_8 MobSlot_9", "screen");
             Assert.Contains("button MobSlot_8 \"+\"", swapped);
             Assert.Matches("button MobSlot_9 \"18[ \"]", swapped);
 
@@ -130,7 +126,7 @@ namespace Rensaren.Tests
             {
                 game.Run("click TopBarV2_Menu");
                 // The rows below the menu's fold are reached with the wheel.
-                if (r.row == "alchemy") game.Scroll("Row_fn_ranking", -5);
+                if (r.row == "alchemy") game.Run("scroll Row_fn_ranking -5");
                 string opened = game.Run("click Row_fn_" + r.row, "screen");
                 Assert.Contains("text \"" + r.title, opened);
                 Assert.DoesNotContain("button Row_fn_", opened);
