@@ -97,7 +97,7 @@ namespace UnityPlayer
         {
             string missing = Locate(arg, out Vector2 pos);
             if (missing != null) return missing;
-            Mouse.current.SetPosition(pos);
+            MoveTo(pos);
             Mouse.current.SetButton(button, true);
             RunFrames(1);
             Mouse.current.SetButton(button, false);
@@ -112,7 +112,7 @@ namespace UnityPlayer
             if (!m.Success) return "usage: drag FROM TO\n";
             string missingFrom = Locate(m.Groups[1].Value, out Vector2 from), missingTo = Locate(m.Groups[2].Value, out Vector2 to);
             if (missingFrom != null || missingTo != null) return missingFrom ?? missingTo;
-            Mouse.current.SetPosition(from);
+            MoveTo(from);
             Mouse.current.SetButton(0, true);
             RunFrames(1);
             Mouse.current.SetPosition(to);
@@ -129,10 +129,21 @@ namespace UnityPlayer
             if (!m.Success) return "usage: scroll NAME NOTCHES\n";
             string missing = Locate(m.Groups[1].Value, out Vector2 pos);
             if (missing != null) return missing;
-            Mouse.current.SetPosition(pos);
+            MoveTo(pos);
             Mouse.current.SetScroll(new Vector2(0f, int.Parse(m.Groups[2].Value) * 120f));
             RunFrames(1);
             return "";
+        }
+
+        /// <summary>
+        /// Moves the mouse to a point and lets it rest there a frame, as a player's hand does before
+        /// it presses, so what is under the pointer is known to the behaviours that run before the
+        /// EventSystem.
+        /// </summary>
+        private void MoveTo(Vector2 pos)
+        {
+            Mouse.current.SetPosition(pos);
+            RunFrames(1);
         }
 
         /// <summary>

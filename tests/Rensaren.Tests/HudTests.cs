@@ -43,13 +43,15 @@ namespace Rensaren.Tests
         }
 
         [Fact]
-        public void W14_HelpCommandAnswersAndAPartyMessageWithoutAPartyIsRefused()
+        public void W14_HelpCommandAnswersAndAPartyMessageWithoutAPartyIsRefusedThenIOpensTheBag()
         {
             using var game = EnterWorld();
             Assert.Contains("[Trợ giúp] Kênh: #Tổ đội", game.Run("key Enter", "type /help", "key Enter", "screen"));
             string party = game.Run("key Enter", "type #xin chao", "key Enter", "screen");
             Assert.Contains("Bạn chưa tham gia Tổ đội nào!", party);
             Assert.DoesNotContain("xin chao", party);
+            // Enter sent the line and left the box, so the next key is the game's.
+            Assert.Contains("Hành trang & Trang bị (I)", game.Run("key I", "screen"));
         }
 
         [Fact]

@@ -62,7 +62,6 @@ namespace UnityEngine.EventSystems
     {
     }
 
-    [DefaultExecutionOrder(-1000)]
     public class EventSystem : UIBehaviour
     {
         const float DragThreshold = 10f;
