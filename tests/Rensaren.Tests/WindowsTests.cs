@@ -167,19 +167,27 @@ namespace Rensaren.Tests
         [Fact]
         public void W26_OptionsSavedAndAppliedKeysRebound()
         {
-            string dataDir = NewProfile(Character("Hero"));
+            string dataDir = NewProfile(Character("Hero")), menu;
             using (var game = Enter(dataDir, "Hero"))
             {
                 string audio = game.Run("key Escape", "click BtnSysOption", "click OptMainTab_1", "click Aud_16/BtnVolUp", "click Aud_16/BtnVolUp", "screen");
                 Assert.Contains("text \"70%\"", audio);
                 game.Run("click BtnOptConfirm");
+                // The resolution picked lays the screen out on 1280 x 720, and is the window's at the next start.
+                menu = Regex.Match(game.Run("key Escape", "click BtnSysOption", "click OptMainTab_0", "click Combo_res", "click O_0", "click BtnOptConfirm", "screen"), "button TopBarV2_Menu .*").Value;
+                Assert.DoesNotContain(menu, audio);
                 // Rebinding: the inventory goes on B.
                 game.Run("key Escape", "click BtnSysOption", "click OptMainTab_2", "click KeySlot_inv", "key B", "click BtnOptConfirm");
                 Assert.Contains("Hành trang & Trang bị (I)", game.Run("key B", "screen"));
                 Assert.Contains("Đã lưu toàn bộ dữ liệu nhân vật", game.Run("key B", "key Escape", "click BtnSysHelp", "click HelpTab1", "click BtnSupSave", "screen"));
             }
             using (var again = Enter(dataDir, "Hero"))
+            {
                 Assert.Contains("text \"70%\"", again.Run("key Escape", "click BtnSysOption", "click OptMainTab_1", "screen"));
+                string video = again.Run("click OptMainTab_0", "screen");
+                Assert.Contains("button Combo_res \"1280 x 720 (HD) ▾\"", video);
+                Assert.Contains(menu, video);
+            }
         }
 
         [Fact]

@@ -37,22 +37,29 @@ namespace UnityEngine
         public static void Quit() => PlayerLoop.Quit();
     }
 
+    /// <summary>
+    /// The window: 1920 x 1080 windowed at the first start. What SetResolution sets is kept across
+    /// starts, as the Unity player keeps its window, in PlayerPrefs (saved at once).
+    /// </summary>
     public static partial class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        static int? s_Width, s_Height, s_Mode;
+
+        public static int width => s_Width ??= PlayerPrefs.GetInt("screen_width", 1920);
+        public static int height => s_Height ??= PlayerPrefs.GetInt("screen_height", 1080);
         public static float dpi { get; set; } = 96f;
         public static Rect safeArea => new Rect(0f, 0f, width, height);
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+        public static bool fullScreen => fullScreenMode != FullScreenMode.Windowed;
+        public static FullScreenMode fullScreenMode => (FullScreenMode)(s_Mode ??= PlayerPrefs.GetInt("screen_mode", (int)FullScreenMode.Windowed));
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreenMode = fullscreenMode;
-            fullScreen = fullscreenMode != FullScreenMode.Windowed;
+            PlayerPrefs.SetInt("screen_width", width);
+            PlayerPrefs.SetInt("screen_height", height);
+            PlayerPrefs.SetInt("screen_mode", (int)fullscreenMode);
+            PlayerPrefs.Save();
+            s_Width = s_Height = s_Mode = null;
         }
     }
 
