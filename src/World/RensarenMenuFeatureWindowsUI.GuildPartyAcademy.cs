@@ -38,12 +38,12 @@ namespace RENSAREN.World
             PartyBuildHeader(dlg, keySp, -104, "Giới hạn Cấp độ");
             var optBox2 = _hud.MakeBox(dlg, "B2", new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, -128), new Vector2(-28, 38), new Color(0.045f, 0.05f, 0.062f, 0.96f), 1f, true);
             _hud.AddGoldBorder(optBox2, new Color(0.35f, 0.34f, 0.28f, 0.7f));
-            _hud.MakeText(optBox2, "LMin", new Vector2(10, -7), new Vector2(66, 24), 10, TextAnchor.MiddleLeft, Color.white).text = "Thấp nhất:";
+            _hud.MakeText(optBox2, "LMin", new Vector2(10, -7), new Vector2(66, 24), 10, TextAnchor.MiddleLeft).text = "Thấp nhất:";
             // The level inputs are seeded from _ptmRegMinLv and _ptmRegMaxLv, with placeholders
             // "1" and "100". The input references are kept in fields so the OK handler can read
             // them. Nothing here checks that the minimum is at most the maximum.
             _ptmRegMinInput = MakeInput(optBox2, "RegMin", new Vector2(78, -7), new Vector2(74, 24), "1", _ptmRegMinLv.ToString());
-            _hud.MakeText(optBox2, "LMax", new Vector2(190, -7), new Vector2(66, 24), 10, TextAnchor.MiddleLeft, Color.white).text = "Cao nhất:";
+            _hud.MakeText(optBox2, "LMax", new Vector2(190, -7), new Vector2(66, 24), 10, TextAnchor.MiddleLeft).text = "Cao nhất:";
             _ptmRegMaxInput = MakeInput(optBox2, "RegMax", new Vector2(256, -7), new Vector2(74, 24), "100", _ptmRegMaxLv.ToString());
             PartyBuildHeader(dlg, keySp, -174, "Hình thức Tổ đội");
             var optBox3 = _hud.MakeBox(dlg, "B3", new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, -198), new Vector2(-28, 40), new Color(0.045f, 0.05f, 0.062f, 0.96f), 1f, true);

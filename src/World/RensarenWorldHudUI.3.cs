@@ -175,8 +175,9 @@ namespace RENSAREN.World
             RectTransform plusRt = CreateChildRect(frameRt, "StatPlusBtn", 202.5f, 4.05f, 16.2f, 16.2f);
             AddRensarenSprite(plusRt, PmiOrigSp("com_plus_button") ?? UiSp("interface/ifcommon/com_plus_button.png"), Color.white, true);
             _pmiPlusBtn = plusRt.gameObject.AddComponent<Button>();
-            // The plus button opens the character stats window.
-            _pmiPlusBtn.onClick.AddListener(() => ToggleWindow("char"));
+            // The plus button opens the character stats window through the drag-click helper
+            // instead of calling TogglePanel directly.
+            _pmiPlusBtn.onClick.AddListener(() => BeginWindowDragClick(UiWindowType.CharacterStats));
 
             _pmiLvText = CreateHudText(frameRt, "Level", 220.05f, 6.75f, 38.7f, 15.3f, 10, TextAnchor.MiddleRight, new Color(1f, 0.85f, 0.33f, 1f), true);
 

@@ -345,7 +345,7 @@ namespace RENSAREN.World
                             // Clicking a boss selects it as the guide monster and redraws zoomed
                             // to 4.8 on the boss, without snapping back to the player.
                             _mapGuideSelectedMobId = capBm.mobId;
-                            RensarenAudioManager.Instance?.PlayUiClick();
+                            PlayUiSfx(UiSfxType.Confirm);
                             RefreshMap(false, bossUv, 4.8f);
                         });
                     }
@@ -438,7 +438,7 @@ namespace RENSAREN.World
 
                         flagBtn.onClick.AddListener(delegate
                         {
-                            RensarenAudioManager.Instance?.PlayUiClick();
+                            PlayUiSfx(UiSfxType.Confirm);
                             if (isDungeonHub)
                             {
                                 // Clicking the open hub closes it (group 0); clicking another hub
@@ -457,7 +457,7 @@ namespace RENSAREN.World
                                     // Reverse-return mode is turned off before the redraw so the
                                     // flags are not built again.
                                     _mapReverseReturnMode = false;
-                                    SetWindowOpen("map", false);
+                                    TryHideWindow(HudWindowId.WorldMap);
                                     RefreshMap(true);
                                 }
                                 else if (uses == -1000)
@@ -540,12 +540,12 @@ namespace RENSAREN.World
                                 int capFlId = capFl.id;
                                 barBtn.onClick.AddListener(delegate
                                 {
-                                    RensarenAudioManager.Instance?.PlayUiClick();
+                                    PlayUiSfx(UiSfxType.Confirm);
                                     int flUses = _hud.World.TryReverseReturnInventory(capFlId);
                                     if (flUses >= 0)
                                     {
                                         _mapReverseReturnMode = false;
-                                        SetWindowOpen("map", false);
+                                        TryHideWindow(HudWindowId.WorldMap);
                                         RefreshMap(true);
                                     }
                                     else if (flUses == -1000)
