@@ -664,5 +664,13 @@ namespace RENSAREN.World
                 onClick?.Invoke();
             }
         }
+
+        private sealed class TopBarScope
+        {
+            public RensarenWorldHudUI owner;
+            public RectTransform topBar;
+            public Sprite pillOffSp;
+            public RectTransform mPop;
+        }
     }
 }
