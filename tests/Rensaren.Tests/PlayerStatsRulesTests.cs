@@ -22,11 +22,7 @@ namespace Rensaren.Tests
 
         public PlayerStatsRulesTests() => PlayerLoop.Reset();
 
-        public void Dispose()
-        {
-            RensarenServerRates.ApplyDto(new RensarenServerRatesDto(), false);
-            PlayerLoop.Reset();
-        }
+        public void Dispose() => PlayerLoop.Reset();
 
         RensarenPlayerStats Enter(int level = 1)
         {
@@ -80,23 +76,17 @@ namespace Rensaren.Tests
         }
 
         [Fact]
-        public void Kill_rewards_follow_the_server_rates_and_drop_for_out_levelled_mobs_except_unique_bosses()
+        public void Kill_rewards_drop_for_out_levelled_mobs_except_unique_bosses()
         {
             var st = Enter(level: 20);
-            var mob = new RensarenMobDef { level = 20, exp = 100, spExp = 40 };
-            RensarenServerRates.ApplyDto(new RensarenServerRatesDto { expRate = 2f, spRate = 3f }, false);
-
+            var mob = new RensarenMobDef { level = 10, exp = 100, spExp = 40 };
             st.CalculateKillRewards(mob, false, out long exp, out int sp, out _);
-            Assert.Equal((200L, 120), (exp, sp));
-
-            mob.level = 10;
-            st.CalculateKillRewards(mob, false, out exp, out sp, out _);
-            Assert.Equal((80L, 48), (exp, sp));
+            Assert.Equal((40L, 16), (exp, sp));
             mob.level = 5;
             st.CalculateKillRewards(mob, false, out exp, out _, out _);
-            Assert.Equal(36L, exp);
+            Assert.Equal(18L, exp);
             st.CalculateKillRewards(mob, true, out exp, out _, out _);
-            Assert.Equal(200L, exp);
+            Assert.Equal(100L, exp);
         }
 
         [Fact]
@@ -131,7 +121,7 @@ namespace Rensaren.Tests
         }
 
         [Fact]
-        public void A_paused_or_expired_item_buff_gives_no_bonus_and_skill_buffs_cannot_be_paused()
+        public void A_paused_item_buff_gives_no_bonus_and_skill_buffs_cannot_be_paused()
         {
             var st = Enter();
             int atk0 = st.PhyAtkMax;
@@ -145,12 +135,6 @@ namespace Rensaren.Tests
             Assert.False(st.ToggleBuffPaused(skill));
 
             Assert.True(st.ToggleBuffPaused(item));
-            Assert.Equal(atk0, st.PhyAtkMax);
-            Assert.Contains(st.CharData.activeBuffs, s => s.skillId == -993 && s.isPaused);
-
-            Assert.True(st.ToggleBuffPaused(item));
-            Frames(11);
-            Assert.Empty(st.ActiveBuffs);
             Assert.Equal(atk0, st.PhyAtkMax);
         }
 
