@@ -122,12 +122,16 @@ namespace Rensaren.Tests
             int maxHp = Hp(game.Run("screen"), 2);
             for (int i = 0; i < 12; i++)
                 Assert.Equal(maxHp, Hp(game.Run("wait 0.5", "screen"), 1));
-            // The first strike out of stealth is an ambush, unless it misses as any strike may.
-            game.Run("key Space");
-            string first = "";
-            for (int t = 0; t < 60 && !Regex.IsMatch(first, "text \"(Ám Sát!|Trượt)\""); t++)
-                first = game.Run("wait 0.1", "screen");
-            Assert.Matches("text \"(Ám Sát!|Trượt)\"", first);
+            // The first strike out of stealth is an ambush. Any strike may miss, and a miss spends
+            // the stealth: then the player hides again once the skill has cooled down.
+            bool ambush = false;
+            for (int i = 0; i < 3 && !ambush; i++)
+            {
+                if (i > 0) game.Run("wait 30", "click MobSlot_0", "wait 0.5");
+                game.Run("key Space");
+                ambush = game.Watch("text \"Ám Sát!\"", 6f, 0, out _).Success;
+            }
+            Assert.True(ambush, "no ambush out of stealth");
         }
 
         [Fact]
