@@ -1225,6 +1225,7 @@ namespace RENSAREN.World
             if (ch == null) return;
             EnsureCosSlotsMigrated(ch);
             SyncPetActor(_atkPet, ch.activeAttackPetItemId, force, playSummonFx);
+            SyncAttackPetHpBounds(ch);
             SyncPetActor(_grabPet, ch.activeGrabPetItemId, force, playSummonFx);
             SyncPetActor(_transportPet, ch.activeTransportItemId, force, playSummonFx);
             if (ch.activeTransportItemId > 0)
