@@ -1354,6 +1354,7 @@ namespace RENSAREN.World
             // The flag is true only for weapon or shield swaps.
             RefreshPlayerEquipmentVisuals(itemDef.slot == "weapon" || itemDef.slot == "shield");
             Stats.Recalculate();
+            Hud?.Windows?.RefreshOpenWindows();
 
             RensarenAudioManager.Instance?.PlayItemEquipSfx(itemDef);
 

@@ -164,6 +164,7 @@ namespace RENSAREN.World
             // A full visual rebuild is requested only for weapon or shield changes.
             RefreshPlayerEquipmentVisuals(slotKey == "weapon" || slotKey == "shield");
             Stats.Recalculate();
+            Hud?.Windows?.RefreshOpenWindows();
             RensarenAudioManager.Instance?.PlayItemEquipSfx(def);
             RensarenSaveProfileStore.Save();
 

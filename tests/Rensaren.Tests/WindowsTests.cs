@@ -55,14 +55,17 @@ namespace Rensaren.Tests
         }
 
         [Fact]
-        public void W8_CharacterWindowSpendsStatPoints()
+        public void W8_CharacterWindowSpendsStatPointsAndFollowsEquipment()
         {
-            using var game = EnterWorld(",\"statPoints\":1");
+            using var game = EnterWorld(",\"statPoints\":1,\"inventory\":[{\"itemId\":101,\"count\":1}]");
             string before = game.Run("key C", "screen");
             Assert.Contains("text \"Điểm tiềm năng\"", before);
             string after = game.Run("click PlusBtn", "screen");
             Assert.Matches("text \"Trí tuệ\" @\\d+,\\d+\\n  button PlusBtn \"\" @\\d+,\\d+\\n  text \"21\"", after);
             Assert.Contains("Không còn Điểm tiềm năng!", game.Run("click PlusBtn", "screen"));
+            // With the window open, the sword's attack shows as it goes on and goes again as it comes off.
+            Assert.Contains("Công Vật lý  24 ~ 29", game.Run("key I", "click BagSlot_0", "click BagSlot_0", "click BtnItemUse", "screen"));
+            Assert.Contains("Công Vật lý  17 ~ 18", game.Run("click EquipSlot_weapon", "click EquipSlot_weapon", "screen"));
         }
 
         [Fact]
