@@ -166,7 +166,8 @@ namespace Rensaren.Tests
             using (var game = new GameSession(dataDir))
             {
                 ToCharSelect(game);
-                game.Run("click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5");
+                // The race is picked by a click on the China idol's place on the stage, as by its card.
+                game.Run("click BtnCreate", "wait 5.5", "click 1040 809", "wait 1.5");
                 Assert.Contains("Tên nhân vật phải dài từ 2 đến 12 ký tự.", game.Run("click EditName", "type a", "click BtnConfirm", "screen"));
 
                 string asked = game.Run("click BtnMsgOk", "click EditName", "type n_7", "click BtnFemale", "click SliHeight/Next",
