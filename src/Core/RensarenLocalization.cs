@@ -97,6 +97,12 @@ namespace RENSAREN.Core
             if (_initialized) return;
             _initialized = true;
 
+            // The UI key table: every language but Vietnamese shows the English text, Vietnamese keeps T's fallback.
+            var table = Resources.Load<TextAsset>("RENSAREN/Data/ui_key_strings");
+            if (table != null)
+                foreach (var row in JsonUtility.FromJson<UiKeyTable>(table.text).keys)
+                    _dict[row.k] = new[] { row.n, row.n, row.n, row.n, row.n, "" };
+
             if (PlayerPrefs.HasKey("rensaren_opt_lang"))
             {
                 _currentLangId = Mathf.Clamp(PlayerPrefs.GetInt("rensaren_opt_lang", 5), 0, Languages.Length - 1);
@@ -223,6 +229,12 @@ namespace RENSAREN.Core
                 if (!string.IsNullOrEmpty(row[idx])) return row[idx];
             }
             return viFallback;    // fallback nguyên dạng ban đầu (thường là tiếng Việt)
+        }
+
+        [Serializable]
+        private sealed class UiKeyTable
+        {
+            public RensarenLocKeyName[] keys;
         }
 
         private sealed class CompiledLangIndex

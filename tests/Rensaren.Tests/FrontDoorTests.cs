@@ -81,7 +81,10 @@ namespace Rensaren.Tests
                     Assert.Contains("button LangRow_" + code, popup);
                 string after = game.Run("click LangRow_EN", "screen");
                 Assert.Contains("button BtnPk2Language \"EN • English ▾\"", after);
+                Assert.Contains("button BtnConnect \"Connect\"", after);
                 Assert.DoesNotContain("LangRow_", after);
+                Assert.Contains("button BtnConnect \"Kết nối\"", game.Run("click BtnPk2Language", "click LangRow_VI", "screen"));
+                game.Run("click BtnPk2Language", "click LangRow_EN");
             }
             // The next start is still in English: the world's names come from the English pack.
             using (var again = Enter(dataDir, "Hero"))
