@@ -45,7 +45,7 @@ namespace RENSAREN.World
                 PitchDeg = 44f;
             else if (ViewMode == 1 && Target != null)
             {
-                YawDeg = Target.eulerAngles.y;
+                YawDeg = Target.eulerAngles.y + 180f;
                 PitchDeg = 20f;
             }
             else if (PitchDeg > 40f)
@@ -104,7 +104,7 @@ namespace RENSAREN.World
         public void ResetView()
         {
             if (Target != null)
-                YawDeg = Target.eulerAngles.y;
+                YawDeg = Target.eulerAngles.y + 180f;
             PitchDeg = 22f;
             TargetBoom = 78f;
         }
@@ -171,7 +171,7 @@ namespace RENSAREN.World
             {
                 // Frame-rate independent easing toward the player's heading. With dt capped at
                 // 0.05, one slow frame closes at most 1 - e^-0.225, about 20% of the gap.
-                YawDeg = Mathf.LerpAngle(YawDeg, Target.eulerAngles.y, 1f - Mathf.Exp(-4.5f * Mathf.Min(Time.deltaTime, 0.05f)));
+                YawDeg = Mathf.LerpAngle(YawDeg, Target.eulerAngles.y + 180f, 1f - Mathf.Exp(-4.5f * Mathf.Min(Time.deltaTime, 0.05f)));
             }
 
             HandleTouchInput();

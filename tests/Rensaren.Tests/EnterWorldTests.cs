@@ -34,6 +34,14 @@ namespace Rensaren.Tests
             string plate = Regex.Match(game.Run("screen"), "text \"Hero\" @\\d+,\\d+").Value;
             Assert.DoesNotContain(plate, game.Run("key PageDown", "key PageDown", "key PageDown", "wait 1", "screen"));
             Assert.Contains(plate, game.Run("key Home", "wait 1", "screen"));
+
+            // A click up the screen walks him one way; Home puts the camera behind him, so the next click up walks on that way.
+            static int North(string screen) => int.Parse(Regex.Match(MinimapCoordinates(screen), "Y:(-?\\d+)").Groups[1].Value);
+            int start = North(game.Run("screen"));
+            int walked = North(game.Run("click 960 800", "wait 3", "key Home", "wait 1", "screen"));
+            int on = North(game.Run("click 960 800", "wait 3", "screen"));
+            Assert.NotEqual(start, walked);
+            Assert.Equal(walked > start, on > walked);
         }
 
         [Fact]
