@@ -123,10 +123,14 @@ namespace Rensaren.Tests
         [Fact]
         public void W23_GatekeeperTeleportRefusalsAndReturnScroll()
         {
-            string dataDir = NewProfile(Character("Hero", ",\"gold\":1500,\"inventory\":[{\"itemId\":203,\"count\":2},{\"itemId\":208,\"count\":1}]"),
+            string dataDir = NewProfile(Character("Hero", ",\"gold\":1500,\"inventory\":[{\"itemId\":203,\"count\":2},{\"itemId\":208,\"count\":2}]"),
                 Character("Nho", ",\"level\":4,\"gold\":5000"));
             using (var low = Enter(dataDir, "Nho"))
+            {
                 Assert.Contains("Bạn cần đạt Cấp 5 trở lên", ClickLink(low, TalkToGatekeeper(low, "Người Giữ Cổng Văn Lĩnh"), "Constantinople"));
+                // The quest's way to its NPC opens the world map with the reverse-return flags; the city's asks level 5.
+                Assert.Contains("Yêu cầu Cấp 5+", low.Run("key Escape", "key Q", "click BtnNavNpc", "click RevPin_1", "screen"));
+            }
             using var game = Enter(dataDir, "Hero");
             // The gatekeeper's city becomes the return point, then the gate takes the fee.
             string bound = ClickLink(game, TalkToGatekeeper(game, "Người Giữ Cổng Văn Lĩnh"), "điểm hồi thành");
@@ -138,6 +142,10 @@ namespace Rensaren.Tests
             // The reverse-return scroll takes the player back to where the return scroll was read.
             game.Run("key Escape", "key I", "click BagSlot_1", "click BagSlot_1", "click BtnItemUse", "click BtnLastReturn");
             game.Until("text \"Constantinople\" @1782,1050");
+            // A reverse-return flag on the world map takes him to its point in Trường An.
+            game.Run("key Q", "click BtnNavNpc", "click RevPin_1");
+            game.Until("Dịch Chuyển Ngược thành công tới Trường An!");
+            Assert.Contains("text \"X:-6700  Y:1526\"", game.Run("screen"));
         }
 
         [Fact]
