@@ -121,7 +121,7 @@ namespace RENSAREN.World
         {
             msg = "";
             if (ch == null) { msg = "Chưa sẵn sàng dữ liệu nhân vật."; return false; }
-            if (ch.level < 20) { msg = "Chỉ có thể gia nhập Hiệp hội từ Cấp 20 trở lên (chuẩn Silkroad)!"; return false; }
+            if (ch.level < 20) { msg = "Chỉ có thể gia nhập Hiệp hội từ Cấp 20 trở lên!"; return false; }
             if (ch.jobType != JobNone) { msg = "Chỉ được gia nhập một Hiệp hội nghề nghiệp (" + GetJobNameVi(ch.jobType) + "). Hãy rời hiệp hội cũ trước!"; return false; }
             if (ch.jobSuitId > 0) { msg = "Hãy tháo Trang phục Nghề nghiệp đang mặc trước!"; return false; }
             return true;

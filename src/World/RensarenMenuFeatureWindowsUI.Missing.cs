@@ -326,7 +326,7 @@ namespace RENSAREN.World
             {
                 id = NextLetterId(ch),
                 sender = "[Hệ thống]",
-                title = "Chào mừng đến Con Đường Tơ Lụa!",
+                title = "Thư chào mừng",
                 body = "Hộp thư lưu tối đa 50 thư. Nhấn [Gửi thư] để viết thư cho nhân vật khác.",
                 receivedTime = FormatAuthenticLetterTime(DateTime.Now),
                 attachmentClaimed = true
