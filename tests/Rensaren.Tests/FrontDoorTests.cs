@@ -81,7 +81,10 @@ namespace Rensaren.Tests
                     Assert.Contains("button LangRow_" + code, popup);
                 string after = game.Run("click LangRow_EN", "screen");
                 Assert.Contains("button BtnPk2Language \"EN • English ▾\"", after);
+                Assert.Contains("button BtnConnect \"Connect\"", after);
                 Assert.DoesNotContain("LangRow_", after);
+                Assert.Contains("button BtnConnect \"Kết nối\"", game.Run("click BtnPk2Language", "click LangRow_VI", "screen"));
+                game.Run("click BtnPk2Language", "click LangRow_EN");
             }
             // The next start is still in English: the world's names come from the English pack.
             using (var again = Enter(dataDir, "Hero"))
@@ -166,7 +169,8 @@ namespace Rensaren.Tests
             using (var game = new GameSession(dataDir))
             {
                 ToCharSelect(game);
-                game.Run("click BtnCreate", "wait 5.5", "click ChinaCard", "wait 1.5");
+                // The race is picked by a click on the China idol's place on the stage, as by its card.
+                game.Run("click BtnCreate", "wait 5.5", "click 1040 809", "wait 1.5");
                 Assert.Contains("Tên nhân vật phải dài từ 2 đến 12 ký tự.", game.Run("click EditName", "type a", "click BtnConfirm", "screen"));
 
                 string asked = game.Run("click BtnMsgOk", "click EditName", "type n_7", "click BtnFemale", "click SliHeight/Next",
