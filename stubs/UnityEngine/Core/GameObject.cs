@@ -64,6 +64,7 @@ namespace UnityEngine
             t.m_LocalRotation = old.m_LocalRotation;
             t.m_LocalScale = old.m_LocalScale;
             t.m_Parent = old.m_Parent;
+            Transform.s_Changes++;
             t.m_Children = old.m_Children;
             foreach (Transform child in t.m_Children) child.m_Parent = t;
             if (t.m_Parent != null) t.m_Parent.m_Children[t.m_Parent.m_Children.IndexOf(old)] = t;
@@ -182,6 +183,7 @@ namespace UnityEngine
             to.m_LocalPosition = from.m_LocalPosition;
             to.m_LocalRotation = from.m_LocalRotation;
             to.m_LocalScale = from.m_LocalScale;
+            Transform.s_Changes++;
             map[from] = to;
             CopyFields(from, to, map);
             foreach (Component c in src.m_Components)

@@ -40,6 +40,32 @@ namespace UnityEngine
         /// <summary>World-space box around the collider.</summary>
         public abstract Bounds bounds { get; }
 
+        /// <summary>The local numbers its bounds are made of besides the transforms (centre and size, or radius, height, axis).</summary>
+        internal abstract (Vector3, Vector3) Shape { get; }
+
+        // The queries' bounds are kept while no transform has been written and the shape is the
+        // same, as a physics scene keeps its colliders' poses: a path search asks about a million
+        // queries with nothing moving. Under a RectTransform, whose place follows its parent's rect
+        // and its canvas, they are worked out for each query.
+        long _boundsAt = -1;
+        (Vector3, Vector3) _boundsShape;
+        Bounds _queryBounds;
+
+        internal Bounds QueryBounds
+        {
+            get
+            {
+                var shape = Shape;
+                if (_boundsAt == Transform.s_Changes && _boundsShape.Equals(shape)) return _queryBounds;
+                _queryBounds = bounds;
+                _boundsShape = shape;
+                _boundsAt = Transform.s_Changes;
+                for (Transform t = transform; t != null; t = t.parent)
+                    if (t is RectTransform) _boundsAt = -1;
+                return _queryBounds;
+            }
+        }
+
         /// <summary>The point of the collider nearest to position (position itself when inside).</summary>
         public abstract Vector3 ClosestPoint(Vector3 position);
 
@@ -92,6 +118,7 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
 
         public override Bounds bounds => Renderer.ToWorld(transform, new Bounds(center, size));
+        internal override (Vector3, Vector3) Shape => (center, size);
 
         public override Vector3 ClosestPoint(Vector3 position)
         {
@@ -136,6 +163,7 @@ namespace UnityEngine
         float WorldRadius => radius * MaxScale;
 
         public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
+        internal override (Vector3, Vector3) Shape => (center, new Vector3(radius, 0f, 0f));
 
         public override Vector3 ClosestPoint(Vector3 position)
         {
@@ -184,6 +212,8 @@ namespace UnityEngine
             a = c - w * half;
             b = c + w * half;
         }
+
+        internal override (Vector3, Vector3) Shape => (center, new Vector3(radius, height, direction));
 
         public override Bounds bounds
         {
@@ -269,6 +299,8 @@ namespace UnityEngine
         }
 
         public override Bounds bounds => sharedMesh != null ? Renderer.ToWorld(transform, sharedMesh.bounds) : new Bounds(transform.position, Vector3.zero);
+        // With no mesh the key is NaN, equal to nothing, so those bounds are not kept.
+        internal override (Vector3, Vector3) Shape => sharedMesh != null ? (sharedMesh.bounds.center, sharedMesh.bounds.size) : (Vector3.one * float.NaN, Vector3.zero);
 
         public override Vector3 ClosestPoint(Vector3 position)
         {
@@ -352,18 +384,16 @@ namespace UnityEngine
         /// <summary>Queries read the transforms as they are, so there is nothing to push.</summary>
         public static void SyncTransforms() { }
 
-        static List<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
+        static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            var list = new List<Collider>();
             foreach (var c in Collider.All)
             {
                 if (c.gameObject == null || !c.enabled || !c.gameObject.activeInHierarchy) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && !triggers) continue;
-                list.Add(c);
+                yield return c;
             }
-            return list;
         }
 
         // ---- rays ----
@@ -374,7 +404,7 @@ namespace UnityEngine
             if (direction.sqrMagnitude < 1e-12f) return hits;
             Vector3 dir = direction.normalized;
             foreach (var c in Candidates(layerMask, q))
-                if (RayMeetsBox(c.bounds, origin, dir, maxDistance) && c.RaycastShape(origin, dir, maxDistance, out var h)) hits.Add(h);
+                if (RayMeetsBox(c.QueryBounds, origin, dir, maxDistance) && c.RaycastShape(origin, dir, maxDistance, out var h)) hits.Add(h);
             hits.Sort((x, y) => x.distance.CompareTo(y.distance));
             return hits;
         }
@@ -442,7 +472,7 @@ namespace UnityEngine
             Vector3 max = Vector3.Max(Vector3.Max(p1, p2), Vector3.Max(p1 + dir * reach, p2 + dir * reach)) + Vector3.one * radius;
             foreach (var c in Candidates(layerMask, q))
             {
-                if (!Near(c.bounds, min, max)) continue;
+                if (!Near(c.QueryBounds, min, max)) continue;
                 float t = 0f;
                 for (int i = 0; i < 96 && t <= maxDistance; i++)
                 {
@@ -473,7 +503,7 @@ namespace UnityEngine
             var found = new List<Collider>();
             Vector3 min = Vector3.Min(p0, p1) - Vector3.one * radius, max = Vector3.Max(p0, p1) + Vector3.one * radius;
             foreach (var c in Candidates(layerMask, q))
-                if (Near(c.bounds, min, max) && c.SegmentDistance(p0, p1, out _, out _) <= radius) found.Add(c);
+                if (Near(c.QueryBounds, min, max) && c.SegmentDistance(p0, p1, out _, out _) <= radius) found.Add(c);
             return Fill(found, results);
         }
 
