@@ -130,8 +130,6 @@ namespace UnityEngine
             return s != null && s.enabled;
         }
 
-        public bool Play() => clip != null && Play(clip.name);
-
         public bool Play(string animation) => Play(animation, PlayMode.StopSameLayer);
 
         /// <summary>Stops the others and plays the state at once; a state already playing is not rewound.</summary>
@@ -166,12 +164,6 @@ namespace UnityEngine
             if (queue == QueueMode.PlayNow || !_states.Exists(s => s.enabled)) CrossFade(animation, fadeLength);
             else _queue.Add((animation, fadeLength));
             return target;
-        }
-
-        public void Stop()
-        {
-            foreach (var s in States) StopState(s);
-            _queue.Clear();
         }
 
         public void Stop(string name)

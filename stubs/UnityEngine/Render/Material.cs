@@ -34,13 +34,9 @@ namespace UnityEngine
 
         public MaterialPropertyBlock() { }
 
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
         public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
 
         internal void CopyFrom(MaterialPropertyBlock other) => values = new Dictionary<int, object>(other.values);

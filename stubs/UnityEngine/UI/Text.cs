@@ -36,11 +36,6 @@ namespace UnityEngine
             string name = fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Arial";
             return new Font { name = name, size = size };
         }
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size)
-        {
-            return CreateDynamicFontFromOSFont(new[] { fontname }, size);
-        }
     }
 
     public struct TextGenerationSettings
