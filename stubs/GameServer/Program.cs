@@ -78,6 +78,10 @@ namespace RENSAREN.GameServer
                 lock (state.Sync)
                 {
                     GameServerState.Account acc = state.Accounts[user];
+                    if (req.Amount <= 0)
+                    {
+                        return Results.Json(new { ok = false, message = "Số Silk không hợp lệ.", silkBalance = acc.Silk });
+                    }
                     if (req.Amount > acc.Silk)
                     {
                         return Results.Json(new { ok = false, message = "Số dư Silk không đủ (" + acc.Silk + " Silk).", silkBalance = acc.Silk });

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -30,6 +31,14 @@ namespace Rensaren.Tests
             _app = GameServerProgram.Create(0, State);
             _app.StartAsync().Wait();
             Url = _app.Urls.First();
+        }
+
+        /// <summary>A POST of JSON to the server, with a player's token when given; the reply.</summary>
+        public JsonNode Post(string path, string json, string token = null)
+        {
+            using var http = new HttpClient();
+            if (token != null) http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return JsonNode.Parse(http.PostAsync(Url + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
         }
 
         public GameSession NewGame()
@@ -80,9 +89,7 @@ namespace Rensaren.Tests
 
         public WsPlayer(OnlineServer server, string id)
         {
-            using var http = new HttpClient();
-            var body = new StringContent($"{{\"username\":\"{id}\",\"password\":\"pw\"}}", Encoding.UTF8, "application/json");
-            var login = JsonNode.Parse(http.PostAsync(server.Url + "/api/auth/login", body).Result.Content.ReadAsStringAsync().Result);
+            var login = server.Post("/api/auth/login", $"{{\"username\":\"{id}\",\"password\":\"pw\"}}");
             _ws.ConnectAsync(new Uri("ws" + server.Url.Substring(4) + "/ws?token=" + login["token"]), default).Wait();
             Task.Run(async () =>
             {

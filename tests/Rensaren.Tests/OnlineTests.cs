@@ -82,6 +82,10 @@ namespace Rensaren.Tests
             game.Run("click BtnConfirmOk");
             game.Until("Số dư Silk không đủ \\(0 Silk\\)\\.");
             Assert.Contains("Ô Hành trang:  3 / 96", game.Run("screen"));
+            // A negative spend with the player's own token is refused, and the next login still finds 0.
+            const string login = "{\"username\":\"an\",\"password\":\"pw\"}";
+            Assert.False((bool)server.Post("/api/silk/spend", "{\"amount\":-1000}", (string)server.Post("/api/auth/login", login)["token"])["ok"]);
+            Assert.Equal(0, (int)server.Post("/api/auth/login", login)["silkBalance"]);
         }
 
         [Fact]
