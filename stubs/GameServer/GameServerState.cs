@@ -1,7 +1,8 @@
 // Stand-in for the game's server: what it keeps in memory. Accounts are made by their first login,
 // characters are kept per account as the JSON the client syncs, silk is billing and starts at 0
 // for every account (only a test's own call to SetSilkBalance changes it), and rates are served as
-// server_rates.json and pushed to the connected players when they change (SetRates, called in process).
+// server_rates.json and pushed to the connected players when they change (SetRates, called in process
+// or by the operator's "rates" line).
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;

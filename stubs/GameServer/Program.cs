@@ -1,11 +1,15 @@
 // Stand-in for the game's server (not available): the HTTP routes RensarenOnlineClient calls
 // (login, character sync, silk spend), server_rates.json for the patch base URL, and the /ws world
-// stream. Start: dotnet run --project stubs/GameServer -- <port> (listens on 127.0.0.1 only).
+// stream. Start: dotnet run --project stubs/GameServer -- <port> (listens on 127.0.0.1 only). Its
+// operator types lines on its standard input: "rates EXP SP DROP" sets the rates it serves and
+// pushes them to the connected players.
 using System;
+using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace RENSAREN.GameServer
@@ -18,7 +22,37 @@ namespace RENSAREN.GameServer
 
         public static void Main(string[] args)
         {
-            Create(int.Parse(args[0]), new GameServerState()).Run();
+            var state = new GameServerState();
+            WebApplication app = Create(int.Parse(args[0]), state);
+            app.Start();
+            string line;
+            while ((line = Console.ReadLine()) != null)
+                Console.WriteLine(Command(state, line));
+            app.WaitForShutdown();
+        }
+
+        /// <summary>
+        /// A line from the operator: "rates EXP SP DROP" (positive numbers; DROP for every drop
+        /// rate) sets the rates through SetRates. Anything else is answered with the usage.
+        /// </summary>
+        private static string Command(GameServerState state, string line)
+        {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var r = new float[3];
+            for (int i = 0; i < 3; i++)
+            {
+                if (words.Length != 4 || words[0] != "rates" || !float.TryParse(words[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out r[i])
+                    || !float.IsFinite(r[i]) || r[i] <= 0f)
+                {
+                    return "usage: rates EXP SP DROP (positive numbers, e.g. rates 2 2 1.5)";
+                }
+            }
+            state.SetRates(new ServerRates
+            {
+                ExpRate = r[0], SpRate = r[1], GoldDropRate = r[2], EquipDropRate = r[2], SealDropRate = r[2], PotionDropRate = r[2],
+                AlchemyDropRate = r[2], ElixirDropRate = r[2], StoneDropRate = r[2]
+            });
+            return string.Format(CultureInfo.InvariantCulture, "rates: EXP {0}x, SP {1}x, drops {2}x", r[0], r[1], r[2]);
         }
 
         /// <summary>The server on 127.0.0.1:port (0 picks a free port; read app.Urls after start).</summary>
