@@ -659,7 +659,7 @@ namespace RENSAREN.World
                     PlayerCtrl?.FaceTowards(target.transform.position);
                     // The camera yaw is synced to the player's new facing and snapped, so the view
                     // does not swing round.
-                    if (WorldCam != null) { WorldCam.YawDeg = _playerGo.transform.eulerAngles.y; WorldCam.SnapNow(); }
+                    if (WorldCam != null) { WorldCam.YawDeg = _playerGo.transform.eulerAngles.y + 180f; WorldCam.SnapNow(); }
                     PlayerCtrl?.SelectMonster(target);
                 }
                 else if (_inFieldZone)

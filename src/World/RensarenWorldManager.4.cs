@@ -202,7 +202,7 @@ namespace RENSAREN.World
             {
                 // The camera yaw is copied after FaceTowards has set the player's rotation.
                 // SnapNow then skips the blend from the old position.
-                WorldCam.YawDeg = _playerGo.transform.eulerAngles.y;
+                WorldCam.YawDeg = _playerGo.transform.eulerAngles.y + 180f;
                 WorldCam.SnapNow();
             }
 

@@ -702,7 +702,7 @@ namespace RENSAREN.World
 
             if (WorldCam != null)
             {
-                WorldCam.YawDeg = _playerGo.transform.eulerAngles.y;
+                WorldCam.YawDeg = _playerGo.transform.eulerAngles.y + 180f;
                 WorldCam.SnapNow();
             }
 
