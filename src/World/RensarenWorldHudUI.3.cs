@@ -116,8 +116,8 @@ namespace RENSAREN.World
 
             // Both burn sheets are cut into 8 cells of 64×48. Either one may come back null or
             // empty, which is why the first frame is only assigned when the array has items.
-            _pmiBurnFrames1 = PmiOrigSheetExactCell("pmi_jahwan_burn", 8, 512, 48, 64, 48, 8);
-            _pmiBurnFrames2 = PmiOrigSheetExactCell("pmi_jahwan_02_burn", 8, 512, 48, 64, 48, 8);
+            _pmiBurnFrames1 = PmiOrigSheetExactCell("pmi_jahwan_burn", 8, 64, 48);
+            _pmiBurnFrames2 = PmiOrigSheetExactCell("pmi_jahwan_02_burn", 8, 64, 48);
             // Each flame offset is its orb's offset moved by (-5, -19) in unscaled units, so every
             // flame stays tied to its orb. Orbs and flames must keep the same order and count.
             Vector2[] orbFlameOffsets = new Vector2[]
