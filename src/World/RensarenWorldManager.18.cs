@@ -191,7 +191,7 @@ namespace RENSAREN.World
                 flowMgr.CameraCtrl.SetImmediateLookAt(
                     playerWorld + new Vector3(0, 34, -72), playerWorld + Vector3.up * 13f, 56f);
                 WorldCam = cam.GetComponent<RensarenWorldCamera>() ?? cam.gameObject.AddComponent<RensarenWorldCamera>();
-                WorldCam.Initialize(cam, _playerGo.transform, yawDeg);
+                WorldCam.Initialize(cam, _playerGo.transform, yawDeg + 180f);
             }
 
             yield return null;

@@ -566,7 +566,7 @@ namespace RENSAREN.World
                 // as the final argument.
                 flow.CameraCtrl.SetImmediateLookAt(spawn + new Vector3(0f, 34f, -72f), spawn + Vector3.up * 13f, 56f);
                 WorldCam = cam.GetComponent<RensarenWorldCamera>() ?? cam.gameObject.AddComponent<RensarenWorldCamera>();
-                WorldCam.Initialize(cam, _playerGo.transform, yawDeg);
+                WorldCam.Initialize(cam, _playerGo.transform, yawDeg + 180f);
             }
 
             SpawnCityNpcsAndGate(city);
@@ -739,7 +739,7 @@ namespace RENSAREN.World
             {
                 flow.CameraCtrl.SetImmediateLookAt(spawn + new Vector3(0f, 34f, -72f), spawn + Vector3.up * 13f, 56f);
                 WorldCam = cam.GetComponent<RensarenWorldCamera>() ?? cam.gameObject.AddComponent<RensarenWorldCamera>();
-                WorldCam.Initialize(cam, _playerGo.transform, yawDeg);
+                WorldCam.Initialize(cam, _playerGo.transform, yawDeg + 180f);
             }
 
             Status("Spawning city folk…", 0.55f);

@@ -13,8 +13,8 @@ namespace Rensaren.Tests
         /// <summary>Enters the world as a level 7 character of Trường An at full HP and MP (320 each), with more JSON fields.</summary>
         internal static GameSession Enter(string more = "") => EnterWorld(",\"hp\":320,\"maxHp\":320,\"mp\":320,\"maxMp\":320" + more);
 
-        /// <summary>A saved spot of the city (the town square is -400..400 × -400..440 around the origin).</summary>
-        private static string At(float x, float z) => $",\"hasWorldPos\":true,\"posX\":{x},\"posY\":0,\"posZ\":{z}";
+        /// <summary>A saved spot of the city, facing north (the town square is -400..400 × -400..440 around the origin).</summary>
+        private static string At(float x, float z) => $",\"hasWorldPos\":true,\"posX\":{x},\"posY\":0,\"posZ\":{z},\"yawDeg\":180";
 
         /// <summary>The HUD's map coordinates line, e.g. "X:-6540  Y:1656".</summary>
         private static string Coords(string screen) => Regex.Match(screen, "text \"(X:-?\\d+  Y:-?\\d+)\"").Groups[1].Value;

@@ -31,6 +31,9 @@ namespace Rensaren.Tests
         public void W2_CameraZoomMovesTheViewAndHomeResetsIt()
         {
             using var game = EnterWorld();
+            // Home right after entry keeps the view: the first NPC plate beside him stays.
+            string npc = Regex.Match(game.Run("screen"), "(?<=text \"Hero\" @\\d+,\\d+\\s+)text \"[^\"]+\"").Value;
+            Assert.Contains(npc, game.Run("key Home", "wait 1", "screen"));
             string plate = Regex.Match(game.Run("screen"), "text \"Hero\" @\\d+,\\d+").Value;
             Assert.DoesNotContain(plate, game.Run("key PageDown", "key PageDown", "key PageDown", "wait 1", "screen"));
             Assert.Contains(plate, game.Run("key Home", "wait 1", "screen"));

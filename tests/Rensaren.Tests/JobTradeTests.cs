@@ -24,7 +24,7 @@ namespace Rensaren.Tests
             // The gatekeeper (walked to from his pin on the city map) sends the caravan on to Constantinople.
             game.Run("click BtnClose", "click BtnClose", "click BtnClose");
             var pin = Regex.Match(game.Run("key M", "click BtnMapCityDetail", "screen"), "button Pin_NPC_CH_GATEKEEPER \"\" @(\\d+),(\\d+)");
-            game.Run($"click {pin.Groups[1].Value} {int.Parse(pin.Groups[2].Value) - 13}", "key M", "wait 8");
+            game.Run($"click {pin.Groups[1].Value} {int.Parse(pin.Groups[2].Value) + 13}", "key M", "wait 8");
             var plate = game.Until("text \"Người Giữ Cổng Văn Lĩnh\" @(\\d+),(\\d+)");
             game.Run($"click {plate.Groups[1].Value} {int.Parse(plate.Groups[2].Value) - 80}");
             var link = game.Until("button TalkLink \"[^\"]*Constantinople[^\"]*\" @(\\d+),(\\d+)");

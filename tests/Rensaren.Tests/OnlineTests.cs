@@ -96,7 +96,7 @@ namespace Rensaren.Tests
             using var game = server.EnterWorld("an", "HeroA");
             // Out of town to the field of the wild wolves (level 1, 20 EXP each), then attack.
             for (int i = 0; i < 12; i++)
-                game.Run("click 1550 520", "wait 4");
+                game.Run("click 150 380", "wait 4");
             string screen = "";
             for (int i = 0; i < 8 && !screen.Contains("kinh nghiệm"); i++)
                 screen = game.Run("click BtnMainAttack", "wait 2", "screen");

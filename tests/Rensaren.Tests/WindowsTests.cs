@@ -20,11 +20,11 @@ namespace Rensaren.Tests
             return game.Run("screen");
         }
 
-        /// <summary>Walks to a point of the city map just south of the gatekeeper's pin, then talks to him.</summary>
+        /// <summary>Walks to a point of the city map just north of the gatekeeper's pin, then talks to him.</summary>
         private static string TalkToGatekeeper(GameSession game, string name)
         {
             var pin = Regex.Match(game.Run("key M", "click BtnMapCityDetail", "screen"), "button Pin_NPC_\\w+_GATEKEEPER \"\" @(\\d+),(\\d+)");
-            game.Run($"click {pin.Groups[1].Value} {int.Parse(pin.Groups[2].Value) - 13}", "key M", "wait 8");
+            game.Run($"click {pin.Groups[1].Value} {int.Parse(pin.Groups[2].Value) + 13}", "key M", "wait 8");
             return TalkTo(game, name);
         }
 
@@ -83,7 +83,7 @@ namespace Rensaren.Tests
         public void W11_NpcTalkStoreAndWarehouse()
         {
             using var game = EnterWorld(",\"inventory\":[{\"itemId\":111,\"count\":1},{\"itemId\":201,\"count\":5}]");
-            string talk = TalkTo(game, "Thợ Rèn Lão Mạc");
+            string talk = game.Run("key M", "click BtnMapCityDetail", "click Pin_NPC_CH_SMITH", "key M", "wait 8", "screen");
             Assert.Contains("text \"Vũ khí tốt, giáp chắc, giá phải chăng!\"", talk);
             Assert.Contains("button TalkLink \"▪ Kết thúc đối thoại.\"", talk);
             ClickLink(game, talk, "vũ khí và giáp");
@@ -96,7 +96,7 @@ namespace Rensaren.Tests
             ClickLink(game, game.Run("click BtnStoreTalk", "screen"), "thuốc và vật dụng");
             Assert.Contains("Đã mua Bình Sinh Lực (Nhỏ) x3", game.Run("click GDR_STORE_SLOT_100", "click GDR_MBS_EDIT_AMOUNT", "key Backspace", "key Backspace", "type 3", "click GDR_MBS_BTN_OK", "screen"));
             game.Run("key Escape", "key Escape");
-            // The storekeeper stands out of sight from the smith: her pin on the city map walks there and talks.
+            // The storekeeper too stands out of sight: her pin on the city map walks there and talks.
             ClickLink(game, game.Run("key M", "click BtnMapCityDetail", "click Pin_NPC_CH_STORAGE", "key M", "wait 8", "screen"), "Kho cá nhân");
             Assert.Contains("Kho Chứa (1/150)", game.Run("click BagSlot_0", "click BagSlot_0", "click BtnItemToNpc", "screen"));
             Assert.Contains("Kho Chứa (0/150)", game.Run("click WhSlot_0", "screen"));
