@@ -198,7 +198,7 @@ namespace RENSAREN.World
                             // The camera yaw is set and snapped together with the body rotation.
                             // Otherwise the camera would swing around from its old angle after the
                             // fade.
-                            WorldCam.YawDeg = yawDeg;
+                            WorldCam.YawDeg = yawDeg + 180f;
                             WorldCam.SnapNow();
                         }
                     }

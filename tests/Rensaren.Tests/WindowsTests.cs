@@ -149,6 +149,10 @@ namespace Rensaren.Tests
             game.Run("key Q", "click BtnNavNpc", "click RevPin_1");
             game.Until("Dịch Chuyển Ngược thành công tới Trường An!");
             Assert.Contains("text \"X:-6700  Y:1526\"", game.Run("screen"));
+            // Thoát kẹt warps him within the city; the camera lands behind him, as Home puts it (the plates in view match).
+            static string Plates(string screen) => Regex.Match(screen, "text \"Hero\" @\\d+,\\d+\\n(  text [^\\n]*\\n)+").Value;
+            string arrived = Plates(game.Run("key Escape", "click BtnSysHelp", "click HelpTab1", "click BtnSupUnstuck", "wait 0.1", "screen"));
+            Assert.Equal(Plates(game.Run("key Home", "wait 1", "screen")), arrived);
         }
 
         [Fact]
