@@ -557,6 +557,7 @@ namespace RENSAREN.World
             if (wm.Stats.IsDead) ShowDeathReviveModal();
             else HideDeathReviveModal();
             if (c != null) AppendChatLog($"Đã vào {c.name} (Cấp {wm.Stats.CharData.level}).");
+            _windows?.ReapplyOptionsToWorld();
         }
 
         public void RefreshZoneHeader()

@@ -331,6 +331,9 @@ namespace RENSAREN.World
             ApplyOptionStateToEngine(st, false);
         }
 
+        /// <summary>The world camera is made after the windows, so the applied options are put into effect again once the HUD is bound to a world.</summary>
+        public void ReapplyOptionsToWorld() => ApplyOptionStateToEngine(_optApplied, false);
+
         /// <summary>
         /// Keeps the player arrow on the open map and hides the waypoint pin once auto-run ends.
         /// </summary>

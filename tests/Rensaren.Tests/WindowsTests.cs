@@ -185,7 +185,7 @@ namespace Rensaren.Tests
                 Assert.Contains("text \"70%\"", audio);
                 game.Run("click BtnOptConfirm");
                 // The resolution picked lays the screen out on 1280 x 720, and is the window's at the next start.
-                menu = Regex.Match(game.Run("key Escape", "click BtnSysOption", "click OptMainTab_0", "click Combo_res", "click O_0", "click BtnOptConfirm", "screen"), "button TopBarV2_Menu .*").Value;
+                menu = Regex.Match(game.Run("key Escape", "click BtnSysOption", "click OptMainTab_0", "click Combo_res", "click O_0", "click ChkCam_1", "click BtnOptConfirm", "screen"), "button TopBarV2_Menu .*").Value;
                 Assert.DoesNotContain(menu, audio);
                 // Rebinding: the inventory goes on B.
                 game.Run("key Escape", "click BtnSysOption", "click OptMainTab_2", "click KeySlot_inv", "key B", "click BtnOptConfirm");
@@ -194,6 +194,11 @@ namespace Rensaren.Tests
             }
             using (var again = Enter(dataDir, "Hero"))
             {
+                // "Góc nhìn thứ 3" is in effect: the camera turns behind him on a walk to the screen's left, so a second such walk
+                // goes some 65° off the first (a free camera sends both the same way).
+                static System.Numerics.Vector2 At(string screen) { var m = Regex.Match(screen, "X:(-?\\d+)  Y:(-?\\d+)"); return new(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value)); }
+                System.Numerics.Vector2 start = At(again.Run("screen")), one = At(again.Run("click 200 373", "wait 4", "screen")), two = At(again.Run("click 200 373", "wait 4", "screen"));
+                Assert.True(System.Numerics.Vector2.Dot(System.Numerics.Vector2.Normalize(one - start), System.Numerics.Vector2.Normalize(two - one)) < 0.87f);
                 Assert.Contains("text \"70%\"", again.Run("key Escape", "click BtnSysOption", "click OptMainTab_1", "screen"));
                 string video = again.Run("click OptMainTab_0", "screen");
                 Assert.Contains("button Combo_res \"1280 x 720 (HD) ▾\"", video);
