@@ -6,6 +6,7 @@
 using System;
 using System.Globalization;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -25,9 +26,12 @@ namespace RENSAREN.GameServer
             var state = new GameServerState();
             WebApplication app = Create(int.Parse(args[0]), state);
             app.Start();
-            string line;
-            while ((line = Console.ReadLine()) != null)
-                Console.WriteLine(Command(state, line));
+            Task.Run(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                    Console.WriteLine(Command(state, line));
+            });
             app.WaitForShutdown();
         }
 
