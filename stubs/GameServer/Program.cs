@@ -64,6 +64,7 @@ namespace RENSAREN.GameServer
         {
             WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
             builder.WebHost.UseUrls("http://127.0.0.1:" + port);
+            builder.WebHost.UseShutdownTimeout(TimeSpan.Zero);
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             WebApplication app = builder.Build();
             var world = new WorldRelay(state);
