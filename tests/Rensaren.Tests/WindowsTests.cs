@@ -1,4 +1,5 @@
 using System.IO;
+using System.Numerics;
 using System.Text.RegularExpressions;
 using Xunit;
 using static Rensaren.Tests.GameSession;
@@ -200,9 +201,9 @@ namespace Rensaren.Tests
             {
                 // "Góc nhìn thứ 3" is in effect: the camera turns behind him on a walk to the screen's left, so a second such walk
                 // goes some 65° off the first (a free camera sends both the same way).
-                static System.Numerics.Vector2 At(string screen) { var m = Regex.Match(screen, "X:(-?\\d+)  Y:(-?\\d+)"); return new(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value)); }
-                System.Numerics.Vector2 start = At(again.Run("screen")), one = At(again.Run("click 200 373", "wait 4", "screen")), two = At(again.Run("click 200 373", "wait 4", "screen"));
-                Assert.True(System.Numerics.Vector2.Dot(System.Numerics.Vector2.Normalize(one - start), System.Numerics.Vector2.Normalize(two - one)) < 0.87f);
+                static Vector2 At(string screen) { var m = Regex.Match(screen, "X:(-?\\d+)  Y:(-?\\d+)"); return new(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value)); }
+                Vector2 start = At(again.Run("screen")), one = At(again.Run("click 200 373", "wait 4", "screen")), two = At(again.Run("click 200 373", "wait 4", "screen"));
+                Assert.True(Vector2.Dot(Vector2.Normalize(one - start), Vector2.Normalize(two - one)) < 0.87f);
                 Assert.Contains("text \"70%\"", again.Run("key Escape", "click BtnSysOption", "click OptMainTab_1", "screen"));
                 string video = again.Run("click OptMainTab_0", "screen");
                 Assert.Contains("button Combo_res \"1280 x 720 (HD) ▾\"", video);
