@@ -323,14 +323,20 @@ namespace RENSAREN.Core
             // Lets the next manifest access reload it through the path resolver.
             _manifestTried = false;
             _missingBundleWarned?.Clear();
-            // The maps are cleared but stay non-null, so a later EnsureBuilt returns early and
-            // does not refill them from the inspector lists.
+            // The maps are cleared and then rebuilt from the inspector lists; in-flight async
+            // opens and promotions are carried over into the rebuilt state.
             _spriteMap?.Clear();
             _sfxMap?.Clear();
             _musicMap?.Clear();
             _modelMap?.Clear();
             _mapMap?.Clear();
             _fxMap?.Clear();
+            var keepAsync = _pendingAsyncBundles;
+            var keepLz4 = _pendingLz4Upgrades;
+            _spriteMap = null;
+            EnsureBuilt();
+            if (keepAsync != null) _pendingAsyncBundles = keepAsync;
+            if (keepLz4 != null) _pendingLz4Upgrades = keepLz4;
         }
 
         // ------------------------------------------------------------------
