@@ -488,7 +488,8 @@ namespace RENSAREN.Core
             _avatarWingMeta = _avatarWingGo.GetComponent<RensarenModelMetadata>();
             // Legacy Animation is used. A component is added when the prefab has none, and it runs
             // while off screen so the wings keep moving.
-            _avatarWingAnim = _avatarWingGo.GetComponent<Animation>() ?? _avatarWingGo.AddComponent<Animation>();
+            _avatarWingAnim = _avatarWingGo.GetComponent<Animation>();
+            if (_avatarWingAnim == null) _avatarWingAnim = _avatarWingGo.AddComponent<Animation>();
             _avatarWingAnim.playAutomatically = false;
             _avatarWingAnim.animatePhysics = false;
             _avatarWingAnim.cullingType = AnimationCullingType.AlwaysAnimate;
