@@ -40,13 +40,12 @@ namespace RENSAREN.Core
             DisableAvatarSlot(_avatarFlagSmr);
 
             // Job type is read from both the resolved path and the item code, because a path built
-            // from the fallback table may differ from the code. Only thief is also checked against
-            // the code.
+            // from the fallback table may differ from the code.
             string path = bsr.ToLowerInvariant();
             string code = (def.code ?? "").ToUpperInvariant();
             bool isThief = path.Contains("thief") || code.Contains("_THIEF_");
-            bool isTrader = path.Contains("avatar_trader");
-            bool isHunter = path.Contains("avatar_hunter");
+            bool isTrader = path.Contains("avatar_trader") || code.Contains("_TRADER_");
+            bool isHunter = path.Contains("avatar_hunter") || code.Contains("_HUNTER_");
 
             // Each of these suits covers the whole body, so dress, hat, attach and wings are
             // hidden. Arms are hidden for thief and hunter, and hair for thief and trader. For
@@ -336,7 +335,8 @@ namespace RENSAREN.Core
                     GameObject childGo = existing != null ? existing.gameObject : new GameObject(childName);
                     if (existing == null) childGo.transform.SetParent(targetSmr.transform, false);
                     childGo.layer = targetSmr.gameObject.layer;
-                    targetChildSmr = childGo.GetComponent<SkinnedMeshRenderer>() ?? childGo.AddComponent<SkinnedMeshRenderer>();
+                    targetChildSmr = childGo.GetComponent<SkinnedMeshRenderer>();
+                    if (targetChildSmr == null) targetChildSmr = childGo.AddComponent<SkinnedMeshRenderer>();
                     // Set so the renderer is not culled by bounds taken from the unskinned mesh
                     // after retargeting to the character's bones.
                     targetChildSmr.updateWhenOffscreen = true;
@@ -439,7 +439,8 @@ namespace RENSAREN.Core
                     GameObject childGo = existing != null ? existing.gameObject : new GameObject(childName);
                     if (existing == null) childGo.transform.SetParent(targetSmr.transform, false);
                     childGo.layer = targetSmr.gameObject.layer;
-                    var childSmr = childGo.GetComponent<SkinnedMeshRenderer>() ?? childGo.AddComponent<SkinnedMeshRenderer>();
+                    var childSmr = childGo.GetComponent<SkinnedMeshRenderer>();
+                    if (childSmr == null) childSmr = childGo.AddComponent<SkinnedMeshRenderer>();
                     childSmr.updateWhenOffscreen = true;
                     ConfigureSingleArmorSmr(childSmr, sourceSmrs[i].sharedMesh, sourceSmrs[i].sharedMaterials, normalPush, itemHint);
                 }
