@@ -795,7 +795,8 @@ namespace RENSAREN.Core
             }
             if (_legacyAnim == null)
             {
-                _legacyAnim = _charRoot.GetComponent<Animation>() ?? _charRoot.AddComponent<Animation>();
+                _legacyAnim = _charRoot.GetComponent<Animation>();
+                if (_legacyAnim == null) _legacyAnim = _charRoot.AddComponent<Animation>();
                 _legacyAnim.playAutomatically = false;
                 _legacyAnim.animatePhysics = false;
                 // Always animating keeps bone positions current off-screen, which matters because
