@@ -263,7 +263,8 @@ namespace RENSAREN.Core
             GameObject go = existing != null ? existing.gameObject : new GameObject(slotName);
             if (existing == null) go.transform.SetParent(_charRoot.transform, false);
             go.layer = _charRoot.layer;
-            var smr  = go.GetComponent<SkinnedMeshRenderer>() ?? go.AddComponent<SkinnedMeshRenderer>();
+            var smr  = go.GetComponent<SkinnedMeshRenderer>();
+            if (smr == null) smr = go.AddComponent<SkinnedMeshRenderer>();
             if (_meta != null && _meta.skeletonBones != null)
             {
                 // Slot renderers share the body skeleton so armor meshes bound later deform with
