@@ -95,7 +95,7 @@ namespace RENSAREN.Core
 
             if (raw.EndsWith("/rensaren", StringComparison.OrdinalIgnoreCase))
             {
-                raw = raw.Substring(0, raw.Length - 4);
+                raw = raw.Substring(0, raw.Length - "/rensaren".Length);
             }
 
             return raw;

@@ -41,11 +41,11 @@ namespace Rensaren.Tests
             return JsonNode.Parse(http.PostAsync(Url + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
         }
 
-        public GameSession NewGame()
+        public GameSession NewGame(string apiPath = "")
         {
             string dataDir = GameSession.NewDataDir();
             Directory.CreateDirectory(dataDir);
-            File.WriteAllText(Path.Combine(dataDir, "patch_config.json"), $"{{\"gameServerApiUrl\":\"{Url}\",\"patchBaseUrl\":\"{Url}\"}}");
+            File.WriteAllText(Path.Combine(dataDir, "patch_config.json"), $"{{\"gameServerApiUrl\":\"{Url}{apiPath}\",\"patchBaseUrl\":\"{Url}\"}}");
             return new GameSession(dataDir);
         }
 

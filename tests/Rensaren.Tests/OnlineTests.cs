@@ -26,6 +26,14 @@ namespace Rensaren.Tests
         }
 
         [Fact]
+        public void O1_AServerAddressEndingInItsRensarenPathLogsIn()
+        {
+            using var server = new OnlineServer();
+            using var game = server.NewGame("/rensaren");
+            OnlineServer.Login(game, "an", "pw");
+        }
+
+        [Fact]
         public void O2_PlayersInOneCitySeeEachOtherAppearMoveAndChangeWeapon()
         {
             using var server = new OnlineServer();
