@@ -93,10 +93,10 @@ namespace RENSAREN.Core
             float botRaw = Mathf.Clamp01(safe.y / sh);
             float topRaw = Mathf.Clamp01(1f - (safe.y + safe.height) / sh);
 
-            float safeLeft = useConformX ? Mathf.Min(leftRaw, 0f) : 0f;
-            float safeRight = useConformX ? Mathf.Min(rightRaw, 0f) : 0f;
-            float safeBottom = useConformY ? Mathf.Min(botRaw, 0f) : 0f;
-            float safeTop = useConformY ? Mathf.Min(topRaw, 0f) : 0f;
+            float safeLeft = useConformX ? Mathf.Max(leftRaw, 0f) : 0f;
+            float safeRight = useConformX ? Mathf.Max(rightRaw, 0f) : 0f;
+            float safeBottom = useConformY ? Mathf.Max(botRaw, 0f) : 0f;
+            float safeTop = useConformY ? Mathf.Max(topRaw, 0f) : 0f;
 
             minX = safeLeft;
             maxX = 1f - safeRight;
