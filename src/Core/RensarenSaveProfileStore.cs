@@ -108,6 +108,13 @@ namespace RENSAREN.Core
                 // A read or parse failure is logged and an empty store is returned rather than
                 // throwing at startup.
                 Debug.LogWarning("RensarenSaveProfileStore load fallback: " + e.Message);
+                try
+                {
+                    // The unreadable file is kept aside so the next save does not erase it.
+                    if (File.Exists(SavePath))
+                        File.Copy(SavePath, SavePath + "." + DateTime.UtcNow.Ticks + ".bak", false);
+                }
+                catch { }
             }
 
             return new RensarenSaveAccountStore();
@@ -182,8 +189,8 @@ namespace RENSAREN.Core
                 bool startFlush = false;
                 lock (_diskWriteLock)
                 {
-                    // Only the newest pending JSON is kept. Saves that arrive while a write is
-                    // running overwrite earlier pending ones, so bursts of saves collapse into one
+                    // Only the newest pending JSON is kept. Saves that arrive before the flusher
+                    // picks it up overwrite earlier pending ones, so bursts of saves collapse into one
                     // or two writes.
                     _pendingPath = path;
                     _pendingJson = json;
@@ -275,13 +282,13 @@ namespace RENSAREN.Core
                     path = _pendingPath;
                     json = _pendingJson;
                     _pendingJson = null;
+                    try
+                    {
+                        // Write errors are swallowed so that the loop keeps draining the queue.
+                        WriteAtomic(path, json);
+                    }
+                    catch { }
                 }
-                try
-                {
-                    // Write errors are swallowed so that the loop keeps draining the queue.
-                    WriteAtomic(path, json);
-                }
-                catch { }
             }
         }
 
@@ -292,7 +299,7 @@ namespace RENSAREN.Core
             string tmp = path + ".tmp";
             File.WriteAllText(tmp, json);
             if (File.Exists(path))
-                File.Copy(tmp, path, true);
+                File.Replace(tmp, path, null);
             else
                 File.Move(tmp, path);
             try
@@ -394,7 +401,8 @@ namespace RENSAREN.Core
                 try
                 {
                     // The store is written straight to disk here, outside the save queue.
-                    File.WriteAllText(SavePath, JsonUtility.ToJson(store, true));
+                    lock (_diskWriteLock)
+                        WriteAtomic(SavePath, JsonUtility.ToJson(store, true));
                 }
                 catch { }
             }

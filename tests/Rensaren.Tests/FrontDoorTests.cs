@@ -56,6 +56,18 @@ namespace Rensaren.Tests
         }
 
         [Fact]
+        public void F2_AProfileThatCannotBeReadIsKeptWhenTheLoginSaves()
+        {
+            var dataDir = NewProfile(Character("Hero"));
+            string file = Path.Combine(Path.GetDirectoryName(dataDir), "RENSAREN Mobile 3D Preview", "rensaren_profiles.json");
+            string cut = File.ReadAllText(file)[..^10];
+            File.WriteAllText(file, cut);
+            using (var game = new GameSession(dataDir))
+                ToCharSelect(game);
+            Assert.Equal(cut, File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(file), "*.bak"))));
+        }
+
+        [Fact]
         public void F3_ChosenServerIsSavedAndFiltersCharacters()
         {
             var dataDir = NewProfile(Character("Tay"), Character("Dong", server: "Bạch Hổ"));
