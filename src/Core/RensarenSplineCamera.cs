@@ -198,6 +198,7 @@ namespace RENSAREN.Core
             _frames.Clear();
             if (keyframes == null || keyframes.Count < 2)
             {
+                _playingSpline = false;
                 onComplete?.Invoke();
                 return;
             }
