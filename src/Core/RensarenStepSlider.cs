@@ -148,10 +148,10 @@ namespace RENSAREN.Core
             {
                 bool hideDigits = _thumb == null;
                 // The counter shows only when there is no thumb and the range has more than one
-                // value. It adds 1 to Value rather than subtracting MinValue, so with min 0, max 4
+                // value. It counts from MinValue starting at 1, so with min 0, max 4
                 // and value 2 it reads "3 / 5".
                 _label.text = hideDigits && MaxValue > MinValue
-                    ? $"{Value + 1} / {MaxValue - MinValue + 1}"
+                    ? $"{Value - MinValue + 1} / {MaxValue - MinValue + 1}"
                     : "";
                 _label.color = _interactable ? new Color(0.95f, 0.88f, 0.68f, 1f) : new Color(0.5f, 0.5f, 0.5f, 0.6f);
             }
