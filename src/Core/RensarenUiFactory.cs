@@ -166,7 +166,9 @@ namespace RENSAREN.Core
             var go = t.gameObject;
             // An existing Outline is reused instead of stacking a second one when the style is
             // reapplied.
-            var outline = go.GetComponent<Outline>() ?? go.AddComponent<Outline>();
+            var outline = go.GetComponent<Outline>();
+            if (outline == null)
+                outline = go.AddComponent<Outline>();
             outline.effectColor = new Color(0f, 0f, 0f, 0.94f);
             outline.effectDistance = new Vector2(1.05f, -1.05f);
             // Outline derives from Shadow, so the type check keeps the outline and removes only a
