@@ -2920,7 +2920,6 @@ namespace RENSAREN.Core
                 for (int i = ch.inventory.Count - 1; i >= maxCap; i--)
                 {
                     var overflow = ch.inventory[i];
-                    ch.inventory.RemoveAt(i);
                     if (overflow != null)
                     {
                         var def = GetItem(overflow.itemId);
@@ -2930,12 +2929,15 @@ namespace RENSAREN.Core
                             if (exist != null)
                             {
                                 exist.count += Mathf.Max(1, overflow.count);
+                                ch.inventory.RemoveAt(i);
                                 continue;
                             }
                         }
-                        if (ch.storageItems.Count < 150)
-                            ch.storageItems.Add(overflow);
+                        if (ch.storageItems.Count >= 150)
+                            continue;
+                        ch.storageItems.Add(overflow);
                     }
+                    ch.inventory.RemoveAt(i);
                 }
             }
         }
@@ -2944,7 +2946,8 @@ namespace RENSAREN.Core
         /// For Europe characters only. The first armor piece with typeId3 9-11 sets the class;
         /// pieces of the other side (robe versus non-robe) are unequipped, and a weapon
         /// incompatible with that class is replaced by an active-degree A_RARE weapon. The chest is
-        /// read first, so it usually sets the class and is never removed itself.
+        /// read first, so it usually sets the class and is never removed itself. A piece with no
+        /// room left in the bag or storage stays on.
         /// </summary>
         private void SanitizeEuArmorWeaponCompatibility(RensarenSavedCharacter ch)
         {
@@ -2985,6 +2988,8 @@ namespace RENSAREN.Core
                     ch.inventory.Add(new RensarenInvItemEntry { itemId = id, count = 1, whitePct = 60 });
                 else if (ch.storageItems != null && ch.storageItems.Count < 150)
                     ch.storageItems.Add(new RensarenInvItemEntry { itemId = id, count = 1, whitePct = 60 });
+                else
+                    return id;
                 
                 ch.equippedMeta?.RemoveAll(m => string.Equals(m.slotKey, slotKey, StringComparison.OrdinalIgnoreCase));
                 return 0;
@@ -3015,6 +3020,8 @@ namespace RENSAREN.Core
                     ch.inventory.Add(invEntry);
                 else if (ch.storageItems != null && ch.storageItems.Count < 150)
                     ch.storageItems.Add(invEntry);
+                else
+                    return;
 
                 // Equip a matching EU weapon of the active max degree (A_RARE)
                 string dirtyDeg = string.Format("{0:00}", ActiveMaxDegree);
@@ -3040,8 +3047,15 @@ namespace RENSAREN.Core
                             ch.inventory.Add(shieldEntry);
                         else if (ch.storageItems != null && ch.storageItems.Count < 150)
                             ch.storageItems.Add(shieldEntry);
+                        else
+                            return;
                         ch.shieldId = 0;
                     }
+                }
+                else
+                {
+                    ch.inventory.Remove(invEntry);
+                    ch.storageItems?.Remove(invEntry);
                 }
             }
         }
