@@ -1344,7 +1344,8 @@ namespace RENSAREN.Outer
         /// </summary>
         private static void BindHoldEvents(GameObject target, Action<bool> setHeld)
         {
-            var trig = target.GetComponent<EventTrigger>() ?? target.AddComponent<EventTrigger>();
+            var trig = target.GetComponent<EventTrigger>();
+            if (trig == null) trig = target.AddComponent<EventTrigger>();
             AddTrig(trig, EventTriggerType.PointerDown,   () => setHeld(true) );
             AddTrig(trig, EventTriggerType.PointerUp,     () => setHeld(false));
             AddTrig(trig, EventTriggerType.PointerExit,   () => setHeld(false));
