@@ -55,9 +55,11 @@ namespace RENSAREN.World
                 var tex = RensarenVfxPlayer.ResolveVfxTex(sk.hitTex)
                           ?? RensarenVfxPlayer.ResolveVfxTex("vfx/eu_multi_shine")
                           ?? RensarenVfxPlayer.GetSoftGlowTexture();
-                sr.material = RensarenEfpRuntime.MakeEfpMaterial(tex, col, additive: true);
+                var sparkMat = RensarenEfpRuntime.MakeEfpMaterial(tex, col, additive: true);
+                sr.material = sparkMat;
                 spark.AddComponent<RensarenBillboardFaceCamera>();
                 spark.AddComponent<RensarenTimedExpandFade>().Init(0.32f, 0.7f, 1.4f);
+                if (sr.sharedMaterial != sparkMat) Destroy(sparkMat);
                 // single spark per beat is plenty — the aura stays understated
                 break;
             }
@@ -102,6 +104,11 @@ namespace RENSAREN.World
                 // shows before it fades.
                 _initAlpha = Mathf.Max(0.45f, _mat.color.a);
             }
+        }
+
+        void OnDestroy()
+        {
+            if (_mat != null) Destroy(_mat);
         }
 
         void Update()
