@@ -287,6 +287,7 @@ namespace RENSAREN.World
         {
             var ch = _stats?.CharData;
             if (ch == null || ch.activeAttackPetItemId <= 0) return false;
+            if (AttackPetDead) return false;
             SyncAttackPetHpBounds(ch);
             if (AttackPetCurrentHp >= AttackPetMaxHp) return false;
             AttackPetCurrentHp = Mathf.Min(AttackPetMaxHp, AttackPetCurrentHp + Mathf.Max(1, amount));
@@ -1278,7 +1279,8 @@ namespace RENSAREN.World
             // Reuses an existing enhancer if the prefab already has one. The seed is a
             // per-instance value from 0 to about 6.26 (255 * 0.02454, roughly 2π), so that
             // duplicate pets don't animate in lockstep.
-            var actorEnh = actor.go.GetComponent<RensarenMobGraphicsEnhancer>() ?? actor.go.AddComponent<RensarenMobGraphicsEnhancer>();
+            var actorEnh = actor.go.GetComponent<RensarenMobGraphicsEnhancer>();
+            if (actorEnh == null) actorEnh = actor.go.AddComponent<RensarenMobGraphicsEnhancer>();
             actorEnh.Initialize(def.code ?? actor.go.name, false,
                 RensarenMobGraphicsEnhancer.ShouldHaveVolumetricFur(def.code) || RensarenMobGraphicsEnhancer.ShouldHaveVolumetricFur(bsrPath),
                 (actor.go.GetHashCode() & 255) * 0.02454f, 15f);
@@ -1442,7 +1444,8 @@ namespace RENSAREN.World
             // player without per-frame code. Only its animation and the rider offset are updated.
             _mountGo = Instantiate(prefab, transform);
             EnhanceCosModelClarity(_mountGo);
-            var mountEnh = _mountGo.GetComponent<RensarenMobGraphicsEnhancer>() ?? _mountGo.AddComponent<RensarenMobGraphicsEnhancer>();
+            var mountEnh = _mountGo.GetComponent<RensarenMobGraphicsEnhancer>();
+            if (mountEnh == null) mountEnh = _mountGo.AddComponent<RensarenMobGraphicsEnhancer>();
             mountEnh.Initialize(def.code ?? _mountGo.name, false,
                 RensarenMobGraphicsEnhancer.ShouldHaveVolumetricFur(def.code) || RensarenMobGraphicsEnhancer.ShouldHaveVolumetricFur(bsrPath),
                 (_mountGo.GetHashCode() & 255) * 0.02454f, 18f);
@@ -1516,7 +1519,8 @@ namespace RENSAREN.World
 
         private static Animation SetupCosAnimation(GameObject go, RensarenModelMetadata meta)
         {
-            var anim = go.GetComponent<Animation>() ?? go.AddComponent<Animation>();
+            var anim = go.GetComponent<Animation>();
+            if (anim == null) anim = go.AddComponent<Animation>();
             anim.playAutomatically = false;
             anim.animatePhysics = false;
             // AlwaysAnimate keeps the mount's saddle bone moving even when the model is off
@@ -2443,7 +2447,7 @@ namespace RENSAREN.World
                     bool whiteWolfHit = u.Contains("WHITEWOLF");
                     int hitLvl = GetEffectiveAttackPetLevel(ch);
                     int hitHgp = ch != null ? ch.petHgp : 1000;
-                    RensarenCosAuthenticStats hitStats = ComputeAuthenticStats(def, hitLvl, hitHgp);
+                    RensarenCosAuthenticStats hitStats = ComputeAuthenticStats(def, hitLvl, hitHgp, 28, ch);
                     // Float Random.Range includes both ends, so with min 12 and max 16 the base
                     // lies between 12 and 17. The +1 also keeps the range non-empty when min
                     // equals max.
