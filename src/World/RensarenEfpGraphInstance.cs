@@ -1715,6 +1715,21 @@ namespace RENSAREN.World
             UpdateVisuals(_elapsed);
         }
 
+        /// <summary>Releases the runtime materials created for each item.</summary>
+        private void OnDestroy()
+        {
+            for (int i = 0; i < _items.Count; i++)
+            {
+                var it = _items[i];
+                if (it == null)
+                    continue;
+                if (it.mat != null)
+                    Destroy(it.mat);
+                if (it.coreMat != null)
+                    Destroy(it.coreMat);
+            }
+        }
+
         /// <summary>
         /// Global alpha multiplier: fade-in, times either the manual fade-out or the configured
         /// fade-out. Example: fade-in 0.5 s at t = 0.25 gives 0.5. With a manual fade started at
