@@ -39,7 +39,7 @@ namespace RENSAREN.World
             Vector3 scr = cam.WorldToScreenPoint(_worldOrigin + Vector3.up * rise);
             // Points at or behind the camera plane project to wrong screen spots, so the number is
             // hidden; it is only hidden, and is destroyed once its life ends.
-            if (scr.z <= 0.1f) { gameObject.SetActive(false); return; }
+            if (scr.z <= 0.1f) { if (_cg != null) _cg.alpha = 0f; return; }
             transform.position = new Vector3(scr.x + _jitterX, scr.y, 0);
             float sc;
             // Pops from 0.55 to peak scale in 0.08 s, then settles to 1 by 0.18 s.
@@ -86,7 +86,7 @@ namespace RENSAREN.World
             // Rises at a steady 14 units per second.
             Vector3 w = _worldOrigin + Vector3.up * (_elapsed * 14f);
             Vector3 scr = cam.WorldToScreenPoint(w);
-            if (scr.z <= 0.1f) { gameObject.SetActive(false); return; }
+            if (scr.z <= 0.1f) { Text ht = GetComponent<Text>(); if (ht != null) { Color hc = ht.color; hc.a = 0f; ht.color = hc; } return; }
             transform.position = new Vector3(scr.x, scr.y, 0);
             Text t = GetComponent<Text>();
             if (t != null)

@@ -79,6 +79,19 @@ namespace Rensaren.Tests
         }
 
         [Fact]
+        public void W21_ADamageNumberStruckBehindTheCameraShowsOnceTheCameraTurnsToIt()
+        {
+            // East of the wolves with a bow, the camera zoomed in west of the player and looking
+            // east: the wolf shot lies behind the camera until Home turns the camera behind the
+            // player, towards the wolf, while the felling shot's number still floats.
+            using var game = EnterWorld(",\"level\":20,\"strPoints\":60,\"weaponId\":104,\"hasWorldPos\":true,\"posX\":1050,\"posY\":0,\"posZ\":300,\"yawDeg\":270");
+            game.Run("scroll 960 700 3", "click BtnMainAttack");
+            game.Until("Bạn nhận được \\d+ điểm kinh nghiệm", 10f);
+            game.Run("key Home");
+            game.Until("text \"(CHÍ MẠNG )?-\\d+\" @", 0.5f);
+        }
+
+        [Fact]
         public void W22_AMinimapClickEastOfThePlayerWalksThere()
         {
             using var game = EnterWorld();
