@@ -284,6 +284,10 @@ namespace RENSAREN.World
                     rowBox.gameObject.AddComponent<Button>().onClick.AddListener(delegate
                     {
                         RensarenAudioManager.Instance?.PlayUiClick();
+                        // Selecting rebuilds the rows, so the second click of a double-click lands on
+                        // the new row of the same room; within 0.3 s, the double-click time, it joins.
+                        if (_ptmSelectedRoomId == capturedRoom.roomId) { if (Time.unscaledTime - _ptmRowClickTime < 0.3f) JoinPartyRoomInternal(capturedRoom, ch); return; }
+                        _ptmRowClickTime = Time.unscaledTime;
                         _ptmSelectedRoomId = capturedRoom.roomId;
                         RefreshPartyMatch();
                     });

@@ -244,6 +244,7 @@ namespace RENSAREN.World
         private bool _partySetupDraftAllowInv;
         private int _nextPartyRoomId = 1000;
         private int _ptmSelectedRoomId = -1;
+        private float _ptmRowClickTime;
         private int _ptmPage;
         private int _ptmModal; // 0 = Normal List, 1 = Search Modal, 2 = Register Modal
         private bool _ptmModalModifyMode;
