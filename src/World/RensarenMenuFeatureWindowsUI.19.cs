@@ -298,9 +298,9 @@ namespace RENSAREN.World
 
                 var btnCollect = MakePk2Btn(sP3, "BtnCollectTax", new Vector2(294, -37), new Vector2(88, 24), "Thu thuế", () =>
                 {
-                    // Collection requires the character to exist and to hold at least 5,000,000
-                    // gold.
-                    bool canCollect = ch != null && ch.gold >= 5000000L;
+                    // Collection requires the character to exist and to belong to the guild that
+                    // holds this fortress.
+                    bool canCollect = ch != null && clFort < n && !string.IsNullOrEmpty(ch.guildName) && forts[clFort].ownerGuild == ch.guildName;
                     if (!canCollect)
                     {
                         ShowToast("<color=#ff6666>[Hệ thống] Bạn không đủ điều kiện thu thuế (Yêu cầu cấp bậc Thành chủ/Bang phó quản lý).</color>");

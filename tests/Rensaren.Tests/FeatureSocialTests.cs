@@ -9,7 +9,7 @@ namespace Rensaren.Tests
         public void W15_PartyGuildAcademyRankingCommunityMailboxFortressTradeAndCollection()
         {
             string dataDir = GameSession.NewProfile(GameSession.Character("Hero", ",\"level\":30,\"gold\":400000,\"inventory\":[{\"itemId\":101}]"),
-                GameSession.Character("Alt", ",\"level\":10"));
+                GameSession.Character("Alt", ",\"level\":10,\"gold\":5000000"));
             using (var game = GameSession.Enter(dataDir, "Hero"))
             {
                 Assert.Contains("Đã gia nhập Tổ đội [Train Lăng Tần Thủy Hoàng", game.Run("key E", "click Row_0", "click BtnJoin", "screen"));
@@ -41,7 +41,12 @@ namespace Rensaren.Tests
                 Assert.Contains("Không thể di chuyển khi đang mở Gian hàng!", game.Run("key I", "click 1300 600", "key W", "screen"));
             }
             using (var alt = GameSession.Enter(dataDir, "Alt"))
+            {
                 Assert.Contains("Hen gap", alt.Run("click BtnHudMailbox", "screen"));
+                // Gold gives no right to a fortress's tax: only its holding guild collects it.
+                Assert.Contains("Bạn không đủ điều kiện thu thuế", alt.Run("key Escape", "click TopBarV2_Menu", "click Row_fn_fortress",
+                    "click FTab2", "click BtnCollectTax", "screen"));
+            }
         }
     }
 }
