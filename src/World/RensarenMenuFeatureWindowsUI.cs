@@ -372,10 +372,10 @@ namespace RENSAREN.World
             string playerCityName = wm?.CurrentCity?.name ?? "Hòa Điền";
             Vector3 playerPos = wm?.PlayerCtrl != null ? wm.PlayerCtrl.transform.position : Vector3.zero;
             
-            // A room bound to a city other than the player's is treated as a separate area.
+            // Unless gathering, a room bound to a city other than the player's is treated as a separate area.
             // Offsets there are stored raw, without playerPos, because the player is not in that
             // space.
-            bool isDungeon = !string.IsNullOrEmpty(room.city) && !string.Equals(room.city, playerCityName, StringComparison.OrdinalIgnoreCase);
+            bool isDungeon = !forceResetAll && !string.IsNullOrEmpty(room.city) && !string.Equals(room.city, playerCityName, StringComparison.OrdinalIgnoreCase);
             
             int counter = 0;
             for (int i = 0; i < room.members.Count; i++)

@@ -17,6 +17,9 @@ namespace Rensaren.Tests
                 Assert.Contains("[SeraCleric] đã gia nhập Tổ đội (8/8)!", full);
                 Assert.Contains("Tổ đội này đã đủ 8/8 thành viên!", full);
                 Assert.Contains("Bạn chưa tham gia Tổ đội nào.", game.Run("click BtnPtLeave", "screen"));
+                // Gathering a party of another city brings its members beside the player.
+                Assert.Contains("button PtMem_0 \"★ ThiênSát_EU  Lv.80 Chiến Binh\"", game.Run("key Escape", "key E", "click Row_2", "click BtnJoin",
+                    "key Escape", "key P", "click BtnPtGather", "screen"));
 
                 Assert.Contains("Cần 500,000 Vàng để lập Bang hội!", game.Run("key Escape", "key U", "click BtnCreateGuild", "screen"));
                 Assert.Contains("TânThủ_TrườngAn  (Cấp 32)", game.Run("key Escape", "key L", "screen"));
