@@ -539,6 +539,7 @@ namespace RENSAREN.World
                 else
                     p.y = RensarenWorldManager.SampleTerrainY(p, p.y);
                 _homePos = p;
+                CurrentHp = Mathf.Max(25, EffectiveMaxHp);
                 var city = RensarenWorldManager.Instance?.CurrentCity;
                 if (city != null)
                 {
