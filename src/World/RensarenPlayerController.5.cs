@@ -210,12 +210,13 @@ namespace RENSAREN.World
             var wm = RensarenWorldManager.Instance;
             if (wm == null) return;
 
+            float startDist = anchorCenter.HasValue ? float.MaxValue : searchRadius;
             RensarenMonsterAI bestEngaged = null;
-            float bestDistEngaged = searchRadius;
+            float bestDistEngaged = startDist;
             RensarenMonsterAI bestCombatPillarWhenWhitelist = null;
-            float distBestWhitelistPillar = searchRadius;
+            float distBestWhitelistPillar = startDist;
             RensarenMonsterAI bestAny = null;
-            float bestDist = searchRadius;
+            float bestDist = startDist;
 
             bool wantPillarWhitelist = IsCombatAssistActive && Stats?.CharData != null && Stats.CharData.autoHuntAttackPillars;
 
@@ -263,9 +264,9 @@ namespace RENSAREN.World
             }
 
             // The order of priority is a boss, pillar or dimension mob when the whitelist is
-            // wanted, then the nearest engaged mob, then the nearest mob of any kind. Each best
-            // distance starts at searchRadius, so a mob only counts when it is strictly inside the
-            // radius.
+            // wanted, then the nearest engaged mob, then the nearest mob of any kind. Without an
+            // anchor, each best distance starts at searchRadius, so a mob only counts when it is
+            // strictly inside the radius.
             RensarenMonsterAI target = bestCombatPillarWhenWhitelist != null ? bestCombatPillarWhenWhitelist
                 : bestEngaged != null ? bestEngaged : bestAny;
             if (target != null)
