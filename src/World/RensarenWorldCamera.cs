@@ -30,6 +30,7 @@ namespace RENSAREN.World
         private float _curBoom = 78f;
         private bool _orbitDragging;
         private int _touchOrbitFingerId = -1;
+        private readonly System.Collections.Generic.HashSet<int> _uiTouchIds = new System.Collections.Generic.HashSet<int>();
         private float _shakeTimer;
         private float _shakeDuration;
         private float _shakeAmp;
@@ -163,8 +164,8 @@ namespace RENSAREN.World
                         ResetView();
                 }
             }
-            // This runs every frame, so top-down mode forces 44 even after touch or ResetView
-            // changes the pitch.
+            // This runs every frame, so top-down mode forces 44 even after ResetView changes the
+            // pitch.
             if (ViewMode == 2)
                 PitchDeg = 44f;
             else if (ViewMode == 1 && !_orbitDragging && Target != null)
@@ -212,11 +213,15 @@ namespace RENSAREN.World
 
             foreach (var t in touchscreen.touches)
             {
-                if (!t.press.isPressed) continue;
                 int tid = t.touchId.ReadValue();
+                if (!t.press.isPressed) { _uiTouchIds.Remove(tid); continue; }
+                if (_uiTouchIds.Contains(tid)) continue;
                 if (t.phase.ReadValue() == UnityEngine.InputSystem.TouchPhase.Began &&
                     EventSystem.current != null && EventSystem.current.IsPointerOverGameObject(tid))
+                {
+                    _uiTouchIds.Add(tid);
                     continue;
+                }
                 // Only the first two pressed touches count, and touches that began over UI are
                 // left out. Two fingers pinch-zoom; one finger orbits.
                 if (t0 == null) { t0 = t; continue; }
@@ -261,7 +266,8 @@ namespace RENSAREN.World
                 {
                     var delta = t0.delta.ReadValue();
                     YawDeg += delta.x * 0.28f;
-                    PitchDeg = Mathf.Clamp(PitchDeg - delta.y * 0.22f, -8f, 68f);
+                    if (ViewMode != 2)
+                        PitchDeg = Mathf.Clamp(PitchDeg - delta.y * 0.22f, -8f, 68f);
                 }
                 return;
             }
