@@ -402,7 +402,8 @@ namespace RENSAREN.World
         public void AppendRemoteChat(int channel, string sender, string guildName, string text)
         {
             if (string.IsNullOrWhiteSpace(text)) return;
-            string name = string.IsNullOrWhiteSpace(sender) ? "Lữ Khách" : sender;
+            string name = string.IsNullOrWhiteSpace(sender) ? "Lữ Khách" : EscapeChatMarkup(sender);
+            text = EscapeChatMarkup(text);
 
             // Unknown channel ids are shown as general chat rather than dropped.
             switch (channel)
@@ -417,6 +418,12 @@ namespace RENSAREN.World
                     AppendChatEntry("all", "none", "<color=#d8f3ff><b>" + name + ":</b> " + text + "</color>", isPlayerChat: true);
                     break;
             }
+        }
+
+        // A zero-width space after each '<' keeps text from other players from forming rich-text tags.
+        internal static string EscapeChatMarkup(string s)
+        {
+            return string.IsNullOrEmpty(s) ? s : s.Replace("<", "<\u200B");
         }
 
         /// <summary>
