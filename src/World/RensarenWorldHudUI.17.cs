@@ -118,8 +118,7 @@ namespace RENSAREN.World
             var titleGo = new GameObject("Title");
             titleGo.transform.SetParent(titleRow.transform, false);
             // Because the row does not control child width (childControlWidth false), the title's
-            // width comes from its own ContentSizeFitter or the preferredWidth cap set in
-            // ShowHoverTooltip.
+            // width comes from its own ContentSizeFitter or the width cap set in ShowHoverTooltip.
             titleGo.AddComponent<LayoutElement>().flexibleWidth = 1f;
             _tooltipTitleText = titleGo.AddComponent<Text>();
             _tooltipTitleText.font = _font;
@@ -202,12 +201,13 @@ namespace RENSAREN.World
                 // would never be detected.
                 le.preferredWidth = -1f; // preferredWidth <0 = không ép
                 // When a title is wider than the cap, the fitter stops driving the width and the
-                // LayoutElement pins it to titleW. The text then wraps, since horizontalOverflow
-                // is Wrap. Shorter titles keep their natural width.
+                // width is pinned to titleW. The text then wraps, since horizontalOverflow is
+                // Wrap. Shorter titles keep their natural width.
                 if (_tooltipTitleText.preferredWidth > titleW)
                 {
                     if (fit != null) fit.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
                     le.preferredWidth = titleW;
+                    _tooltipTitleText.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, titleW);
                 }
                 else if (fit != null)
                 {

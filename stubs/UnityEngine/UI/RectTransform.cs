@@ -90,6 +90,10 @@ namespace UnityEngine
             return AnchorReference(parentRect) + _anchoredPosition;
         }
 
+        public enum Axis { Horizontal, Vertical }
+
+        public void SetSizeWithCurrentAnchors(Axis axis, float size) => SetSizeWithCurrentAnchors((int)axis, size);
+
         internal void SetSizeWithCurrentAnchors(int axis, float size)
         {
             Vector2 sd = _sizeDelta;
