@@ -475,8 +475,8 @@ namespace RENSAREN.World
         {
             // The layout flag and mobile HUD are set on every call, then the quick bar is rebuilt
             // to match the current layout.
-            IsMobileLayout = true;
-            _mobileHudGo?.SetActive(true);
+            IsMobileLayout = mobile;
+            _mobileHudGo?.SetActive(mobile);
             RefreshQuickBar();
         }
 
