@@ -217,7 +217,7 @@ namespace RENSAREN.World
             }
 
             // Cân bằng nguyên tố & tỉ lệ
-            int deg = Mathf.Clamp(form.degree > 0 ? form.degree : tDef.degree, 1, QuickSlotsPerPage);
+            int deg = Mathf.Clamp(form.degree > 0 ? form.degree : tDef.degree, 1, 15);
             string eEarthCode = $"ITEM_ETC_ARCHEMY_ELEMENT_EARTH_{deg:00}";
             string eWaterCode = $"ITEM_ETC_ARCHEMY_ELEMENT_WATER_{deg:00}";
             string eFireCode = $"ITEM_ETC_ARCHEMY_ELEMENT_FIRE_{deg:00}";
