@@ -181,7 +181,8 @@ namespace RENSAREN.World
                     PlayerCtrl.ClearTarget();
                 }
 
-                CompanionCtrl = _playerGo.GetComponent<RensarenCompanionController>() ?? _playerGo.AddComponent<RensarenCompanionController>();
+                CompanionCtrl = _playerGo.GetComponent<RensarenCompanionController>();
+                if (CompanionCtrl == null) CompanionCtrl = _playerGo.AddComponent<RensarenCompanionController>();
                 CompanionCtrl.Initialize(PlayerCtrl, Stats, asm);
             }
 
@@ -190,7 +191,8 @@ namespace RENSAREN.World
             {
                 flowMgr.CameraCtrl.SetImmediateLookAt(
                     playerWorld + new Vector3(0, 34, -72), playerWorld + Vector3.up * 13f, 56f);
-                WorldCam = cam.GetComponent<RensarenWorldCamera>() ?? cam.gameObject.AddComponent<RensarenWorldCamera>();
+                WorldCam = cam.GetComponent<RensarenWorldCamera>();
+                if (WorldCam == null) WorldCam = cam.gameObject.AddComponent<RensarenWorldCamera>();
                 WorldCam.Initialize(cam, _playerGo.transform, yawDeg + 180f);
             }
 
@@ -226,13 +228,15 @@ namespace RENSAREN.World
 
             if (JobTrade == null)
             {
-                JobTrade = gameObject.GetComponent<RensarenJobTradeSystem>() ?? gameObject.AddComponent<RensarenJobTradeSystem>();
+                JobTrade = gameObject.GetComponent<RensarenJobTradeSystem>();
+                if (JobTrade == null) JobTrade = gameObject.AddComponent<RensarenJobTradeSystem>();
             }
             JobTrade.Bind(this);
 
             if (RemotePlayers == null)
             {
-                RemotePlayers = gameObject.GetComponent<RensarenRemotePlayerManager>() ?? gameObject.AddComponent<RensarenRemotePlayerManager>();
+                RemotePlayers = gameObject.GetComponent<RensarenRemotePlayerManager>();
+                if (RemotePlayers == null) RemotePlayers = gameObject.AddComponent<RensarenRemotePlayerManager>();
             }
             RemotePlayers.Bind(this);
 
@@ -260,7 +264,7 @@ namespace RENSAREN.World
                 if (!string.IsNullOrEmpty(arrivalToast))
                     Hud?.ShowToast(arrivalToast, true);
                 // Arriving outside the safe zone gives 5 seconds of untouchable protection.
-                if (!RensarenWorldDatabase.IsInsideSafeZone(CurrentCity, _playerGo.transform.position))
+                if (_playerGo != null && !RensarenWorldDatabase.IsInsideSafeZone(CurrentCity, _playerGo.transform.position))
                     ActivateReviveUntouchable(5f, false);
                 TriggerRegionViewBanner(null);
             }
