@@ -326,6 +326,7 @@ namespace RENSAREN.World
             // Re-checks a short span (feetY+12 down 18) right at the point. The first solid
             // non-actor hit above the water confirms the spot as standable and fixes its height.
             int n = Physics.RaycastNonAlloc(new Vector3(worldPos.x, feetY + 12f, worldPos.z), Vector3.down, _wmStepRayBuf, 18f);
+            SortWmHitsByDistance(_wmStepRayBuf, n);
             bool onDock = false;
             for (int i = 0; i < n; i++)
             {
@@ -556,7 +557,8 @@ namespace RENSAREN.World
             PlayerCtrl.Initialize(asm, Stats, Combat);
             PlayerCtrl.ClearTarget();
 
-            CompanionCtrl = _playerGo.GetComponent<RensarenCompanionController>() ?? _playerGo.AddComponent<RensarenCompanionController>();
+            CompanionCtrl = _playerGo.GetComponent<RensarenCompanionController>();
+            if (CompanionCtrl == null) CompanionCtrl = _playerGo.AddComponent<RensarenCompanionController>();
             CompanionCtrl.Initialize(PlayerCtrl, Stats, asm);
 
             Camera cam = flow.CameraCtrl.UnityCamera;
@@ -565,7 +567,8 @@ namespace RENSAREN.World
                 // Camera starts 34 up and 72 behind, looking at a point 13 above the feet, with 56
                 // as the final argument.
                 flow.CameraCtrl.SetImmediateLookAt(spawn + new Vector3(0f, 34f, -72f), spawn + Vector3.up * 13f, 56f);
-                WorldCam = cam.GetComponent<RensarenWorldCamera>() ?? cam.gameObject.AddComponent<RensarenWorldCamera>();
+                WorldCam = cam.GetComponent<RensarenWorldCamera>();
+                if (WorldCam == null) WorldCam = cam.gameObject.AddComponent<RensarenWorldCamera>();
                 WorldCam.Initialize(cam, _playerGo.transform, yawDeg + 180f);
             }
 
@@ -586,10 +589,14 @@ namespace RENSAREN.World
             RensarenAudioManager.Instance?.PlayAmbientProfile("day_wind.wav", 0.08f, new[] { "day_bird02.wav", "day_bird04.wav" });
             Hud?.BindWorld(this);
             if (JobTrade == null)
-                JobTrade = gameObject.GetComponent<RensarenJobTradeSystem>() ?? gameObject.AddComponent<RensarenJobTradeSystem>();
+                JobTrade = gameObject.GetComponent<RensarenJobTradeSystem>();
+            if (JobTrade == null)
+                JobTrade = gameObject.AddComponent<RensarenJobTradeSystem>();
             JobTrade.Bind(this);
             if (RemotePlayers == null)
-                RemotePlayers = gameObject.GetComponent<RensarenRemotePlayerManager>() ?? gameObject.AddComponent<RensarenRemotePlayerManager>();
+                RemotePlayers = gameObject.GetComponent<RensarenRemotePlayerManager>();
+            if (RemotePlayers == null)
+                RemotePlayers = gameObject.AddComponent<RensarenRemotePlayerManager>();
             RemotePlayers.Bind(this);
 
 
@@ -731,14 +738,16 @@ namespace RENSAREN.World
             PlayerCtrl.Initialize(asm, Stats, Combat);
             PlayerCtrl.ClearTarget();
 
-            CompanionCtrl = _playerGo.GetComponent<RensarenCompanionController>() ?? _playerGo.AddComponent<RensarenCompanionController>();
+            CompanionCtrl = _playerGo.GetComponent<RensarenCompanionController>();
+            if (CompanionCtrl == null) CompanionCtrl = _playerGo.AddComponent<RensarenCompanionController>();
             CompanionCtrl.Initialize(PlayerCtrl, Stats, asm);
 
             Camera cam = flow.CameraCtrl.UnityCamera;
             if (cam != null)
             {
                 flow.CameraCtrl.SetImmediateLookAt(spawn + new Vector3(0f, 34f, -72f), spawn + Vector3.up * 13f, 56f);
-                WorldCam = cam.GetComponent<RensarenWorldCamera>() ?? cam.gameObject.AddComponent<RensarenWorldCamera>();
+                WorldCam = cam.GetComponent<RensarenWorldCamera>();
+                if (WorldCam == null) WorldCam = cam.gameObject.AddComponent<RensarenWorldCamera>();
                 WorldCam.Initialize(cam, _playerGo.transform, yawDeg + 180f);
             }
 
@@ -760,10 +769,14 @@ namespace RENSAREN.World
             RensarenAudioManager.Instance?.PlayBgm(_inFieldZone ? city.fieldBgm : city.bgm);
             Hud?.BindWorld(this);
             if (JobTrade == null)
-                JobTrade = gameObject.GetComponent<RensarenJobTradeSystem>() ?? gameObject.AddComponent<RensarenJobTradeSystem>();
+                JobTrade = gameObject.GetComponent<RensarenJobTradeSystem>();
+            if (JobTrade == null)
+                JobTrade = gameObject.AddComponent<RensarenJobTradeSystem>();
             JobTrade.Bind(this);
             if (RemotePlayers == null)
-                RemotePlayers = gameObject.GetComponent<RensarenRemotePlayerManager>() ?? gameObject.AddComponent<RensarenRemotePlayerManager>();
+                RemotePlayers = gameObject.GetComponent<RensarenRemotePlayerManager>();
+            if (RemotePlayers == null)
+                RemotePlayers = gameObject.AddComponent<RensarenRemotePlayerManager>();
             RemotePlayers.Bind(this);
 
 
