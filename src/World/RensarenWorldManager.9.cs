@@ -20,13 +20,21 @@ namespace RENSAREN.World
             if (ch == null || qDef == null || prog == null || prog.state == 3) return false;
             // The state is set to 3 before any reward is handed out, so a repeated call made while
             // rewards are being applied sees the quest as done and returns false.
+            int prevState = prog.state;
             prog.state = 3;
-            int skillPointsAwarded;
-            int skillLevelBefore;
-            Stats.AddRewards(qDef.expReward, qDef.spReward, qDef.goldReward, out skillPointsAwarded, out skillLevelBefore);
             // Slot expansion is applied before the item rewards, so items from the same quest can
             // already use the extra bag slots.
             if (qDef.invSlotExpansion > 0) RensarenWorldDatabase.Instance.SyncExpandedInventorySlots(ch);
+            if (!QuestItemRewardsFit(ch, qDef))
+            {
+                prog.state = prevState;
+                if (qDef.invSlotExpansion > 0) RensarenWorldDatabase.Instance.SyncExpandedInventorySlots(ch);
+                Hud?.ShowToast($"Hành trang đã đầy ({ch.inventory.Count}/{GetEffectiveMaxInventorySlots(ch)}), không thể nhận thưởng nhiệm vụ!");
+                return false;
+            }
+            int skillPointsAwarded;
+            int skillLevelBefore;
+            Stats.AddRewards(qDef.expReward, qDef.spReward, qDef.goldReward, out skillPointsAwarded, out skillLevelBefore);
             if (qDef.itemRewards != null)
                 foreach (var itr in qDef.itemRewards) AddInventoryItem(itr.itemId, itr.count);
             if (ch.trackedQuestId == questId) ch.trackedQuestId = 0;
@@ -60,6 +68,25 @@ namespace RENSAREN.World
             // completed state together with all of its rewards.
             RensarenSaveProfileStore.Save();
             return true;
+        }
+
+        public bool QuestItemRewardsFit(RensarenSavedCharacter ch, RensarenQuestDef qDef)
+        {
+            if (qDef.itemRewards == null) return true;
+            int needed = 0;
+            HashSet<int> stackIds = new HashSet<int>();
+            foreach (var itr in qDef.itemRewards)
+            {
+                RensarenGameItemDef def = RensarenWorldDatabase.Instance.GetItem(itr.itemId);
+                if (def == null || itr.count <= 0) continue;
+                if (def.maxStack > 1)
+                {
+                    if (!stackIds.Add(itr.itemId)) continue;
+                    if (ch.inventory.Exists(i => i.itemId == itr.itemId)) continue;
+                }
+                needed++;
+            }
+            return ch.inventory.Count + needed <= GetEffectiveMaxInventorySlots(ch);
         }
 
         /// <summary>Hủy nhiệm vụ đang nhận (chỉ bản local).</summary>

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Numerics;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -178,6 +179,15 @@ namespace Rensaren.Tests
             string done = game.Run("key Q", "click QTab_0", "click BtnCompleteQ", "screen");
             Assert.Contains("Chúc mừng! Đã hoàn thành Nhiệm vụ: Trừ Hại Sói Hoang", done);
             Assert.Contains("button QTab_2 \"Hoàn thành (1)\"", done);
+        }
+
+        [Fact]
+        public void W24_AHandInWithoutRoomForTheRewardIsRefused()
+        {
+            // The wolf quest is ready to hand in, but its potions find no room in a bag of 32 swords.
+            string bag = string.Join(",", Enumerable.Repeat("{\"itemId\":101,\"count\":1}", 32));
+            using var game = EnterWorld(",\"inventory\":[" + bag + "],\"trackedQuestId\":1,\"quests\":[{\"questId\":1,\"state\":2,\"progress\":5}]");
+            Assert.Contains("Hành trang đã đầy (32/32), không thể nhận thưởng nhiệm vụ!", game.Run("click BtnQtAction", "screen"));
         }
 
         [Fact]
