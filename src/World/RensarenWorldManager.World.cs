@@ -41,9 +41,16 @@ namespace RENSAREN.World
                 return false;
             }
 
+            int returningCount = (ch.weaponId > 0 ? 1 : 0) + (!IsOneHandWeaponType(d.typeId4) && ch.shieldId > 0 ? 1 : 0);
+            if (ch.inventory.Count - 1 + returningCount > GetEffectiveMaxInventorySlots(ch))
+            {
+                if (!silent) Hud?.ShowToast("Hành trang đã đầy, không thể tháo trang bị!", true);
+                return false;
+            }
+
             // The old weapon id is saved before the new one is written. The new weapon's inventory
             // entry is removed before the old one is returned, so the bag never holds both at
-            // once. This is why no full-bag check is needed here.
+            // once. The full-bag check above counts every item that goes back to the bag.
             int oldWpn = ch.weaponId;
             ch.weaponId = d.id;
             ch.inventory.RemoveAt(invIdx);

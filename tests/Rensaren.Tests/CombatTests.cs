@@ -158,6 +158,20 @@ namespace Rensaren.Tests
             game.Until("(Bạn nhận được 20 điểm kinh nghiệm[^\"]*){2}", 40f);
         }
 
+        [Fact]
+        public void W27_TheBotKeepsSwordAndShieldWhenTheBagHasNoRoomToSwapToItsSpear()
+        {
+            // Sword and shield worn, the spear (two-handed) the bot's weapon, and a full bag.
+            string bag = string.Join(",", Enumerable.Repeat("{\"itemId\":106,\"count\":1}", 31));
+            using var game = Enter(",\"weaponId\":101,\"shieldId\":105,\"autoHuntBasicAttack\":true,\"autoPrimaryWeaponItemId\":103,"
+                + "\"inventory\":[{\"itemId\":103,\"count\":1}," + bag + "]" + At(880, 300));
+            game.Run("click BtnHudAuto");
+            game.Until("Bạn nhận được 20 điểm kinh nghiệm", 40f);
+            string stats = game.Run("key C", "screen");
+            Assert.DoesNotContain("Hành trang đã đầy", stats);
+            Assert.Contains("Công Vật lý  24 ~ 29", stats);
+        }
+
         /// <summary>The HUD's HP gauge: 1 the current value, 2 the maximum.</summary>
         private static int Hp(string screen, int group) => int.Parse(Regex.Match(screen, "text \"(\\d+)/(\\d+)\" @").Groups[group].Value);
 
