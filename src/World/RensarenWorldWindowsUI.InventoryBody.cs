@@ -166,8 +166,8 @@ namespace RENSAREN.World
             _invPaperdoll3DRaw.color = Color.white;
             // Reuses an existing preview stage on this object so rebuilding the window does not
             // add a second one.
-            _equipPreviewStage = gameObject.GetComponent<RensarenEquipmentPreviewStage>()
-                ?? gameObject.AddComponent<RensarenEquipmentPreviewStage>();
+            _equipPreviewStage = gameObject.GetComponent<RensarenEquipmentPreviewStage>();
+            if (_equipPreviewStage == null) _equipPreviewStage = gameObject.AddComponent<RensarenEquipmentPreviewStage>();
             _equipPreviewStage.BindWindow(_invWin);
             // The viewport shows the stage's render texture, so BindWindow runs before the texture
             // is read.
