@@ -293,7 +293,8 @@ namespace RENSAREN.World
 
             // The existing component is reused on a second Initialize call, which keeps duplicate
             // feature components off the object.
-            _menuFeatures = gameObject.GetComponent<RensarenMenuFeatureWindowsUI>() ?? gameObject.AddComponent<RensarenMenuFeatureWindowsUI>();
+            _menuFeatures = gameObject.GetComponent<RensarenMenuFeatureWindowsUI>();
+            if (_menuFeatures == null) _menuFeatures = gameObject.AddComponent<RensarenMenuFeatureWindowsUI>();
             _menuFeatures.Initialize(_hud, this, _font);
 
             // V66.23: tab switching must be attached after ALL menu roots are built.
