@@ -105,7 +105,8 @@ namespace RENSAREN.Outer
             // Big Logo nằm độc lập trong Bars group
             var bigLogoContainer = RensarenScreenScaler.CreateCenteredPanel(_introBarsGroup.transform, "BigLogo", 967.68f, 324f, cat?.GetUiSprite("interface/outer/logo-big.ddj"));
             bigLogoContainer.anchoredPosition = new Vector2(0, 10f);
-            _bigLogoImg = bigLogoContainer.GetComponent<Image>() ?? bigLogoContainer.gameObject.AddComponent<Image>();
+            _bigLogoImg = bigLogoContainer.GetComponent<Image>();
+            if (_bigLogoImg == null) _bigLogoImg = bigLogoContainer.gameObject.AddComponent<Image>();
             _bigLogoImg.preserveAspect = true;
             _bigLogoImg.raycastTarget = false;
             _bigLogoCg = bigLogoContainer.gameObject.AddComponent<CanvasGroup>();
@@ -134,7 +135,8 @@ namespace RENSAREN.Outer
             // Logo nhỏ căn giữa phía trên
             var smallLogoContainer = RensarenScreenScaler.CreateCenteredPanel(titleLoginRt, "SmallLogo", 619.76f, 209.84f, cat?.GetUiSprite("interface/outer/logo.ddj"));
             smallLogoContainer.anchoredPosition = new Vector2(0, 168f);
-            _smallLogoImg = smallLogoContainer.GetComponent<Image>() ?? smallLogoContainer.gameObject.AddComponent<Image>();
+            _smallLogoImg = smallLogoContainer.GetComponent<Image>();
+            if (_smallLogoImg == null) _smallLogoImg = smallLogoContainer.gameObject.AddComponent<Image>();
             _smallLogoImg.preserveAspect = true;
             _smallLogoImg.raycastTarget = false;
             _smallLogoCg = smallLogoContainer.gameObject.AddComponent<CanvasGroup>();
