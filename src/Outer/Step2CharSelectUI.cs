@@ -160,13 +160,15 @@ namespace RENSAREN.Outer
             RectTransform hpBg = RensarenScreenScaler.CreatePanel(infoRt, "HpGauge", 46, 50, 136, 8, hpGaugeSp);
             // The gauge sprite panel itself becomes the filled image, so no separate background is
             // drawn beneath HP or MP.
-            _hpFill = hpBg.GetComponent<Image>() ?? hpBg.gameObject.AddComponent<Image>();
+            _hpFill = hpBg.GetComponent<Image>();
+            if (_hpFill == null) _hpFill = hpBg.gameObject.AddComponent<Image>();
             _hpFill.type = Image.Type.Filled;
             _hpFill.fillMethod = Image.FillMethod.Horizontal;
 
             Sprite mpGaugeSp = cat?.GetUiSprite("interface/outer/mp.ddj");
             RectTransform mpBg = RensarenScreenScaler.CreatePanel(infoRt, "MpGauge", 46, 62, 136, 8, mpGaugeSp);
-            _mpFill = mpBg.GetComponent<Image>() ?? mpBg.gameObject.AddComponent<Image>();
+            _mpFill = mpBg.GetComponent<Image>();
+            if (_mpFill == null) _mpFill = mpBg.gameObject.AddComponent<Image>();
             _mpFill.type = Image.Type.Filled;
             _mpFill.fillMethod = Image.FillMethod.Horizontal;
 
@@ -208,7 +210,8 @@ namespace RENSAREN.Outer
             // The background and fill panels share the same rectangle. The fill is created second
             // so that it draws on top.
             RectTransform remGaugeRt = RensarenScreenScaler.CreatePanel(remRt, "RemGauge", 24, 63, 280, 8, remainGaugeSp);
-            _remainGaugeFill = remGaugeRt.GetComponent<Image>() ?? remGaugeRt.gameObject.AddComponent<Image>();
+            _remainGaugeFill = remGaugeRt.GetComponent<Image>();
+            if (_remainGaugeFill == null) _remainGaugeFill = remGaugeRt.gameObject.AddComponent<Image>();
             _remainGaugeFill.type = Image.Type.Filled;
             _remainGaugeFill.fillMethod = Image.FillMethod.Horizontal;
             
@@ -336,7 +339,8 @@ namespace RENSAREN.Outer
 
             // CreateCenteredPanel may not add an Image when there is no sprite, so one is ensured
             // here to act as the button's target graphic.
-            var img = card.GetComponent<Image>() ?? card.gameObject.AddComponent<Image>();
+            var img = card.GetComponent<Image>();
+            if (img == null) img = card.gameObject.AddComponent<Image>();
             if (bgSp == null)
             {
                 img.color = new Color(0.12f, 0.1f, 0.08f, 0.9f);
@@ -654,7 +658,8 @@ namespace RENSAREN.Outer
             // props stay without one.
             if (meta != null && ((meta.clips != null && meta.clips.Count > 0) || (meta.actionGroups != null && meta.actionGroups.Count > 0)))
             {
-                var anim = go.GetComponent<Animation>() ?? go.AddComponent<Animation>();
+                var anim = go.GetComponent<Animation>();
+                if (anim == null) anim = go.AddComponent<Animation>();
                 RegisterAllClips(meta, anim);
 
                 if (playIdle)
@@ -1241,7 +1246,8 @@ namespace RENSAREN.Outer
             _lizardGo.SetActive(true);
 
             var meta = _lizardGo.GetComponent<RensarenModelMetadata>();
-            var anim = _lizardGo.GetComponent<Animation>() ?? _lizardGo.AddComponent<Animation>();
+            var anim = _lizardGo.GetComponent<Animation>();
+            if (anim == null) anim = _lizardGo.AddComponent<Animation>();
             RegisterAllClips(meta, anim);
 
             var actTalk = meta?.GetActionClip("default", 1) ?? meta?.FindClip("move");
@@ -1275,7 +1281,8 @@ namespace RENSAREN.Outer
         {
             if (_lizardGo == null) yield break;
             var meta = _lizardGo.GetComponent<RensarenModelMetadata>();
-            var anim = _lizardGo.GetComponent<Animation>() ?? _lizardGo.AddComponent<Animation>();
+            var anim = _lizardGo.GetComponent<Animation>();
+            if (anim == null) anim = _lizardGo.AddComponent<Animation>();
             RegisterAllClips(meta, anim);
 
             var runClip = meta?.GetActionClip("default", 7) ?? meta?.FindClip("run");
