@@ -97,7 +97,8 @@ namespace RENSAREN.Outer
 
             var emblemRt = RensarenScreenScaler.CreateCenteredPanel(_root, "StartLoadingEmblem", 400, 148, _startFrames[0]);
             emblemRt.anchoredPosition = new Vector2(0f, 40f);
-            _startAnimImg = emblemRt.GetComponent<Image>() ?? emblemRt.gameObject.AddComponent<Image>();
+            _startAnimImg = emblemRt.GetComponent<Image>();
+            if (_startAnimImg == null) _startAnimImg = emblemRt.gameObject.AddComponent<Image>();
             _startAnimImg.preserveAspect = true;
             _startAnimImg.raycastTarget = false;
             // The emblem stays hidden until a show finds no city artwork to display.
@@ -116,7 +117,8 @@ namespace RENSAREN.Outer
             // matching margins inside the 1121 frame.
             var fillRt = RensarenScreenScaler.CreatePanel(loadingFrame, "GaugeFill", 28, 14, 1064, 20,
                 cat?.GetUiSprite("interface/loading/gauge_loading.ddj"));
-            _gaugeFill = fillRt.GetComponent<Image>() ?? fillRt.gameObject.AddComponent<Image>();
+            _gaugeFill = fillRt.GetComponent<Image>();
+            if (_gaugeFill == null) _gaugeFill = fillRt.gameObject.AddComponent<Image>();
             // A horizontal Filled image lets fillAmount from 0 to 1 act as the progress value.
             _gaugeFill.type = Image.Type.Filled;
             _gaugeFill.fillMethod = Image.FillMethod.Horizontal;
