@@ -70,7 +70,8 @@ namespace RENSAREN.World
             float pelvisY = 9.87f;
             if (!attachToBone && follow != null)
             {
-                var asm = follow.GetComponent<RensarenCharacterAssembler>() ?? follow.GetComponentInChildren<RensarenCharacterAssembler>();
+                var asm = follow.GetComponent<RensarenCharacterAssembler>();
+                if (asm == null) asm = follow.GetComponentInChildren<RensarenCharacterAssembler>();
                 if (asm != null) pelvisY = asm.GetPelvisLocalY();
             }
             var inst = go.AddComponent<RensarenEfpGraphInstance>();
@@ -1220,7 +1221,8 @@ namespace RENSAREN.World
                 var meta = hawkMesh.GetComponent<RensarenModelMetadata>();
                 if (meta != null)
                 {
-                    hawkAnim = hawkMesh.GetComponent<Animation>() ?? hawkMesh.AddComponent<Animation>();
+                    hawkAnim = hawkMesh.GetComponent<Animation>();
+                    if (hawkAnim == null) hawkAnim = hawkMesh.AddComponent<Animation>();
                     if (meta.clips != null)
                     {
                         for (int ci = 0; ci < meta.clips.Count; ci++)
@@ -1664,7 +1666,8 @@ namespace RENSAREN.World
         public static void ApplyStealthVisual(RensarenWorldManager wm, float durationSec)
         {
             if (wm?.PlayerCtrl == null) return;
-            var instance = wm.PlayerCtrl.GetComponent<RensarenStealthBehaviour>() ?? wm.PlayerCtrl.gameObject.AddComponent<RensarenStealthBehaviour>();
+            var instance = wm.PlayerCtrl.GetComponent<RensarenStealthBehaviour>();
+            if (instance == null) instance = wm.PlayerCtrl.gameObject.AddComponent<RensarenStealthBehaviour>();
             // Stealth lasts 4–180 s. The existing component is reused when present.
             instance.Activate(Mathf.Clamp(durationSec, 4f, 180f));
         }
