@@ -161,7 +161,8 @@ namespace RENSAREN.World
             // and the clip registration are skipped for them.
             if (_humanoidAsm == null)
             {
-                _anim = GetComponent<Animation>() ?? gameObject.AddComponent<Animation>();
+                _anim = GetComponent<Animation>();
+                if (_anim == null) _anim = gameObject.AddComponent<Animation>();
                 _anim.cullingType = AnimationCullingType.BasedOnRenderers;
                 var smrs = GetComponentsInChildren<SkinnedMeshRenderer>(true);
                 for (int si = 0; si < smrs.Length; si++)
@@ -183,7 +184,8 @@ namespace RENSAREN.World
 
             if (_humanoidAsm == null)
             {
-                _gfxEnhancer = GetComponent<RensarenMobGraphicsEnhancer>() ?? gameObject.AddComponent<RensarenMobGraphicsEnhancer>();
+                _gfxEnhancer = GetComponent<RensarenMobGraphicsEnhancer>();
+                if (_gfxEnhancer == null) _gfxEnhancer = gameObject.AddComponent<RensarenMobGraphicsEnhancer>();
                 // BSR fur clips (BaseBear_* style) only make sense on mobs that still ship those bones; strip them
                 // from odd rigs (e.g. gaia_priest) so floating dressing tricks do not read as “flying heads”.
                 bool strayBearBsr = RensarenMobGraphicsEnhancer.ShouldHaveVolumetricFur(def != null ? def.code : null)
