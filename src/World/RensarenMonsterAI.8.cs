@@ -238,7 +238,8 @@ namespace RENSAREN.World
                 return;
             // With BasedOnRenderers culling, the animation does not run while the renderers are
             // off screen. Probes are turned off to make many town NPCs cheaper to draw.
-            var anim = GetComponent<Animation>() ?? gameObject.AddComponent<Animation>();
+            var anim = GetComponent<Animation>();
+            if (anim == null) anim = gameObject.AddComponent<Animation>();
             anim.cullingType = AnimationCullingType.BasedOnRenderers;
             var renderers = GetComponentsInChildren<SkinnedMeshRenderer>(true);
             for (int ri = 0; ri < renderers.Length; ri++)
