@@ -134,12 +134,14 @@ namespace RENSAREN.World {
         public void SetMountedRider(GameObject riderGo) {
             if (riderGo == null) return;
             EnhanceMobModelClarity(riderGo);
-            RensarenMobGraphicsEnhancer gfx = riderGo.GetComponent<RensarenMobGraphicsEnhancer>() ?? riderGo.AddComponent<RensarenMobGraphicsEnhancer>();
+            RensarenMobGraphicsEnhancer gfx = riderGo.GetComponent<RensarenMobGraphicsEnhancer>();
+            if (gfx == null) gfx = riderGo.AddComponent<RensarenMobGraphicsEnhancer>();
             // The rider's breathing phase is offset by 0.8 so it does not move in lockstep with
             // the mount.
             gfx.Initialize(Def?.code ?? riderGo.name, IsUniqueBoss, false, _mobBreathPhase + 0.8f, 18f, true);
             _riderMeta = riderGo.GetComponent<RensarenModelMetadata>();
-            _riderAnim = riderGo.GetComponent<Animation>() ?? riderGo.AddComponent<Animation>();
+            _riderAnim = riderGo.GetComponent<Animation>();
+            if (_riderAnim == null) _riderAnim = riderGo.AddComponent<Animation>();
             _riderAnim.cullingType = AnimationCullingType.BasedOnRenderers;
             if (_riderMeta != null && _riderMeta.clips != null) {
                 foreach (var clip in _riderMeta.clips) {
