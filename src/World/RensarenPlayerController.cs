@@ -254,7 +254,8 @@ namespace RENSAREN.World
                         var meta = _stallBoothGo.GetComponent<RensarenModelMetadata>();
                         if (meta != null && meta.clips != null && meta.clips.Count > 0)
                         {
-                            var anim = _stallBoothGo.GetComponent<Animation>() ?? _stallBoothGo.AddComponent<Animation>();
+                            var anim = _stallBoothGo.GetComponent<Animation>();
+                            if (anim == null) anim = _stallBoothGo.AddComponent<Animation>();
                             anim.playAutomatically = false;
                             anim.animatePhysics = false;
                             anim.cullingType = AnimationCullingType.AlwaysAnimate;
