@@ -7,7 +7,7 @@ namespace RENSAREN.World
     public partial class RensarenPlayerController : MonoBehaviour
     {
         /// <summary>Animator on the player root that the action window sets emote parameters on.</summary>
-        public Animator Animator => GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
+        public Animator Animator => TryGetComponent(out Animator animator) ? animator : gameObject.AddComponent<Animator>();
 
         /// <summary>Time the last social emote started.</summary>
         public float SocialEmoteStartedAt { get; private set; } = -1f;
