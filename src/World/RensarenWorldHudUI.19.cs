@@ -287,7 +287,8 @@ namespace RENSAREN.World
         {
             // Reuses an existing Button so the same GameObject does not get a second one. Each
             // call still adds another listener.
-            Button b = go.GetComponent<Button>() ?? go.AddComponent<Button>();
+            Button b = go.GetComponent<Button>();
+            if (b == null) b = go.AddComponent<Button>();
             b.onClick.AddListener(delegate ()
             {
                 RENSAREN.Core.RensarenAudioManager instance = RENSAREN.Core.RensarenAudioManager.Instance;
