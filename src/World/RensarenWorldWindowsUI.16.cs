@@ -371,6 +371,11 @@ namespace RENSAREN.World
             {
                 MakeSysPk2Btn(rightCol, "BtnCompleteQ", new Vector2(154f, -415f), new Vector2(154f, 30f), "Trả nhiệm vụ ngay", () =>
                 {
+                    if (!_hud.World.QuestItemRewardsFit(ch, selQ))
+                    {
+                        _hud.ShowToast($"Hành trang đã đầy ({ch.inventory.Count}/{RensarenWorldManager.GetEffectiveMaxInventorySlots(ch)}), không thể nhận thưởng nhiệm vụ!");
+                        return;
+                    }
                     // The order matters here. Rewards are granted first, then the progress entry
                     // is removed so the quest reads as not taken, and then the completion chain
                     // runs before the next recommended quest is chosen.

@@ -188,6 +188,7 @@ namespace Rensaren.Tests
             string bag = string.Join(",", Enumerable.Repeat("{\"itemId\":101,\"count\":1}", 32));
             using var game = EnterWorld(",\"inventory\":[" + bag + "],\"trackedQuestId\":1,\"quests\":[{\"questId\":1,\"state\":2,\"progress\":5}]");
             Assert.Contains("Hành trang đã đầy (32/32), không thể nhận thưởng nhiệm vụ!", game.Run("click BtnQtAction", "screen"));
+            Assert.Contains("button QTab_2 \"Hoàn thành (0)\"", game.Run("key Q", "click QTab_0", "click BtnCompleteQ", "screen"));
         }
 
         [Fact]
