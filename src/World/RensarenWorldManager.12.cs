@@ -1104,6 +1104,11 @@ namespace RENSAREN.World
             if (itemDef.slot == "weapon")
             {
                 int oldId = charData.weaponId;
+                if (charData.inventory.Count - 1 + (oldId > 0 ? 1 : 0) + (!IsOneHandWeaponType(itemDef.typeId4) && charData.shieldId > 0 ? 1 : 0) > GetEffectiveMaxInventorySlots(charData))
+                {
+                    Hud?.ShowToast("Hành trang đã đầy, không thể tháo trang bị!", true);
+                    return;
+                }
                 charData.weaponId = itemDef.id;
                 // The bag entry is removed before the old piece returns, so idx doesn't shift.
                 // invEntry stays in hand for StoreEquipMeta afterwards.

@@ -57,6 +57,15 @@ namespace Rensaren.Tests
         }
 
         [Fact]
+        public void W7_ATwoHandedWeaponIsRefusedWhileTheBagHasNoRoomForTheShield()
+        {
+            // Sword and shield worn and a full bag: the spear (two-handed) would send both back for one slot.
+            string bag = string.Join(",", Enumerable.Repeat("{\"itemId\":106,\"count\":1}", 31));
+            using var game = EnterWorld(",\"weaponId\":101,\"shieldId\":105,\"inventory\":[{\"itemId\":103,\"count\":1}," + bag + "]");
+            Assert.Contains("Hành trang đã đầy, không thể tháo trang bị!", game.Run("key I", "click BagSlot_0", "click BagSlot_0", "click BtnItemUse", "screen"));
+        }
+
+        [Fact]
         public void W8_CharacterWindowSpendsStatPointsAndFollowsEquipment()
         {
             using var game = EnterWorld(",\"statPoints\":1,\"inventory\":[{\"itemId\":101,\"count\":1}]");
