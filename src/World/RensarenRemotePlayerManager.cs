@@ -393,9 +393,9 @@ namespace RENSAREN.World
         private static string FormatNameplateLabel(RensarenRemotePlayerState st)
         {
             string guild = !string.IsNullOrWhiteSpace(st.guildName)
-                ? $"<color=#ffcf68>&lt;{st.guildName}&gt;</color>\n"
+                ? $"<color=#ffcf68>&lt;{RensarenWorldHudUI.EscapeChatMarkup(st.guildName)}&gt;</color>\n"
                 : "";
-            return $"{guild}<color=#8be9ff>[Lv.{Mathf.Max(1, st.level)}]</color> <color=#ffffff><b>{st.characterName}</b></color>";
+            return $"{guild}<color=#8be9ff>[Lv.{Mathf.Max(1, st.level)}]</color> <color=#ffffff><b>{RensarenWorldHudUI.EscapeChatMarkup(st.characterName)}</b></color>";
         }
 
         private void CreateRemoteNameplate(RemoteAvatar av)
@@ -444,6 +444,8 @@ namespace RENSAREN.World
             bubbleTxt.fontSize = 11;
             bubbleTxt.alignment = TextAnchor.MiddleCenter;
             bubbleTxt.color = new Color(1f, 0.96f, 0.82f, 1f);
+            // Another player's chat is shown as typed, so markup in it forms no tags.
+            bubbleTxt.supportRichText = false;
             bubbleTxt.raycastTarget = false;
             bubbleGo.SetActive(false);
 
