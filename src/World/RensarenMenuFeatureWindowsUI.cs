@@ -244,6 +244,7 @@ namespace RENSAREN.World
         private bool _partySetupDraftAllowInv;
         private int _nextPartyRoomId = 1000;
         private int _ptmSelectedRoomId = -1;
+        private float _ptmRowClickTime;
         private int _ptmPage;
         private int _ptmModal; // 0 = Normal List, 1 = Search Modal, 2 = Register Modal
         private bool _ptmModalModifyMode;
@@ -371,10 +372,10 @@ namespace RENSAREN.World
             string playerCityName = wm?.CurrentCity?.name ?? "Hòa Điền";
             Vector3 playerPos = wm?.PlayerCtrl != null ? wm.PlayerCtrl.transform.position : Vector3.zero;
             
-            // A room bound to a city other than the player's is treated as a separate area.
+            // Unless gathering, a room bound to a city other than the player's is treated as a separate area.
             // Offsets there are stored raw, without playerPos, because the player is not in that
             // space.
-            bool isDungeon = !string.IsNullOrEmpty(room.city) && !string.Equals(room.city, playerCityName, StringComparison.OrdinalIgnoreCase);
+            bool isDungeon = !forceResetAll && !string.IsNullOrEmpty(room.city) && !string.Equals(room.city, playerCityName, StringComparison.OrdinalIgnoreCase);
             
             int counter = 0;
             for (int i = 0; i < room.members.Count; i++)

@@ -9,7 +9,7 @@ namespace Rensaren.Tests
         public void W15_PartyGuildAcademyRankingCommunityMailboxFortressTradeAndCollection()
         {
             string dataDir = GameSession.NewProfile(GameSession.Character("Hero", ",\"level\":30,\"gold\":400000,\"inventory\":[{\"itemId\":101}]"),
-                GameSession.Character("Alt", ",\"level\":10"));
+                GameSession.Character("Alt", ",\"level\":10,\"gold\":5000000"));
             using (var game = GameSession.Enter(dataDir, "Hero"))
             {
                 Assert.Contains("Đã gia nhập Tổ đội [Train Lăng Tần Thủy Hoàng", game.Run("key E", "click Row_0", "click BtnJoin", "screen"));
@@ -17,6 +17,9 @@ namespace Rensaren.Tests
                 Assert.Contains("[SeraCleric] đã gia nhập Tổ đội (8/8)!", full);
                 Assert.Contains("Tổ đội này đã đủ 8/8 thành viên!", full);
                 Assert.Contains("Bạn chưa tham gia Tổ đội nào.", game.Run("click BtnPtLeave", "screen"));
+                // Gathering a party of another city brings its members beside the player.
+                Assert.Contains("button PtMem_0 \"★ ThiênSát_EU  Lv.80 Chiến Binh\"", game.Run("key Escape", "key E", "click Row_2", "click BtnJoin",
+                    "key Escape", "key P", "click BtnPtGather", "screen"));
 
                 Assert.Contains("Cần 500,000 Vàng để lập Bang hội!", game.Run("key Escape", "key U", "click BtnCreateGuild", "screen"));
                 Assert.Contains("TânThủ_TrườngAn  (Cấp 32)", game.Run("key Escape", "key L", "screen"));
@@ -41,7 +44,12 @@ namespace Rensaren.Tests
                 Assert.Contains("Không thể di chuyển khi đang mở Gian hàng!", game.Run("key I", "click 1300 600", "key W", "screen"));
             }
             using (var alt = GameSession.Enter(dataDir, "Alt"))
+            {
                 Assert.Contains("Hen gap", alt.Run("click BtnHudMailbox", "screen"));
+                // Gold gives no right to a fortress's tax: only its holding guild collects it.
+                Assert.Contains("Bạn không đủ điều kiện thu thuế", alt.Run("key Escape", "click TopBarV2_Menu", "click Row_fn_fortress",
+                    "click FTab2", "click BtnCollectTax", "screen"));
+            }
         }
     }
 }

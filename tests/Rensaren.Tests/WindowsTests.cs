@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Numerics;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -53,6 +54,15 @@ namespace Rensaren.Tests
             string ask = game.Run("click BagSlot_0", "click BtnItemDiscard", "screen");
             Assert.Contains("Kiếm Thép Tập Sự", ask);
             Assert.Contains("button BagSlot_0 \"4\"", game.Run("click BtnDelOne", "screen"));
+        }
+
+        [Fact]
+        public void W7_ATwoHandedWeaponIsRefusedWhileTheBagHasNoRoomForTheShield()
+        {
+            // Sword and shield worn and a full bag: the spear (two-handed) would send both back for one slot.
+            string bag = string.Join(",", Enumerable.Repeat("{\"itemId\":106,\"count\":1}", 31));
+            using var game = EnterWorld(",\"weaponId\":101,\"shieldId\":105,\"inventory\":[{\"itemId\":103,\"count\":1}," + bag + "]");
+            Assert.Contains("Hành trang đã đầy, không thể tháo trang bị!", game.Run("key I", "click BagSlot_0", "click BagSlot_0", "click BtnItemUse", "screen"));
         }
 
         [Fact]
@@ -178,6 +188,16 @@ namespace Rensaren.Tests
             string done = game.Run("key Q", "click QTab_0", "click BtnCompleteQ", "screen");
             Assert.Contains("Chúc mừng! Đã hoàn thành Nhiệm vụ: Trừ Hại Sói Hoang", done);
             Assert.Contains("button QTab_2 \"Hoàn thành (1)\"", done);
+        }
+
+        [Fact]
+        public void W24_AHandInWithoutRoomForTheRewardIsRefused()
+        {
+            // The wolf quest is ready to hand in, but its potions find no room in a bag of 32 swords.
+            string bag = string.Join(",", Enumerable.Repeat("{\"itemId\":101,\"count\":1}", 32));
+            using var game = EnterWorld(",\"inventory\":[" + bag + "],\"trackedQuestId\":1,\"quests\":[{\"questId\":1,\"state\":2,\"progress\":5}]");
+            Assert.Contains("Hành trang đã đầy (32/32), không thể nhận thưởng nhiệm vụ!", game.Run("click BtnQtAction", "screen"));
+            Assert.Contains("button QTab_2 \"Hoàn thành (0)\"", game.Run("key Q", "click QTab_0", "click BtnCompleteQ", "screen"));
         }
 
         [Fact]
