@@ -278,7 +278,7 @@ namespace RENSAREN.World
                 bgIm.color = Color.white;
             }
 
-            // The frame pieces and the three choices are the death dialog's scope (HUD.18).
+            // The frame pieces and the three choices are the death dialog's scope (HUD.HandlerScopes).
             var deathScope = new DeathModalScope { cat = cat, dBox = dBox, owner = this };
             void SegIm(string n, string suffix, Vector2 aMin, Vector2 aMax, Vector2 oMin, Vector2 oMax, bool tiled) => deathScope.AddFramePiece(n, suffix, aMin, aMax, oMin, oMax, tiled);
 
