@@ -23,7 +23,7 @@ namespace RENSAREN.World
         /// Rebuilds the Auto Bot window: four tabs (skills, recovery, hunting and loot, remote
         /// shop) and, over them, the picker that _recoverPickerKind names (1 attack skill, 2
         /// support skill, 3–6 potion, 7/8 weapon). Every control saves the profile and redraws
-        /// through the handler scopes of MF.26/.27.
+        /// through the handler scopes of MF.RecoverScopes and MF.RecoverClosures.
         /// </summary>
         private void RefreshRecover()
         {

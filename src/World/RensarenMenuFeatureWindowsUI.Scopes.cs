@@ -6,8 +6,9 @@ using UnityEngine;
 namespace RENSAREN.World
 {
     /// <summary>
-    /// The captured state of the handler scopes in MF.25–.28: the window they belong to and the
-    /// locals of the refresh that built them.
+    /// The captured state of the handler scopes in MF.AlchemyScopes, .RecoverScopes,
+    /// .RecoverClosures and .MailboxClosures: the window they belong to and the locals of the
+    /// refresh that built them.
     /// </summary>
     public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
     {
