@@ -11,8 +11,9 @@ namespace RENSAREN.World
 {
     /// <summary>
     /// Members the feature windows call: window helpers, the alchemy and crafting handlers (bodies
-    /// in the scopes of MF.25), the fortress builders and the mailbox helpers (MF.27/.28), the
-    /// party-matching commands and the entry points other windows use.
+    /// in the scopes of MF.AlchemyScopes), the fortress builders and the mailbox helpers
+    /// (MF.RecoverClosures/.MailboxClosures), the party-matching commands and the entry points
+    /// other windows use.
     /// </summary>
     public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
     {
@@ -154,7 +155,7 @@ namespace RENSAREN.World
             return new RensarenCosPetWindowUI(this, _hud);
         }
 
-        // ───────── Alchemy (handler bodies in the ib scopes of MF.25) ─────────
+        // ───────── Alchemy (handler bodies in the ib scopes of MF.AlchemyScopes) ─────────
 
         private static bool IsSocketableGear(RensarenGameItemDef def)
         {
