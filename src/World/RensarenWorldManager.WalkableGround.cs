@@ -514,7 +514,7 @@ namespace RENSAREN.World
             float[] rings = { 0, 22f, 46f, 76f, 112f, 155f, 205f, 260f };
             for (int pass = 0; pass < 2; pass++)
             {
-                bool desperate = pass == 0;
+                bool strict = pass == 0;
                 for (int r = 0; r < rings.Length; r++)
                 {
                     float radius = rings[r];
@@ -523,7 +523,7 @@ namespace RENSAREN.World
                     if (radius > maxSearchRadius) break;
                     if (radius <= 0.01f)
                     {
-                        if (abs(targetPos.x, targetPos.z, targetPos.y, desperate, out Vector3 c)) return c;
+                        if (IsSafeGround(targetPos.x, targetPos.z, targetPos.y, strict, out Vector3 c)) return c;
                         continue;
                     }
 
@@ -535,7 +535,7 @@ namespace RENSAREN.World
                         float a = (k / (float)segs) * Mathf.PI * 2f;
                         float px = targetPos.x + Mathf.Cos(a) * radius;
                         float pz = targetPos.z + Mathf.Sin(a) * radius;
-                        if (abs(px, pz, targetPos.y, desperate, out Vector3 v)) return v;
+                        if (IsSafeGround(px, pz, targetPos.y, strict, out Vector3 v)) return v;
                     }
                 }
             }
@@ -548,7 +548,7 @@ namespace RENSAREN.World
             // Tests one candidate column: ground under it, outside the safe zone unless allowed,
             // near the reference height when asked, with headroom; the first pass also wants an
             // open way out and no gate underfoot.
-            bool abs(float x, float z, float refY, bool strict, out Vector3 ground)
+            bool IsSafeGround(float x, float z, float refY, bool strict, out Vector3 ground)
             {
                 ground = new Vector3(x, SampleTerrainY(new Vector3(x, refY, z), refY), z);
                 if (!allowSafeZone && CurrentCity != null && RensarenWorldDatabase.IsInsideSafeZone(CurrentCity, ground)) return false;
