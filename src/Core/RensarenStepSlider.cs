@@ -146,11 +146,11 @@ namespace RENSAREN.Core
         {
             if (_label != null)
             {
-                bool hideDigits = _thumb == null;
+                bool showDigits = _thumb == null;
                 // The counter shows only when there is no thumb and the range has more than one
                 // value. It counts from MinValue starting at 1, so with min 0, max 4
                 // and value 2 it reads "3 / 5".
-                _label.text = hideDigits && MaxValue > MinValue
+                _label.text = showDigits && MaxValue > MinValue
                     ? $"{Value - MinValue + 1} / {MaxValue - MinValue + 1}"
                     : "";
                 _label.color = _interactable ? new Color(0.95f, 0.88f, 0.68f, 1f) : new Color(0.5f, 0.5f, 0.5f, 0.6f);
