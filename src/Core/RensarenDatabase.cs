@@ -161,13 +161,13 @@ namespace RENSAREN.Core
             if (armorTier <= 0) return (null, null, null);
             // Tiers 1, 2 and higher map to type codes 3, 2, 1 for race 0 and 11, 10, 9 for other
             // races; the result is compared with TypeId3.
-            int typeId4 = (int)race == 0 ? (armorTier == 1 ? 3 : armorTier == 2 ? 2 : 1) : (armorTier == 1 ? 11 : armorTier == 2 ? 10 : 9);
+            int typeId3 = (int)race == 0 ? (armorTier == 1 ? 3 : armorTier == 2 ? 2 : 1) : (armorTier == 1 ? 11 : armorTier == 2 ? 10 : 9);
             string genderTag = gender == RensarenGender.Male ? "_M_" : "_W_";
             RensarenItemDef helm = null, body = null, gaunt = null;
             foreach (var i in Items)
             {
                 if (i.country != (int)race) continue;
-                if (i.TypeId3 != typeId4) continue;
+                if (i.TypeId3 != typeId3) continue;
                 // Items must carry a code, since a null code throws here.
                 if (i.code.IndexOf(genderTag, StringComparison.OrdinalIgnoreCase) < 0) continue;
                 // When several items match a slot, the last one in load order wins.
