@@ -567,9 +567,9 @@ namespace RENSAREN.Core
             string neutral = chinese
                 ? (female ? "vcf_at" : "vcm_at")
                 : (female ? "vuf_at" : "vum_at");
-            // Despite the name, this is always the vc* neutral set of the same gender, used as the
+            // This is always the vc* neutral set of the same gender, used as the
             // last fallback for any race.
-            string opposite = female ? "vcf_at" : "vcm_at";
+            string vcNeutral = female ? "vcf_at" : "vcm_at";
 
             string[][] tiers;
             switch (kind)
@@ -581,7 +581,7 @@ namespace RENSAREN.Core
                             prefix + "_shout1_c.wav", prefix + "_shout1_d.wav", prefix + "_shout1.wav" },
                         new[] { neutral + "_shout1_a.wav", neutral + "_shout1_b.wav",
                             neutral + "_shout1_c.wav", neutral + "_shout1.wav" },
-                        new[] { opposite + "_shout1_a.wav", opposite + "_shout1.wav" }
+                        new[] { vcNeutral + "_shout1_a.wav", vcNeutral + "_shout1.wav" }
                     };
                     break;
                 case "shout2":
@@ -591,7 +591,7 @@ namespace RENSAREN.Core
                             prefix + "_shout2_c.wav", prefix + "_shout2_d.wav", prefix + "_shout2.wav" },
                         new[] { neutral + "_shout2_a.wav", neutral + "_shout2_b.wav",
                             neutral + "_shout2_c.wav", neutral + "_shout2.wav" },
-                        new[] { opposite + "_shout2_a.wav", opposite + "_shout2.wav" }
+                        new[] { vcNeutral + "_shout2_a.wav", vcNeutral + "_shout2.wav" }
                     };
                     break;
                 case "moan":
@@ -603,14 +603,14 @@ namespace RENSAREN.Core
                             new[] { prefix + "_moan1_a.wav", prefix + "_moan1_b.wav",
                                 prefix + "_moan1_c.wav", prefix + "_moan1.wav" },
                             new[] { neutral + "_moan1_a.wav", neutral + "_moan1.wav",
-                                opposite + "_moan1_a.wav", opposite + "_moan1.wav" }
+                                vcNeutral + "_moan1_a.wav", vcNeutral + "_moan1.wav" }
                         }
                         : new[]
                         {
                             new[] { prefix + "_moan1_a.wav", prefix + "_moan1_b.wav",
                                 prefix + "_moan1_c.wav", prefix + "_moan1.wav" },
                             new[] { neutral + "_moan1_a.wav", neutral + "_moan1.wav",
-                                opposite + "_moan1_a.wav", opposite + "_moan1.wav" }
+                                vcNeutral + "_moan1_a.wav", vcNeutral + "_moan1.wav" }
                         };
                     break;
                 case "avoid":
@@ -619,7 +619,7 @@ namespace RENSAREN.Core
                         new[] { prefix + "_avoid_a.wav", prefix + "_avoid_b.wav", prefix + "_avoid_c.wav",
                             prefix + "_avod_a.wav", prefix + "_avod_b.wav", prefix + "_avoid.wav" },
                         new[] { neutral + "_avoid_a.wav", neutral + "_avoid.wav",
-                            opposite + "_avoid_a.wav", opposite + "_avoid.wav" }
+                            vcNeutral + "_avoid_a.wav", vcNeutral + "_avoid.wav" }
                     };
                     break;
                 case "die":
@@ -628,48 +628,48 @@ namespace RENSAREN.Core
                         new[] { prefix + "_die_a.wav", prefix + "_die_b.wav", prefix + "_die_c.wav",
                             prefix + "_die_d.wav", prefix + "_die.wav" },
                         new[] { neutral + "_die_a.wav", neutral + "_die.wav",
-                            opposite + "_die_a.wav", opposite + "_die.wav" }
+                            vcNeutral + "_die_a.wav", vcNeutral + "_die.wav" }
                     };
                     break;
                 case "sit":
-                    tiers = new[] { new[] { prefix + "_emo_down.wav" }, new[] { opposite + "_emo_down.wav" } };
+                    tiers = new[] { new[] { prefix + "_emo_down.wav" }, new[] { vcNeutral + "_emo_down.wav" } };
                     break;
                 case "stand":
-                    tiers = new[] { new[] { prefix + "_emo_up.wav" }, new[] { opposite + "_emo_up.wav" } };
+                    tiers = new[] { new[] { prefix + "_emo_up.wav" }, new[] { vcNeutral + "_emo_up.wav" } };
                     break;
                 case "emo_hi":
                     tiers = new[]
                     {
                         new[] { prefix + "_emo_hi.wav", prefix + "_emo_ye.wav" },
-                        new[] { opposite + "_emo_hi.wav", opposite + "_emo_ye.wav" }
+                        new[] { vcNeutral + "_emo_hi.wav", vcNeutral + "_emo_ye.wav" }
                     };
                     break;
                 case "emo_ye":
                     tiers = new[]
                     {
                         new[] { prefix + "_emo_ye.wav", prefix + "_emo_ok.wav" },
-                        new[] { opposite + "_emo_ye.wav", opposite + "_emo_ok.wav" }
+                        new[] { vcNeutral + "_emo_ye.wav", vcNeutral + "_emo_ok.wav" }
                     };
                     break;
                 case "emo_ok":
-                    tiers = new[] { new[] { prefix + "_emo_ok.wav" }, new[] { opposite + "_emo_ok.wav" } };
+                    tiers = new[] { new[] { prefix + "_emo_ok.wav" }, new[] { vcNeutral + "_emo_ok.wav" } };
                     break;
                 case "emo_no":
-                    tiers = new[] { new[] { prefix + "_emo_no.wav" }, new[] { opposite + "_emo_no.wav" } };
+                    tiers = new[] { new[] { prefix + "_emo_no.wav" }, new[] { vcNeutral + "_emo_no.wav" } };
                     break;
                 case "emo_charge":
                     tiers = new[]
                     {
                         new[] { prefix + "_emo_charge.wav" },
                         new[] { prefix + "_shout1_a.wav", prefix + "_shout1_b.wav", prefix + "_shout1.wav" },
-                        new[] { opposite + "_emo_charge.wav", opposite + "_shout1_a.wav", opposite + "_shout1.wav" }
+                        new[] { vcNeutral + "_emo_charge.wav", vcNeutral + "_shout1_a.wav", vcNeutral + "_shout1.wav" }
                     };
                     break;
                 case "emo_down":
-                    tiers = new[] { new[] { prefix + "_emo_down.wav" }, new[] { opposite + "_emo_down.wav" } };
+                    tiers = new[] { new[] { prefix + "_emo_down.wav" }, new[] { vcNeutral + "_emo_down.wav" } };
                     break;
                 default:
-                    tiers = new[] { new[] { prefix + "_emo_ok.wav" }, new[] { opposite + "_emo_ok.wav" } };
+                    tiers = new[] { new[] { prefix + "_emo_ok.wav" }, new[] { vcNeutral + "_emo_ok.wav" } };
                     break;
             }
 
