@@ -218,9 +218,9 @@ namespace RENSAREN.Core
             float reMinU = 999f, reMaxU = -999f, reMinV = 999f, reMaxV = -999f;
             float moMinU = 999f, moMaxU = -999f, moMinV = 999f, moMaxV = -999f;
             float moMinY = 999f, moMaxY = -999f;
-            // eyeL counts eye-band vertices and eyeR counts mouth-band vertices; each only decides
-            // whether its rect is measured or left at the fixed fallback.
-            int eyeL = 0, eyeR = 0;
+            // eyeCount counts eye-band vertices and mouthCount counts mouth-band vertices; each only
+            // decides whether its rect is measured or left at the fixed fallback.
+            int eyeCount = 0, mouthCount = 0;
             for (int i = 0; i < _faceBaseVerts.Length; i++)
             {
                 Vector3 v = _faceBaseVerts[i];
@@ -233,7 +233,7 @@ namespace RENSAREN.Core
                     if (uv.x > leMaxU) leMaxU = uv.x;
                     if (uv.y < leMinV) leMinV = uv.y;
                     if (uv.y > leMaxV) leMaxV = uv.y;
-                    eyeL++;
+                    eyeCount++;
                 }
                 if (v.y >= noseAvgY - 0.36f && v.y <= noseAvgY - 0.10f && ax <= 0.22f)
                 {
@@ -243,12 +243,12 @@ namespace RENSAREN.Core
                     if (uv.y > moMaxV) moMaxV = uv.y;
                     if (v.y < moMinY) moMinY = v.y;
                     if (v.y > moMaxY) moMaxY = v.y;
-                    eyeR++;
+                    mouthCount++;
                 }
             }
 
             Vector4 eyeRect = new Vector4(0.560f, 0.710f, 0.728f, 0.778f);
-            if (eyeL > 0)
+            if (eyeCount > 0)
             {
                 float eyeV = 0.5f * (leMinV + leMaxV);
                 float uMin = leMinU - 0.010f;
@@ -265,7 +265,7 @@ namespace RENSAREN.Core
             }
 
             Vector4 mouthRect = new Vector4(noseCenterU - 0.024f, noseCenterU + 0.024f, 0.562f, 0.606f);
-            if (eyeR > 0)
+            if (mouthCount > 0)
             {
                 float rawV = 0.5f * (moMinV + moMaxV);
                 float centerV = Mathf.Clamp(rawV, 0.556f, 0.604f);
