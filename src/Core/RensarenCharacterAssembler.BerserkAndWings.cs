@@ -42,27 +42,27 @@ namespace RENSAREN.Core
             float phase = 0.5f + 0.5f * Mathf.Sin(Time.time * Mathf.PI * 2f / pulseFreq);
 
             Color emiCol;
-            float partBase, partArmor, partAcc;
+            float partBody, partFace, partWing;
 
             if (isLink)
             {
                 // Link skill: red-pink vivid
                 emiCol = Color.Lerp(SctMatToLinear(232f, 99f, 111f), SctMatToLinear(255f, 224f, 214f), phase);
-                // Emission multipliers per mesh class. partBase is for body, partArmor is for face
-                // meshes, and partAcc is for wing meshes (see the intensity pick below).
-                partBase = 0.56f; partArmor = 0.24f; partAcc = 0.46f;
+                // Emission multipliers per mesh class. partBody is for body, partFace is for face
+                // meshes, and partWing is for wing meshes (see the intensity pick below).
+                partBody = 0.56f; partFace = 0.24f; partWing = 0.46f;
             }
             else if (isHwan1)
             {
                 // Hwan-Lv1: blue vivid
                 emiCol = Color.Lerp(SctMatToLinear(17f, 80f, 150f), SctMatToLinear(60f, 90f, 250f), phase);
-                partBase = 0.64f; partArmor = 0.24f; partAcc = 0.50f;
+                partBody = 0.64f; partFace = 0.24f; partWing = 0.50f;
             }
             else
             {
                 // Hwan-Lv0: red weak
                 emiCol = Color.Lerp(SctMatToLinear(64f, 16f, 0f), SctMatToLinear(140f, 32f, 0f), phase);
-                partBase = 0.72f; partArmor = 0.24f; partAcc = 0.56f;
+                partBody = 0.72f; partFace = 0.24f; partWing = 0.56f;
             }
 
             Transform wingRoot = _avatarWingGo != null ? _avatarWingGo.transform : null;
@@ -155,7 +155,7 @@ namespace RENSAREN.Core
                         if (mat.HasProperty(RensarenCharacterAssembler.PropEmissionMap))
                             mat.SetTexture(RensarenCharacterAssembler.PropEmissionMap, Texture2D.whiteTexture);
                         mat.EnableKeyword("_EMISSION");
-                        float intensity = isFace ? partArmor : (isWing ? partAcc : partBase);
+                        float intensity = isFace ? partFace : (isWing ? partWing : partBody);
                         mat.SetColor(RensarenCharacterAssembler.PropEmissionColor, emiCol * intensity);
                     }
                 }
