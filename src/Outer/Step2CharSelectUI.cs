@@ -1250,19 +1250,19 @@ namespace RENSAREN.Outer
             if (anim == null) anim = _lizardGo.AddComponent<Animation>();
             RegisterAllClips(meta, anim);
 
-            var actTalk = meta?.GetActionClip("default", 1) ?? meta?.FindClip("move");
+            var moveClip = meta?.GetActionClip("default", 1) ?? meta?.FindClip("move");
             var idle = meta?.GetActionClip("default", 0) ?? meta?.FindClip("stand");
 
-            if (actTalk != null)
+            if (moveClip != null)
             {
-                if (anim.GetClip(actTalk.name) == null) anim.AddClip(actTalk, actTalk.name);
-                actTalk.wrapMode = WrapMode.ClampForever;
-                anim[actTalk.name].wrapMode = WrapMode.ClampForever;
-                anim.Play(actTalk.name, PlayMode.StopAll);
+                if (anim.GetClip(moveClip.name) == null) anim.AddClip(moveClip, moveClip.name);
+                moveClip.wrapMode = WrapMode.ClampForever;
+                anim[moveClip.name].wrapMode = WrapMode.ClampForever;
+                anim.Play(moveClip.name, PlayMode.StopAll);
                 anim.Sample();
                 // Waits for one play of the move clip before blending into idle. ClampForever
                 // holds the last frame in the meantime.
-                yield return new WaitForSeconds(actTalk.length);
+                yield return new WaitForSeconds(moveClip.length);
             }
 
             // The checks are repeated after the wait, because the stage may have been cleared
