@@ -495,11 +495,11 @@ namespace RENSAREN.Outer
                 col.center = new Vector3(0f, sc.IsPendingDelete ? 6.2f : 9.5f, 0f);
 
                 // Assemble character and sync weapon
-                var sp = go.AddComponent<RensarenCharacterAssembler>();
-                sp.ApplyCharacterFromSaved(sc, -1, -1, false, false, false);
+                var assembler = go.AddComponent<RensarenCharacterAssembler>();
+                assembler.ApplyCharacterFromSaved(sc, -1, -1, false, false, false);
                 if (sc.IsPendingDelete)
                 {
-                    sp.SetDeletePendingPose(true, animateTransition: false, weaponId: sc.weaponId);
+                    assembler.SetDeletePendingPose(true, animateTransition: false, weaponId: sc.weaponId);
                 }
 
                 // Yellow selection circle.
@@ -541,7 +541,7 @@ namespace RENSAREN.Outer
                 var namelbl = RensarenUiFactory.CreateCrispRensarenText3x(plateRt, "Lbl", 0f, 0f, 220f, 32f, nametext, 13, TextAnchor.MiddleCenter, sc.IsPendingDelete ? new Color(1f, 0.55f, 0.45f, 1f) : Color.white, shadow: true, bold: true, shadowColor: new Color(0f, 0f, 0f, 0.92f), shadowDist: new Vector2(1.3f, -1.3f));
                 namelbl.gameObject.AddComponent<RensarenSkipLocalizationTag>();
 
-                _podiums.Add((sc, sp, go, plateRt, namelbl, ring));
+                _podiums.Add((sc, assembler, go, plateRt, namelbl, ring));
             }
 
             // Resets selection with no camera move. The podium list was just rebuilt, so an old
