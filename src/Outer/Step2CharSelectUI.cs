@@ -737,11 +737,11 @@ namespace RENSAREN.Outer
                     Vector3 charPos = _podiums[_selectedIndex].prefab.transform.position;
                     float hitY = _podiums[_selectedIndex].save.IsPendingDelete ? 5.8f : 10.2f;
                     Vector3 focus = new Vector3(charPos.x + 1.5f, charPos.y + hitY, charPos.z + 1.5f);
-                    // The pitch passed to the camera is derived from the yaw lerp. For the middle
-                    // lanes of four (t = 3/8), dynYaw is about -3.256, which makes dynPitch about
+                    // The yaw passed to the camera is derived from the dynYaw lerp. For the middle
+                    // lanes of four (t = 3/8), dynYaw is about -3.256, which makes camYaw about
                     // 3.649.
-                    float dynPitch = 0.3925f - dynYaw;
-                    _flow.CameraCtrl.LerpToRensarenTarget(focus, 0.08f, dynPitch, 0f, 23.5f, 60f, 1.0f, onComplete: RefreshButtons);
+                    float camYaw = 0.3925f - dynYaw;
+                    _flow.CameraCtrl.LerpToRensarenTarget(focus, 0.08f, camYaw, 0f, 23.5f, 60f, 1.0f, onComplete: RefreshButtons);
                 }
             }
 
@@ -1133,8 +1133,8 @@ namespace RENSAREN.Outer
                     Vector3 charPos = pod.prefab.transform.position;
                     float hitY = willBePendingDelete ? 5.8f : 10.2f;
                     Vector3 focus = new Vector3(charPos.x + 1.5f, charPos.y + hitY, charPos.z + 1.5f);
-                    float dynPitch = 0.3925f - dynYaw;
-                    _flow.CameraCtrl.LerpToRensarenTarget(focus, 0.08f, dynPitch, 0f, 23.5f, 60f, 0.85f, onComplete: RefreshButtons);
+                    float camYaw = 0.3925f - dynYaw;
+                    _flow.CameraCtrl.LerpToRensarenTarget(focus, 0.08f, camYaw, 0f, 23.5f, 60f, 0.85f, onComplete: RefreshButtons);
                 }
             }
 
