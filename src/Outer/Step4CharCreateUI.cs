@@ -110,7 +110,7 @@ namespace RENSAREN.Outer
 
         private void BuildUi()
         {
-            var sb = RensarenDatabase.Instance.Catalog;
+            var cat = RensarenDatabase.Instance.Catalog;
             RensarenDatabase db = RensarenDatabase.Instance;
 
             // The canvas uses the preview layer number.
@@ -128,31 +128,31 @@ namespace RENSAREN.Outer
             dimImg.raycastTarget = false;
 
             // Define asset handles
-            _chTopBar = sb?.GetUiSprite("interface/outer/redbar_up.ddj");
-            _chBotBar = sb?.GetUiSprite("interface/outer/redbar_down.ddj");
+            _chTopBar = cat?.GetUiSprite("interface/outer/redbar_up.ddj");
+            _chBotBar = cat?.GetUiSprite("interface/outer/redbar_down.ddj");
             // Europe sprites fall back to the Chinese ones when missing; all are null when there
             // is no catalog.
-            _euTopBar = sb?.GetUiSprite("interface/outer/redbar_up_europe.ddj") ?? _chTopBar;
-            _euBotBar = sb?.GetUiSprite("interface/outer/redbar_down_europe.ddj") ?? _chBotBar;
+            _euTopBar = cat?.GetUiSprite("interface/outer/redbar_up_europe.ddj") ?? _chTopBar;
+            _euBotBar = cat?.GetUiSprite("interface/outer/redbar_down_europe.ddj") ?? _chBotBar;
 
-            _chCustom = sb?.GetUiSprite("interface/outer/customize_window.ddj");
-            _euCustom = sb?.GetUiSprite("interface/outer/customize_window_europe.ddj") ?? _chCustom;
+            _chCustom = cat?.GetUiSprite("interface/outer/customize_window.ddj");
+            _euCustom = cat?.GetUiSprite("interface/outer/customize_window_europe.ddj") ?? _chCustom;
 
-            _chExplain = sb?.GetUiSprite("interface/outer/explain-window.ddj");
-            _euExplain = sb?.GetUiSprite("interface/outer/explain-window_02.ddj") ?? _chExplain;
+            _chExplain = cat?.GetUiSprite("interface/outer/explain-window.ddj");
+            _euExplain = cat?.GetUiSprite("interface/outer/explain-window_02.ddj") ?? _chExplain;
 
-            _chBtn = sb?.GetUiSprite("interface/outer/button.ddj");
-            _euBtn = sb?.GetUiSprite("interface/outer/button_europe.ddj") ?? _chBtn;
+            _chBtn = cat?.GetUiSprite("interface/outer/button.ddj");
+            _euBtn = cat?.GetUiSprite("interface/outer/button_europe.ddj") ?? _chBtn;
 
             // Gender icons
-            _manOn = sb?.GetUiSprite("interface/outer/man_on.ddj");
-            _manOff = sb?.GetUiSprite("interface/outer/man_off.ddj");
-            _womanOn = sb?.GetUiSprite("interface/outer/woman_on.ddj");
-            _womanOff = sb?.GetUiSprite("interface/outer/woman_off.ddj");
+            _manOn = cat?.GetUiSprite("interface/outer/man_on.ddj");
+            _manOff = cat?.GetUiSprite("interface/outer/man_off.ddj");
+            _womanOn = cat?.GetUiSprite("interface/outer/woman_on.ddj");
+            _womanOff = cat?.GetUiSprite("interface/outer/woman_off.ddj");
 
             // Zoom icons: zoomed out shows the full body; zoomed in frames the face.
-            _zoomInSp = sb?.GetUiSprite("interface/outer/zoomin.ddj");
-            _zoomOutSp = sb?.GetUiSprite("interface/outer/zoomout.ddj");
+            _zoomInSp = cat?.GetUiSprite("interface/outer/zoomin.ddj");
+            _zoomOutSp = cat?.GetUiSprite("interface/outer/zoomout.ddj");
 
             // Top & bottom edge bars, sealed past the screen edge with a black underlay.
             _topBarImg = CreateEdgeBar(_root, "TopBar", top: true, height: 172f, sp: _chTopBar);
@@ -160,7 +160,7 @@ namespace RENSAREN.Outer
 
             // Top title
             var titleWidget = RensarenScreenScaler.CreatePanel(_root, "TitleCreate", 47, 104, 428, 36,
-                sb?.GetUiSprite("interface/outer/text-custom.ddj"));
+                cat?.GetUiSprite("interface/outer/text-custom.ddj"));
             RensarenScreenScaler.ScaleHudWidget(titleWidget, 1.32f);
 
             // Full-screen RawImage showing the preview RenderTexture, below the panels and buttons.
@@ -203,7 +203,7 @@ namespace RENSAREN.Outer
                 nImg.color = new Color(0.03f, 0.03f, 0.04f, 0.85f);
 
             // Overlap Check Button
-            var overlapIcon = sb?.GetUiSprite("interface/outer/overlap.ddj");
+            var overlapIcon = cat?.GetUiSprite("interface/outer/overlap.ddj");
             RensarenUiFactory.CreateCrispRensarenButton3x(leftPanel, "BtnOverlap", 156, 57, 75, 25, overlapIcon, db.GetText("UIO_NEWCHAR_CTL_CHECK_OVERLAP", "Kiểm tra"),
                 OnCheckOverlap, 10);
 
@@ -218,9 +218,9 @@ namespace RENSAREN.Outer
             _maleImg = _maleBtn.GetComponent<Image>(); _femaleImg = _femaleBtn.GetComponent<Image>();
 
             // Steppers: Figure, Height, Volume, Protector, Weapon.
-            var arrowL = sb?.GetUiSprite("interface/outer/arrow_left.ddj");
-            var arrowR = sb?.GetUiSprite("interface/outer/arrow_right.ddj");
-            var sliderThumb = sb?.GetUiSprite("interface/outer/slider.ddj");
+            var arrowL = cat?.GetUiSprite("interface/outer/arrow_left.ddj");
+            var arrowR = cat?.GetUiSprite("interface/outer/arrow_right.ddj");
+            var sliderThumb = cat?.GetUiSprite("interface/outer/slider.ddj");
 
             // Figure stepper (y = 137)
             RensarenUiFactory.CreateCrispRensarenText3x(leftPanel, "LblFigure", 32, 137, 56, 16, db.GetText("UIO_NEWCHAR_STT_FIGURE", "Ngoại hình"),
@@ -280,7 +280,7 @@ namespace RENSAREN.Outer
             _weaponSliderRt = _weaponSlider.GetComponent<RectTransform>();
 
             // Rotation Window (Right, anchored Bottom-Right). Only the outer frame is scaled.
-            var rotSprite = sb?.GetUiSprite("interface/outer/rotate_window.ddj");
+            var rotSprite = cat?.GetUiSprite("interface/outer/rotate_window.ddj");
             var rotPanel = new GameObject("RotateWindow").AddComponent<RectTransform>();
             rotPanel.SetParent(safeUi, false);
             rotPanel.anchorMin = new Vector2(1f, 0f); rotPanel.anchorMax = new Vector2(1f, 0f);
@@ -294,7 +294,7 @@ namespace RENSAREN.Outer
                 rotPanel.gameObject.AddComponent<Image>().color = new Color(0.12f, 0.09f, 0.07f, 0.9f);
 
             // Layout: [rotate-left][zoom toggle][rotate-right].
-            var btnLRot = RensarenUiFactory.CreateRensarenButton(rotPanel, "BtnLRot", 11, 10, 44, 36, sb?.GetUiSprite("interface/outer/rotate_left.ddj"), "", null, fontSize: 14);
+            var btnLRot = RensarenUiFactory.CreateRensarenButton(rotPanel, "BtnLRot", 11, 10, 44, 36, cat?.GetUiSprite("interface/outer/rotate_left.ddj"), "", null, fontSize: 14);
             // Each press also adds a 42 deg/s kick, clamped to ±150. Quick taps therefore still
             // turn the character, and repeated taps build speed.
             BindHoldEvents(btnLRot.gameObject,
@@ -303,7 +303,7 @@ namespace RENSAREN.Outer
             _zoomBtn = RensarenUiFactory.CreateRensarenButton(rotPanel, "BtnZoom", 56, 10, 40, 36, _zoomInSp, "", OnToggleZoom, fontSize: 14);
             _zoomImg = _zoomBtn.GetComponent<Image>();
 
-            var btnRRot = RensarenUiFactory.CreateRensarenButton(rotPanel, "BtnRRot", 97, 10, 44, 36, sb?.GetUiSprite("interface/outer/rotate_right.ddj"), "", null, fontSize: 14);
+            var btnRRot = RensarenUiFactory.CreateRensarenButton(rotPanel, "BtnRRot", 97, 10, 44, 36, cat?.GetUiSprite("interface/outer/rotate_right.ddj"), "", null, fontSize: 14);
             BindHoldEvents(btnRRot.gameObject,
                 held => { _rotRightHeld = held; if (held) _yawVelocityDeg = Mathf.Clamp(_yawVelocityDeg - 42f, -150f, 150f); });
 
@@ -353,8 +353,8 @@ namespace RENSAREN.Outer
 
             // Final creation confirm modal: a centered 248x128 panel with the name, a question
             // and Create / Cancel buttons.
-            var warningSpriteWcreate = sb?.GetUiSprite("interface/outer/warning_create.ddj");
-            var warningBtnSprite     = sb?.GetUiSprite("interface/outer/warning_button.ddj")
+            var warningSpriteWcreate = cat?.GetUiSprite("interface/outer/warning_create.ddj");
+            var warningBtnSprite     = cat?.GetUiSprite("interface/outer/warning_button.ddj")
                                        ?? _chBtn;
             // The modal is a child of _root, created after the other widgets, so it draws on top
             // of them.
