@@ -239,8 +239,8 @@ namespace RENSAREN.Core
 
         private sealed class CompiledLangIndex
         {
-            public Dictionary<uint, (string en, string lo, bool wb)[]> by2;
-            public Dictionary<char, (string en, string lo, bool wb)> by1;
+            public Dictionary<uint, (string vi, string lo, bool wb)[]> by2;
+            public Dictionary<char, (string vi, string lo, bool wb)> by1;
         }
         private static readonly Dictionary<string, string[]> _dict = new Dictionary<string, string[]>();
         private static readonly Dictionary<string, string[]> _viPhraseMap = new Dictionary<string, string[]>();
@@ -460,11 +460,11 @@ namespace RENSAREN.Core
                 // A phrase row too short for this language id is skipped, so rows may omit
                 // trailing languages.
                 if (string.IsNullOrEmpty(kv.Key) || kv.Value == null || id >= kv.Value.Length) continue;
-                string enVal = kv.Value[id];
+                string translation = kv.Value[id];
                 // Entries whose translation equals the Vietnamese key are skipped, since replacing
                 // them would change nothing and only slow matching.
-                if (!string.IsNullOrEmpty(enVal) && !string.Equals(kv.Key, enVal, StringComparison.Ordinal))
-                    byPhrase[kv.Key] = enVal;
+                if (!string.IsNullOrEmpty(translation) && !string.Equals(kv.Key, translation, StringComparison.Ordinal))
+                    byPhrase[kv.Key] = translation;
             }
 
             (string, string)[] subReps = id == 0 ? _subRepsKR : id == 1 ? _subRepsCN : id == 2 ? _subRepsTW : id == 3 ? _subRepsJP : id == 6 ? _subRepsDE : id == 7 ? _subRepsTR : _subRepsEN;
@@ -483,8 +483,8 @@ namespace RENSAREN.Core
                 "Khác", "Nhặt", "Chiến", "Thủ", "Công", "Điểm", "Trang", "Kho", "Mua", "Bang", "Nam", "Nữ", "Vua"
             };
 
-            var byStr2 = new Dictionary<uint, System.Collections.Generic.List<(string en, string lo, bool wb)>>(512);
-            var byChar1 = new Dictionary<char, (string en, string lo, bool wb)>();
+            var byStr2 = new Dictionary<uint, System.Collections.Generic.List<(string vi, string lo, bool wb)>>(512);
+            var byChar1 = new Dictionary<char, (string vi, string lo, bool wb)>();
 
             foreach (var kv in byPhrase)
             {
@@ -510,17 +510,17 @@ namespace RENSAREN.Core
                 // first in the high 16 bits, the second in the low 16 bits. Lookups in
                 // TranslatePlainSegment must build the key the same way.
                 uint prefix = ((uint)char.ToLowerInvariant(vi[0]) << 16) | (uint)char.ToLowerInvariant(vi[1]);
-                if (!byStr2.TryGetValue(prefix, out var bucket)) { bucket = new System.Collections.Generic.List<(string en, string lo, bool wb)>(4); byStr2[prefix] = bucket; }
+                if (!byStr2.TryGetValue(prefix, out var bucket)) { bucket = new System.Collections.Generic.List<(string vi, string lo, bool wb)>(4); byStr2[prefix] = bucket; }
                 bucket.Add((vi, kv.Value, wb));
             }
 
-            var byStr2Arr = new Dictionary<uint, (string en, string lo, bool wb)[]>(byStr2.Count);
+            var byStr2Arr = new Dictionary<uint, (string vi, string lo, bool wb)[]>(byStr2.Count);
             foreach (var grp in byStr2)
             {
                 // Each two-character bucket is sorted longest key first, so at a given position
                 // the longest matching phrase wins. For example "Mũ Thương" is tried before a
                 // shorter key with the same "mũ" prefix.
-                grp.Value.Sort((a, b) => b.en.Length.CompareTo(a.en.Length));
+                grp.Value.Sort((a, b) => b.vi.Length.CompareTo(a.vi.Length));
                 byStr2Arr[grp.Key] = grp.Value.ToArray();
             }
             var compiled = new CompiledLangIndex { by2 = byStr2Arr, by1 = byChar1 };
@@ -603,7 +603,7 @@ namespace RENSAREN.Core
                         for (int bq = 0; bq < bucket.Length; bq++)
                         {
                             var e = bucket[bq];
-                            string vi = e.en;
+                            string vi = e.vi;
                             if (i + vi.Length > len) continue;
                             if (!RegionEqualsIgnoreCase(seg, i, vi)) continue;
                             if (e.wb)
@@ -629,10 +629,10 @@ namespace RENSAREN.Core
                         bool okWord = true;
                         if (e1.wb)
                         {
-                            bool leftLetter = char.IsLetter(e1.en[0]) && i > 0 && char.IsLetter(seg[i - 1]);
+                            bool leftLetter = char.IsLetter(e1.vi[0]) && i > 0 && char.IsLetter(seg[i - 1]);
                             // For a one-character key the character is both first and last, so
-                            // both neighbours are checked against e1.en[0].
-                            bool rightLetter = char.IsLetter(e1.en[0]) && i + 1 < len && char.IsLetter(seg[i + 1]);
+                            // both neighbours are checked against e1.vi[0].
+                            bool rightLetter = char.IsLetter(e1.vi[0]) && i + 1 < len && char.IsLetter(seg[i + 1]);
                             if (leftLetter || rightLetter) okWord = false;
                         }
                         if (okWord)
