@@ -3024,12 +3024,12 @@ namespace RENSAREN.Core
                     return;
 
                 // Equip a matching EU weapon of the active max degree (A_RARE)
-                string dirtyDeg = string.Format("{0:00}", ActiveMaxDegree);
+                string deg = string.Format("{0:00}", ActiveMaxDegree);
                 // Robe with a shield equipped uses a staff, robe without one a two-handed staff;
                 // type 10 uses a dagger, otherwise a sword.
                 string fixedCode = equippedArmorT3 == 9 ? 
-                                   (ch.shieldId > 0 ? "ITEM_EU_STAFF_" + dirtyDeg + "_A_RARE" : "ITEM_EU_TSTAFF_" + dirtyDeg + "_A_RARE") :
-                                   (equippedArmorT3 == 10 ? "ITEM_EU_DAGGER_" + dirtyDeg + "_A_RARE" : "ITEM_EU_SWORD_" + dirtyDeg + "_A_RARE");
+                                   (ch.shieldId > 0 ? "ITEM_EU_STAFF_" + deg + "_A_RARE" : "ITEM_EU_TSTAFF_" + deg + "_A_RARE") :
+                                   (equippedArmorT3 == 10 ? "ITEM_EU_DAGGER_" + deg + "_A_RARE" : "ITEM_EU_SWORD_" + deg + "_A_RARE");
                 var fixDef = GetItemByCode(fixedCode);
                 if (fixDef != null)
                 {
