@@ -1733,8 +1733,8 @@ namespace RENSAREN.Core
         /// </summary>
         public RensarenCityDef GetStarterCity(RensarenRace race)
         {
-            int force = race == RensarenRace.Europe ? 20 : 1;
-            var c = GetCity(force) ?? (Cities.Count > 0 ? Cities[0] : null);
+            int cityId = race == RensarenRace.Europe ? 20 : 1;
+            var c = GetCity(cityId) ?? (Cities.Count > 0 ? Cities[0] : null);
             return c;
         }
 
