@@ -252,8 +252,7 @@ namespace RENSAREN.Core
             float dt = Mathf.Min(Time.deltaTime, 0.033f);
             if (_playingSpline)
             {
-                float delta = dt;
-                _t += _reverse ? -delta : delta;
+                _t += _reverse ? -dt : dt;
                 // Completion is checked before clamping so the frame that overshoots the end still
                 // counts as the last one.
                 bool complete = _reverse ? _t <= 0f : _t >= _duration;

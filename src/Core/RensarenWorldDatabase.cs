@@ -1734,8 +1734,7 @@ namespace RENSAREN.Core
         public RensarenCityDef GetStarterCity(RensarenRace race)
         {
             int cityId = race == RensarenRace.Europe ? 20 : 1;
-            var c = GetCity(cityId) ?? (Cities.Count > 0 ? Cities[0] : null);
-            return c;
+            return GetCity(cityId) ?? (Cities.Count > 0 ? Cities[0] : null);
         }
 
         public RensarenMobDef GetMob(int mobId)
