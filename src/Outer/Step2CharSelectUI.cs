@@ -895,7 +895,7 @@ namespace RENSAREN.Outer
                 // The gauge is the remaining minutes divided by seven days (10080 minutes). For
                 // example, 3 days 12 hours left gives 5040 / 10080, so the fill is 0.5. Clamp01
                 // keeps an overdue or negative span at 0.
-                _remainGaugeFill.fillAmount = Mathf.Clamp01((float)(timeLeft.TotalMinutes / (7 * 24 * 60)));
+                _remainGaugeFill.fillAmount = Mathf.Clamp01((float)(timeLeft.TotalMinutes / RensarenSaveProfileStore.DeleteDelayMinutes));
 
                 // Once the countdown reaches zero, the profile store is reloaded and the whole
                 // stage is rebuilt. This lets the podium list reflect whatever the store now holds
