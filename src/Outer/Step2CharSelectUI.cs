@@ -128,7 +128,7 @@ namespace RENSAREN.Outer
 
             // Center Title
             RensarenScreenScaler.ScaleHudWidget(RensarenScreenScaler.CreatePanel(csRt, "TitleCharSelect", 47, 104, 368, 36,
-                cat?.GetUiSprite("interface/outer/text-characterselect.ddj")), 1.32f);
+                cat?.GetUiSprite("interface/outer/text-characterselect.ddj")), RensarenScreenScaler.HudTitleScale);
 
             // Right Info Panel
             Sprite infoSp = cat?.GetUiSprite("interface/outer/info_europe.ddj")
@@ -140,7 +140,7 @@ namespace RENSAREN.Outer
             infoRt.pivot = new Vector2(1f, 1f);
             infoRt.anchoredPosition = new Vector2(-61.32f, -212f);
             infoRt.sizeDelta = new Vector2(228f, 140f);
-            RensarenScreenScaler.ScaleHudWidget(infoRt, 1.46f);
+            RensarenScreenScaler.ScaleHudWidget(infoRt, RensarenScreenScaler.HudScale);
             if (infoSp != null)
             {
                 var infoImg = infoRt.gameObject.AddComponent<Image>();
@@ -225,7 +225,7 @@ namespace RENSAREN.Outer
             barRt.pivot = new Vector2(1f, 0.5f);
             barRt.anchoredPosition = new Vector2(-24f, 86f);
             barRt.sizeDelta = new Vector2(360f, 48f);
-            RensarenScreenScaler.ScaleHudWidget(barRt, 1.46f);
+            RensarenScreenScaler.ScaleHudWidget(barRt, RensarenScreenScaler.HudScale);
 
             _startBtn = RensarenUiFactory.CreateCrispRensarenButton3x(barRt, "BtnStart", 60, 4, 92, 40, btnSp, db.GetText("UIO_SELCHAR_CTL_START", "Vào game"), OnStartClicked, 12, true, 4f, 4f);
             _createBtn = RensarenUiFactory.CreateCrispRensarenButton3x(barRt, "BtnCreate", 164, 4, 92, 40, btnSp, db.GetText("UIO_COMMON_CTL_CREATE", "Tạo mới"), OnCreateClicked, 12, true, 4f, 4f);
@@ -300,7 +300,7 @@ namespace RENSAREN.Outer
 
             // Title
             Sprite regionTitle = cat?.GetUiSprite("interface/outer/text-region.ddj");
-            RensarenScreenScaler.ScaleHudWidget(RensarenScreenScaler.CreatePanel(rsRt, "TitleRaceSelect", 47, 104, 292, 36, regionTitle), 1.32f);
+            RensarenScreenScaler.ScaleHudWidget(RensarenScreenScaler.CreatePanel(rsRt, "TitleRaceSelect", 47, 104, 292, 36, regionTitle), RensarenScreenScaler.HudTitleScale);
 
             // Europe Card: 440x152 panel positioned 335px left of center.
             _europeBannerRt = CreateRaceCard(rsRt, "EuropeCard", new Vector2(-335f, -155f), new Rect(250f, 9f, 92f, 15f),
@@ -324,7 +324,7 @@ namespace RENSAREN.Outer
             raceBackHolder.pivot = new Vector2(1f, 0.5f);
             raceBackHolder.anchoredPosition = new Vector2(-24f, 86f);
             raceBackHolder.sizeDelta = new Vector2(110f, 48f);
-            RensarenScreenScaler.ScaleHudWidget(raceBackHolder, 1.46f);
+            RensarenScreenScaler.ScaleHudWidget(raceBackHolder, RensarenScreenScaler.HudScale);
             _raceBackBtn = RensarenUiFactory.CreateCrispRensarenButton3x(raceBackHolder, "BtnRaceBack", 18, 4, 92, 40, btnSp, db.GetText("UIO_COMMON_CTL_CANCEL", "Quay lại"), OnBackToCharSelectClicked, 12, true, 4f, 4f);
 
             _raceSelectUi.SetActive(false);

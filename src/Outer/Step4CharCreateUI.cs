@@ -161,7 +161,7 @@ namespace RENSAREN.Outer
             // Top title
             var titleWidget = RensarenScreenScaler.CreatePanel(_root, "TitleCreate", 47, 104, 428, 36,
                 cat?.GetUiSprite("interface/outer/text-custom.ddj"));
-            RensarenScreenScaler.ScaleHudWidget(titleWidget, 1.32f);
+            RensarenScreenScaler.ScaleHudWidget(titleWidget, RensarenScreenScaler.HudTitleScale);
 
             // Full-screen RawImage showing the preview RenderTexture, below the panels and buttons.
             var charWidget = new GameObject("CharPreviewComposite");
