@@ -62,7 +62,7 @@ namespace RENSAREN.Core
         /// </summary>
         public static void MarkUiDirty()
         {
-            if (_currentLangId != 5)
+            if (_currentLangId != LangVI)
                 UiDirtyFrame = Time.frameCount;
         }
 
@@ -105,7 +105,7 @@ namespace RENSAREN.Core
 
             if (PlayerPrefs.HasKey("rensaren_opt_lang"))
             {
-                _currentLangId = Mathf.Clamp(PlayerPrefs.GetInt("rensaren_opt_lang", 5), 0, Languages.Length - 1);
+                _currentLangId = Mathf.Clamp(PlayerPrefs.GetInt("rensaren_opt_lang", LangVI), 0, Languages.Length - 1);
                 return;
             }
 
@@ -113,7 +113,7 @@ namespace RENSAREN.Core
             if (TryReadLanguageFromSilkCfg(out int fromFile))
                 _currentLangId = Mathf.Clamp(fromFile, 0, Languages.Length - 1);
             else
-                _currentLangId = 5;
+                _currentLangId = LangVI;
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace RENSAREN.Core
 
         private static bool TryReadLanguageFromSilkCfg(out int langId)
         {
-            langId = 5;
+            langId = LangVI;
             try
             {
                 string path = Path.Combine(SettingsDir, "silkcfg.dat");
@@ -704,7 +704,7 @@ namespace RENSAREN.Core
         public static string TranslateUiText(string viText)
         {
             EnsureInitialized();
-            if (string.IsNullOrEmpty(viText) || _currentLangId == 5) return viText;
+            if (string.IsNullOrEmpty(viText) || _currentLangId == LangVI) return viText;
             // The cache belongs to one language, so any language switch empties it before use.
             if (_trCacheLang != _currentLangId) { _trCache.Clear(); _trCacheLang = _currentLangId; }
             if (_trCache.TryGetValue(viText, out string cached)) return cached;
@@ -777,7 +777,7 @@ namespace RENSAREN.Core
                     // When not in Vietnamese, a tag is only attached to text that would actually
                     // change. Plain text therefore gets no component and is re-checked on later
                     // passes.
-                    if (_currentLangId != 5 && (!(HasTranslatableViText(current) || _viPhraseMap.ContainsKey(current.Trim())) || TranslateUiText(current) == current)) continue;
+                    if (_currentLangId != LangVI && (!(HasTranslatableViText(current) || _viPhraseMap.ContainsKey(current.Trim())) || TranslateUiText(current) == current)) continue;
                     tag = textComp.gameObject.AddComponent<RensarenLocalizedTextTag>();
                     tag.originalVi = current;
                 }
@@ -785,7 +785,7 @@ namespace RENSAREN.Core
                 {
                     // When the text differs from what was last written, game code has set new
                     // Vietnamese text, so it becomes the source for later translations.
-                    if (_currentLangId == 5 && current != tag.originalVi && tag.lastApplied != current)
+                    if (_currentLangId == LangVI && current != tag.originalVi && tag.lastApplied != current)
                         tag.originalVi = current;
                     else if (tag.lastApplied != null && current != tag.lastApplied && current != tag.originalVi)
                         tag.originalVi = current;
@@ -825,7 +825,7 @@ namespace RENSAREN.Core
         {
             int cur = RensarenLocalization.CurrentLanguageId;
             _lastLang = cur;
-            if (cur != 5) RensarenLocalization.ApplyToHierarchy(transform, includeInactive: false);
+            if (cur != RensarenLocalization.LangVI) RensarenLocalization.ApplyToHierarchy(transform, includeInactive: false);
         }
 
         private int _lastLang = -1;
@@ -836,7 +836,7 @@ namespace RENSAREN.Core
             int cur = RensarenLocalization.CurrentLanguageId;
             // Vietnamese needs no pass once the last sweep already restored it. A switch back to 5
             // still gets one sweep because _lastLang differs.
-            if (cur == 5 && _lastLang == 5) return;
+            if (cur == RensarenLocalization.LangVI && _lastLang == RensarenLocalization.LangVI) return;
             bool langChanged = cur != _lastLang;
             bool markedDirty = RensarenLocalization.UiDirtyFrame == Time.frameCount;
             bool interacted = false;
