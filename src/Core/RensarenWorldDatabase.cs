@@ -257,7 +257,7 @@ namespace RENSAREN.Core
                 return false;
             // State 3 is the completed state required on the prerequisite quest. Any other state
             // keeps this quest locked.
-            return ch.quests.Exists(p => p != null && p.questId == q.prereqQuestId && p.state == 3);
+            return ch.quests.Exists(p => p != null && p.questId == q.prereqQuestId && p.state == (int)RensarenQuestState.Completed);
         }
 
         public RensarenWorldDatabase() { }
