@@ -928,9 +928,9 @@ namespace RENSAREN.Core
 
             // Fallback for editor mode / non-bundle clusters / partial bundle
             // failure — never leave the map without its terrain.
-            GameObject gg = GetMapPrefab(clusterName);
+            GameObject syncGo = GetMapPrefab(clusterName);
             if (onProgress != null) onProgress(1f);
-            if (onDone != null) onDone(gg);
+            if (onDone != null) onDone(syncGo);
         }
 
         void EnsureManifestLoaded()
