@@ -295,8 +295,8 @@ namespace RENSAREN.Core
             }
             else if (subType == "attack_pet")
             {
-                string bear = upper.Contains("BEAR") ? "cos_bear2_stand1.wav" : "cos_wolf_02_stand1.wav";
-                PlaySfxPitch(bear, 0.75f, 0.96f, 1.04f, _sfxSource);
+                string pick = upper.Contains("BEAR") ? "cos_bear2_stand1.wav" : "cos_wolf_02_stand1.wav";
+                PlaySfxPitch(pick, 0.75f, 0.96f, 1.04f, _sfxSource);
             }
         }
 
@@ -356,10 +356,10 @@ namespace RENSAREN.Core
 
         public void PlayItemPickup(bool isGold)
         {
-            string gold = isGold ? "itgold.wav" : "itpickup.wav";
-            if (RensarenDatabase.Instance?.Catalog?.GetSfx(gold) == null)
-                gold = "uibutton_a.wav";
-            PlaySfxPitch(gold, isGold ? 0.9f : 0.92f, 0.97f, 1.03f, _sfxSource);
+            string pick = isGold ? "itgold.wav" : "itpickup.wav";
+            if (RensarenDatabase.Instance?.Catalog?.GetSfx(pick) == null)
+                pick = "uibutton_a.wav";
+            PlaySfxPitch(pick, isGold ? 0.9f : 0.92f, 0.97f, 1.03f, _sfxSource);
         }
 
         public void PlayItemDrop(bool isGold, bool isRare, bool isAlchemy, bool isEquip)
