@@ -62,7 +62,7 @@ namespace RENSAREN.Core
         /// </summary>
         public static void MarkUiDirty()
         {
-            if (_currentLangId != 5)
+            if (_currentLangId != LangVI)
                 UiDirtyFrame = Time.frameCount;
         }
 
@@ -105,7 +105,7 @@ namespace RENSAREN.Core
 
             if (PlayerPrefs.HasKey("rensaren_opt_lang"))
             {
-                _currentLangId = Mathf.Clamp(PlayerPrefs.GetInt("rensaren_opt_lang", 5), 0, Languages.Length - 1);
+                _currentLangId = Mathf.Clamp(PlayerPrefs.GetInt("rensaren_opt_lang", LangVI), 0, Languages.Length - 1);
                 return;
             }
 
@@ -113,7 +113,7 @@ namespace RENSAREN.Core
             if (TryReadLanguageFromSilkCfg(out int fromFile))
                 _currentLangId = Mathf.Clamp(fromFile, 0, Languages.Length - 1);
             else
-                _currentLangId = 5;
+                _currentLangId = LangVI;
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace RENSAREN.Core
 
         private static bool TryReadLanguageFromSilkCfg(out int langId)
         {
-            langId = 5;
+            langId = LangVI;
             try
             {
                 string path = Path.Combine(SettingsDir, "silkcfg.dat");
@@ -239,8 +239,8 @@ namespace RENSAREN.Core
 
         private sealed class CompiledLangIndex
         {
-            public Dictionary<uint, (string en, string lo, bool wb)[]> by2;
-            public Dictionary<char, (string en, string lo, bool wb)> by1;
+            public Dictionary<uint, (string vi, string lo, bool wb)[]> by2;
+            public Dictionary<char, (string vi, string lo, bool wb)> by1;
         }
         private static readonly Dictionary<string, string[]> _dict = new Dictionary<string, string[]>();
         private static readonly Dictionary<string, string[]> _viPhraseMap = new Dictionary<string, string[]>();
@@ -460,11 +460,11 @@ namespace RENSAREN.Core
                 // A phrase row too short for this language id is skipped, so rows may omit
                 // trailing languages.
                 if (string.IsNullOrEmpty(kv.Key) || kv.Value == null || id >= kv.Value.Length) continue;
-                string enVal = kv.Value[id];
+                string translation = kv.Value[id];
                 // Entries whose translation equals the Vietnamese key are skipped, since replacing
                 // them would change nothing and only slow matching.
-                if (!string.IsNullOrEmpty(enVal) && !string.Equals(kv.Key, enVal, StringComparison.Ordinal))
-                    byPhrase[kv.Key] = enVal;
+                if (!string.IsNullOrEmpty(translation) && !string.Equals(kv.Key, translation, StringComparison.Ordinal))
+                    byPhrase[kv.Key] = translation;
             }
 
             (string, string)[] subReps = id == 0 ? _subRepsKR : id == 1 ? _subRepsCN : id == 2 ? _subRepsTW : id == 3 ? _subRepsJP : id == 6 ? _subRepsDE : id == 7 ? _subRepsTR : _subRepsEN;
@@ -483,8 +483,8 @@ namespace RENSAREN.Core
                 "Khác", "Nhặt", "Chiến", "Thủ", "Công", "Điểm", "Trang", "Kho", "Mua", "Bang", "Nam", "Nữ", "Vua"
             };
 
-            var byStr2 = new Dictionary<uint, System.Collections.Generic.List<(string en, string lo, bool wb)>>(512);
-            var byChar1 = new Dictionary<char, (string en, string lo, bool wb)>();
+            var byStr2 = new Dictionary<uint, System.Collections.Generic.List<(string vi, string lo, bool wb)>>(512);
+            var byChar1 = new Dictionary<char, (string vi, string lo, bool wb)>();
 
             foreach (var kv in byPhrase)
             {
@@ -510,17 +510,17 @@ namespace RENSAREN.Core
                 // first in the high 16 bits, the second in the low 16 bits. Lookups in
                 // TranslatePlainSegment must build the key the same way.
                 uint prefix = ((uint)char.ToLowerInvariant(vi[0]) << 16) | (uint)char.ToLowerInvariant(vi[1]);
-                if (!byStr2.TryGetValue(prefix, out var bucket)) { bucket = new System.Collections.Generic.List<(string en, string lo, bool wb)>(4); byStr2[prefix] = bucket; }
+                if (!byStr2.TryGetValue(prefix, out var bucket)) { bucket = new System.Collections.Generic.List<(string vi, string lo, bool wb)>(4); byStr2[prefix] = bucket; }
                 bucket.Add((vi, kv.Value, wb));
             }
 
-            var byStr2Arr = new Dictionary<uint, (string en, string lo, bool wb)[]>(byStr2.Count);
+            var byStr2Arr = new Dictionary<uint, (string vi, string lo, bool wb)[]>(byStr2.Count);
             foreach (var grp in byStr2)
             {
                 // Each two-character bucket is sorted longest key first, so at a given position
                 // the longest matching phrase wins. For example "Mũ Thương" is tried before a
                 // shorter key with the same "mũ" prefix.
-                grp.Value.Sort((a, b) => b.en.Length.CompareTo(a.en.Length));
+                grp.Value.Sort((a, b) => b.vi.Length.CompareTo(a.vi.Length));
                 byStr2Arr[grp.Key] = grp.Value.ToArray();
             }
             var compiled = new CompiledLangIndex { by2 = byStr2Arr, by1 = byChar1 };
@@ -603,7 +603,7 @@ namespace RENSAREN.Core
                         for (int bq = 0; bq < bucket.Length; bq++)
                         {
                             var e = bucket[bq];
-                            string vi = e.en;
+                            string vi = e.vi;
                             if (i + vi.Length > len) continue;
                             if (!RegionEqualsIgnoreCase(seg, i, vi)) continue;
                             if (e.wb)
@@ -629,10 +629,10 @@ namespace RENSAREN.Core
                         bool okWord = true;
                         if (e1.wb)
                         {
-                            bool leftLetter = char.IsLetter(e1.en[0]) && i > 0 && char.IsLetter(seg[i - 1]);
+                            bool leftLetter = char.IsLetter(e1.vi[0]) && i > 0 && char.IsLetter(seg[i - 1]);
                             // For a one-character key the character is both first and last, so
-                            // both neighbours are checked against e1.en[0].
-                            bool rightLetter = char.IsLetter(e1.en[0]) && i + 1 < len && char.IsLetter(seg[i + 1]);
+                            // both neighbours are checked against e1.vi[0].
+                            bool rightLetter = char.IsLetter(e1.vi[0]) && i + 1 < len && char.IsLetter(seg[i + 1]);
                             if (leftLetter || rightLetter) okWord = false;
                         }
                         if (okWord)
@@ -704,7 +704,7 @@ namespace RENSAREN.Core
         public static string TranslateUiText(string viText)
         {
             EnsureInitialized();
-            if (string.IsNullOrEmpty(viText) || _currentLangId == 5) return viText;
+            if (string.IsNullOrEmpty(viText) || _currentLangId == LangVI) return viText;
             // The cache belongs to one language, so any language switch empties it before use.
             if (_trCacheLang != _currentLangId) { _trCache.Clear(); _trCacheLang = _currentLangId; }
             if (_trCache.TryGetValue(viText, out string cached)) return cached;
@@ -777,7 +777,7 @@ namespace RENSAREN.Core
                     // When not in Vietnamese, a tag is only attached to text that would actually
                     // change. Plain text therefore gets no component and is re-checked on later
                     // passes.
-                    if (_currentLangId != 5 && (!(HasTranslatableViText(current) || _viPhraseMap.ContainsKey(current.Trim())) || TranslateUiText(current) == current)) continue;
+                    if (_currentLangId != LangVI && (!(HasTranslatableViText(current) || _viPhraseMap.ContainsKey(current.Trim())) || TranslateUiText(current) == current)) continue;
                     tag = textComp.gameObject.AddComponent<RensarenLocalizedTextTag>();
                     tag.originalVi = current;
                 }
@@ -785,7 +785,7 @@ namespace RENSAREN.Core
                 {
                     // When the text differs from what was last written, game code has set new
                     // Vietnamese text, so it becomes the source for later translations.
-                    if (_currentLangId == 5 && current != tag.originalVi && tag.lastApplied != current)
+                    if (_currentLangId == LangVI && current != tag.originalVi && tag.lastApplied != current)
                         tag.originalVi = current;
                     else if (tag.lastApplied != null && current != tag.lastApplied && current != tag.originalVi)
                         tag.originalVi = current;
@@ -825,7 +825,7 @@ namespace RENSAREN.Core
         {
             int cur = RensarenLocalization.CurrentLanguageId;
             _lastLang = cur;
-            if (cur != 5) RensarenLocalization.ApplyToHierarchy(transform, includeInactive: false);
+            if (cur != RensarenLocalization.LangVI) RensarenLocalization.ApplyToHierarchy(transform, includeInactive: false);
         }
 
         private int _lastLang = -1;
@@ -836,7 +836,7 @@ namespace RENSAREN.Core
             int cur = RensarenLocalization.CurrentLanguageId;
             // Vietnamese needs no pass once the last sweep already restored it. A switch back to 5
             // still gets one sweep because _lastLang differs.
-            if (cur == 5 && _lastLang == 5) return;
+            if (cur == RensarenLocalization.LangVI && _lastLang == RensarenLocalization.LangVI) return;
             bool langChanged = cur != _lastLang;
             bool markedDirty = RensarenLocalization.UiDirtyFrame == Time.frameCount;
             bool interacted = false;

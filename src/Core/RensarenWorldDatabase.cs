@@ -257,7 +257,7 @@ namespace RENSAREN.Core
                 return false;
             // State 3 is the completed state required on the prerequisite quest. Any other state
             // keeps this quest locked.
-            return ch.quests.Exists(p => p != null && p.questId == q.prereqQuestId && p.state == 3);
+            return ch.quests.Exists(p => p != null && p.questId == q.prereqQuestId && p.state == (int)RensarenQuestState.Completed);
         }
 
         public RensarenWorldDatabase() { }
@@ -1733,9 +1733,8 @@ namespace RENSAREN.Core
         /// </summary>
         public RensarenCityDef GetStarterCity(RensarenRace race)
         {
-            int force = race == RensarenRace.Europe ? 20 : 1;
-            var c = GetCity(force) ?? (Cities.Count > 0 ? Cities[0] : null);
-            return c;
+            int cityId = race == RensarenRace.Europe ? 20 : 1;
+            return GetCity(cityId) ?? (Cities.Count > 0 ? Cities[0] : null);
         }
 
         public RensarenMobDef GetMob(int mobId)
@@ -3024,12 +3023,12 @@ namespace RENSAREN.Core
                     return;
 
                 // Equip a matching EU weapon of the active max degree (A_RARE)
-                string dirtyDeg = string.Format("{0:00}", ActiveMaxDegree);
+                string deg = string.Format("{0:00}", ActiveMaxDegree);
                 // Robe with a shield equipped uses a staff, robe without one a two-handed staff;
                 // type 10 uses a dagger, otherwise a sword.
                 string fixedCode = equippedArmorT3 == 9 ? 
-                                   (ch.shieldId > 0 ? "ITEM_EU_STAFF_" + dirtyDeg + "_A_RARE" : "ITEM_EU_TSTAFF_" + dirtyDeg + "_A_RARE") :
-                                   (equippedArmorT3 == 10 ? "ITEM_EU_DAGGER_" + dirtyDeg + "_A_RARE" : "ITEM_EU_SWORD_" + dirtyDeg + "_A_RARE");
+                                   (ch.shieldId > 0 ? "ITEM_EU_STAFF_" + deg + "_A_RARE" : "ITEM_EU_TSTAFF_" + deg + "_A_RARE") :
+                                   (equippedArmorT3 == 10 ? "ITEM_EU_DAGGER_" + deg + "_A_RARE" : "ITEM_EU_SWORD_" + deg + "_A_RARE");
                 var fixDef = GetItemByCode(fixedCode);
                 if (fixDef != null)
                 {

@@ -128,7 +128,7 @@ namespace RENSAREN.Outer
 
             // Center Title
             RensarenScreenScaler.ScaleHudWidget(RensarenScreenScaler.CreatePanel(csRt, "TitleCharSelect", 47, 104, 368, 36,
-                cat?.GetUiSprite("interface/outer/text-characterselect.ddj")), 1.32f);
+                cat?.GetUiSprite("interface/outer/text-characterselect.ddj")), RensarenScreenScaler.HudTitleScale);
 
             // Right Info Panel
             Sprite infoSp = cat?.GetUiSprite("interface/outer/info_europe.ddj")
@@ -140,7 +140,7 @@ namespace RENSAREN.Outer
             infoRt.pivot = new Vector2(1f, 1f);
             infoRt.anchoredPosition = new Vector2(-61.32f, -212f);
             infoRt.sizeDelta = new Vector2(228f, 140f);
-            RensarenScreenScaler.ScaleHudWidget(infoRt, 1.46f);
+            RensarenScreenScaler.ScaleHudWidget(infoRt, RensarenScreenScaler.HudScale);
             if (infoSp != null)
             {
                 var infoImg = infoRt.gameObject.AddComponent<Image>();
@@ -225,7 +225,7 @@ namespace RENSAREN.Outer
             barRt.pivot = new Vector2(1f, 0.5f);
             barRt.anchoredPosition = new Vector2(-24f, 86f);
             barRt.sizeDelta = new Vector2(360f, 48f);
-            RensarenScreenScaler.ScaleHudWidget(barRt, 1.46f);
+            RensarenScreenScaler.ScaleHudWidget(barRt, RensarenScreenScaler.HudScale);
 
             _startBtn = RensarenUiFactory.CreateCrispRensarenButton3x(barRt, "BtnStart", 60, 4, 92, 40, btnSp, db.GetText("UIO_SELCHAR_CTL_START", "Vào game"), OnStartClicked, 12, true, 4f, 4f);
             _createBtn = RensarenUiFactory.CreateCrispRensarenButton3x(barRt, "BtnCreate", 164, 4, 92, 40, btnSp, db.GetText("UIO_COMMON_CTL_CREATE", "Tạo mới"), OnCreateClicked, 12, true, 4f, 4f);
@@ -300,7 +300,7 @@ namespace RENSAREN.Outer
 
             // Title
             Sprite regionTitle = cat?.GetUiSprite("interface/outer/text-region.ddj");
-            RensarenScreenScaler.ScaleHudWidget(RensarenScreenScaler.CreatePanel(rsRt, "TitleRaceSelect", 47, 104, 292, 36, regionTitle), 1.32f);
+            RensarenScreenScaler.ScaleHudWidget(RensarenScreenScaler.CreatePanel(rsRt, "TitleRaceSelect", 47, 104, 292, 36, regionTitle), RensarenScreenScaler.HudTitleScale);
 
             // Europe Card: 440x152 panel positioned 335px left of center.
             _europeBannerRt = CreateRaceCard(rsRt, "EuropeCard", new Vector2(-335f, -155f), new Rect(250f, 9f, 92f, 15f),
@@ -324,7 +324,7 @@ namespace RENSAREN.Outer
             raceBackHolder.pivot = new Vector2(1f, 0.5f);
             raceBackHolder.anchoredPosition = new Vector2(-24f, 86f);
             raceBackHolder.sizeDelta = new Vector2(110f, 48f);
-            RensarenScreenScaler.ScaleHudWidget(raceBackHolder, 1.46f);
+            RensarenScreenScaler.ScaleHudWidget(raceBackHolder, RensarenScreenScaler.HudScale);
             _raceBackBtn = RensarenUiFactory.CreateCrispRensarenButton3x(raceBackHolder, "BtnRaceBack", 18, 4, 92, 40, btnSp, db.GetText("UIO_COMMON_CTL_CANCEL", "Quay lại"), OnBackToCharSelectClicked, 12, true, 4f, 4f);
 
             _raceSelectUi.SetActive(false);
@@ -495,11 +495,11 @@ namespace RENSAREN.Outer
                 col.center = new Vector3(0f, sc.IsPendingDelete ? 6.2f : 9.5f, 0f);
 
                 // Assemble character and sync weapon
-                var sp = go.AddComponent<RensarenCharacterAssembler>();
-                sp.ApplyCharacterFromSaved(sc, -1, -1, false, false, false);
+                var assembler = go.AddComponent<RensarenCharacterAssembler>();
+                assembler.ApplyCharacterFromSaved(sc, -1, -1, false, false, false);
                 if (sc.IsPendingDelete)
                 {
-                    sp.SetDeletePendingPose(true, animateTransition: false, weaponId: sc.weaponId);
+                    assembler.SetDeletePendingPose(true, animateTransition: false, weaponId: sc.weaponId);
                 }
 
                 // Yellow selection circle.
@@ -541,7 +541,7 @@ namespace RENSAREN.Outer
                 var namelbl = RensarenUiFactory.CreateCrispRensarenText3x(plateRt, "Lbl", 0f, 0f, 220f, 32f, nametext, 13, TextAnchor.MiddleCenter, sc.IsPendingDelete ? new Color(1f, 0.55f, 0.45f, 1f) : Color.white, shadow: true, bold: true, shadowColor: new Color(0f, 0f, 0f, 0.92f), shadowDist: new Vector2(1.3f, -1.3f));
                 namelbl.gameObject.AddComponent<RensarenSkipLocalizationTag>();
 
-                _podiums.Add((sc, sp, go, plateRt, namelbl, ring));
+                _podiums.Add((sc, assembler, go, plateRt, namelbl, ring));
             }
 
             // Resets selection with no camera move. The podium list was just rebuilt, so an old
@@ -737,11 +737,11 @@ namespace RENSAREN.Outer
                     Vector3 charPos = _podiums[_selectedIndex].prefab.transform.position;
                     float hitY = _podiums[_selectedIndex].save.IsPendingDelete ? 5.8f : 10.2f;
                     Vector3 focus = new Vector3(charPos.x + 1.5f, charPos.y + hitY, charPos.z + 1.5f);
-                    // The pitch passed to the camera is derived from the yaw lerp. For the middle
-                    // lanes of four (t = 3/8), dynYaw is about -3.256, which makes dynPitch about
+                    // The yaw passed to the camera is derived from the dynYaw lerp. For the middle
+                    // lanes of four (t = 3/8), dynYaw is about -3.256, which makes camYaw about
                     // 3.649.
-                    float dynPitch = 0.3925f - dynYaw;
-                    _flow.CameraCtrl.LerpToRensarenTarget(focus, 0.08f, dynPitch, 0f, 23.5f, 60f, 1.0f, onComplete: RefreshButtons);
+                    float camYaw = 0.3925f - dynYaw;
+                    _flow.CameraCtrl.LerpToRensarenTarget(focus, 0.08f, camYaw, 0f, 23.5f, 60f, 1.0f, onComplete: RefreshButtons);
                 }
             }
 
@@ -895,7 +895,7 @@ namespace RENSAREN.Outer
                 // The gauge is the remaining minutes divided by seven days (10080 minutes). For
                 // example, 3 days 12 hours left gives 5040 / 10080, so the fill is 0.5. Clamp01
                 // keeps an overdue or negative span at 0.
-                _remainGaugeFill.fillAmount = Mathf.Clamp01((float)(timeLeft.TotalMinutes / (7 * 24 * 60)));
+                _remainGaugeFill.fillAmount = Mathf.Clamp01((float)(timeLeft.TotalMinutes / RensarenSaveProfileStore.DeleteDelayMinutes));
 
                 // Once the countdown reaches zero, the profile store is reloaded and the whole
                 // stage is rebuilt. This lets the podium list reflect whatever the store now holds
@@ -1133,8 +1133,8 @@ namespace RENSAREN.Outer
                     Vector3 charPos = pod.prefab.transform.position;
                     float hitY = willBePendingDelete ? 5.8f : 10.2f;
                     Vector3 focus = new Vector3(charPos.x + 1.5f, charPos.y + hitY, charPos.z + 1.5f);
-                    float dynPitch = 0.3925f - dynYaw;
-                    _flow.CameraCtrl.LerpToRensarenTarget(focus, 0.08f, dynPitch, 0f, 23.5f, 60f, 0.85f, onComplete: RefreshButtons);
+                    float camYaw = 0.3925f - dynYaw;
+                    _flow.CameraCtrl.LerpToRensarenTarget(focus, 0.08f, camYaw, 0f, 23.5f, 60f, 0.85f, onComplete: RefreshButtons);
                 }
             }
 
@@ -1250,19 +1250,19 @@ namespace RENSAREN.Outer
             if (anim == null) anim = _lizardGo.AddComponent<Animation>();
             RegisterAllClips(meta, anim);
 
-            var actTalk = meta?.GetActionClip("default", 1) ?? meta?.FindClip("move");
+            var moveClip = meta?.GetActionClip("default", 1) ?? meta?.FindClip("move");
             var idle = meta?.GetActionClip("default", 0) ?? meta?.FindClip("stand");
 
-            if (actTalk != null)
+            if (moveClip != null)
             {
-                if (anim.GetClip(actTalk.name) == null) anim.AddClip(actTalk, actTalk.name);
-                actTalk.wrapMode = WrapMode.ClampForever;
-                anim[actTalk.name].wrapMode = WrapMode.ClampForever;
-                anim.Play(actTalk.name, PlayMode.StopAll);
+                if (anim.GetClip(moveClip.name) == null) anim.AddClip(moveClip, moveClip.name);
+                moveClip.wrapMode = WrapMode.ClampForever;
+                anim[moveClip.name].wrapMode = WrapMode.ClampForever;
+                anim.Play(moveClip.name, PlayMode.StopAll);
                 anim.Sample();
                 // Waits for one play of the move clip before blending into idle. ClampForever
                 // holds the last frame in the meantime.
-                yield return new WaitForSeconds(actTalk.length);
+                yield return new WaitForSeconds(moveClip.length);
             }
 
             // The checks are repeated after the wait, because the stage may have been cleared
