@@ -356,20 +356,20 @@ namespace RENSAREN.World
                 return ValidateWeaponAndShield(sk, out _);
             var c = RensarenWorldManager.Instance?.Stats?.CharData;
             if (c == null) return false;
-            var covert = RensarenWorldDatabase.Instance?.GetItem(weaponIdOverride);
-            if (covert == null) return false;
+            var overrideWeapon = RensarenWorldDatabase.Instance?.GetItem(weaponIdOverride);
+            if (overrideWeapon == null) return false;
             // The shield check uses the override weapon, which must be one-handed, together with
             // the shield currently equipped.
             if (sk.reqShield)
             {
-                var mainIsOneHand = RensarenWorldManager.IsOneHandWeaponType(covert.typeId4);
+                var mainIsOneHand = RensarenWorldManager.IsOneHandWeaponType(overrideWeapon.typeId4);
                 var shield = RensarenWorldDatabase.Instance?.GetItem(c.shieldId);
                 if (!mainIsOneHand || shield == null) return false;
             }
             // A reqWeapon1 of 255 means any weapon. This is checked after the shield requirement,
             // so a shield skill still needs a shield.
             if (sk.reqWeapon1 == 255) return true;
-            int tid = covert.typeId4;
+            int tid = overrideWeapon.typeId4;
             return tid == sk.reqWeapon1 || tid == sk.reqWeapon2;
         }
 
