@@ -439,10 +439,10 @@ namespace RENSAREN.World
             if (mgr?.Stats?.CharData == null || sk == null) return 16f;
             var weapRange = RensarenWorldDatabase.Instance.GetItem(mgr.Stats.CharData.weaponId);
             int weapTid4Range = weapRange != null ? weapRange.typeId4 : 0;
-            // Unarmed (typeId4 6) and offhand-only items (12): at least 180 reach instead of the weapon range.
-            bool unarmed = weapTid4Range == 6 || weapTid4Range == 12;
-            // Unarmed and offhand-only items always reach at least 180.
-            float effWeaponRange = unarmed ? Mathf.Max(weapRange.range, 180f) : GetEffectiveWeaponRange(weapRange);
+            // Bows (typeId4 6) and crossbows (12): at least 180 reach instead of the weapon range.
+            bool isRanged = weapTid4Range == 6 || weapTid4Range == 12;
+            // Bows and crossbows always reach at least 180.
+            float effWeaponRange = isRanged ? Mathf.Max(weapRange.range, 180f) : GetEffectiveWeaponRange(weapRange);
             // Explicit skill range only extends reach.
             float baseRange = Mathf.Max(effWeaponRange, sk.range > 3 ? sk.range : 16f);
             if (sk.masteryId == 514)
