@@ -1859,8 +1859,8 @@ namespace RENSAREN.World
             int spawned = 0;
             for (int i = 0; i < countToSpawn; i++)
             {
-                bool isChinese = _wm.CurrentCity != null && (_wm.CurrentCity.race == 1 || _wm.CurrentCity.id == 20 || _wm.CurrentCity.id == 25 || _wm.CurrentCity.id == 40 || _wm.CurrentCity.id == 50);
-                int eItem = (i % 4) switch { 0 => isChinese ? 1 : 3, 1 => isChinese ? 4 : 2, 2 => isChinese ? 0 : 1, _ => isChinese ? 7 : 4 };
+                bool isEU = _wm.CurrentCity != null && (_wm.CurrentCity.race == 1 || _wm.CurrentCity.id == 20 || _wm.CurrentCity.id == 25 || _wm.CurrentCity.id == 40 || _wm.CurrentCity.id == 50);
+                int eItem = (i % 4) switch { 0 => isEU ? 1 : 3, 1 => isEU ? 4 : 2, 2 => isEU ? 0 : 1, _ => isEU ? 7 : 4 };
                 string eName = i == 0 ? "[Đội Trưởng Hộ Tống]" : "[Bảo Tiêu Hộ Tống]";
                 int eLv = Mathf.Clamp(ch.level + (i == 0 ? 2 : 1), 20, 80);
                 var spawnedE = _wm.SpawnDynamicJobNpc(7775, eName, eLv, i == 0 && needEscorts >= 3 ? 1 : 0, 5, Mathf.Max(1, cStars), isHostile: false, poseIdx: eItem);
