@@ -35,12 +35,12 @@ namespace RENSAREN.World
             // apart removes it at once.
             if (JobNpcRole > 0 && wm?.PlayerCtrl != null)
             {
-                Vector3 node = wm.PlayerCtrl.transform.position;
+                Vector3 playerPos = wm.PlayerCtrl.transform.position;
                 bool inSafeZone = wm.CurrentCity != null &&
-                                  RensarenWorldDatabase.IsInsideSafeZone(wm.CurrentCity, node);
+                                  RensarenWorldDatabase.IsInsideSafeZone(wm.CurrentCity, playerPos);
                 bool tradeSuit = wm.Stats?.CharData != null &&
                                  RensarenJobTradeSystem.IsWearingJobSuit(wm.Stats.CharData, 0);
-                float dist = Vector3.Distance(transform.position, node);
+                float dist = Vector3.Distance(transform.position, playerPos);
                 // Lifetime expiry alone does not despawn the NPC. It must also be more than 95
                 // units from the player, so it never vanishes right next to him.
                 bool expired = Time.time - _jobNpcSpawnTime > _jobNpcMaxLifeSec && dist > 95f;
