@@ -1608,14 +1608,14 @@ namespace RENSAREN.World
                 // the disc area rather than bunching at the centre.
                 float r = Mathf.Sqrt(Hash01(ei * 41 + ci * 13 + 7));
                 float heightAxis = scatter.y;
-                bool io_mugwort_slab = (em.pos == null || em.pos.y <= 0.5f)
-                                       && (em.parentPos == null || em.parentPos.y <= 0.5f)
-                                       && em.spherePos.y >= 4f
-                                       && em.coneVel != null && em.coneVel.y >= 10f
-                                       && em.coneVel.z <= 45f;
+                bool isGroundSlab = (em.pos == null || em.pos.y <= 0.5f)
+                                    && (em.parentPos == null || em.parentPos.y <= 0.5f)
+                                    && em.spherePos.y >= 4f
+                                    && em.coneVel != null && em.coneVel.y >= 10f
+                                    && em.coneVel.z <= 45f;
                 // For this ground-slab pattern, the height scatter is made non-negative so pieces
                 // never spawn below the base.
-                if (io_mugwort_slab)
+                if (isGroundSlab)
                     heightAxis = Mathf.Abs(heightAxis);
                 spawn += new Vector3(
                     scatter.x * em.spherePos.x,
