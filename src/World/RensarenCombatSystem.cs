@@ -345,8 +345,7 @@ namespace RENSAREN.World
         /// <summary>True khi skill không yêu cầu vũ khí, hoặc vũ khí hiện tại khớp req_item_mastery.</summary>
         public bool IsWeaponValidForSkill(RensarenSkillDef sk)
         {
-            var ok = ValidateWeaponAndShield(sk, out _);
-            return ok;
+            return ValidateWeaponAndShield(sk, out _);
         }
 
         public bool IsWeaponValidForSkillWithWeapon(RensarenSkillDef sk, int weaponIdOverride)

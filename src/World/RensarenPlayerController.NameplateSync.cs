@@ -422,20 +422,15 @@ namespace RENSAREN.World
             switch (honorLv)
             {
                 case 1:
-                    var l1 = SetSizeAndCrop(rawSp, "honor_crop_1", 20, 20, x0: 0, y0: 0, x1: 17, y1: 15, new Vector2(16f, 14f), out displaySize);
-                    return l1;
+                    return SetSizeAndCrop(rawSp, "honor_crop_1", 20, 20, x0: 0, y0: 0, x1: 17, y1: 15, new Vector2(16f, 14f), out displaySize);
                 case 2:
-                    var l2 = SetSizeAndCrop(rawSp, "honor_crop_2", 20, 20, x0: 0, y0: 0, x1: 13, y1: 14, new Vector2(13f, 14f), out displaySize);
-                    return l2;
+                    return SetSizeAndCrop(rawSp, "honor_crop_2", 20, 20, x0: 0, y0: 0, x1: 13, y1: 14, new Vector2(13f, 14f), out displaySize);
                 case 3:
-                    var l3 = SetSizeAndCrop(rawSp, "honor_crop_3", 20, 20, x0: 0, y0: 0, x1: 13, y1: 14, new Vector2(13f, 14f), out displaySize);
-                    return l3;
+                    return SetSizeAndCrop(rawSp, "honor_crop_3", 20, 20, x0: 0, y0: 0, x1: 13, y1: 14, new Vector2(13f, 14f), out displaySize);
                 case 4:
-                    var l4 = SetSizeAndCrop(rawSp, "honor_crop_4", 20, 20, x0: 0, y0: 0, x1: 13, y1: 14, new Vector2(13f, 14f), out displaySize);
-                    return l4;
+                    return SetSizeAndCrop(rawSp, "honor_crop_4", 20, 20, x0: 0, y0: 0, x1: 13, y1: 14, new Vector2(13f, 14f), out displaySize);
                 default:
-                    var l5 = SetSizeAndCrop(rawSp, "honor_crop_5", 20, 20, x0: 0, y0: 0, x1: 15, y1: 13, new Vector2(14f, 13f), out displaySize);
-                    return l5;
+                    return SetSizeAndCrop(rawSp, "honor_crop_5", 20, 20, x0: 0, y0: 0, x1: 15, y1: 13, new Vector2(14f, 13f), out displaySize);
             }
         }
 
