@@ -884,7 +884,7 @@ namespace RENSAREN.World
                     life = Mathf.Min(life, banClip.duration + 0.15f);
                 // One clone stays one. Any other count is clamped to 2–14. The special cases below
                 // then override this per graph type and emitter.
-                int localClones = cloneCount == 1 ? 1 : Mathf.Clamp(cloneCount, 2, 14);
+                int localClones = cloneCount == 1 ? 1 : Mathf.Clamp(cloneCount, 2, MaxClonesPerEmitter);
                 if (radialRingEm || earthQuakeClone)
                     localClones = 20;
                 else if (lightShockRadialEm)
