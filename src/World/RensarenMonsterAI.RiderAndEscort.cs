@@ -218,7 +218,7 @@ namespace RENSAREN.World
             // suit.
             if (Time.time - _jobNpcSpawnTime > _jobNpcMaxLifeSec
                 || cd == null
-                || !RensarenJobTradeSystem.IsWearingJobSuit(cd, 0))
+                || !RensarenJobTradeSystem.IsWearingJobSuit(cd, RensarenJobTradeSystem.JobNone))
             {
                 DespawnJobNpcInSmoke();
                 return;

@@ -39,7 +39,7 @@ namespace RENSAREN.World
                 bool inSafeZone = wm.CurrentCity != null &&
                                   RensarenWorldDatabase.IsInsideSafeZone(wm.CurrentCity, playerPos);
                 bool tradeSuit = wm.Stats?.CharData != null &&
-                                 RensarenJobTradeSystem.IsWearingJobSuit(wm.Stats.CharData, 0);
+                                 RensarenJobTradeSystem.IsWearingJobSuit(wm.Stats.CharData, RensarenJobTradeSystem.JobNone);
                 float dist = Vector3.Distance(transform.position, playerPos);
                 // Lifetime expiry alone does not despawn the NPC. It must also be more than 95
                 // units from the player, so it never vanishes right next to him.

@@ -92,7 +92,7 @@ namespace RENSAREN.World
             // refreshed so its mode control shows the mode that stayed in force.
             if (mode != RensarenPkCombatMode.Peace && Stats?.CharData != null)
             {
-                if (RensarenJobTradeSystem.IsWearingJobSuit(Stats.CharData, 0))
+                if (RensarenJobTradeSystem.IsWearingJobSuit(Stats.CharData, RensarenJobTradeSystem.JobNone))
                 {
                     if (showToast)
                     {
