@@ -826,9 +826,9 @@ namespace RENSAREN.World
             float[] sockX = { 42f, 121f, 200f, 279f };
             float sockY = -170f;
             // The slots below and the buttons' handlers act through the scope of this build.
-            _alchScope = new ib
+            _alchScope = new AlchemyScope
             {
-                bhj = this, ch = ch, mainPanel = mainPanel, slotOpenSp = slotOpenSp, slotClosedSp = slotClosedSp, addMat = addMat, stuffFxSp = _alchStuffFxSp,
+                window = this, ch = ch, mainPanel = mainPanel, slotOpenSp = slotOpenSp, slotClosedSp = slotClosedSp, addMat = addMat, stuffFxSp = _alchStuffFxSp,
                 sockX = sockX, sockY = sockY, selEnt = selEnt, selDef = selDef, selStoneDef = selStoneDef, selMatDef = selMatDef, selSockStDef = selSockStDef,
                 selUpgStDef = selUpgStDef, primaryDef = primaryDef, primaryPickerKind = primaryPickerKind, eqDegForPow = eqD, lPow = lPow,
                 immCntOnEq = immCntOnEq, ownD12Charm = charmCnt, isNasrunEquip = isNasrunEquip

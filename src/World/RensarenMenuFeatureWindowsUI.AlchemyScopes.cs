@@ -8,7 +8,7 @@ namespace RENSAREN.World
 {
     public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
     {
-        private sealed partial class ib
+        private sealed partial class AlchemyScope
         {
             /// <summary>
             /// Builds one 48x48 slot anchored to the top-left of mainPanel at (px, py) and returns
@@ -17,7 +17,7 @@ namespace RENSAREN.World
             /// </summary>
             internal RectTransform BuildSlot(string name, float px, float py, bool showClosedOverlay, Sprite closedOvSp, Sprite itemSp, string topLeftCount, string botLeftTag, bool activeHighlight, Action onClick, Action onRightClick, string tipT, string tipB, string underLabel = "", bool showPlusWhenEmpty = false)
             {
-                RectTransform b = bhj._hud.MakeBox(mainPanel, name, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(px, py), new Vector2(48f, 48f), Color.white, 1f, false);
+                RectTransform b = window._hud.MakeBox(mainPanel, name, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(px, py), new Vector2(48f, 48f), Color.white, 1f, false);
                 // With no open-slot sprite the slot falls back to a dark fill and a muted gold
                 // border.
                 if (slotOpenSp != null)
@@ -28,13 +28,13 @@ namespace RENSAREN.World
                 else
                 {
                     b.GetComponent<Image>().color = new Color(0.06f, 0.065f, 0.075f, 1f);
-                    bhj._hud.AddGoldBorder(b, new Color(0.5f, 0.48f, 0.4f, 0.9f));
+                    window._hud.AddGoldBorder(b, new Color(0.5f, 0.48f, 0.4f, 0.9f));
                 }
                 // The closed overlay wins over the item icon, so a closed slot never shows an
                 // item, count, tag or glow even when itemSp is set.
                 if (showClosedOverlay)
                 {
-                    Image ov = bhj._hud.MakeBox(b, "ClosedOv", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(32f, 32f), Color.white, 0.5f, false).GetComponent<Image>();
+                    Image ov = window._hud.MakeBox(b, "ClosedOv", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(32f, 32f), Color.white, 0.5f, false).GetComponent<Image>();
                     if (closedOvSp != null)
                     {
                         ov.sprite = closedOvSp;
@@ -49,20 +49,20 @@ namespace RENSAREN.World
                 }
                 else if (itemSp != null)
                 {
-                    Image img = bhj._hud.MakeBox(b, "Ic", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(34f, 34f), Color.white, 0.5f, false).GetComponent<Image>();
+                    Image img = window._hud.MakeBox(b, "Ic", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(34f, 34f), Color.white, 0.5f, false).GetComponent<Image>();
                     img.sprite = itemSp;
                     img.preserveAspect = true;
                     img.raycastTarget = false;
 
                     if (!string.IsNullOrEmpty(topLeftCount))
                     {
-                        Text cnt = bhj._hud.MakeSharpText(b, "Cnt", new Vector2(4f, -3f), new Vector2(40f, 13f), 9, TextAnchor.UpperLeft, Color.white, true);
+                        Text cnt = window._hud.MakeSharpText(b, "Cnt", new Vector2(4f, -3f), new Vector2(40f, 13f), 9, TextAnchor.UpperLeft, Color.white, true);
                         cnt.text = topLeftCount;
                     }
 
                     if (!string.IsNullOrEmpty(botLeftTag))
                     {
-                        Text deg = bhj._hud.MakeSharpText(b, "Deg", new Vector2(4f, -29f), new Vector2(40f, 13f), 9, TextAnchor.LowerLeft, new Color(1f, 0.95f, 0.72f, 1f), true);
+                        Text deg = window._hud.MakeSharpText(b, "Deg", new Vector2(4f, -29f), new Vector2(40f, 13f), 9, TextAnchor.LowerLeft, new Color(1f, 0.95f, 0.72f, 1f), true);
                         deg.text = botLeftTag;
                     }
 
@@ -89,13 +89,13 @@ namespace RENSAREN.World
                         // The glow is created for every highlighted item but only shown while
                         // fusing. It is registered in _alchStuffRaws so the fuse loop can switch
                         // it on and off later.
-                        fxObj.SetActive(bhj._alchFusing);
-                        bhj._alchStuffRaws.Add(raw);
+                        fxObj.SetActive(window._alchFusing);
+                        window._alchStuffRaws.Add(raw);
                     }
                 }
                 else if (showPlusWhenEmpty)
                 {
-                    Text plus = bhj._hud.MakeSharpText(b, "Plus", Vector2.zero, new Vector2(48f, 48f), 16, TextAnchor.MiddleCenter, new Color(0.84f, 0.8f, 0.66f, 0.85f), false);
+                    Text plus = window._hud.MakeSharpText(b, "Plus", Vector2.zero, new Vector2(48f, 48f), 16, TextAnchor.MiddleCenter, new Color(0.84f, 0.8f, 0.66f, 0.85f), false);
                     plus.text = "+";
                 }
 
@@ -103,7 +103,7 @@ namespace RENSAREN.World
                 // icon and overlay.
                 if (activeHighlight)
                 {
-                    bhj._hud.AddGoldBorder(b, new Color(0.92f, 0.78f, 0.34f, 0.94f));
+                    window._hud.AddGoldBorder(b, new Color(0.92f, 0.78f, 0.34f, 0.94f));
                 }
 
                 if (!string.IsNullOrEmpty(underLabel))
@@ -111,7 +111,7 @@ namespace RENSAREN.World
                     // The label is parented to mainPanel, not the slot, and sits 14 px left and 49
                     // px below the slot's corner. At 76 px wide it is centred under the 48 px
                     // slot.
-                    Text ulbl = bhj._hud.MakeSharpText(mainPanel, name + "_Lbl", new Vector2(px - 14f, py - 49f), new Vector2(76f, 16f), 8, TextAnchor.MiddleCenter, activeHighlight ? new Color(1f, 0.94f, 0.64f, 1f) : new Color(0.78f, 0.78f, 0.74f, 1f), activeHighlight);
+                    Text ulbl = window._hud.MakeSharpText(mainPanel, name + "_Lbl", new Vector2(px - 14f, py - 49f), new Vector2(76f, 16f), 8, TextAnchor.MiddleCenter, activeHighlight ? new Color(1f, 0.94f, 0.64f, 1f) : new Color(0.78f, 0.78f, 0.74f, 1f), activeHighlight);
                     ulbl.text = underLabel;
                 }
 
@@ -122,7 +122,7 @@ namespace RENSAREN.World
                     {
                         // Clicks are ignored while a fuse is running, so the selection can't
                         // change in the middle of a fuse.
-                        if (bhj._alchFusing) return;
+                        if (window._alchFusing) return;
                         RensarenAudioManager.Instance?.PlayUiClick();
                         onClick();
                     });
@@ -134,7 +134,7 @@ namespace RENSAREN.World
                     pr.OnRightClick = delegate
                     {
                         // Right-clicks follow the same rule: they are swallowed while fusing.
-                        if (!bhj._alchFusing)
+                        if (!window._alchFusing)
                         {
                             onRightClick();
                         }
@@ -146,7 +146,7 @@ namespace RENSAREN.World
                     RensarenHudSimpleTooltip tip = b.gameObject.AddComponent<RensarenHudSimpleTooltip>();
                     // Title and body are captured as lambdas over these strings, so the tooltip
                     // keeps the text from build time until the slot is rebuilt.
-                    tip.Configure(bhj._hud, () => tipT, () => tipB, null);
+                    tip.Configure(window._hud, () => tipT, () => tipB, null);
                 }
                 return b;
             }
@@ -162,17 +162,17 @@ namespace RENSAREN.World
             internal void OpenPrimaryPicker()
             {
                 // Tab 0 opens picker 3 (by-products); every other tab opens picker 1 (equipment).
-                bhj._alchPickerMode = bhj._alchTab == 0 ? 3 : 1;
-                bhj.RefreshAlchemy();
+                window._alchPickerMode = window._alchTab == 0 ? 3 : 1;
+                window.RefreshAlchemy();
             }
             internal void ToggleUpgradeStonePicker()
             {
-                if (bhj._alchFusing) return;
+                if (window._alchFusing) return;
                 RensarenAudioManager.Instance?.PlayUiClick();
                 // Picker modes used here: 0 closed, 1 equipment, 2 stone, 3 material, 4 tablet, 5
                 // socket stone, 6 upgrade stone. Picking the same mode again closes it.
-                bhj._alchPickerMode = bhj._alchPickerMode == 6 ? 0 : 6;
-                bhj.RefreshAlchemy();
+                window._alchPickerMode = window._alchPickerMode == 6 ? 0 : 6;
+                window.RefreshAlchemy();
             }
             internal string GetUpgradeStoneTipTitle()
             {
@@ -184,18 +184,18 @@ namespace RENSAREN.World
             }
             internal void ToggleStonePicker()
             {
-                bhj._alchPickerMode = bhj._alchPickerMode == 2 ? 0 : 2;
-                bhj.RefreshAlchemy();
+                window._alchPickerMode = window._alchPickerMode == 2 ? 0 : 2;
+                window.RefreshAlchemy();
             }
             internal void DisableStoneMode()
             {
-                bhj._alchUseStoneMode = false;
-                bhj.RefreshAlchemy();
+                window._alchUseStoneMode = false;
+                window.RefreshAlchemy();
             }
             internal void ToggleStonePickerFromSlot()
             {
-                bhj._alchPickerMode = bhj._alchPickerMode == 2 ? 0 : 2;
-                bhj.RefreshAlchemy();
+                window._alchPickerMode = window._alchPickerMode == 2 ? 0 : 2;
+                window.RefreshAlchemy();
             }
             internal void TogglePowder()
             {
@@ -203,33 +203,33 @@ namespace RENSAREN.World
                 // eqDegForPow.
                 if (lPow <= 0)
                 {
-                    bhj._hud.ShowToast(string.Format("Không có Bột May Mắn Cấp {0} hoặc Bột Hảo Hạng trong hành trang!", eqDegForPow), true);
+                    window._hud.ShowToast(string.Format("Không có Bột May Mắn Cấp {0} hoặc Bột Hảo Hạng trong hành trang!", eqDegForPow), true);
                     return;
                 }
-                bhj._alchUsePowder = !bhj._alchUsePowder;
-                bhj.RefreshAlchemy();
+                window._alchUsePowder = !window._alchUsePowder;
+                window.RefreshAlchemy();
             }
             internal void ClearPowder()
             {
                 // Refreshes only when the flag actually changes, to avoid a rebuild that does
                 // nothing.
-                if (bhj._alchUsePowder)
+                if (window._alchUsePowder)
                 {
-                    bhj._alchUsePowder = false;
-                    bhj.RefreshAlchemy();
+                    window._alchUsePowder = false;
+                    window.RefreshAlchemy();
                 }
             }
             internal void ToggleRatio100()
             {
-                bhj._alchUseRatio100 = !bhj._alchUseRatio100;
-                bhj.RefreshAlchemy();
+                window._alchUseRatio100 = !window._alchUseRatio100;
+                window.RefreshAlchemy();
             }
             internal void ClearRatio100()
             {
-                if (bhj._alchUseRatio100)
+                if (window._alchUseRatio100)
                 {
-                    bhj._alchUseRatio100 = false;
-                    bhj.RefreshAlchemy();
+                    window._alchUseRatio100 = false;
+                    window.RefreshAlchemy();
                 }
             }
             /// <summary>
@@ -239,172 +239,172 @@ namespace RENSAREN.World
             /// </summary>
             internal void OnAwakenClick()
             {
-                if (bhj._alchFusing)
+                if (window._alchFusing)
                 {
-                    bhj._alchFusing = false;
-                    bhj._alchFuseElapsed = 0f;
-                    bhj.RefreshAlchemy();
+                    window._alchFusing = false;
+                    window._alchFuseElapsed = 0f;
+                    window.RefreshAlchemy();
                     return;
                 }
                 if (selDef == null)
                 {
                     // A missing selection opens the matching picker and explains why, instead of
                     // failing quietly.
-                    bhj._alchPickerMode = 1;
-                    bhj._hud.ShowToast("Hãy đặt trang bị đạt (+7) trở lên!", true);
-                    bhj.RefreshAlchemy();
+                    window._alchPickerMode = 1;
+                    window._hud.ShowToast("Hãy đặt trang bị đạt (+7) trở lên!", true);
+                    window.RefreshAlchemy();
                     return;
                 }
                 if (selUpgStDef == null)
                 {
-                    bhj._alchPickerMode = 6;
-                    bhj._hud.ShowToast("Hãy đặt Đá Thức Tỉnh hoặc Đá Quý Tăng Hạng!", true);
-                    bhj.RefreshAlchemy();
+                    window._alchPickerMode = 6;
+                    window._hud.ShowToast("Hãy đặt Đá Thức Tỉnh hoặc Đá Quý Tăng Hạng!", true);
+                    window.RefreshAlchemy();
                     return;
                 }
                 // Setting a nonzero confirm kind opens the dialog. AlchConfirmScope starts the
                 // fuse of this kind when confirmed.
-                bhj._alchConfirmActionKind = 8;
-                bhj._alchConfirmTitle = "Xác nhận Thức Tỉnh / Tăng Hạng";
-                bhj._alchConfirmBody = string.Format("Thực hiện với <color=#ffd866><b>{0} (+{1})</b></color>\nvà <color=#88e8ff><b>{2}</b></color>?\n• Tỉ lệ thành công: <color=#78ff98><b>30%</b></color> (Thất bại chỉ mất Đá, trang bị an toàn).", selDef.name, selEnt.optLevel, selUpgStDef.name);
-                bhj.RefreshAlchemy();
+                window._alchConfirmActionKind = 8;
+                window._alchConfirmTitle = "Xác nhận Thức Tỉnh / Tăng Hạng";
+                window._alchConfirmBody = string.Format("Thực hiện với <color=#ffd866><b>{0} (+{1})</b></color>\nvà <color=#88e8ff><b>{2}</b></color>?\n• Tỉ lệ thành công: <color=#78ff98><b>30%</b></color> (Thất bại chỉ mất Đá, trang bị an toàn).", selDef.name, selEnt.optLevel, selUpgStDef.name);
+                window.RefreshAlchemy();
             }
             internal void OnBackClick()
             {
-                if (bhj._alchFusing)
+                if (window._alchFusing)
                 {
-                    bhj._alchFusing = false;
-                    bhj._alchFuseElapsed = 0f;
-                    bhj.RefreshAlchemy();
+                    window._alchFusing = false;
+                    window._alchFuseElapsed = 0f;
+                    window.RefreshAlchemy();
                     return;
                 }
-                bhj._alchModule = 0;
-                bhj.RefreshAlchemy();
+                window._alchModule = 0;
+                window.RefreshAlchemy();
             }
             internal void OnPunchSocketClick()
             {
-                if (bhj._alchFusing)
+                if (window._alchFusing)
                 {
-                    bhj._alchFusing = false;
-                    bhj._alchFuseElapsed = 0f;
-                    bhj.RefreshAlchemy();
+                    window._alchFusing = false;
+                    window._alchFuseElapsed = 0f;
+                    window.RefreshAlchemy();
                     return;
                 }
                 if (selDef == null)
                 {
-                    bhj._alchPickerMode = 1;
-                    bhj._hud.ShowToast("Hãy đặt Vũ khí hoặc Giáp trụ cần đục lỗ!", true);
-                    bhj.RefreshAlchemy();
+                    window._alchPickerMode = 1;
+                    window._hud.ShowToast("Hãy đặt Vũ khí hoặc Giáp trụ cần đục lỗ!", true);
+                    window.RefreshAlchemy();
                     return;
                 }
                 // Punching a socket skips the confirm step and starts fuse kind 5 at once.
-                bhj.BeginAlchemyFuse(5, "Hủy bỏ");
+                window.BeginAlchemyFuse(5, "Hủy bỏ");
             }
             internal void OnInsertSocketStoneClick()
             {
-                if (bhj._alchFusing)
+                if (window._alchFusing)
                 {
-                    bhj._alchFusing = false;
-                    bhj._alchFuseElapsed = 0f;
-                    bhj.RefreshAlchemy();
+                    window._alchFusing = false;
+                    window._alchFuseElapsed = 0f;
+                    window.RefreshAlchemy();
                     return;
                 }
                 if (selDef == null)
                 {
-                    bhj._alchPickerMode = 1;
-                    bhj._hud.ShowToast("Hãy chọn trang bị đã đục lỗ!", true);
-                    bhj.RefreshAlchemy();
+                    window._alchPickerMode = 1;
+                    window._hud.ShowToast("Hãy chọn trang bị đã đục lỗ!", true);
+                    window.RefreshAlchemy();
                     return;
                 }
                 if (selSockStDef == null)
                 {
-                    bhj._alchPickerMode = 5;
-                    bhj._hud.ShowToast("Hãy chọn Đá Khảm ở góc trên phải!", true);
-                    bhj.RefreshAlchemy();
+                    window._alchPickerMode = 5;
+                    window._hud.ShowToast("Hãy chọn Đá Khảm ở góc trên phải!", true);
+                    window.RefreshAlchemy();
                     return;
                 }
-                bhj._alchConfirmActionKind = 6;
-                bhj._alchConfirmTitle = "Xác nhận Khảm Đá";
+                window._alchConfirmActionKind = 6;
+                window._alchConfirmTitle = "Xác nhận Khảm Đá";
                 // Socket slots are shown counting from 1, so the stored zero-based index is
                 // shifted by one.
-                bhj._alchConfirmBody = string.Format("Bạn sẽ thêm <color=#ffd866><b>[{0}]</b></color>\nvào <color=#88e8ff><b>Lỗ {1}</b></color> của <color=#ffd866><b>{2}</b></color>?", selSockStDef.name, bhj._alchSelectedSocketSlot + 1, selDef.name);
-                bhj.RefreshAlchemy();
+                window._alchConfirmBody = string.Format("Bạn sẽ thêm <color=#ffd866><b>[{0}]</b></color>\nvào <color=#88e8ff><b>Lỗ {1}</b></color> của <color=#ffd866><b>{2}</b></color>?", selSockStDef.name, window._alchSelectedSocketSlot + 1, selDef.name);
+                window.RefreshAlchemy();
             }
             internal void OnRemoveSocketStoneClick()
             {
-                if (bhj._alchFusing)
+                if (window._alchFusing)
                 {
-                    bhj._alchFusing = false;
-                    bhj._alchFuseElapsed = 0f;
-                    bhj.RefreshAlchemy();
+                    window._alchFusing = false;
+                    window._alchFuseElapsed = 0f;
+                    window.RefreshAlchemy();
                     return;
                 }
                 if (selDef == null)
                 {
-                    bhj._alchPickerMode = 1;
-                    bhj._hud.ShowToast("Hãy chọn trang bị cần gỡ Đá Khảm!", true);
-                    bhj.RefreshAlchemy();
+                    window._alchPickerMode = 1;
+                    window._hud.ShowToast("Hãy chọn trang bị cần gỡ Đá Khảm!", true);
+                    window.RefreshAlchemy();
                     return;
                 }
-                bhj._alchConfirmActionKind = 7;
-                bhj._alchConfirmTitle = "Xác nhận Xóa Bỏ Đá Khảm";
-                bhj._alchConfirmBody = string.Format("Dùng <color=#ffd866>1 Đơn dược khảm đá</color> để xóa đá ở <color=#88e8ff><b>Lỗ {0}</b></color>?\n<color=#ff7b73><b>Cảnh báo: Viên Đá Khảm bị xóa sẽ biến mất!</b></color>", bhj._alchSelectedSocketSlot + 1);
-                bhj.RefreshAlchemy();
+                window._alchConfirmActionKind = 7;
+                window._alchConfirmTitle = "Xác nhận Xóa Bỏ Đá Khảm";
+                window._alchConfirmBody = string.Format("Dùng <color=#ffd866>1 Đơn dược khảm đá</color> để xóa đá ở <color=#88e8ff><b>Lỗ {0}</b></color>?\n<color=#ff7b73><b>Cảnh báo: Viên Đá Khảm bị xóa sẽ biến mất!</b></color>", window._alchSelectedSocketSlot + 1);
+                window.RefreshAlchemy();
             }
             internal void OnDisjointClick()
             {
-                if (bhj._alchFusing)
+                if (window._alchFusing)
                 {
-                    bhj._alchFusing = false;
-                    bhj._alchFuseElapsed = 0f;
-                    bhj.RefreshAlchemy();
+                    window._alchFusing = false;
+                    window._alchFuseElapsed = 0f;
+                    window.RefreshAlchemy();
                     return;
                 }
                 if (selMatDef == null)
                 {
-                    bhj._alchPickerMode = 3;
-                    bhj._hud.ShowToast("Hãy đặt phụ phẩm Giả Kim từ Hành trang!", true);
-                    bhj.RefreshAlchemy();
+                    window._alchPickerMode = 3;
+                    window._hud.ShowToast("Hãy đặt phụ phẩm Giả Kim từ Hành trang!", true);
+                    window.RefreshAlchemy();
                     return;
                 }
                 // Clears the disassemble-all flag left by an earlier click, so only the chosen
                 // material is used.
-                bhj._alchDisjointAllMode = false;
-                bhj.BeginAlchemyFuse(2, "Hủy bỏ");
+                window._alchDisjointAllMode = false;
+                window.BeginAlchemyFuse(2, "Hủy bỏ");
             }
             internal void OnDisjointAllClick()
             {
-                if (bhj._alchFusing)
+                if (window._alchFusing)
                 {
-                    bhj._alchFusing = false;
-                    bhj._alchFuseElapsed = 0f;
-                    bhj.RefreshAlchemy();
+                    window._alchFusing = false;
+                    window._alchFuseElapsed = 0f;
+                    window.RefreshAlchemy();
                     return;
                 }
                 // Disassemble-all needs no selected material.
-                bhj._alchDisjointAllMode = true;
-                bhj.BeginAlchemyFuse(2, "Hủy bỏ");
+                window._alchDisjointAllMode = true;
+                window.BeginAlchemyFuse(2, "Hủy bỏ");
             }
             internal void ClosePicker()
             {
-                bhj._alchPickerMode = 0;
-                bhj.RefreshAlchemy();
+                window._alchPickerMode = 0;
+                window.RefreshAlchemy();
             }
             internal void ClosePickerAndStoneMode()
             {
-                bhj._alchUseStoneMode = false;
-                bhj._alchPickerMode = 0;
-                bhj.RefreshAlchemy();
+                window._alchUseStoneMode = false;
+                window._alchPickerMode = 0;
+                window.RefreshAlchemy();
             }
             internal void CancelConfirm()
             {
-                bhj._alchConfirmActionKind = 0;
-                bhj.RefreshAlchemy();
+                window._alchConfirmActionKind = 0;
+                window.RefreshAlchemy();
             }
             internal void CloseGuidePopup()
             {
-                bhj._alchShowGuidePopup = false;
-                bhj.RefreshAlchemy();
+                window._alchShowGuidePopup = false;
+                window.RefreshAlchemy();
             }
             /// <summary>
             /// Adds one bordered section to the guide list. The LayoutElement height must match, or
@@ -413,12 +413,12 @@ namespace RENSAREN.World
             /// </summary>
             internal void AddGuideSection(string heading, string body, float height, ref io guide)
             {
-                RectTransform sec = bhj._hud.MakeBox(guide.gList, "GSec", Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(316f, height), new Color(0.085f, 0.09f, 0.108f, 0.96f), 1f, false);
-                bhj._hud.AddGoldBorder(sec, new Color(0.46f, 0.42f, 0.3f, 0.75f));
+                RectTransform sec = window._hud.MakeBox(guide.gList, "GSec", Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(316f, height), new Color(0.085f, 0.09f, 0.108f, 0.96f), 1f, false);
+                window._hud.AddGoldBorder(sec, new Color(0.46f, 0.42f, 0.3f, 0.75f));
                 LayoutElement sle = sec.gameObject.AddComponent<LayoutElement>();
                 sle.preferredHeight = height;
 
-                Text stx = bhj._hud.MakeSharpText(sec, "Txt", new Vector2(8f, -5f), new Vector2(300f, height - 10f), 9, TextAnchor.UpperLeft, new Color(0.92f, 0.91f, 0.87f, 1f), false);
+                Text stx = window._hud.MakeSharpText(sec, "Txt", new Vector2(8f, -5f), new Vector2(300f, height - 10f), 9, TextAnchor.UpperLeft, new Color(0.92f, 0.91f, 0.87f, 1f), false);
                 stx.supportRichText = true;
                 stx.lineSpacing = 1.18f;
                 stx.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -431,20 +431,20 @@ namespace RENSAREN.World
             public int capIdx;
             public string capTT;
             public string capTD;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnClick()
             {
-                if (scope.bhj._alchFusing) return;
+                if (scope.window._alchFusing) return;
                 RensarenAudioManager.Instance?.PlayUiClick();
-                scope.bhj._alchTab = capIdx;
+                scope.window._alchTab = capIdx;
                 // Leaving tab 2 turns recipe mode off. Switching tabs also closes any picker,
                 // confirm dialog and last result.
-                if (capIdx != 2) scope.bhj._alchCraftRecipeMode = false;
-                scope.bhj._alchPickerMode = 0;
-                scope.bhj._alchConfirmActionKind = 0;
-                scope.bhj._alchLastOutcome = 0;
-                scope.bhj._alchLastResult = "";
-                scope.bhj.RefreshAlchemy();
+                if (capIdx != 2) scope.window._alchCraftRecipeMode = false;
+                scope.window._alchPickerMode = 0;
+                scope.window._alchConfirmActionKind = 0;
+                scope.window._alchLastOutcome = 0;
+                scope.window._alchLastResult = "";
+                scope.window.RefreshAlchemy();
             }
             internal string GetTipTitle()
             {
@@ -460,34 +460,34 @@ namespace RENSAREN.World
         {
             public string idleBtnLabel;
             public int targetActKind;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnClick()
             {
-                if (scope.bhj._alchFusing)
+                if (scope.window._alchFusing)
                 {
-                    scope.bhj._alchFusing = false;
-                    scope.bhj._alchFuseElapsed = 0f;
+                    scope.window._alchFusing = false;
+                    scope.window._alchFuseElapsed = 0f;
                     // Cancelling here resets the progress bar and button label on the spot,
                     // without a full refresh.
-                    if (scope.bhj._alchProgressFill != null) scope.bhj._alchProgressFill.fillAmount = 0f;
-                    if (scope.bhj._alchFuseBtnLabel != null) scope.bhj._alchFuseBtnLabel.text = idleBtnLabel;
-                    scope.bhj._hud.ShowToast("Quá trình luyện kim đã bị hủy bỏ.", true);
+                    if (scope.window._alchProgressFill != null) scope.window._alchProgressFill.fillAmount = 0f;
+                    if (scope.window._alchFuseBtnLabel != null) scope.window._alchFuseBtnLabel.text = idleBtnLabel;
+                    scope.window._hud.ShowToast("Quá trình luyện kim đã bị hủy bỏ.", true);
                     return;
                 }
 
                 // Validate required selections
                 if (scope.primaryDef == null)
                 {
-                    scope.bhj._alchPickerMode = scope.primaryPickerKind;
-                    scope.bhj._hud.ShowToast(scope.primaryPickerKind == 4 ? "Hãy chọn một Tấm Lót từ Hành trang!" : "Hãy chọn một trang bị từ Hành trang để đặt vào ô Giả kim!", true);
-                    scope.bhj.RefreshAlchemy();
+                    scope.window._alchPickerMode = scope.primaryPickerKind;
+                    scope.window._hud.ShowToast(scope.primaryPickerKind == 4 ? "Hãy chọn một Tấm Lót từ Hành trang!" : "Hãy chọn một trang bị từ Hành trang để đặt vào ô Giả kim!", true);
+                    scope.window.RefreshAlchemy();
                     return;
                 }
-                if (scope.bhj._alchTab == 3 && scope.bhj._alchUseStoneMode && scope.selStoneDef == null)
+                if (scope.window._alchTab == 3 && scope.window._alchUseStoneMode && scope.selStoneDef == null)
                 {
-                    scope.bhj._alchPickerMode = 2;
-                    scope.bhj._hud.ShowToast("Hãy chọn Đá Luyện Kim / Đá Thuộc Tính / LKD Cao Cấp để tăng cường!", true);
-                    scope.bhj.RefreshAlchemy();
+                    scope.window._alchPickerMode = 2;
+                    scope.window._hud.ShowToast("Hãy chọn Đá Luyện Kim / Đá Thuộc Tính / LKD Cao Cấp để tăng cường!", true);
+                    scope.window.RefreshAlchemy();
                     return;
                 }
 
@@ -498,12 +498,12 @@ namespace RENSAREN.World
                     // 10) * 2 plus the plus level, clamped to 2..20. Example: degree 12 at +3
                     // gives 4 + 3 = 7; degree 14 at +15 gives 23, clamped to 20.
                     int reqRondoCount = isD12 ? Mathf.Clamp((scope.selDef.degree - 10) * 2 + (scope.selEnt != null ? scope.selEnt.optLevel : 0), 2, 20) : RensarenWorldManager.GetRequiredDestroyerRondoCount(scope.selDef, scope.selEnt);
-                    scope.bhj._alchConfirmActionKind = 3;
-                    scope.bhj._alchConfirmTitle = "Xác nhận Tháo rời Trang bị";
+                    scope.window._alchConfirmActionKind = 3;
+                    scope.window._alchConfirmTitle = "Xác nhận Tháo rời Trang bị";
                     // The degree shown is raised to at least 1, so a degree of 0 still reads as
                     // grade 1.
-                    scope.bhj._alchConfirmBody = string.Format("Tháo rời <color=#ffd866><b>{0} (Cấp {1})</b></color>\nbằng <color=#88e8ff>{2} {3}</color>?\n<color=#ff7b73><b>Trang bị sẽ bị phá hủy để thu hồi {4}!</b></color>", scope.selDef.name, Mathf.Max(1, scope.selDef.degree), reqRondoCount, isD12 ? "Rondo Cao Cấp" : "Đơn dược phân ly", isD12 ? "LKD Enhancer & Nguyên Tố" : "Nguyên Tố & Đá");
-                    scope.bhj.RefreshAlchemy();
+                    scope.window._alchConfirmBody = string.Format("Tháo rời <color=#ffd866><b>{0} (Cấp {1})</b></color>\nbằng <color=#88e8ff>{2} {3}</color>?\n<color=#ff7b73><b>Trang bị sẽ bị phá hủy để thu hồi {4}!</b></color>", scope.selDef.name, Mathf.Max(1, scope.selDef.degree), reqRondoCount, isD12 ? "Rondo Cao Cấp" : "Đơn dược phân ly", isD12 ? "LKD Enhancer & Nguyên Tố" : "Nguyên Tố & Đá");
+                    scope.window.RefreshAlchemy();
                     return;
                 }
 
@@ -514,16 +514,16 @@ namespace RENSAREN.World
                 // Destruction warning only for upgrade kind 1 at +4 or higher with no stone mode,
                 // no 100% ratio, no protection count and not a Nasrun item. Any one of these skips
                 // straight to the fuse.
-                if (targetActKind == 1 && !scope.bhj._alchUseStoneMode && !scope.bhj._alchUseRatio100 && scope.selDef != null && scope.selEnt != null && scope.selEnt.optLevel >= 4 && !hasImmCount && !scope.isNasrunEquip)
+                if (targetActKind == 1 && !scope.window._alchUseStoneMode && !scope.window._alchUseRatio100 && scope.selDef != null && scope.selEnt != null && scope.selEnt.optLevel >= 4 && !hasImmCount && !scope.isNasrunEquip)
                 {
-                    scope.bhj._alchConfirmActionKind = 1;
-                    scope.bhj._alchConfirmTitle = "Cảnh báo Cường hóa (+4 trở lên)";
-                    scope.bhj._alchConfirmBody = string.Format("<color=#ffd866><b>{0} (+{1} → +{2})</b></color>\nchưa có <color=#78ff98><b>{3}</b></color>!\n<color=#ff7b73><b>Nếu thất bại, trang bị sẽ BỊ PHÁ HỦY hoàn toàn!</b></color>", scope.selDef.name, scope.selEnt.optLevel, scope.selEnt.optLevel + 1, scope.eqDegForPow >= 12 ? string.Format("Đá Bảo Hộ Cấp {0}", scope.eqDegForPow) : "Đá Bất Diệt 99%");
-                    scope.bhj.RefreshAlchemy();
+                    scope.window._alchConfirmActionKind = 1;
+                    scope.window._alchConfirmTitle = "Cảnh báo Cường hóa (+4 trở lên)";
+                    scope.window._alchConfirmBody = string.Format("<color=#ffd866><b>{0} (+{1} → +{2})</b></color>\nchưa có <color=#78ff98><b>{3}</b></color>!\n<color=#ff7b73><b>Nếu thất bại, trang bị sẽ BỊ PHÁ HỦY hoàn toàn!</b></color>", scope.selDef.name, scope.selEnt.optLevel, scope.selEnt.optLevel + 1, scope.eqDegForPow >= 12 ? string.Format("Đá Bảo Hộ Cấp {0}", scope.eqDegForPow) : "Đá Bất Diệt 99%");
+                    scope.window.RefreshAlchemy();
                     return;
                 }
 
-                scope.bhj.BeginAlchemyFuse(targetActKind, "Hủy bỏ");
+                scope.window.BeginAlchemyFuse(targetActKind, "Hủy bỏ");
             }
         }
 
@@ -532,17 +532,17 @@ namespace RENSAREN.World
             public int capIdx;
             public RensarenGameItemDef capDef;
             public RensarenInvItemEntry capEnt;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnPick()
             {
-                scope.bhj._alchEquipInvIdx = capIdx;
+                scope.window._alchEquipInvIdx = capIdx;
                 // Picking an item clears the "keep empty" flag, so automatic refills can run
                 // again.
-                scope.bhj._alchKeepEquipSlotEmpty = false;
-                scope.bhj._alchPickerMode = 0;
-                scope.bhj._alchLastOutcome = 0;
-                scope.bhj._alchLastResult = "";
-                scope.bhj.RefreshAlchemy();
+                scope.window._alchKeepEquipSlotEmpty = false;
+                scope.window._alchPickerMode = 0;
+                scope.window._alchLastOutcome = 0;
+                scope.window._alchLastResult = "";
+                scope.window.RefreshAlchemy();
             }
             internal string GetTipTitle()
             {
@@ -565,14 +565,14 @@ namespace RENSAREN.World
             public int capIdx;
             public RensarenGameItemDef capDef;
             public RensarenInvItemEntry capEnt;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnPick()
             {
-                scope.bhj._alchStoneInvIdx = capIdx;
+                scope.window._alchStoneInvIdx = capIdx;
                 // Choosing a stone also turns stone mode on.
-                scope.bhj._alchUseStoneMode = true;
-                scope.bhj._alchPickerMode = 0;
-                scope.bhj.RefreshAlchemy();
+                scope.window._alchUseStoneMode = true;
+                scope.window._alchPickerMode = 0;
+                scope.window.RefreshAlchemy();
             }
             internal string GetTipTitle()
             {
@@ -587,25 +587,25 @@ namespace RENSAREN.World
         private sealed class AlchMatPickScope
         {
             public int capIdx;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnPick()
             {
-                scope.bhj._alchMatInvIdx = capIdx;
-                scope.bhj._alchKeepMatSlotEmpty = false;
-                scope.bhj._alchPickerMode = 0;
-                scope.bhj.RefreshAlchemy();
+                scope.window._alchMatInvIdx = capIdx;
+                scope.window._alchKeepMatSlotEmpty = false;
+                scope.window._alchPickerMode = 0;
+                scope.window.RefreshAlchemy();
             }
         }
 
         private sealed class AlchTabletPickScope
         {
             public int capIdx;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnPick()
             {
-                scope.bhj._alchTabletInvIdx = capIdx;
-                scope.bhj._alchPickerMode = 0;
-                scope.bhj.RefreshAlchemy();
+                scope.window._alchTabletInvIdx = capIdx;
+                scope.window._alchPickerMode = 0;
+                scope.window.RefreshAlchemy();
             }
         }
 
@@ -613,12 +613,12 @@ namespace RENSAREN.World
         {
             public int capIdx;
             public RensarenGameItemDef capDef;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnPick()
             {
-                scope.bhj._alchSocketStoneInvIdx = capIdx;
-                scope.bhj._alchPickerMode = 0;
-                scope.bhj.RefreshAlchemy();
+                scope.window._alchSocketStoneInvIdx = capIdx;
+                scope.window._alchPickerMode = 0;
+                scope.window.RefreshAlchemy();
             }
             internal string GetTipTitle()
             {
@@ -634,12 +634,12 @@ namespace RENSAREN.World
         {
             public int capIdx;
             public RensarenGameItemDef capDef;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnPick()
             {
-                scope.bhj._alchUpgradeStoneInvIdx = capIdx;
-                scope.bhj._alchPickerMode = 0;
-                scope.bhj.RefreshAlchemy();
+                scope.window._alchUpgradeStoneInvIdx = capIdx;
+                scope.window._alchPickerMode = 0;
+                scope.window.RefreshAlchemy();
             }
             internal string GetTipTitle()
             {
@@ -654,37 +654,37 @@ namespace RENSAREN.World
         private sealed class AlchConfirmScope
         {
             public int pendingAct;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnConfirm()
             {
                 // The confirm kind is cleared before the fuse starts, so the dialog is gone when
                 // the window refreshes.
-                scope.bhj._alchConfirmActionKind = 0;
-                scope.bhj.BeginAlchemyFuse(pendingAct, "Hủy bỏ");
-                scope.bhj.RefreshAlchemy();
+                scope.window._alchConfirmActionKind = 0;
+                scope.window.BeginAlchemyFuse(pendingAct, "Hủy bỏ");
+                scope.window.RefreshAlchemy();
             }
         }
 
         private sealed class AlchRecipeScope
         {
             public RensarenCraftRecipeDef selRec;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnCraftOne()
             {
                 // Windows are refreshed only when crafting succeeds; a failed attempt leaves the
                 // UI unchanged.
-                if (scope.bhj._hud.World.TryCraftRecipe(selRec, 1))
+                if (scope.window._hud.World.TryCraftRecipe(selRec, 1))
                 {
-                    scope.bhj._owner.RefreshOpenWindows();
-                    scope.bhj.RefreshAlchemy();
+                    scope.window._owner.RefreshOpenWindows();
+                    scope.window.RefreshAlchemy();
                 }
             }
             internal void OnCraftFive()
             {
-                if (scope.bhj._hud.World.TryCraftRecipe(selRec, 5))
+                if (scope.window._hud.World.TryCraftRecipe(selRec, 5))
                 {
-                    scope.bhj._owner.RefreshOpenWindows();
-                    scope.bhj.RefreshAlchemy();
+                    scope.window._owner.RefreshOpenWindows();
+                    scope.window.RefreshAlchemy();
                 }
             }
         }
@@ -696,11 +696,11 @@ namespace RENSAREN.World
             internal void OnClick()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
-                recipeScope.scope.bhj._alchRecipeCat = cc;
+                recipeScope.scope.window._alchRecipeCat = cc;
                 // Changing the category clears the selected recipe (-1), since the old one may not
                 // be listed.
-                recipeScope.scope.bhj._alchRecipeSelectedId = -1;
-                recipeScope.scope.bhj.RefreshAlchemy();
+                recipeScope.scope.window._alchRecipeSelectedId = -1;
+                recipeScope.scope.window.RefreshAlchemy();
             }
         }
 
@@ -710,8 +710,8 @@ namespace RENSAREN.World
             public AlchRecipeScope recipeScope;
             internal void OnClick()
             {
-                recipeScope.scope.bhj._alchRecipeSelectedId = capR.id;
-                recipeScope.scope.bhj.RefreshAlchemy();
+                recipeScope.scope.window._alchRecipeSelectedId = capR.id;
+                recipeScope.scope.window.RefreshAlchemy();
             }
         }
 
@@ -732,32 +732,32 @@ namespace RENSAREN.World
         private sealed class AlchSlotClearScope
         {
             public int capInv;
-            public ib scope;
+            public AlchemyScope scope;
             internal void OnClear()
             {
                 // Only clears the slot when this item is the current one for the active tab (0
                 // material, 1 equipment). The "keep empty" flag then stops it being filled again
                 // automatically.
-                if (scope.bhj._alchTab == 0 && scope.bhj._alchMatInvIdx == capInv)
+                if (scope.window._alchTab == 0 && scope.window._alchMatInvIdx == capInv)
                 {
-                    scope.bhj._alchMatInvIdx = -1;
-                    scope.bhj._alchKeepMatSlotEmpty = true;
+                    scope.window._alchMatInvIdx = -1;
+                    scope.window._alchKeepMatSlotEmpty = true;
                 }
-                else if (scope.bhj._alchTab == 1 && scope.bhj._alchEquipInvIdx == capInv)
+                else if (scope.window._alchTab == 1 && scope.window._alchEquipInvIdx == capInv)
                 {
-                    scope.bhj._alchEquipInvIdx = -1;
-                    scope.bhj._alchKeepEquipSlotEmpty = true;
+                    scope.window._alchEquipInvIdx = -1;
+                    scope.window._alchKeepEquipSlotEmpty = true;
                 }
-                scope.bhj._alchLastOutcome = 0;
-                scope.bhj._alchLastResult = "";
-                scope.bhj.RefreshAlchemy();
+                scope.window._alchLastOutcome = 0;
+                scope.window._alchLastResult = "";
+                scope.window.RefreshAlchemy();
             }
         }
 
         private sealed class SocketSlotScope
         {
             public int si;
-            public ib scope;
+            public AlchemyScope scope;
             internal bool MatchesSlot(RensarenItemSocketOpt x)
             {
                 // Null entries never match.
@@ -771,8 +771,8 @@ namespace RENSAREN.World
             public SocketSlotScope slotScope;
             internal void OnClick()
             {
-                slotScope.scope.bhj._alchSelectedSocketSlot = capSi;
-                slotScope.scope.bhj.RefreshAlchemy();
+                slotScope.scope.window._alchSelectedSocketSlot = capSi;
+                slotScope.scope.window.RefreshAlchemy();
             }
         }
 

@@ -27,7 +27,7 @@ namespace RENSAREN.World
         private const int ALCHEMY_TAB_UPGRADE = 3;
 
         /// <summary>Scope of the latest alchemy build; its slots and buttons act through it.</summary>
-        private ib _alchScope;
+        private AlchemyScope _alchScope;
         private Sprite _alchStuffFxSp;
         private Transform _alchGuideList;
         private int _alchChanterDots;
@@ -155,7 +155,7 @@ namespace RENSAREN.World
             return new RensarenCosPetWindowUI(this, _hud);
         }
 
-        // ───────── Alchemy (handler bodies in the ib scopes of MF.AlchemyScopes) ─────────
+        // ───────── Alchemy (handler bodies in AlchemyScope, MF.AlchemyScopes) ─────────
 
         private static bool IsSocketableGear(RensarenGameItemDef def)
         {
@@ -176,7 +176,7 @@ namespace RENSAREN.World
         private void H_AddGuideSec(string heading, string body, float height, ref Transform guideList)
         {
             io guide = new io { gList = guideList };
-            (_alchScope ?? new ib { bhj = this }).AddGuideSection(heading, body, height, ref guide);
+            (_alchScope ?? new AlchemyScope { window = this }).AddGuideSection(heading, body, height, ref guide);
         }
 
         /// <summary>Puts the picked inventory entry into the slot of the picker kind (1 gear … 6 upgrade stone; 2 with -1 returns to the elixir).</summary>
@@ -231,7 +231,7 @@ namespace RENSAREN.World
         {
             RensarenCraftRecipeDef rec = RensarenWorldDatabase.Instance?.CraftRecipes.Find(r => r != null && r.id == recipeId);
             if (rec == null || _hud.World == null) return;
-            var recipe = new AlchRecipeScope { selRec = rec, scope = new ib { bhj = this } };
+            var recipe = new AlchRecipeScope { selRec = rec, scope = new AlchemyScope { window = this } };
             if (qty >= 5) recipe.OnCraftFive();
             else recipe.OnCraftOne();
         }

@@ -13,9 +13,9 @@ namespace RENSAREN.World
     public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
     {
         // One alchemy window build: its panel, slot sprites and the selections it resolved.
-        private sealed partial class ib
+        private sealed partial class AlchemyScope
         {
-            internal RensarenMenuFeatureWindowsUI bhj;
+            internal RensarenMenuFeatureWindowsUI window;
             internal RensarenSavedCharacter ch;
             internal RectTransform mainPanel;
             internal Sprite slotOpenSp, slotClosedSp, stuffFxSp;
