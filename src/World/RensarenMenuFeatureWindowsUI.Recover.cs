@@ -43,13 +43,13 @@ namespace RENSAREN.World
             RectTransform inner = _hud.MakeBox(_recoverContent, "RcInner", new Vector2(0, 1), new Vector2(0, 1), new Vector2(2, -30), new Vector2(596, 610), new Color(0.05f, 0.055f, 0.066f, 0.96f), 1f, false);
             AddInnerFrame(inner, "interface/inventory/int_window_");
 
-            var root = new lw { bxe = this, ch = ch, pc = _hud.World.PlayerCtrl, wdb = wdb, inner = inner };
-            root.bxl = () => { ch.autoHuntBuffOnly = !ch.autoHuntBuffOnly; RensarenSaveProfileStore.Save(); RefreshRecover(); };
-            root.bxm = () => { ch.autoHuntBasicAttack = !ch.autoHuntBasicAttack; RensarenSaveProfileStore.Save(); RefreshRecover(); };
-            var recover = new lx { bzg = root };
+            var root = new RecoverRootScope { window = this, ch = ch, pc = _hud.World.PlayerCtrl, wdb = wdb, inner = inner };
+            root.toggleBuffOnly = () => { ch.autoHuntBuffOnly = !ch.autoHuntBuffOnly; RensarenSaveProfileStore.Save(); RefreshRecover(); };
+            root.toggleBasicAttack = () => { ch.autoHuntBasicAttack = !ch.autoHuntBasicAttack; RensarenSaveProfileStore.Save(); RefreshRecover(); };
+            var recover = new lx { root = root };
             var panel = new RecoverPanelScope
             {
-                bzg = root, latLU = UiSp("interface/ifcommon/com_slot.png"), curRad = ch.autoHuntRadius, curBatch = ch.autoBuyPotionBatchQty,
+                root = root, latLU = UiSp("interface/ifcommon/com_slot.png"), curRad = ch.autoHuntRadius, curBatch = ch.autoBuyPotionBatchQty,
                 durPct = ch.equipDurabilityPct, berserkAutoEffective = ch.autoHuntAutoBerserk && ch.autoHuntBerserkMode != 4
             };
 
@@ -95,7 +95,7 @@ namespace RENSAREN.World
                 }
                 DrawPk2Check(inner, "ChkPartyRange", new Vector2(12, -68), 320, "Chỉ đánh quái quanh tâm Party", ch.autoHuntPartyRange, panel.TogglePartyRange, 11);
                 MakePk2Btn(inner, "BtnPartyAnchor", new Vector2(340, -66), new Vector2(150, 24), "Đặt tâm tại đây", new PartyRangeClosure { curRadPt = ch.autoHuntRadius, root = root }.SetPartyAnchor, null, 10);
-                DrawPk2Check(inner, "ChkBasicAtk", new Vector2(12, -96), 320, "Đánh thường khi hết kỹ năng", ch.autoHuntBasicAttack, root.bxm, 11);
+                DrawPk2Check(inner, "ChkBasicAtk", new Vector2(12, -96), 320, "Đánh thường khi hết kỹ năng", ch.autoHuntBasicAttack, root.toggleBasicAttack, 11);
                 DrawPk2Check(inner, "ChkWalkBack", new Vector2(12, -124), 320, "Quay về tâm khi đi quá xa", ch.autoHuntWalkBackCenter, () => { ch.autoHuntWalkBackCenter = !ch.autoHuntWalkBackCenter; RensarenSaveProfileStore.Save(); RefreshRecover(); }, 11);
 
                 var loot = new LootClosure { minDeg = ch.autoLootMinDegree, maxAutoDeg = RensarenWorldDatabase.ActiveMaxDegree, curLootRng = ch.autoLootRange, petBagUsed = ch.petInventory?.Count ?? 0, root = root };
@@ -184,7 +184,7 @@ namespace RENSAREN.World
                 {
                     RensarenMasteryDef md = wdb.GetMastery(ch.masteries[i].masteryId);
                     if (md == null) continue;
-                    var mt = new MasteryTabClosure { capMastId = md.id, root = recover.bzg };
+                    var mt = new MasteryTabClosure { capMastId = md.id, root = recover.root };
                     MakeTabBtn(dlg, "RcMast" + i, new Vector2(6 + i * 82, -30), new Vector2(80, 24), md.name, _recoverPickerMasteryId == md.id, mt.SelectMastery, "interface/ifcommon/com_tab_on.png", "interface/ifcommon/com_tab_off.png", 9);
                 }
                 RensarenMasteryDef selMast = _recoverPickerMasteryId > 0 ? wdb.GetMastery(_recoverPickerMasteryId) : null;

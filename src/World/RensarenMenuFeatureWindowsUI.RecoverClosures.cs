@@ -11,19 +11,19 @@ namespace RENSAREN.World
 {
 public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour{
 // State of one Auto Bot (recover) window build that its click handlers share.
-private sealed class lw
+private sealed class RecoverRootScope
 {
-internal RensarenMenuFeatureWindowsUI bxe;
+internal RensarenMenuFeatureWindowsUI window;
 internal RensarenSavedCharacter ch;
 internal RensarenPlayerController pc;
 internal RensarenWorldDatabase wdb;
 internal RectTransform inner;
-internal System.Action bxl;
-internal System.Action bxm;
+internal System.Action toggleBuffOnly;
+internal System.Action toggleBasicAttack;
 }
 private sealed class lx
 {
-internal lw bzg;
+internal RecoverRootScope root;
 }
 private sealed partial class lz
 {
@@ -31,17 +31,17 @@ internal void AssignWeapon()
 {
 if (bzs.isSec)
 {
-bzs.bzp.bzg.ch.autoSecondaryWeaponItemId = capId;
+bzs.bzp.root.ch.autoSecondaryWeaponItemId = capId;
 }
 else
 {
-bzs.bzp.bzg.ch.autoPrimaryWeaponItemId = capId;
+bzs.bzp.root.ch.autoPrimaryWeaponItemId = capId;
 }
 // Resetting the picker kind to 0 closes the weapon picker in the refresh below.
-bzs.bzp.bzg.bxe._recoverPickerKind = 0;
+bzs.bzp.root.window._recoverPickerKind = 0;
 RensarenSaveProfileStore.Save();
-bzs.bzp.bzg.bxe._hud.ShowToast($"Đã gán {(bzs.isSec ? "Vũ khí phụ" : "Vũ khí chính")}: {wd.name}!", true);
-bzs.bzp.bzg.bxe.RefreshRecover();
+bzs.bzp.root.window._hud.ShowToast($"Đã gán {(bzs.isSec ? "Vũ khí phụ" : "Vũ khí chính")}: {wd.name}!", true);
+bzs.bzp.root.window.RefreshRecover();
 }
 }
 private sealed class ShopJumpClosure
@@ -54,10 +54,10 @@ internal void JumpToShop()
 {
 // The picker is closed first, then the shop category is set, then tab 3 is selected, so one
 // refresh lands straight on the chosen shop category.
-recover.bzg.bxe._recoverPickerKind = 0;
-recover.bzg.bxe._recoverShopCat = jumpShopCat;
-recover.bzg.bxe._recoverTab = 3;
-recover.bzg.bxe.RefreshRecover();
+recover.root.window._recoverPickerKind = 0;
+recover.root.window._recoverShopCat = jumpShopCat;
+recover.root.window._recoverTab = 3;
+recover.root.window.RefreshRecover();
 }
 }
 private sealed class PotionPickClosure
@@ -70,26 +70,26 @@ internal void AssignPotion()
 {
 // Picker kinds 3, 4 and 5 pick the HP, MP and vigor potion slots. Any other kind falls through to
 // the pill slot.
-if (shopJump.recover.bzg.bxe._recoverPickerKind == 3)
+if (shopJump.recover.root.window._recoverPickerKind == 3)
 {
-shopJump.recover.bzg.ch.autoPotHpItemId = capId;
+shopJump.recover.root.ch.autoPotHpItemId = capId;
 }
-else if (shopJump.recover.bzg.bxe._recoverPickerKind == 4)
+else if (shopJump.recover.root.window._recoverPickerKind == 4)
 {
-shopJump.recover.bzg.ch.autoPotMpItemId = capId;
+shopJump.recover.root.ch.autoPotMpItemId = capId;
 }
-else if (shopJump.recover.bzg.bxe._recoverPickerKind == 5)
+else if (shopJump.recover.root.window._recoverPickerKind == 5)
 {
-shopJump.recover.bzg.ch.autoPotVigorItemId = capId;
+shopJump.recover.root.ch.autoPotVigorItemId = capId;
 }
 else
 {
-shopJump.recover.bzg.ch.autoPotPillItemId = capId;
+shopJump.recover.root.ch.autoPotPillItemId = capId;
 }
 // The picker kind goes back to 0 before the refresh so the redraw shows no open picker.
-shopJump.recover.bzg.bxe._recoverPickerKind = 0;
+shopJump.recover.root.window._recoverPickerKind = 0;
 RensarenSaveProfileStore.Save();
-shopJump.recover.bzg.bxe.RefreshRecover();
+shopJump.recover.root.window.RefreshRecover();
 }
 }
 private sealed class LootClosure
@@ -102,7 +102,7 @@ internal int curLootRng;
 
 internal int petBagUsed;
 
-internal lw root;
+internal RecoverRootScope root;
 
 internal void DecreaseMinDegree()
 {
@@ -110,7 +110,7 @@ internal void DecreaseMinDegree()
 // pressing minus at 0 keeps 0.
 root.ch.autoLootMinDegree = Mathf.Clamp(minDeg - 1, 0, maxAutoDeg);
 RensarenSaveProfileStore.Save();
-root.bxe.RefreshRecover();
+root.window.RefreshRecover();
 }
 
 internal void IncreaseMinDegree()
@@ -118,7 +118,7 @@ internal void IncreaseMinDegree()
 // Stays within 0..maxAutoDeg, so pressing plus at maxAutoDeg leaves it unchanged.
 root.ch.autoLootMinDegree = Mathf.Clamp(minDeg + 1, 0, maxAutoDeg);
 RensarenSaveProfileStore.Save();
-root.bxe.RefreshRecover();
+root.window.RefreshRecover();
 }
 
 internal void PickupNearestLoot()
@@ -127,27 +127,27 @@ internal void PickupNearestLoot()
 // 300.
 if (root.pc != null && root.pc.TryPickupNearestMatchingLoot(Mathf.Max(curLootRng, 220)))
 {
-root.bxe._hud.ShowToast("Đang chạy tới nhặt vật phẩm hợp lệ gần nhất!", true);
+root.window._hud.ShowToast("Đang chạy tới nhặt vật phẩm hợp lệ gần nhất!", true);
 }
 else
 {
-root.bxe._hud.ShowToast("Không có vật phẩm rơi nào khớp bộ lọc nhặt đồ quanh đây!", true);
+root.window._hud.ShowToast("Không có vật phẩm rơi nào khớp bộ lọc nhặt đồ quanh đây!", true);
 }
 }
 
 internal void MovePetBagToPlayer()
 {
 // Without a world nothing is moved and nothing is refreshed.
-if (!(root.bxe._hud.World == null))
+if (!(root.window._hud.World == null))
 {
-int num = root.bxe._hud.World.MoveAllPetBagToPlayer();
+int num = root.window._hud.World.MoveAllPetBagToPlayer();
 // The "empty" toast appears only when nothing moved and the bag was already counted as empty when
 // the row was built. The refresh below runs in either case.
 if (num <= 0 && petBagUsed == 0)
 {
-root.bxe._hud.ShowToast("Túi Thú nhặt đồ hiện đang trống.", true);
+root.window._hud.ShowToast("Túi Thú nhặt đồ hiện đang trống.", true);
 }
-root.bxe.RefreshRecover();
+root.window.RefreshRecover();
 }
 }
 }
@@ -161,14 +161,14 @@ internal void SetLootRange()
 {
 loot.root.ch.autoLootRange = rv;
 RensarenSaveProfileStore.Save();
-loot.root.bxe.RefreshRecover();
+loot.root.window.RefreshRecover();
 }
 }
 private sealed class PartyRangeClosure
 {
 internal int curRadPt;
 
-internal lw root;
+internal RecoverRootScope root;
 
 internal void SetPartyAnchor()
 {
@@ -180,8 +180,8 @@ root.ch.autoHuntPartyRange = true;
 }
 RensarenSaveProfileStore.Save();
 // Integer division by 10 gives whole metres: a radius of 255 shows as 25m.
-root.bxe._hud.ShowToast($"Đã đặt tâm phạm vi Party ({curRadPt / 10}m) tại vị trí nhân vật đang đứng!", true);
-root.bxe.RefreshRecover();
+root.window._hud.ShowToast($"Đã đặt tâm phạm vi Party ({curRadPt / 10}m) tại vị trí nhân vật đang đứng!", true);
+root.window.RefreshRecover();
 }
 }
 private sealed class LiveNamesClosure
@@ -224,7 +224,7 @@ else
 liveScope.partyRange.root.ch.autoPartyBuffPriority.Add(capName);
 }
 RensarenSaveProfileStore.Save();
-liveScope.partyRange.root.bxe.RefreshRecover();
+liveScope.partyRange.root.window.RefreshRecover();
 }
 
 internal bool MatchesNameInList(string x)
@@ -248,7 +248,7 @@ string text = buffName.liveScope.partyRange.root.ch.autoPartyBuffPriority[capPri
 buffName.liveScope.partyRange.root.ch.autoPartyBuffPriority[capPri - 1] = buffName.liveScope.partyRange.root.ch.autoPartyBuffPriority[capPri];
 buffName.liveScope.partyRange.root.ch.autoPartyBuffPriority[capPri] = text;
 RensarenSaveProfileStore.Save();
-buffName.liveScope.partyRange.root.bxe.RefreshRecover();
+buffName.liveScope.partyRange.root.window.RefreshRecover();
 }
 }
 
@@ -262,7 +262,7 @@ string text = buffName.liveScope.partyRange.root.ch.autoPartyBuffPriority[capPri
 buffName.liveScope.partyRange.root.ch.autoPartyBuffPriority[capPri + 1] = buffName.liveScope.partyRange.root.ch.autoPartyBuffPriority[capPri];
 buffName.liveScope.partyRange.root.ch.autoPartyBuffPriority[capPri] = text;
 RensarenSaveProfileStore.Save();
-buffName.liveScope.partyRange.root.bxe.RefreshRecover();
+buffName.liveScope.partyRange.root.window.RefreshRecover();
 }
 }
 }
@@ -298,25 +298,25 @@ return false;
 internal void OpenWeaponPicker()
 {
 RensarenAudioManager.Instance?.PlayUiClick();
-recover.bzg.bxe._recoverPickerKind = wpnPickerKind;
+recover.root.window._recoverPickerKind = wpnPickerKind;
 // Weapon and potion pickers have a single slot, so the index is fixed at 0.
-recover.bzg.bxe._recoverPickerSlotIdx = 0;
-recover.bzg.bxe._recoverPickerDropdownOpen = false;
-recover.bzg.bxe.RefreshRecover();
+recover.root.window._recoverPickerSlotIdx = 0;
+recover.root.window._recoverPickerDropdownOpen = false;
+recover.root.window.RefreshRecover();
 }
 
 internal void ClearWeapon()
 {
 if (isSupportGroup)
 {
-recover.bzg.ch.autoSecondaryWeaponItemId = 0;
+recover.root.ch.autoSecondaryWeaponItemId = 0;
 }
 else
 {
-recover.bzg.ch.autoPrimaryWeaponItemId = 0;
+recover.root.ch.autoPrimaryWeaponItemId = 0;
 }
 RensarenSaveProfileStore.Save();
-recover.bzg.bxe.RefreshRecover();
+recover.root.window.RefreshRecover();
 }
 
 internal string GetWeaponTitle()
@@ -353,7 +353,7 @@ private sealed class AutoBuyClosure
 {
 internal int batchNow;
 
-internal lw root;
+internal RecoverRootScope root;
 
 internal void ToggleAutoBuy()
 {
@@ -361,8 +361,8 @@ root.ch.autoBuyPotions = !root.ch.autoBuyPotions;
 RensarenSaveProfileStore.Save();
 // batchNow is the per-purchase amount shown in the toast. Buying starts when 5 or fewer bottles
 // remain.
-root.bxe._hud.ShowToast(root.ch.autoBuyPotions ? $"Đã bật Tự động mua thuốc từ xa (tự mua x{batchNow} khi còn ≤5 bình)!" : "Đã tắt Tự động mua thuốc từ xa.", true);
-root.bxe.RefreshRecover();
+root.window._hud.ShowToast(root.ch.autoBuyPotions ? $"Đã bật Tự động mua thuốc từ xa (tự mua x{batchNow} khi còn ≤5 bình)!" : "Đã tắt Tự động mua thuốc từ xa.", true);
+root.window.RefreshRecover();
 }
 }
 private sealed class ShopCategoryClosure
@@ -373,8 +373,8 @@ internal AutoBuyClosure autoBuy;
 
 internal void SelectCategory()
 {
-autoBuy.root.bxe._recoverShopCat = capCat;
-autoBuy.root.bxe.RefreshRecover();
+autoBuy.root.window._recoverShopCat = capCat;
+autoBuy.root.window.RefreshRecover();
 }
 }
 private sealed class ShopQtyClosure
@@ -385,8 +385,8 @@ internal AutoBuyClosure autoBuy;
 
 internal void SelectQty()
 {
-autoBuy.root.bxe._recoverShopQty = capQ;
-autoBuy.root.bxe.RefreshRecover();
+autoBuy.root.window._recoverShopQty = capQ;
+autoBuy.root.window.RefreshRecover();
 }
 }
 private sealed class ShopBuyClosure
@@ -400,9 +400,9 @@ internal AutoBuyClosure autoBuy;
 internal void BuyItem()
 {
 // The window refreshes only after a successful purchase. Without a world, nothing happens.
-if (!(autoBuy.root.bxe._hud.World == null) && autoBuy.root.bxe._hud.World.BuyRemoteItem(capId, effQty, false))
+if (!(autoBuy.root.window._hud.World == null) && autoBuy.root.window._hud.World.BuyRemoteItem(capId, effQty, false))
 {
-autoBuy.root.bxe.RefreshRecover();
+autoBuy.root.window.RefreshRecover();
 }
 }
 }
@@ -447,10 +447,10 @@ return $"Ô {group.title} #{capIdx + 1}";
 internal void OpenSkillPicker()
 {
 RensarenAudioManager.Instance?.PlayUiClick();
-group.recover.bzg.bxe._recoverPickerKind = group.pickerKind;
-group.recover.bzg.bxe._recoverPickerSlotIdx = capIdx;
-group.recover.bzg.bxe._recoverPickerDropdownOpen = false;
-group.recover.bzg.bxe.RefreshRecover();
+group.recover.root.window._recoverPickerKind = group.pickerKind;
+group.recover.root.window._recoverPickerSlotIdx = capIdx;
+group.recover.root.window._recoverPickerDropdownOpen = false;
+group.recover.root.window.RefreshRecover();
 }
 
 internal void ClearSlot()
@@ -459,7 +459,7 @@ internal void ClearSlot()
 // slots do not shift.
 group.slotList[capIdx] = 0;
 RensarenSaveProfileStore.Save();
-group.recover.bzg.bxe.RefreshRecover();
+group.recover.root.window.RefreshRecover();
 }
 }
 private sealed class HuntRadiusClosure
@@ -470,11 +470,11 @@ internal lx recover;
 
 internal void SetHuntRadius()
 {
-recover.bzg.ch.autoHuntRadius = rv;
+recover.root.ch.autoHuntRadius = rv;
 RensarenSaveProfileStore.Save();
 // Same whole-metre display: 155 shows as 15m.
-recover.bzg.bxe._hud.ShowToast($"Đã đặt phạm vi tự động tìm quái: {rv / 10}m!", true);
-recover.bzg.bxe.RefreshRecover();
+recover.root.window._hud.ShowToast($"Đã đặt phạm vi tự động tìm quái: {rv / 10}m!", true);
+recover.root.window.RefreshRecover();
 }
 }
 private sealed class PotionRowClosure
@@ -500,10 +500,10 @@ internal lx recover;
 internal void OpenPotionPicker()
 {
 RensarenAudioManager.Instance?.PlayUiClick();
-recover.bzg.bxe._recoverPickerKind = pickerKind;
-recover.bzg.bxe._recoverPickerSlotIdx = 0;
-recover.bzg.bxe._recoverPickerDropdownOpen = false;
-recover.bzg.bxe.RefreshRecover();
+recover.root.window._recoverPickerKind = pickerKind;
+recover.root.window._recoverPickerSlotIdx = 0;
+recover.root.window._recoverPickerDropdownOpen = false;
+recover.root.window.RefreshRecover();
 }
 
 internal string GetPotionTitle()
@@ -558,25 +558,25 @@ internal void AssignSkill()
 {
 // The slot index was stored by OpenSkillPicker from capIdx. It must still be a valid index into
 // targetSlots when the pick happens.
-target.targetSlots[target.recover.bzg.bxe._recoverPickerSlotIdx] = capId;
-target.recover.bzg.bxe._recoverPickerKind = 0;
-target.recover.bzg.bxe._recoverPickerDropdownOpen = false;
+target.targetSlots[target.recover.root.window._recoverPickerSlotIdx] = capId;
+target.recover.root.window._recoverPickerKind = 0;
+target.recover.root.window._recoverPickerDropdownOpen = false;
 RensarenSaveProfileStore.Save();
-target.recover.bzg.bxe.RefreshRecover();
+target.recover.root.window.RefreshRecover();
 }
 }
 private sealed class MasteryTabClosure
 {
 internal int capMastId;
 
-internal lw root;
+internal RecoverRootScope root;
 
 internal void SelectMastery()
 {
 RensarenAudioManager.Instance?.PlayUiClick();
-root.bxe._recoverPickerMasteryId = capMastId;
-root.bxe._recoverPickerDropdownOpen = false;
-root.bxe.RefreshRecover();
+root.window._recoverPickerMasteryId = capMastId;
+root.window._recoverPickerDropdownOpen = false;
+root.window.RefreshRecover();
 }
 }
 private sealed class CommunityClosure

@@ -31,7 +31,7 @@ namespace RENSAREN.World
         // One Auto Bot window build: its shared root and the values its rows were drawn with.
         private sealed partial class RecoverPanelScope
         {
-            internal lw bzg;
+            internal RecoverRootScope root;
             internal Sprite latLU;
             internal RectTransform potBox;
             internal int curRad, curBatch, durPct;
