@@ -25,23 +25,23 @@ private sealed class lx
 {
 internal RecoverRootScope root;
 }
-private sealed partial class lz
+private sealed partial class WeaponAssignClosure
 {
 internal void AssignWeapon()
 {
-if (bzs.isSec)
+if (picker.isSec)
 {
-bzs.bzp.root.ch.autoSecondaryWeaponItemId = capId;
+picker.bzp.root.ch.autoSecondaryWeaponItemId = capId;
 }
 else
 {
-bzs.bzp.root.ch.autoPrimaryWeaponItemId = capId;
+picker.bzp.root.ch.autoPrimaryWeaponItemId = capId;
 }
 // Resetting the picker kind to 0 closes the weapon picker in the refresh below.
-bzs.bzp.root.window._recoverPickerKind = 0;
+picker.bzp.root.window._recoverPickerKind = 0;
 RensarenSaveProfileStore.Save();
-bzs.bzp.root.window._hud.ShowToast($"Đã gán {(bzs.isSec ? "Vũ khí phụ" : "Vũ khí chính")}: {wd.name}!", true);
-bzs.bzp.root.window.RefreshRecover();
+picker.bzp.root.window._hud.ShowToast($"Đã gán {(picker.isSec ? "Vũ khí phụ" : "Vũ khí chính")}: {wd.name}!", true);
+picker.bzp.root.window.RefreshRecover();
 }
 }
 private sealed class ShopJumpClosure

@@ -438,7 +438,7 @@ namespace RENSAREN.World
                 // this group.
                 panel.root.window._owner.CreateSharedRowAction(pickList, UiSp(entry.wd.icon + ".ddj"), entry.wd.name + plusText,
                     string.Format("Bậc {0} • VL:{1}-{2} • PT:{3}-{4}{5}", Mathf.Max(1, entry.wd.degree), entry.wd.phyAtkMin, entry.wd.phyAtkMax, entry.wd.magAtkMin, entry.wd.magAtkMax, whereText),
-                    "Chọn", new Action(entry.bzt), true, curAssignedWpn == entry.capId);
+                    "Chọn", new Action(entry.AssignWeapon), true, curAssignedWpn == entry.capId);
             }
 
             internal void ClearAssignedWeapon()

@@ -46,15 +46,15 @@ namespace RENSAREN.World
         private sealed partial class WeaponRowScope
         {
             /// <summary>Assigns this row's weapon to the picker's group.</summary>
-            internal void bzt()
+            internal void AssignWeapon()
             {
-                new lz { bzs = picker, capId = capId, wd = wd }.AssignWeapon();
+                new WeaponAssignClosure { picker = picker, capId = capId, wd = wd }.AssignWeapon();
             }
         }
 
-        private sealed partial class lz
+        private sealed partial class WeaponAssignClosure
         {
-            internal WeaponPickerScope bzs;
+            internal WeaponPickerScope picker;
             internal int capId;
             internal RensarenGameItemDef wd;
         }
