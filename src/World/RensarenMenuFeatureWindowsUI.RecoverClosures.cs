@@ -31,17 +31,17 @@ internal void AssignWeapon()
 {
 if (picker.isSec)
 {
-picker.bzp.root.ch.autoSecondaryWeaponItemId = capId;
+picker.panel.root.ch.autoSecondaryWeaponItemId = capId;
 }
 else
 {
-picker.bzp.root.ch.autoPrimaryWeaponItemId = capId;
+picker.panel.root.ch.autoPrimaryWeaponItemId = capId;
 }
 // Resetting the picker kind to 0 closes the weapon picker in the refresh below.
-picker.bzp.root.window._recoverPickerKind = 0;
+picker.panel.root.window._recoverPickerKind = 0;
 RensarenSaveProfileStore.Save();
-picker.bzp.root.window._hud.ShowToast($"Đã gán {(picker.isSec ? "Vũ khí phụ" : "Vũ khí chính")}: {wd.name}!", true);
-picker.bzp.root.window.RefreshRecover();
+picker.panel.root.window._hud.ShowToast($"Đã gán {(picker.isSec ? "Vũ khí phụ" : "Vũ khí chính")}: {wd.name}!", true);
+picker.panel.root.window.RefreshRecover();
 }
 }
 private sealed class ShopJumpClosure

@@ -38,11 +38,6 @@ namespace RENSAREN.World
             internal bool berserkAutoEffective;
         }
 
-        private sealed partial class WeaponPickerScope
-        {
-            internal RecoverPanelScope bzp => panel;
-        }
-
         private sealed partial class WeaponRowScope
         {
             /// <summary>Assigns this row's weapon to the picker's group.</summary>
