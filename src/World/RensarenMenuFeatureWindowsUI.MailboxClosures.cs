@@ -69,7 +69,7 @@ namespace RENSAREN.World
             public RectTransform rightCol;
         }
 
-        private sealed partial class ns
+        private sealed partial class JobTradeScope
         {
             internal void cek(string hName, float x, float w, string lbl, ref nv a)
             {
@@ -90,7 +90,7 @@ namespace RENSAREN.World
                 cee._hud.MakeText(rect, "T", new Vector2(3f, -2f), new Vector2(w - 6f, 19f), 9, TextAnchor.MiddleCenter, new Color(1f, 0.93f, 0.64f, 1f), true).text = lbl;
             }
 
-            internal void cel()
+            internal void OpenSpecialtyShop()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
                 cee.SetOpen("job", false);
@@ -224,7 +224,7 @@ namespace RENSAREN.World
         {
             public int capTi;
 
-            public ns cev;
+            public JobTradeScope cev;
 
             public nt()
             {
@@ -243,7 +243,7 @@ namespace RENSAREN.World
 
             public int capJob;
 
-            public ns cex;
+            public JobTradeScope cex;
 
             public nu()
             {
@@ -282,7 +282,7 @@ namespace RENSAREN.World
         {
             public int capCid;
 
-            public ns cez;
+            public JobTradeScope cez;
 
             public nw()
             {

@@ -877,7 +877,7 @@ tax.fortress.owner._fortTaxTargets[capT] = !tax.fortress.owner._fortTaxTargets[c
 tax.fortress.owner.RefreshFortress();
 }
 }
-private sealed partial class ns
+private sealed partial class JobTradeScope
 {
 internal RensarenMenuFeatureWindowsUI owner;
 

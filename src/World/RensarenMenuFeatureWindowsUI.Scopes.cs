@@ -54,7 +54,7 @@ namespace RENSAREN.World
             internal RensarenGameItemDef wd;
         }
 
-        private sealed partial class ns
+        private sealed partial class JobTradeScope
         {
             internal RensarenMenuFeatureWindowsUI cee;
         }
