@@ -131,7 +131,7 @@ namespace RENSAREN.World
         {
             if (key == "rank")
             {
-                new JobTradeScope { owner = this, cee = this, ch = _hud.World?.Stats?.CharData }.OpenJobRanking();
+                new JobTradeScope { owner = this, ch = _hud.World?.Stats?.CharData }.OpenJobRanking();
                 return;
             }
             SetOpen(key, true);
@@ -139,7 +139,7 @@ namespace RENSAREN.World
 
         private void OnOpenSpecialtyShopClicked()
         {
-            new JobTradeScope { owner = this, cee = this }.OpenSpecialtyShop();
+            new JobTradeScope { owner = this }.OpenSpecialtyShop();
         }
 
         /// <summary>Right-click on the grab pet portrait: its pickup settings.</summary>

@@ -73,7 +73,7 @@ namespace RENSAREN.World
         {
             internal void cek(string hName, float x, float w, string lbl, ref nv a)
             {
-                RectTransform rect = cee._hud.MakeBox(a.rightCol, hName, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -5f), new Vector2(w, 23f), Color.white, 1f, false);
+                RectTransform rect = owner._hud.MakeBox(a.rightCol, hName, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -5f), new Vector2(w, 23f), Color.white, 1f, false);
                 Image component = rect.GetComponent<Image>();
                 // Uses the sliced sprite when it is set, otherwise a flat dark fill, so the header
                 // still shows without the sprite.
@@ -87,31 +87,31 @@ namespace RENSAREN.World
                     component.color = new Color(0.14f, 0.16f, 0.2f, 0.96f);
                 }
 
-                cee._hud.MakeText(rect, "T", new Vector2(3f, -2f), new Vector2(w - 6f, 19f), 9, TextAnchor.MiddleCenter, new Color(1f, 0.93f, 0.64f, 1f), true).text = lbl;
+                owner._hud.MakeText(rect, "T", new Vector2(3f, -2f), new Vector2(w - 6f, 19f), 9, TextAnchor.MiddleCenter, new Color(1f, 0.93f, 0.64f, 1f), true).text = lbl;
             }
 
             internal void OpenSpecialtyShop()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
-                cee.SetOpen("job", false);
-                cee._owner?.OpenCurrentCitySpecialtyShop();
+                owner.SetOpen("job", false);
+                owner._owner?.OpenCurrentCitySpecialtyShop();
             }
 
             internal void cem()
             {
-                cee._jobLastMsg = "<color=#88e8ff>Đã cập nhật bảng giá đặc sản liên thành mới nhất!</color>";
-                cee.RefreshJobTrade();
+                owner._jobLastMsg = "<color=#88e8ff>Đã cập nhật bảng giá đặc sản liên thành mới nhất!</color>";
+                owner.RefreshJobTrade();
             }
 
             internal void cen()
             {
-                cee.SetOpen("job", false);
-                cee._owner?.OpenCurrentCitySpecialtyShop();
+                owner.SetOpen("job", false);
+                owner._owner?.OpenCurrentCitySpecialtyShop();
             }
 
             internal void ceo()
             {
-                cee.SetOpen("pet_transport", true);
+                owner.SetOpen("pet_transport", true);
             }
 
             /// <summary>
@@ -123,15 +123,15 @@ namespace RENSAREN.World
                 string msg;
                 if (jt.TrySellAllCargo(atThiefDen: false, out long gold, out long xp, out msg))
                 {
-                    cee._jobLastMsg = "<color=#7cff98><b>" + msg + "</b></color>";
+                    owner._jobLastMsg = "<color=#7cff98><b>" + msg + "</b></color>";
                 }
                 else
                 {
-                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                    owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
                 }
 
-                cee.RefreshJobTrade();
-                cee._owner.RefreshOpenWindows();
+                owner.RefreshJobTrade();
+                owner._owner.RefreshOpenWindows();
             }
 
             /// <summary>
@@ -143,15 +143,15 @@ namespace RENSAREN.World
                 string msg;
                 if (jt.TryStartHunterPatrol(out msg))
                 {
-                    cee._jobLastMsg = "<color=#78e8ff>" + msg + "</color>";
-                    cee.SetOpen("job", false);
+                    owner._jobLastMsg = "<color=#78e8ff>" + msg + "</color>";
+                    owner.SetOpen("job", false);
                 }
                 else
                 {
-                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                    owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
                 }
 
-                cee.RefreshJobTrade();
+                owner.RefreshJobTrade();
             }
 
             internal void cer()
@@ -159,15 +159,15 @@ namespace RENSAREN.World
                 string msg;
                 if (jt.TryHireAlliedHunterEscort(out msg))
                 {
-                    cee._jobLastMsg = "<color=#68ffc2>" + msg + "</color>";
-                    cee.SetOpen("job", false);
+                    owner._jobLastMsg = "<color=#68ffc2>" + msg + "</color>";
+                    owner.SetOpen("job", false);
                 }
                 else
                 {
-                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                    owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
                 }
 
-                cee.RefreshJobTrade();
+                owner.RefreshJobTrade();
             }
 
             internal void ces()
@@ -175,16 +175,16 @@ namespace RENSAREN.World
                 string msg;
                 if (jt.TryClaimHunterWeeklyReward(out msg))
                 {
-                    cee._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
+                    owner._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
                 }
                 else
                 {
                     // A failed weekly claim is shown in yellow rather than the red used for other
                     // failures.
-                    cee._jobLastMsg = "<color=#ffd870>" + msg + "</color>";
+                    owner._jobLastMsg = "<color=#ffd870>" + msg + "</color>";
                 }
 
-                cee.RefreshJobTrade();
+                owner.RefreshJobTrade();
             }
 
             internal void cet()
@@ -192,15 +192,15 @@ namespace RENSAREN.World
                 string msg;
                 if (jt.TryStartThiefAmbush(out msg))
                 {
-                    cee._jobLastMsg = "<color=#ff9878>" + msg + "</color>";
-                    cee.SetOpen("job", false);
+                    owner._jobLastMsg = "<color=#ff9878>" + msg + "</color>";
+                    owner.SetOpen("job", false);
                 }
                 else
                 {
-                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                    owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
                 }
 
-                cee.RefreshJobTrade();
+                owner.RefreshJobTrade();
             }
 
             internal void ceu()
@@ -208,15 +208,15 @@ namespace RENSAREN.World
                 string msg;
                 if (jt.TrySellAllCargo(atThiefDen: true, out long gold, out long xp, out msg))
                 {
-                    cee._jobLastMsg = "<color=#7cff98><b>" + msg + "</b></color>";
+                    owner._jobLastMsg = "<color=#7cff98><b>" + msg + "</b></color>";
                 }
                 else
                 {
-                    cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                    owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
                 }
 
-                cee.RefreshJobTrade();
-                cee._owner.RefreshOpenWindows();
+                owner.RefreshJobTrade();
+                owner._owner.RefreshOpenWindows();
             }
         }
 
@@ -232,8 +232,8 @@ namespace RENSAREN.World
 
             internal void cew()
             {
-                cev.cee._jobTab = capTi;
-                cev.cee.RefreshJobTrade();
+                cev.owner._jobTab = capTi;
+                cev.owner.RefreshJobTrade();
             }
         }
 
@@ -256,24 +256,24 @@ namespace RENSAREN.World
                     // When this is already the character's job, clicking just switches to that
                     // job's tab: job 1 maps to tab 1 and every other job maps to tab 2. Only a job
                     // that isn't the current one goes through TryJoinJob.
-                    cex.cee._jobTab = ((capJob == 1) ? 1 : 2);
-                    cex.cee.RefreshJobTrade();
+                    cex.owner._jobTab = ((capJob == 1) ? 1 : 2);
+                    cex.owner.RefreshJobTrade();
                 }
                 else
                 {
                     // When the alias input is absent, the character name is used as the job alias.
-                    string alias = ((cex.cee._jobAliasInput != null) ? cex.cee._jobAliasInput.text : cex.ch.characterName);
+                    string alias = ((cex.owner._jobAliasInput != null) ? cex.owner._jobAliasInput.text : cex.ch.characterName);
                     if (cex.jt.TryJoinJob(capJob, alias, out var msg))
                     {
-                        cex.cee._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
+                        cex.owner._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
                     }
                     else
                     {
-                        cex.cee._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                        cex.owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
                     }
 
-                    cex.cee.RefreshJobTrade();
-                    cex.cee._owner.RefreshOpenWindows();
+                    cex.owner.RefreshJobTrade();
+                    cex.owner._owner.RefreshOpenWindows();
                 }
             }
         }
@@ -291,8 +291,8 @@ namespace RENSAREN.World
             internal void cfa()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
-                cez.cee._jobTradeSelectedCityId = capCid;
-                cez.cee.RefreshJobTrade();
+                cez.owner._jobTradeSelectedCityId = capCid;
+                cez.owner.RefreshJobTrade();
             }
         }
 

@@ -6,8 +6,8 @@ using UnityEngine;
 namespace RENSAREN.World
 {
     /// <summary>
-    /// The captured state of the handler scopes in MF.AlchemyScopes, .RecoverScopes,
-    /// .RecoverClosures and .MailboxClosures: the window they belong to and the locals of the
+    /// The captured state of the handler scopes in MF.AlchemyScopes, .RecoverScopes
+    /// and .RecoverClosures: the window they belong to and the locals of the
     /// refresh that built them.
     /// </summary>
     public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
@@ -52,11 +52,6 @@ namespace RENSAREN.World
             internal WeaponPickerScope picker;
             internal int capId;
             internal RensarenGameItemDef wd;
-        }
-
-        private sealed partial class JobTradeScope
-        {
-            internal RensarenMenuFeatureWindowsUI cee;
         }
     }
 }
