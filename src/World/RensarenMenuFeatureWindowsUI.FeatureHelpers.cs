@@ -342,7 +342,7 @@ namespace RENSAREN.World
 
         private void ClaimLetterAttachment(RensarenSavedCharacter ch, RensarenLetterEntry letter)
         {
-            new oe { letter = letter, cgm = new od { cfq = this, ch = ch } }.cgn();
+            new LetterScope { letter = letter, mailbox = new MailboxScope { window = this, ch = ch } }.ClaimAttachment();
         }
 
         /// <summary>Removes the letter; the page the caller redraws picks the next selection.</summary>
@@ -354,7 +354,7 @@ namespace RENSAREN.World
 
         private void MailColButton(RectTransform inbox, string n, int x, int w, string lbl, Action onClick)
         {
-            new od { cfq = this, inboxBox = inbox, colSp = colSp }.cfz(n, x, w, lbl, onClick);
+            new MailboxScope { window = this, inboxBox = inbox, colSp = colSp }.MakeColumnButton(n, x, w, lbl, onClick);
         }
 
         private int NextLetterId(RensarenSavedCharacter ch)

@@ -296,9 +296,9 @@ namespace RENSAREN.World
             }
         }
 
-        private sealed class od
+        private sealed class MailboxScope
         {
-            public RensarenMenuFeatureWindowsUI cfq;
+            public RensarenMenuFeatureWindowsUI window;
 
             public RensarenSavedCharacter ch;
 
@@ -310,19 +310,19 @@ namespace RENSAREN.World
 
             public Predicate<RensarenLetterEntry> cfs;
 
-            public od()
+            public MailboxScope()
             {
             }
 
             internal bool cft(RensarenLetterEntry x)
             {
-                return x != null && x.id == cfq._mailSelectedId;
+                return x != null && x.id == window._mailSelectedId;
             }
 
             internal void cfu()
             {
-                cfq._mailMode = 0;
-                cfq.RefreshMailbox();
+                window._mailMode = 0;
+                window.RefreshMailbox();
             }
 
             internal void cfv()
@@ -330,18 +330,18 @@ namespace RENSAREN.World
                 // When an input field is present its text is used, otherwise the saved draft. A
                 // null value becomes an empty string after trimming, so the empty checks below
                 // cover both cases.
-                string recipientName = ((cfq._mailToInput != null) ? cfq._mailToInput.text : cfq._mailDraftTo)?.Trim() ?? "";
-                string titleText = ((cfq._mailTitleInput != null) ? cfq._mailTitleInput.text : cfq._mailDraftTitle)?.Trim() ?? "";
-                string bodyText = ((cfq._mailBodyInput != null) ? cfq._mailBodyInput.text : cfq._mailDraftBody)?.Trim() ?? "";
+                string recipientName = ((window._mailToInput != null) ? window._mailToInput.text : window._mailDraftTo)?.Trim() ?? "";
+                string titleText = ((window._mailTitleInput != null) ? window._mailTitleInput.text : window._mailDraftTitle)?.Trim() ?? "";
+                string bodyText = ((window._mailBodyInput != null) ? window._mailBodyInput.text : window._mailDraftBody)?.Trim() ?? "";
                 if (string.IsNullOrEmpty(recipientName))
                 {
-                    cfq._hud.ShowToast("Hãy nhập tên nhân vật nhận thư!", true);
+                    window._hud.ShowToast("Hãy nhập tên nhân vật nhận thư!", true);
                     return;
                 }
 
                 if (string.IsNullOrEmpty(bodyText))
                 {
-                    cfq._hud.ShowToast("Hãy nhập nội dung thư!", true);
+                    window._hud.ShowToast("Hãy nhập nội dung thư!", true);
                     return;
                 }
 
@@ -356,7 +356,7 @@ namespace RENSAREN.World
                 // mailbox rejects the send without clearing the draft fields.
                 if (ch.letters.Count >= MaxMailboxCapacity)
                 {
-                    cfq._hud.ShowToast("Hộp thư đã đầy (tối đa 50 thư), hãy xóa bớt thư cũ!", true);
+                    window._hud.ShowToast("Hộp thư đã đầy (tối đa 50 thư), hãy xóa bớt thư cũ!", true);
                     return;
                 }
 
@@ -368,7 +368,7 @@ namespace RENSAREN.World
                 // deleting a letter selects letters[0] next.
                 ch.letters.Insert(0, new RensarenLetterEntry
                 {
-                    id = cfq.NextLetterId(ch),
+                    id = window.NextLetterId(ch),
                     sender = (isSelfMail ? ch.characterName : ("[Đã gửi → " + recipientName + "]")),
                     senderRace = ch.race,
                     title = titleText,
@@ -378,48 +378,48 @@ namespace RENSAREN.World
                     attachmentClaimed = true
                 });
                 RensarenSaveProfileStore.Save();
-                cfq._hud.RefreshMailboxHudBadge();
-                cfq._mailDraftTo = "";
-                cfq._mailDraftTitle = "";
-                cfq._mailDraftBody = "";
-                cfq._mailMode = 0;
-                cfq._hud.ShowToast("Đã gửi thư thành công đến [" + recipientName + "]!", true);
-                cfq.RefreshMailbox();
+                window._hud.RefreshMailboxHudBadge();
+                window._mailDraftTo = "";
+                window._mailDraftTitle = "";
+                window._mailDraftBody = "";
+                window._mailMode = 0;
+                window._hud.ShowToast("Đã gửi thư thành công đến [" + recipientName + "]!", true);
+                window.RefreshMailbox();
             }
 
             internal void cfw()
             {
-                cfq._mailMode = 0;
-                cfq.RefreshMailbox();
+                window._mailMode = 0;
+                window.RefreshMailbox();
             }
 
             internal void cfx()
             {
-                if (cfq._mailMultiSelected.Count == 0)
+                if (window._mailMultiSelected.Count == 0)
                 {
-                    cfq._hud.ShowToast("Hãy chọn ít nhất 1 người nhận!", true);
+                    window._hud.ShowToast("Hãy chọn ít nhất 1 người nhận!", true);
                     return;
                 }
 
                 // Selected names are joined with ", " into a single recipient string. The send
                 // handler treats that whole string as one name when comparing it with the
                 // character's own name.
-                cfq._mailDraftTo = string.Join(", ", cfq._mailMultiSelected);
-                cfq._mailDraftTitle = (cfq._mailMultiIsUnion ? "[Thư Liên minh]" : "[Thư Bang hội]");
-                cfq._mailDraftBody = "";
-                cfq._mailMode = 2;
-                cfq.RefreshMailbox();
+                window._mailDraftTo = string.Join(", ", window._mailMultiSelected);
+                window._mailDraftTitle = (window._mailMultiIsUnion ? "[Thư Liên minh]" : "[Thư Bang hội]");
+                window._mailDraftBody = "";
+                window._mailMode = 2;
+                window.RefreshMailbox();
             }
 
             internal void cfy()
             {
-                cfq._mailMode = 0;
-                cfq.RefreshMailbox();
+                window._mailMode = 0;
+                window.RefreshMailbox();
             }
 
-            internal void cfz(string n, float x, float w, string lbl, Action onClick)
+            internal void MakeColumnButton(string n, float x, float w, string lbl, Action onClick)
             {
-                RectTransform rect = cfq._hud.MakeBox(inboxBox, n, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -4f), new Vector2(w, 22f), Color.white, 1f, false);
+                RectTransform rect = window._hud.MakeBox(inboxBox, n, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -4f), new Vector2(w, 22f), Color.white, 1f, false);
                 Image component = rect.GetComponent<Image>();
                 component.sprite = colSp;
                 // The sprite is assigned first, even when it is null. The fallback colour is only
@@ -429,7 +429,7 @@ namespace RENSAREN.World
                     component.color = new Color(0.14f, 0.14f, 0.16f, 0.96f);
                 }
 
-                Text text = cfq._hud.MakeText(rect, "T", Vector2.zero, new Vector2(w, 22f), 10, TextAnchor.MiddleCenter, new Color(1f, 0.94f, 0.72f, 1f), true);
+                Text text = window._hud.MakeText(rect, "T", Vector2.zero, new Vector2(w, 22f), 10, TextAnchor.MiddleCenter, new Color(1f, 0.94f, 0.72f, 1f), true);
                 text.fontStyle = FontStyle.Bold;
                 text.text = lbl;
                 Button button = rect.gameObject.AddComponent<Button>();
@@ -447,9 +447,9 @@ namespace RENSAREN.World
                 // Toggles between ascending and descending only when the sender sort is already
                 // active. Switching over from the id sort always starts ascending, because (!false
                 // || …) is true.
-                cfq._mailSortAsc = ((!cfq._mailSortBySender || !cfq._mailSortAsc));
-                cfq._mailSortBySender = true;
-                cfq.RefreshMailbox();
+                window._mailSortAsc = ((!window._mailSortBySender || !window._mailSortAsc));
+                window._mailSortBySender = true;
+                window.RefreshMailbox();
             }
 
             internal void cgb()
@@ -457,14 +457,14 @@ namespace RENSAREN.World
                 // Toggles only when the id sort is already active. Coming from the sender sort it
                 // always starts descending, because (!true && …) is false, so the newest ids come
                 // first.
-                cfq._mailSortAsc = ((!cfq._mailSortBySender && !cfq._mailSortAsc));
-                cfq._mailSortBySender = false;
-                cfq.RefreshMailbox();
+                window._mailSortAsc = ((!window._mailSortBySender && !window._mailSortAsc));
+                window._mailSortBySender = false;
+                window.RefreshMailbox();
             }
 
             internal int cgc(RensarenLetterEntry a, RensarenLetterEntry b)
             {
-                if (!cfq._mailSortAsc)
+                if (!window._mailSortAsc)
                 {
                     return string.Compare(b.sender, a.sender, StringComparison.OrdinalIgnoreCase);
                 }
@@ -474,7 +474,7 @@ namespace RENSAREN.World
 
             internal int cgd(RensarenLetterEntry a, RensarenLetterEntry b)
             {
-                if (!cfq._mailSortAsc)
+                if (!window._mailSortAsc)
                 {
                     return b.id.CompareTo(a.id);
                 }
@@ -484,16 +484,16 @@ namespace RENSAREN.World
 
             internal bool cge(RensarenLetterEntry x)
             {
-                return x.id == cfq._mailSelectedId;
+                return x.id == window._mailSelectedId;
             }
 
             internal void cgf()
             {
-                cfq._mailDraftTo = "";
-                cfq._mailDraftTitle = "";
-                cfq._mailDraftBody = "";
-                cfq._mailMode = 2;
-                cfq.RefreshMailbox();
+                window._mailDraftTo = "";
+                window._mailDraftTitle = "";
+                window._mailDraftBody = "";
+                window._mailMode = 2;
+                window.RefreshMailbox();
             }
 
             internal void cgg()
@@ -501,20 +501,20 @@ namespace RENSAREN.World
                 // A selected id of 0 or less means nothing is selected. Deleting the last letter
                 // sets it to -1. The Exists check also catches an id whose letter has since been
                 // removed.
-                if (cfq._mailSelectedId <= 0 || !ch.letters.Exists(cfr ?? (cfr = new Predicate<RensarenLetterEntry>(cgh))))
+                if (window._mailSelectedId <= 0 || !ch.letters.Exists(cfr ?? (cfr = new Predicate<RensarenLetterEntry>(cgh))))
                 {
-                    cfq._hud.ShowToast("Hãy chọn 1 thư cần đọc!", true);
+                    window._hud.ShowToast("Hãy chọn 1 thư cần đọc!", true);
                 }
                 else
                 {
-                    cfq._mailMode = 1;
-                    cfq.RefreshMailbox();
+                    window._mailMode = 1;
+                    window.RefreshMailbox();
                 }
             }
 
             internal bool cgh(RensarenLetterEntry x)
             {
-                return x.id == cfq._mailSelectedId;
+                return x.id == window._mailSelectedId;
             }
 
             internal void cgi()
@@ -522,49 +522,49 @@ namespace RENSAREN.World
                 RensarenLetterEntry item = ch.letters.Find(cfs ?? (cfs = new Predicate<RensarenLetterEntry>(cgj)));
                 if (item == null)
                 {
-                    cfq._hud.ShowToast("Hãy chọn thư cần xóa!", true);
+                    window._hud.ShowToast("Hãy chọn thư cần xóa!", true);
                     return;
                 }
 
                 ch.letters.Remove(item);
                 // After a delete, the selection moves to the newest remaining letter, or to -1
                 // when the mailbox is empty.
-                cfq._mailSelectedId = ((ch.letters.Count > 0) ? ch.letters[0].id : (-1));
+                window._mailSelectedId = ((ch.letters.Count > 0) ? ch.letters[0].id : (-1));
                 RensarenSaveProfileStore.Save();
-                cfq._hud.RefreshMailboxHudBadge();
-                cfq._hud.ShowToast("Đã xóa thư khỏi Hộp thư.", true);
-                cfq.RefreshMailbox();
+                window._hud.RefreshMailboxHudBadge();
+                window._hud.ShowToast("Đã xóa thư khỏi Hộp thư.", true);
+                window.RefreshMailbox();
             }
 
             internal bool cgj(RensarenLetterEntry x)
             {
-                return x.id == cfq._mailSelectedId;
+                return x.id == window._mailSelectedId;
             }
 
             internal void cgk()
             {
-                cfq._mailMultiIsUnion = false;
-                cfq._mailMultiSelected.Clear();
-                cfq._mailMode = 3;
-                cfq.RefreshMailbox();
+                window._mailMultiIsUnion = false;
+                window._mailMultiSelected.Clear();
+                window._mailMode = 3;
+                window.RefreshMailbox();
             }
 
             internal void cgl()
             {
-                cfq._mailMultiIsUnion = true;
-                cfq._mailMultiSelected.Clear();
-                cfq._mailMode = 3;
-                cfq.RefreshMailbox();
+                window._mailMultiIsUnion = true;
+                window._mailMultiSelected.Clear();
+                window._mailMode = 3;
+                window.RefreshMailbox();
             }
         }
 
-        private sealed class oe
+        private sealed class LetterScope
         {
             public RensarenLetterEntry letter;
 
-            public od cgm;
+            public MailboxScope mailbox;
 
-            public oe()
+            public LetterScope()
             {
             }
 
@@ -573,7 +573,7 @@ namespace RENSAREN.World
             /// item are granted and before the save, so a repeat click after that returns at once
             /// and grants nothing.
             /// </summary>
-            internal void cgn()
+            internal void ClaimAttachment()
             {
                 if (letter.attachmentClaimed)
                 {
@@ -582,12 +582,12 @@ namespace RENSAREN.World
 
                 if (letter.attachGold > 0)
                 {
-                    cgm.ch.gold += letter.attachGold;
+                    mailbox.ch.gold += letter.attachGold;
                 }
 
                 if (letter.attachSilk > 0)
                 {
-                    cgm.ch.silkBalance += letter.attachSilk;
+                    mailbox.ch.silkBalance += letter.attachSilk;
                 }
 
                 // The item count is clamped to at least 1, so a letter with an item id and a count
@@ -595,40 +595,40 @@ namespace RENSAREN.World
                 // but the letter is still marked claimed.
                 if (letter.attachItemId > 0)
                 {
-                    cgm.cfq._hud.World?.AddInventoryItem(letter.attachItemId, Mathf.Max(1, letter.attachItemCount));
+                    mailbox.window._hud.World?.AddInventoryItem(letter.attachItemId, Mathf.Max(1, letter.attachItemCount));
                 }
 
                 letter.attachmentClaimed = true;
                 RensarenSaveProfileStore.Save();
                 RensarenAudioManager.Instance?.PlayLevelUp();
-                cgm.cfq._hud.ShowToast("Đã nhận toàn bộ quà đính kèm trong thư!", true);
-                cgm.cfq._owner.RefreshOpenWindows();
-                cgm.cfq.RefreshMailbox();
+                mailbox.window._hud.ShowToast("Đã nhận toàn bộ quà đính kèm trong thư!", true);
+                mailbox.window._owner.RefreshOpenWindows();
+                mailbox.window.RefreshMailbox();
             }
 
             internal void cgo()
             {
                 // A reply to a sent-mail entry uses the stored sender text, which includes the
                 // "sent to" marker, as the recipient.
-                cgm.cfq._mailDraftTo = letter.sender ?? "";
+                mailbox.window._mailDraftTo = letter.sender ?? "";
                 // Titles that already start with "Re:" are kept as they are, so repeated replies
                 // don't stack prefixes. This check is case-sensitive.
-                cgm.cfq._mailDraftTitle = (letter.title.StartsWith("Re:") ? letter.title : ("Re: " + letter.title));
-                cgm.cfq._mailDraftBody = "";
-                cgm.cfq._mailMode = 2;
-                cgm.cfq.RefreshMailbox();
+                mailbox.window._mailDraftTitle = (letter.title.StartsWith("Re:") ? letter.title : ("Re: " + letter.title));
+                mailbox.window._mailDraftBody = "";
+                mailbox.window._mailMode = 2;
+                mailbox.window.RefreshMailbox();
             }
 
             internal void cgp()
             {
-                cgm.ch.letters.Remove(letter);
+                mailbox.ch.letters.Remove(letter);
                 // Also goes back to list mode (0), because the letter being read no longer exists.
-                cgm.cfq._mailSelectedId = ((cgm.ch.letters.Count > 0) ? cgm.ch.letters[0].id : (-1));
-                cgm.cfq._mailMode = 0;
+                mailbox.window._mailSelectedId = ((mailbox.ch.letters.Count > 0) ? mailbox.ch.letters[0].id : (-1));
+                mailbox.window._mailMode = 0;
                 RensarenSaveProfileStore.Save();
-                cgm.cfq._hud.RefreshMailboxHudBadge();
-                cgm.cfq._hud.ShowToast("Đã xóa thư.", true);
-                cgm.cfq.RefreshMailbox();
+                mailbox.window._hud.RefreshMailboxHudBadge();
+                mailbox.window._hud.ShowToast("Đã xóa thư.", true);
+                mailbox.window.RefreshMailbox();
             }
         }
 
@@ -636,7 +636,7 @@ namespace RENSAREN.World
         {
             public List<(string, int, string)> targets;
 
-            public od cgq;
+            public MailboxScope cgq;
 
             public of()
             {
@@ -647,9 +647,9 @@ namespace RENSAREN.World
                 // Acts as a select-all or clear-all toggle. If the selection already has at least
                 // as many names as the target list, it is cleared. Otherwise every target name is
                 // added to it.
-                if (cgq.cfq._mailMultiSelected.Count >= targets.Count)
+                if (cgq.window._mailMultiSelected.Count >= targets.Count)
                 {
-                    cgq.cfq._mailMultiSelected.Clear();
+                    cgq.window._mailMultiSelected.Clear();
                 }
                 else
                 {
@@ -658,11 +658,11 @@ namespace RENSAREN.World
                     // collection.
                     foreach (var target in targets)
                     {
-                        cgq.cfq._mailMultiSelected.Add(target.Item1);
+                        cgq.window._mailMultiSelected.Add(target.Item1);
                     }
                 }
 
-                cgq.cfq.RefreshMailbox();
+                cgq.window.RefreshMailbox();
             }
         }
 
@@ -678,16 +678,16 @@ namespace RENSAREN.World
 
             internal void cgt()
             {
-                if (cgs.cgq.cfq._mailMultiSelected.Contains(cap))
+                if (cgs.cgq.window._mailMultiSelected.Contains(cap))
                 {
-                    cgs.cgq.cfq._mailMultiSelected.Remove(cap);
+                    cgs.cgq.window._mailMultiSelected.Remove(cap);
                 }
                 else
                 {
-                    cgs.cgq.cfq._mailMultiSelected.Add(cap);
+                    cgs.cgq.window._mailMultiSelected.Add(cap);
                 }
 
-                cgs.cgq.cfq.RefreshMailbox();
+                cgs.cgq.window.RefreshMailbox();
             }
         }
 
@@ -695,7 +695,7 @@ namespace RENSAREN.World
         {
             public int capId;
 
-            public od cgv;
+            public MailboxScope cgv;
 
             public oj()
             {
@@ -708,16 +708,16 @@ namespace RENSAREN.World
             internal void cgw()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
-                if (cgv.cfq._mailSelectedId == capId)
+                if (cgv.window._mailSelectedId == capId)
                 {
-                    cgv.cfq._mailMode = 1;
+                    cgv.window._mailMode = 1;
                 }
                 else
                 {
-                    cgv.cfq._mailSelectedId = capId;
+                    cgv.window._mailSelectedId = capId;
                 }
 
-                cgv.cfq.RefreshMailbox();
+                cgv.window.RefreshMailbox();
             }
         }
 
