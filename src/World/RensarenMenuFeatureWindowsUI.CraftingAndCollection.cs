@@ -123,10 +123,10 @@ namespace RENSAREN.World
 
             // Four element slots (46x46)
             int degIndex = Mathf.Clamp(selRec.degree > 0 ? selRec.degree : 1, 1, 12);
-            int earthId = StuffIdAuto($"ITEM_ETC_ARCHEMY_ELEMENT_EARTH_{degIndex:00}");
-            int waterId = StuffIdAuto($"ITEM_ETC_ARCHEMY_ELEMENT_WATER_{degIndex:00}");
-            int fireId = StuffIdAuto($"ITEM_ETC_ARCHEMY_ELEMENT_FIRE_{degIndex:00}");
-            int windId = StuffIdAuto($"ITEM_ETC_ARCHEMY_ELEMENT_WIND_{degIndex:00}");
+            int earthId = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_EARTH_{degIndex:00}");
+            int waterId = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_WATER_{degIndex:00}");
+            int fireId = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_FIRE_{degIndex:00}");
+            int windId = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_WIND_{degIndex:00}");
             
             // Requirements scale with the batch size. An earth cost of 4 at batch x5 needs 20.
             int reqE = selRec.earthCost * _craftBatchQty;

@@ -239,7 +239,7 @@ namespace RENSAREN.World
         // ───────── Crafting (bodies in CraftScope) ─────────
 
         /// <summary>How many of the item with this code the character holds.</summary>
-        private int StuffIdAuto(string code)
+        private int CountOwnedByCode(string code)
         {
             var wdb = RensarenWorldDatabase.Instance;
             var ch = _hud.World?.Stats?.CharData;
