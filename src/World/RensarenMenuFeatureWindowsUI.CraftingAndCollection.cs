@@ -123,10 +123,10 @@ namespace RENSAREN.World
 
             // Four element slots (46x46)
             int degIndex = Mathf.Clamp(selRec.degree > 0 ? selRec.degree : 1, 1, 12);
-            int earthId = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_EARTH_{degIndex:00}");
-            int waterId = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_WATER_{degIndex:00}");
-            int fireId = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_FIRE_{degIndex:00}");
-            int windId = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_WIND_{degIndex:00}");
+            int earthCnt = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_EARTH_{degIndex:00}");
+            int waterCnt = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_WATER_{degIndex:00}");
+            int fireCnt = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_FIRE_{degIndex:00}");
+            int windCnt = CountOwnedByCode($"ITEM_ETC_ARCHEMY_ELEMENT_WIND_{degIndex:00}");
             
             // Requirements scale with the batch size. An earth cost of 4 at batch x5 needs 20.
             int reqE = selRec.earthCost * _craftBatchQty;
@@ -135,15 +135,15 @@ namespace RENSAREN.World
             int reqV = selRec.windCost * _craftBatchQty;
 
             bool useElemPool = (reqE + reqW + reqF + reqV) > 0 && 
-                               earthId >= reqE && waterId >= reqW && fireId >= reqF && windId >= reqV;
+                               earthCnt >= reqE && waterCnt >= reqW && fireCnt >= reqF && windCnt >= reqV;
 
             Sprite? stuffSp = UiSp("interface/make/make_stuff.png");
             var elemData = new[]
             {
-                ("icon/item/etc/archemy_element_earth.png", "Đất", earthId, reqE, new Color(0.92f, 0.78f, 0.44f, 1f)),
-                ("icon/item/etc/archemy_element_water.png", "Nước", waterId, reqW, new Color(0.45f, 0.85f, 1f, 1f)),
-                ("icon/item/etc/archemy_element_fire.png", "Lửa", fireId, reqF, new Color(1f, 0.48f, 0.34f, 1f)),
-                ("icon/item/etc/archemy_element_wind.png", "Gió", windId, reqV, new Color(0.6f, 1f, 0.74f, 1f))
+                ("icon/item/etc/archemy_element_earth.png", "Đất", earthCnt, reqE, new Color(0.92f, 0.78f, 0.44f, 1f)),
+                ("icon/item/etc/archemy_element_water.png", "Nước", waterCnt, reqW, new Color(0.45f, 0.85f, 1f, 1f)),
+                ("icon/item/etc/archemy_element_fire.png", "Lửa", fireCnt, reqF, new Color(1f, 0.48f, 0.34f, 1f)),
+                ("icon/item/etc/archemy_element_wind.png", "Gió", windCnt, reqV, new Color(0.6f, 1f, 0.74f, 1f))
             };
 
             for (int i = 0; i < 4; i++)
