@@ -359,12 +359,12 @@ namespace RENSAREN.World
                 // This estimate assumes 383 gold per unit for all cargo, the same fallback unit
                 // price the table uses. For example, 500 units at a 1.5 multiplier come to about
                 // 287,250 gold.
-                long camValStr = (long)Math.Round(cargoUnits * 383.0 * camSpot);
+                long camValue = (long)Math.Round(cargoUnits * 383.0 * camSpot);
                 Text camLbl = _hud.MakeText(cargoMini, "DealInfo", new Vector2(7, -6), new Vector2(160, 92), 8, TextAnchor.UpperLeft, new Color(.92f, .92f, .88f, 1f), false);
                 camLbl.supportRichText = true;
                 camLbl.text = $"<b>Thú Thồ:</b> {(cargoDef != null ? $"<color=#7cff98>{cargoDef.name}</color>" : "<color=#ffb878>Chưa triệu hồi</color>")}\n" +
                               $"<b>Khoang:</b> <color=#ffd866>{cargoUnits:N0}/{capacity:N0}</color> ({RensarenJobTradeSystem.FormatStars(stars)})\n" +
-                              $"<b>Giá bán tại {cityName}:</b>\n<color=#88ff99>≈ {camValStr:N0} Vàng ({Mathf.RoundToInt(camSpot * 100)}%)</color>\n" +
+                              $"<b>Giá bán tại {cityName}:</b>\n<color=#88ff99>≈ {camValue:N0} Vàng ({Mathf.RoundToInt(camSpot * 100)}%)</color>\n" +
                               "<color=#9ec8e8>Quy mô: 1★≤510 • 3★≤1428 • 5★>2142</color>";
 
                 RectTransform right = _hud.MakeBox(bodyCard, "GDR_TRADEINFO_BLACKSQUARE_QUOTATION", new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, -10), new Vector2(0, 272), new Color(.045f, .05f, .06f, .96f), 1f, true);
