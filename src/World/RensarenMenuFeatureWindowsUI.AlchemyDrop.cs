@@ -164,7 +164,7 @@ namespace RENSAREN.World
             bool isRatio100Item = upperCode.Contains("REINFORCE_RATIO_100");
 
             // NẠP VÀO KHẢM KIM THUẬT (SOCKET TAB) — Vũ khí/Giáp trụ đặt vào ô gốc, Đá Khảm đặt vào ô tấm/trống
-            if (_alchModule == 1)
+            if (_alchModule == ALCHEMY_MODULE_SOCKET)
             {
                 // Equipment is tested before stones. An item that passes both checks always lands
                 // in the equipment slot.
@@ -196,7 +196,7 @@ namespace RENSAREN.World
             }
 
             // NỘI DUNG THEO TAB ĐANG CHỌN (MODULE: ALCHEMY)
-            if (_alchTab == 0)
+            if (_alchTab == ALCHEMY_TAB_MATERIAL)
             {
                 // TAB 1: ĐỖ BỎ — CHỈ NHẬN PHỤ PHẨM GIẢ KIM (tách lại thành Nguyên Tố)
                 if (RensarenWorldManager.IsDisjointableMaterial(d))
@@ -216,7 +216,7 @@ namespace RENSAREN.World
                     return false;
                 }
             }
-            else if (_alchTab == 1)
+            else if (_alchTab == ALCHEMY_TAB_EQUIP)
             {
                 // TAB 3: THÁO RỜI TRANG BỊ — CHỈ NHẬN TRANG BỊ (mọi slot có thể mặc)
                 if (IsEquippableForAlchemy(d))
@@ -236,7 +236,7 @@ namespace RENSAREN.World
                     return false;
                 }
             }
-            else if (_alchTab == 2)
+            else if (_alchTab == ALCHEMY_TAB_TABLET)
             {
                 // TAB 4: SẢN XUẤT & CHUYỂN HÓA — chỉ nhận tấm lót
                 if (RensarenWorldManager.IsManufactureTablet(d))

@@ -162,7 +162,7 @@ namespace RENSAREN.World
             internal void OpenPrimaryPicker()
             {
                 // Tab 0 opens picker 3 (by-products); every other tab opens picker 1 (equipment).
-                window._alchPickerMode = window._alchTab == 0 ? 3 : 1;
+                window._alchPickerMode = window._alchTab == ALCHEMY_TAB_MATERIAL ? 3 : 1;
                 window.RefreshAlchemy();
             }
             internal void ToggleUpgradeStonePicker()
@@ -278,7 +278,7 @@ namespace RENSAREN.World
                     window.RefreshAlchemy();
                     return;
                 }
-                window._alchModule = 0;
+                window._alchModule = ALCHEMY_MODULE_ALCHEMY;
                 window.RefreshAlchemy();
             }
             internal void OnPunchSocketClick()
@@ -439,7 +439,7 @@ namespace RENSAREN.World
                 scope.window._alchTab = capIdx;
                 // Leaving tab 2 turns recipe mode off. Switching tabs also closes any picker,
                 // confirm dialog and last result.
-                if (capIdx != 2) scope.window._alchCraftRecipeMode = false;
+                if (capIdx != ALCHEMY_TAB_TABLET) scope.window._alchCraftRecipeMode = false;
                 scope.window._alchPickerMode = 0;
                 scope.window._alchConfirmActionKind = 0;
                 scope.window._alchLastOutcome = 0;
@@ -483,7 +483,7 @@ namespace RENSAREN.World
                     scope.window.RefreshAlchemy();
                     return;
                 }
-                if (scope.window._alchTab == 3 && scope.window._alchUseStoneMode && scope.selStoneDef == null)
+                if (scope.window._alchTab == ALCHEMY_TAB_UPGRADE && scope.window._alchUseStoneMode && scope.selStoneDef == null)
                 {
                     scope.window._alchPickerMode = 2;
                     scope.window._hud.ShowToast("Hãy chọn Đá Luyện Kim / Đá Thuộc Tính / LKD Cao Cấp để tăng cường!", true);
@@ -738,12 +738,12 @@ namespace RENSAREN.World
                 // Only clears the slot when this item is the current one for the active tab (0
                 // material, 1 equipment). The "keep empty" flag then stops it being filled again
                 // automatically.
-                if (scope.window._alchTab == 0 && scope.window._alchMatInvIdx == capInv)
+                if (scope.window._alchTab == ALCHEMY_TAB_MATERIAL && scope.window._alchMatInvIdx == capInv)
                 {
                     scope.window._alchMatInvIdx = -1;
                     scope.window._alchKeepMatSlotEmpty = true;
                 }
-                else if (scope.window._alchTab == 1 && scope.window._alchEquipInvIdx == capInv)
+                else if (scope.window._alchTab == ALCHEMY_TAB_EQUIP && scope.window._alchEquipInvIdx == capInv)
                 {
                     scope.window._alchEquipInvIdx = -1;
                     scope.window._alchKeepEquipSlotEmpty = true;
