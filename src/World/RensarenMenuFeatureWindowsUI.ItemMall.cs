@@ -520,8 +520,8 @@ namespace RENSAREN.World
                     string cNm = (pDef.code ?? "").ToUpperInvariant();
                     bool isFemale = pDef.reqGender == 1 || cNm.Contains("_W_");
                     bool isMale = pDef.reqGender == 0 || cNm.Contains("_M_");
-                    if (isFemale && (int)s.gender == 0) { tryTitle = $"{s.characterName} • Mẫu Nữ 3D"; break; }
-                    if (isMale && (int)s.gender == 1) { tryTitle = $"{s.characterName} • Mẫu Nam 3D"; break; }
+                    if (isFemale && s.gender == 0) { tryTitle = $"{s.characterName} • Mẫu Nữ 3D"; break; }
+                    if (isMale && s.gender == 1) { tryTitle = $"{s.characterName} • Mẫu Nam 3D"; break; }
                 }
             }
             Text stTitle = _hud.MakeText(charFrame, "StTitle", new Vector2(8f, -5f), new Vector2(208f, 18f), 10, TextAnchor.MiddleCenter, new Color(1f, 0.94f, 0.62f), true);
