@@ -27,7 +27,7 @@ namespace RENSAREN.World
         private const int ALCHEMY_TAB_UPGRADE = 3;
 
         /// <summary>Scope of the latest alchemy build; its slots and buttons act through it.</summary>
-        private ib _alchScope;
+        private AlchemyScope _alchScope;
         private Sprite _alchStuffFxSp;
         private Transform _alchGuideList;
         private int _alchChanterDots;
@@ -131,7 +131,7 @@ namespace RENSAREN.World
         {
             if (key == "rank")
             {
-                new ns { owner = this, cee = this, ch = _hud.World?.Stats?.CharData }.OpenJobRanking();
+                new JobTradeScope { owner = this, ch = _hud.World?.Stats?.CharData }.OpenJobRanking();
                 return;
             }
             SetOpen(key, true);
@@ -139,7 +139,7 @@ namespace RENSAREN.World
 
         private void OnOpenSpecialtyShopClicked()
         {
-            new ns { owner = this, cee = this }.cel();
+            new JobTradeScope { owner = this }.OpenSpecialtyShop();
         }
 
         /// <summary>Right-click on the grab pet portrait: its pickup settings.</summary>
@@ -155,7 +155,7 @@ namespace RENSAREN.World
             return new RensarenCosPetWindowUI(this, _hud);
         }
 
-        // ───────── Alchemy (handler bodies in the ib scopes of MF.AlchemyScopes) ─────────
+        // ───────── Alchemy (handler bodies in AlchemyScope, MF.AlchemyScopes) ─────────
 
         private static bool IsSocketableGear(RensarenGameItemDef def)
         {
@@ -176,7 +176,7 @@ namespace RENSAREN.World
         private void H_AddGuideSec(string heading, string body, float height, ref Transform guideList)
         {
             io guide = new io { gList = guideList };
-            (_alchScope ?? new ib { bhj = this }).AddGuideSection(heading, body, height, ref guide);
+            (_alchScope ?? new AlchemyScope { window = this }).AddGuideSection(heading, body, height, ref guide);
         }
 
         /// <summary>Puts the picked inventory entry into the slot of the picker kind (1 gear … 6 upgrade stone; 2 with -1 returns to the elixir).</summary>
@@ -231,7 +231,7 @@ namespace RENSAREN.World
         {
             RensarenCraftRecipeDef rec = RensarenWorldDatabase.Instance?.CraftRecipes.Find(r => r != null && r.id == recipeId);
             if (rec == null || _hud.World == null) return;
-            var recipe = new AlchRecipeScope { selRec = rec, scope = new ib { bhj = this } };
+            var recipe = new AlchRecipeScope { selRec = rec, scope = new AlchemyScope { window = this } };
             if (qty >= 5) recipe.OnCraftFive();
             else recipe.OnCraftOne();
         }
@@ -239,7 +239,7 @@ namespace RENSAREN.World
         // ───────── Crafting (bodies in CraftScope) ─────────
 
         /// <summary>How many of the item with this code the character holds.</summary>
-        private int StuffIdAuto(string code)
+        private int CountOwnedByCode(string code)
         {
             var wdb = RensarenWorldDatabase.Instance;
             var ch = _hud.World?.Stats?.CharData;
@@ -342,7 +342,7 @@ namespace RENSAREN.World
 
         private void ClaimLetterAttachment(RensarenSavedCharacter ch, RensarenLetterEntry letter)
         {
-            new oe { letter = letter, cgm = new od { cfq = this, ch = ch } }.cgn();
+            new LetterScope { letter = letter, mailbox = new MailboxScope { window = this, ch = ch } }.ClaimAttachment();
         }
 
         /// <summary>Removes the letter; the page the caller redraws picks the next selection.</summary>
@@ -354,7 +354,7 @@ namespace RENSAREN.World
 
         private void MailColButton(RectTransform inbox, string n, int x, int w, string lbl, Action onClick)
         {
-            new od { cfq = this, inboxBox = inbox, colSp = colSp }.cfz(n, x, w, lbl, onClick);
+            new MailboxScope { window = this, inboxBox = inbox, colSp = colSp }.MakeColumnButton(n, x, w, lbl, onClick);
         }
 
         private int NextLetterId(RensarenSavedCharacter ch)

@@ -6,16 +6,16 @@ using UnityEngine;
 namespace RENSAREN.World
 {
     /// <summary>
-    /// The captured state of the handler scopes in MF.AlchemyScopes, .RecoverScopes,
-    /// .RecoverClosures and .MailboxClosures: the window they belong to and the locals of the
+    /// The captured state of the handler scopes in MF.AlchemyScopes, .RecoverScopes
+    /// and .RecoverClosures: the window they belong to and the locals of the
     /// refresh that built them.
     /// </summary>
     public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
     {
         // One alchemy window build: its panel, slot sprites and the selections it resolved.
-        private sealed partial class ib
+        private sealed partial class AlchemyScope
         {
-            internal RensarenMenuFeatureWindowsUI bhj;
+            internal RensarenMenuFeatureWindowsUI window;
             internal RensarenSavedCharacter ch;
             internal RectTransform mainPanel;
             internal Sprite slotOpenSp, slotClosedSp, stuffFxSp;
@@ -31,37 +31,27 @@ namespace RENSAREN.World
         // One Auto Bot window build: its shared root and the values its rows were drawn with.
         private sealed partial class RecoverPanelScope
         {
-            internal lw bzg;
+            internal RecoverRootScope root;
             internal Sprite latLU;
             internal RectTransform potBox;
             internal int curRad, curBatch, durPct;
             internal bool berserkAutoEffective;
         }
 
-        private sealed partial class WeaponPickerScope
-        {
-            internal RecoverPanelScope bzp => panel;
-        }
-
         private sealed partial class WeaponRowScope
         {
             /// <summary>Assigns this row's weapon to the picker's group.</summary>
-            internal void bzt()
+            internal void AssignWeapon()
             {
-                new lz { bzs = picker, capId = capId, wd = wd }.AssignWeapon();
+                new WeaponAssignClosure { picker = picker, capId = capId, wd = wd }.AssignWeapon();
             }
         }
 
-        private sealed partial class lz
+        private sealed partial class WeaponAssignClosure
         {
-            internal WeaponPickerScope bzs;
+            internal WeaponPickerScope picker;
             internal int capId;
             internal RensarenGameItemDef wd;
-        }
-
-        private sealed partial class ns
-        {
-            internal RensarenMenuFeatureWindowsUI cee;
         }
     }
 }
