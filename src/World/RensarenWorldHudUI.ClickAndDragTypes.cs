@@ -13,7 +13,7 @@ namespace RENSAREN.World
 {
     public partial class RensarenWorldHudUI : MonoBehaviour
     {
-        private sealed partial class pz
+        private sealed partial class TopBarScope
         {
             internal void AddTopBarIconButton(string n, float rightOffset, string icName, string tipTitle, string tipDesc, Action onClick)
             {
@@ -74,49 +74,49 @@ namespace RENSAREN.World
                         onClick2();
                     }
                 });
-                b.AddComponent<RensarenHudSimpleTooltip>().Configure(this.cos, () => tipTitle, () => tipDesc, null);
+                b.AddComponent<RensarenHudSimpleTooltip>().Configure(this.owner, () => tipTitle, () => tipDesc, null);
             }
 
             internal void CycleChatSize()
             {
                 // Cycles through three size stages, 0 → 1 → 2 → 0. Stage 0 is the minimal chat
                 // mode.
-                this.cos._chatSizeStage = (this.cos._chatSizeStage + 1) % 3;
-                this.cos._chatMinimalMode = (this.cos._chatSizeStage == 0);
-                this.cos.ApplyChatWindowGeometry();
+                this.owner._chatSizeStage = (this.owner._chatSizeStage + 1) % 3;
+                this.owner._chatMinimalMode = (this.owner._chatSizeStage == 0);
+                this.owner.ApplyChatWindowGeometry();
             }
 
             internal void CycleChatSizeAlt()
             {
-                this.cos._chatSizeStage = (this.cos._chatSizeStage + 1) % 3;
-                this.cos._chatMinimalMode = (this.cos._chatSizeStage == 0);
-                this.cos.ApplyChatWindowGeometry();
+                this.owner._chatSizeStage = (this.owner._chatSizeStage + 1) % 3;
+                this.owner._chatMinimalMode = (this.owner._chatSizeStage == 0);
+                this.owner.ApplyChatWindowGeometry();
             }
 
             internal void ToggleChatFilterPopup()
             {
                 // The two chat popups are mutually exclusive: opening one closes the other first.
-                if (this.cos._chatModePopupGo != null)
+                if (this.owner._chatModePopupGo != null)
                 {
-                    this.cos._chatModePopupGo.SetActive(false);
+                    this.owner._chatModePopupGo.SetActive(false);
                 }
-                if (this.cos._chatFilterPopupGo != null)
+                if (this.owner._chatFilterPopupGo != null)
                 {
-                    this.cos._chatFilterPopupGo.SetActive(!this.cos._chatFilterPopupGo.activeSelf);
+                    this.owner._chatFilterPopupGo.SetActive(!this.owner._chatFilterPopupGo.activeSelf);
                 }
             }
 
             internal void StartWhisper()
             {
                 // Channel 5 is the whisper send channel.
-                this.cos.SetChatSendChannel(5);
-                if (this.cos._chatInputField != null)
+                this.owner.SetChatSendChannel(5);
+                if (this.owner._chatInputField != null)
                 {
                     // Prefills the whisper prefix with the last whisper target. When there is
                     // none, it uses a placeholder name for the player to overwrite.
-                    string text = string.IsNullOrEmpty(this.cos._chatLastWhisperTarget) ? "$Tên " : ("$" + this.cos._chatLastWhisperTarget + " ");
-                    this.cos._chatInputField.text = text;
-                    this.cos.FocusChatInput(true);
+                    string text = string.IsNullOrEmpty(this.owner._chatLastWhisperTarget) ? "$Tên " : ("$" + this.owner._chatLastWhisperTarget + " ");
+                    this.owner._chatInputField.text = text;
+                    this.owner.FocusChatInput(true);
                 }
             }
 
@@ -127,20 +127,20 @@ namespace RENSAREN.World
                 {
                     instance.PlayUiClick();
                 }
-                if (this.cos._chatFilterPopupGo != null)
+                if (this.owner._chatFilterPopupGo != null)
                 {
-                    this.cos._chatFilterPopupGo.SetActive(false);
+                    this.owner._chatFilterPopupGo.SetActive(false);
                 }
-                if (this.cos._chatModePopupGo != null)
+                if (this.owner._chatModePopupGo != null)
                 {
-                    this.cos._chatModePopupGo.SetActive(!this.cos._chatModePopupGo.activeSelf);
+                    this.owner._chatModePopupGo.SetActive(!this.owner._chatModePopupGo.activeSelf);
                 }
             }
 
             internal void SubmitChatFromInput()
             {
                 // A missing input field submits an empty string rather than null.
-                this.cos.SubmitChatInput((this.cos._chatInputField != null) ? this.cos._chatInputField.text : "");
+                this.owner.SubmitChatInput((this.owner._chatInputField != null) ? this.owner._chatInputField.text : "");
             }
         }
 
@@ -153,12 +153,12 @@ namespace RENSAREN.World
                 {
                     instance.PlayUiClick();
                 }
-                this.owner.cos.SelectChatTab(this.captured);
+                this.owner.owner.SelectChatTab(this.captured);
             }
 
             public int captured;
 
-            public RensarenWorldHudUI.pz owner;
+            public RensarenWorldHudUI.TopBarScope owner;
         }
 
         private sealed class ChatModeClickHandler
@@ -170,16 +170,16 @@ namespace RENSAREN.World
                 {
                     instance.PlayUiClick();
                 }
-                this.owner.cos.SetChatSendChannel(this.capIdx);
+                this.owner.owner.SetChatSendChannel(this.capIdx);
                 // Picking a send mode closes the popup and returns focus to the chat input so the
                 // player can type right away.
                 this.owner.mPop.gameObject.SetActive(false);
-                this.owner.cos.FocusChatInput(true);
+                this.owner.owner.FocusChatInput(true);
             }
 
             public int capIdx;
 
-            public RensarenWorldHudUI.pz owner;
+            public RensarenWorldHudUI.TopBarScope owner;
         }
 
         private sealed class ChatFilterClickHandler
@@ -194,30 +194,30 @@ namespace RENSAREN.World
                 switch (this.capFi)
                 {
                     case 0:
-                        this.owner.cos._chatFiltGain = !this.owner.cos._chatFiltGain;
+                        this.owner.owner._chatFiltGain = !this.owner.owner._chatFiltGain;
                         break;
                     case 1:
-                        this.owner.cos._chatFiltBattle = !this.owner.cos._chatFiltBattle;
+                        this.owner.owner._chatFiltBattle = !this.owner.owner._chatFiltBattle;
                         break;
                     case 2:
-                        this.owner.cos._chatFiltStatus = !this.owner.cos._chatFiltStatus;
+                        this.owner.owner._chatFiltStatus = !this.owner.owner._chatFiltStatus;
                         break;
                     case 3:
-                        this.owner.cos._chatFiltParty = !this.owner.cos._chatFiltParty;
+                        this.owner.owner._chatFiltParty = !this.owner.owner._chatFiltParty;
                         break;
                     case 4:
-                        this.owner.cos._chatFiltSystem = !this.owner.cos._chatFiltSystem;
+                        this.owner.owner._chatFiltSystem = !this.owner.owner._chatFiltSystem;
                         break;
                 }
                 // Filter sprites and the log are refreshed after every toggle. An index outside
                 // 0..4 changes no flag but still trigges the rebuild.
-                this.owner.cos.SyncChatFilterSprites();
-                this.owner.cos.RebuildChatLogDisplay();
+                this.owner.owner.SyncChatFilterSprites();
+                this.owner.owner.RebuildChatLogDisplay();
             }
 
             public int capFi;
 
-            public RensarenWorldHudUI.pz owner;
+            public RensarenWorldHudUI.TopBarScope owner;
         }
 
         private sealed class QuestTrackerFormatter

@@ -665,7 +665,7 @@ namespace RENSAREN.World
             }
         }
 
-        private sealed class TopBarScope
+        private sealed partial class TopBarScope
         {
             public RensarenWorldHudUI owner;
             public RectTransform topBar;
