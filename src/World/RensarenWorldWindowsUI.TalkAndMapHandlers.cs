@@ -8,7 +8,7 @@ namespace RENSAREN.World
 {
     public partial class RensarenWorldWindowsUI : MonoBehaviour
     {
-        private sealed partial class up
+        private sealed partial class ActionWindowScope
         {
             internal void UseReturnScroll()
             {
@@ -21,7 +21,7 @@ namespace RENSAREN.World
                 // Only the first matching inventory slot is used, so with several stacks of
                 // scrolls the earliest index is consumed first.
                 if (idx >= 0) wm.UseOrEquipInventoryIndex(idx);
-                else dbm._hud.ShowToast("Không có Cuộn giấy về thành!");
+                else owner._hud.ShowToast("Không có Cuộn giấy về thành!");
             }
         }
 
@@ -46,7 +46,7 @@ namespace RENSAREN.World
         private sealed class EmoteClickHandler
         {
             public (string, string, string, string) emote;
-            public up outer;
+            public ActionWindowScope outer;
 
             internal void PlayEmote()
             {
@@ -57,7 +57,7 @@ namespace RENSAREN.World
                 // Audio is optional here: with no audio manager instance the emote still plays and
                 // the toast still shows.
                 RensarenAudioManager.Instance?.PlayCharVoice(outer.st.CharData.charRefId, outer.st.CharData.race, outer.st.CharData.gender, emote.Item4, false, 0.88f);
-                outer.dbm._hud.ShowToast(outer.st.CharData.characterName + ": *" + emote.Item1 + "*");
+                outer.owner._hud.ShowToast(outer.st.CharData.characterName + ": *" + emote.Item1 + "*");
             }
         }
 
