@@ -19,14 +19,14 @@ namespace RENSAREN.World
         }
 
         // The ferry page's captured window, shared by its travel buttons.
-        private sealed class wc
+        private sealed class FerryTravelScope
         {
-            public FerryPageScope dgk;
+            public FerryPageScope page;
         }
 
         private sealed class FerryPageScope
         {
-            public RensarenWorldWindowsUI des;
+            public RensarenWorldWindowsUI owner;
         }
 
         private sealed class FerryTravelAction
@@ -39,15 +39,15 @@ namespace RENSAREN.World
 
             public int capMinLv;
 
-            public RensarenWorldWindowsUI.wc ferryScope;
+            public RensarenWorldWindowsUI.FerryTravelScope ferryScope;
 
             internal void Travel()
             {
                 // The NPC talk window closes only when ferry travel succeeds. On failure it stays
                 // open.
-                if (ferryScope.dgk.des._hud.World.TravelByFerryDock(capSrc, capDst, capFee, capMinLv))
+                if (ferryScope.page.owner._hud.World.TravelByFerryDock(capSrc, capDst, capFee, capMinLv))
                 {
-                    ferryScope.dgk.des._npcTalkWin.SetActive(false);
+                    ferryScope.page.owner._npcTalkWin.SetActive(false);
                 }
             }
         }
