@@ -197,7 +197,7 @@ namespace RENSAREN.World
         /// frame.prefix + suffix first, then as the shared "interface/frame/mframe_wnd_" + suffix;
         /// if neither resolves, nothing is created and the frame simply lacks that piece.
         /// </summary>
-        private static void adj(string n, string suffix, Vector2 aMin, Vector2 aMax, Vector2 oMin, Vector2 oMax, bool tiled, ref NamedBox frame)
+        private static void AddSkinnedFramePiece(string n, string suffix, Vector2 aMin, Vector2 aMax, Vector2 oMin, Vector2 oMax, bool tiled, ref NamedBox frame)
         {
             var s = UiSp(frame.prefix + suffix) ?? UiSp("interface/frame/mframe_wnd_" + suffix);
             if (s == null) return;

@@ -252,8 +252,8 @@ namespace RENSAREN.World
         // Adds the edge frame slices with the given border width & thickness
         private static void AddEdgeFrame(RectTransform box, string prefix, float bw = 11f, float th = 11f)
         {
-            GameObject adj(string name, string suf, Vector2 aMin, Vector2 aMax,
-                           Vector2 oMin, Vector2 oMax, bool slice)
+            GameObject AddEdgePiece(string name, string suf, Vector2 aMin, Vector2 aMax,
+                                    Vector2 oMin, Vector2 oMax, bool slice)
             {
                 var go = new GameObject("Border" + name);
                 go.transform.SetParent(box, false);
@@ -269,15 +269,15 @@ namespace RENSAREN.World
             }
 
             // Edges are inset so they don't overlap the corners.
-            adj("Fr_T",  "mid_up.png",    new Vector2(0, 1), new Vector2(1, 1), new Vector2(bw, -th), new Vector2(-bw,  0),  true);
-            adj("Fr_B",  "mid_down.png",  new Vector2(0, 0), new Vector2(1, 0), new Vector2(bw,   0), new Vector2(-bw, th), true);
-            adj("Fr_L",  "left_side.png", new Vector2(0, 0), new Vector2(0, 1), new Vector2(0,    th), new Vector2(bw, -th), true);
-            adj("Fr_R",  "right_side.png",new Vector2(1, 0), new Vector2(1, 1), new Vector2(-bw,  th), new Vector2(0,  -th), true);
+            AddEdgePiece("Fr_T",  "mid_up.png",    new Vector2(0, 1), new Vector2(1, 1), new Vector2(bw, -th), new Vector2(-bw,  0),  true);
+            AddEdgePiece("Fr_B",  "mid_down.png",  new Vector2(0, 0), new Vector2(1, 0), new Vector2(bw,   0), new Vector2(-bw, th), true);
+            AddEdgePiece("Fr_L",  "left_side.png", new Vector2(0, 0), new Vector2(0, 1), new Vector2(0,    th), new Vector2(bw, -th), true);
+            AddEdgePiece("Fr_R",  "right_side.png",new Vector2(1, 0), new Vector2(1, 1), new Vector2(-bw,  th), new Vector2(0,  -th), true);
                   
-            adj("Fr_TL", "left_up.png",   new Vector2(0, 1), new Vector2(0, 1), new Vector2(0, -th), new Vector2(bw, 0),  false);
-            adj("Fr_TR", "right_up.png",  new Vector2(1, 1), new Vector2(1, 1), new Vector2(-bw,-th), new Vector2(0, 0),  false);
-            adj("Fr_BL", "left_down.png", new Vector2(0, 0), new Vector2(0, 0), Vector2.zero,        new Vector2(bw, th),  false);
-            adj("Fr_BR", "right_down.png",new Vector2(1, 0), new Vector2(1, 0), new Vector2(-bw,  0), new Vector2(0,  th),  false);
+            AddEdgePiece("Fr_TL", "left_up.png",   new Vector2(0, 1), new Vector2(0, 1), new Vector2(0, -th), new Vector2(bw, 0),  false);
+            AddEdgePiece("Fr_TR", "right_up.png",  new Vector2(1, 1), new Vector2(1, 1), new Vector2(-bw,-th), new Vector2(0, 0),  false);
+            AddEdgePiece("Fr_BL", "left_down.png", new Vector2(0, 0), new Vector2(0, 0), Vector2.zero,        new Vector2(bw, th),  false);
+            AddEdgePiece("Fr_BR", "right_down.png",new Vector2(1, 0), new Vector2(1, 0), new Vector2(-bw,  0), new Vector2(0,  th),  false);
         }
     }
 }
