@@ -492,12 +492,12 @@ namespace RENSAREN.World
             return true;
         }
 
-        private void SpawnConsumableCharacterVfx(string efpPath, Color fallbackTint, float lifeSec = 1.8f, bool attachToPlayer = false)
+        private void SpawnConsumableCharacterVfx(string efpPath, Color fallbackTint, float lifeSec = 1.8f, bool attachPelvis = false)
         {
             if (_playerGo == null) return;
             var anchor = _playerGo.transform;
             var pos = _playerGo.transform.position;
-            if (attachToPlayer)
+            if (attachPelvis)
             {
                 // Anchors to the pelvis bone when asked. If the bone is missing, the effect is
                 // raised 9.5 units above the player's root instead.
@@ -523,7 +523,7 @@ namespace RENSAREN.World
                 1f,
                 0f,
                 1f,
-                attachToPlayer && anchor != _playerGo.transform);
+                attachPelvis && anchor != _playerGo.transform);
 
             if (!ok)
                 RensarenVfxPlayer.SpawnHitBurst(pos, fallbackTint, 5.5f);

@@ -635,7 +635,7 @@ namespace RENSAREN.World
                     // Detection is a 15 s marker buff with no stat fields. Any effect must come
                     // from code that checks id -998.
                     Stats.ActiveBuffs.Add(new RensarenActiveBuff { skillId = -998, name = itemDef.name, icon = itemDef.icon, remainingSec = 15f, totalSec = 15f });
-                    SpawnConsumableCharacterVfx("skill/europe/wizard_fire_detect_a.efp", new Color(1f, 0.72f, 0.25f), 2.2f, attachToPlayer: true);
+                    SpawnConsumableCharacterVfx("skill/europe/wizard_fire_detect_a.efp", new Color(1f, 0.72f, 0.25f), 2.2f, attachPelvis: true);
                     RensarenAudioManager.Instance?.PlayPotionDrink();
                     Hud?.ShowToast($"{itemDef.name}: Kích hoạt dò tàng hình (15 giây)!");
                     invEntry.count--;
@@ -730,7 +730,7 @@ namespace RENSAREN.World
                     // 6.
                     int cureTotal = itemDef.cureCount > 0 ? itemDef.cureCount : isCureAll ? 1 : 6;
                     int cured = Stats != null ? Stats.CureBadStatuses(cureTotal, null) : 0;
-                    SpawnConsumableCharacterVfx("skill/china/water_cure_effect_a.efp", new Color(0.45f, 0.96f, 0.88f), 1.8f, attachToPlayer: true);
+                    SpawnConsumableCharacterVfx("skill/china/water_cure_effect_a.efp", new Color(0.45f, 0.96f, 0.88f), 1.8f, attachPelvis: true);
                     RensarenAudioManager.Instance?.PlayPotionDrink();
                     Hud?.ShowToast(cured > 0 ? $"{itemDef.name}: Đã hóa giải {cured} dị trạng bất lợi!" : $"{itemDef.name}: Đã thanh lọc trạng thái bất lợi!");
                     invEntry.count--;
@@ -928,7 +928,7 @@ namespace RENSAREN.World
                     invEntry.count--;
                     if (invEntry.count <= 0) charData.inventory.RemoveAt(idx);
                     if (Stats != null) Stats.ResetNasrunCooldown();
-                    SpawnConsumableCharacterVfx("system/avatar_nasrun01_equip01.efp", new Color(1f, 0.32f, 0.38f), 2.2f, attachToPlayer: true);
+                    SpawnConsumableCharacterVfx("system/avatar_nasrun01_equip01.efp", new Color(1f, 0.32f, 0.38f), 2.2f, attachPelvis: true);
                     RensarenAudioManager.Instance?.PlayLevelUp();
                     Hud?.ShowToast("Đá Gia Hạn Linh Hồn Ác Quỷ: Đã làm mới hồi chiêu & nạp đầy năng lượng Nasrun!");
                     Hud?.RefreshCombatAssistHud();
@@ -1266,7 +1266,7 @@ namespace RENSAREN.World
                     "system/avatar_nasrun01_equip01.efp",
                     isYellowSpirit ? new Color(1f, 0.8f, 0.22f) : new Color(1f, 0.28f, 0.32f),
                     1.8f,
-                    attachToPlayer: true);
+                    attachPelvis: true);
                 Hud?.ShowToast($"Đã trang bị {itemDef.name} (+15% HP/MP bị động • Bấm phím N để kích hoạt Ác Quỷ Giáng Thế)!");
             }
             else if (itemDef.slot == "avatar_flag")
@@ -1351,7 +1351,7 @@ namespace RENSAREN.World
                 _jobSuitEquippedAt = Time.time;
                 string efpJobSuit = suitJobType == 3 ? "system/system_trade_hunt_shield.efp" : (suitJobType == 2 ? "system/system_trade_thief_shield.efp" : "system/system_trade_safemode.efp");
                 Color jsColor = suitJobType == 3 ? new Color(0.38f, 0.62f, 1f) : (suitJobType == 2 ? new Color(0.74f, 0.36f, 1f) : new Color(0.28f, 0.78f, 1f));
-                SpawnConsumableCharacterVfx(efpJobSuit, jsColor, 2.2f, attachToPlayer: true);
+                SpawnConsumableCharacterVfx(efpJobSuit, jsColor, 2.2f, attachPelvis: true);
                 Hud?.RequestStateIconsRefresh();
                 Hud?.ShowToast($"Đã mặc {itemDef.name}! Bí danh: [{charData.jobAlias}] (Chờ kích hoạt 10 giây trước khi tấn công/tháo đồ).");
             }
