@@ -277,7 +277,7 @@ namespace RENSAREN.World
                     // Slot indices are page-relative: page * 12 + the slot's offset within the
                     // page.
                     for (int i = 0; i < _quickBtns.Count; i++)
-                        UpdateSlotCd(cd, _quickPage * 12 + _quickBtns[i].Item8, _quickBtns[i].Item3, _quickBtns[i].Item4, _quickBtns[i].Item5);
+                        UpdateSlotCd(cd, _quickPage * RensarenWorldManager.QuickSlotsPerPage + _quickBtns[i].Item8, _quickBtns[i].Item3, _quickBtns[i].Item4, _quickBtns[i].Item5);
                     _windows?.UpdateInvCooldowns();
                 }
 
@@ -538,7 +538,7 @@ namespace RENSAREN.World
                     for (int i = 0; i < _quickBtns.Count; i++)
                     {
                         var item = _quickBtns[i];
-                        var entry = FindQuickSlotEntry(cd, _quickPage * 12 + _quickBtns[i].Item8);
+                        var entry = FindQuickSlotEntry(cd, _quickPage * RensarenWorldManager.QuickSlotsPerPage + _quickBtns[i].Item8);
                         if (entry != null && entry.kind == "item")
                         {
                             // Item slots show the total owned across the inventory; at zero the

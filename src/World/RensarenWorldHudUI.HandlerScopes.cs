@@ -374,12 +374,12 @@ namespace RENSAREN.World
                 }
                 RensarenAudioManager.Instance?.PlayUiClick();
                 // Slots are numbered 12 per page. For example, page 2, index 5 gives slot 29.
-                hud.owner.World?.UseQuickSlot(hud.owner._quickPage * 12 + capturedIdx);
+                hud.owner.World?.UseQuickSlot(hud.owner._quickPage * RensarenWorldManager.QuickSlotsPerPage + capturedIdx);
             }
 
             internal void ClearSlot()
             {
-                hud.owner.World?.ClearQuickSlot(hud.owner._quickPage * 12 + capturedIdx);
+                hud.owner.World?.ClearQuickSlot(hud.owner._quickPage * RensarenWorldManager.QuickSlotsPerPage + capturedIdx);
                 // The bar is redrawn right after clearing, so the emptied slot shows at once.
                 hud.owner.RefreshQuickBar();
             }

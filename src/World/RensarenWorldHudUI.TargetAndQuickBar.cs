@@ -471,7 +471,7 @@ namespace RENSAREN.World
             foreach (var (_, frame, icon, longPress, lv, amount, cdOverlay, slot) in _quickBtns)
             {
                 // Each page holds twelve slots, so page 2 slot 0 maps to stored slot 24.
-                int realSlot = _quickPage * 12 + slot;
+                int realSlot = _quickPage * RensarenWorldManager.QuickSlotsPerPage + slot;
                 SyncSlotVisual(d, realSlot, frame, icon, longPress, lv, amount, cdOverlay);
             }
 

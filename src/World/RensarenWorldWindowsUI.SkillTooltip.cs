@@ -301,7 +301,7 @@ namespace RENSAREN.World
                 int page = (curPage + pOff) % 3;
                 for (int subSlot = 0; subSlot < 8; subSlot++)
                 {
-                    int candidate = page * 12 + subSlot;
+                    int candidate = page * RensarenWorldManager.QuickSlotsPerPage + subSlot;
                     if (!ch.quickSlots.Exists(q => q.slot == candidate))
                     {
                         targetSlot = candidate;
@@ -312,17 +312,17 @@ namespace RENSAREN.World
             // If all 24 candidate slots are taken, the first slot of the current page is used and
             // whatever it holds is overwritten.
             if (targetSlot < 0)
-                targetSlot = curPage * 12;
+                targetSlot = curPage * RensarenWorldManager.QuickSlotsPerPage;
 
             // Example: slot 26 is page 2 (26 / 12) and is shown as slot 3 (26 % 12 + 1).
-            int targetPage = targetSlot / 12;
+            int targetPage = targetSlot / RensarenWorldManager.QuickSlotsPerPage;
             // The quick bar switches to the chosen page first, so the new binding is on screen
             // when the toast appears.
             if (targetPage != curPage)
                 _hud.SetQuickPage(targetPage);
 
             _hud.World.AssignQuickSlot(targetSlot, "skill", sk.id);
-            _hud.ShowToast($"Đã gán {sk.name} vào Trang {targetPage + 1} - Ô kỹ năng {(targetSlot % 12) + 1}!", true);
+            _hud.ShowToast($"Đã gán {sk.name} vào Trang {targetPage + 1} - Ô kỹ năng {(targetSlot % RensarenWorldManager.QuickSlotsPerPage) + 1}!", true);
         }
 
         public static bool BuildQuickSlotTooltip(RensarenSavedCharacter ch, RensarenQuickSlotEntry entry, out string title, out string body)
