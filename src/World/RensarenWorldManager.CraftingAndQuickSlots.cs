@@ -427,7 +427,7 @@ namespace RENSAREN.World
         {
             // The double modulo keeps negative slot numbers in the 0..QuickSlotsPerPage-1 range,
             // so -1 maps to the last column. Columns 8 and up are the item row.
-            return (((slot % QuickSlotsPerPage) + QuickSlotsPerPage) % QuickSlotsPerPage) >= 8;
+            return (((slot % QuickSlotsPerPage) + QuickSlotsPerPage) % QuickSlotsPerPage) >= QuickSkillSlotsPerPage;
         }
 
         /// <summary>Chuyển bố cục cũ và đưa mỗi bind về đúng hàng (kỹ năng ô 0–7, vật phẩm ô 8–11).</summary>
@@ -438,8 +438,8 @@ namespace RENSAREN.World
 
             int FindFreeSlot(HashSet<int> used, int startPage, int firstOffset, bool itemRow)
             {
-                int colStart = itemRow ? 8 : 0;
-                int colEnd = itemRow ? QuickSlotsPerPage : 8;
+                int colStart = itemRow ? QuickSkillSlotsPerPage : 0;
+                int colEnd = itemRow ? QuickSlotsPerPage : QuickSkillSlotsPerPage;
                 // Searches at most three pages, starting firstOffset pages after startPage and
                 // wrapping modulo 3. Returns -1 when all matching columns are taken.
                 for (int offset = firstOffset; offset < firstOffset + 3; offset++)
@@ -475,9 +475,9 @@ namespace RENSAREN.World
                             // In the old layout, item columns 10 and up map directly to item
                             // columns 0..4. Lower columns are folded with %4. A result of 4 (old
                             // column 14) does not fit and becomes overflow.
-                            int itemCol = oldCol >= 10 ? oldCol - 10 : oldCol % 4;
-                            int target = oldPage * QuickSlotsPerPage + 8 + itemCol;
-                            if (itemCol < 4 && taken.Add(target))
+                            int itemCol = oldCol >= 10 ? oldCol - 10 : oldCol % QuickItemSlotsPerPage;
+                            int target = oldPage * QuickSlotsPerPage + QuickSkillSlotsPerPage + itemCol;
+                            if (itemCol < QuickItemSlotsPerPage && taken.Add(target))
                             {
                                 q.slot = target;
                                 kept.Add(q);
@@ -487,7 +487,7 @@ namespace RENSAREN.World
                         else
                         {
                             int target = oldPage * QuickSlotsPerPage + oldCol;
-                            if (oldCol < 8 && taken.Add(target))
+                            if (oldCol < QuickSkillSlotsPerPage && taken.Add(target))
                             {
                                 q.slot = target;
                                 kept.Add(q);

@@ -299,7 +299,7 @@ namespace RENSAREN.World
             for (int pOff = 0; pOff < 3 && targetSlot < 0; pOff++)
             {
                 int page = (curPage + pOff) % 3;
-                for (int subSlot = 0; subSlot < 8; subSlot++)
+                for (int subSlot = 0; subSlot < RensarenWorldManager.QuickSkillSlotsPerPage; subSlot++)
                 {
                     int candidate = page * RensarenWorldManager.QuickSlotsPerPage + subSlot;
                     if (!ch.quickSlots.Exists(q => q.slot == candidate))
