@@ -112,7 +112,7 @@ namespace RENSAREN.World
             string rawKind = string.IsNullOrEmpty(kind) ? "system" : kind.Trim().ToLowerInvariant();
             
             // Dịch thông báo khi ngôn ngữ hiện tại không phải tiếng Việt (trừ thông báo thế giới 'global' của người chơi)
-            if (rawKind != "global" && RensarenLocalization.CurrentLanguageId != (int)RensarenLocalization.LangVI)
+            if (rawKind != "global" && RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangVI)
             {
                 msg = RensarenLocalization.TranslateUiText(msg);
             }
@@ -139,7 +139,7 @@ namespace RENSAREN.World
                 
                 // The tag is translated separately because the message may already have been
                 // translated above; the colour hex is the same in every language.
-                string localizedTag = RensarenLocalization.CurrentLanguageId != (int)RensarenLocalization.LangVI ? RensarenLocalization.TranslateUiText(tag) : tag;
+                string localizedTag = RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangVI ? RensarenLocalization.TranslateUiText(tag) : tag;
                 AppendChatEntry("all", "system", $"<color={hex}>{localizedTag} {msg}</color>");
             }
 
@@ -188,11 +188,11 @@ namespace RENSAREN.World
             if (_regionViewGo == null || string.IsNullOrWhiteSpace(regionName))
                 return;
             if (_regionViewNameTxt != null)
-                _regionViewNameTxt.text = RensarenLocalization.CurrentLanguageId != (int)RensarenLocalization.LangVI ? RensarenLocalization.TranslateUiText(regionName) : regionName;
+                _regionViewNameTxt.text = RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangVI ? RensarenLocalization.TranslateUiText(regionName) : regionName;
             if (_regionViewExplainTxt != null)
-                _regionViewExplainTxt.text = RensarenLocalization.CurrentLanguageId != (int)RensarenLocalization.LangVI ? RensarenLocalization.TranslateUiText(regionExplain ?? "") : (regionExplain ?? "");
+                _regionViewExplainTxt.text = RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangVI ? RensarenLocalization.TranslateUiText(regionExplain ?? "") : (regionExplain ?? "");
             if (_regionViewLvTxt != null)
-                _regionViewLvTxt.text = RensarenLocalization.CurrentLanguageId != (int)RensarenLocalization.LangVI ? RensarenLocalization.TranslateUiText(levelHint ?? "") : (levelHint ?? "");
+                _regionViewLvTxt.text = RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangVI ? RensarenLocalization.TranslateUiText(levelHint ?? "") : (levelHint ?? "");
 
             _regionViewStartAt = Time.time;
             // The region banner lasts 4.05 s and starts at alpha 0.02 so it can fade in.
@@ -367,7 +367,7 @@ namespace RENSAREN.World
         public void ShowSystemFeed(string msg, string kind = "info", bool logToChat = true)
         {
             if (string.IsNullOrWhiteSpace(msg)) return;
-            if (RensarenLocalization.CurrentLanguageId != (int)RensarenLocalization.LangVI)
+            if (RensarenLocalization.CurrentLanguageId != RensarenLocalization.LangVI)
             {
                 msg = RensarenLocalization.TranslateUiText(msg);
             }
