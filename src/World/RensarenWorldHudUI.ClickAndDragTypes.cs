@@ -114,8 +114,7 @@ namespace RENSAREN.World
                 {
                     // Prefills the whisper prefix with the last whisper target. When there is
                     // none, it uses a placeholder name for the player to overwrite.
-                    string text = string.IsNullOrEmpty(this.owner._chatLastWhisperTarget) ? "$Tên " : ("$" + this.owner._chatLastWhisperTarget + " ");
-                    this.owner._chatInputField.text = text;
+                    this.owner._chatInputField.text = string.IsNullOrEmpty(this.owner._chatLastWhisperTarget) ? "$Tên " : ("$" + this.owner._chatLastWhisperTarget + " ");
                     this.owner.FocusChatInput(true);
                 }
             }
