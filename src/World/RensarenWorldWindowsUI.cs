@@ -9,7 +9,7 @@ namespace RENSAREN.World
 {
     /// <summary>
     /// Hệ thống các khung cửa sổ game cổ điển: Character (C), Inventory (I), Skill (K), Quest (Q), Action (H), WorldMap (M), NPC Store/Jobs, Repair.
-    /// V66.1: Form Inventory có modal xác nhận vứt đồ; Form Character rebuild mỗi lần mở theo stat thật.
+    /// Form Inventory có modal xác nhận vứt đồ; Form Character rebuild mỗi lần mở theo stat thật.
     /// MENM-style main popup windows with EMenu2_ResTH3_RMain resources.
     /// </summary>
     public partial class RensarenWorldWindowsUI : MonoBehaviour
@@ -49,17 +49,17 @@ namespace RENSAREN.World
         private int _revItemId = 0;
         private bool _revMapPickerMode = false;
 
-        // V66.7: teleport paging state; MENM-style sub-menus.
+        // Teleport paging state; MENM-style sub-menus.
         private int _teleportPage = 0;
         private RensarenMenuFeatureWindowsUI _menuFeatures;
 
-        // V67.1: local toggle so clicking equip can focus the server-synced 3D IroCharacter slots.
+        // Local toggle so clicking equip can focus the server-synced 3D IroCharacter slots.
         private bool _equipAvatarMode = false;
         private bool _pendingRefreshInv;
         private bool _pendingRefreshSkill;
 
         // Character window data controls
-        // V65.4: character sheet is NOT rebuilt every frame/open; data-bound fields are refreshed only.
+        // Character sheet is NOT rebuilt every frame/open; data-bound fields are refreshed only.
         private Image _charRaceEmblemImg;
         private Text _charCurExpText;
         private Text _charNextExpText;
@@ -78,24 +78,24 @@ namespace RENSAREN.World
         // Inventory window controls
         private Transform _invPaperdollRoot;
         private Transform _invGridParent;
-        private RawImage _invPaperdoll3DRaw;          // V66.10: WorldTpose web-aligned live preview, equip/unequip mirrored via ProcessAllEquippedItems
+        private RawImage _invPaperdoll3DRaw;          // WorldTpose web-aligned live preview, equip/unequip mirrored via ProcessAllEquippedItems
         private RensarenEquipmentPreviewStage _equipPreviewStage;
         private Text _invGoldText;
-        private int _invPage = 0; // V66.7: real RENSAREN-style inventory pages.
+        private int _invPage = 0; // Real RENSAREN-style inventory pages.
 
         private static Material _uiAdditiveMat;
 
-        // V66.8: match CGI_IFCommon_SkillColors/skillbar01/2 atlases for the actual skill rows,
-        // while keeping the authentic left tree + right preview layout from V66.4.1.
+        // Match CGI_IFCommon_SkillColors/skillbar01/2 atlases for the actual skill rows,
+        // while keeping the authentic left tree + right preview layout.
 
         // UI Refs Skill Window
         private Transform _skillCatTabs;      // Class groups + ALL tabs.
         private Transform _skillMasteryTabs;  // Weapon/Mastery category tabs.
         private Transform _skillListParent;
         private ScrollRect _skillScrollRect;
-        private ScrollRect _skillDetailScrollRect; // V65.20: own scrollbars for narrow upper/lower skill-info panels.
+        private ScrollRect _skillDetailScrollRect; // Own scrollbars for narrow upper/lower skill-info panels.
 
-        // V68.34 selected-tree header/detail refs. Server data supplies names/costs;
+        // Selected-tree header/detail refs. Server data supplies names/costs;
         // Silkroad interface resources supply icons/frames.
         private Image _skillMasteryIcon;      // panel 421: selected mastery/type header icon
         private Image _skillDetailIcon;       // panel 422/423: selected skill icon + fallback
@@ -133,7 +133,7 @@ namespace RENSAREN.World
         private Transform _actionEmoteGrid;
         private Text _actionStatusText;
 
-        // V66.7: RENSAREN IFWorldMap-like teleport atlas + quick travel branch panel.
+        // RENSAREN IFWorldMap-like teleport atlas + quick travel branch panel.
         private RawImage _worldMapBigImg;
         private RectTransform _worldMapFrameRt;
         private RectTransform _worldMapImgRt;
@@ -151,7 +151,7 @@ namespace RENSAREN.World
         private float _mapRevPinAnimTimer = 0f;
         private bool _mapRevPinAnimFrame = false;
 
-        // V66.12: Map Guide mob spawn viewer.
+        // Map Guide mob spawn viewer.
         private RectTransform _mapGuidePanelRt;
         private Transform _mapGuideListParent;
         private GameObject _mapGuideDetailBox;
@@ -167,12 +167,12 @@ namespace RENSAREN.World
         private int _mapGuideGroupIdx = 0;
         private int _mapGuideSelectedMobId = 0;
 
-        // V66.12: Map Guide zone dropdown selector.
+        // Map Guide zone dropdown selector.
         private GameObject _mapGuideDropdownPanel;
         private Transform _mapGuideDropdownContent;
         private bool _mapGuideDropdownOpen = false;
 
-        // V66.7: strict separated native popup windows (restored transparency/crop and button actions).
+        // Strict separated native popup windows (restored transparency/crop and button actions).
         private RectTransform _sysBody;
         private RectTransform _optBody;
         private RectTransform _helpBody;
@@ -182,32 +182,32 @@ namespace RENSAREN.World
         private int _optVideoSubTab = 0;   // 0=VideoSet, 1=Texture, 2=SpecialEffect, 3=Effect
         private int _optGameSubTab = 0;    // 0=GameMode, 1=Hotkey, 2=Tooltip, 3=Others
 
-        // V66.7: transient navigation/service state for authentic ferry service and branch destinations.
+        // Transient navigation/service state for authentic ferry service and branch destinations.
         private RensarenFerryDockDef _activeFerryDock;
 
-        // V66.8: separated NPC service windows + requested Learn Recipe form.
+        // Separated NPC service windows + requested Learn Recipe form.
         private RectTransform _npcTalkBody;
         private Text _npcTalkTitleText;
         private RectTransform _npcBody;
         private Text _npcStoreTitleText;
         private RensarenNpcSpawnDef _activeNpc;
         private RensarenShopDef _activeShop;
-        // V66.9: real EMenu2_ResTH3_Npcwin NPC/store/job windows.
+        // Real EMenu2_ResTH3_Npcwin NPC/store/job windows.
         private NpcWinMode _npcWinMode = NpcWinMode.None;
         private int _npcTalkQuestId = 0;               // MENU QID for news/quest continuation sub-selection
         private RectTransform _learnRecipeBody;
         private ScrollRect _learnRecipeScrollRect;
         private int _learnSelectedRecipeId = 0;
-        // V66.8.1: actual NpcWin2 layouts: JobLc/JobSub/JobNews/Alias.
+        // Actual NpcWin2 layouts: JobLc/JobSub/JobNews/Alias.
         private int _npcTalkJobSubMode = 0;      // 0 JobLc, 1 JobSub, 2 JobNews, 3 Alias
         private int _npcTalkJobType = 0;         // raw JobKind: 0 Hunting,1 Trading,2 Thief/Smuggling
         private InputField _npcTalkAliasInput;
 
-        // V65.26 shop state: authentic category/page browsing, not one table per NPC.
+        // Shop state: authentic category/page browsing, not one table per NPC.
         private int _activeShopGroupIdx = 0;
-        private int _activeShopTab = 0;  // V66.24: pages are authored by NPC (Book/Weapon/Shield...), not fixed first+1
+        private int _activeShopTab = 0;  // Pages are authored by NPC (Book/Weapon/Shield...), not fixed first+1
         private int _activeShopPage = 0;
-        private int _storagePage = 0;            // V66.2 real storage page state; item list stays per character.
+        private int _storagePage = 0;            // Real storage page state; item list stays per character.
         private bool _shopRepairPickerOpen = false; // repair/item-select mode
         private bool _shopBuyModalOpen = false;
         private int _shopBuyModalItemId = 0;
@@ -215,11 +215,11 @@ namespace RENSAREN.World
 
         private bool _applyingLiveLoc = false;
 
-        // V66 self-contained double-DDJ brightness: game Options Video Tab brightness write/read.
+        // Self-contained double-DDJ brightness: game Options Video Tab brightness write/read.
         private static UnityEngine.Rendering.Volume _rensarenBrightnessVolume;
         private static UnityEngine.Rendering.Universal.ColorAdjustments _rensarenBrightnessColorAdj;
 
-        // V66.1 inventory UX modal + V65.11 independent rare-star additive material.
+        // Inventory UX modal + independent rare-star additive material.
         private static Material _uiRareStarAdditiveMat;
         private GameObject _invDiscardModal;
 
@@ -240,11 +240,11 @@ namespace RENSAREN.World
             _charWin = BuildWindowFrame("Win_Character", "Thông tin Nhân vật (C)", new Vector2(-210f, 16f), new Vector2(416f, 412f), out RectTransform charBody);
             BuildCharacterBody(charBody);
 
-            // 2. Build the Inventory sheet (V66.14: paper doll look with equipment preview)
+            // 2. Build the Inventory sheet (paper doll look with equipment preview)
             _invWin = BuildWindowFrame("Win_Inventory", "Hành trang & Trang bị (I)", new Vector2(190f, 12f), new Vector2(522f, 514f), out RectTransform invBody);
             BuildInventoryBody(invBody);
 
-            // 3. Build the Skill window. V66.12: skill set tree with local interface icons.
+            // 3. Build the Skill window. Skill set tree with local interface icons.
             _skillWin = BuildWindowFrame("Win_Skill", "Kỹ năng (K)", new Vector2(0f, 10f), new Vector2(556f, 638f), out RectTransform skillBody);
             BuildSkillBody(skillBody);
 
@@ -260,7 +260,7 @@ namespace RENSAREN.World
             _mapWin = BuildWindowFrame("Win_WorldMap", "Bản đồ Thế giới (M)", new Vector2(0f, 10f), new Vector2(732f, 526f), out RectTransform mapBody);
             BuildMapBody(mapBody);
 
-            // V66.8 popup separation: NPC_Talk (EMenu2_ResTH3_Npcwin iftalk panel) is separate from NPC Store; Learn Recipe has its own form.
+            // Popup separation: NPC_Talk (EMenu2_ResTH3_Npcwin iftalk panel) is separate from NPC Store; Learn Recipe has its own form.
             _npcTalkWin = BuildWindowFrame("Win_NpcTalk", "Đối thoại NPC", new Vector2(-210f, 14f), new Vector2(386f, 454f), out _npcTalkBody);
             // The title Text is looked up by the frame's path, so renaming Header/Title in the
             // frame builder leaves these fields null.
@@ -282,13 +282,13 @@ namespace RENSAREN.World
             _helpWin = BuildWindowFrame("Win_Help", "Trợ giúp & Hỗ trợ", new Vector2(0f, 16f), new Vector2(468f, 388f), out RectTransform helpBody);
             _helpBody = helpBody;
 
-            // V66.13: message-box style local modal frames for the Reverse Return warper and skill practice.
+            // Message-box style local modal frames for the Reverse Return warper and skill practice.
             _revWin = BuildAuthenticMsgBoxFrame("Win_ReverseReturn", "Xác nhận", new Vector2(0f, 18f), new Vector2(300f, 204f), out RectTransform revBody, out _revTitleText);
             _revBody = revBody;
             _skillPracticeWin = BuildAuthenticMsgBoxFrame("Win_SkillPractice", "Nâng cấp kỹ năng", new Vector2(0f, 16f), new Vector2(320f, 336f), out RectTransform skillPracticeBody, out _skillPracticeTitleText);
             _skillPracticeBody = skillPracticeBody;
 
-            // V66.8 options are loaded/applied only after all menu panels exist.
+            // Options are loaded/applied only after all menu panels exist.
             LoadPersistedOptionsAndApply();
 
             // The existing component is reused on a second Initialize call, which keeps duplicate
@@ -297,14 +297,14 @@ namespace RENSAREN.World
             if (_menuFeatures == null) _menuFeatures = gameObject.AddComponent<RensarenMenuFeatureWindowsUI>();
             _menuFeatures.Initialize(_hud, this, _font);
 
-            // V66.23: tab switching must be attached after ALL menu roots are built.
+            // Tab switching must be attached after ALL menu roots are built.
             AttachMainPopupSideTabs(_charWin, "char");
             AttachMainPopupSideTabs(_invWin, "inv");
             AttachMainPopupSideTabs(_skillWin, "skill");
             AttachMainPopupSideTabs(_actionWin, "action");
             AttachMainPopupSideTabs(_questWin, "quest");
 
-            // V66.23 + V66.26: subscribe once.
+            // Subscribe once.
             RensarenLocalization.OnLanguageChanged -= OnGlobalLanguageChanged;
             RensarenLocalization.OnLanguageChanged += OnGlobalLanguageChanged;
 
@@ -363,14 +363,14 @@ namespace RENSAREN.World
             railRt.anchorMin = new Vector2(0f, 1f);
             railRt.anchorMax = new Vector2(0f, 1f);
             railRt.pivot = new Vector2(0f, 1f);
-            // V66.31: side tabs sit on the outside LEFT edge of the EMenu2_ResTH3_RMain popup, aligned with the main body.
+            // Side tabs sit on the outside LEFT edge of the EMenu2_ResTH3_RMain popup, aligned with the main body.
             railRt.anchoredPosition = new Vector2(-42f * railScale, -railY);
             railRt.sizeDelta = new Vector2(railWidth, railHeight);
 
             Image railImage = rail.AddComponent<Image>();
             railImage.sprite = UiSp("interface/mainpopup/main_systab_02.png") ?? UiSp("interface/mainpopup/main_systab.png");
             railImage.color = Color.white;
-            // V66.32: reserve extra width for the rail in the mobile window fitter.
+            // Reserve extra width for the rail in the mobile window fitter.
             var tuner = winGo.GetComponent<RENSAREN.Core.BraviTraleWindowFitter>();
             // The fitter must reserve room for the rail, otherwise the part of the rail outside
             // the window can be pushed off screen on small displays.
@@ -400,7 +400,7 @@ namespace RENSAREN.World
                 tabRt.sizeDelta = new Vector2(28f * railScale, 28f * railScale);
 
                 Image tabImg = tab.AddComponent<Image>();
-                // V66.26: retail RMain main-popup side tabs are mutually exclusive:
+                // Retail RMain main-popup side tabs are mutually exclusive:
                 // active window = _press/_focus icon, inactive windows = normal icon.
                 Sprite activePressIcon =
                     UiSp(tabDef.icon + "_press.png")
@@ -412,7 +412,7 @@ namespace RENSAREN.World
 
                 var btn = tab.AddComponent<Button>();
                 btn.targetGraphic = tabImg;
-                // V66.28.2: inactive tabs get a real SpriteState per button for normal/over/press/focus states.
+                // Inactive tabs get a real SpriteState per button for normal/over/press/focus states.
                 // The CURRENT window's own tab stays locked as the active/pressed marker.
                 if (!active)
                 {
@@ -430,12 +430,12 @@ namespace RENSAREN.World
                 btn.onClick.AddListener(() =>
                 {
                     RensarenAudioManager.Instance?.PlayUiClick();
-                    // V66.23: side tabs are real retail-style switchers:
+                    // Side tabs are real retail-style switchers:
                     // close current window, then immediately open the destination.
                     SwitchMainPopupWindow(fromKey, targetKey);
                 });
 
-                // V66.37: hover tooltip with the tab hint; the open window's tab is marked.
+                // Hover tooltip with the tab hint; the open window's tab is marked.
                 string tipTitle = tabDef.label;
                 // Title and text are captured once at build time; they do not follow later
                 // language changes unless the rail is rebuilt.
@@ -463,7 +463,7 @@ namespace RENSAREN.World
 
             if (!string.IsNullOrEmpty(fromKey))
             {
-                // V66.23: hide the old popup first, then open the target popup.
+                // Hide the old popup first, then open the target popup.
                 SetWindowOpen(fromKey, false);
             }
 
@@ -472,7 +472,7 @@ namespace RENSAREN.World
 
         private void SetWindowOpen(string key, bool open)
         {
-            // V66.24: keys handled by the menu feature windows are delegated; the rest are separate roots here.
+            // Keys handled by the menu feature windows are delegated; the rest are separate roots here.
             if (_menuFeatures != null && _menuFeatures.HandlesKey(key))
             {
                 _menuFeatures.SetOpen(key, open);
@@ -500,7 +500,7 @@ namespace RENSAREN.World
                 return;
             }
 
-            // V65.2 visual/input hard-off: never leave inactive panels in place.
+            // Visual/input hard-off: never leave inactive panels in place.
             win.SetActive(open);
 
             if (open)
@@ -508,7 +508,7 @@ namespace RENSAREN.World
                 // Last sibling puts the opened window in front of its siblings under the same
                 // parent.
                 win.transform.SetAsLastSibling();
-                // V66.24: opening the world map must show the full world map
+                // Opening the world map must show the full world map
                 // and not stay in the reverse-return or city-detail state.
                 if (key == "map")
                 {
@@ -528,7 +528,7 @@ namespace RENSAREN.World
                 {
                     _equipPreviewStage?.SetVisible(true);
                 }
-                // V66.24.1 / V66.26: refresh only the window being opened.
+                // Refresh only the window being opened.
                 RefreshWindow(key);
                 // Apply the hierarchy localizer unless language 5 is active.
                 if (RensarenLocalization.CurrentLanguageId != 5)
@@ -551,7 +551,7 @@ namespace RENSAREN.World
 
         // =========== PANELS BUILDER CORE ===========
 
-        /// <summary>V66.2 shared feature/UI toolkit for the remaining windows.</summary>
+        /// <summary>Shared feature/UI toolkit for the remaining windows.</summary>
         public GameObject CreateSharedWindowFrame(string name, string title, Vector2 offset, Vector2 size, out RectTransform bodyRt)
             => BuildWindowFrame(name, title, offset, size, out bodyRt);
 
