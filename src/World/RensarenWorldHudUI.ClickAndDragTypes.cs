@@ -17,51 +17,51 @@ namespace RENSAREN.World
         {
             internal void AddTopBarIconButton(string n, float rightOffset, string icName, string tipTitle, string tipDesc, Action onClick)
             {
-                GameObject b = new GameObject(n);
-                b.transform.SetParent(this.topBar, false);
-                RectTransform b2 = b.AddComponent<RectTransform>();
-                b2.anchorMin = new Vector2(1f, 0.5f);
-                b2.anchorMax = new Vector2(1f, 0.5f);
-                b2.pivot = new Vector2(1f, 0.5f);
+                GameObject btnGo = new GameObject(n);
+                btnGo.transform.SetParent(this.topBar, false);
+                RectTransform btnRt = btnGo.AddComponent<RectTransform>();
+                btnRt.anchorMin = new Vector2(1f, 0.5f);
+                btnRt.anchorMax = new Vector2(1f, 0.5f);
+                btnRt.pivot = new Vector2(1f, 0.5f);
                 // Anchored and pivoted at the right middle of the top bar, so rightOffset counts
                 // leftward from the bar's right edge.
-                b2.anchoredPosition = new Vector2(-rightOffset, 0f);
-                b2.sizeDelta = new Vector2(20f, 20f);
-                Image b3 = b.AddComponent<Image>();
-                b3.sprite = this.pillOffSp;
+                btnRt.anchoredPosition = new Vector2(-rightOffset, 0f);
+                btnRt.sizeDelta = new Vector2(20f, 20f);
+                Image btnImg = btnGo.AddComponent<Image>();
+                btnImg.sprite = this.pillOffSp;
                 // Sliced mode is only used with a sprite. Without one, a flat translucent dark
                 // fill stands in.
-                if (b3.sprite != null)
+                if (btnImg.sprite != null)
                 {
-                    b3.type = Image.Type.Sliced;
-                    b3.color = Color.white;
+                    btnImg.type = Image.Type.Sliced;
+                    btnImg.color = Color.white;
                 }
                 else
                 {
-                    b3.color = new Color(0.1f, 0.12f, 0.16f, 0.72f);
+                    btnImg.color = new Color(0.1f, 0.12f, 0.16f, 0.72f);
                 }
-                GameObject b4 = new GameObject("Ic");
-                b4.transform.SetParent(b2, false);
-                RectTransform b5 = b4.AddComponent<RectTransform>();
-                b5.anchorMin = new Vector2(0.5f, 0.5f);
-                b5.anchorMax = new Vector2(0.5f, 0.5f);
-                b5.pivot = new Vector2(0.5f, 0.5f);
-                b5.sizeDelta = new Vector2(12f, 12f);
-                Image b6 = b4.AddComponent<Image>();
-                b6.sprite = RensarenWorldHudUI.MobileHudSp(icName);
-                b6.preserveAspect = true;
-                b6.color = new Color(0.92f, 0.91f, 0.86f, 0.94f);
+                GameObject icGo = new GameObject("Ic");
+                icGo.transform.SetParent(btnRt, false);
+                RectTransform icRt = icGo.AddComponent<RectTransform>();
+                icRt.anchorMin = new Vector2(0.5f, 0.5f);
+                icRt.anchorMax = new Vector2(0.5f, 0.5f);
+                icRt.pivot = new Vector2(0.5f, 0.5f);
+                icRt.sizeDelta = new Vector2(12f, 12f);
+                Image icImg = icGo.AddComponent<Image>();
+                icImg.sprite = RensarenWorldHudUI.MobileHudSp(icName);
+                icImg.preserveAspect = true;
+                icImg.color = new Color(0.92f, 0.91f, 0.86f, 0.94f);
                 // The icon passes clicks through so the button's own image receives them.
-                b6.raycastTarget = false;
-                Button b7 = b.AddComponent<Button>();
-                b7.targetGraphic = b3;
-                ColorBlock colors = b7.colors;
+                icImg.raycastTarget = false;
+                Button btn = btnGo.AddComponent<Button>();
+                btn.targetGraphic = btnImg;
+                ColorBlock colors = btn.colors;
                 colors.normalColor = Color.white;
                 // A colour tint above 1 brightens the sprite on hover instead of darkening it.
                 colors.highlightedColor = new Color(1.22f, 1.15f, 0.95f, 1f);
                 colors.pressedColor = new Color(0.85f, 0.8f, 0.7f, 1f);
-                b7.colors = colors;
-                b7.onClick.AddListener(delegate ()
+                btn.colors = colors;
+                btn.onClick.AddListener(delegate ()
                 {
                     RENSAREN.Core.RensarenAudioManager instance = RENSAREN.Core.RensarenAudioManager.Instance;
                     if (instance != null)
@@ -74,7 +74,7 @@ namespace RENSAREN.World
                         onClick2();
                     }
                 });
-                b.AddComponent<RensarenHudSimpleTooltip>().Configure(this.owner, () => tipTitle, () => tipDesc, null);
+                btnGo.AddComponent<RensarenHudSimpleTooltip>().Configure(this.owner, () => tipTitle, () => tipDesc, null);
             }
 
             internal void CycleChatSize()
@@ -223,35 +223,35 @@ namespace RENSAREN.World
         {
             internal string FormatQuestLine(RensarenQuestProgressEntry qp, RensarenQuestDef qd, bool pinned)
             {
-                string arg = pinned ? "<color=#ffd859>★</color>" : "<color=#e8d290>•</color>";
+                string bullet = pinned ? "<color=#ffd859>★</color>" : "<color=#e8d290>•</color>";
                 // State 2 means the quest is complete and waits to be turned in. Any other state
                 // shows progress such as (3/10).
-                string arg2 = (qp.state == 2) ? "<color=#7cff8a>[Trả NV!]</color>" : string.Format("<color=#ffd87a>({0}/{1})</color>", qp.progress, qd.targetCount);
-                string arg3;
+                string progress = (qp.state == 2) ? "<color=#7cff8a>[Trả NV!]</color>" : string.Format("<color=#ffd87a>({0}/{1})</color>", qp.progress, qd.targetCount);
+                string detailLine;
                 // The second line is chosen in priority order: turn-in NPC when complete, then
                 // custom objective text, then a kill target, then a meet-NPC line.
                 if (qp.state == 2)
                 {
-                    string text = this.hud.ResolveQuestNpcDisplayName(qd.deliverNpcCode);
-                    arg3 = "<color=#88ff9c>↳ Trả NV: " + text + "</color>";
+                    string npcName = this.hud.ResolveQuestNpcDisplayName(qd.deliverNpcCode);
+                    detailLine = "<color=#88ff9c>↳ Trả NV: " + npcName + "</color>";
                 }
                 else if (!string.IsNullOrWhiteSpace(qd.objectiveText))
                 {
-                    arg3 = "<color=#d8e6f4>↳ " + qd.objectiveText + "</color>";
+                    detailLine = "<color=#d8e6f4>↳ " + qd.objectiveText + "</color>";
                 }
                 else if (qd.questType == "kill" && qd.targetMobId > 0)
                 {
                     RensarenMobDef mob = this.wdb.GetMob(qd.targetMobId);
                     // Falls back to a generic monster word when the mob id is not in the database.
-                    string text2 = (mob != null) ? mob.name : "quái vật";
-                    arg3 = string.Format("<color=#d8e6f4>↳ Tiêu diệt {0} {1}</color>", qd.targetCount, text2);
+                    string mobName = (mob != null) ? mob.name : "quái vật";
+                    detailLine = string.Format("<color=#d8e6f4>↳ Tiêu diệt {0} {1}</color>", qd.targetCount, mobName);
                 }
                 else
                 {
-                    string text3 = this.hud.ResolveQuestNpcDisplayName(qd.deliverNpcCode);
-                    arg3 = "<color=#d8e6f4>↳ Gặp " + text3 + "</color>";
+                    string npcName = this.hud.ResolveQuestNpcDisplayName(qd.deliverNpcCode);
+                    detailLine = "<color=#d8e6f4>↳ Gặp " + npcName + "</color>";
                 }
-                return string.Concat(new string[] { arg, " <b>", qd.title, "</b> ", arg2, "\n  ", arg3 });
+                return string.Concat(new string[] { bullet, " <b>", qd.title, "</b> ", progress, "\n  ", detailLine });
             }
 
             internal bool IsTrackedQuest(RensarenQuestProgressEntry x)
