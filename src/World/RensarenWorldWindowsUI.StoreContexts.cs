@@ -165,17 +165,17 @@ namespace RENSAREN.World
                 {
                     return 0;
                 }
-                int num = 0;
+                int total = 0;
                 // Counts are summed over every inventory stack holding the item. An unknown item
                 // code counts as 0.
                 for (int i = 0; i < ch.inventory.Count; i++)
                 {
                     if (ch.inventory[i].itemId == itemByCode.id)
                     {
-                        num += ch.inventory[i].count;
+                        total += ch.inventory[i].count;
                     }
                 }
-                return num;
+                return total;
             }
 
             internal void AddConditionRow(string nm, float yTop, string leftLbl, string rightVal, Color rightCol)
@@ -788,20 +788,20 @@ namespace RENSAREN.World
                 }
                 // The buy total is computed in long. For example, unit price 150 and quantity 40
                 // give 6000.
-                long num = (long)unitPr * context.owner._shopBuyModalQty;
+                long buyTotal = (long)unitPr * context.owner._shopBuyModalQty;
                 // The star grade is taken from the cargo after this purchase (current cargo plus
                 // quantity), so the preview reflects the load being bought into.
                 int tradeStarRating = RensarenJobTradeSystem.GetTradeStarRating(curCargo + context.owner._shopBuyModalQty);
                 float routeProfitMultiplier = RensarenJobTradeSystem.GetRouteProfitMultiplier(curCid, nextCid, tradeStarRating, jLv, false);
                 // Projected sale value is the buy total times the route multiplier, rounded. For
                 // example, 6000 × 1.25 gives 7500.
-                long num2 = (long)System.Math.Round((double)((float)num * routeProfitMultiplier));
+                long sellTotal = (long)System.Math.Round((double)((float)buyTotal * routeProfitMultiplier));
                 // Profit is never shown as negative. A multiplier below 1 shows +0, while the sell
                 // line still shows the lower value.
-                long num3 = System.Math.Max(0L, num2 - num);
-                buySumT.text = $"{num:N0} Vàng";
-                profitSumT.text = $"+{num3:N0} Vàng";
-                sellSumT.text = $"{num2:N0} Vàng";
+                long profit = System.Math.Max(0L, sellTotal - buyTotal);
+                buySumT.text = $"{buyTotal:N0} Vàng";
+                profitSumT.text = $"+{profit:N0} Vàng";
+                sellSumT.text = $"{sellTotal:N0} Vàng";
                 // The grade label shows the load after purchase against capacity, for example
                 // "(120/200)".
                 gradeT.text = $"{RensarenJobTradeSystem.FormatStars(tradeStarRating)} ({curCargo + context.owner._shopBuyModalQty:N0}/{capCargo:N0})";
@@ -976,10 +976,10 @@ namespace RENSAREN.World
             {
                 // Clamp again at confirm time so a stale stored quantity can never exceed this
                 // dialog's maxBuy or drop below 1.
-                int num = Mathf.Clamp(context.owner._shopBuyModalQty, 1, maxBuy);
-                if (context.owner._hud.World.BuyShopItem(capId, capPr, num, capDev))
+                int qty = Mathf.Clamp(context.owner._shopBuyModalQty, 1, maxBuy);
+                if (context.owner._hud.World.BuyShopItem(capId, capPr, qty, capDev))
                 {
-                    context.owner._hud.ShowToast($"Đã mua {capNm} x{num} (-{(long)capPr * (long)num:N0} {capCur})!", true);
+                    context.owner._hud.ShowToast($"Đã mua {capNm} x{qty} (-{(long)capPr * (long)qty:N0} {capCur})!", true);
                     // The dialog closes only after a successful purchase. On failure it stays open
                     // with its quantity.
                     context.owner._shopBuyModalOpen = false;
