@@ -13,55 +13,55 @@ namespace RENSAREN.World
 {
     public partial class RensarenWorldHudUI : MonoBehaviour
     {
-        private sealed partial class pz
+        private sealed partial class TopBarScope
         {
             internal void AddTopBarIconButton(string n, float rightOffset, string icName, string tipTitle, string tipDesc, Action onClick)
             {
-                GameObject b = new GameObject(n);
-                b.transform.SetParent(this.topBar, false);
-                RectTransform b2 = b.AddComponent<RectTransform>();
-                b2.anchorMin = new Vector2(1f, 0.5f);
-                b2.anchorMax = new Vector2(1f, 0.5f);
-                b2.pivot = new Vector2(1f, 0.5f);
+                GameObject btnGo = new GameObject(n);
+                btnGo.transform.SetParent(this.topBar, false);
+                RectTransform btnRt = btnGo.AddComponent<RectTransform>();
+                btnRt.anchorMin = new Vector2(1f, 0.5f);
+                btnRt.anchorMax = new Vector2(1f, 0.5f);
+                btnRt.pivot = new Vector2(1f, 0.5f);
                 // Anchored and pivoted at the right middle of the top bar, so rightOffset counts
                 // leftward from the bar's right edge.
-                b2.anchoredPosition = new Vector2(-rightOffset, 0f);
-                b2.sizeDelta = new Vector2(20f, 20f);
-                Image b3 = b.AddComponent<Image>();
-                b3.sprite = this.pillOffSp;
+                btnRt.anchoredPosition = new Vector2(-rightOffset, 0f);
+                btnRt.sizeDelta = new Vector2(20f, 20f);
+                Image btnImg = btnGo.AddComponent<Image>();
+                btnImg.sprite = this.pillOffSp;
                 // Sliced mode is only used with a sprite. Without one, a flat translucent dark
                 // fill stands in.
-                if (b3.sprite != null)
+                if (btnImg.sprite != null)
                 {
-                    b3.type = Image.Type.Sliced;
-                    b3.color = Color.white;
+                    btnImg.type = Image.Type.Sliced;
+                    btnImg.color = Color.white;
                 }
                 else
                 {
-                    b3.color = new Color(0.1f, 0.12f, 0.16f, 0.72f);
+                    btnImg.color = new Color(0.1f, 0.12f, 0.16f, 0.72f);
                 }
-                GameObject b4 = new GameObject("Ic");
-                b4.transform.SetParent(b2, false);
-                RectTransform b5 = b4.AddComponent<RectTransform>();
-                b5.anchorMin = new Vector2(0.5f, 0.5f);
-                b5.anchorMax = new Vector2(0.5f, 0.5f);
-                b5.pivot = new Vector2(0.5f, 0.5f);
-                b5.sizeDelta = new Vector2(12f, 12f);
-                Image b6 = b4.AddComponent<Image>();
-                b6.sprite = RensarenWorldHudUI.MobileHudSp(icName);
-                b6.preserveAspect = true;
-                b6.color = new Color(0.92f, 0.91f, 0.86f, 0.94f);
+                GameObject icGo = new GameObject("Ic");
+                icGo.transform.SetParent(btnRt, false);
+                RectTransform icRt = icGo.AddComponent<RectTransform>();
+                icRt.anchorMin = new Vector2(0.5f, 0.5f);
+                icRt.anchorMax = new Vector2(0.5f, 0.5f);
+                icRt.pivot = new Vector2(0.5f, 0.5f);
+                icRt.sizeDelta = new Vector2(12f, 12f);
+                Image icImg = icGo.AddComponent<Image>();
+                icImg.sprite = RensarenWorldHudUI.MobileHudSp(icName);
+                icImg.preserveAspect = true;
+                icImg.color = new Color(0.92f, 0.91f, 0.86f, 0.94f);
                 // The icon passes clicks through so the button's own image receives them.
-                b6.raycastTarget = false;
-                Button b7 = b.AddComponent<Button>();
-                b7.targetGraphic = b3;
-                ColorBlock colors = b7.colors;
+                icImg.raycastTarget = false;
+                Button btn = btnGo.AddComponent<Button>();
+                btn.targetGraphic = btnImg;
+                ColorBlock colors = btn.colors;
                 colors.normalColor = Color.white;
                 // A colour tint above 1 brightens the sprite on hover instead of darkening it.
                 colors.highlightedColor = new Color(1.22f, 1.15f, 0.95f, 1f);
                 colors.pressedColor = new Color(0.85f, 0.8f, 0.7f, 1f);
-                b7.colors = colors;
-                b7.onClick.AddListener(delegate ()
+                btn.colors = colors;
+                btn.onClick.AddListener(delegate ()
                 {
                     RENSAREN.Core.RensarenAudioManager instance = RENSAREN.Core.RensarenAudioManager.Instance;
                     if (instance != null)
@@ -74,49 +74,48 @@ namespace RENSAREN.World
                         onClick2();
                     }
                 });
-                b.AddComponent<RensarenHudSimpleTooltip>().Configure(this.cos, () => tipTitle, () => tipDesc, null);
+                btnGo.AddComponent<RensarenHudSimpleTooltip>().Configure(this.owner, () => tipTitle, () => tipDesc, null);
             }
 
             internal void CycleChatSize()
             {
                 // Cycles through three size stages, 0 → 1 → 2 → 0. Stage 0 is the minimal chat
                 // mode.
-                this.cos._chatSizeStage = (this.cos._chatSizeStage + 1) % 3;
-                this.cos._chatMinimalMode = (this.cos._chatSizeStage == 0);
-                this.cos.ApplyChatWindowGeometry();
+                this.owner._chatSizeStage = (this.owner._chatSizeStage + 1) % 3;
+                this.owner._chatMinimalMode = (this.owner._chatSizeStage == 0);
+                this.owner.ApplyChatWindowGeometry();
             }
 
             internal void CycleChatSizeAlt()
             {
-                this.cos._chatSizeStage = (this.cos._chatSizeStage + 1) % 3;
-                this.cos._chatMinimalMode = (this.cos._chatSizeStage == 0);
-                this.cos.ApplyChatWindowGeometry();
+                this.owner._chatSizeStage = (this.owner._chatSizeStage + 1) % 3;
+                this.owner._chatMinimalMode = (this.owner._chatSizeStage == 0);
+                this.owner.ApplyChatWindowGeometry();
             }
 
             internal void ToggleChatFilterPopup()
             {
                 // The two chat popups are mutually exclusive: opening one closes the other first.
-                if (this.cos._chatModePopupGo != null)
+                if (this.owner._chatModePopupGo != null)
                 {
-                    this.cos._chatModePopupGo.SetActive(false);
+                    this.owner._chatModePopupGo.SetActive(false);
                 }
-                if (this.cos._chatFilterPopupGo != null)
+                if (this.owner._chatFilterPopupGo != null)
                 {
-                    this.cos._chatFilterPopupGo.SetActive(!this.cos._chatFilterPopupGo.activeSelf);
+                    this.owner._chatFilterPopupGo.SetActive(!this.owner._chatFilterPopupGo.activeSelf);
                 }
             }
 
             internal void StartWhisper()
             {
                 // Channel 5 is the whisper send channel.
-                this.cos.SetChatSendChannel(5);
-                if (this.cos._chatInputField != null)
+                this.owner.SetChatSendChannel(5);
+                if (this.owner._chatInputField != null)
                 {
                     // Prefills the whisper prefix with the last whisper target. When there is
                     // none, it uses a placeholder name for the player to overwrite.
-                    string text = string.IsNullOrEmpty(this.cos._chatLastWhisperTarget) ? "$Tên " : ("$" + this.cos._chatLastWhisperTarget + " ");
-                    this.cos._chatInputField.text = text;
-                    this.cos.FocusChatInput(true);
+                    this.owner._chatInputField.text = string.IsNullOrEmpty(this.owner._chatLastWhisperTarget) ? "$Tên " : ("$" + this.owner._chatLastWhisperTarget + " ");
+                    this.owner.FocusChatInput(true);
                 }
             }
 
@@ -127,20 +126,20 @@ namespace RENSAREN.World
                 {
                     instance.PlayUiClick();
                 }
-                if (this.cos._chatFilterPopupGo != null)
+                if (this.owner._chatFilterPopupGo != null)
                 {
-                    this.cos._chatFilterPopupGo.SetActive(false);
+                    this.owner._chatFilterPopupGo.SetActive(false);
                 }
-                if (this.cos._chatModePopupGo != null)
+                if (this.owner._chatModePopupGo != null)
                 {
-                    this.cos._chatModePopupGo.SetActive(!this.cos._chatModePopupGo.activeSelf);
+                    this.owner._chatModePopupGo.SetActive(!this.owner._chatModePopupGo.activeSelf);
                 }
             }
 
             internal void SubmitChatFromInput()
             {
                 // A missing input field submits an empty string rather than null.
-                this.cos.SubmitChatInput((this.cos._chatInputField != null) ? this.cos._chatInputField.text : "");
+                this.owner.SubmitChatInput((this.owner._chatInputField != null) ? this.owner._chatInputField.text : "");
             }
         }
 
@@ -153,12 +152,12 @@ namespace RENSAREN.World
                 {
                     instance.PlayUiClick();
                 }
-                this.owner.cos.SelectChatTab(this.captured);
+                this.owner.owner.SelectChatTab(this.captured);
             }
 
             public int captured;
 
-            public RensarenWorldHudUI.pz owner;
+            public RensarenWorldHudUI.TopBarScope owner;
         }
 
         private sealed class ChatModeClickHandler
@@ -170,16 +169,16 @@ namespace RENSAREN.World
                 {
                     instance.PlayUiClick();
                 }
-                this.owner.cos.SetChatSendChannel(this.capIdx);
+                this.owner.owner.SetChatSendChannel(this.capIdx);
                 // Picking a send mode closes the popup and returns focus to the chat input so the
                 // player can type right away.
                 this.owner.mPop.gameObject.SetActive(false);
-                this.owner.cos.FocusChatInput(true);
+                this.owner.owner.FocusChatInput(true);
             }
 
             public int capIdx;
 
-            public RensarenWorldHudUI.pz owner;
+            public RensarenWorldHudUI.TopBarScope owner;
         }
 
         private sealed class ChatFilterClickHandler
@@ -194,65 +193,65 @@ namespace RENSAREN.World
                 switch (this.capFi)
                 {
                     case 0:
-                        this.owner.cos._chatFiltGain = !this.owner.cos._chatFiltGain;
+                        this.owner.owner._chatFiltGain = !this.owner.owner._chatFiltGain;
                         break;
                     case 1:
-                        this.owner.cos._chatFiltBattle = !this.owner.cos._chatFiltBattle;
+                        this.owner.owner._chatFiltBattle = !this.owner.owner._chatFiltBattle;
                         break;
                     case 2:
-                        this.owner.cos._chatFiltStatus = !this.owner.cos._chatFiltStatus;
+                        this.owner.owner._chatFiltStatus = !this.owner.owner._chatFiltStatus;
                         break;
                     case 3:
-                        this.owner.cos._chatFiltParty = !this.owner.cos._chatFiltParty;
+                        this.owner.owner._chatFiltParty = !this.owner.owner._chatFiltParty;
                         break;
                     case 4:
-                        this.owner.cos._chatFiltSystem = !this.owner.cos._chatFiltSystem;
+                        this.owner.owner._chatFiltSystem = !this.owner.owner._chatFiltSystem;
                         break;
                 }
                 // Filter sprites and the log are refreshed after every toggle. An index outside
                 // 0..4 changes no flag but still trigges the rebuild.
-                this.owner.cos.SyncChatFilterSprites();
-                this.owner.cos.RebuildChatLogDisplay();
+                this.owner.owner.SyncChatFilterSprites();
+                this.owner.owner.RebuildChatLogDisplay();
             }
 
             public int capFi;
 
-            public RensarenWorldHudUI.pz owner;
+            public RensarenWorldHudUI.TopBarScope owner;
         }
 
         private sealed class QuestTrackerFormatter
         {
             internal string FormatQuestLine(RensarenQuestProgressEntry qp, RensarenQuestDef qd, bool pinned)
             {
-                string arg = pinned ? "<color=#ffd859>★</color>" : "<color=#e8d290>•</color>";
+                string bullet = pinned ? "<color=#ffd859>★</color>" : "<color=#e8d290>•</color>";
                 // State 2 means the quest is complete and waits to be turned in. Any other state
                 // shows progress such as (3/10).
-                string arg2 = (qp.state == 2) ? "<color=#7cff8a>[Trả NV!]</color>" : string.Format("<color=#ffd87a>({0}/{1})</color>", qp.progress, qd.targetCount);
-                string arg3;
+                string progress = (qp.state == 2) ? "<color=#7cff8a>[Trả NV!]</color>" : string.Format("<color=#ffd87a>({0}/{1})</color>", qp.progress, qd.targetCount);
+                string detailLine;
                 // The second line is chosen in priority order: turn-in NPC when complete, then
                 // custom objective text, then a kill target, then a meet-NPC line.
                 if (qp.state == 2)
                 {
-                    string text = this.hud.ResolveQuestNpcDisplayName(qd.deliverNpcCode);
-                    arg3 = "<color=#88ff9c>↳ Trả NV: " + text + "</color>";
+                    string npcName = this.hud.ResolveQuestNpcDisplayName(qd.deliverNpcCode);
+                    detailLine = "<color=#88ff9c>↳ Trả NV: " + npcName + "</color>";
                 }
                 else if (!string.IsNullOrWhiteSpace(qd.objectiveText))
                 {
-                    arg3 = "<color=#d8e6f4>↳ " + qd.objectiveText + "</color>";
+                    detailLine = "<color=#d8e6f4>↳ " + qd.objectiveText + "</color>";
                 }
                 else if (qd.questType == "kill" && qd.targetMobId > 0)
                 {
                     RensarenMobDef mob = this.wdb.GetMob(qd.targetMobId);
                     // Falls back to a generic monster word when the mob id is not in the database.
-                    string text2 = (mob != null) ? mob.name : "quái vật";
-                    arg3 = string.Format("<color=#d8e6f4>↳ Tiêu diệt {0} {1}</color>", qd.targetCount, text2);
+                    string mobName = (mob != null) ? mob.name : "quái vật";
+                    detailLine = string.Format("<color=#d8e6f4>↳ Tiêu diệt {0} {1}</color>", qd.targetCount, mobName);
                 }
                 else
                 {
-                    string text3 = this.hud.ResolveQuestNpcDisplayName(qd.deliverNpcCode);
-                    arg3 = "<color=#d8e6f4>↳ Gặp " + text3 + "</color>";
+                    string npcName = this.hud.ResolveQuestNpcDisplayName(qd.deliverNpcCode);
+                    detailLine = "<color=#d8e6f4>↳ Gặp " + npcName + "</color>";
                 }
-                return string.Concat(new string[] { arg, " <b>", qd.title, "</b> ", arg2, "\n  ", arg3 });
+                return string.Concat(new string[] { bullet, " <b>", qd.title, "</b> ", progress, "\n  ", detailLine });
             }
 
             internal bool IsTrackedQuest(RensarenQuestProgressEntry x)
