@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public struct BuildCompression
     {
-        public static readonly BuildCompression Uncompressed = new BuildCompression();
         public static readonly BuildCompression LZ4Runtime = new BuildCompression();
     }
 
@@ -24,7 +23,6 @@ namespace UnityEngine
     public sealed class AssetBundleRecompressOperation : AsyncOperation
     {
         public bool success { get; internal set; }
-        public string humanReadableResult { get; internal set; }
     }
 
     public sealed class AssetBundleManifest : Object
@@ -51,7 +49,6 @@ namespace UnityEngine
             new AssetBundleRecompressOperation
             {
                 success = false,
-                humanReadableResult = File.Exists(inputBundlePath) ? "Failed to read data for the AssetBundle" : "Input file not found: " + inputBundlePath,
                 m_IsDone = true,
             };
 

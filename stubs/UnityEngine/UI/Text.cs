@@ -29,12 +29,10 @@ namespace UnityEngine
 
     public class Font : Object
     {
-        internal int size;
-
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
         {
             string name = fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Arial";
-            return new Font { name = name, size = size };
+            return new Font { name = name };
         }
     }
 
