@@ -31,9 +31,8 @@ namespace Rensaren.Tests
             string clicked = Coords(game.Run("click 300 500", "wait 3", "screen"));
             Assert.NotEqual(start, clicked);
             // Each W press steps forward (north, the game's Y); forty of them add up.
-            string walked = "";
-            for (int i = 0; i < 40; i++) walked = game.Run("key W");
-            walked = Coords(game.Run("screen"));
+            for (int i = 0; i < 40; i++) game.Run("key W");
+            string walked = Coords(game.Run("screen"));
             Assert.True(Y(walked) > Y(clicked), $"{clicked} -> {walked}");
             // Struck, the Oak Lord casts its roots; a rooted player cannot walk away.
             game.Run("key Space", "wait 3");
