@@ -813,7 +813,7 @@ namespace RENSAREN.World
             }
         }
 
-        private sealed partial class jb
+        private sealed partial class CraftRecipeRowScope
         {
             public RensarenCraftRecipeDef rec;
             public CraftScope craftScope;
