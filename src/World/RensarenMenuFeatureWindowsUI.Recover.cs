@@ -46,7 +46,7 @@ namespace RENSAREN.World
             var root = new RecoverRootScope { window = this, ch = ch, pc = _hud.World.PlayerCtrl, wdb = wdb, inner = inner };
             root.toggleBuffOnly = () => { ch.autoHuntBuffOnly = !ch.autoHuntBuffOnly; RensarenSaveProfileStore.Save(); RefreshRecover(); };
             root.toggleBasicAttack = () => { ch.autoHuntBasicAttack = !ch.autoHuntBasicAttack; RensarenSaveProfileStore.Save(); RefreshRecover(); };
-            var recover = new lx { root = root };
+            var recover = new RecoverScope { root = root };
             var panel = new RecoverPanelScope
             {
                 root = root, latLU = UiSp("interface/ifcommon/com_slot.png"), curRad = ch.autoHuntRadius, curBatch = ch.autoBuyPotionBatchQty,
@@ -165,7 +165,7 @@ namespace RENSAREN.World
         }
 
         /// <summary>The picker over the Auto Bot tabs for the slot that opened it.</summary>
-        private void BuildRecoverPicker(RensarenSavedCharacter ch, RensarenWorldDatabase wdb, lx recover, RecoverPanelScope panel)
+        private void BuildRecoverPicker(RensarenSavedCharacter ch, RensarenWorldDatabase wdb, RecoverScope recover, RecoverPanelScope panel)
         {
             RectTransform dim = _hud.MakeBox(_recoverContent, "RcPickDim", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, new Color(0, 0, 0, 0.56f), 0.5f, false);
             dim.offsetMin = Vector2.zero;

@@ -21,7 +21,7 @@ internal RectTransform inner;
 internal System.Action toggleBuffOnly;
 internal System.Action toggleBasicAttack;
 }
-private sealed class lx
+private sealed class RecoverScope
 {
 internal RecoverRootScope root;
 }
@@ -48,7 +48,7 @@ private sealed class ShopJumpClosure
 {
 internal int jumpShopCat;
 
-internal lx recover;
+internal RecoverScope recover;
 
 internal void JumpToShop()
 {
@@ -284,7 +284,7 @@ internal RensarenGameItemDef wpnDef;
 
 internal bool wpnOwned;
 
-internal lx recover;
+internal RecoverScope recover;
 
 internal bool IsWeaponEntry(RensarenInvItemEntry x)
 {
@@ -466,7 +466,7 @@ private sealed class HuntRadiusClosure
 {
 internal int rv;
 
-internal lx recover;
+internal RecoverScope recover;
 
 internal void SetHuntRadius()
 {
@@ -495,7 +495,7 @@ internal int minP;
 
 internal int maxP;
 
-internal lx recover;
+internal RecoverScope recover;
 
 internal void OpenPotionPicker()
 {
@@ -530,7 +530,7 @@ private sealed class PickerTargetClosure
 {
 internal List<int> targetSlots;
 
-internal lx recover;
+internal RecoverScope recover;
 }
 private sealed class SkillPickClosure
 {
