@@ -411,7 +411,7 @@ namespace RENSAREN.World
             /// the parent layout would ignore the given height. The text box is 10 px shorter than
             /// the section for its padding.
             /// </summary>
-            internal void AddGuideSection(string heading, string body, float height, ref io guide)
+            internal void AddGuideSection(string heading, string body, float height, ref GuideListScope guide)
             {
                 RectTransform sec = window._hud.MakeBox(guide.gList, "GSec", Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(316f, height), new Color(0.085f, 0.09f, 0.108f, 0.96f), 1f, false);
                 window._hud.AddGoldBorder(sec, new Color(0.46f, 0.42f, 0.3f, 0.75f));

@@ -175,7 +175,7 @@ namespace RENSAREN.World
 
         private void H_AddGuideSec(string heading, string body, float height, ref Transform guideList)
         {
-            io guide = new io { gList = guideList };
+            GuideListScope guide = new GuideListScope { gList = guideList };
             (_alchScope ?? new AlchemyScope { window = this }).AddGuideSection(heading, body, height, ref guide);
         }
 

@@ -18,7 +18,7 @@ namespace RENSAREN.World
             public RectTransform box;
         }
 
-        private struct io
+        private struct GuideListScope
         {
             public Transform gList;
         }
