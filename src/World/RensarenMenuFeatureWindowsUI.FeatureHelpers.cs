@@ -292,13 +292,13 @@ namespace RENSAREN.World
 
         private void FortHeader(string n, float x, float w, string lbl)
         {
-            nh a = new nh { tableBox = _fortTableBox, hdrBarSp = _fortHdrBarSp };
+            FortTableHeaderScope a = new FortTableHeaderScope { tableBox = _fortTableBox, hdrBarSp = _fortHdrBarSp };
             FortScope().MakeTableHeader(n, x, w, lbl, ref a);
         }
 
         private void FortGuildHdr(string n, float x, float w, string lbl)
         {
-            nk a = new nk { gBox = _fortGuildBox, hdrBarSp = _fortHdrBarSp };
+            FortGuildHeaderScope a = new FortGuildHeaderScope { gBox = _fortGuildBox, hdrBarSp = _fortHdrBarSp };
             FortScope().MakeGroupHeader(n, x, w, lbl, ref a);
         }
 

@@ -50,14 +50,14 @@ namespace RENSAREN.World
             public float rowH;
         }
 
-        private struct nh
+        private struct FortTableHeaderScope
         {
             public RectTransform tableBox;
 
             public Sprite hdrBarSp;
         }
 
-        private struct nk
+        private struct FortGuildHeaderScope
         {
             public RectTransform gBox;
 

@@ -695,7 +695,7 @@ owner._fortTab = 2;
 owner.RefreshFortress();
 }
 
-internal void MakeTableHeader(string n, float x, float w, string lbl, ref nh a)
+internal void MakeTableHeader(string n, float x, float w, string lbl, ref FortTableHeaderScope a)
 {
 RectTransform hdr = owner._hud.MakeBox(a.tableBox, n, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -4f), new Vector2(w, 22f), Color.white, 1f, false);
 Image component = hdr.GetComponent<Image>();
@@ -729,7 +729,7 @@ RensarenMenuFeatureWindowsUI.AddInnerFrame(valueBox, "interface/ifcommon/com_bla
 owner._hud.MakeText(valueBox, "V", new Vector2(10f, -3f), new Vector2(356f, 18f), 10, TextAnchor.MiddleLeft, Color.white, true).text = val;
 }
 
-internal void MakeGroupHeader(string n, float x, float w, string lbl, ref nk a)
+internal void MakeGroupHeader(string n, float x, float w, string lbl, ref FortGuildHeaderScope a)
 {
 RectTransform hdr = owner._hud.MakeBox(a.gBox, n, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -4f), new Vector2(w, 22f), Color.white, 1f, false);
 Image component = hdr.GetComponent<Image>();
