@@ -11,7 +11,7 @@ namespace RENSAREN.World
 {
     public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
     {
-        private struct hl
+        private struct InnerFrameScope
         {
             public string prefix;
 
@@ -23,12 +23,12 @@ namespace RENSAREN.World
             public Transform gList;
         }
 
-        private struct jx
+        private struct OptGroupTabScope
         {
             public Sprite optTabSp;
         }
 
-        private struct li
+        private struct MarketOfferSeedScope
         {
             public (string, string)[] euSellers;
 
@@ -36,14 +36,14 @@ namespace RENSAREN.World
 
             public System.Random rng;
 
-            public RensarenMenuFeatureWindowsUI bvx;
+            public RensarenMenuFeatureWindowsUI window;
 
             public int nextId;
 
             public RensarenWorldDatabase wdb;
         }
 
-        private struct nb
+        private struct DropdownPanelScope
         {
             public RectTransform ddPanel;
 
