@@ -64,14 +64,14 @@ namespace RENSAREN.World
             public Sprite hdrBarSp;
         }
 
-        private struct nv
+        private struct JobRightColumnScope
         {
             public RectTransform rightCol;
         }
 
         private sealed partial class JobTradeScope
         {
-            internal void cek(string hName, float x, float w, string lbl, ref nv a)
+            internal void MakeRightColumnHeader(string hName, float x, float w, string lbl, ref JobRightColumnScope a)
             {
                 RectTransform rect = owner._hud.MakeBox(a.rightCol, hName, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -5f), new Vector2(w, 23f), Color.white, 1f, false);
                 Image component = rect.GetComponent<Image>();
@@ -97,28 +97,28 @@ namespace RENSAREN.World
                 owner._owner?.OpenCurrentCitySpecialtyShop();
             }
 
-            internal void cem()
+            internal void RefreshPriceTable()
             {
                 owner._jobLastMsg = "<color=#88e8ff>Đã cập nhật bảng giá đặc sản liên thành mới nhất!</color>";
                 owner.RefreshJobTrade();
             }
 
-            internal void cen()
+            internal void OpenSpecialtyShopQuietly()
             {
                 owner.SetOpen("job", false);
                 owner._owner?.OpenCurrentCitySpecialtyShop();
             }
 
-            internal void ceo()
+            internal void OpenPetTransport()
             {
                 owner.SetOpen("pet_transport", true);
             }
 
             /// <summary>
-            /// Sells all cargo without the rune bonus; ceu below is the same call with the bonus.
+            /// Sells all cargo without the rune bonus; SellAllCargoAtThiefDen below is the same call with the bonus.
             /// Both refresh the other open windows, since gold and xp may change.
             /// </summary>
-            internal void cep()
+            internal void SellAllCargo()
             {
                 string msg;
                 if (jt.TrySellAllCargo(atThiefDen: false, out long gold, out long xp, out msg))
@@ -138,7 +138,7 @@ namespace RENSAREN.World
             /// A successful patrol start closes the job window. A failure leaves it open so the
             /// error message can be seen.
             /// </summary>
-            internal void ceq()
+            internal void StartHunterPatrol()
             {
                 string msg;
                 if (jt.TryStartHunterPatrol(out msg))
@@ -154,7 +154,7 @@ namespace RENSAREN.World
                 owner.RefreshJobTrade();
             }
 
-            internal void cer()
+            internal void HireAlliedHunterEscort()
             {
                 string msg;
                 if (jt.TryHireAlliedHunterEscort(out msg))
@@ -170,7 +170,7 @@ namespace RENSAREN.World
                 owner.RefreshJobTrade();
             }
 
-            internal void ces()
+            internal void ClaimHunterWeeklyReward()
             {
                 string msg;
                 if (jt.TryClaimHunterWeeklyReward(out msg))
@@ -187,7 +187,7 @@ namespace RENSAREN.World
                 owner.RefreshJobTrade();
             }
 
-            internal void cet()
+            internal void StartThiefAmbush()
             {
                 string msg;
                 if (jt.TryStartThiefAmbush(out msg))
@@ -203,7 +203,7 @@ namespace RENSAREN.World
                 owner.RefreshJobTrade();
             }
 
-            internal void ceu()
+            internal void SellAllCargoAtThiefDen()
             {
                 string msg;
                 if (jt.TrySellAllCargo(atThiefDen: true, out long gold, out long xp, out msg))
