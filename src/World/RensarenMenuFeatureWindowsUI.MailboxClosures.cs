@@ -220,79 +220,79 @@ namespace RENSAREN.World
             }
         }
 
-        private sealed class nt
+        private sealed class JobTabClosure
         {
             public int capTi;
 
-            public JobTradeScope cev;
+            public JobTradeScope jobTrade;
 
-            public nt()
+            public JobTabClosure()
             {
             }
 
-            internal void cew()
+            internal void SelectTab()
             {
-                cev.owner._jobTab = capTi;
-                cev.owner.RefreshJobTrade();
+                jobTrade.owner._jobTab = capTi;
+                jobTrade.owner.RefreshJobTrade();
             }
         }
 
-        private sealed class nu
+        private sealed class JobJoinClosure
         {
             public bool isCur;
 
             public int capJob;
 
-            public JobTradeScope cex;
+            public JobTradeScope jobTrade;
 
-            public nu()
+            public JobJoinClosure()
             {
             }
 
-            internal void cey()
+            internal void JoinOrShowJob()
             {
                 if (isCur)
                 {
                     // When this is already the character's job, clicking just switches to that
                     // job's tab: job 1 maps to tab 1 and every other job maps to tab 2. Only a job
                     // that isn't the current one goes through TryJoinJob.
-                    cex.owner._jobTab = ((capJob == 1) ? 1 : 2);
-                    cex.owner.RefreshJobTrade();
+                    jobTrade.owner._jobTab = ((capJob == 1) ? 1 : 2);
+                    jobTrade.owner.RefreshJobTrade();
                 }
                 else
                 {
                     // When the alias input is absent, the character name is used as the job alias.
-                    string alias = ((cex.owner._jobAliasInput != null) ? cex.owner._jobAliasInput.text : cex.ch.characterName);
-                    if (cex.jt.TryJoinJob(capJob, alias, out var msg))
+                    string alias = ((jobTrade.owner._jobAliasInput != null) ? jobTrade.owner._jobAliasInput.text : jobTrade.ch.characterName);
+                    if (jobTrade.jt.TryJoinJob(capJob, alias, out var msg))
                     {
-                        cex.owner._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
+                        jobTrade.owner._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
                     }
                     else
                     {
-                        cex.owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                        jobTrade.owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
                     }
 
-                    cex.owner.RefreshJobTrade();
-                    cex.owner._owner.RefreshOpenWindows();
+                    jobTrade.owner.RefreshJobTrade();
+                    jobTrade.owner._owner.RefreshOpenWindows();
                 }
             }
         }
 
-        private sealed class nw
+        private sealed class TradeCityClosure
         {
             public int capCid;
 
-            public JobTradeScope cez;
+            public JobTradeScope jobTrade;
 
-            public nw()
+            public TradeCityClosure()
             {
             }
 
-            internal void cfa()
+            internal void SelectCity()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
-                cez.owner._jobTradeSelectedCityId = capCid;
-                cez.owner.RefreshJobTrade();
+                jobTrade.owner._jobTradeSelectedCityId = capCid;
+                jobTrade.owner.RefreshJobTrade();
             }
         }
 
