@@ -306,26 +306,26 @@ namespace RENSAREN.World
 
             public Sprite colSp;
 
-            public Predicate<RensarenLetterEntry> cfr;
+            public Predicate<RensarenLetterEntry> letterToReadPredicate;
 
-            public Predicate<RensarenLetterEntry> cfs;
+            public Predicate<RensarenLetterEntry> letterToDeletePredicate;
 
             public MailboxScope()
             {
             }
 
-            internal bool cft(RensarenLetterEntry x)
+            internal bool IsOpenLetter(RensarenLetterEntry x)
             {
                 return x != null && x.id == window._mailSelectedId;
             }
 
-            internal void cfu()
+            internal void CloseReadPage()
             {
                 window._mailMode = 0;
                 window.RefreshMailbox();
             }
 
-            internal void cfv()
+            internal void SendLetter()
             {
                 // When an input field is present its text is used, otherwise the saved draft. A
                 // null value becomes an empty string after trimming, so the empty checks below
@@ -387,13 +387,13 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cfw()
+            internal void CancelWrite()
             {
                 window._mailMode = 0;
                 window.RefreshMailbox();
             }
 
-            internal void cfx()
+            internal void ComposeGroupMail()
             {
                 if (window._mailMultiSelected.Count == 0)
                 {
@@ -411,7 +411,7 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cfy()
+            internal void BackToInbox()
             {
                 window._mailMode = 0;
                 window.RefreshMailbox();
@@ -442,7 +442,7 @@ namespace RENSAREN.World
                 });
             }
 
-            internal void cga()
+            internal void SortBySender()
             {
                 // Toggles between ascending and descending only when the sender sort is already
                 // active. Switching over from the id sort always starts ascending, because (!false
@@ -452,7 +452,7 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cgb()
+            internal void SortById()
             {
                 // Toggles only when the id sort is already active. Coming from the sender sort it
                 // always starts descending, because (!true && …) is false, so the newest ids come
@@ -462,7 +462,7 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal int cgc(RensarenLetterEntry a, RensarenLetterEntry b)
+            internal int CompareBySender(RensarenLetterEntry a, RensarenLetterEntry b)
             {
                 if (!window._mailSortAsc)
                 {
@@ -472,7 +472,7 @@ namespace RENSAREN.World
                 return string.Compare(a.sender, b.sender, StringComparison.OrdinalIgnoreCase);
             }
 
-            internal int cgd(RensarenLetterEntry a, RensarenLetterEntry b)
+            internal int CompareById(RensarenLetterEntry a, RensarenLetterEntry b)
             {
                 if (!window._mailSortAsc)
                 {
@@ -482,12 +482,12 @@ namespace RENSAREN.World
                 return a.id.CompareTo(b.id);
             }
 
-            internal bool cge(RensarenLetterEntry x)
+            internal bool IsSelectedLetter(RensarenLetterEntry x)
             {
                 return x.id == window._mailSelectedId;
             }
 
-            internal void cgf()
+            internal void WriteNewLetter()
             {
                 window._mailDraftTo = "";
                 window._mailDraftTitle = "";
@@ -496,12 +496,12 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cgg()
+            internal void ReadSelectedLetter()
             {
                 // A selected id of 0 or less means nothing is selected. Deleting the last letter
                 // sets it to -1. The Exists check also catches an id whose letter has since been
                 // removed.
-                if (window._mailSelectedId <= 0 || !ch.letters.Exists(cfr ?? (cfr = new Predicate<RensarenLetterEntry>(cgh))))
+                if (window._mailSelectedId <= 0 || !ch.letters.Exists(letterToReadPredicate ?? (letterToReadPredicate = new Predicate<RensarenLetterEntry>(IsLetterToRead))))
                 {
                     window._hud.ShowToast("Hãy chọn 1 thư cần đọc!", true);
                 }
@@ -512,14 +512,14 @@ namespace RENSAREN.World
                 }
             }
 
-            internal bool cgh(RensarenLetterEntry x)
+            internal bool IsLetterToRead(RensarenLetterEntry x)
             {
                 return x.id == window._mailSelectedId;
             }
 
-            internal void cgi()
+            internal void DeleteSelectedLetter()
             {
-                RensarenLetterEntry item = ch.letters.Find(cfs ?? (cfs = new Predicate<RensarenLetterEntry>(cgj)));
+                RensarenLetterEntry item = ch.letters.Find(letterToDeletePredicate ?? (letterToDeletePredicate = new Predicate<RensarenLetterEntry>(IsLetterToDelete)));
                 if (item == null)
                 {
                     window._hud.ShowToast("Hãy chọn thư cần xóa!", true);
@@ -536,12 +536,12 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal bool cgj(RensarenLetterEntry x)
+            internal bool IsLetterToDelete(RensarenLetterEntry x)
             {
                 return x.id == window._mailSelectedId;
             }
 
-            internal void cgk()
+            internal void OpenGuildMail()
             {
                 window._mailMultiIsUnion = false;
                 window._mailMultiSelected.Clear();
@@ -549,7 +549,7 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cgl()
+            internal void OpenUnionMail()
             {
                 window._mailMultiIsUnion = true;
                 window._mailMultiSelected.Clear();
