@@ -606,7 +606,7 @@ namespace RENSAREN.World
                 mailbox.window.RefreshMailbox();
             }
 
-            internal void cgo()
+            internal void Reply()
             {
                 // A reply to a sent-mail entry uses the stored sender text, which includes the
                 // "sent to" marker, as the recipient.
@@ -619,7 +619,7 @@ namespace RENSAREN.World
                 mailbox.window.RefreshMailbox();
             }
 
-            internal void cgp()
+            internal void DeleteAndReturnToInbox()
             {
                 mailbox.ch.letters.Remove(letter);
                 // Also goes back to list mode (0), because the letter being read no longer exists.
