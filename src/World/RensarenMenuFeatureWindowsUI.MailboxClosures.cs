@@ -632,24 +632,24 @@ namespace RENSAREN.World
             }
         }
 
-        private sealed class of
+        private sealed class RecipientListClosure
         {
             public List<(string, int, string)> targets;
 
-            public MailboxScope cgq;
+            public MailboxScope mailbox;
 
-            public of()
+            public RecipientListClosure()
             {
             }
 
-            internal void cgr()
+            internal void ToggleSelectAll()
             {
                 // Acts as a select-all or clear-all toggle. If the selection already has at least
                 // as many names as the target list, it is cleared. Otherwise every target name is
                 // added to it.
-                if (cgq.window._mailMultiSelected.Count >= targets.Count)
+                if (mailbox.window._mailMultiSelected.Count >= targets.Count)
                 {
-                    cgq.window._mailMultiSelected.Clear();
+                    mailbox.window._mailMultiSelected.Clear();
                 }
                 else
                 {
@@ -658,46 +658,46 @@ namespace RENSAREN.World
                     // collection.
                     foreach (var target in targets)
                     {
-                        cgq.window._mailMultiSelected.Add(target.Item1);
+                        mailbox.window._mailMultiSelected.Add(target.Item1);
                     }
                 }
 
-                cgq.window.RefreshMailbox();
+                mailbox.window.RefreshMailbox();
             }
         }
 
-        private sealed class og
+        private sealed class RecipientToggleClosure
         {
             public string cap;
 
-            public of cgs;
+            public RecipientListClosure recipientList;
 
-            public og()
+            public RecipientToggleClosure()
             {
             }
 
-            internal void cgt()
+            internal void ToggleRecipient()
             {
-                if (cgs.cgq.window._mailMultiSelected.Contains(cap))
+                if (recipientList.mailbox.window._mailMultiSelected.Contains(cap))
                 {
-                    cgs.cgq.window._mailMultiSelected.Remove(cap);
+                    recipientList.mailbox.window._mailMultiSelected.Remove(cap);
                 }
                 else
                 {
-                    cgs.cgq.window._mailMultiSelected.Add(cap);
+                    recipientList.mailbox.window._mailMultiSelected.Add(cap);
                 }
 
-                cgs.cgq.window.RefreshMailbox();
+                recipientList.mailbox.window.RefreshMailbox();
             }
         }
 
-        private sealed class oj
+        private sealed class LetterRowClosure
         {
             public int capId;
 
-            public MailboxScope cgv;
+            public MailboxScope mailbox;
 
-            public oj()
+            public LetterRowClosure()
             {
             }
 
@@ -705,19 +705,19 @@ namespace RENSAREN.World
             /// The first click on a row only selects that letter. A second click on the row that is
             /// already selected opens it in read mode (mode 1).
             /// </summary>
-            internal void cgw()
+            internal void SelectOrOpen()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
-                if (cgv.window._mailSelectedId == capId)
+                if (mailbox.window._mailSelectedId == capId)
                 {
-                    cgv.window._mailMode = 1;
+                    mailbox.window._mailMode = 1;
                 }
                 else
                 {
-                    cgv.window._mailSelectedId = capId;
+                    mailbox.window._mailSelectedId = capId;
                 }
 
-                cgv.window.RefreshMailbox();
+                mailbox.window.RefreshMailbox();
             }
         }
 
