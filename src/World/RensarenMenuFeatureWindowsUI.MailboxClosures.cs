@@ -11,24 +11,24 @@ namespace RENSAREN.World
 {
     public partial class RensarenMenuFeatureWindowsUI : MonoBehaviour
     {
-        private struct hl
+        private struct InnerFrameScope
         {
             public string prefix;
 
             public RectTransform box;
         }
 
-        private struct io
+        private struct GuideListScope
         {
             public Transform gList;
         }
 
-        private struct jx
+        private struct OptGroupTabScope
         {
             public Sprite optTabSp;
         }
 
-        private struct li
+        private struct MarketOfferSeedScope
         {
             public (string, string)[] euSellers;
 
@@ -36,42 +36,42 @@ namespace RENSAREN.World
 
             public System.Random rng;
 
-            public RensarenMenuFeatureWindowsUI bvx;
+            public RensarenMenuFeatureWindowsUI window;
 
             public int nextId;
 
             public RensarenWorldDatabase wdb;
         }
 
-        private struct nb
+        private struct DropdownPanelScope
         {
             public RectTransform ddPanel;
 
             public float rowH;
         }
 
-        private struct nh
+        private struct FortTableHeaderScope
         {
             public RectTransform tableBox;
 
             public Sprite hdrBarSp;
         }
 
-        private struct nk
+        private struct FortGuildHeaderScope
         {
             public RectTransform gBox;
 
             public Sprite hdrBarSp;
         }
 
-        private struct nv
+        private struct JobRightColumnScope
         {
             public RectTransform rightCol;
         }
 
         private sealed partial class JobTradeScope
         {
-            internal void cek(string hName, float x, float w, string lbl, ref nv a)
+            internal void MakeRightColumnHeader(string hName, float x, float w, string lbl, ref JobRightColumnScope a)
             {
                 RectTransform rect = owner._hud.MakeBox(a.rightCol, hName, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -5f), new Vector2(w, 23f), Color.white, 1f, false);
                 Image component = rect.GetComponent<Image>();
@@ -97,28 +97,28 @@ namespace RENSAREN.World
                 owner._owner?.OpenCurrentCitySpecialtyShop();
             }
 
-            internal void cem()
+            internal void RefreshPriceTable()
             {
                 owner._jobLastMsg = "<color=#88e8ff>Đã cập nhật bảng giá đặc sản liên thành mới nhất!</color>";
                 owner.RefreshJobTrade();
             }
 
-            internal void cen()
+            internal void OpenSpecialtyShopQuietly()
             {
                 owner.SetOpen("job", false);
                 owner._owner?.OpenCurrentCitySpecialtyShop();
             }
 
-            internal void ceo()
+            internal void OpenPetTransport()
             {
                 owner.SetOpen("pet_transport", true);
             }
 
             /// <summary>
-            /// Sells all cargo without the rune bonus; ceu below is the same call with the bonus.
+            /// Sells all cargo without the rune bonus; SellAllCargoAtThiefDen below is the same call with the bonus.
             /// Both refresh the other open windows, since gold and xp may change.
             /// </summary>
-            internal void cep()
+            internal void SellAllCargo()
             {
                 string msg;
                 if (jt.TrySellAllCargo(atThiefDen: false, out long gold, out long xp, out msg))
@@ -138,7 +138,7 @@ namespace RENSAREN.World
             /// A successful patrol start closes the job window. A failure leaves it open so the
             /// error message can be seen.
             /// </summary>
-            internal void ceq()
+            internal void StartHunterPatrol()
             {
                 string msg;
                 if (jt.TryStartHunterPatrol(out msg))
@@ -154,7 +154,7 @@ namespace RENSAREN.World
                 owner.RefreshJobTrade();
             }
 
-            internal void cer()
+            internal void HireAlliedHunterEscort()
             {
                 string msg;
                 if (jt.TryHireAlliedHunterEscort(out msg))
@@ -170,7 +170,7 @@ namespace RENSAREN.World
                 owner.RefreshJobTrade();
             }
 
-            internal void ces()
+            internal void ClaimHunterWeeklyReward()
             {
                 string msg;
                 if (jt.TryClaimHunterWeeklyReward(out msg))
@@ -187,7 +187,7 @@ namespace RENSAREN.World
                 owner.RefreshJobTrade();
             }
 
-            internal void cet()
+            internal void StartThiefAmbush()
             {
                 string msg;
                 if (jt.TryStartThiefAmbush(out msg))
@@ -203,7 +203,7 @@ namespace RENSAREN.World
                 owner.RefreshJobTrade();
             }
 
-            internal void ceu()
+            internal void SellAllCargoAtThiefDen()
             {
                 string msg;
                 if (jt.TrySellAllCargo(atThiefDen: true, out long gold, out long xp, out msg))
@@ -220,79 +220,79 @@ namespace RENSAREN.World
             }
         }
 
-        private sealed class nt
+        private sealed class JobTabClosure
         {
             public int capTi;
 
-            public JobTradeScope cev;
+            public JobTradeScope jobTrade;
 
-            public nt()
+            public JobTabClosure()
             {
             }
 
-            internal void cew()
+            internal void SelectTab()
             {
-                cev.owner._jobTab = capTi;
-                cev.owner.RefreshJobTrade();
+                jobTrade.owner._jobTab = capTi;
+                jobTrade.owner.RefreshJobTrade();
             }
         }
 
-        private sealed class nu
+        private sealed class JobJoinClosure
         {
             public bool isCur;
 
             public int capJob;
 
-            public JobTradeScope cex;
+            public JobTradeScope jobTrade;
 
-            public nu()
+            public JobJoinClosure()
             {
             }
 
-            internal void cey()
+            internal void JoinOrShowJob()
             {
                 if (isCur)
                 {
                     // When this is already the character's job, clicking just switches to that
                     // job's tab: job 1 maps to tab 1 and every other job maps to tab 2. Only a job
                     // that isn't the current one goes through TryJoinJob.
-                    cex.owner._jobTab = ((capJob == 1) ? 1 : 2);
-                    cex.owner.RefreshJobTrade();
+                    jobTrade.owner._jobTab = ((capJob == 1) ? 1 : 2);
+                    jobTrade.owner.RefreshJobTrade();
                 }
                 else
                 {
                     // When the alias input is absent, the character name is used as the job alias.
-                    string alias = ((cex.owner._jobAliasInput != null) ? cex.owner._jobAliasInput.text : cex.ch.characterName);
-                    if (cex.jt.TryJoinJob(capJob, alias, out var msg))
+                    string alias = ((jobTrade.owner._jobAliasInput != null) ? jobTrade.owner._jobAliasInput.text : jobTrade.ch.characterName);
+                    if (jobTrade.jt.TryJoinJob(capJob, alias, out var msg))
                     {
-                        cex.owner._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
+                        jobTrade.owner._jobLastMsg = "<color=#7cff98>" + msg + "</color>";
                     }
                     else
                     {
-                        cex.owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
+                        jobTrade.owner._jobLastMsg = "<color=#ff8278>" + msg + "</color>";
                     }
 
-                    cex.owner.RefreshJobTrade();
-                    cex.owner._owner.RefreshOpenWindows();
+                    jobTrade.owner.RefreshJobTrade();
+                    jobTrade.owner._owner.RefreshOpenWindows();
                 }
             }
         }
 
-        private sealed class nw
+        private sealed class TradeCityClosure
         {
             public int capCid;
 
-            public JobTradeScope cez;
+            public JobTradeScope jobTrade;
 
-            public nw()
+            public TradeCityClosure()
             {
             }
 
-            internal void cfa()
+            internal void SelectCity()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
-                cez.owner._jobTradeSelectedCityId = capCid;
-                cez.owner.RefreshJobTrade();
+                jobTrade.owner._jobTradeSelectedCityId = capCid;
+                jobTrade.owner.RefreshJobTrade();
             }
         }
 
@@ -306,26 +306,26 @@ namespace RENSAREN.World
 
             public Sprite colSp;
 
-            public Predicate<RensarenLetterEntry> cfr;
+            public Predicate<RensarenLetterEntry> letterToReadPredicate;
 
-            public Predicate<RensarenLetterEntry> cfs;
+            public Predicate<RensarenLetterEntry> letterToDeletePredicate;
 
             public MailboxScope()
             {
             }
 
-            internal bool cft(RensarenLetterEntry x)
+            internal bool IsOpenLetter(RensarenLetterEntry x)
             {
                 return x != null && x.id == window._mailSelectedId;
             }
 
-            internal void cfu()
+            internal void CloseReadPage()
             {
                 window._mailMode = 0;
                 window.RefreshMailbox();
             }
 
-            internal void cfv()
+            internal void SendLetter()
             {
                 // When an input field is present its text is used, otherwise the saved draft. A
                 // null value becomes an empty string after trimming, so the empty checks below
@@ -387,13 +387,13 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cfw()
+            internal void CancelWrite()
             {
                 window._mailMode = 0;
                 window.RefreshMailbox();
             }
 
-            internal void cfx()
+            internal void ComposeGroupMail()
             {
                 if (window._mailMultiSelected.Count == 0)
                 {
@@ -411,7 +411,7 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cfy()
+            internal void BackToInbox()
             {
                 window._mailMode = 0;
                 window.RefreshMailbox();
@@ -442,7 +442,7 @@ namespace RENSAREN.World
                 });
             }
 
-            internal void cga()
+            internal void SortBySender()
             {
                 // Toggles between ascending and descending only when the sender sort is already
                 // active. Switching over from the id sort always starts ascending, because (!false
@@ -452,7 +452,7 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cgb()
+            internal void SortById()
             {
                 // Toggles only when the id sort is already active. Coming from the sender sort it
                 // always starts descending, because (!true && …) is false, so the newest ids come
@@ -462,7 +462,7 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal int cgc(RensarenLetterEntry a, RensarenLetterEntry b)
+            internal int CompareBySender(RensarenLetterEntry a, RensarenLetterEntry b)
             {
                 if (!window._mailSortAsc)
                 {
@@ -472,7 +472,7 @@ namespace RENSAREN.World
                 return string.Compare(a.sender, b.sender, StringComparison.OrdinalIgnoreCase);
             }
 
-            internal int cgd(RensarenLetterEntry a, RensarenLetterEntry b)
+            internal int CompareById(RensarenLetterEntry a, RensarenLetterEntry b)
             {
                 if (!window._mailSortAsc)
                 {
@@ -482,12 +482,12 @@ namespace RENSAREN.World
                 return a.id.CompareTo(b.id);
             }
 
-            internal bool cge(RensarenLetterEntry x)
+            internal bool IsSelectedLetter(RensarenLetterEntry x)
             {
                 return x.id == window._mailSelectedId;
             }
 
-            internal void cgf()
+            internal void WriteNewLetter()
             {
                 window._mailDraftTo = "";
                 window._mailDraftTitle = "";
@@ -496,12 +496,12 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cgg()
+            internal void ReadSelectedLetter()
             {
                 // A selected id of 0 or less means nothing is selected. Deleting the last letter
                 // sets it to -1. The Exists check also catches an id whose letter has since been
                 // removed.
-                if (window._mailSelectedId <= 0 || !ch.letters.Exists(cfr ?? (cfr = new Predicate<RensarenLetterEntry>(cgh))))
+                if (window._mailSelectedId <= 0 || !ch.letters.Exists(letterToReadPredicate ?? (letterToReadPredicate = new Predicate<RensarenLetterEntry>(IsLetterToRead))))
                 {
                     window._hud.ShowToast("Hãy chọn 1 thư cần đọc!", true);
                 }
@@ -512,14 +512,14 @@ namespace RENSAREN.World
                 }
             }
 
-            internal bool cgh(RensarenLetterEntry x)
+            internal bool IsLetterToRead(RensarenLetterEntry x)
             {
                 return x.id == window._mailSelectedId;
             }
 
-            internal void cgi()
+            internal void DeleteSelectedLetter()
             {
-                RensarenLetterEntry item = ch.letters.Find(cfs ?? (cfs = new Predicate<RensarenLetterEntry>(cgj)));
+                RensarenLetterEntry item = ch.letters.Find(letterToDeletePredicate ?? (letterToDeletePredicate = new Predicate<RensarenLetterEntry>(IsLetterToDelete)));
                 if (item == null)
                 {
                     window._hud.ShowToast("Hãy chọn thư cần xóa!", true);
@@ -536,12 +536,12 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal bool cgj(RensarenLetterEntry x)
+            internal bool IsLetterToDelete(RensarenLetterEntry x)
             {
                 return x.id == window._mailSelectedId;
             }
 
-            internal void cgk()
+            internal void OpenGuildMail()
             {
                 window._mailMultiIsUnion = false;
                 window._mailMultiSelected.Clear();
@@ -549,7 +549,7 @@ namespace RENSAREN.World
                 window.RefreshMailbox();
             }
 
-            internal void cgl()
+            internal void OpenUnionMail()
             {
                 window._mailMultiIsUnion = true;
                 window._mailMultiSelected.Clear();
@@ -606,7 +606,7 @@ namespace RENSAREN.World
                 mailbox.window.RefreshMailbox();
             }
 
-            internal void cgo()
+            internal void Reply()
             {
                 // A reply to a sent-mail entry uses the stored sender text, which includes the
                 // "sent to" marker, as the recipient.
@@ -619,7 +619,7 @@ namespace RENSAREN.World
                 mailbox.window.RefreshMailbox();
             }
 
-            internal void cgp()
+            internal void DeleteAndReturnToInbox()
             {
                 mailbox.ch.letters.Remove(letter);
                 // Also goes back to list mode (0), because the letter being read no longer exists.
@@ -632,24 +632,24 @@ namespace RENSAREN.World
             }
         }
 
-        private sealed class of
+        private sealed class RecipientListClosure
         {
             public List<(string, int, string)> targets;
 
-            public MailboxScope cgq;
+            public MailboxScope mailbox;
 
-            public of()
+            public RecipientListClosure()
             {
             }
 
-            internal void cgr()
+            internal void ToggleSelectAll()
             {
                 // Acts as a select-all or clear-all toggle. If the selection already has at least
                 // as many names as the target list, it is cleared. Otherwise every target name is
                 // added to it.
-                if (cgq.window._mailMultiSelected.Count >= targets.Count)
+                if (mailbox.window._mailMultiSelected.Count >= targets.Count)
                 {
-                    cgq.window._mailMultiSelected.Clear();
+                    mailbox.window._mailMultiSelected.Clear();
                 }
                 else
                 {
@@ -658,46 +658,46 @@ namespace RENSAREN.World
                     // collection.
                     foreach (var target in targets)
                     {
-                        cgq.window._mailMultiSelected.Add(target.Item1);
+                        mailbox.window._mailMultiSelected.Add(target.Item1);
                     }
                 }
 
-                cgq.window.RefreshMailbox();
+                mailbox.window.RefreshMailbox();
             }
         }
 
-        private sealed class og
+        private sealed class RecipientToggleClosure
         {
             public string cap;
 
-            public of cgs;
+            public RecipientListClosure recipientList;
 
-            public og()
+            public RecipientToggleClosure()
             {
             }
 
-            internal void cgt()
+            internal void ToggleRecipient()
             {
-                if (cgs.cgq.window._mailMultiSelected.Contains(cap))
+                if (recipientList.mailbox.window._mailMultiSelected.Contains(cap))
                 {
-                    cgs.cgq.window._mailMultiSelected.Remove(cap);
+                    recipientList.mailbox.window._mailMultiSelected.Remove(cap);
                 }
                 else
                 {
-                    cgs.cgq.window._mailMultiSelected.Add(cap);
+                    recipientList.mailbox.window._mailMultiSelected.Add(cap);
                 }
 
-                cgs.cgq.window.RefreshMailbox();
+                recipientList.mailbox.window.RefreshMailbox();
             }
         }
 
-        private sealed class oj
+        private sealed class LetterRowClosure
         {
             public int capId;
 
-            public MailboxScope cgv;
+            public MailboxScope mailbox;
 
-            public oj()
+            public LetterRowClosure()
             {
             }
 
@@ -705,19 +705,19 @@ namespace RENSAREN.World
             /// The first click on a row only selects that letter. A second click on the row that is
             /// already selected opens it in read mode (mode 1).
             /// </summary>
-            internal void cgw()
+            internal void SelectOrOpen()
             {
                 RensarenAudioManager.Instance?.PlayUiClick();
-                if (cgv.window._mailSelectedId == capId)
+                if (mailbox.window._mailSelectedId == capId)
                 {
-                    cgv.window._mailMode = 1;
+                    mailbox.window._mailMode = 1;
                 }
                 else
                 {
-                    cgv.window._mailSelectedId = capId;
+                    mailbox.window._mailSelectedId = capId;
                 }
 
-                cgv.window.RefreshMailbox();
+                mailbox.window.RefreshMailbox();
             }
         }
 

@@ -21,7 +21,7 @@ internal RectTransform inner;
 internal System.Action toggleBuffOnly;
 internal System.Action toggleBasicAttack;
 }
-private sealed class lx
+private sealed class RecoverScope
 {
 internal RecoverRootScope root;
 }
@@ -48,7 +48,7 @@ private sealed class ShopJumpClosure
 {
 internal int jumpShopCat;
 
-internal lx recover;
+internal RecoverScope recover;
 
 internal void JumpToShop()
 {
@@ -284,7 +284,7 @@ internal RensarenGameItemDef wpnDef;
 
 internal bool wpnOwned;
 
-internal lx recover;
+internal RecoverScope recover;
 
 internal bool IsWeaponEntry(RensarenInvItemEntry x)
 {
@@ -466,7 +466,7 @@ private sealed class HuntRadiusClosure
 {
 internal int rv;
 
-internal lx recover;
+internal RecoverScope recover;
 
 internal void SetHuntRadius()
 {
@@ -495,7 +495,7 @@ internal int minP;
 
 internal int maxP;
 
-internal lx recover;
+internal RecoverScope recover;
 
 internal void OpenPotionPicker()
 {
@@ -530,7 +530,7 @@ private sealed class PickerTargetClosure
 {
 internal List<int> targetSlots;
 
-internal lx recover;
+internal RecoverScope recover;
 }
 private sealed class SkillPickClosure
 {
@@ -695,7 +695,7 @@ owner._fortTab = 2;
 owner.RefreshFortress();
 }
 
-internal void MakeTableHeader(string n, float x, float w, string lbl, ref nh a)
+internal void MakeTableHeader(string n, float x, float w, string lbl, ref FortTableHeaderScope a)
 {
 RectTransform hdr = owner._hud.MakeBox(a.tableBox, n, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -4f), new Vector2(w, 22f), Color.white, 1f, false);
 Image component = hdr.GetComponent<Image>();
@@ -729,7 +729,7 @@ RensarenMenuFeatureWindowsUI.AddInnerFrame(valueBox, "interface/ifcommon/com_bla
 owner._hud.MakeText(valueBox, "V", new Vector2(10f, -3f), new Vector2(356f, 18f), 10, TextAnchor.MiddleLeft, Color.white, true).text = val;
 }
 
-internal void MakeGroupHeader(string n, float x, float w, string lbl, ref nk a)
+internal void MakeGroupHeader(string n, float x, float w, string lbl, ref FortGuildHeaderScope a)
 {
 RectTransform hdr = owner._hud.MakeBox(a.gBox, n, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -4f), new Vector2(w, 22f), Color.white, 1f, false);
 Image component = hdr.GetComponent<Image>();
