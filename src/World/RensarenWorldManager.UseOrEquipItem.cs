@@ -1104,7 +1104,7 @@ namespace RENSAREN.World
             if (itemDef.slot == "weapon")
             {
                 int oldId = charData.weaponId;
-                if (charData.inventory.Count - 1 + (oldId > 0 ? 1 : 0) + (!IsOneHandWeaponType(itemDef.typeId4) && charData.shieldId > 0 ? 1 : 0) > GetEffectiveMaxInventorySlots(charData))
+                if (!WeaponSwapFitsBag(charData, itemDef))
                 {
                     Hud?.ShowToast("Hành trang đã đầy, không thể tháo trang bị!", true);
                     return;

@@ -10,6 +10,16 @@ namespace RENSAREN.World
 {
     public partial class RensarenWorldManager
     {
+        /// <summary>
+        /// True when the bag, once the new weapon's entry leaves it, has room for the old weapon
+        /// and, for a two-handed weapon, the shield that comes off with it.
+        /// </summary>
+        private static bool WeaponSwapFitsBag(RensarenSavedCharacter ch, RensarenGameItemDef d)
+        {
+            int returningCount = (ch.weaponId > 0 ? 1 : 0) + (!IsOneHandWeaponType(d.typeId4) && ch.shieldId > 0 ? 1 : 0);
+            return ch.inventory.Count - 1 + returningCount <= GetEffectiveMaxInventorySlots(ch);
+        }
+
         public bool TryAutoSwapWeapon(int targetWeaponItemId, bool silent = true)
         {
             RensarenSavedCharacter ch = Stats?.CharData;
@@ -41,8 +51,7 @@ namespace RENSAREN.World
                 return false;
             }
 
-            int returningCount = (ch.weaponId > 0 ? 1 : 0) + (!IsOneHandWeaponType(d.typeId4) && ch.shieldId > 0 ? 1 : 0);
-            if (ch.inventory.Count - 1 + returningCount > GetEffectiveMaxInventorySlots(ch))
+            if (!WeaponSwapFitsBag(ch, d))
             {
                 if (!silent) Hud?.ShowToast("Hành trang đã đầy, không thể tháo trang bị!", true);
                 return false;
