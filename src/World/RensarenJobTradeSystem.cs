@@ -500,8 +500,11 @@ namespace RENSAREN.World
             {
                 if (SilkRoadCityOrder[i] == cityId) return i;
             }
-            // Unknown cities map to index 0, the same index as the first route city, so selling
-            // between two unknown cities counts as distance 0.
+            // Taklamakan (30) and Núi Roc (35) lie past Hòa Điền on the way to Samarkand and take
+            // Hòa Điền's place; Alexandria (40) lies one leg past Constantinople.
+            if (cityId == 30 || cityId == 35) return GetCityRouteIndex(5);
+            if (cityId == 40) return GetCityRouteIndex(20) + 1;
+            // Unknown cities map to index 0, the same index as the first route city.
             return 0;
         }
 
@@ -567,6 +570,8 @@ namespace RENSAREN.World
             // Distance is the gap in route index. Trường An → Samarkand is |0 − 3| = 3, giving
             // ×3.8.
             int dist = Mathf.Abs(GetCityRouteIndex(originCityId) - GetCityRouteIndex(destCityId));
+            // Two different cities that share a route place are still one leg apart.
+            if (dist == 0 && originCityId != destCityId) dist = 1;
             if (dist == 0)
             {
                 return 0.9f; // Giao tại chỗ lỗ 10%

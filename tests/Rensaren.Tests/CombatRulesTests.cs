@@ -62,6 +62,12 @@ namespace Rensaren.Tests
             Assert.Equal(1.75f, GetRouteProfitMultiplier(1, 2, 1, 1, false), 3);
             Assert.Equal(5.25f * 1.35f * 1.18f, GetRouteProfitMultiplier(20, 1, 3, 4, false), 3);
             Assert.Equal(2.4f * 1.12f, GetRouteProfitMultiplier(1, 20, 5, 3, true), 3);
+            // Taklamakan (30) and Núi Roc (35) sit past Hòa Điền on the way to Samarkand, Alexandria (40)
+            // one leg past Constantinople: a sale to another city is never the home-town loss.
+            Assert.Equal(new[] { 1.75f, 2.65f, 1.75f, 1.75f, 1.75f, 5.25f }, new[] {
+                GetRouteProfitMultiplier(30, 5, 1, 1, false), GetRouteProfitMultiplier(30, 1, 1, 1, false),
+                GetRouteProfitMultiplier(35, 25, 1, 1, false), GetRouteProfitMultiplier(30, 35, 1, 1, false),
+                GetRouteProfitMultiplier(40, 20, 1, 1, false), GetRouteProfitMultiplier(40, 1, 1, 1, false) });
         }
     }
 }
