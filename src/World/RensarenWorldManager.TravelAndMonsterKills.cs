@@ -395,7 +395,7 @@ namespace RENSAREN.World
             if (UnityEngine.Random.value < potionChance)
             {
                 int potionRolls = mob.IsUniqueBoss ? 3 : (rarity >= 2 ? 2 : 1);
-                int potTier = def.level >= 60 ? 5 : (def.level >= 42 ? 4 : (def.level >= MaxPetInventorySlots ? 3 : (def.level >= 14 ? 2 : 1)));
+                int potTier = def.level >= 60 ? 5 : (def.level >= 42 ? 4 : (def.level >= 28 ? 3 : (def.level >= 14 ? 2 : 1)));
                 for (int p = 0; p < potionRolls; p++)
                 {
                     float random = UnityEngine.Random.value;
