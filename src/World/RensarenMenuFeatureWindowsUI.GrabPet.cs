@@ -156,7 +156,7 @@ namespace RENSAREN.World
                 }, isActive);
 
                 // Buttons: Extend or Settings, Mall
-                if (ext > 0) MakePk2Btn(cosPanel, "BtnExtClock", new Vector2(26, -292), new Vector2(138, 26), $"Gia hạn +28 ngày (x{ext})", () => { int left = 28 - ch.grabPetRentalDays; if (left > 0) { int use = Math.Min(left, CountItemByCode(ch, "ITEM_COS_P_EXTENSION")); ch.grabPetRentalDays += use * 28; RensarenWorldManager.ConsumeInventoryByCode(ch, "ITEM_COS_P_EXTENSION", use); comp?.UnsummonCompanionPet(); } RefreshGrabPetWindow(); }, null, 9, "interface/ifcommon/com_button.png");
+                if (ext > 0) MakePk2Btn(cosPanel, "BtnExtClock", new Vector2(26, -292), new Vector2(138, 26), $"Gia hạn +28 ngày (x{ext})", () => { int use = Math.Min(1, CountItemByCode(ch, "ITEM_COS_P_EXTENSION")); if (use > 0) { ch.grabPetRentalDays += use * 28; if (ch.grabPetExpireUtcTicks > 0) ch.grabPetExpireUtcTicks = new DateTime(Math.Max(ch.grabPetExpireUtcTicks, DateTime.UtcNow.Ticks), DateTimeKind.Utc).AddDays(28).Ticks; RensarenWorldManager.ConsumeInventoryByCode(ch, "ITEM_COS_P_EXTENSION", use); comp?.UnsummonCompanionPet(); } RefreshGrabPetWindow(); }, null, 9, "interface/ifcommon/com_button.png");
                 else MakePk2Btn(cosPanel, "BtnQuickGrabSet", new Vector2(26, -292), new Vector2(138, 26), "Cài đặt tự nhặt", () => { _petGrabTab = 2; RefreshGrabPetWindow(); ApplyWindowsMenuSkins(); }, null, 10, "interface/ifcommon/com_button.png");
                 // Opens the same mall toggle as the empty-state button.
                 MakePk2Btn(cosPanel, "BtnGrabMall", new Vector2(170, -292), new Vector2(138, 26), "Cửa hàng Thú (F10)", () => { _hud.ToggleItemMallWindow(this); }, null, 10, "interface/ifcommon/com_button.png");
