@@ -386,10 +386,9 @@ namespace RENSAREN.World
 
                 _owner.CreateSharedScrollList(right, new Vector2(5f, -30f), new Vector2(364f, 236f), out Transform quotationContent, true);
                 List<RensarenGameItemDef> specials = RensarenJobTradeSystem.GetCitySpecialtyGoods(viewCityId);
-                // The destination list is every city on the route except the viewed city. This
-                // assumes the viewed city appears in the route order exactly once; otherwise the
-                // index would run past the end of the array.
-                int[] targets = new int[RensarenJobTradeSystem.SilkRoadCityOrder.Length - 1];
+                // The destination list is every city on the route except the viewed city; a city
+                // off the route order (Taklamakan, Núi Roc, Alexandria) has every route city.
+                int[] targets = new int[RensarenJobTradeSystem.SilkRoadCityOrder.Length - (Array.IndexOf(RensarenJobTradeSystem.SilkRoadCityOrder, viewCityId) >= 0 ? 1 : 0)];
                 int targetIdx = 0;
                 for (int x = 0; x < RensarenJobTradeSystem.SilkRoadCityOrder.Length; x++)
                     if (RensarenJobTradeSystem.SilkRoadCityOrder[x] != viewCityId) targets[targetIdx++] = RensarenJobTradeSystem.SilkRoadCityOrder[x];
