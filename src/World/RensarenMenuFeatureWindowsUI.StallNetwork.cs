@@ -542,15 +542,17 @@ namespace RENSAREN.World
                 }
                 else
                 {
-                    // A stackable item fits if there is an empty slot or a stack of the same item
-                    // below 99. This does not check that the whole count fits.
+                    // A stackable item fits if the empty slots (99 each) and the stacks of the same
+                    // item below 99 together have room for the whole count, as the insert fills them.
+                    int room = 0;
                     for (int i = 13; i < 45; i++)
                     {
-                        if (i - 13 >= ch.inventory.Count) { hasSlot = true; break; }
+                        if (i - 13 >= ch.inventory.Count) { room += 99; continue; }
                         var e = ch.inventory[i - 13];
                         var ed = wdb.GetItem(e.itemId);
-                        if (ed != null && ed.id == lockedDef.id && e.count < 99) { hasSlot = true; break; }
+                        if (ed != null && ed.id == lockedDef.id && e.count < 99) room += 99 - e.count;
                     }
+                    hasSlot = room >= selectedOffer.count;
                 }
 
                 if (!hasSlot) { _hud.ShowPopup("Your inventory is full!"); return; }
@@ -611,8 +613,7 @@ namespace RENSAREN.World
                             }
                         }
                     }
-                    // A partial fit still counts as added: the full price is kept and the leftover
-                    // count is lost.
+                    // The room check above made sure the whole count fits, so nothing is left over.
                     added = remaining < selectedOffer.count;
                 }
 

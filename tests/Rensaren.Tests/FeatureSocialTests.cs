@@ -51,5 +51,20 @@ namespace Rensaren.Tests
                     "click FTab2", "click BtnCollectTax", "screen"));
             }
         }
+
+        [Fact]
+        public void W15_StallNetworkBuyKeepsWholeCount()
+        {
+            // The bag is full: Quyển Hồi Thành x95, Bình Sinh Lực (Nhỏ) x10 and 30 swords.
+            string bag = "{\"itemId\":203,\"count\":95},{\"itemId\":201,\"count\":10}" + string.Concat(System.Linq.Enumerable.Repeat(",{\"itemId\":101}", 30));
+            using (var game = GameSession.EnterWorld(",\"level\":30,\"gold\":400000,\"inventory\":[" + bag + "]"))
+            {
+                // Ten more scrolls do not fit beside the stack of 95, so the buy is refused before paying.
+                string buy = game.Run("key F", "click SNSlot_3", "click BtnBuy", "screen");
+                Assert.Contains("Your inventory is full!", buy);
+                Assert.DoesNotContain("Successfully purchased", buy);
+                Assert.Contains("text \"400,000\"", buy);
+            }
+        }
     }
 }
