@@ -629,8 +629,10 @@ namespace RENSAREN.World
                     // again while sold offers remain in the list.
                     selectedOffer.sold = true;
 
-                    // Also removes a stall listing with the same item and price, if one exists.
-                    int idx = _stallListings.FindIndex(l => l.itemId == selectedOffer.itemId && l.price == selectedOffer.goldPrice);
+                    // Only an own-stall offer stands for a stall listing; a market offer is removed
+                    // by being marked sold above, so the player's own listing of the same item and
+                    // price is left alone.
+                    int idx = _stallListings.FindIndex(l => selectedOffer.isPlayerStall && l.itemId == selectedOffer.itemId && l.price == selectedOffer.goldPrice);
                     if (idx >= 0) _stallListings.RemoveAt(idx);
 
                     _hud.ShowPopup($"Successfully purchased {lockedDef.name}.");

@@ -53,7 +53,7 @@ namespace Rensaren.Tests
         }
 
         [Fact]
-        public void W15_StallNetworkBuyKeepsWholeCount()
+        public void W15_StallNetworkBuyKeepsWholeCountAndOwnListing()
         {
             // The bag is full: Quyển Hồi Thành x95, Bình Sinh Lực (Nhỏ) x10 and 30 swords.
             string bag = "{\"itemId\":203,\"count\":95},{\"itemId\":201,\"count\":10}" + string.Concat(System.Linq.Enumerable.Repeat(",{\"itemId\":101}", 30));
@@ -64,6 +64,13 @@ namespace Rensaren.Tests
                 Assert.Contains("Your inventory is full!", buy);
                 Assert.DoesNotContain("Successfully purchased", buy);
                 Assert.Contains("text \"400,000\"", buy);
+
+                // Buying a market lot of the same item and price as the player's own open listing keeps that listing.
+                string own = game.Run("key Escape", "click Input", "type /stall", "click BtnSend", "click BagSlot_1", "click BagSlot_1", "click BtnItemToStall",
+                    "click PriceInp", "key Backspace", "key Backspace", "key Backspace", "key Backspace", "type 3680", "click BtnRegStall", "click BtnTradingState",
+                    "key F", "click SNSlot_2", "click BtnBuy", "screen");
+                Assert.Contains("Successfully purchased Bình Sinh Lực (Nhỏ).", own);
+                Assert.Contains("Bình Sinh Lực (Nhỏ) [Của bạn] 1 3,680", own);
             }
         }
     }
