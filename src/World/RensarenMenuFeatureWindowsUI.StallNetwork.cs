@@ -538,7 +538,10 @@ namespace RENSAREN.World
                 {
                     // Only slots 13 to 44 count as bag space. Lower indexes are not searched.
                     // Bag slot 13 + k is the saved inventory's entry k, so slots from 13 + Count on are free.
-                    for (int i = 13; i < 45; i++) if (i - 13 >= ch.inventory.Count) { hasSlot = true; break; }
+                    // Each unit of the offer's count takes a free slot of its own.
+                    int free = 0;
+                    for (int i = 13; i < 45; i++) if (i - 13 >= ch.inventory.Count) free++;
+                    hasSlot = free >= selectedOffer.count;
                 }
                 else
                 {
@@ -566,9 +569,10 @@ namespace RENSAREN.World
                 var itemDef = wdb.GetItem(504);
                 if (!lockedDef.expendable || (itemDef != null && itemDef.@params.Length > 5 && int.Parse(itemDef.@params[5]) == 1))
                 {
-                    // Non-stacking items always get one slot with quantity 1, whatever the offer
+                    // Non-stacking items get one slot with quantity 1 for each unit of the offer
                     // count. The offer's +level is kept only on this path.
-                    for (int i = 13; i < 45; i++)
+                    int units = selectedOffer.count;
+                    for (int i = 13; i < 45 && units > 0; i++)
                     {
                         if (i - 13 >= ch.inventory.Count)
                         {
@@ -578,7 +582,7 @@ namespace RENSAREN.World
                                 optLevel = (byte)selectedOffer.optLevel,
                                 count = 1
                             });
-                            added = true; break;
+                            added = true; units--;
                         }
                     }
                 }

@@ -73,5 +73,18 @@ namespace Rensaren.Tests
                 Assert.Contains("Bình Sinh Lực (Nhỏ) [Của bạn] 1 3,680", own);
             }
         }
+
+        [Fact]
+        public void W15_StallNetworkBuyDeliversEveryUnitOfANonStackingLot()
+        {
+            // 27 swords leave five free slots: the lot of five elixirs fills them, and nothing more fits.
+            using (var game = GameSession.EnterWorld(",\"level\":30,\"gold\":1000000,\"inventory\":[" + string.Join(",", System.Linq.Enumerable.Repeat("{\"itemId\":101}", 27)) + "]"))
+            {
+                Assert.Contains("Successfully purchased Luyện Kim Dược Vũ Khí (B).", game.Run("key F", "click SNSlot_0", "click BtnBuy", "screen"));
+                string more = game.Run("click SNSlot_10", "click BtnBuy", "screen");
+                Assert.Contains("Your inventory is full!", more);
+                Assert.DoesNotContain("Successfully purchased Bùa Tân Thủ 1.", more);
+            }
+        }
     }
 }
