@@ -498,15 +498,24 @@ namespace RENSAREN.World
                 if (selectedOffer.isPlayerStall)
                 {
                     // Buying from your own stall removes the first listing with the same item and
-                    // price, because own-stall offers carry no link to a specific listing. Two
-                    // identical listings cannot be told apart.
-                    int stallAssetIdx = _stallListings.FindIndex(l => l.itemId == selectedOffer.itemId && l.price == selectedOffer.goldPrice);
+                    // price whose bag entry still holds that item, because own-stall offers carry no
+                    // link to a specific listing. Two identical listings cannot be told apart.
+                    int stallAssetIdx = _stallListings.FindIndex(l => l.itemId == selectedOffer.itemId && l.price == selectedOffer.goldPrice && l.invIdx >= 0 && l.invIdx < ch.inventory.Count && ch.inventory[l.invIdx].itemId == l.itemId);
                     if (stallAssetIdx >= 0)
                     {
                         // The player is credited 98% of the price, truncated, and at least 1 gold.
                         // For example, 1000 becomes 980, and 1 stays 1.
                         int earnedGold = Mathf.Max(1, (int)(selectedOffer.goldPrice * 0.98f));
                         ch.gold += earnedGold;
+                        // The listed count leaves the bag. An emptied entry is removed, and the
+                        // listings behind it move down with the bag so they still point at their items.
+                        var soldListing = _stallListings[stallAssetIdx];
+                        ch.inventory[soldListing.invIdx].count -= soldListing.count;
+                        if (ch.inventory[soldListing.invIdx].count <= 0)
+                        {
+                            ch.inventory.RemoveAt(soldListing.invIdx);
+                            foreach (var l in _stallListings) if (l.invIdx > soldListing.invIdx) l.invIdx--;
+                        }
                         _stallListings.RemoveAt(stallAssetIdx);
                         _hud.ShowPopup($"Sold {_stallNetSelectedOfferId} at stall for {earnedGold} Gold after fee!");
                         _owner.RefreshWindowGroup("Trade");

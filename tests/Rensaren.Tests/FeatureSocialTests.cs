@@ -71,6 +71,14 @@ namespace Rensaren.Tests
                     "key F", "click SNSlot_2", "click BtnBuy", "screen");
                 Assert.Contains("Successfully purchased Bình Sinh Lực (Nhỏ).", own);
                 Assert.Contains("Bình Sinh Lực (Nhỏ) [Của bạn] 1 3,680", own);
+
+                // Selling the own listing of all 95 scrolls takes them out of the bag, and the flask listing behind
+                // them still holds its flasks; selling it takes its ten of the 60 flasks.
+                string sold = game.Run("key Escape", "click BtnTradingState", "click BagSlot_0", "click BagSlot_0", "click BtnItemToStall", "click BtnRegStall",
+                    "click BtnTradingState", "key F", "click SNSlot_1", "click BtnBuy", "screen");
+                Assert.Contains("BagSlot_0 \"60\"", sold);
+                Assert.Contains("Bình Sinh Lực (Nhỏ) [Của bạn] 1 3,680", sold);
+                Assert.Contains("BagSlot_0 \"50\"", game.Run("click SNSlot_0", "click BtnBuy", "screen"));
             }
         }
 
