@@ -498,15 +498,24 @@ namespace RENSAREN.World
                 if (selectedOffer.isPlayerStall)
                 {
                     // Buying from your own stall removes the first listing with the same item and
-                    // price, because own-stall offers carry no link to a specific listing. Two
-                    // identical listings cannot be told apart.
-                    int stallAssetIdx = _stallListings.FindIndex(l => l.itemId == selectedOffer.itemId && l.price == selectedOffer.goldPrice);
+                    // price whose bag entry still holds that item, because own-stall offers carry no
+                    // link to a specific listing. Two identical listings cannot be told apart.
+                    int stallAssetIdx = _stallListings.FindIndex(l => l.itemId == selectedOffer.itemId && l.price == selectedOffer.goldPrice && l.invIdx >= 0 && l.invIdx < ch.inventory.Count && ch.inventory[l.invIdx].itemId == l.itemId);
                     if (stallAssetIdx >= 0)
                     {
                         // The player is credited 98% of the price, truncated, and at least 1 gold.
                         // For example, 1000 becomes 980, and 1 stays 1.
                         int earnedGold = Mathf.Max(1, (int)(selectedOffer.goldPrice * 0.98f));
                         ch.gold += earnedGold;
+                        // The listed count leaves the bag. An emptied entry is removed, and the
+                        // listings behind it move down with the bag so they still point at their items.
+                        var soldListing = _stallListings[stallAssetIdx];
+                        ch.inventory[soldListing.invIdx].count -= soldListing.count;
+                        if (ch.inventory[soldListing.invIdx].count <= 0)
+                        {
+                            ch.inventory.RemoveAt(soldListing.invIdx);
+                            foreach (var l in _stallListings) if (l.invIdx > soldListing.invIdx) l.invIdx--;
+                        }
                         _stallListings.RemoveAt(stallAssetIdx);
                         _hud.ShowPopup($"Sold {_stallNetSelectedOfferId} at stall for {earnedGold} Gold after fee!");
                         _owner.RefreshWindowGroup("Trade");
@@ -538,19 +547,24 @@ namespace RENSAREN.World
                 {
                     // Only slots 13 to 44 count as bag space. Lower indexes are not searched.
                     // Bag slot 13 + k is the saved inventory's entry k, so slots from 13 + Count on are free.
-                    for (int i = 13; i < 45; i++) if (i - 13 >= ch.inventory.Count) { hasSlot = true; break; }
+                    // Each unit of the offer's count takes a free slot of its own.
+                    int free = 0;
+                    for (int i = 13; i < 45; i++) if (i - 13 >= ch.inventory.Count) free++;
+                    hasSlot = free >= selectedOffer.count;
                 }
                 else
                 {
-                    // A stackable item fits if there is an empty slot or a stack of the same item
-                    // below 99. This does not check that the whole count fits.
+                    // A stackable item fits if the empty slots (99 each) and the stacks of the same
+                    // item below 99 together have room for the whole count, as the insert fills them.
+                    int room = 0;
                     for (int i = 13; i < 45; i++)
                     {
-                        if (i - 13 >= ch.inventory.Count) { hasSlot = true; break; }
+                        if (i - 13 >= ch.inventory.Count) { room += 99; continue; }
                         var e = ch.inventory[i - 13];
                         var ed = wdb.GetItem(e.itemId);
-                        if (ed != null && ed.id == lockedDef.id && e.count < 99) { hasSlot = true; break; }
+                        if (ed != null && ed.id == lockedDef.id && e.count < 99) room += 99 - e.count;
                     }
+                    hasSlot = room >= selectedOffer.count;
                 }
 
                 if (!hasSlot) { _hud.ShowPopup("Your inventory is full!"); return; }
@@ -564,9 +578,10 @@ namespace RENSAREN.World
                 var itemDef = wdb.GetItem(504);
                 if (!lockedDef.expendable || (itemDef != null && itemDef.@params.Length > 5 && int.Parse(itemDef.@params[5]) == 1))
                 {
-                    // Non-stacking items always get one slot with quantity 1, whatever the offer
+                    // Non-stacking items get one slot with quantity 1 for each unit of the offer
                     // count. The offer's +level is kept only on this path.
-                    for (int i = 13; i < 45; i++)
+                    int units = selectedOffer.count;
+                    for (int i = 13; i < 45 && units > 0; i++)
                     {
                         if (i - 13 >= ch.inventory.Count)
                         {
@@ -576,7 +591,7 @@ namespace RENSAREN.World
                                 optLevel = (byte)selectedOffer.optLevel,
                                 count = 1
                             });
-                            added = true; break;
+                            added = true; units--;
                         }
                     }
                 }
@@ -611,8 +626,7 @@ namespace RENSAREN.World
                             }
                         }
                     }
-                    // A partial fit still counts as added: the full price is kept and the leftover
-                    // count is lost.
+                    // The room check above made sure the whole count fits, so nothing is left over.
                     added = remaining < selectedOffer.count;
                 }
 
@@ -628,8 +642,10 @@ namespace RENSAREN.World
                     // again while sold offers remain in the list.
                     selectedOffer.sold = true;
 
-                    // Also removes a stall listing with the same item and price, if one exists.
-                    int idx = _stallListings.FindIndex(l => l.itemId == selectedOffer.itemId && l.price == selectedOffer.goldPrice);
+                    // Only an own-stall offer stands for a stall listing; a market offer is removed
+                    // by being marked sold above, so the player's own listing of the same item and
+                    // price is left alone.
+                    int idx = _stallListings.FindIndex(l => selectedOffer.isPlayerStall && l.itemId == selectedOffer.itemId && l.price == selectedOffer.goldPrice);
                     if (idx >= 0) _stallListings.RemoveAt(idx);
 
                     _hud.ShowPopup($"Successfully purchased {lockedDef.name}.");

@@ -51,5 +51,48 @@ namespace Rensaren.Tests
                     "click FTab2", "click BtnCollectTax", "screen"));
             }
         }
+
+        [Fact]
+        public void W15_StallNetworkBuyKeepsWholeCountAndOwnListing()
+        {
+            // The bag is full: Quyển Hồi Thành x95, Bình Sinh Lực (Nhỏ) x10 and 30 swords.
+            string bag = "{\"itemId\":203,\"count\":95},{\"itemId\":201,\"count\":10}" + string.Concat(System.Linq.Enumerable.Repeat(",{\"itemId\":101}", 30));
+            using (var game = GameSession.EnterWorld(",\"level\":30,\"gold\":400000,\"inventory\":[" + bag + "]"))
+            {
+                // Ten more scrolls do not fit beside the stack of 95, so the buy is refused before paying.
+                string buy = game.Run("key F", "click SNSlot_3", "click BtnBuy", "screen");
+                Assert.Contains("Your inventory is full!", buy);
+                Assert.DoesNotContain("Successfully purchased", buy);
+                Assert.Contains("text \"400,000\"", buy);
+
+                // Buying a market lot of the same item and price as the player's own open listing keeps that listing.
+                string own = game.Run("key Escape", "click Input", "type /stall", "click BtnSend", "click BagSlot_1", "click BagSlot_1", "click BtnItemToStall",
+                    "click PriceInp", "key Backspace", "key Backspace", "key Backspace", "key Backspace", "type 3680", "click BtnRegStall", "click BtnTradingState",
+                    "key F", "click SNSlot_2", "click BtnBuy", "screen");
+                Assert.Contains("Successfully purchased Bình Sinh Lực (Nhỏ).", own);
+                Assert.Contains("Bình Sinh Lực (Nhỏ) [Của bạn] 1 3,680", own);
+
+                // Selling the own listing of all 95 scrolls takes them out of the bag, and the flask listing behind
+                // them still holds its flasks; selling it takes its ten of the 60 flasks.
+                string sold = game.Run("key Escape", "click BtnTradingState", "click BagSlot_0", "click BagSlot_0", "click BtnItemToStall", "click BtnRegStall",
+                    "click BtnTradingState", "key F", "click SNSlot_1", "click BtnBuy", "screen");
+                Assert.Contains("BagSlot_0 \"60\"", sold);
+                Assert.Contains("Bình Sinh Lực (Nhỏ) [Của bạn] 1 3,680", sold);
+                Assert.Contains("BagSlot_0 \"50\"", game.Run("click SNSlot_0", "click BtnBuy", "screen"));
+            }
+        }
+
+        [Fact]
+        public void W15_StallNetworkBuyDeliversEveryUnitOfANonStackingLot()
+        {
+            // 27 swords leave five free slots: the lot of five elixirs fills them, and nothing more fits.
+            using (var game = GameSession.EnterWorld(",\"level\":30,\"gold\":1000000,\"inventory\":[" + string.Join(",", System.Linq.Enumerable.Repeat("{\"itemId\":101}", 27)) + "]"))
+            {
+                Assert.Contains("Successfully purchased Luyện Kim Dược Vũ Khí (B).", game.Run("key F", "click SNSlot_0", "click BtnBuy", "screen"));
+                string more = game.Run("click SNSlot_10", "click BtnBuy", "screen");
+                Assert.Contains("Your inventory is full!", more);
+                Assert.DoesNotContain("Successfully purchased Bùa Tân Thủ 1.", more);
+            }
+        }
     }
 }
