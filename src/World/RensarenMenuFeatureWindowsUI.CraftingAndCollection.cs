@@ -367,14 +367,14 @@ namespace RENSAREN.World
                 // with nothing left to find.
                 if (needList.Count == 0) { _hud.ShowToast("Đã thu thập đủ 8/8 lá bùa của bộ này!", true); return; }
 
-                // Gold is deducted before the item is granted. The pick is uniform over the
-                // talismans still missing from this theme, so a duplicate of a collected one is
-                // never given.
-                ch.gold -= 50000L;
+                // Gold is deducted only once the item is in the bag; a full bag takes nothing. The
+                // pick is uniform over the talismans still missing from this theme, so a duplicate
+                // of a collected one is never given.
                 var lucky = needList[UnityEngine.Random.Range(0, needList.Count)];
                 // The talisman goes to the bag, not the book, and still needs a hand-in to count
                 // toward progress.
-                _hud.World.AddInventoryItem(lucky.itemId, 1);
+                if (!_hud.World.AddInventoryItemEntry(new RensarenInvItemEntry { itemId = lucky.itemId, count = 1 })) return;
+                ch.gold -= 50000L;
                 RensarenAudioManager.Instance?.PlayUiOpen();
                 _hud.ShowToast("Tìm thấy Bùa [" + lucky.name + "]! Nhấn vào ô bùa hoặc 'Nộp toàn bộ' để ghi nhận.", true);
                 // Saved right away so the gold spent and the granted item persist together.

@@ -51,5 +51,17 @@ namespace Rensaren.Tests
                     "click FTab2", "click BtnCollectTax", "screen"));
             }
         }
+
+        [Fact]
+        public void W15_ATalismanHuntWithAFullBagTakesNoGold()
+        {
+            // 32 swords fill the bag, so a found talisman has no room.
+            string bag = string.Join(",", System.Linq.Enumerable.Repeat("{\"itemId\":101}", 32));
+            using var game = GameSession.EnterWorld(",\"gold\":60000,\"inventory\":[" + bag + "]");
+            string hunt = game.Run("click TopBarV2_Menu", "click Row_fn_commu", "click CTab2", "click ActBtn", "click BtnHuntTal", "screen");
+            Assert.Contains("Hành trang đã đầy (32/32)!", hunt);
+            Assert.DoesNotContain("Tìm thấy Bùa", hunt);
+            Assert.Contains("text \"60,000\"", game.Run("key Escape", "key Escape", "key I", "screen"));
+        }
     }
 }
