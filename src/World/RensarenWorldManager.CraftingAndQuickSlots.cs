@@ -257,6 +257,15 @@ namespace RENSAREN.World
                 return false;
             }
 
+            // Nothing is paid when the result has no room: as in AddInventoryItem, it needs a free
+            // slot unless a stack of it already exists.
+            var resDef = db.GetItem(recipe.resultItemId);
+            if (!(resDef != null && resDef.maxStack > 1 && ch.inventory.Exists(x => x.itemId == resDef.id)) && ch.inventory.Count >= GetEffectiveMaxInventorySlots(ch))
+            {
+                Hud?.ShowToast($"Hành trang đã đầy ({ch.inventory.Count}/{GetEffectiveMaxInventorySlots(ch)}), không thể chế tạo!", true);
+                return false;
+            }
+
             // A single craft is capped at 1–20 batches. Element tier is taken from the recipe
             // degree, clamped to 1–12, with 0 or negative treated as 1.
             batchCount = Mathf.Clamp(batchCount, 1, 20);

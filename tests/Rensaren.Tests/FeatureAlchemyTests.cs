@@ -42,5 +42,17 @@ namespace Rensaren.Tests
             Assert.NotEmpty(bagBefore);
             Assert.Contains(bagBefore, game.Run("click BtnConfirmOk", "screen"));
         }
+
+        [Fact]
+        public void W28_ACraftWithAFullBagTakesNoGold()
+        {
+            // 32 swords fill the bag, so the crafted potions have no room.
+            string bag = string.Join(",", System.Linq.Enumerable.Repeat("{\"itemId\":101}", 32));
+            using var game = GameSession.EnterWorld(",\"gold\":1000,\"inventory\":[" + bag + "]");
+            string craft = game.Run("key Y", "click AlchIconTab_2", "click BtnAlchToggleRecipe", "click AlchRCat_3", "click BtnCraftOne", "screen");
+            Assert.Contains("Hành trang đã đầy (32/32), không thể chế tạo!", craft);
+            Assert.DoesNotContain("Chế tạo thành công", craft);
+            Assert.Contains("text \"1,000\"", game.Run("key Escape", "key Escape", "key I", "screen"));
+        }
     }
 }
