@@ -341,8 +341,8 @@ namespace RENSAREN.World
                         icU.raycastTarget = false;
                     }
                     
-                    // Item3 here is the resolved reagent item id, and it is what the label and
-                    // tooltip show next to the cost.
+                    // Item3 here is how many of the reagent the bag holds (ResolveReagentItemId
+                    // returns the count), and it is what the label and tooltip show next to the cost.
                     string capQtyLabel = el.Item4 > 0 ? $"{el.Item3}/{el.Item4}" : "0";
                     // Green when Item3 reaches the cost, orange when below, grey when the cost is
                     // 0.
